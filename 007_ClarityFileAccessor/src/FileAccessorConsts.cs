@@ -1,0 +1,7 @@
+namespace Clarity.FileAccessor
+{
+    public static class FileAccessorConsts
+    {
+        public const string EnableVerboseLoggingOfRequestApis = "EnableVerboseLoggingOfRequestApis";
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Clarity.FileAccessor
+{
+    public interface IProjectFileAccessorApplication
+    {
+        bool InitializeApplication(Object applicationObj);
+    }
+}

@@ -1,0 +1,18 @@
+namespace Clarity.FileSync
+{
+    public static class RestApiConsts
+    {
+        public const int RA_DEFAULTMAXCHUNK = 52428800;
+        public const int RA_DEFAULTMAXCHUNK_L = 4000000;
+        public const int RA_DEFAULTMAXCHUNK_SIZE = 104857600;
+
+        public static readonly string RA_ONEDRIVE = "https://graph.microsoft.com";
+        public static readonly string RA_BOXAPI = "https://api.box.com";
+        public static readonly string RA_BOXUPLOADAPI = "https://upload.box.com";
+        public static readonly string RA_PROCOREAPI = "https://api.procore.com";
+        public static readonly string RA_PROCORESANDBOXAPI = "https://sandbox.procore.com";
+        public static readonly string RA_EGNYTE = "https://{domain}.egnyte.com";
+
+        public static readonly int RA_REQUESTTIMEOUT = 30 * 60 * 1000; // 30 minutes
+    }
+}

@@ -1,0 +1,15 @@
+using Clarity.FileAccessor;
+using System;
+
+namespace Clarity.FileSync.SyncModels
+{
+    internal class BIM360SyncFolder : IFolderSync
+    {
+        public string name { get; set; }
+        public FileSyncRelativeDirectoryPath folderRelativePath { get; set; }
+        public string fullPath { get; set; }
+        public DateTime modified_at { get; set; }
+        public SyncEnums.SyncStatus Status { get; set; }
+        public int childCount { get; set; }
+    }
+}

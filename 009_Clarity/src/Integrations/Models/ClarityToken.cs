@@ -1,0 +1,7 @@
+namespace Clarity.Integrations.Models
+{
+	public class ClarityToken
+	{
+		public string AccessToken { get; set; }
+	}
+}

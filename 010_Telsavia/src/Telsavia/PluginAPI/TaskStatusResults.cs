@@ -1,0 +1,103 @@
+using System;
+using System.Linq;
+using System.Collections.Generic;
+using Clarity.DistributedTasks;
+using Clarity.DistributedTasks.Interfaces;
+
+namespace Telsavia.PluginAPI
+{
+    public sealed class TaskStatusResults
+    {
+        public bool Success { get { return numSuccess.Count == taskIds.Count && numFailed.Count == 0; } }
+        public bool SomeFailures { get { return (numSuccess.Count > 0 || numInProcess.Count > 0) && numFailed.Count > 0; } }
+        public bool AllFailures { get { return numSuccess.Count == 0 && numFailed.Count > 0; } }
+        public bool SomeProcessing { get { return numInProcess.Count > 0; } }
+        public int NumberFailures { get { return numFailed.Count; } }
+        public int NumberStillProcessing { get { return numInProcess.Count; } }
+        public string StillProcessingList { get { return string.Join(", ", numInProcess);  } }
+        public string FailedList { get { return string.Join(", ", numFailed); } }
+
+        private List<int> taskIds;
+
+        IList<String> numSuccess = new List<String>();
+        IList<String> numFailed = new List<String>();
+        IList<String> numInProcess = new List<String>();
+
+        private readonly ITaskApi taskApi;
+        private readonly ITaskLogger log;
+
+        public TaskStatusResults(ITaskApi taskApi, List<int> taskIds, ITaskLogger log)
+        {
+            this.taskIds = taskIds;
+            this.taskApi = taskApi;
+            this.log = log;
+        }
+
+        internal void InterpretResults(ICollection<Clarity.DistributedTasks.Task> statusFromResults)
+        {
+            numInProcess.Clear();
+            numSuccess.Clear();
+            numFailed.Clear();
+            if (statusFromResults == null)
+            {
+                numFailed = taskIds.ConvertAll(x => x.ToString());
+                return;
+            }
+            verifyAllReturned(statusFromResults);
+            foreach (var s in statusFromResults)
+            {
+                switch (s.Status)
+                {
+                    case TaskManagerConsts.TaskStatusEnum.NotStarted:
+                    case TaskManagerConsts.TaskStatusEnum.Started:
+                    case TaskManagerConsts.TaskStatusEnum.Uploaded:
+                        numInProcess.Add(s.ToString());
+                        break;
+                    case TaskManagerConsts.TaskStatusEnum.Complete:
+                        numSuccess.Add(s.ToString());
+                        break;
+                    case TaskManagerConsts.TaskStatusEnum.Failed:
+                    case TaskManagerConsts.TaskStatusEnum.Killed:
+                        numFailed.Add(s.ToString());
+                        break;
+                    case TaskManagerConsts.TaskStatusEnum.NotImplemented:
+                    case TaskManagerConsts.TaskStatusEnum.Unknown:
+                    case TaskManagerConsts.TaskStatusEnum.UploadFailed:
+                    default:
+                        throw new ClarityException($"Unable to determine status '{s.Status}' for task '{s}'", Clarity.PluginAPI.TaskErrorCodes.ClarityErrorCode.TaskApiInvalidInput);
+                }
+            }
+        }
+
+        private void verifyAllReturned(ICollection<Clarity.DistributedTasks.Task> statusFromResults)
+        {
+            var missingStatuses = new List<int>();
+            foreach (var id in taskIds)
+            {
+                if (!statusFromResults.Any(x => x.Id == id))
+                    missingStatuses.Add(id);
+            }
+            if (missingStatuses.Count > 0)
+                throw new ClarityException($"Task status for {missingStatuses.Count} tasks was not returned with the api: {string.Join(",", missingStatuses)}");
+        }
+
+        public TaskStatusResults WaitMaxSecondsUntilFinished(int maxWaitInSeconds)
+        {
+            var startTime = DateTime.Now;
+            var checkTime = 0;
+            do
+            {
+                var statusFromResults = taskApi.GetTaskStatuses(taskIds);
+                if (statusFromResults != null && statusFromResults.Count > 0)
+                    InterpretResults(statusFromResults.Values);
+                else
+                    log.Log("No task statuses were returned from the api. Retry after waiting some time.");
+                System.Threading.Thread.Sleep(300);
+                checkTime = (int)(DateTime.Now - startTime).TotalSeconds;
+                log.Log($"Waited {checkTime} seconds for {taskIds.Count} created tasks to finish");
+            } while (SomeProcessing && checkTime < maxWaitInSeconds);
+
+            return this;
+        }
+    }
+}

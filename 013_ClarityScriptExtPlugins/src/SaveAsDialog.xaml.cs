@@ -1,0 +1,9 @@
+namespace Clarity.ScriptExtPlugins {
+    public enum IOTypes {
+        Network,
+
+        AdskAcc,
+
+        Projectwise
+    }
+}

@@ -1,0 +1,6 @@
+namespace Clarity.ScriptTasks;
+
+public class DynamoConfigNode
+{
+    internal string Id { get; set; }
+}

@@ -1,0 +1,13 @@
+namespace Telsavia.RevitTaskPlugins
+{
+    public class MissingModel
+    {
+        public string Name { get; set; }
+        public string PathType { get; set; }
+
+        public override string ToString()
+        {
+            return PathType + ": " + Name;
+        }
+    }
+}
