@@ -213,11 +213,11 @@ namespace Clarity.BIM360Utils
 
             foreach (string regionCode in RegionCodesToReplace)
             {
-                if (folderId.Contains(regionCode))
+                if (folderId.Contains("." + regionCode + ":"))
                 {
                     if (regionCode != validCode)
                     {
-                        return folderId.Replace(regionCode, validCode);
+                        return folderId.Replace("." + regionCode + ":", "." + validCode + ":");
                     }
                 }
             }

@@ -217,12 +217,12 @@ namespace Clarity.DistributedTasks
             return hostConfig == null ? GetSecurityManagerNewHost(hostNameLookup, true, false, tsType) : GetSecurityManagerNewHost(hostConfig.HostName, hostConfig.Secure, false, tsType);
         }
 
-        public static ISecurityManager GetSecurityManagerNewHost(string server, bool? useSSL, TaskManagerConsts.TaskServerProcessingTypes tsType, Action<string> logF = null)
+        public static ISecurityManager GetSecurityManagerNewHost(string server, bool? useSSL, TaskManagerConsts.TaskServerProcessingTypes tsType = TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer, Action<string> logF = null)
         {
             return GetSecurityManagerNewHost(server, useSSL, true, tsType, logF);
         }
         
-        public static ISecurityManager GetSecurityManager(string server, bool? useSSL, TaskManagerConsts.TaskServerProcessingTypes tsType, Action<string> logF = null)
+        public static ISecurityManager GetSecurityManager(string server, bool? useSSL, TaskManagerConsts.TaskServerProcessingTypes tsType = TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer, Action<string> logF = null)
         {
             return GetSecurityManagerNewHost(server, useSSL, false, tsType, logF);
         }
@@ -256,7 +256,7 @@ namespace Clarity.DistributedTasks
             return mgr;
         }
 
-        public static IWorksetManager GetWorksetManager(string serverName, TaskManagerConsts.TaskServerProcessingTypes processorType)
+        public static IWorksetManager GetWorksetManager(string serverName, TaskManagerConsts.TaskServerProcessingTypes processorType = TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer)
         {
             return IsClarityCloud(serverName) ? new CloudWorksetManager(serverName, processorType) as IWorksetManager : WorksetManager.GetWorksetManager(serverName);
         }

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Threading.Tasks;
-using static Clarity.DistributedTasks.TaskService;
+using Clarity.DistributedTasks.TaskService;
+using utilities;
 using RestSharp;
 using System.IO;
 using System;

@@ -6,6 +6,7 @@ using log4net;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using RevitWarning = Clarity.DistributedTasks.Proxies.RevitWarning;
 
 namespace Clarity.DistributedTasks
 {

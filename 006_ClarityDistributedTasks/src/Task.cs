@@ -14,7 +14,7 @@ namespace Clarity.DistributedTasks
 	//
 	public class Task
 	{
-		private readonly Proxies.ITask _task;
+		private readonly ITask _task;
 		public string TargetType { get { return _task.TargetType; } }
 		/// <summary>
 		/// Name of the class that this task corresponds to: e.g. RevitFileTask.
@@ -31,9 +31,9 @@ namespace Clarity.DistributedTasks
 		public string ExternalId { get { return _task.ExternalId; } }
 		public int RevitUserId { get { return _task.RevitUserId; } }
 		[JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
-		public Proxies.TaskManagerConsts.TaskScopeEnum Scope { get { return _task.Scope; } }
+		public TaskManagerConsts.TaskScopeEnum Scope { get { return _task.Scope; } }
 		[JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
-		public Proxies.TaskManagerConsts.TaskStatusEnum Status { get { return _task.Status; } set { _task.Status = value; } }
+		public TaskManagerConsts.TaskStatusEnum Status { get { return _task.Status; } set { _task.Status = value; } }
 		//
 		// ErrorMessage can be set to tell plugin devs what went wrong, so they can learn what's not right and improve their plugins.
 		//
@@ -220,7 +220,7 @@ namespace Clarity.DistributedTasks
 			return t?.GetInternalTask(OutputFiles);
 		}
 
-		public Proxies.ITask GetInternalITaskInterface() => _task;
+		public ITask GetInternalITaskInterface() => _task;
 
 		public string GetBIM360HubName()
 		{
@@ -245,7 +245,7 @@ namespace Clarity.DistributedTasks
 		//
 		private static class WebTaskTypeCast
 		{
-			internal static T getTask<T>(Proxies.ITask ta)
+			internal static T getTask<T>(ITask ta)
 			{
                 return (typeof(T).IsAssignableFrom(ta.GetType())) ? (T)(object)ta : default(T);
 			}

@@ -2,7 +2,7 @@ namespace Clarity.SysUtils
 {
     public static class StringMethods
     {
-        public static unsafe int GetLegacyHashCode(string input)
+        public static unsafe int GetLegacyHashCode(this string input)
         {
             unchecked
             {

@@ -143,7 +143,7 @@ namespace Clarity.TaskPlugInUtility
             }
         }
 
-        public string CreateZip(string folderOfFiles, string folderForZipFile, Telsavia.PluginAPI.Task t, bool isBackup)
+        public string CreateZip(string folderOfFiles, string folderForZipFile, Telsavia.PluginAPI.Task t, bool isBackup = false)
         {
 
             DirectoryInfo zipFolder = null;

@@ -46,7 +46,7 @@ namespace Clarity.DistributedTasks.ClarityCloud
         {
             switch (serverType)
             {
-                case TaskManagerConsts.TaskServerProcessingTypes.Revit:
+                case TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer:
                     return CloudTaskServerRegistration.TaskServerType.Revit;
 
                 default:
@@ -718,10 +718,10 @@ namespace Clarity.DistributedTasks.ClarityCloud
                     taskDisplayName = x.DisplayName,
                     category = x.Category,
                     configHeader = x.ConfigHeader,
-                    platforms = x.Platforms.ToUpper().Split(",").Select(p => p.Trim()).ToList(),
-                    scope = x.Scopes.ToUpper().Split(",").Select(p => p.Trim()).ToList(),
+                    platforms = x.Platforms.ToUpper().Split(',').Select(p => p.Trim()).ToList(),
+                    scope = x.Scopes.ToUpper().Split(',').Select(p => p.Trim()).ToList(),
                     configuration = TaskHelper.TaskParametersAsJSON(x.Configuration, x.HasUserSpecificResources, ref propsNotFound),
-                    extensions = x.Extensions.ToUpper().Split(",").Select(p => p.Trim()).ToList(),
+                    extensions = x.Extensions.ToUpper().Split(',').Select(p => p.Trim()).ToList(),
                     engine = x.GetEngine()
                 })
                 .Where(x => x.platforms.Contains("HYBRID"))

@@ -20,7 +20,7 @@ internal class CloudWorksetManager : CloudRestClientBase, IWorksetManager
     {
         _serverName = serverName;
         this.processorType = processorType;
-        _securityManager = DistributedTasksFactory.GetSecurityManager(_serverName, isUsingWindowsSecurity: true, processorType, loggingMethod: m => Log.Info(m));
+        _securityManager = DistributedTasksFactory.GetSecurityManager(_serverName, useSSL: true, processorType, logF: m => Log.Info(m));
     }
 
     IList<Workset> IWorksetManager.GetWorksets(string? projectExternalId, string? modelName)
@@ -59,7 +59,7 @@ internal class CloudWorksetManager : CloudRestClientBase, IWorksetManager
             throw new ArgumentNullException("Failed to find Clarity Cloud Security Manager instance!");
 
         HostConfig hostConfig = HostConfig.GetHostConfig(_serverName, loggingMethod: m => Log.Info(m));
-        var accessToken = _securityManager.SignIn(hostConfig, usingOAuthToken: true);
+        var accessToken = _securityManager.SignIn(hostConfig, true);
 
         if (string.IsNullOrEmpty(accessToken))
             throw new ApplicationException("Failed to authorize username with Clarity Cloud!");

@@ -88,16 +88,16 @@ namespace Clarity.DistributedTasks.Interfaces
         bool FIPSEnabled { get; }
         IServerSettings GetSettingsMgr();
         IMetadataMapping GetMetadataMappingMgr();
-        ICollection<Task> ClaimTasks2(ICollection<Task> tasksToClaim, int processId, string journalFile);
+        ICollection<Task> ClaimTasks2(ICollection<Task> tasksToClaim, int processId = 0, string journalFile = null);
         TaskPostAction GetTaskPostAction(int id);
         void Register(Proxies.TaskServerRegistrationSpecifications taskServerSpecs, TaskConfiguration taskConfig, List<Plugin> plugins);
 
-        IList<Task> RetrieveMyTasks(bool allProcessorsOnServer);
+        IList<Task> RetrieveMyTasks(bool allProcessorsOnServer = false);
         ICollection<Task> RetrieveSuitableTasks(string projectSystemFilter, bool allowUpgrade);
 
         ICollection<Task> RetrieveSuitableTaskWithSecurityContext(string versionNumber, bool enableUpgradeTasks, string securityContext);
-        void SendTaskLog(int id, Proxies.TaskEventLogEntry taskEventLogEntry, bool v);
-        void SendTaskLogs(int id, List<Proxies.TaskEventLogEntry> logs, bool v);
+        void SendTaskLog(int id, Proxies.TaskEventLogEntry taskEventLogEntry, bool doNotDuplicate = false);
+        void SendTaskLogs(int id, List<Proxies.TaskEventLogEntry> logs, bool doNotDuplicate = false);
         bool SetTaskCompleted(Task currentTask);
         bool SetTaskInErrored(Task key);
         bool SetTaskKilled(Task key);

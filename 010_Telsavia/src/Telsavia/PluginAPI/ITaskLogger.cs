@@ -8,7 +8,7 @@ namespace Telsavia.PluginAPI
         bool supportsQATests { get; }
         int Id { get; set; }
 
-        void Log(string message, bool visible);
+        void Log(string message, bool visible = false);
         void LogToQATests(string message);
         void LogWithTimeStamp(string message, bool visible);
         void LogException(string message, System.Exception ex);

@@ -129,9 +129,10 @@ namespace Telsavia.PluginAPI
 
         public static int getCodeFromErrorMessage(string errMsg)
         {
-            if (_errorMsgToCode.ContainsKey(errMsg.ToLower()))
+            var key = _errorMsgToCode.Keys.FirstOrDefault(k => errMsg.ToLower().Contains(k));
+            if (key != null)
             {
-                return ((int)_errorMsgToCode[errMsg.ToLower()]);
+                return ((int)_errorMsgToCode[key]);
             }
 
             if (errMsg.ToUpper().Contains("BIM360"))

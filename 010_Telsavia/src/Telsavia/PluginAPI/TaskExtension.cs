@@ -15,7 +15,7 @@ namespace Telsavia.PluginAPI
             t.ErrorMessage = s;
         }
 
-        public static void SetErrorMessage(this Task t, string s, Task.TargetErrorType type, bool errorStatus)
+        public static void SetErrorMessage(this Task t, string s, Task.TargetErrorType type, bool errorStatus = true)
         {
             t.ErrorMessage = s;
             t.ErrorType = type;
@@ -43,7 +43,7 @@ namespace Telsavia.PluginAPI
             return t.TargetType.ToUpper().StartsWith("PROJECTWISE");
         }
 
-        public static string GetBIMModelGuid(Task t)
+        public static string GetBIMModelGuid(this Task t)
         {
             if (!t.TargetType.StartsWith("BIM360"))
             {
@@ -55,7 +55,7 @@ namespace Telsavia.PluginAPI
             else return modelGuid;
         }
 
-        public static string GetBIMProjectGuid(Task t)
+        public static string GetBIMProjectGuid(this Task t)
         {
             if (!t.TargetType.StartsWith("BIM360"))
             {

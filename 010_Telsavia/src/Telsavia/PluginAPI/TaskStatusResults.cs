@@ -48,21 +48,23 @@ namespace Telsavia.PluginAPI
             {
                 switch (s.Status)
                 {
-                    case TaskManagerConsts.TaskStatusEnum.NotStarted:
-                    case TaskManagerConsts.TaskStatusEnum.Started:
-                    case TaskManagerConsts.TaskStatusEnum.Uploaded:
+                    case TaskManagerConsts.TaskStatusEnum.New:
+                    case TaskManagerConsts.TaskStatusEnum.InProgress:
+                    case TaskManagerConsts.TaskStatusEnum.Uploading:
+                    case TaskManagerConsts.TaskStatusEnum.Queued:
+                    case TaskManagerConsts.TaskStatusEnum.Claimed:
+                    case TaskManagerConsts.TaskStatusEnum.Cancelling:
                         numInProcess.Add(s.ToString());
                         break;
-                    case TaskManagerConsts.TaskStatusEnum.Complete:
+                    case TaskManagerConsts.TaskStatusEnum.Completed:
                         numSuccess.Add(s.ToString());
                         break;
-                    case TaskManagerConsts.TaskStatusEnum.Failed:
+                    case TaskManagerConsts.TaskStatusEnum.Error:
                     case TaskManagerConsts.TaskStatusEnum.Killed:
+                    case TaskManagerConsts.TaskStatusEnum.Cancelled:
                         numFailed.Add(s.ToString());
                         break;
-                    case TaskManagerConsts.TaskStatusEnum.NotImplemented:
                     case TaskManagerConsts.TaskStatusEnum.Unknown:
-                    case TaskManagerConsts.TaskStatusEnum.UploadFailed:
                     default:
                         throw new ClarityException($"Unable to determine status '{s.Status}' for task '{s}'", Clarity.PluginAPI.TaskErrorCodes.ClarityErrorCode.TaskApiInvalidInput);
                 }

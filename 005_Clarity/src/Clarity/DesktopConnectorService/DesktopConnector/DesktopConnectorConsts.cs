@@ -1,6 +1,6 @@
 namespace Clarity.DesktopConnectorService.DesktopConnector
 {
-    class DesktopConnectorConsts
+    public class DesktopConnectorConsts
     {
         public const string AUTODESK_PROGRAM_FILES = @"c:\Program Files\Autodesk\";
         public const string DESKTOP_CONNECTOR_EXE = "DesktopConnector.Applications.Tray.exe";
@@ -12,5 +12,7 @@ namespace Clarity.DesktopConnectorService.DesktopConnector
         public const string PIPE_MESSAGE_DC_SELECTPROJECTS = "DCSELECTPROJECTS";
         public const string PIPE_MESSAGE_TASK_TRAY_CLOSE = "TASK_TRAY_CLOSE";
         public const string TASK_TRAY_PIPE_NAME = "ClarityTaskTrayPipe";
+        // minutes; the wait that DesktopConnectorManager.Factory uses too
+        public const int MUTEX_WAIT_TIMEOUT_IN_MINUTES = 10;
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using LiteDB;
+using Clarity.DesktopConnectorService.SelectSyncProjects;
 
 namespace Dalrafen.DesktopConnectorService.SelectSyncProjects
 {

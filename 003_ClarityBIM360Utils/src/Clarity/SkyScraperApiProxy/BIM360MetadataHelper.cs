@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Clarity.BIM360Utils.Metadata;
+using Clarity.BIM360Utils.Validator;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using RestSharp;
+
+namespace Clarity.SkyScraperApiProxy
+{
+    /// <summary>
+    /// The document attributes of one file version, as the document service returns them.
+    /// </summary>
+    public class BIM360DocumentMetadata
+    {
+        public string itemUrn { get; set; }
+        public string name { get; set; }
+        public string title { get; set; }
+        public string number { get; set; }
+        public string description { get; set; }
+        public int revisionNumber { get; set; }
+        public BIM360ApprovalStatus approvalStatus { get; set; }
+        public List<BIM360CustomAttribute> customAttributes { get; set; }
+
+        /// <summary>
+        /// The value of the file's content hash attribute; "" without one.
+        /// </summary>
+        public string GetClarityHash()
+        {
+            return customAttributes?.FirstOrDefault(a => BIM360Consts.IsClarityHash(a.name))?.value ?? "";
+        }
+    }
+
+    public class BIM360MetadataError
+    {
+        public string code { get; set; }
+        public string title { get; set; }
+        public string detail { get; set; }
+    }
+
+    public class BIM360MetadataGetResponse
+    {
+        public List<BIM360DocumentMetadata> results { get; set; }
+        public List<BIM360MetadataError> errors { get; set; }
+    }
+
+    public class CustomAttributeResults
+    {
+        public int id { get; set; }
+        public string name { get; set; }
+        public string type { get; set; }
+        public List<string> arrayValues { get; set; }
+    }
+
+    /// <summary>
+    /// The custom attributes a folder defines.
+    /// </summary>
+    public class Bim360MetadataDefinitions
+    {
+        public List<CustomAttributeResults> results { get; set; } = new List<CustomAttributeResults>();
+
+        public bool HasClarityHash()
+        {
+            return results.Any(r => BIM360Consts.IsClarityHash(r.name));
+        }
+
+        public int GetClarityHashId()
+        {
+            var hash = results.FirstOrDefault(r => BIM360Consts.IsClarityHash(r.name));
+            if (hash == null)
+                throw new ApplicationException($"The folder defines no '{BIM360Consts.ClarityHashAttributeName}' attribute!");
+            return hash.id;
+        }
+    }
+
+    public class Bim360NamingStandardField
+    {
+        public string name { get; set; }
+    }
+
+    public class Bim360NamingStandardDefinition
+    {
+        public List<Bim360NamingStandardField> fields { get; set; } = new List<Bim360NamingStandardField>();
+    }
+
+    public class Bim360NamingStandard
+    {
+        public Bim360NamingStandardDefinition definition { get; set; } = new Bim360NamingStandardDefinition();
+    }
+
+    /// <summary>
+    /// Document attributes (title, number, custom attributes) through the document service, addressed by the project's guid.
+    /// </summary>
+    public class BIM360MetadataHelper
+    {
+        private readonly BIM360Api _api;
+
+        internal BIM360MetadataHelper(BIM360Api api)
+        {
+            _api = api;
+        }
+
+        /// <summary>
+        /// Attributes of the tip versions of up to 50 files.
+        /// </summary>
+        public BIM360MetadataGetResponse GetMetadata(string projectId, IList<string> urns)
+        {
+            var response = _api.Send(Method.Post, docs(projectId) + "/versions:batch-get", new JObject { ["urns"] = new JArray(urns) }, "application/json");
+            BIM360Api.ThrowIfFailed(response, "Metadata of " + urns.Count + " file(s)");
+            return JsonConvert.DeserializeObject<BIM360MetadataGetResponse>(response.Content);
+        }
+
+        public Bim360MetadataDefinitions GetCustomAttributeDefinitions(string projectId, string folderId)
+        {
+            var definitions = new Bim360MetadataDefinitions();
+            for (int offset = 0; ; offset += 200)
+            {
+                var response = _api.Send(Method.Get, $"{docs(projectId)}/folders/{Uri.EscapeDataString(folderId)}/custom-attribute-definitions?limit=200&offset={offset}");
+                BIM360Api.ThrowIfFailed(response, "Custom attributes of folder " + folderId);
+                var page = JsonConvert.DeserializeObject<Bim360MetadataDefinitions>(response.Content);
+                definitions.results.AddRange(page?.results ?? new List<CustomAttributeResults>());
+                if (page?.results == null || page.results.Count < 200)
+                    return definitions;
+            }
+        }
+
+        /// <summary>
+        /// Sets the custom attributes (id, value) of a version; a lineage urn with "?version=" names the version too.
+        /// </summary>
+        public bool UpdateMetadatForVersion(string projectId, string versionUrn, Dictionary<int, string> attributes)
+        {
+            string version = versionUrn.Replace(":dm.lineage:", ":fs.file:vf.");
+            var body = new JArray(attributes.Select(a => new JObject { ["id"] = a.Key, ["value"] = a.Value }));
+            var response = _api.Send(Method.Post, $"{docs(projectId)}/versions/{Uri.EscapeDataString(version)}/custom-attributes:batch-update", body, "application/json");
+            if (!response.IsSuccessful)
+                _api.log($"Unable to update the attributes of {versionUrn}: {(int)response.StatusCode} {response.Content}", true);
+            return response.IsSuccessful;
+        }
+
+        public Bim360NamingStandard GetNamingStandardAttributeDefinitions(string projectId, string namingStandardId)
+        {
+            var response = _api.Send(Method.Get, $"{docs(projectId)}/naming-standards/{namingStandardId}");
+            BIM360Api.ThrowIfFailed(response, "Naming standard " + namingStandardId);
+            return JsonConvert.DeserializeObject<Bim360NamingStandard>(response.Content);
+        }
+
+        private static string docs(string projectId)
+        {
+            return "bim360/docs/v1/projects/" + IdValidator.GetProjectGuid(projectId);
+        }
+    }
+}
