@@ -197,7 +197,6 @@ namespace Clarity.Tests
             var api = new BIM360Api(new Tokens(false));
             Assert.Throws<AccessTokenException>(() => api.Token);
             Assert.Throws<AccessTokenException>(() => api.GetHubs());
-            Assert.Throws<ArgumentNullException>(() => new BIM360Api(null));
         }
 
         static string write(string path, DateTime time)

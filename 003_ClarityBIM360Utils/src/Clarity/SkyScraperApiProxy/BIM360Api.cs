@@ -27,7 +27,7 @@ namespace Clarity.SkyScraperApiProxy
 
         public BIM360Api(ITokenDataAccess tokenAccess)
         {
-            _tokenAccess = tokenAccess ?? throw new ArgumentNullException(nameof(tokenAccess));
+            _tokenAccess = tokenAccess;
         }
 
         public Action<string, bool> DefaultLogFunction { get; set; }

@@ -147,7 +147,7 @@ namespace Clarity.SkyScraperApiProxy
 
         public BIM360ModelCreator(BIM360ModelBuilder builder)
         {
-            _builder = builder ?? throw new ArgumentNullException(nameof(builder));
+            _builder = builder;
         }
 
         public SkyScraperApiModel GetModel()

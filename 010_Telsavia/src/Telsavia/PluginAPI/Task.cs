@@ -172,7 +172,7 @@ namespace Telsavia.PluginAPI
 
         public Task(Clarity.DistributedTasks.Task t, ITaskLogger logger = null, EnvironmentType environment = EnvironmentType.Revit)
         {
-            _t = t ?? throw new ArgumentNullException(nameof(t));
+            _t = t;
             TaskLogger = logger;
             Environment = environment;
             if (TaskLogger != null)
