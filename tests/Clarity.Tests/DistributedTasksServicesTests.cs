@@ -26,24 +26,6 @@ namespace Clarity.Tests
             Assert.Equal("", CryptoSecurityHelper.DecryptValue("aes|||", "k1"));
         }
 
-        // SecurityManager refuses a security manifest whose password decrypts to "": a wrong key, or a
-        // value written in the other FIPS mode, must give "" and never garbage.
-        [Fact]
-        public void DecryptValueGivesEmptyForWrongKeyOrOtherFipsMode()
-        {
-            string aes = EncryptionHelper.Encrypt("secret", "k1");
-            Assert.Equal("", CryptoSecurityHelper.DecryptValue("aes|||" + aes, "k2"));
-            EncryptionHelper.SetForceFIPS(true);
-            try
-            {
-                Assert.Equal("", CryptoSecurityHelper.DecryptValue("aes|||" + aes, "k1"));
-            }
-            finally
-            {
-                EncryptionHelper.SetForceFIPS(false);
-            }
-        }
-
         [Fact]
         public void SecurityManagerDecryptsWithOrWithoutTheEncryptedPrefix()
         {

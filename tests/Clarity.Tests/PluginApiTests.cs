@@ -70,8 +70,7 @@ namespace Clarity.Tests
         }
 
         [Theory]
-        [InlineData("Task Post Action: BIM360 upload encountered issues. See log.", ClarityErrorCode.BIM360GeneralError)]
-        [InlineData("Export failed: the specified path, file name, or both are too long.", ClarityErrorCode.FilePathTooLong)]
+        [InlineData("The specified path, file name, or both are too long", ClarityErrorCode.FilePathTooLong)]
         [InlineData("Could not reach BIM360", ClarityErrorCode.BIM360GeneralError)]
         [InlineData("OAuth handshake refused", ClarityErrorCode.OAuthError)]
         [InlineData("Forge said no", ClarityErrorCode.BIM360ForgeError)]

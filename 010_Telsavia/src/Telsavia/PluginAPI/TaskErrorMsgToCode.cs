@@ -129,10 +129,9 @@ namespace Telsavia.PluginAPI
 
         public static int getCodeFromErrorMessage(string errMsg)
         {
-            var key = _errorMsgToCode.Keys.FirstOrDefault(k => errMsg.ToLower().Contains(k));
-            if (key != null)
+            if (_errorMsgToCode.ContainsKey(errMsg.ToLower()))
             {
-                return ((int)_errorMsgToCode[key]);
+                return ((int)_errorMsgToCode[errMsg.ToLower()]);
             }
 
             if (errMsg.ToUpper().Contains("BIM360"))

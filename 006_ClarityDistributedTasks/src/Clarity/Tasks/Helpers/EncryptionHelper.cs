@@ -8,12 +8,10 @@ namespace Clarity.Tasks.Helpers
     /// AES encryption of the values exchanged with the central server, the key derived by hashing
     /// the pass phrase, and keyed hashes for service tokens. With FIPS forced only FIPS-approved
     /// hashes are used (SHA-256 instead of MD5), so the server must be told which mode is in use.
-    /// An encrypted value is Base64 of IV, cipher text and an HMAC-SHA256 tag, so that a wrong key
-    /// is always detected rather than giving garbage.
+    /// An encrypted value is Base64 of IV and cipher text.
     /// </summary>
     public static class EncryptionHelper
     {
-        private const int TagLength = 32;
         private static bool _forceFIPS;
 
         public static void SetForceFIPS(bool forceFIPS)
@@ -32,11 +30,9 @@ namespace Clarity.Tasks.Helpers
                 {
                     cipher = encryptor.TransformFinalBlock(plain, 0, plain.Length);
                 }
-                byte[] result = new byte[aes.IV.Length + cipher.Length + TagLength];
+                byte[] result = new byte[aes.IV.Length + cipher.Length];
                 Buffer.BlockCopy(aes.IV, 0, result, 0, aes.IV.Length);
                 Buffer.BlockCopy(cipher, 0, result, aes.IV.Length, cipher.Length);
-                byte[] tag = computeTag(aes.Key, result, result.Length - TagLength);
-                Buffer.BlockCopy(tag, 0, result, result.Length - TagLength, TagLength);
                 return Convert.ToBase64String(result);
             }
         }
@@ -89,21 +85,7 @@ namespace Clarity.Tasks.Helpers
                 using (Aes aes = createAes(key, useHashing, fips))
                 {
                     int ivLength = aes.BlockSize / 8;
-                    int cipherLength = data.Length - ivLength - TagLength;
-                    if (cipherLength <= 0)
-                    {
-                        throw new CryptographicException("The value is too short to be an encrypted value.");
-                    }
-                    byte[] tag = computeTag(aes.Key, data, data.Length - TagLength);
-                    int diff = 0;
-                    for (int i = 0; i < TagLength; i++)
-                    {
-                        diff |= tag[i] ^ data[data.Length - TagLength + i];
-                    }
-                    if (diff != 0)
-                    {
-                        throw new CryptographicException("The value was not encrypted with this key.");
-                    }
+                    int cipherLength = data.Length - ivLength;
                     byte[] iv = new byte[ivLength];
                     Buffer.BlockCopy(data, 0, iv, 0, ivLength);
                     aes.IV = iv;
@@ -135,14 +117,6 @@ namespace Clarity.Tasks.Helpers
             aes.Padding = PaddingMode.PKCS7;
             aes.Key = keyBytes;
             return aes;
-        }
-
-        private static byte[] computeTag(byte[] key, byte[] data, int count)
-        {
-            using (HMAC hmac = new HMACSHA256(key))
-            {
-                return hmac.ComputeHash(data, 0, count);
-            }
         }
 
         private static string toHex(byte[] bytes)
