@@ -12,6 +12,7 @@ using Clarity.DistributedTasks.Interfaces;
 using Clarity.ProcessUtils;
 using Clarity.Data;
 using System.Reflection;
+using Task = Telsavia.PluginAPI.Task;
 
 namespace Clarity.AutoCADPlugins
 {
@@ -341,7 +342,7 @@ namespace Clarity.AutoCADPlugins
             if (SecDefinition.IsBlockedDir(_artifactFolder, msg => _currentTask.AddToLog(msg, false)))
                 throw new ApplicationException("The destination folder: " + _artifactFolder + " is protected. Tasks cannot run against protected folder locations.");
 
-            _artifactFolder.IsWriteableTarget();
+            _artifactFolder.TestWritable();
         }
 
         private void getTaskConfig()

@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using Task = Telsavia.PluginAPI.Task;
 
 #pragma warning disable IDE0009 // Member access should be qualified.
 
@@ -304,7 +305,7 @@ namespace Clarity.AutoCADPlugins
                "ModelHealthMetrics",
                "Civil 3D Metrics",
                true,
-               outputExt: "DWG");
+               extensions: "DWG");
         }
 
         private string getSupportedPlatforms()
@@ -360,7 +361,7 @@ namespace Clarity.AutoCADPlugins
                     throw new ApplicationException("The destination folder: " + _artifactFolder + " is protected. Tasks cannot run against protected folder locations.");
                 }
 
-                _artifactFolder.IsWriteableTarget();
+                _artifactFolder.TestWritable();
             }
         }
 

@@ -370,7 +370,7 @@ namespace Clarity.AutoCADPlugins
                 throw new ApplicationException("The destination folder: " + _artifactFolder + " is protected. Tasks cannot run against protected folder locations.");
             }
             // Check write rights on folder
-            _artifactFolder.IsWriteableTarget();
+            _artifactFolder.TestWritable();
         }
 
         private void getTaskConfig()

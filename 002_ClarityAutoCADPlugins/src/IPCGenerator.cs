@@ -20,6 +20,7 @@ namespace Clarity.AutoCADPlugins
         private readonly string tmpFolder;
         private readonly Action<string> _log;
 
+        internal const string ConfigFileName = "Clarity.ScriptExtPlugins.dll.config";
         private const string TASK_JSON_FILE = "taskInput.json";
         private const string PARAM_JSON_FILE = "params.json";
         private readonly Dictionary<string, string> _extraParameters;

@@ -311,7 +311,7 @@ namespace Clarity.AutoCADPlugins
                 {
                     _currentTask.AddToLog("No files returned in output!", false);
                 }
-                if (taskResults.Status == Clarity.DistributedTasks.TaskManagerConsts.TaskStatusEnum.Failed ||
+                if (taskResults.Status == Clarity.DistributedTasks.TaskManagerConsts.TaskStatusEnum.Error ||
                     (taskResults.Status == Clarity.DistributedTasks.TaskManagerConsts.TaskStatusEnum.Error && !String.IsNullOrEmpty(taskResults.ErrorMessage)))
                 {
                     _currentTask.ErrorMessage = _currentTask.ErrorMessage + Environment.NewLine + taskResults.ErrorMessage;
@@ -428,7 +428,7 @@ namespace Clarity.AutoCADPlugins
                 throw new ApplicationException("The destination folder: " + _artifactFolder + " is protected. Tasks cannot run against protected folder locations.");
             }
 
-            _artifactFolder.IsWriteableTarget();
+            _artifactFolder.TestWritable();
         }
 
         private void getTaskConfig()

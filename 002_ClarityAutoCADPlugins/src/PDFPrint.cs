@@ -19,7 +19,7 @@ using Clarity.SysUtils;
 
 using Telsavia.PluginAPI;
 
-using static Clarity.PluginAPI.TaskErrorCodes;
+using Clarity.PluginAPI.TaskErrorCodes;
 
 
 
@@ -138,7 +138,7 @@ namespace Clarity.AutoCADPlugins
 
                 validateTargetFolder();
 
-                IPCGenerator ipcGenerator = new ScriptGenerator(tmpFolder, t.TypeName, t.Id, _documentPath,  
+                ScriptGenerator ipcGenerator = new ScriptGenerator(tmpFolder, t.TypeName, t.Id, _documentPath,  
                                                             location, 
                                                             msg => _currentTask.AddToLog(msg));
 
@@ -384,7 +384,7 @@ namespace Clarity.AutoCADPlugins
             if (_artifactFolder.IsBlockedDir(s => _currentTask.AddToLog(s)))
                 throw new ApplicationException(String.Format("The destination folder: {0} is protected. Tasks cannot run against protected folder locations.", _artifactFolder));
 
-            _artifactFolder.IsWriteableTarget();
+            _artifactFolder.TestWritable();
         }
 
         private bool NeedsModifiedScript()
@@ -419,7 +419,7 @@ namespace Clarity.AutoCADPlugins
                     _currentTask.AddToLog("No files returned in output!");
                 }
 
-                if ( fileTask.Status == TaskManagerConsts.TaskStatusEnum.Error || ( fileTask.Status == TaskManagerConsts.TaskStatusEnum.Complete && !string.IsNullOrEmpty(fileTask.ErrorMessage)))
+                if ( fileTask.Status == TaskManagerConsts.TaskStatusEnum.Error || ( fileTask.Status == TaskManagerConsts.TaskStatusEnum.Completed && !string.IsNullOrEmpty(fileTask.ErrorMessage)))
                 {
                     _currentTask.ErrorMessage += Environment.NewLine + fileTask.ErrorMessage;
                     ClarityErrorCode errorNumber = ClarityErrorCode.PluginMethodExecuteError;

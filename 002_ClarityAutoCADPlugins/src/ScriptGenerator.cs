@@ -1,8 +1,7 @@
-using Clarity.AutoCADPlugins.Plugins;
 using Clarity.CadCommon;
 using Clarity.PluginAPI.TaskErrorCodes;
 using Telsavia.PluginAPI;
-using Telsavia.PluginAPI.Task;
+using static Telsavia.PluginAPI.Task;
 using System;
 using System.Collections.Generic;
 using System.IO;

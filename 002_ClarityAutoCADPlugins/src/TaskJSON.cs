@@ -1,7 +1,7 @@
 using Clarity.DistributedTasks;
 using Clarity.PluginAPI.TaskErrorCodes;
 using Telsavia.PluginAPI;
-using Telsavia.PluginAPI.Task;
+using static Telsavia.PluginAPI.Task;
 using System;
 using System.IO;
 using System.Linq;

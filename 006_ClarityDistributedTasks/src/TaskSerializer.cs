@@ -20,6 +20,11 @@ namespace Clarity.DistributedTasks
             ClarityRevitTaskServer = 0
             , ClarityCloudTaskServer = 1
             , ClarityWindowsTaskServer = 2
+            , FILE_ACCESSOR = 3
+            // processor names (ToString) that the Windows task server's plug-ins give the central server
+            , SingleTask = 4
+            , ClientBackgroundServer = 5
+            , BackupTimerToServiceDirectly = 6
         };
 
         public enum TaskStatusEnum
@@ -41,7 +46,8 @@ namespace Clarity.DistributedTasks
         {
             Server,
             Project,
-            File
+            File,
+            internalModel = File
         }
 
         internal delegate void CleanFolderDelegate(string token, TaskService.FileUploadDestination dest, string path);

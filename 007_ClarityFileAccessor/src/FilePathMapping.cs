@@ -296,6 +296,14 @@ namespace Clarity.FileAccessor
             return CleanAndFormatPathToSlashType(relativePath.Path, slashType);
         }
 
+        /// <summary>
+        /// This path, cleaned and with the slashes of the given type.
+        /// </summary>
+        public string CleanAndFormatPathToSlashType(PathSlashType slashType = PathSlashType.UriPath)
+        {
+            return CleanAndFormatPathToSlashType(_relativePath, slashType);
+        }
+
         public bool IsEmpty()
         {
             return string.IsNullOrEmpty(_relativePath);

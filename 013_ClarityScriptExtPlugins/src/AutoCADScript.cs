@@ -15,7 +15,7 @@ using Telsavia.PluginAPI;
 
 namespace Clarity.ScriptExtPlugins
 {
-    internal class AutoCADScript : ITaskProcessor, IWindowsPlugIn
+    internal partial class AutoCADScript : ITaskProcessor, IWindowsPlugIn
     {
         private string _artifactFolder;
         private CancellationToken _cancelToken;
@@ -240,8 +240,8 @@ namespace Clarity.ScriptExtPlugins
                 "Runs a AutoCAD script file in AutoCAD or Acad Core Console." +
                 " Script files can optionally run against one or more input file.  If the script produces output files, they can be" +
                 " processed in Post Task Actions.", GetHelpURL(),
-                pluginSupport: true, supportLabel: "", supportFile: null, platform: getSupportedPlatforms(),
-                mode: "Custom", label: "AutoCAD Script", coordSystemPassthru: true, inputFileTypePassthru: "DWG");
+                supportsPostAction: true, hasUserSpecificResources: "", platformParams: null, platforms: getSupportedPlatforms(),
+                category: "Custom", displayName: "AutoCAD Script", isSecurityAware: true, extensions: "DWG");
         }
 
         private string getSupportedPlatforms()
@@ -346,7 +346,7 @@ namespace Clarity.ScriptExtPlugins
 
             this._currentTask.AddToLog("Getting ProjectWise File list...");
             var folderContents = new List<FileAccessorModelData>();
-            var query = fileDownload.getFileAccessor<IProjectFileAccessorQuery>();
+            var query = FileAccessorTypeCast.getFileAccessor<IProjectFileAccessorQuery>(fileDownload);
             if (query == null)
             {
                 throw new ApplicationException("Unable to query folders or files in ProjectWise!");
@@ -394,7 +394,7 @@ namespace Clarity.ScriptExtPlugins
                 for (int count = 1; count <= RETRY_MAX; count++)
                 {
                     var allDownloaded = fileDownload.Download(new DownloadData(fromPath, downloadedDoc,
-                        null, false, false, null));
+                        null, false, false, null, _currentTask.AddToLog));
                     if (allDownloaded.Count > 0)
                     {
                         //In this case we may have downloaded an xref with the same extension
@@ -492,7 +492,7 @@ namespace Clarity.ScriptExtPlugins
                 throw new ApplicationException("The destination folder: " + this._outputFolder + " is protected. Tasks cannot run against protected folder locations.");
             }
 
-            this._outputFolder.IsWriteableTarget();
+            this._outputFolder.TestWritable();
         }
 
         private void getTaskConfig()

@@ -7,7 +7,6 @@ using Clarity.PluginAPI.TaskErrorCodes;
 using Clarity.SysUtils;
 using Clarity.TaskPlugInUtility;
 using System.Collections.Generic;
-using Clarity.FileAccessor.Config;
 using Clarity.ProjectWiseUtils;
 using Clarity.ProjectWiseUtils.ProjectWiseUploadOptions;
 using System.ComponentModel;
@@ -16,13 +15,12 @@ using System.Reflection;
 using Clarity.SkyScraperApiProxy;
 using Clarity.BIM360Utils.Cache;
 using static Clarity.SkyScraperApiProxy.BIM360Download;
-using Clarity.SkyScraperMonitor.Models;
 using Clarity.BIM360Utils;
 using Clarity.OAuth;
 
 namespace Clarity.ScriptExtPlugins
 {
-    class NavisworksScript : ITaskProcessor, IWindowsPlugIn
+    partial class NavisworksScript : ITaskProcessor, IWindowsPlugIn
     {
         private string _artifactFolder;
         private System.Threading.CancellationToken _cancelToken;
@@ -597,7 +595,7 @@ namespace Clarity.ScriptExtPlugins
             List<string> rval = new List<string>();
             _currentTask.AddToLog("Getting ProjectWise File list...", true);
             List<FileAccessorModelData> inputPWFiles = new List<FileAccessorModelData>();
-            IProjectFileAccessorQuery query = projectWiseFileAccessor.getFileAccessor<IProjectFileAccessorQuery>();
+            IProjectFileAccessorQuery query = FileAccessorTypeCast.getFileAccessor<IProjectFileAccessorQuery>(projectWiseFileAccessor);
             if (query == null)
             {
                 throw new ApplicationException("Unable to query folders or files in ProjectWise!");
@@ -742,7 +740,7 @@ namespace Clarity.ScriptExtPlugins
             {
                 throw new ApplicationException("The destination folder: " + _outputFolder + " is protected. Tasks cannot run against protected folder locations.");
             }
-            _outputFolder.IsWriteableTarget();
+            _outputFolder.TestWritable();
         }
         private string GetParameter(string parameterName, string defaultValue = "")
         {

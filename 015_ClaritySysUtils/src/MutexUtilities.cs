@@ -31,7 +31,7 @@ namespace Clarity.SysUtils
         /// <summary>
         ///     Opens the named mutex, creating it unowned when it does not exist; the caller waits on it.
         /// </summary>
-        public static Mutex GetMutexByName(string name, Action<string> log)
+        public static Mutex GetMutexByName(this string name, Action<string> log)
         {
             try
             {

@@ -8,7 +8,7 @@ namespace Clarity.SysUtils
     /// </summary>
     public static class SecDefinition
     {
-        public static bool IsBlockedDir(string dir, Action<string> log)
+        public static bool IsBlockedDir(this string dir, Action<string> log)
         {
             if (startsWithBlocked(dir, Environment.SystemDirectory, log)) return true;
             if (startsWithBlocked(dir, Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), log)) return true;
@@ -33,7 +33,7 @@ namespace Clarity.SysUtils
 
         internal static bool startsWithBlocked(string dir, string systemDirectory, Action<string> log)
         {
-            if (dir.ToLower().StartsWith(systemDirectory.ToLower()))
+            if (!String.IsNullOrEmpty(systemDirectory) && dir.ToLower().StartsWith(systemDirectory.ToLower()))
             {
                 log($"Directory {dir} is in blocked area: {systemDirectory}");
                 return true;

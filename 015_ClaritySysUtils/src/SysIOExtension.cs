@@ -80,5 +80,139 @@ namespace Clarity.SysUtils
                 return false;
             }
         }
+
+        /// <summary>
+        ///     Creates the folder when it does not exist yet; throws when it cannot be created.
+        /// </summary>
+        public static void ExistsOrCreateFolderThrow(this string folder)
+        {
+            if (!Directory.Exists(folder))
+            {
+                Directory.CreateDirectory(folder);
+            }
+        }
+
+        /// <summary>
+        ///     Throws when no file can be written in the folder.
+        /// </summary>
+        public static void TestWritable(this string folder)
+        {
+            var probe = Path.Combine(folder, "~write_test_" + Guid.NewGuid().ToString("N") + ".tmp");
+            File.WriteAllText(probe, "");
+            File.Delete(probe);
+        }
+
+        /// <summary>
+        ///     Sets the last write time of a file or folder, trying again while it is held by someone else.
+        /// </summary>
+        public static void SetLastWriteTimeUtcWithRetry(this string path, DateTime lastWriteTimeUtc, int retries = 3)
+        {
+            for (var i = 0; ; i++)
+            {
+                try
+                {
+                    if (Directory.Exists(path))
+                        Directory.SetLastWriteTimeUtc(path, lastWriteTimeUtc);
+                    else
+                        File.SetLastWriteTimeUtc(path, lastWriteTimeUtc);
+                    return;
+                }
+                catch (IOException) when (i < retries)
+                {
+                    System.Threading.Thread.Sleep(500);
+                }
+            }
+        }
+
+        /// <summary>
+        ///     Deletes a folder and all it holds, when it exists.
+        /// </summary>
+        public static void DeleteDirectory(this string folder)
+        {
+            if (!string.IsNullOrEmpty(folder) && Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        /// <summary>
+        ///     Deletes a file, or a folder with all it holds, when it exists; false when it could not be deleted.
+        /// </summary>
+        public static bool DeleteIfExists(this string path, Action<string> log = null)
+        {
+            try
+            {
+                if (File.Exists(path))
+                    File.Delete(path);
+                else if (Directory.Exists(path))
+                    Directory.Delete(path, true);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                log?.Invoke($"Unable to delete {path}: {ex.Message}");
+                return false;
+            }
+        }
+
+        /// <summary>
+        ///     Creates the folder when it does not exist yet; false when it cannot be created.
+        /// </summary>
+        public static bool ExistsOrCreateFolder(this string folder)
+        {
+            try
+            {
+                Directory.CreateDirectory(folder);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        ///     Clears the read-only mark of a file; false when the file is missing or cannot be changed.
+        /// </summary>
+        public static bool RemoveReadOnly(this string file)
+        {
+            try
+            {
+                File.SetAttributes(file, File.GetAttributes(file) & ~FileAttributes.ReadOnly);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        ///     True for a network path: \\server\share\... (or //server/share/...).
+        /// </summary>
+        public static bool IsUnc(this string path)
+        {
+            return !string.IsNullOrEmpty(path) && (path.StartsWith(@"\\") || path.StartsWith("//"));
+        }
+
+        /// <summary>
+        ///     Copies a file over the destination, trying again after a pause while the copy fails.
+        /// </summary>
+        public static void CopyFileWithRetry(this string source, string destination, int retries, int waitMilliseconds, Action<string> log = null)
+        {
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    File.Copy(source, destination, true);
+                    return;
+                }
+                catch (IOException ex) when (attempt < retries)
+                {
+                    log?.Invoke($"Copy of {source} to {destination} failed (attempt {attempt} of {retries}): {ex.Message}");
+                    System.Threading.Thread.Sleep(waitMilliseconds);
+                }
+            }
+        }
     }
 }

@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace Clarity.SysUtils
 {
     public static class TextReplace
     {
+        static readonly Regex ClarityProjectSetting = new Regex(@"\[ClarityProject[.:]([^\]]+)\]", RegexOptions.IgnoreCase);
+
         // A bracketed custom date format of two or more format letters and separators, e.g. [MM-dd-yyyy].
         static readonly Regex CustomDate = new Regex(@"\[(?=[^\]]*[yMdHhmsft])([-_. yMdHhmsft]{2,})\]");
 
@@ -36,6 +40,25 @@ namespace Clarity.SysUtils
                 var date = DateTime.Now.ToString(m.Groups[1].Value);
                 log?.Invoke($"Replacing custom date {m.Value} with {date}");
                 return date;
+            });
+        }
+
+        /// <summary>
+        ///     Replaces each [ClarityProject.Name] (or [ClarityProject:Name]) with the project setting so named; a
+        ///     setting the project does not have is logged and its keyword left as it is.
+        /// </summary>
+        public static string ReplaceClarityProjectSetting(string text, IDictionary<string, string> settings, Action<string> log)
+        {
+            return ClarityProjectSetting.Replace(text, m =>
+            {
+                var value = settings.FirstOrDefault(s => string.Equals(s.Key, m.Groups[1].Value.Trim(), StringComparison.OrdinalIgnoreCase));
+                if (value.Key != null)
+                {
+                    return value.Value ?? "";
+                }
+
+                log?.Invoke($"No Clarity project setting {m.Groups[1].Value} for {m.Value}");
+                return m.Value;
             });
         }
     }

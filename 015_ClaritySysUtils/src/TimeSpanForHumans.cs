@@ -23,6 +23,14 @@ namespace Clarity.SysUtils
             return parts.Count == 0 ? "0 seconds" : string.Join(" ", parts);
         }
 
+        /// <summary>
+        ///     The time span for the end of a log line: " in 1 minute 5 seconds".
+        /// </summary>
+        public static string ShowTimespan(TimeSpan ts)
+        {
+            return " in " + ts.ToNiceString();
+        }
+
         static void add(List<string> parts, int value, string unit)
         {
             if (value != 0)

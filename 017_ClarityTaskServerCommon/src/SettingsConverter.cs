@@ -1,7 +1,6 @@
 using Clarity.DistributedTasks;
 using Clarity.DistributedTasks.Interfaces;
 using Clarity.DistributedTasks.Proxies;
-using Clarity.DistributedTasks.Server;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.IFC;
 using Dalrafen.FileAccessor;
-using Dalrafen.ProjectWiseUtils;
+using Clarity.ProjectWiseUtils;
 using Dalrafen.SysUtils;
 using Telsavia.PluginAPI;
 using DalviVia;

@@ -1,6 +1,5 @@
 using Clarity.DistributedTasks;
 using Clarity.FileAccessor;
-using Clarity.RevitPluginAPI;
 using Clarity.RevitTaskUtils;
 using Clarity.SysUtils;
 using System.IO;
@@ -45,7 +44,7 @@ namespace DalviVia
 				case TaskManagerConsts.TaskScopeEnum.Project:
 					return DefaultArtifactLocation.CombinePathWithCatch("Projects", ProjectName);
 
-				case TaskManagerConsts.TaskScopeEnum.Logging:
+				case TaskManagerConsts.TaskScopeEnum.Server:
 					return DefaultArtifactLocation;
 			}
 
@@ -181,7 +180,7 @@ namespace DalviVia
 		private string getTargetFromTempDir(string currentTarget)
 		{
 			//Handles Relative Path for models opened/synced from RSN which may be the hosting file
-			var targetRelativeArtifact = currentTarget.Replace(DefaultTempRevitLocation.TrimEnd('\\') + @"\", DefaultArtifactLocation.TrimEnd('\\') + @"\");
+			var targetRelativeArtifact = currentTarget.Replace(DefaultTempRevitLocation.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, DefaultArtifactLocation.TrimEnd('\\', '/') + Path.DirectorySeparatorChar);
 			return targetRelativeArtifact;
 		}
 

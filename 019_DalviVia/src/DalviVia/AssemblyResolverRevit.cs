@@ -54,13 +54,13 @@ namespace DalviVia
 
         protected override bool CanResolve(string asmName, string requestingName)
         {
-            return asmName.ToLower().isClarity()
+            return AssemblyResolverUtils.isClarity(asmName.ToLower())
                 || AssemblyResolverUtils.IsDynamo(asmName.ToLower(), requestingName)
-                || asmName.ToLower().IsLib()
-                || asmName.ToLower().IsPostTaskAction()
-                || asmName.ToLower().IsAPI()
-                || asmName.ToLower().IsPyRevit()
-                || asmName.ToLower().IsProjectWise()
+                || AssemblyResolverUtils.IsLib(asmName.ToLower())
+                || AssemblyResolverUtils.IsPostTaskAction(asmName.ToLower())
+                || AssemblyResolverUtils.IsAPI(asmName.ToLower())
+                || AssemblyResolverUtils.IsPyRevit(asmName.ToLower())
+                || AssemblyResolverUtils.IsProjectWise(asmName.ToLower())
                 ;
         }
 

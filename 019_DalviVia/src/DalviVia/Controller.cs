@@ -25,8 +25,8 @@ using Clarity.DistributedTasks;
 using Clarity.DistributedTasks.Proxies;
 using Clarity.FileAccessor;
 using Telsavia.RevitPluginAPI;
-using Clarity.RevitAPIUtils;
-using Clarity.FileAccessor.Implementation;
+using DalviVia.Utilities;
+using DalviVia.TaskHandlers;
 using Clarity.BIM360Utils;
 using Clarity.PluginAPI;
 using Clarity.ProcessUtils.Utilities;
@@ -34,7 +34,7 @@ using Clarity.ProjectWiseUtils;
 using Clarity.SysUtils;
 using Clarity.BIM360Utils.DesktopConnector.SelectSyncProjects;
 using Clarity.BIM360Utils.LoginState;
-using Clarity.SysUtils.ProgramDataUtils;
+using static Clarity.SysUtils.ProgramDataUtils;
 using Clarity.TaskServerCommon.OutputCollection;
 using System.Text;
 using System.Drawing;
@@ -42,6 +42,8 @@ using Clarity.ProcessUtils;
 using Clarity.DistributedTasks.Interfaces;
 using System.Threading.Tasks;
 using SecurityManifest = Telsavia.PluginAPI.SecurityManifest;
+using TaskErrorCodes = Clarity.PluginAPI.TaskErrorCodes;
+using SecurityUtils = Clarity.TaskServerCommon.SecurityUtils;
 
 namespace DalviVia
 {
@@ -1792,7 +1794,7 @@ namespace DalviVia
                     taskSecurity = new SecurityManifest(security);
                 }
 
-                if (taskToProcessor.First().Key.Scope == TaskManagerConsts.TaskScopeEnum.FILE)
+                if (taskToProcessor.First().Key.Scope == TaskManagerConsts.TaskScopeEnum.File)
                 {
                     _modelOpenMetrics = new ModelOpenMetrics();
                     log("Investigating Task(s) Target: " + taskToProcessor.First().Key, true);
@@ -1881,7 +1883,7 @@ namespace DalviVia
                         if (openModelOptions.DetachModel == false)
                         {
                             var tasks = taskToProcessor.Select((t) => { return t.Key; }).ToList();
-                            var anyPassed = taskToProcessor.Any(t => t.Key.Status == TaskManagerConsts.TaskStatusEnum.PASSED);
+                            var anyPassed = taskToProcessor.Any(t => t.Key.Status == TaskManagerConsts.TaskStatusEnum.Completed);
 
                             if (doc.IsWorkshared == true)
                             {
@@ -2029,7 +2031,7 @@ namespace DalviVia
                 {
                     ErrorMessage = msg,
                     ErrorNumber = (int)ex.ClarityErrorCode,
-                    ErrorType = Clarity.DistributedTasks.TaskService.TaskErrorType.USER
+                    ErrorType = Clarity.DistributedTasks.TaskService.TaskErrorType.Revit
                 }.MarkAllInError(taskToProcessor, superTasksWithChildren);
             }
             catch (AggregateException ex)
@@ -2138,7 +2140,7 @@ namespace DalviVia
                     else
                     {
                         log("Note: Document is NULL?", false);
-                        if (t.Scope != TaskManagerConsts.TaskScopeEnum.FILE)
+                        if (t.Scope != TaskManagerConsts.TaskScopeEnum.File)
                         {
                             log("NOTE: Since it is not a file task, using the OriginalDocument as the document.", false);
                             doc = _originalDoc;
@@ -2237,7 +2239,7 @@ namespace DalviVia
                     log("Checking is modified after running " + t.TypeName + " task: " + t.Id + " on model " + _originalDoc + " caught exception: " + ex.Message, false);
                 }
 
-                t.Status = TaskManagerConsts.TaskStatusEnum.COMPLETED;
+                t.Status = TaskManagerConsts.TaskStatusEnum.Completed;
                 if (string.IsNullOrEmpty(loadErrors) == false)
                 {
                     t.ErrorMessage = loadErrors;
@@ -2333,9 +2335,9 @@ namespace DalviVia
                 }
                 else
                 {
-                    t.Status = TaskManagerConsts.TaskStatusEnum.ERRORED;
+                    t.Status = TaskManagerConsts.TaskStatusEnum.Error;
                     log("Task " + t.ErrorType + " Error: " + t + ": " + task.ErrorMessage, true);
-                    t.ErrorType = Clarity.DistributedTasks.TaskService.TaskErrorType.USER;
+                    t.ErrorType = Clarity.DistributedTasks.TaskService.TaskErrorType.Revit;
                     if (string.IsNullOrEmpty(t.ErrorMessage))
                     {
                         t.ErrorMessage = $"Task failed without error message.";
@@ -2419,12 +2421,12 @@ namespace DalviVia
                     _cloudOutputManager?.SendOutputToCloud(_taskManager, _processOutputFilesWithChunking);
                 }
 
-                t.Status = TaskManagerConsts.TaskStatusEnum.ERRORED;
+                t.Status = TaskManagerConsts.TaskStatusEnum.Error;
                 t.ErrorMessage = ex.Message;
                 t.ErrorNumber = (int)TaskErrorCodes.ClarityErrorCode.RESERVED_FOR_FUTURE_USE_007;
                 log("EXCEPTION in Task: " + t, true);
                 logException("EXCEPTION in Task: " + t, ex);
-                t.ErrorType = Clarity.DistributedTasks.TaskService.TaskErrorType.USER;
+                t.ErrorType = Clarity.DistributedTasks.TaskService.TaskErrorType.Revit;
                 _taskManager.SetTaskInErrored(t);
                 parentTask?.OneTaskFinished(t);
                 return false;
@@ -2439,12 +2441,12 @@ namespace DalviVia
                     _cloudOutputManager?.SendOutputToCloud(_taskManager, _processOutputFilesWithChunking);
                 }
 
-                t.Status = TaskManagerConsts.TaskStatusEnum.ERRORED;
+                t.Status = TaskManagerConsts.TaskStatusEnum.Error;
                 t.ErrorMessage = ex.Message;
 
                 log("EXCEPTION in Task: " + t, true);
                 logException("EXCEPTION in Task: " + t, ex);
-                t.ErrorType = Clarity.DistributedTasks.TaskService.TaskErrorType.USER;
+                t.ErrorType = Clarity.DistributedTasks.TaskService.TaskErrorType.Revit;
                 _taskManager.SetTaskInErrored(t);
                 parentTask?.OneTaskFinished(t);
                 return false;
@@ -2459,11 +2461,11 @@ namespace DalviVia
                     _cloudOutputManager?.SendOutputToCloud(_taskManager, _processOutputFilesWithChunking);
                 }
 
-                t.Status = TaskManagerConsts.TaskStatusEnum.ERRORED;
+                t.Status = TaskManagerConsts.TaskStatusEnum.Error;
                 t.ErrorMessage = ex.Message + " Developer Info: " + ex.StackTrace;
                 log("EXCEPTION in Task: " + t, true);
                 logException("EXCEPTION in Task: " + t, ex, false);
-                t.ErrorType = Clarity.DistributedTasks.TaskService.TaskErrorType.DEVELOPER;
+                t.ErrorType = Clarity.DistributedTasks.TaskService.TaskErrorType.System;
                 _taskManager.SetTaskInErrored(t);
                 parentTask?.OneTaskFinished(t);
                 return false;
@@ -2702,7 +2704,7 @@ namespace DalviVia
                     modelOpened = BIM360ModelOptions.ConvertToBIM360LiveModelOpenOptions(t, modelOpened);
                     modelPath = ModelPathUtils.ConvertModelPathToUserVisiblePath(mp);
 
-                    var workingWorksets = DistributedTasksFactory.GetWorksetManager(_centralServer, TaskManagerConsts.TaskServerProcessingTypes.task);
+                    var workingWorksets = DistributedTasksFactory.GetWorksetManager(_centralServer, TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer);
 
                     if (workingWorksets == null)
                     {
@@ -3008,7 +3010,7 @@ namespace DalviVia
                         log("File Size Metric failure - Unable to get file size from BIM360 cached model: " + modelPath + ". Exception: " + ex.Message);
                     }
 
-                    if (_modelOpenMetrics != null && t.Scope == TaskManagerConsts.TaskScopeEnum.FILE)
+                    if (_modelOpenMetrics != null && t.Scope == TaskManagerConsts.TaskScopeEnum.File)
                     {
                         _modelOpenMetrics.OpenTime = (int)time.TotalSeconds;
                         _modelOpenMetrics.Size = length;
@@ -3112,7 +3114,7 @@ namespace DalviVia
                 var buildComparison = RevitFile.CompareBuilds(_app.VersionBuild, basics.SavedInVersion());
 
                 log("Build Comparison: " + buildComparison + ": App: " + _app.VersionBuild + " File: " + basics.SavedInVersion(), true);
-                if (buildComparison == RevitFile.BuildComparisonEnum.FileIsLater)
+                if (buildComparison == RevitFile.BuildComparisonEnum.Older)
                 {
                     var msg = "NOTE: The model is from a later build of Revit than the task server. Task Server: " + _app.VersionBuild + " Model: " + basics.GetDocumentVersion().ToString();
                     log(msg, true);

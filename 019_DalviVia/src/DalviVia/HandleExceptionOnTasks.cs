@@ -11,7 +11,7 @@ namespace DalviVia
     {
         private ITaskManager _taskManager;
 
-        public TaskErrorType ErrorType { get; internal set; } = TaskErrorType.UnhandledPluginError;
+        public TaskErrorType ErrorType { get; internal set; } = TaskErrorType.System;
 
         public HandleExceptionOnTasks(ITaskManager taskManager) { _taskManager = taskManager; }
 

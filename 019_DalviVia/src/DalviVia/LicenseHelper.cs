@@ -12,6 +12,7 @@ namespace DalviVia
         private static string _Version = Assembly.GetExecutingAssembly().GetName().Version.Major.ToString();
         private static ILog _Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         private static ILogView _View;
+        internal static string AuthorizationCode = "";
 
         internal static void Initialize(ILogView view, string version)
         {

@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using BIM360Utils;
 using System;
 using System.Linq;
 using Clarity.DistributedTasks;
@@ -13,8 +12,8 @@ namespace DalviVia
     {
         public static string GetResolvedLocalModelPath(this Task t, string path, string revitVersion)
         {
-            if (BIM360Utils.BIM360Utils.SupportsBIM360Open(t, revitVersion)
-                && BIM360Utils.BIM360Utils.IsLiveModel(t, revitVersion))
+            if (BIM360Utils.SupportsBIM360Open(t, revitVersion)
+                && BIM360Utils.IsLiveModel(t, revitVersion))
             {
                 string cachePath = BIM360Path.GetCacheDirectory(revitVersion);
 
@@ -31,7 +30,7 @@ namespace DalviVia
                 {
                     projectGuid = pg.Value;
                 }
-                if (!BIM360Utils.BIM360Utils.IsCloudWorkshared(t))
+                if (!BIM360Utils.IsCloudWorkshared(t))
                 {
                     
                     return path;
@@ -69,8 +68,8 @@ namespace DalviVia
             openAsBIM360LiveModel = false;
 
 
-            if (BIM360Utils.BIM360Utils.SupportsBIM360Open(t, revitVersion )
-                && BIM360Utils.BIM360Utils.IsLiveModel(t, revitVersion))
+            if (BIM360Utils.SupportsBIM360Open(t, revitVersion )
+                && BIM360Utils.IsLiveModel(t, revitVersion))
             {
                 string modelGuid = "";
                 string projectGuid = "" ;

@@ -5,6 +5,7 @@ using Autodesk.Revit.DB;
 
 using Document = Autodesk.Revit.DB.Document;
 using Clarity.DistributedTasks.Proxies;
+using Workset = Autodesk.Revit.DB.Workset;
 using Clarity.DistributedTasks;
 using Clarity.DistributedTasks.Interfaces;
 
@@ -29,14 +30,14 @@ namespace DalviVia
             _log = log;
         }
 
-        internal void RelinquishAll(IList<Task> tasksAffected, bool tasksFailIfRelinquishFail)
+        internal void RelinquishAll(IList<Task> tasksAffected = null, bool tasksFailIfRelinquishFail = false)
         {
             if (!HasDoc())
                 return;
             relinquishAll(tasksAffected, tasksFailIfRelinquishFail);
         }
 
-        internal void RelinquishAll(Document doc, IList<Task> tasksAffected, bool tasksFailIfRelinquishFail)
+        internal void RelinquishAll(Document doc, IList<Task> tasksAffected, bool tasksFailIfRelinquishFail = false)
         {
             if (doc == null)
                 return;

@@ -25,6 +25,8 @@ namespace DalviVia
         /// </summary>
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
+        public string[] getAllDependencies(string fn, string baseFolder) => GetRelativeRvtCADLinks(fn, baseFolder);
+
         private ModelPath getRelativePath(string basePath, ModelPath mp)
         {
             string revitPath = ModelPathUtils.ConvertModelPathToUserVisiblePath(mp);

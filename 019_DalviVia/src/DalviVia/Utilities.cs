@@ -4,9 +4,7 @@ using System.Linq;
 using System.Reflection;
 using Clarity.ProcessUtils.Utilities;
 using Autodesk.Revit.DB;
-using Telsavia.TaskServerCommon;
 using Clarity.DistributedTasks;
-using Telsavia.TaskProcessors;
 using Telsavia.RevitPluginAPI;
 using Telsavia.PluginAPI;
 using Clarity.PluginAPI.TaskErrorCodes;
@@ -137,7 +135,7 @@ namespace DalviVia
                 return false;
             }
 
-            if (IsSameModel(t.Target) && claimIfSameModel && t.Scope == TaskManagerConsts.TaskScopeEnum.ContainingTask)
+            if (IsSameModel(t.Target) && claimIfSameModel && t.Scope == TaskManagerConsts.TaskScopeEnum.File)
             {
                 return false;
             }
@@ -447,7 +445,7 @@ namespace DalviVia
     [Serializable]
     public class ModelLoadException : ClarityExceptions
     {
-        public ModelLoadException(String message, ClarityErrorCode? errorCode, Telsavia.PluginAPI.Task.TargetErrorType? errorType) : base(message, errorCode, errorType)
+        public ModelLoadException(String message, ClarityErrorCode? errorCode, Telsavia.PluginAPI.Task.TargetErrorType? errorType = null) : base(message, errorCode, errorType)
         { }
 
         public ModelLoadException(String message, 

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Autodesk.Revit.DB;
-using Clarity.RevitTaskUtils.RevitOpenWorksets;
-using Clarity.DistributedTasks.Proxies;
+using static Clarity.RevitTaskUtils.RevitOpenWorksets;
+using Workset = Clarity.DistributedTasks.Proxies.Workset;
 
 namespace DalviVia
 {
@@ -148,7 +148,8 @@ namespace DalviVia
 		public enum LogType
 		{
 			LogMinor = 0x1,
-			LogMajor = 0x2
+			LogMajor = 0x2,
+			LogError = LogMinor | LogMajor
 		}
 
 		internal void AddToLog(string msg, LogType logType = LogType.LogMinor)

@@ -1,7 +1,6 @@
 using Telsavia.PluginAPI;
 using Clarity.BIM360Utils;
 using Clarity.BIM360Utils.Cache;
-using Clarity.BIM360Utils.Lineage;
 using Clarity.BIM360Utils.Models;
 using Clarity.FileAccessor;
 using Clarity.OAuth;

@@ -5,6 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using RestSharp;
+using Clarity.FileSync.Engine.Providers.Exceptions;
+using IRestResponse = RestSharp.RestResponse;
+using RateLimitException = Clarity.FileSync.Engine.Providers.Exceptions.RESTTooManyCallsException;
+using RetryableRESTException = Clarity.FileSync.Engine.Providers.Exceptions.RESTConnectivityException;
 
 namespace TaskActionAPI
 {
@@ -33,9 +37,9 @@ namespace TaskActionAPI
                     }
                     catch 
                     {
-                        throw new RESTTooManyDailyCallsException("Daily quota was exceeded for Egnyte token!");
+                        throw new RESTTooManyDailyCallsException(response.StatusCode, "Daily quota was exceeded for Egnyte token!");
                     }
-                    throw new RESTTooManyDailyCallsException("Daily quota of " + allowedUsageValue + " was exceeded for Egnyte token! Reset occurs on : " + resetTime);
+                    throw new RESTTooManyDailyCallsException(response.StatusCode, "Daily quota of " + allowedUsageValue + " was exceeded for Egnyte token! Reset occurs on : " + resetTime);
                 }
             }
             catch (RESTTooManyDailyCallsException)
@@ -75,8 +79,7 @@ namespace TaskActionAPI
         {
             Uri uri = new Uri(url);
             RestClient restClient = new RestClient(uri.Scheme + "://" + uri.Host);
-            RestRequest restRequest = new RestRequest(uri.AbsolutePath, Method.GET);
-            restRequest.ReadWriteTimeout = RequestTimeout;
+            RestRequest restRequest = new RestRequest(uri.AbsolutePath, Method.Get);
             restRequest.Timeout = RequestTimeout;
             foreach (string key in headers.Keys)
             {
@@ -90,8 +93,7 @@ namespace TaskActionAPI
         {
             Uri uri = new Uri(url);
             RestClient restClient = new RestClient(uri.Scheme + "://" + uri.Host);
-            RestRequest restRequest = new RestRequest(uri.AbsolutePath, Method.GET);
-            restRequest.ReadWriteTimeout = RequestTimeout;
+            RestRequest restRequest = new RestRequest(uri.AbsolutePath, Method.Get);
             restRequest.Timeout = RequestTimeout;
             foreach (string key in headers.Keys)
             {
@@ -107,8 +109,7 @@ namespace TaskActionAPI
 
         public static bool GetWebRequest(RestClient restClient, string url, IDictionary<string, string> headers, out string responseContent, string returnHeaderValue = null)
         {
-            RestRequest restRequest = new RestRequest(url, Method.GET);
-            restRequest.ReadWriteTimeout = RequestTimeout;
+            RestRequest restRequest = new RestRequest(url, Method.Get);
             restRequest.Timeout = RequestTimeout;
             foreach (string key in headers.Keys)
             {
@@ -120,8 +121,7 @@ namespace TaskActionAPI
 
         public static T GetWebRequest<T>(RestClient restClient, string url, IDictionary<string, string> headers)
         {
-            RestRequest restRequest = new RestRequest(url, Method.GET);
-            restRequest.ReadWriteTimeout = RequestTimeout;
+            RestRequest restRequest = new RestRequest(url, Method.Get);
             restRequest.Timeout = RequestTimeout;
             foreach (string key in headers.Keys)
             {
@@ -133,8 +133,7 @@ namespace TaskActionAPI
 
         public static bool PutWebRequest(RestClient restClient, string url, IDictionary<string, string> headers, out string responseContent, List<Parameter> parameters = null, string returnHeaderValue = null, int? timeout = null)
         {
-            RestRequest restRequest = new RestRequest(url, Method.PUT);
-            restRequest.ReadWriteTimeout = RequestTimeout;
+            RestRequest restRequest = new RestRequest(url, Method.Put);
             if (timeout != null)
             {
                 restRequest.Timeout = (int)timeout;
@@ -160,8 +159,7 @@ namespace TaskActionAPI
 
         public static bool PostWebRequest(RestClient restClient, string url, IDictionary<string, string> headers, out string responseContent, string bodyContent, List<Parameter> parameters = null, string returnHeaderValue = null, int? timeout = null)
         {
-            RestRequest restRequest = new RestRequest(url, Method.POST);
-            restRequest.ReadWriteTimeout = RequestTimeout;
+            RestRequest restRequest = new RestRequest(url, Method.Post);
             if (timeout != null)
             {
                 restRequest.Timeout = (int)timeout;
@@ -191,8 +189,7 @@ namespace TaskActionAPI
 
         public static bool PostWebRequest(RestClient restClient, string url, IDictionary<string, string> headers, out string responseContent, List<Parameter> parameters = null, List<FileInfo> files = null, string returnHeaderValue = null, int? timeout = null)
         {
-            RestRequest restRequest = new RestRequest(url, Method.POST);
-            restRequest.ReadWriteTimeout = RequestTimeout;
+            RestRequest restRequest = new RestRequest(url, Method.Post);
             if (timeout != null)
             {
                 restRequest.Timeout = (int)timeout;
@@ -225,8 +222,7 @@ namespace TaskActionAPI
 
         public static bool PatchWebRequest(RestClient restClient, string url, IDictionary<string, string> headers, out string responseContent, List<Parameter> parameters = null, string bodyContent = null, List<FileInfo> files = null, string returnHeaderValue = null)
         {
-            RestRequest restRequest = new RestRequest(url, Method.PATCH);
-            restRequest.ReadWriteTimeout = RequestTimeout;
+            RestRequest restRequest = new RestRequest(url, Method.Patch);
             restRequest.Timeout = RequestTimeout;
             foreach (string key in headers.Keys)
             {
@@ -256,7 +252,7 @@ namespace TaskActionAPI
 
         public static bool GetWebRequest(RestClient restClient, string url, IDictionary<string, string> headers, Dictionary<string, string> filters, out string responseContent, string returnHeaderValue = null)
         {
-            RestRequest restRequest = new RestRequest(url, Method.GET);
+            RestRequest restRequest = new RestRequest(url, Method.Get);
             foreach (string key in headers.Keys)
             {
                 restRequest.AddHeader(key, headers[key]);
@@ -302,14 +298,14 @@ namespace TaskActionAPI
                 });
                 return false;
             }
-            if (response.StatusCode == HttpStatusCode.TooManyRequests || RetryEgnyte(response))
+            if (response.StatusCode == (HttpStatusCode)429 || RetryEgnyte(response))
             {
-                RateLimitException exe = new RateLimitException(response.ErrorMessage + " " + response.Content);
+                RateLimitException exe = new RateLimitException(response.StatusCode, response.ErrorMessage + " " + response.Content);
                 Parameter retry = response.Headers.FirstOrDefault((h => ((string)h.Name).ToUpper() == "RETRY-AFTER"));
                 int delaySeconds;
                 if (retry != null && int.TryParse(retry.Value.ToString(), out delaySeconds))
                 {
-                    exe.DelaySeconds = delaySeconds;
+                    exe.RetryAfter = delaySeconds;
                 }
                 throw exe;
             }
@@ -340,19 +336,19 @@ namespace TaskActionAPI
 
         public static T ExecuteRequest<T>(RestClient restClient, RestRequest restRequest)
         {
-            IRestResponse<T> responseT = restClient.Execute<T>(restRequest);
+            RestResponse<T> responseT = restClient.Execute<T>(restRequest);
             if (responseT.StatusCode == HttpStatusCode.OK || responseT.StatusCode == HttpStatusCode.Created || responseT.StatusCode == HttpStatusCode.Accepted)
             {
                 return responseT.Data;
             }
-            if (responseT.StatusCode == HttpStatusCode.TooManyRequests || RetryEgnyte(responseT))
+            if (responseT.StatusCode == (HttpStatusCode)429 || RetryEgnyte(responseT))
             {
-                RateLimitException exe = new RateLimitException(responseT.ErrorMessage + " " + responseT.Content);
+                RateLimitException exe = new RateLimitException(responseT.StatusCode, responseT.ErrorMessage + " " + responseT.Content);
                 Parameter retry = responseT.Headers.FirstOrDefault((h => ((string)h.Name).ToUpper() == "RETRY-AFTER"));
                 int delaySeconds;
                 if (retry != null && int.TryParse(retry.Value.ToString(), out delaySeconds))
                 {
-                    exe.DelaySeconds = delaySeconds;
+                    exe.RetryAfter = delaySeconds;
                 }
                 throw exe;
             }

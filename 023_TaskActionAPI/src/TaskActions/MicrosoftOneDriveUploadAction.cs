@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using RestSharp;
 using TaskActionAPI;
 using System.Web;
+using System.Configuration;
  
 namespace TaskActions 
 {
@@ -21,7 +22,7 @@ namespace TaskActions
         private const int MAX_CHUNK = 4000000;
         #endregion
  
-        RestClient _graphAPIClient = new RestClient("https://graph.microsoft.com");
+        RestClient _graphAPIClient = new RestClient(ConfigurationManager.AppSettings["MicrosoftGraphApiBaseUrl"] ?? "https://graph.microsoft.com");
  
         TaskActionAPI.Token _oauthToken = null;
 
@@ -599,7 +600,7 @@ namespace TaskActions
                             {"Content-Type", "text/plain"},
                         }, out responseString, new List<Parameter>
                         {
-                            new Parameter("application/octet-stream", fileData, ParameterType.RequestBody)
+                            new BodyParameter("application/octet-stream", fileData, "application/octet-stream", DataFormat.Binary)
                         }))
             {
                 throw new SystemException("Error uploading file: " + uploadFileInformation.FullName + ": " +
@@ -637,7 +638,7 @@ namespace TaskActions
                     {"Content-Type", "application/json"}
                 }, out var postResponse, new List<Parameter>
                 {
-                    new RestSharp.Parameter("application/json", createSessionResourceBody, RestSharp.ParameterType.RequestBody)
+                    new RestSharp.BodyParameter("application/json", createSessionResourceBody, "application/json")
                 }))
             {
                 string uploadURL;
@@ -656,7 +657,7 @@ namespace TaskActions
                 if (!string.IsNullOrEmpty(uploadURL))
                 {
                     Uri uploadUri = new Uri(uploadURL);
-                    RestClient itemClient = new RestClient(uploadUri.Scheme + "://" + uploadUri.Host);
+                    RestClient itemClient = new RestClient(uploadUri.GetLeftPart(UriPartial.Authority));
                     byte[] fileData = null;
                     long sizeLeft = uploadFileInformation.Length;
                     
@@ -691,8 +692,8 @@ namespace TaskActions
                                 }
                             }, out var putResponse, new List<Parameter>
                             {
-                                new Parameter("application/octet-stream", fileData,
-                                    ParameterType.RequestBody)
+                                new BodyParameter("application/octet-stream", fileData,
+                                    "application/octet-stream", DataFormat.Binary)
                             }))
                             {
                                 throw new SystemException("Error uploading file: " + uploadFileInformation.FullName + ": " + putResponse);

@@ -14,6 +14,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using utilities;
 
 namespace Clarity.AcadTaskProccessor
 {
@@ -142,7 +143,7 @@ namespace Clarity.AcadTaskProccessor
                 taskInput.ErrorMessage = task.ErrorMessage;
                 taskInput.ErrorNumber = task.ErrorNumber;
             }
-            taskInput.Status = result ? TaskManagerConsts.TaskStatusEnum.COMPLETE : TaskManagerConsts.TaskStatusEnum.ERROR;
+            taskInput.Status = result ? TaskManagerConsts.TaskStatusEnum.Completed : TaskManagerConsts.TaskStatusEnum.Error;
 
             if (isClarityCloudTask)
             {

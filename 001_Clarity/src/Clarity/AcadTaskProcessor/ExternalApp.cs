@@ -9,9 +9,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Clarity.AcadTaskProccessor;
-using Clarity.PluginAPI.Helpers;
-using Clarity.PluginAPI.Helpers.Acad;
-using Clarity.PluginAPI.Helpers.DWG;
 
 
 

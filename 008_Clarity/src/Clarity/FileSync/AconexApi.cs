@@ -14,6 +14,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Configuration.Provider;
 using Clarity.FileSync.SyncModels;
+using Dalrafen.FileSync;
 
 namespace Clarity.FileSync
 {

@@ -85,13 +85,13 @@ namespace Clarity.FileSync
                 JObject responseJ = null;
                 for (int i = 0; i < 3; i++)
                 {
-                    var request = new RestRequest("/api/2.0/files/content", Method.POST)
+                    var request = new RestRequest("/api/2.0/files/content", Method.Post)
                         .AddHeader("Authorization", "Bearer " + Token.AccessToken)
                         .AddHeader("Content-Type", "multipart/form-data")
                         .AddFile(uploadFilename, uploadFile);
                     foreach (var p in restFields)
                     {
-                        request.AddParameter(p.Key, p.Value);
+                        request.AddParameter(p.Key, p.Value, ParameterType.GetOrPost);
                     }
 
                     if (RestHelper.ExecuteRequest(_uploadRestClient, request, out response))
@@ -130,13 +130,13 @@ namespace Clarity.FileSync
                                 log("A existing file version found and so uploading a new version for file the file with ID " + id, true);
                                 for (int i = 0; i < 3; i++)
                                 {
-                                    var request = new RestRequest("/api/2.0/files/" + id + "/content", Method.POST)
+                                    var request = new RestRequest("/api/2.0/files/" + id + "/content", Method.Post)
                                         .AddHeader("Authorization", "Bearer " + Token.AccessToken)
                                         .AddHeader("Content-Type", "multipart/form-data")
                                         .AddFile(uploadFilename, uploadFile);
                                     foreach (var p in restFields)
                                     {
-                                        request.AddParameter(p.Key, p.Value);
+                                        request.AddParameter(p.Key, p.Value, ParameterType.GetOrPost);
                                     }
                                     if (RestHelper.ExecuteRequest(_uploadRestClient, request, out response))
                                     {
@@ -225,13 +225,13 @@ namespace Clarity.FileSync
                 JObject responseJ = null;
                 for (int i = 0; i < 3; i++)
                 {
-                    var request = new RestRequest("/api/2.0/files/" + bff.id + "/content", Method.POST)
+                    var request = new RestRequest("/api/2.0/files/" + bff.id + "/content", Method.Post)
                         .AddHeader("Authorization", "Bearer " + Token.AccessToken)
                         .AddHeader("Content-Type", "multipart/form-data")
                         .AddFile(uploadFilename, uploadFile);
                     foreach (var p in restFields)
                     {
-                        request.AddParameter(p.Key, p.Value);
+                        request.AddParameter(p.Key, p.Value, ParameterType.GetOrPost);
                     }
 
                     if (RestHelper.ExecuteRequest(_uploadRestClient, request, out response))
@@ -273,13 +273,13 @@ namespace Clarity.FileSync
                                 log("A existing file version found and so uploading a new version for file the file with ID " + id, true);
                                 for (int i = 0; i < 3; i++)
                                 {
-                                    var request = new RestRequest("/api/2.0/files/" + id + "/content", Method.POST)
+                                    var request = new RestRequest("/api/2.0/files/" + id + "/content", Method.Post)
                                         .AddHeader("Authorization", "Bearer " + Token.AccessToken)
                                         .AddHeader("Content-Type", "multipart/form-data")
                                         .AddFile(uploadFilename, uploadFile);
                                     foreach (var p in restFields)
                                     {
-                                        request.AddParameter(p.Key, p.Value);
+                                        request.AddParameter(p.Key, p.Value, ParameterType.GetOrPost);
                                     }
                                     if (RestHelper.ExecuteRequest(_uploadRestClient, request, out response))
                                     {

@@ -13,6 +13,7 @@ using System.Text;
 using Clarity.FileAccessor;
 using Clarity.SysUtils;
 using System.Net.Http;
+using Dalrafen.FileSync;
 
 namespace Clarity.FileSync
 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Dropbox.Api;
 using Dropbox.Api.Files;
-using Dropbox.Api.FileProperties;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
@@ -13,6 +12,7 @@ using Clarity.OAuth;
 using Clarity.FileSync.SyncModels;
 using Clarity.FileSync.Engine.Providers.Exceptions;
 using Clarity.FileAccessor;
+using Dalrafen.FileSync;
 
 namespace Clarity.FileSync
 {

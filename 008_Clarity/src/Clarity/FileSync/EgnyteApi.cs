@@ -18,12 +18,14 @@ using Telsavia.PluginAPI;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using Clarity.FileSync.Engine.Providers.Exceptions;
+using Dalrafen.FileSync;
+using Task = System.Threading.Tasks.Task;
 
 namespace Clarity.FileSync
 {
     public class EgnyteApi : IFileSyncProviderApi, IFileSyncProviderByteTransferApi
     {
-        public static string EgnyteDevAPI = "https://{domain}.egnyte.com";
+        public static string EgnyteDevAPI = System.Configuration.ConfigurationManager.AppSettings["EgnyteApiBaseUrl"] ?? "https://{domain}.egnyte.com";
         private RestClient _egnyteAPIClient;
         private readonly ITokenDataAccess _oAuthTokenAccess;
         private readonly Action<string, bool> _LogFunc;
@@ -815,7 +817,7 @@ namespace Clarity.FileSync
                     throw new ClarityException("Unable to upload!", ClarityErrorCode.FileSyncProviderUploadError);
                 }
 
-                return new EgnyteFileSyncData() { fullPath = Path.Combine(egnyteFolderParent, FileSyncRelativePathBase.CleanAndFormatPathToSlashType(uploadRelativePath, FileSyncRelativePathBase.PathSlashType.BackSlash)).Replace("\\", "/"), fileRelativePath = uploadRelativePath, name = uploadFileDetails.FileName, id = result.Item2, isFolder = false, size = fileInfo.Length, modified_at = (DateTime)uploadFileDetails.ModificationDate };
+                return new EgnyteFileSyncData() { fullPath = Path.Combine(egnyteFolderParent, FileSyncRelativePathBase.CleanAndFormatPathToSlashType(uploadRelativePath, FileSyncRelativePathBase.PathSlashType.DirectoryPath)).Replace("\\", "/"), fileRelativePath = uploadRelativePath, name = uploadFileDetails.FileName, id = result.Item2, isFolder = false, size = fileInfo.Length, modified_at = (DateTime)uploadFileDetails.ModificationDate };
             }
             catch (RESTTooManyDailyCallsException)
             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Security.Policy;
 using Clarity.FileSync.SyncModels;
 using Clarity.OAuth;
+using Dalrafen.FileSync;
 
 namespace Clarity.FileSync
 {

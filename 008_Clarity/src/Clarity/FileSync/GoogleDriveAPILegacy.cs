@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using Clarity.FileSync.SyncModels;
 using Clarity.OAuth;
+using Dalrafen.FileSync;
 
 namespace Clarity.FileSync
 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Clarity.FileAccessor;
 using Clarity.FileSync.Engine;
 using Clarity.FileSync.SyncModels;
+using Dalrafen.FileSync;
 
 namespace Clarity.FileSync
 {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Clarity.FileAccessor;
 using Clarity.FileSync.SyncModels;
+using Dalrafen.FileSync;
 
 namespace Clarity.FileSync
 {
@@ -56,7 +57,7 @@ namespace Clarity.FileSync
 
             string newFolder = Path.Combine(_baseDirectory,
                 FileSyncRelativePathBase.CleanAndFormatPathToSlashType(relativePath,
-                    FileSyncRelativePathBase.PathSlashType.NotForReplace));
+                    FileSyncRelativePathBase.PathSlashType.DirectoryPath));
 
             log($"Network Provider: CreateFolder: '{newFolder}'", false);
             try
@@ -117,7 +118,7 @@ namespace Clarity.FileSync
 
         public bool DeleteFile(IFileSync f)
         {
-            string fullPath = Path.Combine(_baseDirectory, Path.GetFileName(f.fileRelativePath.Path));
+            string fullPath = Path.Combine(_baseDirectory, f.fileRelativePath.CleanAndFormatPathToSlashType());
             if (!File.Exists(fullPath))
             {
                 return true;
@@ -137,7 +138,7 @@ namespace Clarity.FileSync
         {
             string targetFolder = Path.Combine(_baseDirectory,
                 FileSyncRelativePathBase.CleanAndFormatPathToSlashType(relativePath,
-                    FileSyncRelativePathBase.PathSlashType.NotForReplace));
+                    FileSyncRelativePathBase.PathSlashType.DirectoryPath));
             try
             {
                 Directory.Delete(targetFolder, true);

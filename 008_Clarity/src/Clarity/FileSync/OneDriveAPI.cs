@@ -1,5 +1,4 @@
 using Telsavia.PluginAPI;
-using Telsavia.PluginAPI.Utilities;
 using Clarity.FileAccessor;
 using Clarity.OAuth;
 using Clarity.PluginAPI.TaskErrorCodes;
@@ -16,6 +15,8 @@ using Clarity.FileSync.SyncModels;
 using Clarity.FileSync.Engine.Providers.Exceptions;
 using System.Threading;
 using Clarity.FileSync.Engine.CheckSumHashing;
+using Dalrafen.FileSync;
+using utilities;
 
 
 namespace Clarity.FileSync

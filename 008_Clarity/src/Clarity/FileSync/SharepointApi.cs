@@ -11,6 +11,7 @@ using System.Web;
 using Clarity.OAuth;
 using Clarity.FileSync.Engine.Providers.Exceptions;
 using Clarity.SysUtils;
+using Formatting = Newtonsoft.Json.Formatting;
 
 namespace Clarity.FileSync
 {
@@ -539,7 +540,7 @@ namespace Clarity.FileSync
                 
                 if (itemsRoot.TryGetValue("@odata.nextLink", out var nextLink))
                 {
-                    endpoint = nextLink.ToString()?.Replace("https://graph.microsoft.com", "");
+                    endpoint = nextLink.ToString()?.Replace(RestApiConsts.RA_ONEDRIVE, "");
 
                 }
                 var items = (JArray)itemsRoot["value"];

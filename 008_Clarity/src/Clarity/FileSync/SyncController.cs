@@ -2,12 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Telsavia.PluginAPI;
-using Telsavia.PluginAPI.Task;
+using static Telsavia.PluginAPI.Task;
 using Clarity.FileSync.Engine;
-using Clarity.FileSync.Engine.Interfaces;
+using Dalrafen.FileSync.Engine.Interfaces;
 using Clarity.FileSync.Engine.SyncSnapshot;
 using Clarity.FileAccessor;
 using Clarity.PluginAPI.TaskErrorCodes;
+using Dalrafen.FileSync;
 
 namespace Clarity.FileSync
 {

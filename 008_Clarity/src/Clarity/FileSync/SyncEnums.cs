@@ -61,6 +61,28 @@ namespace Clarity.FileSync
             /// File not copied as it would have had the same name.
             /// </summary>
             FlattenedDuplicate,
+
+            // The names the integration plug-ins give these states, each seen from the file's own side.
+            DoDownload = CopyFromThis,
+            DoUpload = CopyFromThis,
+            NewFile = CopyFromThis,
+            Missing = CopyFromThis,
+            NEWONLOCAL = CopyFromThis,
+            SyncPullNeeded = CopyFromThis,
+            SyncPushNeeded = CopyFromThis,
+            add = CopyFromThis,
+            ReplaceTarget = UpdateFromThis,
+            Outdated = UpdateFromThis,
+            NewerLocally = UpdateFromThis,
+            NEVERSION = UpdateFromThis,
+            SyncVersionNeeded = UpdateFromThis,
+            upVersion = UpdateFromThis,
+            RetainTarget = Same,
+            AlreadyType = Same,
+            Ok = Same,
+            AMALGAMATED = Same,
+            SyncOK = Same,
+            synched = Same,
         }
 
         public enum SyncChangeType
@@ -135,6 +157,16 @@ namespace Clarity.FileSync
             /// </summary>
             CreateAsFileDirectory = 1,
 
+            // The names the integration plug-ins give these options for the zip of files to upload.
+            DontCreateSubfolders = NoSubFolders,
+            None = NoSubFolders,
+            CreateSubfolderTree = CreateAsDirectory,
+            Subfolders = CreateAsDirectory,
+            StoreDirectoryNameInZip = CreateAsDirectory,
+            // ProjectWise documents: the folders below the ProjectWise folder that was searched
+            CreateFolderBasedOnProjectWiseDocuments = CreateAsDirectory,
+            SwapProjectWiseDocSequenceParents = CreateAsDirectory,
+            StripPWPath = CreateAsDirectory,
         }
     }
 }

@@ -1,11 +1,11 @@
 using Clarity.FileAccessor;
-using Clarity.FileSync.Engine.Interfaces;
+using Dalrafen.FileSync.Engine.Interfaces;
 using Telsavia.PluginAPI;
 using Clarity.PluginAPI.TaskErrorCodes;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Telsavia.PluginAPI.Task;
+using static Telsavia.PluginAPI.Task;
 using Clarity.FileSync.Engine;
 using Clarity.FileSync.Engine.SyncSnapshot;
 

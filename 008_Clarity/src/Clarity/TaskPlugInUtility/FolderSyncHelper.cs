@@ -2,6 +2,7 @@ using Clarity.FileSync;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using Dalrafen.FileSync;
 
 namespace Clarity.TaskPlugInUtility
 {

@@ -2,15 +2,16 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using Dalrafen.FileSync.Engine.Providers.Exceptions;
-using Dalrafen.FileSync.SyncModels;
-using Dalrafen.OAuth;
+using Clarity.FileSync.Engine.Providers.Exceptions;
+using Clarity.FileSync.SyncModels;
+using Clarity.OAuth;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
-using Dalrafen.FileAccessor;
+using Clarity.FileAccessor;
 using System;
 using System.Web;
+using Clarity.FileSync;
 
 namespace Dalrafen.FileSync
 {
@@ -18,7 +19,7 @@ namespace Dalrafen.FileSync
     {
         protected ITokenDataAccess _access;
         private readonly System.Action<string, bool> _logFunc;
-        private RestClient _googleAPIClient = new RestClient("https://www.googleapis.com");
+        private RestClient _googleAPIClient = new RestClient(System.Configuration.ConfigurationManager.AppSettings["GoogleDriveApiBaseUrl"] ?? "https://www.googleapis.com");
         private ITokenResult _currentToken;
 
         private GoogleDriveAPI(ITokenDataAccess access, System.Action<string, bool> logFunc)

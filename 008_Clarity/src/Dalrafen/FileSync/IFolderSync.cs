@@ -1,4 +1,5 @@
-using Dalrafen.FileAccessor;
+using Clarity.FileAccessor;
+using Clarity.FileSync;
 
 namespace Dalrafen.FileSync
 {

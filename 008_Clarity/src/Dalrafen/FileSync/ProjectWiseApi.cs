@@ -1,6 +1,7 @@
-using Dalrafen.FileAccessor;
-using Dalrafen.FileSync.SyncModels;
-using Dalrafen.ProjectWiseUtils;
+using Clarity.FileAccessor;
+using Clarity.FileSync.SyncModels;
+using Clarity.FileSync;
+using Clarity.ProjectWiseUtils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -56,7 +57,7 @@ namespace Dalrafen.FileSync
         }
 
 
-        public IFileSync UploadNewFile(string folder, UploadNewFileDetails uploadFileDetails, Dalrafen.FileAccessor.FileSyncRelativeFilePath toUploadRelativePath)
+        public IFileSync UploadNewFile(string folder, UploadNewFileDetails uploadFileDetails, Clarity.FileAccessor.FileSyncRelativeFilePath toUploadRelativePath)
         {
             throw new NotSupportedException();
         }

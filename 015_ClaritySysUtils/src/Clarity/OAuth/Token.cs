@@ -9,6 +9,8 @@ namespace Clarity.OAuth
         string Additional { get; }
         DateTime ExpireDate { get; }
         bool IsValid { get; }
+        /// <summary>True once the expiry date has passed.</summary>
+        bool IsExpired { get; }
         string Alias { get; }
     }
 
@@ -22,5 +24,7 @@ namespace Clarity.OAuth
         public string Alias { get; set; }
 
         public bool IsValid => !string.IsNullOrEmpty(AccessToken) && DateTime.UtcNow < ExpireDate;
+
+        public bool IsExpired => DateTime.UtcNow >= ExpireDate;
     }
 }

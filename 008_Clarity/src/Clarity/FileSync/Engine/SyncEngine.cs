@@ -1,16 +1,19 @@
-using Clarity.FileSync.Engine.Interfaces;
+using Dalrafen.FileSync.Engine.Interfaces;
 using Clarity.FileSync.Engine.Providers;
 using Clarity.FileSync.Engine.SyncSnapshot;
 using Clarity.FileSync.Filtering;
 using Clarity.PluginAPI.TaskErrorCodes;
 using Telsavia.PluginAPI;
-using Telsavia.PluginAPI.Task;
+using static Telsavia.PluginAPI.Task;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using static Clarity.FileSync.FileSyncLocationConsts;
+using Dalrafen.FileSync.Engine;
+using Dalrafen.FileSync;
+using Task = System.Threading.Tasks.Task;
 
 namespace Clarity.FileSync.Engine
 {
@@ -820,7 +823,7 @@ namespace Clarity.FileSync.Engine
         }
         private bool getForceOverwrite()
         {
-            return _syncTarget.LocationType == LocationType.SharePointOnline && _syncSource.LocationType == LocationType.Network;
+            return _syncTarget.LocationType == LocationType.Sharepoint && _syncSource.LocationType == LocationType.Network;
         }
 
         private SyncEngineResults.UnifiedSyncReportLine? CreateFileReportLine(SyncEngineResults syncEngineResults, IFileSync file, bool toSource = false)

@@ -1,4 +1,4 @@
-using Clarity.FileSync.Engine.Interfaces;
+using Dalrafen.FileSync.Engine.Interfaces;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -23,6 +23,12 @@ namespace Clarity.FileSync.Engine
     {
       Add,
       Remove
+    }
+
+    public enum ReportEntryType
+    {
+      FILE,
+      FOLDER
     }
 
     internal AsyncReportGenerator ReportGenerator { get; private set; }

@@ -1,5 +1,6 @@
-using Clarity.FileSync.Engine.Interfaces;
+using Dalrafen.FileSync.Engine.Interfaces;
 using System.Collections.Generic;
+using Dalrafen.FileSync.Engine;
 
 namespace Clarity.FileSync.Engine
 {

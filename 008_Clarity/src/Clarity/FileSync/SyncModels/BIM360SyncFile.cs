@@ -1,6 +1,7 @@
 using Clarity.FileAccessor;
 using System;
 using Clarity.FileSync.Engine.CheckSumHashing;
+using SyncComparisonLookupDetails = Clarity.FileAccessor.PathKeyOptions;
 
 namespace Clarity.FileSync.SyncModels
 {

@@ -1,6 +1,7 @@
 using Clarity.FileAccessor;
 using Clarity.FileSync.Engine.CheckSumHashing;
 using System;
+using Dalrafen.FileSync;
 
 namespace Clarity.FileSync.SyncModels
 {

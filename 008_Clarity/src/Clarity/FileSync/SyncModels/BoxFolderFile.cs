@@ -1,5 +1,6 @@
 using Clarity.FileAccessor;
 using Clarity.FileSync.Engine.CheckSumHashing;
+using Dalrafen.FileSync;
 
 namespace Clarity.FileSync.SyncModels
 {

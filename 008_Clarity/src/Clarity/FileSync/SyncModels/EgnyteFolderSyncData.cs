@@ -1,4 +1,5 @@
 using Clarity.FileAccessor;
+using Dalrafen.FileSync;
 
 namespace Clarity.FileSync.SyncModels
 {

@@ -1,5 +1,6 @@
 using Clarity.FileAccessor;
 using System;
+using Dalrafen.FileSync;
 
 namespace Clarity.FileSync.SyncModels
 {

@@ -1,3 +1,5 @@
+using Dalrafen.FileSync;
+
 namespace Clarity.FileSync.SyncModels
 {
         /// <summary>

@@ -2,6 +2,7 @@ using Clarity.FileAccessor;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Dalrafen.FileSync;
 
 namespace Clarity.FileSync.SyncModels
 {

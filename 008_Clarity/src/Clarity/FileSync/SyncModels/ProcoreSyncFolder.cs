@@ -1,6 +1,7 @@
 using Clarity.FileAccessor;
 using Newtonsoft.Json;
 using System.Collections.Generic;
+using Dalrafen.FileSync;
 
 namespace Clarity.FileSync.SyncModels
 {

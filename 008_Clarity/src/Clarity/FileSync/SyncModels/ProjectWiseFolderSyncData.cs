@@ -2,6 +2,7 @@ using Clarity.FileAccessor;
 using Clarity.FileAccessor.Models;
 using Clarity.FileSync.Engine.CheckSumHashing;
 using Clarity.ProjectWiseUtils;
+using Dalrafen.FileSync;
 using System;
 
 namespace Clarity.FileSync.SyncModels

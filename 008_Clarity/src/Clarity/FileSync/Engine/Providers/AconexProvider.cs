@@ -1,7 +1,7 @@
 using Telsavia.PluginAPI;
 using System;
 using System.Collections.Generic;
-using Clarity.FileSync.Engine.Interfaces;
+using Dalrafen.FileSync.Engine.Interfaces;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -14,6 +14,9 @@ using Clarity.FileAccessor;
 using ClarityAconexApi.Models;
 using Clarity.SysUtils;
 using Clarity.PluginAPI.TaskErrorCodes;
+using Dalrafen.FileSync;
+using Dalrafen.FileSync.Engine;
+using Dalrafen.FileSync.Engine.Providers;
 
 namespace Clarity.FileSync.Engine.Providers
 {
@@ -170,7 +173,7 @@ namespace Clarity.FileSync.Engine.Providers
         StringBuilder sb = new StringBuilder();
         sb.AppendLine("Document Number is being used for unique identification. When finding document numbers, the values we allow as mapped values:");
         int counter = 0;
-        foreach (var alias in ClarityAconexApi.AconexApi.DocumentNumberAliases)
+        foreach (var alias in AconexApi.DocumentNumberAliases)
         {
           sb.AppendLine(string.Format("[{0}] - {1}", ++counter, alias));
         }
@@ -197,7 +200,7 @@ namespace Clarity.FileSync.Engine.Providers
         StringBuilder sb = new StringBuilder();
         sb.AppendLine("Document Name is being replaced with a mapping. When finding document name, the values we allow as mapped values:");
         int counter = 0;
-        foreach (var alias in ClarityAconexApi.AconexApi.DocumentNameAliases)
+        foreach (var alias in AconexApi.DocumentNameAliases)
         {
           sb.AppendLine(string.Format("[{0}] - {1}", ++counter, alias));
         }
@@ -362,7 +365,7 @@ namespace Clarity.FileSync.Engine.Providers
       }
       //Default field
       string matchedKey = "";
-      foreach (var alias in ClarityAconexApi.AconexApi.DocumentNameAliases)
+      foreach (var alias in AconexApi.DocumentNameAliases)
       {
         matchedKey = mappings.Keys.FirstOrDefault(x => x.ToLower() == alias.ToLower());
         if (!string.IsNullOrEmpty(matchedKey))
@@ -505,7 +508,7 @@ namespace Clarity.FileSync.Engine.Providers
               if(string.IsNullOrEmpty(matchedKey) && isDoctNumber)
               {
                 //Try based on alias, first one to match
-                foreach (var alias in ClarityAconexApi.AconexApi.DocumentNumberAliases)
+                foreach (var alias in AconexApi.DocumentNumberAliases)
                 {
                   matchedKey = fileAttributeValues.Keys.FirstOrDefault(x => x.ToLower() == alias.ToLower());
                   if (!string.IsNullOrEmpty(matchedKey))

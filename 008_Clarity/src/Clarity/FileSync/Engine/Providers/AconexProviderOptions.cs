@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Dalrafen.FileSync.Engine.Providers;
 
 namespace Clarity.FileSync.Engine.Providers
 {

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Configuration.Provider;
-using Clarity.FileSync.Engine.Models;
 using Clarity.FileSync.SyncModels;
 using Clarity.FileAccessor;
 using MdRef = Clarity.SkyScraperApiProxy.SkyScraperApiModel.MetaDataReferences;
@@ -19,18 +18,22 @@ using Clarity.FileAccessor.Validators;
 
 using Clarity.BIM360Utils.Models;
 using static Clarity.BIM360Utils.Models.BIM360ProjectDetails;
+using BIM360Path = Clarity.BIM360Utils.Models.BIM360ProjectDetails.BIM360Path;
 using Telsavia.PluginAPI;
 using Clarity.PluginAPI.TaskErrorCodes;
-using Telsavia.PluginAPI.Task;
+using static Telsavia.PluginAPI.Task;
 using Clarity.FileSync.Engine.CheckSumHashing;
 using System.Text;
 using static Clarity.FileAccessor.FileSyncRelativePathBase;
 using System.Xml;
-using Clarity.SkyScraperMonitor.Models;
 using Clarity.SysUtils;
 using RestSharp;
 using System.IO;
 using System.Runtime.Caching;
+using Dalrafen.FileSync;
+using Dalrafen.FileSync.Engine.Interfaces;
+using Dalrafen.FileSync.Engine.Providers;
+using Dalrafen.FileSync.Engine;
 
 namespace Clarity.FileSync.Engine.Providers
 {
@@ -659,19 +662,19 @@ namespace Clarity.FileSync.Engine.Providers
                 
 				if (downloadResults.resultBytes == null)
 				{
-					_logF?.Invoke("Error downloading Bytes: " + CleanAndFormatPathToSlashType(file.fileRelativePath, PathSlashType.OSPathSeparator) + " : Null byte array was returned." , true);
+					_logF?.Invoke("Error downloading Bytes: " + CleanAndFormatPathToSlashType(file.fileRelativePath, PathSlashType.DirectoryPath) + " : Null byte array was returned." , true);
 				}
 
 				if (downloadResults.Success == false)
 				{
-                    _logF?.Invoke("Error downloading Bytes: " + CleanAndFormatPathToSlashType(file.fileRelativePath, PathSlashType.OSPathSeparator) + " : Failed result from download." , true);
+                    _logF?.Invoke("Error downloading Bytes: " + CleanAndFormatPathToSlashType(file.fileRelativePath, PathSlashType.DirectoryPath) + " : Failed result from download." , true);
                 }
 
 				return downloadResults.Success ? downloadResults.resultBytes : null;
 			}
 			catch (Exception ex)
 			{
-				LogAggregate(ex, "Error downloading '" + CleanAndFormatPathToSlashType(file.fileRelativePath, PathSlashType.OSPathSeparator) + "'");
+				LogAggregate(ex, "Error downloading '" + CleanAndFormatPathToSlashType(file.fileRelativePath, PathSlashType.DirectoryPath) + "'");
 
 				return null;
 			}
@@ -712,7 +715,7 @@ namespace Clarity.FileSync.Engine.Providers
             }
             catch (Exception e)
 			{
-				LogAggregate(e, "Error downloading '" + CleanAndFormatPathToSlashType(file.fileRelativePath, PathSlashType.OSPathSeparator) + "'");
+				LogAggregate(e, "Error downloading '" + CleanAndFormatPathToSlashType(file.fileRelativePath, PathSlashType.DirectoryPath) + "'");
 				return string.Empty;
 			}
 		}
@@ -745,7 +748,7 @@ namespace Clarity.FileSync.Engine.Providers
 				TipVersion tipVersion = getDMApi().GetUploadUtil().UploadBytes(getDMProject().Id, data, folderId, UploadingDocumentDetails.GetDocumentWithKnownStatus(fileName, getDMProject().Scopes, correspondingExistingFile != null ? getDMModelUrn(correspondingExistingFile.id) : GetExistingDocumentUrn(fileSource)));
 				if (tipVersion == null || String.IsNullOrEmpty(tipVersion.VersionUrn))
 				{
-                    LogWarning("Error Uploading Bytes: " + CleanAndFormatPathToSlashType(relativeFileName, PathSlashType.OSPathSeparator) + ". No tip version created!");
+                    LogWarning("Error Uploading Bytes: " + CleanAndFormatPathToSlashType(relativeFileName, PathSlashType.DirectoryPath) + ". No tip version created!");
                     return null;
 				}
 
@@ -772,7 +775,7 @@ namespace Clarity.FileSync.Engine.Providers
 			}
 			catch (Exception e)
 			{
-				LogAggregate(e, "Error uploading '" + CleanAndFormatPathToSlashType(relativeFileName, PathSlashType.OSPathSeparator) + "'");
+				LogAggregate(e, "Error uploading '" + CleanAndFormatPathToSlashType(relativeFileName, PathSlashType.DirectoryPath) + "'");
 				return null;
 			}
 		}
@@ -796,7 +799,7 @@ namespace Clarity.FileSync.Engine.Providers
 
 				if (createdUploadedFile == null || String.IsNullOrEmpty(createdUploadedFile.VersionUrn))
 				{
-                    LogWarning("Error Uploading File: " + CleanAndFormatPathToSlashType(relativeFileName, PathSlashType.OSPathSeparator) + ". No tip version created!");
+                    LogWarning("Error Uploading File: " + CleanAndFormatPathToSlashType(relativeFileName, PathSlashType.DirectoryPath) + ". No tip version created!");
                     return null;
 				}
 
@@ -822,7 +825,7 @@ namespace Clarity.FileSync.Engine.Providers
 			}
 			catch (Exception e)
 			{
-				LogAggregate(e, "Error uploading '" + CleanAndFormatPathToSlashType(relativeFileName, PathSlashType.OSPathSeparator) + "'");
+				LogAggregate(e, "Error uploading '" + CleanAndFormatPathToSlashType(relativeFileName, PathSlashType.DirectoryPath) + "'");
 				return null;
 			}
 		}
@@ -1183,7 +1186,7 @@ namespace Clarity.FileSync.Engine.Providers
 		}
 		private string getDMModelUrn(string fileId)
 		{
-			return new IdtoUrnValidator(BIM360ProjectLookup.Get(_projectId,_region)).ValidateModelUrn(fileId);
+			return new IdtoUrnValidator(BIM360ProjectLookup.Get(_projectId,_region)).ValidateModelUrn(fileId, true);
 		}
 
 		#endregion

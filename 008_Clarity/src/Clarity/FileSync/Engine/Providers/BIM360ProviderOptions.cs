@@ -1,4 +1,5 @@
-using Clarity.SkyScraperApiProxy.BIM360Download;
+using static Clarity.SkyScraperApiProxy.BIM360Download;
+using Dalrafen.FileSync.Engine.Providers;
 
 namespace Clarity.FileSync.Engine.Providers
 {

@@ -1,11 +1,12 @@
 using Clarity.FileAccessor;
-using Clarity.FileSync.Engine.Interfaces;
+using Dalrafen.FileSync.Engine.Interfaces;
 using System;
 using Clarity.OAuth;
 using System.IO;
-using Telsavia.PluginAPI.Task;
+using static Telsavia.PluginAPI.Task;
 using Clarity.PluginAPI.TaskErrorCodes;
 using Telsavia.PluginAPI;
+using Dalrafen.FileSync.Engine.Providers;
 
 namespace Clarity.FileSync.Engine.Providers
 {

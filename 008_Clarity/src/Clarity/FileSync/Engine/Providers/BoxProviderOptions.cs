@@ -1,7 +1,8 @@
 using Clarity.FileAccessor;
-using Clarity.FileSync.Engine.Interfaces;
+using Dalrafen.FileSync.Engine.Interfaces;
 using System.Configuration.Provider;
-using static Clarity.FileSync.Engine.Providers.BoxApi;
+using static Clarity.FileSync.BoxApi;
+using Dalrafen.FileSync.Engine.Providers;
 
 namespace Clarity.FileSync.Engine.Providers
 {

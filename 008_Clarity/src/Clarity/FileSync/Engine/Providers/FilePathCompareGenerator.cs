@@ -3,6 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.Configuration.Provider;
 using System.Linq;
+using Interfaces = Dalrafen.FileSync.Engine.Interfaces;
+using Dalrafen.FileSync.Engine.Providers;
 
 namespace Clarity.FileSync.Engine.Providers
 {
@@ -132,7 +134,7 @@ namespace Clarity.FileSync.Engine.Providers
             {
                 mappedIdentityInXMl = dictionaryOfMappings[key];
             }
-            foreach(var alias in Clarity.FileSync.Engine.Providers.AconexApi.DocumentNumberAliases)
+            foreach(var alias in Clarity.FileSync.AconexApi.DocumentNumberAliases)
             {
                 key = dictionaryOfMappings.Keys.FirstOrDefault(x => x.ToLower() == alias.ToLower());
                 if (key != null)

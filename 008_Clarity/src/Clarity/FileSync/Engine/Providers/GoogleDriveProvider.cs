@@ -1,12 +1,14 @@
 using Clarity.FileAccessor;
-using Clarity.FileSync.Engine.Interfaces;
+using Dalrafen.FileSync.Engine.Interfaces;
 using Clarity.OAuth;
 using Telsavia.PluginAPI;
 using System;
 using System.IO;
-using Telsavia.PluginAPI.Task;
+using static Telsavia.PluginAPI.Task;
 using Clarity.PluginAPI.TaskErrorCodes;
 using Clarity.FileSync.Engine.Providers.Exceptions;
+using Dalrafen.FileSync;
+using Dalrafen.FileSync.Engine.Providers;
 
 namespace Clarity.FileSync.Engine.Providers
 {

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Clarity.FileAccessor;
-using Clarity.FileSync.Engine.Interfaces;
+using Dalrafen.FileSync.Engine.Interfaces;
+using Dalrafen.FileSync;
+using Dalrafen.FileSync.Engine;
+using Dalrafen.FileSync.Engine.Providers;
 
 
 namespace Clarity.FileSync.Engine.Providers

@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Telsavia.PluginAPI;
-using Telsavia.PluginAPI.Task;
+using static Telsavia.PluginAPI.Task;
 using Clarity.FileAccessor;
-using Clarity.FileSync.Engine.Interfaces;
+using Dalrafen.FileSync.Engine.Interfaces;
 using Clarity.PluginAPI.TaskErrorCodes;
-using Clarity.SkyScraperMonitor.Exceptions;
 using Clarity.SysUtils;
+using Dalrafen.FileSync.Engine.Providers;
 
 namespace Clarity.FileSync.Engine.Providers
 {
@@ -205,7 +205,7 @@ namespace Clarity.FileSync.Engine.Providers
             var fullPath = Path.Combine(Path.GetFullPath(_baseDirectory), relativePath.CleanAndFormatPathToSlashType());
             try
             {
-                if (File.Exists(fullPath) && !options.ForceOverwrite)
+                if (File.Exists(fullPath) && !options.ForceOverwrite && string.Equals(Path.GetFullPath(fileName), fullPath, StringComparison.OrdinalIgnoreCase))
                 {
                     LogInfo("Direct Download " + relativePath.CleanAndFormatPathToSlashType() + ".");
                     var isSetWriteTime = setWriteTime(fullPath, modifiedDate);

@@ -3,13 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using Clarity.FileAccessor;
-using Clarity.FileSync.Engine.Interfaces;
-using Clarity.SkyScraperMonitor.Exceptions;
+using Dalrafen.FileSync.Engine.Interfaces;
 using Clarity.SysUtils;
 using Telsavia.PluginAPI;
 using Clarity.OAuth;
-using Telsavia.PluginAPI.Task;
+using static Telsavia.PluginAPI.Task;
 using Clarity.PluginAPI.TaskErrorCodes;
+using Dalrafen.FileSync.Engine.Providers;
+using Dalrafen.FileSync.Engine;
 
 namespace Clarity.FileSync.Engine.Providers
 {
@@ -71,12 +72,12 @@ namespace Clarity.FileSync.Engine.Providers
             // another check in if condition to see if only in case the source file count and documentcount does not match then lets do what we were doing before.
             try
             {
-                if (Cache.DocumentCount() > 0 && Cache.DocumentCount() < _onedriveApi.DocumentCount(_basePath, recurse: true))
+                if (Cache.DocumentCount() > 0 && Cache.DocumentCount() < _onedriveApi.DocumentCount(_basePath, reset: true))
                 {
                     LogInfo(
                         $"Checking that {Cache.DocumentCount()} expected files are found in Sharepoint in {fromPlace}");
                     ProgressiveWait.Wait(Convert.ToInt32(10000),
-                        () => Cache.DocumentCount() < _onedriveApi.DocumentCount(_basePath, recurse: true), m => { _logF.Invoke(m, false); }, "files exist in sharepoint", 500);
+                        () => Cache.DocumentCount() < _onedriveApi.DocumentCount(_basePath, reset: true), m => { _logF.Invoke(m, false); }, "files exist in sharepoint", 500);
                 }
             }
             catch (Exception ex)
@@ -134,7 +135,7 @@ namespace Clarity.FileSync.Engine.Providers
             }
             catch (Exception ex)
             {
-                LogAggregate(ex, "Error downloading file: " + file.fileRelativePath.CleanAndFormatPathToSlashType(FileSyncRelativePathBase.PathSlashType.ForwardSlash));
+                LogAggregate(ex, "Error downloading file: " + file.fileRelativePath.CleanAndFormatPathToSlashType(FileSyncRelativePathBase.PathSlashType.UriPath));
                 return null;
             }
         }
@@ -159,7 +160,7 @@ namespace Clarity.FileSync.Engine.Providers
             }
             catch (Exception ex)
             {
-                LogAggregate(ex, "Error downloading file: " + file.fileRelativePath.CleanAndFormatPathToSlashType(FileSyncRelativePathBase.PathSlashType.ForwardSlash));
+                LogAggregate(ex, "Error downloading file: " + file.fileRelativePath.CleanAndFormatPathToSlashType(FileSyncRelativePathBase.PathSlashType.UriPath));
                 return string.Empty;
             }
         }

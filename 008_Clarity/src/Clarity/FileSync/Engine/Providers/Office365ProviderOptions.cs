@@ -1,4 +1,5 @@
 using Telsavia.PluginAPI;
+using Dalrafen.FileSync.Engine.Providers;
 
 namespace Clarity.FileSync.Engine.Providers
 {

@@ -1,14 +1,16 @@
 using Clarity.FileAccessor;
-using Clarity.FileSync.Engine.Interfaces;
+using Dalrafen.FileSync.Engine.Interfaces;
 using Clarity.FileSync.SyncModels;
 using Clarity.OAuth;
 using Clarity.PluginAPI.TaskErrorCodes;
 using Telsavia.PluginAPI;
-using Telsavia.PluginAPI.Task;
+using static Telsavia.PluginAPI.Task;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Dalrafen.FileSync;
+using Dalrafen.FileSync.Engine.Providers;
 
 namespace Clarity.FileSync.Engine.Providers
 {
@@ -395,7 +397,7 @@ namespace Clarity.FileSync.Engine.Providers
 
                 if (existing != null)
                 {
-                    newProcoreSyncFile.id = existing.id;
+                    newProcoreSyncFile.id = long.Parse(existing.id);
                     // if the file exists we need to set the Id, because we don't have an ID yet for new files that don't exist
                     newLocalFile.id = existing.id;
                     newProcoreSyncFile.fullPath = existing.fullPath;

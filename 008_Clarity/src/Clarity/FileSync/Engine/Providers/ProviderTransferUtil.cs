@@ -1,4 +1,5 @@
-using Clarity.FileSync.Engine.Interfaces;
+using Dalrafen.FileSync.Engine.Interfaces;
+using Dalrafen.FileSync.Engine.Providers;
 using Clarity.PluginAPI.TaskErrorCodes;
 using Telsavia.PluginAPI;
 using System;
@@ -186,7 +187,7 @@ namespace Clarity.FileSync.Engine.Providers
             return false;
         }
 
-        internal static ScanFileFormats.Format getSupportedFormat(ISyncProvider syncTarget, ISyncProvider syncSource, long size, bool forceFileBased=false)
+        internal static ScanFileFormats.Format getSupportedFormat(this ISyncProvider syncTarget, ISyncProvider syncSource, long size, bool forceFileBased=false)
         {
             if (forceFileBased)
             {
@@ -223,7 +224,7 @@ namespace Clarity.FileSync.Engine.Providers
 
         }
 
-        internal static bool RemoveFromProvider(ISyncProvider provider, IFileSync file, ref SyncEngineResults syncEngineResults)
+        internal static bool RemoveFromProvider(this ISyncProvider provider, IFileSync file, ref SyncEngineResults syncEngineResults)
         {
             if (provider.FindFileAndRemove(file))
             {
@@ -259,7 +260,7 @@ namespace Clarity.FileSync.Engine.Providers
             return syncTarget as ISyncMetadataProviderReadBulk;
         }
 
-        internal static ISyncMetadataProviderWriteBulk GetMetadataProviderWriteBulk(ISyncProvider syncTarget)
+        internal static ISyncMetadataProviderWriteBulk GetMetadataProviderWriteBulk(this ISyncProvider syncTarget)
         {
             return syncTarget as ISyncMetadataProviderWriteBulk;
         }

@@ -1,5 +1,6 @@
 using Clarity.FileSync.Engine.Providers.Exceptions;
 using System.Collections.Generic;
+using Dalrafen.FileSync;
 
 namespace Clarity.FileSync.Engine.Validators
 {

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Dalrafen.FileSync.Engine.Providers;
-using Dalrafen.FileAccessor;
+using Clarity.FileAccessor;
+using Clarity.FileSync;
+using Clarity.FileSync.Engine.Providers;
 
 namespace Dalrafen.FileSync.Engine.Interfaces
 {
@@ -101,7 +103,7 @@ namespace Dalrafen.FileSync.Engine.Interfaces
         void UpdateConfigFingerprintLastSeen();
 
         IList<IFileSync> NotFoundIn(IList<IFileSync> files1);
-        Dalrafen.FileSync.Engine.SyncSnapshot.SyncSnapshotStorage FindPath(string key);
+        Clarity.FileSync.Engine.SyncSnapshot.SyncSnapshotStorage FindPath(string key);
         void UpdateFileSnapshot(IFileSync source, IFileSync target);
     }
 

@@ -5,11 +5,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-using Dalrafen.FileSync.Engine.DocumentCache;
+using Clarity.FileSync.Engine.DocumentCache;
 using Dalrafen.FileSync.Engine.Interfaces;
-using Dalrafen.FileSync.SyncModels;
-using Dalrafen.FileAccessor;
-using Dalrafen.SysUtils;
+using Clarity.FileSync.SyncModels;
+using Clarity.FileAccessor;
+using Clarity.SysUtils;
+using Clarity.FileSync;
+using Clarity.FileSync.Engine.Providers;
+using CheckSumHashing = Clarity.FileSync.Engine.CheckSumHashing;
+using Validators = Clarity.FileSync.Engine.Validators;
 
 #endregion
 
@@ -19,7 +23,7 @@ public class BaseProvider : IDisposable
 {
     #region Fields
 
-    protected ProviderLocation _location = null;
+    protected ProviderLocation _location = default;
 
     protected Action<string, bool> _logF = null;
 
@@ -271,7 +275,7 @@ public class BaseProvider : IDisposable
 
     public virtual IList<IFileSync> PostEnumerateItems(List<IFileSync> items)
     {
-        if (_identityMapping.MappingType != ProviderIdentifierMapping.UniqueIdentifierMapping.Default)
+        if (_identityMapping.MappingType != ProviderIdentifierMapping.UniqueIdentifierMapping.RelativeFilePath)
         {
             LogInfo(String.Format("Post Enumerate Items Identity Type: {0}", _identityMapping.MappingType));
         }
@@ -457,12 +461,12 @@ public class BaseProvider : IDisposable
             }
             else
             {
-                path = Path.Combine(DestinationDir, FileSyncRelativePathBase.CleanAndFormatPathToSlashType(file.fileRelativePath, FileSyncRelativePathBase.PathSlashType.Directory));
+                path = Path.Combine(DestinationDir, FileSyncRelativePathBase.CleanAndFormatPathToSlashType(file.fileRelativePath, FileSyncRelativePathBase.PathSlashType.DirectoryPath));
             }
         }
         catch (PathTooLongException)
         {
-            throw new PathTooLongException($"Combining {DestinationDir}, {FileSyncRelativePathBase.CleanAndFormatPathToSlashType(file.fileRelativePath, FileSyncRelativePathBase.PathSlashType.Directory)} creates a path that is too long.");
+            throw new PathTooLongException($"Combining {DestinationDir}, {FileSyncRelativePathBase.CleanAndFormatPathToSlashType(file.fileRelativePath, FileSyncRelativePathBase.PathSlashType.DirectoryPath)} creates a path that is too long.");
         }
         NetworkFolderExistsOrCreateThrow(Path.GetDirectoryName(path), LocationTypeString + "-GetFile");
         LogInfo("Downloading: " + path);
@@ -501,7 +505,7 @@ public class BaseProvider : IDisposable
             return; // exists so return.
         }
         LogInfo($"{LocationType}: Creating Network Directory: {dirToCheck}");
-        Dalrafen.SysUtils.SysIOExtension.ExistsOrCreateFolderThrow(dirToCheck);
+        Clarity.SysUtils.SysIOExtension.ExistsOrCreateFolderThrow(dirToCheck);
     }
 
     #region Logging
@@ -576,7 +580,7 @@ public class BaseProvider : IDisposable
             _logF?.Invoke($"Disposing of {LocationType} Provider", false);
             try
             {
-                Path.GetDirectoryName(_tempDir).DeleteDirectory(); //Issue with Async Handling   Files in Temp not accessible so can't remove and causes exception so get path to parent folder which should then remove all temp content
+                _tempDir.DeleteDirectory(); //Issue with Async Handling   Files in Temp not accessible so can't remove and causes exception so get path to parent folder which should then remove all temp content
             }
             catch (Exception ex)
             {

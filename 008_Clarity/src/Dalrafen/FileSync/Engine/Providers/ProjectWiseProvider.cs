@@ -1,8 +1,10 @@
-using Dalrafen.FileAccessor;
+using Clarity.FileAccessor;
 using Dalrafen.FileSync.Engine.Interfaces;
-using Dalrafen.FileSync.SyncModels;
-using Dalrafen.ProjectWiseUtils;
-using Dalrafen.SysUtils;
+using Clarity.FileSync.SyncModels;
+using Clarity.ProjectWiseUtils;
+using Clarity.SysUtils;
+using Clarity.FileSync;
+using Clarity.FileSync.Engine.Providers;
 using System;
 using System.IO;
 
@@ -172,7 +174,7 @@ namespace Dalrafen.FileSync.Engine.Providers
             }
             catch (Exception e)
             {
-                this.LogAggregate(e, "Error downloading file: " + file.fileRelativePath.CleanAndFormatPathToSlashType(FileSyncRelativePathBase.PathSlashType.FORWARD));
+                this.LogAggregate(e, "Error downloading file: " + file.fileRelativePath.CleanAndFormatPathToSlashType(FileSyncRelativePathBase.PathSlashType.UriPath));
                 if (e.Message.Contains("working directory does not exist"))
                 {
                     throw new ProviderSetupException("ProjectWise Download failed because the working directory does not exist!  Please create a working directory in ProjectWise Explorer on that " + Environment.MachineName + ".");
@@ -234,9 +236,9 @@ namespace Dalrafen.FileSync.Engine.Providers
                     version = createdvalues.VersionL,
                     versionId = createdvalues.VersionId,
                     id = createdvalues.Id,                    
-                    hashes = new Engine.CheckSumHashing.HashCollection()
+                    hashes = new Clarity.FileSync.Engine.CheckSumHashing.HashCollection()
                     {
-                        dalrafenHash = ChecksumUtil.GetChecksum(HashingAlgoTypes.DALRAFENHASH, fileName),
+                        clarityHash = ChecksumUtil.GetChecksum(HashingAlgoTypes.CLARITYHASH, fileName),
                         quickXorHash = ChecksumUtil.GetChecksum(HashingAlgoTypes.QUICKXOR, fileName),
                     },
                 };
@@ -286,9 +288,9 @@ namespace Dalrafen.FileSync.Engine.Providers
                     version = createdvalues.VersionL,
                     versionId = createdvalues.VersionId,
                     id = createdvalues.Id,
-                    hashes = new Engine.CheckSumHashing.HashCollection()
+                    hashes = new Clarity.FileSync.Engine.CheckSumHashing.HashCollection()
                     {
-                        dalrafenHash = ChecksumUtil.GetChecksum(HashingAlgoTypes.DALRAFENHASH, fileName),
+                        clarityHash = ChecksumUtil.GetChecksum(HashingAlgoTypes.CLARITYHASH, fileName),
                         quickXorHash = ChecksumUtil.GetChecksum(HashingAlgoTypes.QUICKXOR, fileName),
                     },
                 };

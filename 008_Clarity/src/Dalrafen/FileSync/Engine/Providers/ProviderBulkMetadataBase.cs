@@ -1,6 +1,8 @@
-using Dalrafen.FileAccessor;
-using Dalrafen.FileSync.Engine.Filters;
+using Clarity.FileAccessor;
+using Clarity.FileSync.Filtering;
 using Dalrafen.FileSync.Engine.Interfaces;
+using Clarity.FileSync;
+using Clarity.FileSync.Engine.Providers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -29,7 +31,7 @@ namespace Dalrafen.FileSync.Engine.Providers
                     string metadata = metadataHash?.Metadata;
                     file.AttachedMetadata = metadata;
                     if (file.hashes == null)
-                        file.hashes = new Dalrafen.FileSync.Engine.CheckSumHashing.HashCollection();
+                        file.hashes = new Clarity.FileSync.Engine.CheckSumHashing.HashCollection();
                     file.hashes.metadataHash = metadataHash?.Hash;
                 }
             }

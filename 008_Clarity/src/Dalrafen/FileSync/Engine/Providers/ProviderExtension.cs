@@ -1,6 +1,6 @@
-using Dalrafen.FileAccessor;
+using Clarity.FileAccessor;
 using Dalrafen.FileSync.Engine.Interfaces;
-using Dalrafen.FileSync.SyncModels;
+using Clarity.FileSync.SyncModels;
 
 namespace Dalrafen.FileSync.Engine.Providers
 {

@@ -1,8 +1,10 @@
-using Dalrafen.FileAccessor;
-using Dalrafen.FileSync.Engine.CheckSumHashing;
-using Dalrafen.FileSync.Engine.Filters;
+using Clarity.FileAccessor;
+using Clarity.FileSync.Engine.CheckSumHashing;
+using Clarity.FileSync.Filtering;
 using Dalrafen.FileSync.Engine.Interfaces;
-using Dalrafen.SysUtils;
+using Clarity.FileSync;
+using Clarity.FileSync.Engine.Providers;
+using Clarity.SysUtils;
 using System;
 using System.IO;
 

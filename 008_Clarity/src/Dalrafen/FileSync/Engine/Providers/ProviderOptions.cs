@@ -1,3 +1,5 @@
+using Clarity.FileSync.Engine.Providers;
+
 namespace Dalrafen.FileSync.Engine.Providers
 {
     public class ProviderOptions

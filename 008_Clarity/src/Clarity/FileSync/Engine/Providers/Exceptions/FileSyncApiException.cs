@@ -1,6 +1,6 @@
 using Clarity.PluginAPI.TaskErrorCodes;
 using Telsavia.PluginAPI;
-using Telsavia.PluginAPI.Task;
+using static Telsavia.PluginAPI.Task;
 using System;
 
 namespace Clarity.FileSync.Engine.Providers.Exceptions

@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace Clarity.BIM360Utils.LoginState
+{
+    /// <summary>
+    /// Reads who is signed in to the Autodesk cloud services on this machine, and until when that sign-in
+    /// holds, from the login state file the Autodesk desktop programs keep (LoginState.xml).
+    /// </summary>
+    public static class LoginStateFromFile
+    {
+        public static string LoginStateFile => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Autodesk", "Web Services", "LoginState.xml");
+
+        public class ExpirationTokenReturn
+        {
+            public string LoggedInUser { get; internal set; } = "";
+
+            /// <summary>
+            /// The latest expiry among the sign-ins the file records; DateTime.MinValue when there is none.
+            /// </summary>
+            public DateTime LastViableExpireDate { get; internal set; } = DateTime.MinValue;
+        }
+
+        /// <summary>
+        /// The signed-in user and the last expiry date the file records: the user is taken from an element or
+        /// attribute whose name holds "UserName" (or "Email"), the expiry from those whose name holds "Expir".
+        /// </summary>
+        public static ExpirationTokenReturn getAutodeskLoggedInToken(Action<string> log)
+        {
+            var result = new ExpirationTokenReturn();
+            var file = LoginStateFile;
+            if (!File.Exists(file))
+            {
+                log?.Invoke("No login state file: " + file);
+                return result;
+            }
+
+            try
+            {
+                var values = XDocument.Load(file).Descendants()
+                    .SelectMany(e => e.Attributes().Select(a => (name: a.Name.LocalName, value: a.Value))
+                        .Concat(e.HasElements ? Enumerable.Empty<(string name, string value)>() : new[] { (name: e.Name.LocalName, value: e.Value) }))
+                    .ToList();
+
+                result.LoggedInUser = values.Where(v => v.name.IndexOf("UserName", StringComparison.OrdinalIgnoreCase) >= 0
+                                                        || v.name.IndexOf("Email", StringComparison.OrdinalIgnoreCase) >= 0)
+                    .Select(v => v.value).FirstOrDefault(v => !string.IsNullOrEmpty(v)) ?? "";
+                foreach (var v in values.Where(v => v.name.IndexOf("Expir", StringComparison.OrdinalIgnoreCase) >= 0))
+                {
+                    if (DateTime.TryParse(v.value, null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var date) && date > result.LastViableExpireDate)
+                    {
+                        result.LastViableExpireDate = date;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                log?.Invoke("Unable to read the login state file " + file + ": " + ex.Message);
+            }
+
+            return result;
+        }
+    }
+}

@@ -1,0 +1,50 @@
+using System.Text.RegularExpressions;
+using Clarity.FileAccessor;
+
+namespace Clarity.ProjectWiseUtils
+{
+    /// <summary>
+    /// Rules of ProjectWise locations, written pw:\\server:datasource\folder\...
+    /// </summary>
+    public static class ProjectWiseServerUtils
+    {
+        private static readonly Regex _pwPath = new Regex(@"pw:\\\\(.+):([^\\]+)\\(.+)", RegexOptions.IgnoreCase);
+
+        /// <summary>
+        /// True for a pw:\\server:datasource\folder location (either slash), false for a disk or other path
+        /// </summary>
+        public static bool IsProjectWiseTarget(string path)
+        {
+            string server = "";
+            string dataSource = "";
+            return !string.IsNullOrEmpty(path) && ExtractProjectWiseServer(path, ref server, ref dataSource);
+        }
+
+        /// <summary>
+        /// Reads the server and datasource of a pw:\\server:datasource\folder location
+        /// </summary>
+        public static bool ExtractProjectWiseServer(string pWiseFolder, ref string server, ref string database)
+        {
+            Match m = _pwPath.Match(pWiseFolder.Replace('/', '\\'));
+            if (!m.Success || m.Index != 0)
+            {
+                return false;
+            }
+            server = m.Groups[1].Value;
+            database = m.Groups[2].Value;
+            return true;
+        }
+
+        /// <summary>
+        /// The project data a ProjectWise file accessor is initialized with for a task's project: the platform
+        /// project id is the ProjectWise datasource (server:datasource) followed by the project's id there.
+        /// </summary>
+        public static FileAccessorProjectData getDataForProjectwiseConnection(string project, string projectExternalId,
+            string centralServer, string externalDatasource, System.Action<string> log)
+        {
+            var platformProjectId = string.IsNullOrEmpty(projectExternalId) ? externalDatasource ?? "" : $"{externalDatasource}:{projectExternalId}";
+            log?.Invoke($"ProjectWise project {project}: {platformProjectId}");
+            return new FileAccessorProjectData(project, platformProjectId, "", "", "") { Server = centralServer };
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+using System.IO;
+using System.Xml;
+
+namespace Clarity.TaskPlugInUtility
+{
+    /// <summary>
+    /// Reads a setting from the appSettings of a plug-in's .config file, which lies beside the plug-ins.
+    /// </summary>
+    public static class ReadTaskConfig
+    {
+        public static string Read(string configFileName, string key, string defaultValue = "")
+        {
+            string configPath = Path.Combine(Path.GetDirectoryName(typeof(ReadTaskConfig).Assembly.Location), configFileName);
+            if (!File.Exists(configPath))
+                return defaultValue;
+
+            XmlDocument config = new XmlDocument();
+            config.XmlResolver = null;
+            config.Load(configPath);
+            foreach (XmlNode node in config.SelectNodes("/configuration/appSettings/add"))
+            {
+                if (string.Equals(node.Attributes["key"]?.Value, key, StringComparison.OrdinalIgnoreCase))
+                    return node.Attributes["value"]?.Value ?? defaultValue;
+            }
+            return defaultValue;
+        }
+    }
+}

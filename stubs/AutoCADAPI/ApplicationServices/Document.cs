@@ -1,0 +1,29 @@
+// Stand-in for an open drawing in the CAD drawing program (Autodesk.AutoCAD.ApplicationServices.Document).
+using System.Collections;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+
+namespace Autodesk.AutoCAD.ApplicationServices
+{
+    public class Document
+    {
+        internal Document(string fileName, Editor editor)
+        {
+            Name = fileName;
+            Database = new Database(fileName);
+            Editor = editor;
+        }
+
+        public string Name { get; }
+        public Database Database { get; }
+        public Editor Editor { get; }
+        public Hashtable UserData { get; } = new Hashtable();
+
+        public event CommandEventHandler CommandEnded;
+
+        internal void OnCommandEnded(string commandName)
+        {
+            CommandEnded?.Invoke(this, new CommandEventArgs(commandName));
+        }
+    }
+}

@@ -1,0 +1,8 @@
+// Stand-in for the BIM modeller's API: the callback asked how to go on when a cloud model opens with a
+// conflict. The stand-in has no cloud, so it never calls it.
+namespace Autodesk.Revit.DB
+{
+    public interface IOpenFromCloudCallback
+    {
+    }
+}

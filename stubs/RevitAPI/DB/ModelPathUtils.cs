@@ -1,0 +1,48 @@
+// Stand-in for the BIM modeller's API: conversions between model paths and the paths users see.
+using System;
+using System.Text.RegularExpressions;
+
+namespace Autodesk.Revit.DB
+{
+    public static partial class ModelPathUtils
+    {
+        private static readonly Regex ServerPathPattern = new Regex(@"^RSN://([^/\\]+)[/\\](.+)$", RegexOptions.IgnoreCase);
+
+        public static string ConvertModelPathToUserVisiblePath(ModelPath path)
+        {
+            if (path == null)
+            {
+                throw new ArgumentNullException(nameof(path));
+            }
+            return path.UserVisiblePath;
+        }
+
+        public static ModelPath ConvertUserVisiblePathToModelPath(string path)
+        {
+            if (string.IsNullOrEmpty(path))
+            {
+                throw new ArgumentException("The path is empty.", nameof(path));
+            }
+            var match = ServerPathPattern.Match(path);
+            if (match.Success)
+            {
+                return new ServerPath(match.Groups[1].Value, match.Groups[2].Value.Replace('\\', '/'));
+            }
+            return new FilePath(path);
+        }
+
+        public static bool IsValidUserVisibleFullServerPath(string path)
+        {
+            return path != null && ServerPathPattern.IsMatch(path);
+        }
+
+        public static ModelPath ConvertCloudGUIDsToCloudPath(string region, Guid projectId, Guid modelId)
+        {
+            if (projectId == Guid.Empty || modelId == Guid.Empty)
+            {
+                throw new ArgumentException("The project and model ids of a cloud model may not be empty.");
+            }
+            return new CloudModelPath(region, projectId, modelId);
+        }
+    }
+}

@@ -1,0 +1,34 @@
+// Stand-in for the BIM modeller's API: views and view sets.
+using System.Collections;
+using System.Collections.Generic;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class View : Element
+    {
+        public bool CanBePrinted { get; internal set; }
+    }
+
+    public partial class ViewPlan : View
+    {
+    }
+
+    public partial class ViewSet : IEnumerable
+    {
+        private readonly List<View> _views = new List<View>();
+
+        public int Size => _views.Count;
+
+        public bool Insert(View view)
+        {
+            if (_views.Contains(view))
+            {
+                return false;
+            }
+            _views.Add(view);
+            return true;
+        }
+
+        public IEnumerator GetEnumerator() => _views.GetEnumerator();
+    }
+}

@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
+using Autodesk.Revit.ApplicationServices;
+using Clarity.DistributedTasks;
+using Clarity.DistributedTasks.Interfaces;
+using DalviVia;
+using Moq;
+using Telsavia.PluginAPI;
+using Xunit;
+using Task = Clarity.DistributedTasks.Task;
+
+namespace ClarityRevitTaskServer.Tests
+{
+    public class ControllerTests : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "ControllerTests." + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            Directory.Delete(_folder, true);
+        }
+
+        // Behind the licence check: a controller polls the central server, claims the model task that one of
+        // its plug-ins can process, opens a copy of the model and hands it to that plug-in, and reports the
+        // task completed.
+        [Fact]
+        public void AClaimedModelTaskRunsInThePluginThatCanProcessIt()
+        {
+            var task = modelTask("ExportViews");
+            var manager = taskManagerOffering(task);
+            var uploads = manager.As<IUploadOnPrem>();
+
+            controllerBehindTheLicence(manager.Object, new OtherTypePlugin(), new ExportViewsPlugin()).Process();
+
+            manager.Verify(m => m.SetTaskInProgress(task));
+            manager.Verify(m => m.SetTaskCompleted(task));
+            Assert.Equal("Tower", ExportViewsPlugin.LastModel);
+            Assert.StartsWith(Path.Combine(_folder, "artifacts"), ExportViewsPlugin.LastOutput);
+            Assert.Contains("View 101: Level 1", File.ReadAllText(ExportViewsPlugin.LastOutput));
+            uploads.Verify(u => u.UploadFilesAsync(TaskManager.UploadDestinationEnum.Artifact, new[] { ExportViewsPlugin.LastOutput }, It.IsAny<string>()));
+            Assert.Equal(TaskManagerConsts.TaskStatusEnum.Completed, task.Status);
+        }
+
+        // A task that none of the plug-ins can process is left to other task servers: it is not claimed.
+        [Fact]
+        public void ATaskNoPluginCanProcessIsNotClaimed()
+        {
+            var manager = taskManagerOffering(modelTask("UpgradeModel"));
+
+            controllerBehindTheLicence(manager.Object, new ExportViewsPlugin()).Process();
+
+            manager.Verify(m => m.ClaimTasks2(It.IsAny<ICollection<Task>>(), It.IsAny<int>(), It.IsAny<string>()), Times.Never);
+        }
+
+        private Task modelTask(string type)
+        {
+            var model = Path.Combine(_folder, "models", "Tower.rvt");
+            Directory.CreateDirectory(Path.GetDirectoryName(model));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Tower.rvt"), model);
+            return TaskSerializer.DeSerialize($@"{{ ""Id"": 7, ""TypeName"": ""{type}"", ""Target"": ""Tower.rvt"",
+                ""AbsoluteTarget"": {Newtonsoft.Json.JsonConvert.ToString(model)}, ""TargetType"": ""FILE"", ""Scope"": ""File"",
+                ""ProjectSystem"": ""2026"", ""Project"": ""Tower"", ""Server"": ""central"", ""OutputFiles"": [], ""TaskParameters"": [] }}");
+        }
+
+        // The central server's task manager, offering the task to this server and granting its claim.
+        private static Mock<ITaskManager> taskManagerOffering(Task task)
+        {
+            var manager = new Mock<ITaskManager>();
+            manager.Setup(m => m.RetrieveSuitableTasks("2026", false)).Returns(new List<Task> { task });
+            manager.Setup(m => m.ClaimTasks2(It.IsAny<ICollection<Task>>(), It.IsAny<int>(), It.IsAny<string>()))
+                .Returns((ICollection<Task> claimed, int processId, string journal) => claimed);
+            manager.Setup(m => m.GetSettingsMgr()).Returns(Mock.Of<IServerSettings>());
+            return manager;
+        }
+
+        // The state the controller's constructor leaves when the licence is granted, which the stand-in licence
+        // manager never does: a session with its start model open, the central server's task manager, the plug-ins.
+        private Controller controllerBehindTheLicence(ITaskManager manager, params ITaskProcessor[] plugins)
+        {
+            var app = new Application(Path.Combine(_folder, "journal.txt"));
+            app.OpenDocumentFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "start.rvt"));
+
+            Telsavia.DllConfig.SetFile("ClarityRevitTaskServer.dll.config");
+            var controller = (Controller)FormatterServices.GetUninitializedObject(typeof(Controller));
+            set(null, "_log", log4net.LogManager.GetLogger(typeof(Controller)));
+            set(controller, "_taskManager", manager);
+            set(controller, "_app", new RevitApplication(app));
+            set(controller, "_plugins", new List<ITaskProcessor>(plugins));
+            set(controller, "_taskConfig", new TaskConfiguration { MaxRevitMemoryConsumptionPercentage = 100 });
+            set(controller, "_inProcRetryCounter", new Dictionary<int, int>());
+            set(controller, "_relinquishController", new RelinquishController());
+            set(controller, "_processorProxy", new TaskProcessorProxy { Name = "ClarityRevitTaskServer" });
+            set(controller, "_tempRevitLocation", Path.Combine(_folder, "temp"));
+            set(controller, "_artifactLocation", Path.Combine(_folder, "artifacts"));
+            set(controller, "_centralServer", "central");
+            set(controller, "_maxExceptions", 10);
+            return controller;
+        }
+
+        private static void set(object target, string field, object value)
+        {
+            typeof(Controller).GetField(field, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic).SetValue(target, value);
+        }
+    }
+}
