@@ -15,6 +15,7 @@ namespace Clarity.GlueDownload
     using Clarity.DistributedTasks.Interfaces;
 
     using IMAGINiT.GlueAdapter;
+    using Task = Telsavia.PluginAPI.Task;
 
     public class GlueDownload : ITaskProcessor, IWindowsPlugIn
     {

@@ -9,6 +9,7 @@ using System.Reflection;
 using System.IO;
 using Clarity.TaskPlugInUtility;
 using System.Security.Principal;
+using Task = Telsavia.PluginAPI.Task;
 
 namespace Clarity.GlueUploader
 {

@@ -20,7 +20,7 @@ using Clarity.BIM360Utils.Metadata;
 
 namespace Clarity.Integrations
 {
-    public class A360Download : ITaskProcessor, IWindowsPlugIn
+    public partial class A360Download : ITaskProcessor, IWindowsPlugIn
     {
         protected Task _currentTask;
         protected IDictionary<string, IProjectFileAccessor> _projectFileAccessor;

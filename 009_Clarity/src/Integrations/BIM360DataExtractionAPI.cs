@@ -30,7 +30,7 @@ namespace Clarity.Integrations
         {
             _auth = token;
             _logFunc = logFunc;
-            _client = new RestSharp.RestClient("https://developer.api.autodesk.com/");
+            _client = new RestSharp.RestClient(System.Configuration.ConfigurationManager.AppSettings["BIM360ApiBaseUrl"] ?? "https://developer.api.autodesk.com/");
         }
 
         public DataExtractionRequestData CreateOneTimeRequest(string requestDescription, List<string> svcGroups)

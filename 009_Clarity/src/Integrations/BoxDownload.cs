@@ -14,10 +14,9 @@ using System.Reflection;
 using System.Threading;
 using Telsavia.PluginAPI;
 using Clarity.TaskPlugInUtility;
+using Clarity.FileSync;
 using Clarity.ProjectWiseUtils;
 using Clarity.DistributedTasks;
-using Clarity.SkyScraperMonitor;
-using Clarity.Integrations.BOX.Data;
 using Clarity.SysUtils;
 using Newtonsoft.Json;
 using Clarity.OAuth;
@@ -26,7 +25,7 @@ using Task = Telsavia.PluginAPI.Task;
 
 namespace Clarity.Integrations
 {
-    public class BoxDownload : ITaskProcessor, IWindowsPlugIn
+    public partial class BoxDownload : ITaskProcessor, IWindowsPlugIn
     {
         private string _artifactFolder;
         private CancellationToken _cancelToken;

@@ -10,16 +10,17 @@ using Clarity.SysUtils;
 using Clarity.FileSync;
 using System.Linq;
 using System.Text.RegularExpressions;
-using FindFilesByRegex;
+using static Clarity.SysUtils.FindFilesByRegex;
 using Clarity.ProjectWiseUtils;
 using System.Threading.Tasks;
 using Clarity.TaskPlugInUtility;
 using Clarity.PluginAPI.TaskErrorCodes;
 using System.IO.Compression;
+using Task = Telsavia.PluginAPI.Task;
 
 namespace Clarity.Integrations
 {
-    public class DropBoxDownload : ITaskProcessor, IWindowsPlugIn
+    public partial class DropBoxDownload : ITaskProcessor, IWindowsPlugIn
     {
         public enum DropBoxSynchOption { DownloadOnly = 0, UploadOnly = 1, SynchronizeFiles = 2 }
 

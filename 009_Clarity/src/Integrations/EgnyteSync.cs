@@ -1,9 +1,10 @@
 using Telsavia.PluginAPI;
 using Clarity.FileAccessor;
 using Clarity.FileSync;
+using Dalrafen.FileSync;
+using TaskErrorCodes = Clarity.PluginAPI.TaskErrorCodes;
 using Clarity.PluginAPI;
 using Clarity.ProjectWiseUtils;
-using Clarity.SkyScraperMonitor;
 using Clarity.SysUtils;
 using Clarity.TaskPlugInUtility;
 using System;
@@ -17,7 +18,7 @@ using System.Threading.Tasks;
 
 namespace Clarity.Integrations
 {
-    class EgnyteSync : Telsavia.PluginAPI.ITaskProcessor, Telsavia.PluginAPI.IWindowsPlugIn
+    partial class EgnyteSync : Telsavia.PluginAPI.ITaskProcessor, Telsavia.PluginAPI.IWindowsPlugIn
     {
 
         private string _artifactFolder;
@@ -119,9 +120,9 @@ namespace Clarity.Integrations
             var numberofDestinationFolders = destinationFolders.Count(f => f.Status == SyncEnums.SyncStatus.Missing);
 
             // Create any needed folders in Egnyte
-            if (_synchOption == FileSyncLocationConsts.SynchOption.UploadOnly || _synchOption == FileSyncLocationConsts.SynchOption.Synchronize)
+            if (_synchOption == FileSyncLocationConsts.SynchOption.UploadOnly || _synchOption == FileSyncLocationConsts.SynchOption.SynchronizeFiles)
             {
-                if (_destinationType == FileSyncLocationConsts.LocationType.PW &&
+                if (_destinationType == FileSyncLocationConsts.LocationType.ProjectWise &&
                     !_createZip) //ProjectWise folders are created on file upload
                     _currentTask.AddToLog("ProjectWise Folders are created on upload of file. Empty folder creation is not supported.", false);
                 else
@@ -133,7 +134,7 @@ namespace Clarity.Integrations
             }
 
             // Create any needed folders on disk
-            if (_synchOption == FileSyncLocationConsts.SynchOption.DownloadOnly || _synchOption == FileSyncLocationConsts.SynchOption.Synchronize)
+            if (_synchOption == FileSyncLocationConsts.SynchOption.DownloadOnly || _synchOption == FileSyncLocationConsts.SynchOption.SynchronizeFiles)
             {
                 if (!_createZip)
                 {
@@ -166,7 +167,7 @@ namespace Clarity.Integrations
             else
                 _currentTask.AddToLog($"Synchronization: File(s) to Download: {numberOfSourceFiles.ToString()}, File(s) to Upload: {numberofDiskFiles.ToString()}");
 
-            var isPW = _projectWiseConnection != null && _destinationType == FileSyncLocationConsts.LocationType.PW;
+            var isPW = _projectWiseConnection != null && _destinationType == FileSyncLocationConsts.LocationType.ProjectWise;
 
             // download all missing/newer on source
             if (_synchOption != FileSyncLocationConsts.SynchOption.UploadOnly)
@@ -267,7 +268,7 @@ namespace Clarity.Integrations
                                                              , _destinationPath
                                                              , createSubfolderOption
                                                              , (msg) => _currentTask.AddToLog(msg, false)
-                                                             , FileSyncLocationConsts.LocationType.SP);
+                                                             , FileSyncLocationConsts.LocationType.Sharepoint);
                 var modelPathItem = new DiskFile(modelPath);
 
                 //Now upload the created zip
@@ -313,12 +314,12 @@ namespace Clarity.Integrations
             if (numberofDiskFiles > 0)
                 _currentTask.AddToLog($"Synchronization - Uploaded: {filesUploaded}/{numberofDiskFiles} file(s) successfully.");
 
-            if (numberOfSourceFiles > 0 && _synchOption == FileSyncLocationConsts.SynchOption.Synchronize)
+            if (numberOfSourceFiles > 0 && _synchOption == FileSyncLocationConsts.SynchOption.SynchronizeFiles)
                 _currentTask.AddToLog($"Synchronization - Downloaded: {filesDownloaded}/{numberOfSourceFiles} file(s) successfully.");
 
             if (FileSyncError.isErrorStatus(_currentTask, filesUploaded, numberofDiskFiles,
-                _synchOption == FileSyncLocationConsts.SynchOption.Synchronize ? filesDownloaded : -1,
-                _synchOption == FileSyncLocationConsts.SynchOption.Synchronize ? numberOfSourceFiles : -1))
+                _synchOption == FileSyncLocationConsts.SynchOption.SynchronizeFiles ? filesDownloaded : -1,
+                _synchOption == FileSyncLocationConsts.SynchOption.SynchronizeFiles ? numberOfSourceFiles : -1))
                 throw new ApplicationException("None of the files were synced!");
         }
 
@@ -535,12 +536,12 @@ namespace Clarity.Integrations
 
         private void getTaskConfig()
         {
-            _synchOption = _currentTask.GetParameterEnum<FileSyncLocationConsts.SynchOption>("Synchronize Option", FileSyncLocationConsts.SynchOption.Synchronize);
+            _synchOption = _currentTask.GetParameterEnum<FileSyncLocationConsts.SynchOption>("Synchronize Option", FileSyncLocationConsts.SynchOption.SynchronizeFiles);
             _egnyteFolder = _currentTask.GetParameterValue("Egnyte Folder");
             _egnyteFolder = _egnyteFolder.Replace('\\', '/').Trim('/');
 
             var destinationTypeRaw = _currentTask.GetParameterValue("Destination Type", "Network Folder");
-            _destinationType = destinationTypeRaw == "Sharepoint Folder" ? FileSyncLocationConsts.LocationType.SP : FileSyncLocationConsts.LocationType.PC;
+            _destinationType = destinationTypeRaw == "Sharepoint Folder" ? FileSyncLocationConsts.LocationType.Sharepoint : FileSyncLocationConsts.LocationType.Network;
             _includeSubfolders = _currentTask.GetParameterBool("Include Subfolders", true);
             _createSubfolders = _currentTask.GetParameterValue("Create Subfolders", "No") != "No";
             _createEmptyFolders = _currentTask.GetParameterValue("Create Subfolders", "No") == "Yes (Including empty folders)";
@@ -561,7 +562,7 @@ namespace Clarity.Integrations
         private string getDestinationLocation(IFileSync model)
         {
             var destinationFolder = _destinationPath;
-            if (!_createZip && _destinationType == FileSyncLocationConsts.LocationType.PW && _createSubfolders)
+            if (!_createZip && _destinationType == FileSyncLocationConsts.LocationType.ProjectWise && _createSubfolders)
                 return Path.Combine(_destinationPath, model.fileRelativePath.Path.Replace('/', '\\').Trim('\\'));
 
             return Path.Combine(destinationFolder, model.name);
@@ -571,8 +572,8 @@ namespace Clarity.Integrations
         {
             switch (destinationType)
             {
-                case FileSyncLocationConsts.LocationType.PC: return _currentTask.GetParameterValue("Network Folder").ParseFolder(_currentTask, _artifactFolder);
-                case FileSyncLocationConsts.LocationType.PW: return _currentTask.GetParameterValue("ProjectWise Path or Urn");
+                case FileSyncLocationConsts.LocationType.Network: return _currentTask.GetParameterValue("Network Folder").ParseFolder(_currentTask, _artifactFolder);
+                case FileSyncLocationConsts.LocationType.ProjectWise: return _currentTask.GetParameterValue("ProjectWise Path or Urn");
             }
             throw new ClarityException($"Invalid destination type : {destinationType}", TaskErrorCodes.ClarityErrorCode.General);
         }

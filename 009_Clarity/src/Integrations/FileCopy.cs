@@ -19,6 +19,7 @@ using Clarity.FileSync;
 using System.Threading;
 using Clarity.DistributedTasks;
 using Clarity.FileAccessor;
+using Task = Telsavia.PluginAPI.Task;
 
 namespace Clarity.Integrations
 {

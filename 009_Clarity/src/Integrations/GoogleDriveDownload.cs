@@ -1,7 +1,9 @@
 using Clarity.FileAccessor;
 using Clarity.FileSync;
-using Clarity.FileSync.SyncEnums;
+using static Clarity.FileSync.SyncEnums;
 using Clarity.FileSync.SyncModels;
+using Dalrafen.FileSync;
+using TaskErrorCodes = Clarity.PluginAPI.TaskErrorCodes;
 using Clarity.OAuth;
 using Clarity.PluginAPI;
 using Clarity.ProjectWiseUtils;
@@ -22,7 +24,7 @@ using System.Threading.Tasks;
 
 namespace Clarity.Integrations
 {
-    public class GoogleDriveDownload : ITaskProcessor, IWindowsPlugIn
+    public partial class GoogleDriveDownload : ITaskProcessor, IWindowsPlugIn
     {
 
         //overridden by properties
@@ -44,7 +46,7 @@ namespace Clarity.Integrations
 
         private string _artifactFolder;
         private CancellationToken _cancelToken;
-        private Clarity.FileSync.GoogleDriveAPI.GoogleDriveFolderType _folderType;
+        private Dalrafen.FileSync.GoogleDriveAPI.GoogleDriveFolderType _folderType;
         private string _googleDriveFolder;
         private ITokenDataAccess _oAuthTokenAccess;
 
@@ -284,7 +286,7 @@ namespace Clarity.Integrations
             }
         }
 
-        private void createAllFolders(Clarity.FileSync.GoogleDriveAPI api, string topFolderId)
+        private void createAllFolders(Dalrafen.FileSync.GoogleDriveAPI api, string topFolderId)
         {
 
 
@@ -806,7 +808,7 @@ namespace Clarity.Integrations
         private void getTaskConfig()
         {
             this._synchOption = this._currentTask.GetParameterEnum("Synchronize Option", GoogleDriveSynchOption.SynchronizeFiles);
-            this._folderType = this._currentTask.GetParameterEnum("Google Drive Folder Type", Clarity.FileSync.GoogleDriveAPI.GoogleDriveFolderType.MyDrive);
+            this._folderType = this._currentTask.GetParameterEnum("Google Drive Folder Type", Dalrafen.FileSync.GoogleDriveAPI.GoogleDriveFolderType.RelativeToHome);
             this._googleDriveFolder = this._currentTask.GetParameterValue("Google Drive Folder", "");
             this._googleDriveFolder = this._googleDriveFolder.Replace('\\', '/');
 

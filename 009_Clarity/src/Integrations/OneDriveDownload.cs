@@ -8,6 +8,7 @@ using System.Threading;
 using Clarity.FileAccessor;
 using System.IO.Compression;
 using Clarity.FileSync;
+using Dalrafen.FileSync;
 using Telsavia.PluginAPI;
 using Clarity.ProjectWiseUtils;
 using Clarity.SysUtils;
@@ -19,7 +20,7 @@ using Task = Telsavia.PluginAPI.Task;
 
 namespace Clarity.Integrations
 {
-    public class OneDriveDownload : ITaskProcessor, IWindowsPlugIn
+    public partial class OneDriveDownload : ITaskProcessor, IWindowsPlugIn
     {
         public enum OneDriveSynchOption
         {
@@ -638,7 +639,7 @@ namespace Clarity.Integrations
         {
             _synchOption = _currentTask.GetParameterEnum<OneDriveSynchOption>("Synchronize Option", OneDriveSynchOption.SynchronizeFiles);
 
-            _folderType = _currentTask.GetParameterEnum<OneDriveApi.OneDriveFolderType>("OneDrive Folder Type", OneDriveApi.OneDriveFolderType.MyFiles);
+            _folderType = _currentTask.GetParameterEnum<OneDriveApi.OneDriveFolderType>("OneDrive Folder Type", OneDriveApi.OneDriveFolderType.RelativeToHome);
             _oneDriveFolder = _currentTask.GetParameterValue("OneDrive Folder");
             _oneDriveFolder = _oneDriveFolder.Replace('\\', '/');
             _includeSubfolders = _currentTask.GetParameterBool("Include Subfolders", true);
@@ -656,7 +657,7 @@ namespace Clarity.Integrations
 
             // The destination type has to be configured before we can sanity check or create the sync target folder.
             var destinationPath = _currentTask.GetParameterValue("Destination Path", "").ParseFolder(_currentTask, _artifactFolder);
-            _destinationType = ProjectWiseServerUtils.IsProjectWiseTarget(destinationPath) ? FileSyncLocationConsts.LocationType.ProjectWise : FileSyncLocationConsts.LocationType.HardDrive;
+            _destinationType = ProjectWiseServerUtils.IsProjectWiseTarget(destinationPath) ? FileSyncLocationConsts.LocationType.ProjectWise : FileSyncLocationConsts.LocationType.Network;
             _destinationPath = FileSyncPathUtils.validateSyncTarget(_destinationType, destinationPath, _currentTask, _artifactFolder);
             _versionedFile = _currentTask.GetParameterBool("Versioned File", false);
             _createZip = _currentTask.GetParameterBool("Zip File(s)", false);

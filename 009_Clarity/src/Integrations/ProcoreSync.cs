@@ -13,13 +13,13 @@ using Clarity.FileSync.SyncModels;
 using Clarity.OAuth;
 using Clarity.PluginAPI;
 using Clarity.PluginAPI.TaskErrorCodes;
-using Clarity.ProjectWiseUtils.ProjectWiseUploadOptions;
+using static Clarity.ProjectWiseUtils.ProjectWiseUploadOptions;
 using Clarity.SysUtils;
 using Clarity.TaskPlugInUtility;
 using Telsavia.PluginAPI;
 using Clarity.FileAccessor;
 using Clarity.ProjectWiseUtils;
-using FindFilesByRegex;
+using static Clarity.SysUtils.FindFilesByRegex;
 using static Clarity.FileSync.SyncEnums;
 using static Clarity.FileSync.FileSyncLocationConsts;
 using TextReplace = Clarity.SysUtils.TextReplace;
@@ -27,7 +27,7 @@ using Task = Telsavia.PluginAPI.Task;
 
 namespace Clarity.Integrations
 {
-    public class ProcoreSync : ITaskProcessor, IWindowsPlugIn
+    public partial class ProcoreSync : ITaskProcessor, IWindowsPlugIn
     {
         private string _artifactFolder;
         private string _destinationPath = "";
@@ -211,7 +211,7 @@ namespace Clarity.Integrations
                     storeDirectoryName = CreateSubFolderOption.StripPWPath;
                 }
 
-                var zip = FileSyncUtils.CreateUploadZip(diskFiles, tmpFolder, _destinationPath, storeDirectoryName, msg => _currentTask.AddToLog(msg, false), LocationType.Procore);
+                var zip = FileSyncUtils.CreateUploadZip(diskFiles, tmpFolder, _destinationPath, storeDirectoryName, msg => _currentTask.AddToLog(msg, false), LocationType.ProCoreSync);
 
                 var diskFile = new DiskFile(zip);
                 _currentTask.AddToLog($"Uploading a new file to Procore: {zip}({Formatting.BytesToString(diskFile.size)})", true);
@@ -508,7 +508,7 @@ namespace Clarity.Integrations
             string supportedScopes = GetSupportedScopes();
             string summary = "Synchronizes, downloads or uploads files from an the Procore.com site to a local folder, using the credentials defined in the Server/OAuth settings";
             string defaultWindowsPlatformBeforeOAuthsImplemented = PlugIn.defaultWindowsPlatformBeforeOAuthsImplemented;
-            plugIn.Set(capabilities, configuration, supportedScopes, summary, GetHelpURL(), useExtendedTaskState: true, "", null, defaultWindowsPlatformBeforeOAuthsImplemented, "Synchronization", "Procore Sync", true, "");
+            plugIn.Set(capabilities, configuration, supportedScopes, summary, GetHelpURL(), true, "", null, defaultWindowsPlatformBeforeOAuthsImplemented, "Synchronization", "Procore Sync", true, "");
         }
 
         public string[] GetCapabilities()

@@ -7,6 +7,7 @@ using Clarity.Integrations.Models.Projects;
 using Clarity.SysUtils;
 using Clarity.Tasks.Helpers;
 using Telsavia.PluginAPI;
+using Task = Telsavia.PluginAPI.Task;
 
 namespace Clarity.Integrations.Helpers
 {
