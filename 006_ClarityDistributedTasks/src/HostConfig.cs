@@ -21,6 +21,7 @@ namespace Clarity.DistributedTasks
         public bool UseCentralizedSettings { get; set; }
         public List<string> DisabledTasks { get; set; } = new List<string>();
         public List<string> DisabledWindowsTasks { get; set; } = new List<string>();
+        public List<string> DisabledCloudTasks { get; set; } = new List<string>();
         public List<string> PreferredProjects { get; set; } = new List<string>();
 
         public string HostDisplayName => IsClarityCloud && !string.IsNullOrEmpty(Tenant) ? $"{HostName} ({Tenant})" : HostName;
@@ -30,6 +31,7 @@ namespace Clarity.DistributedTasks
             var hc = (HostConfig)MemberwiseClone();
             hc.DisabledTasks = DisabledTasks?.ToList();
             hc.DisabledWindowsTasks = DisabledWindowsTasks?.ToList();
+            hc.DisabledCloudTasks = DisabledCloudTasks?.ToList();
             hc.PreferredProjects = PreferredProjects?.ToList();
             return hc;
         }

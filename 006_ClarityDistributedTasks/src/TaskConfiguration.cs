@@ -20,8 +20,9 @@ namespace Clarity.DistributedTasks
     {
         public const string FileName = "ClarityTaskService.config";
 
+        // The program-data folder that ProgramDataUtils names (its version as a year).
         public static string DefaultFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            "VelbeDor Technologies", $"Clarity Task Server {Assembly.GetExecutingAssembly().GetName().Version.Major}", FileName);
+            "VelbeDor Technologies", $"Clarity Task Server {Assembly.GetExecutingAssembly().GetName().Version.Major % 2000 + 2000}", FileName);
 
         private IGlobalTaskConfiguration _centralizedSettings;
 

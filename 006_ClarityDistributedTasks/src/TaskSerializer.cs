@@ -25,6 +25,15 @@ namespace Clarity.DistributedTasks
             , SingleTask = 4
             , ClientBackgroundServer = 5
             , BackupTimerToServiceDirectly = 6
+            // processor names that the modeller's database export and metrics plug-ins give the central server
+            , Plugin = 7
+            , Worker = 8
+            // no task server in particular: a plug-in's own look-up of a server setting or a sign-in
+            , None = -1
+            // processor name of a plug-in's look-up that runs on the central server's schedule (Navisworks to Glue)
+            , TIMER = 9
+            // processor name of a modeller plug-in's own calls to the central server (model viewer ids, model checks)
+            , Local = 10
         };
 
         public enum TaskStatusEnum

@@ -125,9 +125,9 @@ namespace Clarity.ScriptExtPlugins
         private List<string> getInputFiles(string tmpFolder)
         {
             if (_usesInputFiles && ProjectWiseServerUtils.IsProjectWiseTarget(_inputFolder))
-                return downloadFromProjectWise(tmpFolder, _projectWiseConnection = ProjectWiseFolderConnection.Open(_projectFileAccessor, _inputFolder));
+                return downloadFromProjectWise(tmpFolder, _projectWiseConnection = ProjectWiseFolderConnection.Open(_projectFileAccessor, _inputFolder, _currentTask));
             if (_outputTypeProjectWise)
-                _projectWiseConnection = ProjectWiseFolderConnection.Open(_projectFileAccessor, _outputProjectWiseFolder);
+                _projectWiseConnection = ProjectWiseFolderConnection.Open(_projectFileAccessor, _outputProjectWiseFolder, _currentTask);
             if (_usesInputFiles)
                 return gatherFilesFromDisk();
             return string.IsNullOrEmpty(_documentPath) ? new List<string>() : new List<string> { _documentPath };

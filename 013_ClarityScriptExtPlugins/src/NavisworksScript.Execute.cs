@@ -32,7 +32,7 @@ namespace Clarity.ScriptExtPlugins
                 switch (_inputType)
                 {
                     case IOTypes.Projectwise:
-                        inputFiles = downloadFromProjectWise(downloadFolder, _projectWiseConnection = ProjectWiseFolderConnection.Open(_projectFileAccessor, _inputFolder));
+                        inputFiles = downloadFromProjectWise(downloadFolder, _projectWiseConnection = ProjectWiseFolderConnection.Open(_projectFileAccessor, _inputFolder, _currentTask));
                         break;
                     case IOTypes.AdskAcc:
                         inputFiles = gatherFilesFromACC(downloadFolder);
@@ -42,7 +42,7 @@ namespace Clarity.ScriptExtPlugins
                         break;
                 }
                 if (_outputType == IOTypes.Projectwise && _projectWiseConnection == null)
-                    _projectWiseConnection = ProjectWiseFolderConnection.Open(_projectFileAccessor, _outputFolder);
+                    _projectWiseConnection = ProjectWiseFolderConnection.Open(_projectFileAccessor, _outputFolder, _currentTask);
                 if (inputFiles.Count == 0)
                     throw new ClarityException("No input files to convert! Check task parameters.", ClarityErrorCode.INVALID_INPUT_FILE_LOCATION, Task.TargetErrorType.General);
                 if (_hasAppearanceProfiler)

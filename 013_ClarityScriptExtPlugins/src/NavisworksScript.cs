@@ -8,7 +8,7 @@ using Clarity.SysUtils;
 using Clarity.TaskPlugInUtility;
 using System.Collections.Generic;
 using Clarity.ProjectWiseUtils;
-using Clarity.ProjectWiseUtils.ProjectWiseUploadOptions;
+using static Clarity.ProjectWiseUtils.ProjectWiseUploadOptions;
 using System.ComponentModel;
 using System.Threading;
 using System.Reflection;

@@ -10,7 +10,7 @@ using System.Runtime.ExceptionServices;
 
 namespace Clarity.ScriptTasks
 {
-    public class DynamoScript : ITaskProcessor, IMultiTaskProcessor, IRevitPlugin
+    public partial class DynamoScript : ITaskProcessor, IMultiTaskProcessor, IRevitPlugin
     {
         Document _doc; //The current document we are processing (when initialized)
         string _artifactFolder; //Output folder artifacts should be placed into

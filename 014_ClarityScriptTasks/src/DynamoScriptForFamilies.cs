@@ -7,13 +7,11 @@ using Telsavia.RevitPluginAPI;
 using System.IO;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Electrical;
 using System.Diagnostics;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Dynamo.Applications;
 using Dynamo.Applications.Models;
-using Dynamo.Utilities;
 using Dynamo.Graph.Workspaces;
 
 using Dynamo.Engine;

@@ -5,6 +5,7 @@ using Clarity.DistributedTasks;
 using Clarity.TaskPlugInUtility;
 using Telsavia.PluginAPI;
 using Telsavia.RevitPluginAPI;
+using TaskParameter = Telsavia.PluginAPI.TaskParameter;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,7 +14,7 @@ using System.Reflection;
 
 namespace Clarity.ScriptTasks
 {
-    public class DynamoScriptSingle : ITaskProcessor, IRevitPlugin
+    public partial class DynamoScriptSingle : ITaskProcessor, IRevitPlugin
     {
         private Document _doc;
         private string _artifactFolder;

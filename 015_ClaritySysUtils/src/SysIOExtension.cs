@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace Clarity.SysUtils
 {
@@ -213,6 +214,64 @@ namespace Clarity.SysUtils
                     System.Threading.Thread.Sleep(waitMilliseconds);
                 }
             }
+        }
+
+        /// <summary>
+        ///     The folder part of a path (as Path.GetDirectoryName), also for paths past the 260-character limit.
+        /// </summary>
+        public static string PathGetDirectoryNameLongPath(this string path)
+        {
+            if (string.IsNullOrEmpty(path))
+            {
+                return path;
+            }
+
+            var i = path.LastIndexOfAny(new[] { '\\', '/' });
+            if (i < 0)
+            {
+                return string.Empty;
+            }
+
+            var folder = path.Substring(0, i);
+            return folder.EndsWith(":") ? folder + path[i] : folder;
+        }
+
+        /// <summary>
+        ///     The files that share their name (case ignored) with another file of the list: the ones that
+        ///     would land on the same entry of a zip file.
+        /// </summary>
+        public static IEnumerable<string> GetDuplicates(this IEnumerable<string> files)
+        {
+            var seen = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+            foreach (var file in files)
+            {
+                var name = Path.GetFileName(file);
+                if (!seen.TryGetValue(name, out var same))
+                {
+                    seen[name] = same = new List<string>();
+                }
+                same.Add(file);
+            }
+
+            foreach (var same in seen.Values)
+            {
+                if (same.Count > 1)
+                {
+                    foreach (var file in same)
+                    {
+                        yield return file;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        ///     True when a file of that name (case ignored) lies in the folder or any folder below it.
+        /// </summary>
+        public static bool FileExistsRecursive(string folder, string fileName)
+        {
+            return Directory.Exists(folder) && Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
+                .Any(f => string.Equals(Path.GetFileName(f), fileName, StringComparison.OrdinalIgnoreCase));
         }
     }
 }

@@ -161,7 +161,7 @@ namespace ClarityTaskService
                         if (_selectProjectManager.NeedsUISelectionChanges(parameters[1], parameters[2])){
                             _log.Info($"Select ACC Project In Revit:  HUB={parameters[1]}  PROJECT={parameters[2]}.");
 
-                            if (!_selectProjectManager.SelectProject(parameters[1], parameters[2]))
+                            if (!_selectProjectManager.SelectProject(parameters[1], parameters[2], true))
                             {
                                 _log.Info($"Unable to select BIM360/ACC project {parameters[2]} needed for task to run! BIM360 files might not resolve correctly.");
                             }

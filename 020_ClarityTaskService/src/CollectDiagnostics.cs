@@ -143,7 +143,7 @@ namespace ClarityTaskService
                         sb.AppendLine("      ==> Registered: " + hostCtlrProps.AlreadyRegistered);
                         sb.AppendLine("      ==> Valid Connection: " + hostCtlrProps.ValidConnection);
                     }
-                    var mgr = DistributedTasksFactory.GetSecurityManager(hostConfig.HostName, hostConfig.Secure, TaskManagerConsts.TaskServerProcessingTypes.TaskManager);
+                    var mgr = DistributedTasksFactory.GetSecurityManager(hostConfig.HostName, hostConfig.Secure, TaskManagerConsts.TaskServerProcessingTypes.None);
                     sb.AppendLine("      ==> FIPS Setting From Server: " + mgr?.SetupFIPSFromServerManifest(hostConfig.HostName, hostConfig.UserName, hostConfig.Secure));
                 }
             }

@@ -1576,7 +1576,7 @@ namespace ClarityTaskService
                 }
                 foreach (Task t in tasks)
                 {
-                    if ((t.Processor.ToLower() != TaskManagerConsts.TaskServerProcessingTypes.Windows.ToString().ToLower()) && (t.Processor.ToLower() != TaskManagerConsts.TaskServerProcessingTypes.BIM360.ToString().ToLower()))
+                    if ((t.Processor.ToLower() != TaskManagerConsts.TaskServerProcessingTypes.ClarityWindowsTaskServer.ToString().ToLower()) && (t.Processor.ToLower() != TaskManagerConsts.TaskServerProcessingTypes.ClarityCloudTaskServer.ToString().ToLower()))
                     {
                         continue;
                     }

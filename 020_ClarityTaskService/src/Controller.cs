@@ -11,24 +11,15 @@ using log4net;
 using System.Security;
 using System.Security.Permissions;
 using Telsavia.RevitTaskPlugins;
-using Clarity.DistributedTasks.Utils;
-using Clarity.DistributedTasks.WinService;
-using Clarity.DistributedTasks.Models;
 using RestSharp.Authenticators;
-using Clarity.DistributedTasks.Messages;
 using System.Linq;
-using Clarity.DistributedTasks.Utilities;
-using Clarity.DistributedTasks.Autodesk;
-using Telsavia.RevitTaskPlugins.ViewModel;
 
 using System.Xml;
 using System.Threading.Tasks;
-using ClarityTaskTray;
 using Clarity.BIM360Utils.LoginState;
 using System.Diagnostics;
 using System.Timers;
 using Clarity.SysUtils;
-using Clarity.DistributedTasks.Demand;
 using System.ServiceModel;
 using RestSharp;
 
@@ -240,7 +231,7 @@ namespace ClarityTaskService
                 return;
             }
 
-            if (mgr.GetStartType() == ServiceStartMode.Automatic && mgr.GetStatus() == ServiceControllerStatus.Stopped)
+            if ((ServiceStartMode)mgr.GetStartType() == ServiceStartMode.Automatic && (ServiceControllerStatus)mgr.GetStatus() == ServiceControllerStatus.Stopped)
             {
                 _log.Info( "Starting Windows Task Server Service." );
                 Write(_config);
@@ -1048,10 +1039,10 @@ namespace ClarityTaskService
                     var manager = Clarity.DistributedTasks.SystemAlertManager.GetSystemAlertManager(c.HostName, c.Secure);
                     manager.ClearSystemAlert(new Clarity.DistributedTasks.SystemAlertCleared()
                     {
-                        CategoryId = Clarity.DistributedTasks.SystemAlertConsts.AlertCategory.Clarity_App,
+                        CategoryId = Clarity.DistributedTasks.SystemAlertConsts.AlertCategory.TaskServer,
                         ClearedBy = "Task Tray",
-                        Context = Environment.MachineName + "\\" + Clarity.DistributedTasks.TaskManagerConsts.TaskServerProcessingTypes.Integrated.ToString(),
-                        TypeId = Clarity.DistributedTasks.SystemAlertConsts.AlertType.Task_Server_Not_Running
+                        Context = Environment.MachineName + "\\" + Clarity.DistributedTasks.TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer.ToString(),
+                        TypeId = Clarity.DistributedTasks.SystemAlertConsts.AlertType.TaskServerMissing
                     });
                 }
             }

@@ -13,7 +13,6 @@ using Clarity.DistributedTasks.AdminService;
 using System.Security;
 using Clarity.ProcessUtils.Utilities;
 using System.ServiceModel;
-using Clarity.DistributedTasks.ManagerService;
 
 namespace ClarityTaskService
 {
@@ -200,11 +199,11 @@ namespace ClarityTaskService
                 log.Info("Adding system alert to database");
                 getSystemAlertMgr()?.AddSystemAlert(new SystemAlert
                 {
-                    CategoryId = SystemAlertConsts.AlertCategory.TaskServerError,
-                    Context = Environment.MachineName + "\\" + SystemAlertConsts.CONTEXT_REVIT_TASK_SERVER,
+                    CategoryId = SystemAlertConsts.AlertCategory.TaskServer,
+                    Context = Environment.MachineName + "\\" + TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer,
                     CreatedBy = Environment.MachineName ?? "",
                     Message = "The Autodesk BIM360 Token on " + Environment.MachineName + " has recently gone bad!",
-                    TypeId = SystemAlertConsts.AlertType.Error
+                    TypeId = SystemAlertConsts.AlertType.TaskServerLostToken
                 });
                 log.Info("Alerts were sent.");
             }
@@ -218,10 +217,10 @@ namespace ClarityTaskService
         {
             getSystemAlertMgr()?.ClearSystemAlert(new SystemAlertCleared
             {
-                CategoryId = SystemAlertConsts.AlertCategory.TaskServerError,
-                Context = Environment.MachineName + "\\" + SystemAlertConsts.CONTEXT_REVIT_TASK_SERVER,
+                CategoryId = SystemAlertConsts.AlertCategory.TaskServer,
+                Context = Environment.MachineName + "\\" + TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer,
                 ClearedBy = Environment.MachineName ?? "",
-                TypeId = SystemAlertConsts.AlertType.Error
+                TypeId = SystemAlertConsts.AlertType.TaskServerLostToken
             });
         }
 
@@ -232,11 +231,11 @@ namespace ClarityTaskService
                 log.Info("Adding low space system alert to database");
                 getSystemAlertMgr()?.AddSystemAlert(new SystemAlert
                 {
-                    CategoryId = SystemAlertConsts.AlertCategory.TaskServerError,
-                    Context = Environment.MachineName + "\\" + SystemAlertConsts.CONTEXT_REVIT_TASK_SERVER,
+                    CategoryId = SystemAlertConsts.AlertCategory.TaskServer,
+                    Context = Environment.MachineName + "\\" + TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer,
                     CreatedBy = Environment.MachineName ?? "",
                     Message = "The Task Server " + Environment.MachineName + " is running out of HD space!",
-                    TypeId = SystemAlertConsts.AlertType.HardDriveLow
+                    TypeId = SystemAlertConsts.AlertType.TaskServerLowSpace
                 });
                 log.Info("Alerts were sent.");
             }
@@ -251,10 +250,10 @@ namespace ClarityTaskService
 
             getSystemAlertMgr()?.ClearSystemAlert(new SystemAlertCleared
             {
-                CategoryId = SystemAlertConsts.AlertCategory.TaskServerError,
-                Context = Environment.MachineName + "\\" + SystemAlertConsts.CONTEXT_REVIT_TASK_SERVER,
+                CategoryId = SystemAlertConsts.AlertCategory.TaskServer,
+                Context = Environment.MachineName + "\\" + TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer,
                 ClearedBy = Environment.MachineName ?? "",
-                TypeId = SystemAlertConsts.AlertType.HardDriveLow
+                TypeId = SystemAlertConsts.AlertType.TaskServerLowSpace
             });
         }
 
@@ -265,11 +264,11 @@ namespace ClarityTaskService
                 log.Info("Adding low RAM system alert to database");
                 getSystemAlertMgr()?.AddSystemAlert(new SystemAlert
                 {
-                    CategoryId = SystemAlertConsts.AlertCategory.TaskServerError,
-                    Context = Environment.MachineName + "\\" + SystemAlertConsts.CONTEXT_REVIT_TASK_SERVER,
+                    CategoryId = SystemAlertConsts.AlertCategory.TaskServer,
+                    Context = Environment.MachineName + "\\" + TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer,
                     CreatedBy = Environment.MachineName ?? "",
                     Message = "The Task Server " + Environment.MachineName + " is running out of memory!",
-                    TypeId = SystemAlertConsts.AlertType.MemoryLow
+                    TypeId = SystemAlertConsts.AlertType.TaskServerLowRAM
                 });
                 log.Info("Alerts were sent.");
             }
@@ -283,10 +282,10 @@ namespace ClarityTaskService
         {
             getSystemAlertMgr()?.ClearSystemAlert(new SystemAlertCleared
             {
-                CategoryId = SystemAlertConsts.AlertCategory.TaskServerError,
-                Context = Environment.MachineName + "\\" + SystemAlertConsts.CONTEXT_REVIT_TASK_SERVER,
+                CategoryId = SystemAlertConsts.AlertCategory.TaskServer,
+                Context = Environment.MachineName + "\\" + TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer,
                 ClearedBy = Environment.MachineName ?? "",
-                TypeId = SystemAlertConsts.AlertType.MemoryLow
+                TypeId = SystemAlertConsts.AlertType.TaskServerLowRAM
             });
         }
 
@@ -368,7 +367,7 @@ namespace ClarityTaskService
             return sm.LookupServerSetting(settingName);
         }
 
-        internal bool GetSettingBool(string settingName, bool defaultValue)
+        internal bool GetSettingBool(string settingName, bool defaultValue = false)
         {
             log.Debug("Checking for server setting: " + settingName);
             IServerSettings sm = GetTaskManager().GetSettingsMgr();
@@ -516,19 +515,5 @@ namespace ClarityTaskService
             /// </summary>
             Killed
         }
-    }
-
-
-    internal class HostProperties
-    {
-        internal bool ValidConnection { get; set; }
-        internal bool AlreadyRegistered { get; set; }
-
-        public HostProperties()
-        {
-            this.ValidConnection = true;
-            this.AlreadyRegistered = true;
-        }
-
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Clarity.DistributedTasks;
 using Clarity.ProcessUtils;
-using Clarity.SysUtils.ProgramDataUtils;
+using static Clarity.SysUtils.ProgramDataUtils;
 using log4net;
 using System.IO;
 using DalviVia;
@@ -22,7 +22,7 @@ namespace ClarityTaskService
         RevitInstanceManager _revitInstanceManager;
         HostController _hostController;
 
-        private readonly string PROCESSORNAME = TaskManagerConsts.TaskServerProcessingTypes.CLA.ToString();
+        private readonly string PROCESSORNAME = TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer.ToString();
 
         public HubEventHandler(RevitInstanceManager _rIM, HostController hostController, CollectDiagnostics cd)
         {

@@ -58,7 +58,7 @@ namespace ClarityTaskService
     {
       // These running instances are used only for the other-instances pass; caller-supplied ids
       // are kept whether or not they appear here.
-      var revitProcessesRunning = RevitTaskComputer.GetRevitInstancesRunning(_inMySession ? RevitTaskComputer.REVIT_SESSION_LOOKUP.CurrentSession : RevitTaskComputer.REVIT_SESSION_LOOKUP.AllSessions);
+      var revitProcessesRunning = RevitTaskComputer.GetRevitInstancesRunning(_inMySession ? RevitTaskComputer.REVIT_SESSION_LOOKUP.REVIT_SESSION_CURRENTUSER_ONLY : RevitTaskComputer.REVIT_SESSION_LOOKUP.REVIT_SESSION_ALL);
       var revitProcesses = string.Join(",", revitProcessesRunning.Select(x => x.Id));
       _log.Info(string.Format("Checking {0} Clarity Revit processes for responding: {1}.", revitProcessesRunning.Length, revitProcesses));
 

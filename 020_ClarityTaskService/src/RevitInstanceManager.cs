@@ -698,7 +698,7 @@ namespace ClarityTaskService
                 string errorMsg = BuildCustomerErrorMessage(t, resourceIssue);
 
                 t.ErrorMessage = errorMsg;
-                t.Status = TaskManagerConsts.TaskStatusEnum.InError;
+                t.Status = TaskManagerConsts.TaskStatusEnum.Error;
                 t.ErrorNumber = 201;
 
                 // Log diagnostic info about the task's state
@@ -1095,7 +1095,7 @@ namespace ClarityTaskService
                     {
                         t.ErrorMessage = $"The Revit process was unresponsive and forced to shutdown on the task server. Please check the logs/journals for more information.";
 
-                        t.Status = TaskManagerConsts.TaskStatusEnum.InError;
+                        t.Status = TaskManagerConsts.TaskStatusEnum.Error;
                         t.ErrorNumber = 201; //force unresponsive revit error
                         setStatusError = hc.SetTaskInErrored(t);
                     }

@@ -381,7 +381,7 @@ namespace ClarityTaskService
 
                     foreach (string s in driversUnused)
                     {
-                        if (PDFDriverExists.CanGetDriver(s, disposePDFProcess: true, infoMsg: (m) => _log.Info(m)))
+                        if (PDFDriverExists.CanGetDriver(s, checkSetup: true, logFunction: (m) => _log.Info(m)))
                         {
                             resourceToSendToRevit = s;
                             _log.DebugFormat("Task ({0}) with resource {1}", t.Id + ": " + t.TypeName, resourceToSendToRevit);

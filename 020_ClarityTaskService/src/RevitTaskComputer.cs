@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Reflection;
 
 using Clarity.DistributedTasks;
+using utilities;
 
 namespace ClarityTaskService
 {

@@ -1,7 +1,4 @@
-using ClarityTaskService.Model;
-using ClarityUtilities.UI;
 using Clarity.SysUtils;
-using Clarity.SysUtils.Helpers;
 using ClarityTaskService.UI;
 using log4net;
 using System.Linq;

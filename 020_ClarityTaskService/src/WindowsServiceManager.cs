@@ -107,14 +107,14 @@ namespace ClarityTaskService
 
         internal int GetStartType()
         {
-            ServiceController service = ServiceController.GetServices(Environment.MachineName).FirstOrDefault(s => s.ServiceName == _windowsTaskServiceName);
+            ServiceController service = findService();
 
             if (service == null)
                 return -1;
 
             try
             {
-                return (int) service.StartType;
+                return startTypeOf(service);
             }
             catch
             {
@@ -124,7 +124,7 @@ namespace ClarityTaskService
 
         internal int GetStatus()
         {
-            ServiceController service = ServiceController.GetServices(Environment.MachineName).FirstOrDefault(s => s.ServiceName == _windowsTaskServiceName);
+            ServiceController service = findService();
 
             if (service == null)
                 return -1;
@@ -138,6 +138,25 @@ namespace ClarityTaskService
             {
                 return  -1;
             }
+        }
+
+        // The service, or null when it is not installed or no service manager answers (Mono has none).
+        private ServiceController findService()
+        {
+            try
+            {
+                return ServiceController.GetServices(Environment.MachineName).FirstOrDefault(s => s.ServiceName == _windowsTaskServiceName);
+            }
+            catch (NotImplementedException)
+            {
+                return null;
+            }
+        }
+
+        // Apart, so that GetStartType compiles where ServiceController has no StartType (Mono).
+        private static int startTypeOf(ServiceController service)
+        {
+            return (int) service.StartType;
         }
 
         internal bool Restart()

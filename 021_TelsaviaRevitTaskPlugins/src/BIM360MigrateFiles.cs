@@ -1,24 +1,21 @@
 using Autodesk.Revit.DB;
 using Clarity;
-using Clarity.BIM360.Api.Request.User;
 using Clarity.BIM360Utils;
 using Clarity.BIM360Utils.Cache;
-using Clarity.BIM360Utils.Configuration;
 using Clarity.BIM360Utils.Models;
 using Clarity.BIM360Utils.Validator;
 using Clarity.DesktopConnectorService.DesktopConnector;
 using Clarity.FileAccessor;
 using Clarity.FileAccessor.Models;
 using Clarity.OAuth;
-using Clarity.PluginAPI.ProjectTasks;
 using Clarity.PluginAPI.TaskErrorCodes;
 using Clarity.ProjectWiseUtils;
-using Clarity.RevitPluginAPI;
+using Telsavia.RevitPluginAPI;
 using Clarity.RevitTaskPlugins.BIM360_Helpers;
 using Clarity.RevitTaskUtils;
 using Clarity.SkyScraperApiProxy;
 using Clarity.SysUtils;
-using Clarity.SysUtils.FindFilesByRegex;
+using static Clarity.SysUtils.FindFilesByRegex;
 using Clarity.TaskPlugInUtility;
 using DalviVia;
 using IMAGINiT.GlueAdapter;
@@ -283,12 +280,12 @@ namespace Telsavia.RevitTaskPlugins
                                             try
                                             {
                                                 BasicFileInfo bfi = BasicFileInfo.Extract(downloadedFile);
-                                                if (RevitFile.CompareBuilds(_revitApp.VersionBuild, bfi.SavedInVersion()) == RevitFile.BuildComparisonEnum.NewerThanRevit)
+                                                if (RevitFile.CompareBuilds(_revitApp.VersionBuild, bfi.SavedInVersion()) == RevitFile.BuildComparisonEnum.Later)
                                                 {
                                                     _currentTask.AddToLog($"Opening published file {bim360Doc.Name} with upgrade from {bfi.SavedInVersion()} to {_revitApp.VersionBuild}", false);
                                                     MigrateResults.ReasonForFailure = "Upgrading issue.";
                                                 }
-                                                else if (RevitFile.CompareBuilds(_revitApp.VersionBuild,bfi.SavedInVersion()) == RevitFile.BuildComparisonEnum.OlderThanRevit)
+                                                else if (RevitFile.CompareBuilds(_revitApp.VersionBuild,bfi.SavedInVersion()) == RevitFile.BuildComparisonEnum.Older)
                                                 {
                                                     _currentTask.AddToLog($"Published file {bim360Doc.Name} is a newer version {bfi.SavedInVersion()} and may have issues when be migrated in Revit {_revitApp.VersionBuild}", false);
                                                     MigrateResults.ReasonForFailure = "Newer document.";
@@ -671,7 +668,7 @@ namespace Telsavia.RevitTaskPlugins
         {
             if (mp == null) { throw new ApplicationException("Unable to open document.  No Model Path!"); }
             string ct = _currentTask.TargetType;
-            string desktopConnectorChecks = ReadTaskConfig.Read("ClarityRevitTaskServer.dll.config", "DesktopConnectorChecks", true);
+            var desktopConnectorChecks = ReadTaskConfig.Read("ClarityRevitTaskServer.dll.config", "DesktopConnectorChecks", true);
             DesktopConnectorManager desktopConnectorMgr = DesktopConnectorManager.Factory.getTaskExecuteDesktopConnectorMgr(ct, desktopConnectorChecks, _currentTask.AddToLog);
             if (desktopConnectorMgr != null && !desktopConnectorMgr.PrepareToOpenDocument())
             {

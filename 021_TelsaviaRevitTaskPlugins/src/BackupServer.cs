@@ -1,4 +1,5 @@
 using Telsavia.PluginAPI;
+using Task = Telsavia.PluginAPI.Task;
 using System;
 using System.Collections.Generic;
 using Autodesk.Revit.ApplicationServices;
@@ -12,7 +13,6 @@ using Clarity.PluginAPI.TaskErrorCodes;
 using Telsavia.RevitPluginAPI;
 using Clarity.DistributedTasks;
 using DalviVia;
-using Telsavia.RevitTaskPlugins.Models;
 using Clarity.DistributedTasks.Interfaces;
 using Clarity.TaskPlugInUtility;
 using Clarity.SysUtils;

@@ -9,6 +9,7 @@ using Clarity.DistributedTasks;
 using Clarity.BIM360Utils;
 
 using Telsavia.PluginAPI;
+using Task = Telsavia.PluginAPI.Task;
 using Clarity.PluginAPI.TaskErrorCodes;
 
 namespace Telsavia.RevitTaskPlugins

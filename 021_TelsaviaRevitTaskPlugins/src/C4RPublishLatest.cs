@@ -11,19 +11,15 @@ using System.Xml;
 using Telsavia.PluginAPI;
 using DalviVia;
 using Telsavia.RevitPluginAPI;
-using RevitDocumentUtilities;
 
-using AITRevitTaskPlugins;
 using Clarity.FileAccessor;
 using Clarity.SysUtils;
 using Clarity.DistributedTasks;
 using Clarity.SkyScraperApiProxy;
-using Clarity.SkyScraperMonitor;
-using Clarity.SkyScraperMonitor.Models;
+using Clarity.BIM360Utils.Metadata;
 using Clarity.RevitTaskPlugins.BIM360_Helpers;
 using Telsavia.RevitTaskPlugins.BIM360_Helpers;
 using Clarity.PluginAPI.TaskErrorCodes;
-using Clarity.FileAccessor.Tokens;
 
 namespace Telsavia.RevitTaskPlugins
 

@@ -9,7 +9,7 @@ namespace Telsavia.RevitTaskPlugins
 {
     public static class ClaritySizeUtils
     {
-        public static string[] GetClaritySizes(string hostName, Action<string> logger, bool? useSSL)
+        public static string[] GetClaritySizes(string hostName, Action<string> logger, bool? useSSL = null)
         {
             try
             {

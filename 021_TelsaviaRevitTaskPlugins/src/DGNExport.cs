@@ -1,4 +1,3 @@
-using Autodesk.Revit.Creation;
 using Autodesk.Revit.DB;
 using System;
 using System.Collections;
@@ -27,14 +26,14 @@ namespace Telsavia.RevitTaskPlugins
         {
             plugIn.Set(GetCapabilities(), GetConfiguration(), GetSupportedScopes(),
                 "Create a DGN file from the Revit model.", GetHelpURL(),
-                validateTask: true,
-                defaultSettings: "",
-                runtimeParams: "<PlatformParameters><PlatformParameter type=\"Textbox\"  name=\"Worksets\" default=\"ALL\" hintTip=\"OPTIONAL: Select the worksets that should be Opened when the model is loaded for this task.\"  />\u00A0 </PlatformParameters>",
-                hostApps: "CLOUD, REVIT, HYBRID",
+                supportsPostAction: true,
+                hasUserSpecificResources: "",
+                platformParams: "<PlatformParameters><PlatformParameter type=\"Textbox\"  name=\"Worksets\" default=\"ALL\" hintTip=\"OPTIONAL: Select the worksets that should be Opened when the model is loaded for this task.\"  />\u00A0 </PlatformParameters>",
+                platforms: "CLOUD, REVIT, HYBRID",
                 category: "Print/Export",
-                instancePlugInName: ""
-                , showExtraParameters: false,
-                plugInFileType: "RVT"
+                displayName: ""
+                , isSecurityAware: false,
+                extensions: "RVT"
                 );
         }
 

@@ -13,9 +13,8 @@ using Clarity.PluginAPI.DivideTasks;
 using Clarity.PluginAPI.TaskErrorCodes;
 using Telsavia.RevitTaskPlugins.Print_Helpers;
 using Autodesk.Revit.UI;
-using Clarity.Win32Utilities;
 using Clarity.SysUtils;
-using Telsavia.PluginAPI.PluginExtraData;
+using static Telsavia.PluginAPI.PluginExtraData;
 
 namespace Telsavia.RevitTaskPlugins
 {

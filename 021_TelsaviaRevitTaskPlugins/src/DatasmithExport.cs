@@ -1,7 +1,5 @@
 using Autodesk.Revit.DB;
 using Telsavia.PluginAPI;
-using Telsavia.PluginAPI.TaskDataAccess;
-using Telsavia.PluginAPI.Interfaces;
 
 
 using System;
@@ -33,13 +31,13 @@ namespace Telsavia.RevitTaskPlugins
         {
             plugIn.Set(GetCapabilities(), GetConfiguration(), GetSupportedScopes(), _configXMLHeader,
                 GetHelpURL(), true,
-                emailCommandLinesXml:
+                platformParams:
 @"<PlatformParameters><PlatformParameter type=""Textbox""  name=""Worksets"" default=""ALL"" hintTip=""OPTIONAL: Select the worksets that should be Opened when the model is loaded for this task.""  />" +
 "\u00A0 </PlatformParameters>",
-                preLoadCommandLinesXml: "",
-                displayGroup: "Print/Export",
+                platforms: "",
+                category: "Print/Export",
                 displayName: "Datasmith Export",
-                requiresUserInput: false, dataType: "RVT");
+                isSecurityAware: false, extensions: "RVT");
         }
 
         public string GetHelpURL()
@@ -321,7 +319,7 @@ namespace Telsavia.RevitTaskPlugins
                     log("Retrieving views by wildcard", true);
                     FilteredElementCollector collector = new FilteredElementCollector(_doc);
                     collector.OfClass(typeof(View3D));
-                    var found = RevitUtils.FilterByNameWithWildcard(collector.ToElements(), viewSpec).Cast<View3D>();
+                    var found = RevitUtils.FilterByNameWithWildcard(collector.ToElements(), new[] { viewSpec }).Cast<View3D>();
                     foreach (var en in found)
                     {
                         if (!en.IsTemplate)

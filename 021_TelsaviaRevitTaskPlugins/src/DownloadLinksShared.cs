@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
-using M2MDownloader.Common;
 using Clarity.FileAccessor;
 using System.IO;
 using Telsavia.PluginAPI;

@@ -15,7 +15,7 @@ using Telsavia.RevitPluginAPI;
 
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
-using RevitUtils = Telsavia.RevitTaskUtils.RevitUtils;
+using RevitUtils = Telsavia.RevitTaskPlugins.RevitUtils;
 
 namespace Telsavia.RevitTaskPlugins
 {
@@ -247,7 +247,7 @@ namespace Telsavia.RevitTaskPlugins
             
             _artifactFolder = Path.Combine(_artifactFolder, "ExtractedViews");
             // replace tokens in the artifact folder not in the file name
-            var path = RevitUtils.ParseFileName(string.Empty, _source, _task.OriginalPath, getProjectArtifacts: true, _task);
+            var path = RevitUtils.ParseFileName(string.Empty, _source, _task.OriginalPath, true, _task);
 
             // get the task support subfolder
             _artifactFolder = Clarity.TaskPlugInUtility.TaskUtilities.getArtifactSubFolder(

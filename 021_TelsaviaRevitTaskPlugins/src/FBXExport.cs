@@ -4,6 +4,7 @@ using System.Linq;
 
 using Telsavia.PluginAPI;
 using Clarity.PluginAPI.TaskErrorCodes;
+using Clarity.TaskPlugInUtility;
 using Telsavia.RevitPluginAPI;
 
 using Autodesk.Revit.DB;

@@ -7,7 +7,6 @@ using System.Linq;
 
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.Utility;
 
 using Clarity.PluginAPI;
 using Clarity.RevitTaskUtils;

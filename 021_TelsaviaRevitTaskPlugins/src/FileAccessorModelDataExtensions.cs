@@ -14,13 +14,13 @@ namespace Telsavia.RevitTaskPlugins
 {
     public static class FileAccessorModelDataExtensions
     {
-        public static FileAccessorModelData FromTask(Task task)
+        public static FileAccessorModelData FromTask(this Task task)
         {
             var projectExternalId = task.GetExternalProjectId();
             var modelExternalId = task.GetTaskParameterValue("CLARITY.MODELEXTERNALID");
             var region = BIM360ProjectLookup.Get(projectExternalId, task.GetParameterValue("CLARITY.BIM360REGION", "US"));
             var validator = new IdtoUrnValidator(region);
-            validator.ValidateModelUrn(modelExternalId, validate: true);
+            validator.ValidateModelUrn(modelExternalId, throwOnError: true);
             var projectCollaborationId = task.GetTaskParameterValue("CLARITY.MODELEXTERNALID");
             var modelFileNameInRevit = Path.GetFileName(task.Target);
             // The Clarity id and the project collaboration GUID always start empty here.

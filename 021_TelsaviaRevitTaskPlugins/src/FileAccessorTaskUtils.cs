@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Telsavia.PluginAPI;
+using Task = Telsavia.PluginAPI.Task;
 using System.IO;
-using Clarity.DistributedTasks.Data;
 using Clarity.FileAccessor;
-using Clarity.SysUtils.TaskRunning;
 using Clarity.DistributedTasks;
 
 namespace Telsavia.RevitTaskPlugins

@@ -6,6 +6,7 @@ using Clarity.FileAccessor;
 using Clarity.DistributedTasks;
 
 using Telsavia.PluginAPI;
+using Task = Telsavia.PluginAPI.Task;
 using Clarity.PluginAPI.TaskErrorCodes;
 
 namespace Telsavia.RevitTaskPlugins

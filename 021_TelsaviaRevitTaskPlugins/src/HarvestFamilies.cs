@@ -10,7 +10,6 @@ using Autodesk.Revit.DB;
 using Telsavia.PluginAPI;
 using Telsavia.RevitPluginAPI;
 using Clarity.FileAccessor;
-using Clarity.SkyScraperMonitor;
 using Clarity.SysUtils;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;

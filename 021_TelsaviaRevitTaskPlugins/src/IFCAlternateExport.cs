@@ -13,7 +13,6 @@ using System.IO;
 using System.Reflection;
 using Autodesk.Revit.Exceptions;
 using Clarity.FileAccessor;
-using Clarity.SkyScraperMonitor;
 using System.Security.Cryptography;
 using Clarity.PluginAPI;
 using Clarity.SysUtils;
@@ -396,7 +395,7 @@ namespace Telsavia.RevitTaskPlugins
                 });
 
                 //returns View for some reason. Just not View3D
-                IList<View> vs = vsf.GetSpecifiedViews(viewSpec, true);
+                IList<View> vs = vsf.GetSpecifiedViews(viewSpec, true).ToList();
                 foreach (View v in vs)
                 {
                     if (v is View3D)

@@ -305,7 +305,7 @@ namespace Telsavia.RevitTaskPlugins
                 FilteredElementCollector col = new FilteredElementCollector(_doc);
                 col.OfClass(typeof(View3D));
 
-                var results = RevitUtils.FilterByNameWithWildcard(col.ToElements(), viewReference).Cast<View3D>();
+                var results = RevitUtils.FilterByNameWithWildcard(col.ToElements(), new[] { viewReference }).Cast<View3D>();
 
                 foreach (View3D v in results)
                 {
@@ -318,7 +318,7 @@ namespace Telsavia.RevitTaskPlugins
                 log("Looking up views by viewset or similar", false);
                 ViewSetFinder vsf = new ViewSetFinder(_doc, _doc.Title, m => { log(m); });
 
-                var results = vsf.GetSpecifiedViews(viewReference, okToReplaceMissingSheetWithViewOfSameNumber: true);
+                var results = vsf.GetSpecifiedViews(viewReference, true);
                 foreach (var r in results)
                 {
                     if (r is View3D)

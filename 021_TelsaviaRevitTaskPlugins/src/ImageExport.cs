@@ -269,7 +269,7 @@ namespace Telsavia.RevitTaskPlugins
 
             if (filename.ToUpper().Contains("[ROOM"))
             {
-                Room r = v.GetViewRoom();
+                Room r = RevitUtils.GetViewRoom(v);
                 if (r != null)
                 {
                     filename = filename.ReplaceKeyword("[RoomId]", r.Id.ToString());

@@ -14,7 +14,6 @@ using Telsavia.RevitTaskPlugins;
 using Clarity.DistributedTasks;
 using Clarity.DistributedTasks.Interfaces;
 using Clarity.PluginAPI;
-using Clarity.PluginAPI.Reporting;
 using Clarity.PluginAPI.TaskErrorCodes;
 using Clarity.RevitTaskUtils;
 using Clarity.TaskPlugInUtility;

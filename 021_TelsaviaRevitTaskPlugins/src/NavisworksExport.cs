@@ -9,6 +9,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using static Telsavia.RevitTaskPlugins.NavisworksViewGeometry;
+
 namespace Telsavia.RevitTaskPlugins
 {
     public partial class NavisworksExport : ITaskProcessor, IRevitPlugin

@@ -16,7 +16,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using System.Diagnostics;
 using System.Reflection;
-using Dalrafen.TaskPlugInUtility;
+using Clarity.TaskPlugInUtility;
 using System.Linq;
 
 namespace Telsavia.RevitTaskPlugins

@@ -12,7 +12,7 @@ using Autodesk.Revit.DB.Events;
 
 using Clarity.PluginAPI.DivideTasks;
 using Telsavia.RevitTaskPlugins.Print_Helpers;
-using Telsavia.PluginAPI.PluginExtraData;
+using static Telsavia.PluginAPI.PluginExtraData;
 using Telsavia.RevitPluginAPI;
 using Clarity.SysUtils;
 using Clarity.TaskPlugInUtility;
@@ -23,7 +23,7 @@ namespace Telsavia.RevitTaskPlugins {
         private FileSystemWatcher _outputWatcherClarityPDF;
 
         internal PDFClarityFileTypeCreator(PDFParam paramsIn, Task t, string defDriver,
-            ITaskProgressCallback progressCallback)
+            ITaskProgressCallback progressCallback = null)
             : base(paramsIn, t, defDriver)
         {
             _outputWatcherClarityPDF = null;
@@ -199,7 +199,7 @@ namespace Telsavia.RevitTaskPlugins {
                 if (PDFClarityCreatorBase._pdfJobNumber <= 1) {
                     log("re-doing parameter set up a second time, to avoid first time issue...");
                     _printManager = PDFUtilities.GetPrintManager(_doc, PrinterName, t.TaskLogger);
-                    getOptionsFromParameters(t, filenameSuffix, createFile: false);
+                    getOptionsFromParameters(t, filenameSuffix, outputToTask: false);
                 }
 
 

@@ -12,7 +12,6 @@ using Clarity.PluginAPI.TaskErrorCodes;
 using Clarity.SysUtils;
 using Clarity.TaskPlugInUtility;
 using Telsavia.RevitTaskPlugins.Print_Helpers;
-using Telsavia.RevitTaskPlugins.Task_Globals;
 using Telsavia.PluginAPI;
 using Task = Telsavia.PluginAPI.Task;
 
@@ -97,7 +96,7 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
             RevitProjectTaskOpenUtils revitOpenUtils = new RevitProjectTaskOpenUtils(t, _app, _projectFileAccessor);
             DesktopConnectorManager? desktopConnectorMgr =
                 DesktopConnectorManager.Factory.getTaskExecuteDesktopConnectorMgr(t.TargetType,
-                    ReadTaskConfig.Read("Clarity.RevitTaskPlugins.dll.config", "DesktopConnectorChecks"),
+                    ReadTaskConfig.Read("Clarity.RevitTaskPlugins.dll.config", "DesktopConnectorChecks", true),
                     t.AddToLog);
             if (desktopConnectorMgr != null &&
                 !desktopConnectorMgr.PrepareToOpenDocument())
@@ -500,7 +499,7 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
             {
                 outFiles.Add(new PDFFileOutputResults(printFile,
                     _originalTitle, view, _doc,
-                    viewResult ? PDFFileOutputResults.EPrintResultType.RevitPrintSuccess : PDFFileOutputResults.EPrintResultType.RevitPrintFailure));
+                    viewResult ? PDFFileOutputResults.EPrintResultType.Success : PDFFileOutputResults.EPrintResultType.RevitPrintFailure));
             }
 
             _PrintCounter++;
@@ -556,7 +555,7 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
                     _PrintCounter++;
                     outFiles.Add(new PDFFileOutputResults(finalPrintFile,
                         wrapme.Document.Title, wrapme, wrapme.Document,
-                        success ? PDFFileOutputResults.EPrintResultType.RevitPrintSuccess : 
+                        success ? PDFFileOutputResults.EPrintResultType.Success : 
                             PDFFileOutputResults.EPrintResultType.RevitPrintFailure));
                     if (_makeXMLs)
                     {

@@ -30,8 +30,9 @@ namespace Telsavia.RevitTaskPlugins
             return null;
         }
 
-        public IPDFDriver GetDriver(string DriverName, string errMsg, ITaskLogger taskLog)
+        public IPDFDriver GetDriver(string DriverName, out string errMsg, ITaskLogger taskLog)
         {
+            errMsg = "";
             string driver = DriverName.ToUpper().Replace(" ", String.Empty);
             if (PDFDriverExists.IsXChange(DriverName)) driver = "PDF-XCHANGE"; // this matches the PDFXCHANGE naming from printing and the xChange style
 

@@ -19,6 +19,8 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Text;
+using Task = Telsavia.PluginAPI.Task;
+using TaskParameter = Telsavia.PluginAPI.TaskParameter;
 
 namespace Telsavia.RevitTaskPlugins
 {

@@ -10,7 +10,7 @@ using Autodesk.Revit.DB;
 using Telsavia.PluginAPI;
 using Telsavia.RevitPluginAPI;
 using Telsavia.RevitTaskPlugins.Print_Helpers;
-using Telsavia.RevitTaskPlugins.Print_Helpers.PDFParam;
+using static Telsavia.RevitTaskPlugins.Print_Helpers.PDFParam;
 using Clarity.FileAccessor;
 using Clarity.PluginAPI.TaskErrorCodes;
 using Clarity.TaskPlugInUtility;

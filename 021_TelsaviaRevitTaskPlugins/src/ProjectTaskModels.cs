@@ -1,4 +1,5 @@
 using Telsavia.PluginAPI;
+using Task = Telsavia.PluginAPI.Task;
 using System.Collections.Generic;
 using System;
 using System.Linq;
@@ -53,10 +54,10 @@ namespace Telsavia.RevitTaskPlugins
         {
             try
             {
-                var idx = oldUrn.Split(":").Last();
-                idx = idx.Split("?").First();
-                var new_idx = newUrn.Split(":").Last();
-                new_idx = new_idx.Split("?").First();
+                var idx = oldUrn.Split(':').Last();
+                idx = idx.Split('?').First();
+                var new_idx = newUrn.Split(':').Last();
+                new_idx = new_idx.Split('?').First();
                 ITaskManager mgr = getTaskManagerFromTask(t);
                 t.AddToLog("Calling Update ProjectModels API for " + t.Server, true);
                 var update = new ProjectTaskModelTargetUpdate()
@@ -110,7 +111,7 @@ namespace Telsavia.RevitTaskPlugins
         static Clarity.DistributedTasks.Interfaces.ITaskManager getTaskManagerFromTask(Telsavia.PluginAPI.Task t)
         {
             var mgr = Clarity.DistributedTasks.DistributedTasksFactory.GetTaskManager(t.Server,
-               Clarity.DistributedTasks.TaskManagerConsts.TaskServerProcessingTypes.revit.ToString(), (msg) => t.AddToLog(msg, false));
+               Clarity.DistributedTasks.TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer.ToString(), (msg) => t.AddToLog(msg, false));
             return mgr;
         }
     }

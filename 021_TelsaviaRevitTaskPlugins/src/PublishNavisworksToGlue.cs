@@ -2,10 +2,10 @@ using Autodesk.Revit.DB;
 using Clarity.DistributedTasks;
 using Clarity.DistributedTasks.Interfaces;
 using Telsavia.PluginAPI;
+using Task = Telsavia.PluginAPI.Task;
+using TaskParameter = Telsavia.PluginAPI.TaskParameter;
+using static Telsavia.RevitTaskPlugins.NavisworksViewGeometry;
 using Telsavia.RevitPluginAPI;
-using Telsavia.RevitTaskPlugins.Forms;
-using Telsavia.RevitTaskUtils.ViewSelection;
-using Telsavia.RevitUtilities;
 using IMAGINiT.GlueAdapter;
 using System;
 using System.Collections.Generic;
@@ -195,11 +195,11 @@ namespace Telsavia.RevitTaskPlugins
                         }
                     }
 
-                    filename = RevitTaskUtils.RevitUtils.RevitUtils.ParseFileName(filename, _doc, _originalTitle, v == null || v.Name == null, t);
+                    filename = RevitUtils.ParseFileName(filename, _doc, _originalTitle, v == null || v.Name == null, t);
 
                     if (v != null && v.Name != null)
                     {
-                        filename = RevitTaskUtils.RevitUtils.RevitUtils.ParseViewFileName(filename, v, _doc, _originalTitle, t);
+                        filename = RevitUtils.ParseViewFileName(filename, v, _doc, _originalTitle, t);
                     }
 
                     hasDesignViews = TaskParameterUtilities.GetTaskParameterBool(t, "Keep Copy of NWC", false);
@@ -515,7 +515,7 @@ namespace Telsavia.RevitTaskPlugins
                         options.Parameters = NavisworksParameters.None;
                         break;
                     case "FOUND ELEMENTS":
-                        options.Parameters = NavisworksParameters.Elements;
+                        options.Parameters = NavisworksParameters.FoundElements;
                         break;
                     case "ALL":
                         options.Parameters = NavisworksParameters.All;

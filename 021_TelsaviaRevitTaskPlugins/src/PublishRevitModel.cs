@@ -24,11 +24,9 @@ using Clarity.DistributedTasks;
 using Clarity.DistributedTasks.Interfaces;
 using Clarity.OAuth;
 using Clarity.SkyScraperApiProxy;
-using Clarity.SkyScraperMonitor;
-using Clarity.SkyScraperMonitor.Models;
-using Clarity.TaskPlugInUtility.Status;
 using Clarity.SkyScraperApiProxy.Models;
 using Task = Telsavia.PluginAPI.Task;
+using TaskErrorCodes = Clarity.PluginAPI.TaskErrorCodes;
 
 namespace Telsavia.RevitTaskPlugins
 {

@@ -10,6 +10,8 @@ using IMAGINiT.GlueAdapter;
 
 using Telsavia.RevitTaskPlugins.Print_Helpers;
 using Telsavia.PluginAPI;
+using Task = Telsavia.PluginAPI.Task;
+using TaskParameter = Telsavia.PluginAPI.TaskParameter;
 using Telsavia.RevitPluginAPI;
 using Clarity.DistributedTasks;
 using System;
@@ -49,8 +51,8 @@ public class PublishToGlue : ITaskProcessor, IRevitPlugin
         var scopes = GetSupportedScopes();
         var helpUrl = GetHelpURL();
         result.Set(capabilities, configuration, scopes,
-                   _configXMLHeader, helpUrl, hasInterface: false,
-                   iconPath: "", null, "REVIT", "Collaboration",
+                   _configXMLHeader, helpUrl, supportsPostAction: false,
+                   hasUserSpecificResources: "", null, "REVIT", "Collaboration",
                    "Publish To Glue", false, "RVT");
     }
 
@@ -219,7 +221,7 @@ public class PublishToGlue : ITaskProcessor, IRevitPlugin
         catch (ClarityException clarEx)
         {
             t.ErrorMessage = clarEx.Message;
-            t.Status = Task.TaskStatusEnum.error;
+            t.Status = Task.TaskStatusEnum.Error;
             t.ErrorNumber = (int)clarEx.ClarityErrorCode;
             t.ErrorType = clarEx.ErrorType;
             returnValue = false;

@@ -8,8 +8,15 @@ using Clarity.TaskPlugInUtility;
 using Telsavia.PluginAPI;
 using Telsavia.RevitPluginAPI;
 using System.Reflection;
+using System;
+using System.Collections.Generic;
 using DataContracts = Autodesk.ADN.Toolkit.ViewData.DataContracts;
 using Task = Telsavia.PluginAPI.Task;
+using ViewData = Autodesk.ADN.Toolkit.ViewData.ViewDataClient;
+using CreateBucketInfo = Autodesk.ADN.Toolkit.ViewData.DataContracts.CreateBucketRequest;
+using ACM_Entry = Autodesk.ADN.Toolkit.ViewData.DataContracts.AccessMode;
+using Request = IMAGINiT.ViewAndData.FileUploadInfo;
+using RefreshReferencesRequest = Autodesk.ADN.Toolkit.ViewData.DataContracts.ReferenceData;
 
 namespace Telsavia.RevitTaskPlugins;
 
@@ -23,7 +30,7 @@ public class PublishToViewer : ITaskProcessor, IRevitPlugin
   string _viewerUrl;
   string _viewerAPIkey;
   string _viewerSecretkey;
-  DataContracts.BucketPolicy _bucketPolicy;
+  DataContracts.StorageLifetime _bucketPolicy;
   string _bucketKey;
   string _projectId;
   IDictionary<string, IProjectFileAccessor>? _projectFileAccessor;
@@ -229,17 +236,17 @@ public class PublishToViewer : ITaskProcessor, IRevitPlugin
     switch (bucketPolicy.ToUpper())
     {
       case "PERMANENT":
-        _bucketPolicy = DataContracts.BucketPolicy.kPersistent;
+        _bucketPolicy = DataContracts.StorageLifetime.kPersistent;
         break;
       case "TEMPORARY":
-        _bucketPolicy = DataContracts.BucketPolicy.kTemporary;
+        _bucketPolicy = DataContracts.StorageLifetime.kTemporary;
         break;
       case "TRANSIENT":
-        _bucketPolicy = DataContracts.BucketPolicy.kTransient;
+        _bucketPolicy = DataContracts.StorageLifetime.kTransient;
         break;
       default:
         log("Unrecognized bucket policy '" + bucketPolicy + "': falling back to temporary.");
-        _bucketPolicy = DataContracts.BucketPolicy.kTemporary;
+        _bucketPolicy = DataContracts.StorageLifetime.kTemporary;
         break;
     }
     // validate the url:
@@ -355,7 +362,7 @@ public class PublishToViewer : ITaskProcessor, IRevitPlugin
     }
     (taskMgr as ILocalModelInfoTaskManager)?.UpdateModelViewerURN(_projectId, t.Target, FileId);
 
-    DataContracts.JobResult jobResult = client.CreateJob(uploadResult.objectId, modelFile.Name);
+    DataContracts.JobResponse jobResult = client.CreateJob(uploadResult.objectId, modelFile.Name);
     if ((jobResult == null) || (!jobResult.IsOk()))
     {
       throw new ApplicationException("Unable to register the upload?");
@@ -432,7 +439,7 @@ public class PublishToViewer : ITaskProcessor, IRevitPlugin
         (taskMgr as ILocalModelInfoTaskManager).UpdateModelViewerURN(_projectId, filename.Name, FileId);
 
         log("Starting the model derivative job.");
-        DataContracts.JobResult jobResult = client.CreateJob(FileId, checkResult);
+        DataContracts.JobResponse jobResult = client.CreateJob(FileId, checkResult);
         if ((jobResult == null) || (!jobResult.IsOk()))
         {
           throw new ApplicationException("Unable to properly start Model Derivative job.");
@@ -574,7 +581,7 @@ public class PublishToViewer : ITaskProcessor, IRevitPlugin
       (taskMgr as ILocalModelInfoTaskManager)?.UpdateModelViewerURN(_projectId, System.IO.Path.GetFileName(filename), uploadResult.objectId);
 
       log("Starting Model Derivative Job for: " + System.IO.Path.GetFileName(filename));
-      DataContracts.JobResult result = client.CreateJob(uploadResult.objectId, System.IO.Path.GetFileName(filename));
+      DataContracts.JobResponse result = client.CreateJob(uploadResult.objectId, System.IO.Path.GetFileName(filename));
       log("Job Result: " + result.result);
 
       // clean up the zip files:

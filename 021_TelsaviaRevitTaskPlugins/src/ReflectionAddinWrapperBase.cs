@@ -3,7 +3,7 @@ using System.Reflection;
 using Autodesk.Revit.DB;
 using Telsavia.PluginAPI;
 using Clarity.SysUtils;
-using IMAGINiT.GlueAdapter.Reflection;
+using System;
 
 namespace Telsavia.RevitTaskPlugins;
 

@@ -100,7 +100,7 @@ namespace Telsavia.RevitTaskPlugins
                 _t.AddToLog("Overriding model open options for BIM360 live document...", false);
                 var wsm =
                     DistributedTasksFactory.GetWorksetManager(_t.Server,
-                        TaskManagerConsts.TaskServerProcessingTypes.TaskServer);
+                        TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer);
                 if (wsm == null)
                 {
                     throw new SystemException("Unable to get the WorksetManager for " + _t.Server);
@@ -142,7 +142,7 @@ namespace Telsavia.RevitTaskPlugins
         /// <param name="current">The document to close</param>
         /// <param name="originalDoc">The original document to reload</param>
         /// <param name="lookForStart">Look for a "start" document when the original cannot be found</param>
-        public void CloseAndResetDocumentToOriginal(Autodesk.Revit.DB.Document current, Autodesk.Revit.DB.Document originalDoc, bool lookForStart)
+        public void CloseAndResetDocumentToOriginal(Autodesk.Revit.DB.Document current, Autodesk.Revit.DB.Document originalDoc, bool lookForStart = true)
         {
             try
             {

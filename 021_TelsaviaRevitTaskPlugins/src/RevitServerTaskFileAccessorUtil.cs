@@ -5,6 +5,7 @@ using Clarity.FileAccessor;
 using Clarity.DistributedTasks;
 
 using Telsavia.PluginAPI;
+using Task = Telsavia.PluginAPI.Task;
 using Clarity.PluginAPI.TaskErrorCodes;
 
 namespace Telsavia.RevitTaskPlugins

@@ -9,7 +9,7 @@ namespace Telsavia.RevitTaskPlugins
         ///     Checks to see if all parameter values are numbers
         /// </summary>
         /// <returns>Indicates if all sheet order values are numbers</returns>
-        internal static bool AreAllParametersNumeric(IList<View> views, string parmName, System.Action<string> log)
+        internal static bool AreAllParametersNumeric(this IList<View> views, string parmName, System.Action<string> log)
         {
             bool retVal = true;
 

@@ -4,7 +4,6 @@ using Telsavia.PluginAPI;
 using Telsavia.RevitPluginAPI;
 using Telsavia.RevitTaskPlugins.Print_Helpers;
 using Clarity.TaskPlugInUtility;
-using VelbeDor.Aecosim.CommonFramework;
 using SpreadsheetGear;
 using System;
 using System.Collections.Generic;

@@ -6,9 +6,9 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.IFC;
-using Dalrafen.FileAccessor;
+using Clarity.FileAccessor;
 using Clarity.ProjectWiseUtils;
-using Dalrafen.SysUtils;
+using Clarity.SysUtils;
 using Telsavia.PluginAPI;
 using DalviVia;
 using Telsavia.RevitTaskPlugins.BIM360_Helpers;
@@ -266,7 +266,7 @@ namespace Telsavia.RevitTaskPlugins
                         throw new ApplicationException("Invalid ProjectWise initialization!");
 
                     // ProjectWise upload
-                    var uploadPars = new ProjectWiseUploadOptions.DalrafenUploadParameters(fullFile, area2, false, false, false, "");
+                    var uploadPars = new ProjectWiseUploadOptions.ClarityUploadParameters(fullFile, area2, false, false, false, "");
                     bool dmsSuccess = ProjectWiseUploadUtils.doProjectWiseFileUpload(_projectWiseConnection,
                                                                                     _currentTask.AddToLog,
                                                                                     uploadPars

@@ -14,14 +14,9 @@ using Autodesk.Revit.DB.IFC;
 using WorksharingUtils = Autodesk.Revit.DB.WorksharingUtils;
 using System.Drawing;
 using System.Reflection;
-using Autodesk.Revit.DB.Visual;
-using IMAGINiT.GlueAdapter;
 using Document = Autodesk.Revit.DB.Document;
-using Color=Autodesk.Revit.DB.Color;
-using Point=Autodesk.Revit.DB.Point;
 using Clarity.TaskPlugInUtility;
 using DalviVia;
-using SpreadsheetGear;
 using Schema = Autodesk.Revit.DB.ExtensibleStorage.Schema;
 
 namespace Telsavia.RevitTaskPlugins

@@ -8,6 +8,7 @@ using Autodesk.Revit;
 using Autodesk.Revit.DB;
 
 using Telsavia.PluginAPI;
+using Task = Telsavia.PluginAPI.Task;
 using Telsavia.RevitPluginAPI;
 using Clarity.DistributedTasks;
 using Clarity.DistributedTasks.Proxies;

@@ -8,9 +8,9 @@ using Autodesk.Revit.DB;
 using Telsavia.RevitPluginAPI;
 using Telsavia.PluginAPI;
 using DalviVia;
-using DalviVia.RaaS.Extensions;
 using Telsavia.RevitTaskPlugins.BIM360_Helpers;
-using Telsavia.TaskPlugInUtility;
+using Clarity.RevitTaskPlugins.BIM360_Helpers;
+using Clarity.TaskPlugInUtility;
 using Clarity.PluginAPI.TaskErrorCodes;
 using Clarity.SysUtils;
 
@@ -170,7 +170,7 @@ namespace Telsavia.RevitTaskPlugins
                 //if a publish is in progress, wait
                 System.Threading.Thread.Sleep(3000);
                 _currentTask.AddToLog("Copying model", false);
-                if (!_bim360ProjectUtils.CopyModel(this._modelURN, _targetFolder, inRelativeSubPath: ""))
+                if (!_bim360ProjectUtils.CopyModel(this._modelURN, _targetFolder, folderId: ""))
                 {
                     if (!String.IsNullOrEmpty(_bim360ProjectUtils.GetErrorMessage()))
                     {
@@ -222,7 +222,7 @@ namespace Telsavia.RevitTaskPlugins
                     else
                         throw new ApplicationException("Unable to find BIM360 Cache location: " + cachedBim360Folder);
 
-                    string cachedBim360File = Clarity.BIM360Utils.BIM360Path.GetCachePath(t.GetBIMModelGuid(), cachedBim360Folder, verifyFileExists: true);
+                    string cachedBim360File = Clarity.BIM360Utils.BIM360Path.GetCachePath(t.GetBIMModelGuid(), cachedBim360Folder, latest: true);
                     if (!string.IsNullOrEmpty(cachedBim360File) && System.IO.File.Exists(cachedBim360File))
                     {
                         _currentTask.AddToLog("Uploading cached model", true);
@@ -259,10 +259,10 @@ namespace Telsavia.RevitTaskPlugins
 
         private void InitializeBIM360Utils(Task t)
         {
-            _bim360ProjectUtils = BIM360DocsProjectUtilsNew.GetProjectUtils(_revitApp, t.TaskLogger, useBim360DocsApiForModels:true,
-                verboseLogging: t.GetParameterBool("EnableVerboseLoggingOfRequestApis", false));
+            _bim360ProjectUtils = BIM360DocsProjectUtilsNew.GetProjectUtils(_revitApp, t.TaskLogger, needsBIM360Logged: true,
+                enableVerboseLogging: t.GetParameterBool("EnableVerboseLoggingOfRequestApis", false));
 
-            if (!_bim360ProjectUtils.Initialize(_bim360ProjectDetails, t.Server, t.GetClarityProjectId(), checkIfC4RProject: true))
+            if (!_bim360ProjectUtils.Initialize(_bim360ProjectDetails, t.Server, t.GetClarityProjectId(), revitModelsOnly: true))
                 throw new ApplicationException("No BIM360 project utils object could be created!");
             
             _currentTask.AddToLog("Retrieved Collaboration for Revit Project. : " + _bim360ProjectDetails.Name, true);

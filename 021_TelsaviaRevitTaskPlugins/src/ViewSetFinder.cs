@@ -9,14 +9,12 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
 using Telsavia.PluginAPI; 
-using Telsavia.PluginAPI.Task; 
+using static Telsavia.PluginAPI.Task; 
 
 using log4net;
 using Clarity.PluginAPI.TaskErrorCodes;
-using Telsavia.Common;
-using Telsavia.PluginAPI.Management;
-using Telsavia.Common.Utility;
 using Clarity.TaskPlugInUtility;
+using Clarity.RevitTaskUtils;
 
 namespace Telsavia.RevitTaskPlugins
 {

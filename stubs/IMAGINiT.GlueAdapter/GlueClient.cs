@@ -12,13 +12,13 @@ namespace IMAGINiT.GlueAdapter
         private readonly string _root;
         private bool _signedIn;
 
-        public GlueClient(string url, string viewerUrl, string apiKey, string secretKey, string companyId)
+        public GlueClient(string glueUrl, string glueAPIVersion, string appId, string appSecretKey, string companyId)
         {
-            var uri = new Uri(url);
+            var uri = new Uri(glueUrl);
             _root = uri.IsFile ? uri.LocalPath : null;
         }
 
-        public void Login(string userId, string password)
+        public void Login(string userName, string password)
         {
             if (_root == null || !Directory.Exists(_root))
                 throw new GlueConnectivityException("The Glue service is not reachable.");
@@ -27,7 +27,7 @@ namespace IMAGINiT.GlueAdapter
 
         public GlueProject GetProjectInfo(string projectId)
         {
-            var folder = path(projectId);
+            var folder = local(projectId);
             if (!Directory.Exists(folder))
                 return null;
             return new GlueProject { project_id = projectId, project_name = Path.GetFileName(folder), folder_tree = nodes(folder) };
@@ -35,12 +35,12 @@ namespace IMAGINiT.GlueAdapter
 
         public IList<GlueModel> GetModelList(GlueProject project, bool includeDeleted, bool includeMerged)
         {
-            return Directory.GetFiles(path(project.project_id), "*", SearchOption.AllDirectories).Select(model).ToList();
+            return Directory.GetFiles(local(project.project_id), "*", SearchOption.AllDirectories).Select(model).ToList();
         }
 
         public GlueModel GetModelInfo(string modelId, bool includeDetails, string versionId)
         {
-            var file = path(modelId);
+            var file = local(modelId);
             if (!File.Exists(file))
                 throw new FileNotFoundException("No Glue model " + modelId, file);
             return model(file);
@@ -49,16 +49,26 @@ namespace IMAGINiT.GlueAdapter
         public string DownloadModel(GlueModel model, string folder)
         {
             var target = Path.Combine(folder, model.model_name);
-            File.Copy(path(model.model_id), target, true);
+            File.Copy(local(model.model_id), target, true);
             return target;
         }
 
-        public void UploadModel(GlueProject project, GlueNode folder, string file)
+        // The uploaded model's id.
+        public string UploadModel(GlueProject theProject, GlueNode targetFolder, string path)
         {
-            File.Copy(file, Path.Combine(path(folder?.object_id ?? project.project_id), Path.GetFileName(file)), true);
+            var target = Path.Combine(local(targetFolder?.object_id ?? theProject.project_id), Path.GetFileName(path));
+            File.Copy(path, target, true);
+            return id(target);
         }
 
-        private string path(string id)
+        // The projects: the root folder's subfolders.
+        public IList<GlueProject> GetProjects()
+        {
+            local("");
+            return Directory.GetDirectories(_root).Select(d => GetProjectInfo(Path.GetFileName(d))).ToList();
+        }
+
+        private string local(string id)
         {
             if (!_signedIn)
                 throw new GlueConnectivityException("Not signed in to Glue.");

@@ -12,6 +12,12 @@ namespace ceTe.DynamicPDF
 
         public Outline this[int index] => _outlines[index];
 
+        /// <summary>A bookmark that opens no page of its own (it opens its first child's).</summary>
+        public Outline Add(string text)
+        {
+            return Add(text, null);
+        }
+
         public Outline Add(string text, XYDestination destination)
         {
             var outline = new Outline(text, destination);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
 using Autodesk.Revit.ApplicationServices;
@@ -23,24 +24,24 @@ namespace ClarityRevitTaskServer.Tests
             Directory.Delete(_folder, true);
         }
 
-        // Behind the licence check: a controller polls the central server, claims the model task that one of
-        // its plug-ins can process, opens a copy of the model and hands it to that plug-in, and reports the
-        // task completed.
+        // Behind the licence check: a controller loads the plug-ins of its plugins folder, claims the model task
+        // that one of them can process (a DWG export), opens a copy of the model and hands it to that plug-in,
+        // uploads what it wrote and reports the task completed.
         [Fact]
         public void AClaimedModelTaskRunsInThePluginThatCanProcessIt()
         {
-            var task = modelTask("ExportViews");
+            var task = modelTask("DWG", @"{ ""Name"": ""View/Sheet Set To Print"", ""Value"": ""Level 1"" }, { ""Name"": ""Output Type"", ""Value"": ""Files"" }");
             var manager = taskManagerOffering(task);
             var uploads = manager.As<IUploadOnPrem>();
 
-            controllerBehindTheLicence(manager.Object, new OtherTypePlugin(), new ExportViewsPlugin()).Process();
+            controllerWithItsPlugins(manager.Object).Process();
 
             manager.Verify(m => m.SetTaskInProgress(task));
             manager.Verify(m => m.SetTaskCompleted(task));
-            Assert.Equal("Tower", ExportViewsPlugin.LastModel);
-            Assert.StartsWith(Path.Combine(_folder, "artifacts"), ExportViewsPlugin.LastOutput);
-            Assert.Contains("View 101: Level 1", File.ReadAllText(ExportViewsPlugin.LastOutput));
-            uploads.Verify(u => u.UploadFilesAsync(TaskManager.UploadDestinationEnum.Artifact, new[] { ExportViewsPlugin.LastOutput }, It.IsAny<string>()));
+            var dwg = Directory.GetFiles(Path.Combine(_folder, "artifacts"), "Tower.dwg", SearchOption.AllDirectories).Single();
+            Assert.Equal("dwgs", Path.GetFileName(Path.GetDirectoryName(dwg)));
+            Assert.Contains("View 101: Level 1", File.ReadAllText(dwg));
+            uploads.Verify(u => u.UploadFilesAsync(TaskManager.UploadDestinationEnum.Artifact, new[] { dwg }, It.IsAny<string>()));
             Assert.Equal(TaskManagerConsts.TaskStatusEnum.Completed, task.Status);
         }
 
@@ -48,21 +49,21 @@ namespace ClarityRevitTaskServer.Tests
         [Fact]
         public void ATaskNoPluginCanProcessIsNotClaimed()
         {
-            var manager = taskManagerOffering(modelTask("UpgradeModel"));
+            var manager = taskManagerOffering(modelTask("NoSuchTask", ""));
 
-            controllerBehindTheLicence(manager.Object, new ExportViewsPlugin()).Process();
+            controllerWithItsPlugins(manager.Object).Process();
 
             manager.Verify(m => m.ClaimTasks2(It.IsAny<ICollection<Task>>(), It.IsAny<int>(), It.IsAny<string>()), Times.Never);
         }
 
-        private Task modelTask(string type)
+        private Task modelTask(string type, string parameters)
         {
             var model = Path.Combine(_folder, "models", "Tower.rvt");
             Directory.CreateDirectory(Path.GetDirectoryName(model));
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Tower.rvt"), model);
             return TaskSerializer.DeSerialize($@"{{ ""Id"": 7, ""TypeName"": ""{type}"", ""Target"": ""Tower.rvt"",
                 ""AbsoluteTarget"": {Newtonsoft.Json.JsonConvert.ToString(model)}, ""TargetType"": ""FILE"", ""Scope"": ""File"",
-                ""ProjectSystem"": ""2026"", ""Project"": ""Tower"", ""Server"": ""central"", ""OutputFiles"": [], ""TaskParameters"": [] }}");
+                ""ProjectSystem"": ""2026"", ""Project"": ""Tower"", ""Server"": ""central"", ""OutputFiles"": [], ""TaskParameters"": [ {parameters} ] }}");
         }
 
         // The central server's task manager, offering the task to this server and granting its claim.
@@ -77,8 +78,9 @@ namespace ClarityRevitTaskServer.Tests
         }
 
         // The state the controller's constructor leaves when the licence is granted, which the stand-in licence
-        // manager never does: a session with its start model open, the central server's task manager, the plug-ins.
-        private Controller controllerBehindTheLicence(ITaskManager manager, params ITaskProcessor[] plugins)
+        // manager never does: a session with its start model open, the central server's task manager, and the
+        // plug-ins loaded from the plugins folder beside the add-in (where the build of 021 puts its plug-ins).
+        private Controller controllerWithItsPlugins(ITaskManager manager)
         {
             var app = new Application(Path.Combine(_folder, "journal.txt"));
             app.OpenDocumentFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "start.rvt"));
@@ -88,7 +90,8 @@ namespace ClarityRevitTaskServer.Tests
             set(null, "_log", log4net.LogManager.GetLogger(typeof(Controller)));
             set(controller, "_taskManager", manager);
             set(controller, "_app", new RevitApplication(app));
-            set(controller, "_plugins", new List<ITaskProcessor>(plugins));
+            set(controller, "_plugins", new List<ITaskProcessor>());
+            set(controller, "_assemblyResolver", new AssemblyResolverRevit());
             set(controller, "_taskConfig", new TaskConfiguration { MaxRevitMemoryConsumptionPercentage = 100 });
             set(controller, "_inProcRetryCounter", new Dictionary<int, int>());
             set(controller, "_relinquishController", new RelinquishController());
@@ -97,6 +100,7 @@ namespace ClarityRevitTaskServer.Tests
             set(controller, "_artifactLocation", Path.Combine(_folder, "artifacts"));
             set(controller, "_centralServer", "central");
             set(controller, "_maxExceptions", 10);
+            typeof(Controller).GetMethod("loadPlugins", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(controller, null);
             return controller;
         }
 

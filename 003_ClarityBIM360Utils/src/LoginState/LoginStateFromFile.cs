@@ -22,6 +22,24 @@ namespace Clarity.BIM360Utils.LoginState
             /// The latest expiry among the sign-ins the file records; DateTime.MinValue when there is none.
             /// </summary>
             public DateTime LastViableExpireDate { get; internal set; } = DateTime.MinValue;
+
+            /// <summary>The program that the file says signed in last (an element or attribute whose name holds "App").</summary>
+            public string AppName { get; internal set; } = "";
+
+            /// <summary>True when the last expiry the file records is still ahead.</summary>
+            public bool IsGood => LastViableExpireDate > DateTime.UtcNow;
+
+            /// <summary>Why the sign-in is not good: no file, no expiry in it, or a file that can't be read.</summary>
+            public TokenBadState BadState { get; internal set; } = new TokenBadState();
+
+            public class TokenBadState
+            {
+                public enum TokenBadStateType { Expired, NoSessionData, NoWebServicesData, ErrorParsing }
+
+                public TokenBadStateType BadStateType { get; internal set; } = TokenBadStateType.Expired;
+
+                public Exception ExceptionOnQuery { get; internal set; }
+            }
         }
 
         /// <summary>
@@ -35,6 +53,7 @@ namespace Clarity.BIM360Utils.LoginState
             if (!File.Exists(file))
             {
                 log?.Invoke("No login state file: " + file);
+                result.BadState.BadStateType = ExpirationTokenReturn.TokenBadState.TokenBadStateType.NoWebServicesData;
                 return result;
             }
 
@@ -55,10 +74,18 @@ namespace Clarity.BIM360Utils.LoginState
                         result.LastViableExpireDate = date;
                     }
                 }
+                result.AppName = values.Where(v => v.name.IndexOf("App", StringComparison.OrdinalIgnoreCase) >= 0)
+                    .Select(v => v.value).FirstOrDefault(v => !string.IsNullOrEmpty(v)) ?? "";
+                if (result.LastViableExpireDate == DateTime.MinValue)
+                {
+                    result.BadState.BadStateType = ExpirationTokenReturn.TokenBadState.TokenBadStateType.NoSessionData;
+                }
             }
             catch (Exception ex)
             {
                 log?.Invoke("Unable to read the login state file " + file + ": " + ex.Message);
+                result.BadState.BadStateType = ExpirationTokenReturn.TokenBadState.TokenBadStateType.ErrorParsing;
+                result.BadState.ExceptionOnQuery = ex;
             }
 
             return result;

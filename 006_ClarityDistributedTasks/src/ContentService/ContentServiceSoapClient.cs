@@ -3,24 +3,49 @@ namespace Clarity.DistributedTasks.ContentService
     using System.ServiceModel;
     using System.ServiceModel.Channels;
 
-    // Operations of the contract that no caller uses: their messages carry nothing yet.
     [MessageContract(WrapperName = "GetAllCorpContent", WrapperNamespace = "http://www.taskplatform.example/ContentService", IsWrapped = true)]
-    public class GetAllCorpContentRequest { }
+    public class GetAllCorpContentRequest
+    {
+        [MessageBodyMember(Namespace = "http://www.taskplatform.example/ContentService", Order = 0)]
+        public string serviceToken;
+    }
 
     [MessageContract(WrapperName = "GetAllCorpContentResponse", WrapperNamespace = "http://www.taskplatform.example/ContentService", IsWrapped = true)]
-    public class GetAllCorpContentResponse { }
+    public class GetAllCorpContentResponse
+    {
+        [MessageBodyMember(Namespace = "http://www.taskplatform.example/ContentService", Order = 0)]
+        public Content[] GetAllCorpContentResult;
+    }
 
     [MessageContract(WrapperName = "ReIndexContent", WrapperNamespace = "http://www.taskplatform.example/ContentService", IsWrapped = true)]
-    public class ReIndexContentRequest { }
+    public class ReIndexContentRequest
+    {
+        [MessageBodyMember(Namespace = "http://www.taskplatform.example/ContentService", Order = 0)]
+        public string serviceToken;
+    }
 
     [MessageContract(WrapperName = "ReIndexContentResponse", WrapperNamespace = "http://www.taskplatform.example/ContentService", IsWrapped = true)]
-    public class ReIndexContentResponse { }
+    public class ReIndexContentResponse
+    {
+        [MessageBodyMember(Namespace = "http://www.taskplatform.example/ContentService", Order = 0)]
+        public bool ReIndexContentResult;
+    }
 
     internal class ContentServiceSoapClient : ClientBase<ContentServiceSoap>
     {
         public ContentServiceSoapClient(Binding binding, EndpointAddress remoteAddress)
             : base(binding, remoteAddress)
         {
+        }
+
+        public Content[] GetAllCorpContent(string serviceToken)
+        {
+            return Channel.GetAllCorpContent(new GetAllCorpContentRequest { serviceToken = serviceToken }).GetAllCorpContentResult;
+        }
+
+        public bool ReIndexContent(string serviceToken)
+        {
+            return Channel.ReIndexContent(new ReIndexContentRequest { serviceToken = serviceToken }).ReIndexContentResult;
         }
     }
 }

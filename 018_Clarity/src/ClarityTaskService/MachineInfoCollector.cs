@@ -1,4 +1,5 @@
 using Clarity.SysUtils;
+using utilities;
 using System;
 using System.IO;
 using System.Linq;
@@ -99,6 +100,19 @@ namespace ClarityTaskService
         public static double GetTotalMemory()
         {
             return PerformanceInfo.GetTotalMemoryInMiB();
+        }
+
+        // Free bytes on the drive of the temp folder; -1 when the drive can't be read.
+        public static long GetFreeDiskSpaceOnTempDrive()
+        {
+            try
+            {
+                return new DriveInfo(Path.GetPathRoot(Path.GetTempPath())).AvailableFreeSpace;
+            }
+            catch (Exception)
+            {
+                return -1;
+            }
         }
     }
     

@@ -3,8 +3,6 @@
  * returning an empty string for every other status.
  */
 using DalviVia;
-using TaskPluginUtility.BIM360;
-using SysUtils.Interfaces;
 using System;
 
 namespace Telsavia.RevitTaskPlugins.BIM360_Helpers

@@ -7,26 +7,19 @@ using System.Reflection;
 using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
-using ClarityUserLogging;
 using Telsavia.PluginAPI;
-using Telsavia.TaskPlugins.TaskMonitoringInfo.RevitSpecific;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExternalService;
 using DalviVia;
-using DalviVia.Helpers.Migration;
-using DalviVia.Helpers;
 using Clarity.FileAccessor;
 using Clarity.FileAccessor.Models;
 using Clarity.BIM360Utils.Cache;
-using Clarity.BIM360Utils.Constants;
 using Clarity.BIM360Utils.Validator;
 using Clarity.PluginAPI.TaskErrorCodes;
 using Clarity.RevitTaskPlugins.BIM360_Helpers;
 using Clarity.SkyScraperApiProxy;
 using Clarity.DesktopConnectorService.DesktopConnector;
 using Clarity.RevitTaskUtils;
-using Clarity.SkyScraperMonitor.Workset;
-using Clarity.SkyScraperMonitor;
 using Clarity.SysUtils;
 using Clarity.TaskPlugInUtility;
 
@@ -1350,7 +1343,7 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
                 switch (getLinkResolutionAction())
                 {
                     case eLinkResolutionPreference.Consumed:
-                        var foundLink1 = modelDataInProject.FirstOrDefault(x => x.FullPath.IsConsumed());
+                        var foundLink1 = modelDataInProject.FirstOrDefault(x => ValidatePaths.IsConsumed(x.FullPath));
                         if (foundLink1 != null)
                         {
                             log($"=> Found Linked Model {Path.GetFileName(file)} (Found in Consumed Folder in Full Project ACC/BIM 360 Search)", false);
@@ -1358,7 +1351,7 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
                         }
                         return null;
                     case eLinkResolutionPreference.Shared:
-                        var foundLink2 = modelDataInProject.FirstOrDefault(x => x.FullPath.IsShared());
+                        var foundLink2 = modelDataInProject.FirstOrDefault(x => ValidatePaths.IsShared(x.FullPath));
                         if (foundLink2 != null)
                         {
                             log($"=> Found Linked Model {Path.GetFileName(file)} (Found in Shared Folder in Full Project ACC/BIM 360 Search)", false);
@@ -1484,7 +1477,7 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
                             }
                             md.Size=size;
                             md.ModificationDate = model.LastUpdated;
-                            if (!md.FullPath.IsSharedConsumed() || fileLookup.IncludeSharedConsumed)
+                            if (!ValidatePaths.IsSharedConsumed(md.FullPath) || fileLookup.IncludeSharedConsumed)
                             {
                                 modelData.Add(md);
                             }

@@ -7,7 +7,7 @@ namespace Telsavia.RevitTaskPlugins.Print_Helpers
     internal static class ClaritySizeDimensions
     {
         public static bool GetClaritySizeDimensions(string hostName, string size, ref double width,
-            ref double height, ref string unit, bool? useSSL)
+            ref double height, ref string unit, bool? useSSL = null)
         {
             try
             {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Telsavia.PluginAPI;
-using Telsavia.PluginAPI.Task;
+using static Telsavia.PluginAPI.Task;
 using Clarity.PluginAPI.TaskErrorCodes;
 
 namespace Telsavia.RevitTaskPlugins.Print_Helpers

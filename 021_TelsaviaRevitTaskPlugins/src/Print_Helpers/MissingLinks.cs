@@ -6,7 +6,7 @@ namespace Telsavia.RevitTaskPlugins.Print_Helpers
     using Autodesk.Revit.DB;
 
     using Telsavia.PluginAPI;
-    using Telsavia.PluginAPI.Task;
+    using static Telsavia.PluginAPI.Task;
 
     using Clarity.PluginAPI.TaskErrorCodes;
 

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Telsavia.DistributedTasks;
 using ceTe.DynamicPDF.Merger;
 using ceTe.DynamicPDF;
 using Autodesk.Revit.DB;
@@ -9,22 +8,14 @@ using System.Drawing.Printing;
 using Telsavia.RevitPluginAPI;
 using Clarity.RevitTaskUtils;
 using Clarity.PluginAPI;
-using Clarity.PluginAPI.ReturnCodes;
 using Clarity.DistributedTasks;
 using Clarity.TaskPlugInUtility;
-using Telsavia.PluginAPI.Task;
+using static Telsavia.PluginAPI.Task;
 using Clarity.FileAccessor;
 using Autodesk.Revit.ApplicationServices;
 using Clarity.PluginAPI.TaskErrorCodes;
-using Telsavia.OAuth;
-using Telsavia.OAuth.Token;
 using Clarity.ProcessUtils;
 using Autodesk.Revit.UI;
-using AIT.Common.API.Sheets;
-using Autodesk.Revit.Creation;
-using Autodesk.Revit.DB.Layers;
-using Clarity.RevitUtilities;
-using Telsavia.PluginAPI.Logging;
 
 namespace Telsavia.RevitTaskPlugins.Print_Helpers
 {

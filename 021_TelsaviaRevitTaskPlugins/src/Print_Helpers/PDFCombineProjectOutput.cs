@@ -5,13 +5,11 @@ using System.Linq;
 using System.IO;
 using System.Threading;
 
-using Telsavia.DistributedTasks;
 using ceTe.DynamicPDF.Merger;
 using ceTe.DynamicPDF;
 using Autodesk.Revit.DB;
 using Telsavia.PluginAPI;
 using Clarity.PluginAPI;
-using AIT.Common.API.Sheets;
 
 namespace Telsavia.RevitTaskPlugins.Print_Helpers
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Threading;
-using Telsavia.DistributedTasks;
 using ceTe.DynamicPDF.Merger;
 using ceTe.DynamicPDF;
 using Autodesk.Revit.DB;

@@ -1,5 +1,4 @@
 using System;
-using AIT.Common.API.Sheets;
 
 namespace Telsavia.RevitTaskPlugins.Print_Helpers
 {

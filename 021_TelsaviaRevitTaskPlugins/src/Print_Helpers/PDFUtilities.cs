@@ -6,26 +6,19 @@ using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Telsavia.PluginAPI;
-using Telsavia.PluginAPI.Printing.PDF;
 using System.Drawing.Printing;
-using Telsavia.PluginAPI.Task;
+using static Telsavia.PluginAPI.Task;
 using Telsavia.RevitPluginAPI;
 using Clarity.RevitTaskUtils;
 using Clarity.TaskPlugInUtility;
 using Clarity.PluginAPI;
-using Clarity.PluginAPI.ReturnCodes;
 using System.Threading;
-using Telsavia.DistributedTasks;
 using ceTe.DynamicPDF;
 using ceTe.DynamicPDF.Merger;
-using ceTe.DynamicPDF.PageElements;
-using Telsavia.OAuth.Token;
 using Clarity.SysUtils;
 using Clarity.ProcessUtils;
-using Telsavia.OAuth;
 using Clarity.PluginAPI.TaskErrorCodes;
 using Autodesk.Revit.UI;
-using AIT.Common.API.Sheets;
 
 namespace Telsavia.RevitTaskPlugins.Print_Helpers
 {

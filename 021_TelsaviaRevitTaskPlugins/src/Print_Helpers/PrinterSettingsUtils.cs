@@ -1,11 +1,7 @@
 using System;
 using Telsavia.PluginAPI;
-using Clarity.PluginAPI.ReturnCodes;
-using Telsavia.PluginAPI.DataTypes;
-using Clarity.PluginAPI.Logging;
-using Telsavia.PluginAPI.Task;
+using static Telsavia.PluginAPI.Task;
 using Telsavia.RevitPluginAPI;
-using Clarity.PluginAPI.DataTypes;
 using Clarity.RevitTaskUtils;
 using Clarity.TaskPlugInUtility;
 using Clarity.SysUtils;
@@ -14,8 +10,8 @@ using Clarity.ProcessUtils;
 using System.Security.Principal;
 using System.Threading.Tasks;
 using Clarity.PluginAPI.TaskErrorCodes;
-using Telsavia.PluginAPI.ClarityServer;
 using System.Drawing.Printing;
+using TaskErrorCodes = Clarity.PluginAPI.TaskErrorCodes.ClarityErrorCode;
 
 namespace Telsavia.RevitTaskPlugins.Print_Helpers
 {

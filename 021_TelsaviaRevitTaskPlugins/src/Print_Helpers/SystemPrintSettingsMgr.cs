@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing.Printing;
+using PaperSize = System.Drawing.Printing.PaperSize;
 
 using Autodesk.Revit.DB;
 

@@ -5,12 +5,8 @@ using System.Linq;
 using System.IO;
 using System.Threading;
 using Telsavia.PluginAPI;
-using Clarity.PluginAPI.ReturnCodes;
-using Telsavia.PluginAPI.DataTypes;
-using Clarity.PluginAPI.Logging;
-using Telsavia.PluginAPI.Task;
+using static Telsavia.PluginAPI.Task;
 using Telsavia.RevitPluginAPI;
-using Clarity.PluginAPI.DataTypes;
 using Clarity.RevitTaskUtils;
 using Clarity.TaskPlugInUtility;
 using Clarity.SysUtils;
@@ -18,8 +14,6 @@ using Clarity.FileAccessor;
 using Clarity.ProcessUtils;
 using System.Security.Principal;
 using Clarity.PluginAPI.TaskErrorCodes;
-using Telsavia.PluginAPI.ClarityServer;
-using AIT.Common.API.Sheets;
 using Autodesk.Revit.DB;
 
 namespace Telsavia.RevitTaskPlugins.Print_Helpers

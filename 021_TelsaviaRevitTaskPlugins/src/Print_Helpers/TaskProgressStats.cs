@@ -1,5 +1,5 @@
 using Telsavia.PluginAPI;
-using Telsavia.PluginAPI.PluginExtraData;
+using static Telsavia.PluginAPI.PluginExtraData;
 
 namespace Telsavia.RevitTaskPlugins.Print_Helpers
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
-using Clarity.PluginAPI.Logging;
-using Telsavia.PluginAPI.Task;
+using Task = Telsavia.PluginAPI.Task;
 using Clarity.PluginAPI;
 
 namespace Telsavia.RevitTaskPlugins.Print_Helpers

@@ -16,6 +16,8 @@ using Telsavia.PluginAPI;
 using Telsavia.RevitPluginAPI;
 using Clarity.DistributedTasks;
 using Clarity.DistributedTasks.Interfaces;
+using Task = Telsavia.PluginAPI.Task;
+using TaskParameter = Telsavia.PluginAPI.TaskParameter;
 
 namespace RevitDBExport
 {
@@ -479,7 +481,7 @@ namespace RevitDBExport
 
         private void generate(IList<Element> elements, bool isElementType)
         {
-            DBExportType exportType = new DBExportType(GetTaskParameter("Minimal Database Export?", false) == true ? DBExportType.DBExportTypes.MINIMAL : DBExportType.DBExportTypes.MAXIMAL);
+            DBExportType exportType = new DBExportType(GetTaskParameter("Minimal Database Export?", false) == true ? DBExportType.DBExportTypes.dbTypeMinimal : DBExportType.DBExportTypes.dbTypeAll);
 
             foreach (Element element in elements)
             {

@@ -5,9 +5,9 @@ namespace Autodesk.Revit.DB
 {
     public enum DWFImageFormat { Lossless, Lossy }
 
-    public enum DWFImageQuality { Default }
+    public enum DWFImageQuality { Default, Low, Medium, High }
 
-    public enum ExportPaperFormat { Default }
+    public enum ExportPaperFormat { Default, ANSI_A, ANSI_B, ANSI_C, ANSI_D, ANSI_E, ARCH_A, ARCH_B, ARCH_C, ARCH_D, ARCH_E, ARCH_E1, ISO_A0, ISO_A1, ISO_A2, ISO_A3, ISO_A4 }
 
     public enum ExportRange { SetOfViews }
 
@@ -19,7 +19,8 @@ namespace Autodesk.Revit.DB
 
     public enum ZoomFitType { FitToPage, Zoom }
 
-    public partial class DWFXExportOptions
+    // The options of the DWF export; the DWFx export's options are the same.
+    public partial class DWFExportOptions
     {
         public bool ExportingAreas { get; set; }
         public bool ExportObjectData { get; set; }
@@ -28,6 +29,10 @@ namespace Autodesk.Revit.DB
         public bool MergedViews { get; set; }
         public ExportPaperFormat PaperFormat { get; set; }
         public bool PortraitLayout { get; set; }
+    }
+
+    public partial class DWFXExportOptions : DWFExportOptions
+    {
     }
 
     public partial class ImageExportOptions

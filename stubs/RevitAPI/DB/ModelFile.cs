@@ -145,7 +145,9 @@ namespace Autodesk.Revit.DB
                 case "View":
                     return new View();
                 default:
-                    return new Element();
+                    // any other element class of the API stand-in, by its name (ViewSheet, Revision, ...)
+                    var type = typeof(Element).Assembly.GetTypes().FirstOrDefault(t => t.Name == className && typeof(Element).IsAssignableFrom(t) && !t.IsAbstract);
+                    return type == null ? new Element() : (Element)Activator.CreateInstance(type, true);
             }
         }
     }

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ExternalFileReferenceType { RevitLink, CADLink, DWFMarkup, Decal, KeynoteTable, AssemblyCodeTable }
+    public enum ExternalFileReferenceType { RevitLink, CADLink, DWFMarkup, Decal, KeynoteTable, AssemblyCodeTable, RevitRegionLink, DecalReference, IndependentPointCloud, EmbeddedCADFormat, InPlaceFamily, RasterImage, SchedulingFile }
 
     public enum PathType { Relative, Absolute, Server, Cloud }
 

@@ -13,7 +13,8 @@ namespace Autodesk.Revit.DB
     {
     }
 
-    public partial class ViewSet : IEnumerable
+    // Enumerates its views as views, which the callers' foreach (var view in set) expects.
+    public partial class ViewSet : IEnumerable<View>
     {
         private readonly List<View> _views = new List<View>();
 
@@ -29,6 +30,8 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        public IEnumerator GetEnumerator() => _views.GetEnumerator();
+        public IEnumerator<View> GetEnumerator() => _views.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -10,11 +10,18 @@ namespace ceTe.DynamicPDF.Merger
         public PdfDocument(string filePath)
         {
             _document = PdfReader.Open(filePath, PdfDocumentOpenMode.Import);
-            foreach (PdfSharp.Pdf.PdfOutline outline in _document.Outlines)
-                Outlines.Add(outline.Title, new XYDestination(pageNumber(outline.DestinationPage), 0, 0));
+            addOutlines(Outlines, _document.Outlines);
         }
 
-        public OutlineList Outlines { get; } = new OutlineList();
+        public PdfOutlineList Outlines { get; } = new PdfOutlineList();
+
+        public int PageCount => _document.PageCount;
+
+        private void addOutlines(PdfOutlineList target, PdfSharp.Pdf.PdfOutlineCollection outlines)
+        {
+            foreach (PdfSharp.Pdf.PdfOutline outline in outlines)
+                addOutlines(target.Add(outline.Title, pageNumber(outline.DestinationPage)).ChildOutlines, outline.Outlines);
+        }
 
         /// <param name="pageNumber">from 1</param>
         public PdfPage GetPage(int pageNumber)

@@ -69,6 +69,11 @@ namespace Clarity.SkyScraperApiProxy
 
         public bool IsCloudModel { get; set; }
 
+        /// <summary>
+        /// A Revit model file (.rvt), cloud model or not.
+        /// </summary>
+        public bool IsRevitModel => (Name ?? "").EndsWith(".rvt", StringComparison.OrdinalIgnoreCase);
+
         public bool HasSize()
         {
             return SizeL > 0;

@@ -3,7 +3,7 @@ namespace Clarity.ProjectWiseUtils
     /// <summary>
     /// What an upload to ProjectWise is told
     /// </summary>
-    public static class ProjectWiseUploadOptions
+    public static partial class ProjectWiseUploadOptions
     {
         /// <summary>
         /// One file to put in ProjectWise: the local file and the pw:\\server:datasource\folder\file (or connection-relative) document it becomes

@@ -25,5 +25,19 @@ namespace Clarity.TaskPlugInUtility
             }
             return defaultValue;
         }
+
+        /// <summary>The setting converted to the default's type (bool, int, ...); the default when it is missing or does not convert.</summary>
+        public static T Read<T>(string configFileName, string key, T defaultValue)
+        {
+            string value = Read(configFileName, key, null);
+            try
+            {
+                return value == null ? defaultValue : (T)Convert.ChangeType(value, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
+            }
+            catch (FormatException)
+            {
+                return defaultValue;
+            }
+        }
     }
 }

@@ -4,7 +4,7 @@ using Clarity.FileAccessor;
 using Clarity.SysUtils;
 using Clarity.TaskServerCommon;
 using Telsavia.PluginAPI;
-using Telsavia.PluginAPI.Task;
+using static Telsavia.PluginAPI.Task;
 using Clarity.PluginAPI.TaskErrorCodes;
 using Clarity.ProjectWiseUtils;
 using Clarity.ProcessUtils.Utilities;

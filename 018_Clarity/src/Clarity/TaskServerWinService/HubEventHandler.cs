@@ -1,9 +1,8 @@
 using Clarity.DistributedTasks;
 using Clarity.DistributedTasks.Interfaces;
 using Clarity.ProcessUtils;
-using Clarity.SkyScraperMonitor;
 using Clarity.SysUtils;
-using Clarity.SysUtils.ProgramDataUtils;
+using static Clarity.SysUtils.ProgramDataUtils;
 using ClarityTaskService;
 using log4net;
 using System;
@@ -29,8 +28,8 @@ namespace Clarity.TaskServerWinService
         Action _refreshConfiguration;
         Action<bool> _setWatching;
 
-        readonly string PROCESSORNAME = DistributedTasks.TaskManagerConsts.TaskServerProcessingTypes.Revit.ToString(); // "Revit";
-        readonly string PROCESSORNAMECLOUD = DistributedTasks.TaskManagerConsts.TaskServerProcessingTypes.RevitTransfer.ToString(); // "RevitTransfer";
+        readonly string PROCESSORNAME = DistributedTasks.TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer.ToString(); // "Revit";
+        readonly string PROCESSORNAMECLOUD = DistributedTasks.TaskManagerConsts.TaskServerProcessingTypes.ClarityCloudTaskServer.ToString(); // "RevitTransfer";
         readonly string _revitVersion;
         bool _serviceUpgrade;
         CollectDiagnostics _collectDiagnostics;

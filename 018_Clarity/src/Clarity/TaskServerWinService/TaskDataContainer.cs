@@ -1,5 +1,4 @@
 using Clarity.DistributedTasks;
-using Clarity.DistributedTasks.Taxonomy;
 using System.Collections.Generic;
 
 namespace Clarity.TaskServerWinService

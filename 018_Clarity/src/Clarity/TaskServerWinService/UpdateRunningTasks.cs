@@ -40,12 +40,12 @@ namespace Clarity.TaskServerWinService
             if (_manager == null)
                 return;
 
-            if (statusToSet == TaskStatusEnum.CreatedAndWaitingToStart)
+            if (statusToSet == TaskStatusEnum.New)
             {
-                t.Status = TaskManagerConsts.TaskStatusEnum.CreatedAndWaitingToStart;
+                t.Status = TaskManagerConsts.TaskStatusEnum.New;
                 this._manager.ResetTaskToNew(t);
             }
-            else if (statusToSet == TaskStatusEnum.InErroredState)
+            else if (statusToSet == TaskStatusEnum.Error)
             {
                 t.ErrorMessage = stateChange == ServiceState.State.Shutdown
                     ? "This task was killed when the machine was shut down"
@@ -69,8 +69,8 @@ namespace Clarity.TaskServerWinService
             if (currentTasksRunningFromServer == null || currentTasksRunningFromServer.Count == 0)
                 return;
 
-            List<Task> newTasks = currentTasksRunningFromServer.Where(t => t.Status != TaskStatusEnum.ClaimedByTaskServer).ToList();
-            List<Task> claimedTasks = currentTasksRunningFromServer.Where(t => t.Status == TaskStatusEnum.ClaimedByTaskServer).ToList();
+            List<Task> newTasks = currentTasksRunningFromServer.Where(t => t.Status != TaskStatusEnum.InProgress).ToList();
+            List<Task> claimedTasks = currentTasksRunningFromServer.Where(t => t.Status == TaskStatusEnum.InProgress).ToList();
 
 
             if (newTasks != null && newTasks.Count > 0)
@@ -79,7 +79,7 @@ namespace Clarity.TaskServerWinService
 
                 newTasks.ForEach(t =>
                 {
-                    SetTaskToStatus(t, TaskStatusEnum.CreatedAndWaitingToStart, stateChange);
+                    SetTaskToStatus(t, TaskStatusEnum.New, stateChange);
                 });
             }
 
@@ -89,7 +89,7 @@ namespace Clarity.TaskServerWinService
 
                 claimedTasks.ForEach(t =>
                 {
-                    SetTaskToStatus(t, TaskStatusEnum.InErroredState, stateChange);
+                    SetTaskToStatus(t, TaskStatusEnum.Error, stateChange);
                 });
             }
         }

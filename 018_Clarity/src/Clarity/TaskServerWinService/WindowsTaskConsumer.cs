@@ -25,6 +25,8 @@ using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using ClarityUserUtils = Clarity.ProcessUtils.Utilities.UserUtils;
+using SecurityUtils = Clarity.TaskServerCommon.SecurityUtils;
+using TaskParameter = Telsavia.PluginAPI.TaskParameter;
 
 namespace Clarity.TaskServerWinService
 {
@@ -509,9 +511,9 @@ namespace Clarity.TaskServerWinService
             return false;
           }
 
-          currentTask.Status = DistributedTasks.TaskManagerConsts.TaskStatusEnum.Failed;
+          currentTask.Status = DistributedTasks.TaskManagerConsts.TaskStatusEnum.Error;
           log.Info("Task " + currentTask.ErrorType + " Error: " + currentTask + ": " + apiTask.ErrorMessage);
-          currentTask.ErrorType = DistributedTasks.TaskService.TaskErrorType.NormalFailure;
+          currentTask.ErrorType = DistributedTasks.TaskService.TaskErrorType.Revit;
           if (icloud!=null)
           {
             icloud?.SendOutputToCloud(_manager, _configuration.ProcessFilesWithChunking);
@@ -536,7 +538,7 @@ namespace Clarity.TaskServerWinService
       }
       catch (ApplicationException e)
       {
-        currentTask.Status = DistributedTasks.TaskManagerConsts.TaskStatusEnum.Failed;
+        currentTask.Status = DistributedTasks.TaskManagerConsts.TaskStatusEnum.Error;
         currentTask.ErrorMessage = e.Message;
 
         logException("EXCEPTION in Task: " + currentTask, e, true);
@@ -560,7 +562,7 @@ namespace Clarity.TaskServerWinService
       }
       catch (ClarityException CEx)
       {
-        currentTask.Status = DistributedTasks.TaskManagerConsts.TaskStatusEnum.Failed;
+        currentTask.Status = DistributedTasks.TaskManagerConsts.TaskStatusEnum.Error;
         currentTask.ErrorMessage = CEx.Message;
         currentTask.ErrorNumber = ((int)CEx.ClarityErrorCode);
         logException("EXCEPTION in Task: " + currentTask, CEx, false);
@@ -582,7 +584,7 @@ namespace Clarity.TaskServerWinService
       }
       catch (Exception e)
       {
-        currentTask.Status = DistributedTasks.TaskManagerConsts.TaskStatusEnum.Failed;
+        currentTask.Status = DistributedTasks.TaskManagerConsts.TaskStatusEnum.Error;
         currentTask.ErrorMessage = e.Message + " Developer Info: " + e.StackTrace;
         currentTask.ErrorNumber = 1;
         logException("EXCEPTION in Task: " + currentTask, e, false);

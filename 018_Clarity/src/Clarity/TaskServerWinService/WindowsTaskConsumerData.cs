@@ -1,10 +1,8 @@
 using Telsavia.PluginAPI;
 using Clarity.DistributedTasks;
 using Clarity.ProcessUtils;
-using Clarity.SkyscraperMonitor;
 using Clarity.SysUtils;
 using Clarity.TaskServerCommon;
-using VelbeDor.Licensing.ClarityProductManager;
 using log4net;
 using System;
 using System.Diagnostics;
@@ -12,7 +10,6 @@ using System.Security;
 using System.Security.Principal;
 using System.Threading;
 using System.Windows.Forms;
-using static DalviVia.tokenHelper;
 using Process = System.Diagnostics.Process;
 
 

@@ -17,6 +17,8 @@ using Clarity.FileAccessor;
 using Clarity.SysUtils;
 using ClarityTaskService;
 using DalviVia;
+using DalviVia.Utilities;
+using Clarity.DesktopConnectorService.DesktopConnector;
 using static Clarity.DistributedTasks.TaskManagerConsts;
 using Clarity.ProcessUtils;
 using System.Threading;
@@ -33,7 +35,7 @@ namespace Clarity.TaskServerWinService
 	internal class WindowsTaskController
 	{
 		private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-		private readonly string PROCESSORNAME = TaskServerProcessingTypes.Windows.ToString();
+		private readonly string PROCESSORNAME = TaskServerProcessingTypes.ClarityWindowsTaskServer.ToString();
 		private readonly string _centralServer = "";
 		private Timer _checkStartTaskTimer;
 		private Timer _waitAndCheckTimer;
@@ -128,7 +130,7 @@ namespace Clarity.TaskServerWinService
 				}
 
 
-				_hubEventHandler = new HubEventHandler(_manager, TaskServerProcessingTypes.Windows, new CollectDiagnostics(_taskConfig,
+				_hubEventHandler = new HubEventHandler(_manager, TaskServerProcessingTypes.ClarityWindowsTaskServer, new CollectDiagnostics(_taskConfig,
 											new Dictionary<string, ClarityTaskService.HostProperties> { { _centralServer, new HostProperties { } } }),
 											(t) => { _taskKiller.KillTask(t); },
 											(bool s) => {
@@ -669,7 +671,7 @@ namespace Clarity.TaskServerWinService
 					var downloadedFile = "";
 					log.Info($"{++ctr}/{taskToProcessor.Count} Processing task: " + oneTaskToProcessor.Key.ToString());
 					//download the file if needed...
-					if (oneTaskToProcessor.Key.Scope != TaskScopeEnum.Panel)
+					if (oneTaskToProcessor.Key.Scope != TaskScopeEnum.Server)
 					{
 						if (!_securityAPILookup.CanGetSecurityAPI(oneTaskToProcessor.Key))
 						{
@@ -678,7 +680,7 @@ namespace Clarity.TaskServerWinService
 							continue;
 						}
 						
-						if (oneTaskToProcessor.Key.Scope == TaskScopeEnum.Model)
+						if (oneTaskToProcessor.Key.Scope == TaskScopeEnum.File)
 						{
 							string taskName = oneTaskToProcessor.Key.TypeName.ToUpper();
 
@@ -772,9 +774,9 @@ namespace Clarity.TaskServerWinService
 				//fail them all and continue....
 				foreach (var pair in taskToProcessor)
 				{
-					pair.Key.Status = TaskStatusEnum.Failed_Safe;
+					pair.Key.Status = TaskStatusEnum.Error;
 					pair.Key.ErrorMessage = "File Retrieval Issue: " + ex.Message;
-					pair.Key.ErrorType = TaskErrorType.ClarityError;
+					pair.Key.ErrorType = TaskErrorType.System;
 					pair.Key.ErrorNumber = 703;
 					_manager.SetTaskInErrored(pair.Key);
 
@@ -798,8 +800,8 @@ namespace Clarity.TaskServerWinService
 
 				foreach (var pair in taskToProcessor)
 				{
-					pair.Key.Status = TaskStatusEnum.Failed_Safe;
-					pair.Key.ErrorType = TaskErrorType.ClarityError;
+					pair.Key.Status = TaskStatusEnum.Error;
+					pair.Key.ErrorType = TaskErrorType.System;
 					pair.Key.ErrorMessage += " " + target + ". Exception: " + ex.GetType().Name + ": " + ex.Message +
 						" " + ex.StackTrace + " ---see logs for more detail.";
 
@@ -824,9 +826,9 @@ namespace Clarity.TaskServerWinService
 				foreach (var pair in taskToProcessor)
 				{
 
-					pair.Key.Status = TaskStatusEnum.Failed_Safe;
+					pair.Key.Status = TaskStatusEnum.Error;
 
-					pair.Key.ErrorType = TaskErrorType.ClarityError;
+					pair.Key.ErrorType = TaskErrorType.System;
 					pair.Key.ErrorNumber = (int)ex.ClarityErrorCode;
 					pair.Key.ErrorMessage += " " + target + ". Exception: " + ex.GetType().Name + ": " + ex.Message;
 					_manager.SetTaskInErrored(pair.Key);
@@ -851,8 +853,8 @@ namespace Clarity.TaskServerWinService
 				foreach (var pair in taskToProcessor)
 				{
 
-					pair.Key.Status = TaskStatusEnum.Failed_Safe;
-					pair.Key.ErrorType = TaskErrorType.ClarityError;
+					pair.Key.Status = TaskStatusEnum.Error;
+					pair.Key.ErrorType = TaskErrorType.System;
 					pair.Key.ErrorMessage += " " + target + ". Exception: " + ex.GetType().Name + ": " + ex.Message +
 						" " + ex.StackTrace;
 
@@ -876,9 +878,9 @@ namespace Clarity.TaskServerWinService
 
 		private void MarkInError(Task task, string errMessage, int errorCode, TaskWrapper parent, List<int> parentsForcedToFinish)
 		{
-			task.Status = TaskStatusEnum.Failed_Safe;
+			task.Status = TaskStatusEnum.Error;
 			task.ErrorMessage = errMessage;
-			task.ErrorType = TaskErrorType.ClarityError;
+			task.ErrorType = TaskErrorType.System;
 			task.ErrorNumber = errorCode;
 			_manager?.SetTaskInErrored(task);
 			if (task.ParentId != null)
@@ -894,7 +896,7 @@ namespace Clarity.TaskServerWinService
 			log.Debug("Artifact location: " + _artifactLocation);
 
 			string myArtifactLocation = _artifactLocation;
-			if (t.Scope == TaskScopeEnum.Model)
+			if (t.Scope == TaskScopeEnum.File)
 			{
 				if (downloadedFile.Contains(_tempDownloadLocation))
 				{
@@ -1281,10 +1283,10 @@ namespace Clarity.TaskServerWinService
 						SystemAlertManager sys = SystemAlertManager.GetSystemAlertManager(thisHostCfg.HostName, thisHostCfg.Secure);
 						sys.ClearSystemAlert(new SystemAlertCleared()
 										{
-											CategoryId = SystemAlertConsts.AlertCategory.Daemon,
+											CategoryId = SystemAlertConsts.AlertCategory.TaskServer,
 											ClearedBy = "Windows Task Server",
 											Context = $"{Environment.MachineName}\\{PROCESSORNAME}",
-											TypeId = SystemAlertConsts.AlertType.Disabled
+											TypeId = SystemAlertConsts.AlertType.TaskServerMissing
 										});
 					}
 				}

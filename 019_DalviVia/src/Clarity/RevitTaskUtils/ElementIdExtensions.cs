@@ -11,5 +11,13 @@ namespace Clarity.RevitTaskUtils
         {
             return id.Value;
         }
+
+        /// <summary>
+        /// The built-in category a category id stands for.
+        /// </summary>
+        public static BuiltInCategory AsBuiltInCategory(this ElementId id)
+        {
+            return (BuiltInCategory)id.Value;
+        }
     }
 }

@@ -5,6 +5,7 @@
  * per target.
  */
 using System;
+using ContainerAttributeBase = Newtonsoft.Json.JsonContainerAttribute;
 
 namespace Newtonsoft.Json
 {

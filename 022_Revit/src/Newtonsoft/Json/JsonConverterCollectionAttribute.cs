@@ -14,7 +14,7 @@ namespace Newtonsoft.Json
   /// Marks a collection type and controls whether null items are allowed in it.
   /// </summary>
   [AttributeUsage(AttributeTargets.Class | AttributeTargets.Interface, AllowMultiple = false)]
-  internal sealed class JsonConverterCollectionAttribute : JsonConverterAttribute
+  internal sealed class JsonConverterCollectionAttribute : JsonContainerAttribute
   {
     /// <summary>
     /// Backing field for AllowNullItems; false unless set by the bool constructor or the property

@@ -23,5 +23,21 @@ namespace Clarity.ProcessUtils.Utilities
                 Marshal.ZeroFreeGlobalAllocUnicode(unmanaged);
             }
         }
+
+        public static SecureString StringToSecureString(this string value)
+        {
+            if (value == null)
+            {
+                return null;
+            }
+
+            var secure = new SecureString();
+            foreach (var c in value)
+            {
+                secure.AppendChar(c);
+            }
+            secure.MakeReadOnly();
+            return secure;
+        }
     }
 }

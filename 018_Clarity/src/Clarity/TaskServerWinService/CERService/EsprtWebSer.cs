@@ -1,3 +1,5 @@
+using ClarityTaskService.CERService;
+
 namespace Clarity.TaskServerWinService.CERService
 {
     [global::System.Diagnostics.DebuggerStepThroughAttribute()]

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
+using Color = System.Drawing.Color;
 using System.Linq;
 
 namespace Revit.SDK.Samples.RDBLink.CS

@@ -6,7 +6,7 @@ using System.Reflection;
 using Clarity.DistributedTasks;
 using Autodesk.Revit.DB;
 
-using RevitWarning = RevitDBExport.RevitWarning;
+using RevitWarning = Revit.SDK.Samples.RDBLink.CS.RevitWarning;
 
 
 namespace Revit.SDK.Samples.RDBLink.CS

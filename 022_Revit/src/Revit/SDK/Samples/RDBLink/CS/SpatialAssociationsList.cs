@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Collections;
 using System.Linq;
 using System.Data;
-using RevitDBExport.Properties;
 using Autodesk.Revit.DB.Architecture;
 using RevitDBExport;
 

@@ -50,7 +50,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
 		/// </summary>
 		public TableInfoSet (Document document, string server = "")
 		{
-			_dbType = new DBExportType(TaskPlugin.GetTaskParameter("Minimal Database Export?", false) ? DBExportTypes.Minimal : DBExportTypes.Full);
+			_dbType = new DBExportType(TaskPlugin.GetTaskParameter("Minimal Database Export?", false) ? DBExportTypes.dbTypeMinimal : DBExportTypes.dbTypeAll);
 			InitializeAllTableInfos(server);
 			InitializeExtraColumns(document);
 		}
@@ -812,7 +812,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
 		{
 			try
 			{
-				if (opt == FamilyParamOption.Types || opt == FamilyParamOption.Both)
+				if (opt == FamilyParamOption.Type || opt == FamilyParamOption.Both)
 				{
 					string elemTableName = RDBResource.GetTableKey(doc.Settings.Categories[cat], true);
 					if (!string.IsNullOrEmpty(elemTableName) && ContainsKey(elemTableName))
@@ -824,7 +824,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
 						}
 					}
 				}
-				if (opt == FamilyParamOption.Instances || opt == FamilyParamOption.Both)
+				if (opt == FamilyParamOption.Instance || opt == FamilyParamOption.Both)
 				{
 					string elemTableName = RDBResource.GetTableKey(doc.Settings.Categories[cat], false);
 					if (!string.IsNullOrEmpty(elemTableName) && ContainsKey(elemTableName))
@@ -924,7 +924,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
 					FilteredElementCollector coll = new FilteredElementCollector(doc);
 					coll.OfCategory(cat);
 					coll.WhereElementIsNotElementType();
-					IList<ElementId> ids = coll.ToElementIds();
+					IList<ElementId> ids = coll.ToElementIds().ToList();
 					foreach (ElementId id in ids)
 					{
 						View v = doc.GetElement(id) as View;

@@ -191,7 +191,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
             {
                 // Interrogating the base points and the internal origin isn't available in Revit2021 and older
 
-                BasePoint SurveyPoint = BasePoint.GetSurveyPoint(ActiveDocument);
+                BasePoint SurveyPoint = Autodesk.Revit.DB.BasePoint.GetSurveyPoint(ActiveDocument);
                 BasePoint BasePoint = BasePoint.GetProjectBasePoint(ActiveDocument);
 
                 // Either point can be missing, and its three columns are then left unchanged;

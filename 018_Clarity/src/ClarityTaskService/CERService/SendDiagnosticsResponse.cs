@@ -1,0 +1,7 @@
+namespace ClarityTaskService.CERService
+{
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    public class SendDiagnosticsResponse
+    {
+    }
+}

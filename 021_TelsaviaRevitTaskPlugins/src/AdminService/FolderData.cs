@@ -1,0 +1,9 @@
+// Data contract of the model server's admin service, written from its uses in the client (what the server sends stays in ExtensionData).
+namespace Telsavia.RevitTaskPlugins.AdminService
+{
+    [System.Runtime.Serialization.DataContractAttribute(Name = "FolderData", Namespace = "http://schemas.datacontract.org/2004/07/DataStorage.Admin.Service")]
+    public partial class FolderData : System.Runtime.Serialization.IExtensibleDataObject
+    {
+        public System.Runtime.Serialization.ExtensionDataObject ExtensionData { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+// Stand-in for Clarity.DatasheetBatch's DataSheetConst: the states of a datasheet print run.
+namespace Clarity.DatasheetBatch
+{
+    public static class DataSheetConst
+    {
+        public enum StatusEnum { NotStarted, Printing, Completed, Failed, Timeout }
+    }
+}

@@ -1,0 +1,27 @@
+// Stand-in for IMAGINiT.ViewAndData.ApiError: why a call failed: the service's error body, the HTTP status, or
+// the exception that stopped it.
+using System;
+using System.Net;
+
+namespace IMAGINiT.ViewAndData
+{
+    public class ApiError
+    {
+        public ApiError()
+        {
+        }
+
+        public ApiError(HttpStatusCode statusCode)
+        {
+            StatusCode = statusCode;
+        }
+
+        public ApiError(Exception exception)
+        {
+            Reason = exception.Message;
+        }
+
+        public HttpStatusCode StatusCode { get; set; }
+        public string Reason { get; set; }
+    }
+}

@@ -1,0 +1,151 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Clarity.DistributedTasks;
+using ClarityClient.UI;
+using ClarityTaskService.UI;
+using Xunit;
+
+namespace ClarityTaskService.Tests
+{
+    // Below Program.Main's licence check: the forms and the controller are created directly.
+    [Collection("Display")]
+    public class TrayTests
+    {
+        [Fact]
+        public void ConfigurationSavedByOkIsReadBackByTheController()
+        {
+            using (new ProgramDataScope())
+            {
+                var revitTemp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "TrayTest" + Guid.NewGuid().ToString("N"))).FullName;
+                try
+                {
+                    var form = showConfigurationForm();
+                    field<TextBox>(form, "tbRevitFiles").Text = revitTemp;
+                    field<TextBox>(form, "tbPollingInterval").Text = "7";
+                    using (answerModalForms(f => f.DialogResult = DialogResult.OK))
+                    {
+                        click(form, "btnOK_Click");
+                    }
+                    form.Close();
+
+                    var read = new Controller(null).GetConfiguration();
+                    Assert.Equal(7, read.PollingInterval);
+                    Assert.Equal(revitTemp, read.TempFileLocation);
+                }
+                finally
+                {
+                    Directory.Delete(revitTemp, true);
+                }
+            }
+        }
+
+        [Fact]
+        public void HostIsAddedEditedAndDeletedThroughTheHostDialog()
+        {
+            using (new ProgramDataScope())
+            {
+                var form = showConfigurationForm();
+                var controller = field<Controller>(form, "_controller");
+                var user = "tasks";
+                Action<Form> answer = f =>
+                {
+                    if (f is HostAddEditForm host)
+                    {
+                        field<TextBox>(host, "tbCentralServer").Text = "localhost:1";
+                        field<TextBox>(host, "tbUser").Text = user;
+                        field<TextBox>(host, "tbPassword").Text = "secret";
+                        click(host, "btnOK_Click");
+                    }
+                    else
+                    {
+                        f.DialogResult = DialogResult.Yes; // the confirmation of the deletion
+                    }
+                };
+                using (answerModalForms(answer))
+                {
+                    click(form, "button1_Click");
+                    var added = Assert.Single(field<TaskConfiguration>(form, "_config").HostConfigs);
+                    Assert.Equal("localhost:1", added.HostName);
+                    Assert.Equal("tasks", added.UserName);
+                    Assert.NotNull(controller.GetHostController("localhost:1"));
+
+                    user = "builder";
+                    field<ListView>(form, "lvHosts").Items[0].Selected = true;
+                    click(form, "btnEdit_Click");
+                    Assert.Equal("builder", Assert.Single(field<TaskConfiguration>(form, "_config").HostConfigs).UserName);
+
+                    field<ListView>(form, "lvHosts").Items[0].Selected = true;
+                    click(form, "btnHostDelete_Click");
+                    Assert.Empty(field<TaskConfiguration>(form, "_config").HostConfigs);
+                    Assert.Null(controller.GetHostController("localhost:1"));
+                }
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void DiagnosticsArchiveHoldsTheReportAndTheTrayLogs()
+        {
+            using (var programData = new ProgramDataScope())
+            {
+                var logs = Directory.CreateDirectory(Path.Combine(programData.Folder, "Logs")).FullName;
+                File.WriteAllText(Path.Combine(logs, "ClarityTaskService.log"), "tray log line");
+                var zip = Path.Combine(Path.GetTempPath(), "TrayDiagnostics" + Guid.NewGuid().ToString("N") + ".zip");
+                try
+                {
+                    new DiagnosticsForm(new Controller(null)).SaveArchive(zip);
+
+                    using (var archive = ZipFile.OpenRead(zip))
+                    {
+                        string read(string name) => new StreamReader(archive.GetEntry(name).Open()).ReadToEnd();
+                        var report = read(DiagnosticsForm.DetailsEntry);
+                        Assert.Contains("PollingInterval: 1", report);
+                        Assert.Contains("This HostName: " + Environment.MachineName, report);
+                        Assert.Equal("tray log line", read("ClarityTaskService.log"));
+                    }
+                }
+                finally
+                {
+                    File.Delete(zip);
+                }
+            }
+        }
+
+        private static ConfigurationForm showConfigurationForm()
+        {
+            var form = new ConfigurationForm(true);
+            form.Show();
+            Application.DoEvents();
+            return form;
+        }
+
+        private static T field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        private static void click(object owner, string handler)
+        {
+            owner.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, new object[] { owner, EventArgs.Empty });
+        }
+
+        // Answers the modal windows (dialogs, message boxes) that open while the code runs.
+        private static IDisposable answerModalForms(Action<Form> answer)
+        {
+            var timer = new Timer { Interval = 200 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToList())
+                {
+                    answer(f);
+                }
+            };
+            timer.Start();
+            return timer;
+        }
+    }
+}
