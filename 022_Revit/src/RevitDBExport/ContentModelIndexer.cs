@@ -7,8 +7,6 @@ using Revit.SDK.Samples.RDBLink.CS;
 using System.Text.RegularExpressions;
 using System.Text;
 using System.IO;
-using Clarity.RevitPluginAPI;
-using Telsavia.TaskPlugInUtility;
 using Telsavia.PluginAPI;
 using Clarity.PluginAPI.TaskErrorCodes;
 using Clarity.RevitTaskUtils;

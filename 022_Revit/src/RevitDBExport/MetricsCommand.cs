@@ -10,14 +10,12 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Autodesk.Revit.DB.Fabrication;
-using Autodesk.Revit.UI.Selection;
 using Clarity.PluginAPI.TaskErrorCodes;
-using ClassLib.PluginManagement;
 using Telsavia.PluginAPI;
 using Telsavia.RevitPluginAPI;
 using Clarity.DistributedTasks;
-using Telsavia.PlugInUtility.WorkerLib;
 using Task = Telsavia.PluginAPI.Task;
+using TaskParameter = Telsavia.PluginAPI.TaskParameter;
 using Clarity.RevitTaskUtils;
 using Autodesk.Revit.DB.Mechanical;
 using Clarity.DistributedTasks.Interfaces;
@@ -25,10 +23,6 @@ using Clarity.DistributedTasks.Proxies;
 using Clarity.SysUtils;
 using Group = Autodesk.Revit.DB.Group;
 using Newtonsoft.Json;
-using Clarity.Data;
-using Clarity.FileUtils;
-using Autodesk.Revit.DB.DirectContext3D;
-using Telsavia.RevitPluginAPI.Utils;
 using Exception = System.Exception;
 using File = System.IO.File;
 
@@ -180,14 +174,14 @@ namespace RevitDBExport
                         if (!(tm is ILocalModelInfoTaskManager))
                         {
                             throw new ClarityException("Unable to cast task manager to ILocalMetricsTaskManager type!",
-                                ClarityErrorCode.ErrorLevel.Task);
+                                ClarityErrorCode.GenericTaskError);
                         }
 
                         success = ((tm as ILocalModelInfoTaskManager).SendModelMetrics(modelId, "TaskServer",
                             _doc.Application.VersionNumber + "." + _doc.Application.VersionBuild, 
                             metrics, DateTime.UtcNow, fSize, t.ClarityProjectId));
 
-                        if (myClass != ModelClassification.ModelClassEnum.NONE)
+                        if (myClass != ModelClassification.ModelClassEnum.Unknown)
                         {
                             (tm as ILocalModelInfoTaskManager)?.SendModelClassification(modelId, myClass.ToString());
                         }

@@ -230,7 +230,7 @@ namespace Autodesk.Revit.DB
     {
     }
 
-    public partial class ModelLine : CurveElement
+    public partial class ModelLine : ModelCurve
     {
     }
 

@@ -73,7 +73,7 @@ namespace Autodesk.Revit.DB
     {
         private FabricationConfiguration() { }
 
-        public static FabricationConfiguration GetFabricationConfiguration(Document document) => new FabricationConfiguration();
+        public static FabricationConfiguration GetFabricationConfiguration(Document document) => new FabricationConfiguration { _document = document };
 
         public string GetPartStatusDescription(int statusId) => statusId == 0 ? "Design" : "Status " + statusId.ToString(CultureInfo.InvariantCulture);
     }

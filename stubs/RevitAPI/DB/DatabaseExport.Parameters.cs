@@ -281,9 +281,9 @@ namespace Autodesk.Revit.DB
         public BindingMap ParameterBindings => _bindings;
 
         // Metric when the project information's "Units" parameter says so.
-        public UnitSystem DisplayUnitSystem => string.Equals(ProjectInformation?.Value("Units"), "Metric", StringComparison.OrdinalIgnoreCase) ? UnitSystem.Metric : UnitSystem.Imperial;
+        public DisplayUnit DisplayUnitSystem => string.Equals(ProjectInformation?.Value("Units"), "Metric", StringComparison.OrdinalIgnoreCase) ? DisplayUnit.METRIC : DisplayUnit.IMPERIAL;
 
-        public Units GetUnits() => new Units(DisplayUnitSystem);
+        public Units GetUnits() => new Units(DisplayUnitSystem == DisplayUnit.METRIC ? UnitSystem.Metric : UnitSystem.Imperial);
 
         public IList<FailureMessage> GetWarnings() =>
             Model.Failures.Where(f => string.Equals((string)f.Attribute("severity"), "Warning", StringComparison.OrdinalIgnoreCase)).Select(f => new FailureMessage(f)).ToList();

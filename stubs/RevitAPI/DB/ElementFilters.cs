@@ -23,6 +23,8 @@ namespace Autodesk.Revit.DB
         OST_MaterialTags = -2100101, OST_AreaTags = -2100102, OST_RoomTags = -2100103, OST_CeilingTags = -2100104, OST_GenericModelTags = -2100105,
         OST_WallTags = -2100106, OST_MEPSpaceTags = -2100107, OST_PlumbingFixtureTags = -2100108, OST_FloorTags = -2100109, OST_StackedWallTags = -2100110,
         OST_GenericTags = -2100111,
+        // counted by the model metrics
+        OST_RoomSeparationLines = -2100201, OST_IOSModelGroups = -2100202, OST_IOSDetailGroups = -2100203, OST_IOSAttachedDetailGroups = -2100204,
     }
 
     public partial class Category

@@ -32,6 +32,8 @@ namespace Autodesk.Revit.DB
         VIEW_TEMPLATE, WALL_ATTR_ROOM_BOUNDING, WINDOW_TYPE_ID,
         // set by the room image export
         VIS_GRAPHICS_ROOM_TAG, VIEWER_VOLUME_OF_INTEREST_CROP,
+        // read by the model metrics
+        HOST_AREA_COMPUTED,
     }
 
     internal static class BuiltInParameters
@@ -72,6 +74,7 @@ namespace Autodesk.Revit.DB
             { BuiltInParameter.ROOM_NUMBER, Tuple.Create("Number", StorageType.String) },
             { BuiltInParameter.ROOM_NAME, Tuple.Create("Name", StorageType.String) },
             { BuiltInParameter.ROOM_AREA, Tuple.Create("Area", StorageType.Double) },
+            { BuiltInParameter.HOST_AREA_COMPUTED, Tuple.Create("Area", StorageType.Double) },
             { BuiltInParameter.ROOM_LEVEL_ID, Tuple.Create("Level", StorageType.ElementId) },
             { BuiltInParameter.ROOM_DEPARTMENT, Tuple.Create("Department", StorageType.String) },
             { BuiltInParameter.ROOM_PHASE, Tuple.Create("Phase", StorageType.ElementId) },

@@ -95,8 +95,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
 				+ "c.ProductMaterialDescription c.ProductName c.ProductOEM c.ProductShortDescription c.ProductSizeDescription c.ProductSpecificationDescription "
 				+ "c.ServiceAbbreviation c.ServiceId:I c.ServiceName c.ServiceType:I c.SheetMetalArea:D c.Size c.Slope:D c.Specification:I c.SpoolName c.ValidationStatus "
 				+ "c.Vendor c.VendorCode c.Weight:D c.CenterlineLength:D c.GeometryChecksum:G");
-			// TabN_OST_LineLoads_OST_StructuralFraming (LineLoadOnBeamList, columns "c.LineLoadId:E* c.ModelReferenceId:I c.BeamId:E")
-			// joins when that list compiles: it needs 021's internal RevitAPIVersionHelper.
+			Custom("TabN_OST_LineLoads_OST_StructuralFraming", new LineLoadOnBeamList(), "c.LineLoadId:E* c.ModelReferenceId:I c.BeamId:E");
 
 			RoomFromToAssociationsList fromTo = new RoomFromToAssociationsList();
 			Custom("TabN_CST_RoomFromToAssociations", fromTo, "c.Id:E* c.PhaseId:E* c.ModelReferenceId:I c.DesignOptionId:E c.FromRoom:E c.ToRoom:E");
