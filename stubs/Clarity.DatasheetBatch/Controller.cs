@@ -7,12 +7,9 @@ namespace Clarity.DatasheetBatch
     {
         public Controller(string server, string projectId, string targetFile)
         {
-            Server = server;
             ProjectId = projectId;
             TargetFile = targetFile;
         }
-
-        public string Server { get; }
 
         public string ProjectId { get; }
 

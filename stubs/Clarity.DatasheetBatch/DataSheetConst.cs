@@ -3,6 +3,6 @@ namespace Clarity.DatasheetBatch
 {
     public static class DataSheetConst
     {
-        public enum StatusEnum { NotStarted, Printing, Completed, Failed, Timeout }
+        public enum StatusEnum { Completed, Failed, Timeout }
     }
 }

@@ -28,18 +28,14 @@ namespace Clarity.DatasheetBatch
 
         public bool DebugMode { get; set; }
 
-        public DataSheetConst.StatusEnum Status { get; private set; } = DataSheetConst.StatusEnum.NotStarted;
+        // The outcome of the last PrintAll.
+        public DataSheetConst.StatusEnum Status { get; private set; }
 
         public int PrintCount { get; private set; }
 
-        internal Margins Margins { get; } = new Margins { Top = 1, Bottom = 1, Left = 1, Right = 1 };
-
+        // The stand-in draws nothing on its pages, so it keeps no margins.
         public void SetMargin(double top, double bottom, double left, double right)
         {
-            Margins.Top = top;
-            Margins.Bottom = bottom;
-            Margins.Left = left;
-            Margins.Right = right;
         }
 
         /// <summary>Width and height in inches.</summary>
@@ -50,7 +46,6 @@ namespace Clarity.DatasheetBatch
 
         public bool PrintAll()
         {
-            Status = DataSheetConst.StatusEnum.Printing;
             var dataFile = Path.Combine(_controller.DataFolder, _config.Category + ".xml");
             if (!File.Exists(dataFile))
             {

@@ -13,7 +13,7 @@ namespace Dropbox.Api
 
         public DropboxClient(string oauth2AccessToken, DropboxClientConfig config)
         {
-            var root = config.RootFolder ?? ConfigurationManager.AppSettings["DropboxRootFolder"] ?? Path.Combine(Path.GetTempPath(), "Dropbox");
+            var root = ConfigurationManager.AppSettings["DropboxRootFolder"] ?? Path.Combine(Path.GetTempPath(), "Dropbox");
             Directory.CreateDirectory(root);
             Files = new FilesRoutes(root);
         }

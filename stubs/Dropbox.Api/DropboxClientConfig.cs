@@ -1,4 +1,4 @@
-// Stand-in for Dropbox.Api.DropboxClientConfig: the client's settings; RootFolder is the local folder that holds the Dropbox.
+// Stand-in for Dropbox.Api.DropboxClientConfig: the client's settings (the stand-in uses none of them).
 using System.Net.Http;
 
 namespace Dropbox.Api
@@ -8,8 +8,5 @@ namespace Dropbox.Api
         public HttpClient HttpClient { get; set; }
 
         public int MaxRetriesOnError { get; set; }
-
-        /// <summary>The local folder that holds the Dropbox; when not set, appSettings "DropboxRootFolder".</summary>
-        public string RootFolder { get; set; }
     }
 }

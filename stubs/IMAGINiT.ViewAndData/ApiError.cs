@@ -1,5 +1,5 @@
 // Stand-in for IMAGINiT.ViewAndData.ApiError: why a call failed: the service's error body, the HTTP status, or
-// the exception that stopped it.
+// the exception that stopped it (of which the callers keep nothing).
 using System;
 using System.Net;
 
@@ -18,10 +18,8 @@ namespace IMAGINiT.ViewAndData
 
         public ApiError(Exception exception)
         {
-            Reason = exception.Message;
         }
 
         public HttpStatusCode StatusCode { get; set; }
-        public string Reason { get; set; }
     }
 }

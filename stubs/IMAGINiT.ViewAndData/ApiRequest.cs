@@ -19,14 +19,12 @@ namespace IMAGINiT.ViewAndData
 
         public DataFormat RequestFormat
         {
-            get => Request.RequestFormat;
             set => Request.RequestFormat = value;
         }
 
         /// <summary>Milliseconds.</summary>
         public int Timeout
         {
-            get => Request.Timeout;
             set => Request.Timeout = value;
         }
 

@@ -24,7 +24,7 @@ namespace IMAGINiTReprise
 
         public static string GetErrorMessage(ref LMHandle64 handle)
         {
-            return handle?.ErrorMessage ?? "No checkout was attempted.";
+            return handle.ErrorMessage;
         }
     }
 }

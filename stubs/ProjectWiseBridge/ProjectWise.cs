@@ -81,15 +81,7 @@ namespace ProjectWiseBridge
         public ProjectWiseProject GetFolderByGuid(string guid)
         {
             var wanted = new Guid(guid);
-            foreach (string dir in Directory.GetDirectories(_root, "*", SearchOption.AllDirectories))
-            {
-                string fullPath = dir.Substring(_root.Length).Replace(Path.DirectorySeparatorChar, '\\').Trim('\\');
-                if (fullPath.Split('\\')[0] != LocalIds.StateFolder && LocalIds.GuidOf("P:" + fullPath) == wanted)
-                {
-                    return new ProjectWiseProject(dir, fullPath);
-                }
-            }
-            return null;
+            return subFolders().FirstOrDefault(f => f.ProjectGuid == wanted);
         }
 
         public List<ProjectWiseDocument> GetDocuments(ProjectWiseProject folder)
@@ -302,11 +294,16 @@ namespace ProjectWiseBridge
             {
                 return root;
             }
+            return subFolders().FirstOrDefault(f => f.ProjectID == projectId);
+        }
+
+        // Every folder under the datasource's root, but the state folder and its contents.
+        private IEnumerable<ProjectWiseProject> subFolders()
+        {
             return Directory.GetDirectories(_root, "*", SearchOption.AllDirectories)
                 .Select(d => d.Substring(_root.Length).Replace(Path.DirectorySeparatorChar, '\\').Trim('\\'))
                 .Where(p => p.Split('\\')[0] != LocalIds.StateFolder)
-                .Select(GetFolderByPath)
-                .FirstOrDefault(f => f.ProjectID == projectId);
+                .Select(GetFolderByPath);
         }
 
         private Dictionary<string, string> readAttributes(ProjectWiseDocument doc)

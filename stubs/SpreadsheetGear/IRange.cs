@@ -9,13 +9,13 @@ namespace SpreadsheetGear
 
         IRange Columns { get; }
 
-        object Value { get; set; }
+        object Value { set; }
 
-        string NumberFormat { get; set; }
+        string NumberFormat { set; }
 
-        HAlign HorizontalAlignment { get; set; }
+        HAlign HorizontalAlignment { set; }
 
-        VAlign VerticalAlignment { get; set; }
+        VAlign VerticalAlignment { set; }
 
         void AutoFit();
 

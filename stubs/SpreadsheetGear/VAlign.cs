@@ -1,5 +1,5 @@
 // Stand-in for SpreadsheetGear's VAlign: vertical alignment of cells.
 namespace SpreadsheetGear
 {
-    public enum VAlign { Top, Center, Bottom, Justify, Distributed }
+    public enum VAlign { Top, Center, Bottom }
 }

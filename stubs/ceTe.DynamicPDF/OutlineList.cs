@@ -8,10 +8,6 @@ namespace ceTe.DynamicPDF
     {
         private readonly List<Outline> _outlines = new List<Outline>();
 
-        public int Count => _outlines.Count;
-
-        public Outline this[int index] => _outlines[index];
-
         /// <summary>A bookmark that opens no page of its own (it opens its first child's).</summary>
         public Outline Add(string text)
         {

@@ -5,11 +5,5 @@ namespace Autodesk.AutoCAD.ApplicationServices
 {
     public class CommandEventArgs : EventArgs
     {
-        internal CommandEventArgs(string globalCommandName)
-        {
-            GlobalCommandName = globalCommandName;
-        }
-
-        public string GlobalCommandName { get; }
     }
 }

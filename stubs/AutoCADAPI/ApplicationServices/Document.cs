@@ -21,9 +21,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public event CommandEventHandler CommandEnded;
 
-        internal void OnCommandEnded(string commandName)
+        internal void OnCommandEnded()
         {
-            CommandEnded?.Invoke(this, new CommandEventArgs(commandName));
+            CommandEnded?.Invoke(this, new CommandEventArgs());
         }
     }
 }

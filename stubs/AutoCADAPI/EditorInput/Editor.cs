@@ -26,8 +26,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 return new PromptResult(PromptStatus.Cancel, null);
             string answer = _answers.Dequeue();
             Console.WriteLine(answer);
-            if (!options.AllowSpaces && answer.Contains(" "))
-                answer = answer.Substring(0, answer.IndexOf(' '));
             return new PromptResult(PromptStatus.OK, answer);
         }
     }

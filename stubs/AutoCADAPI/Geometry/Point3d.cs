@@ -3,6 +3,5 @@ namespace Autodesk.AutoCAD.Geometry
 {
     public struct Point3d
     {
-        public double X, Y, Z;
     }
 }

@@ -50,7 +50,7 @@ namespace AutoCADHost
                     return 1;
                 }
                 method.Invoke(method.IsStatic ? null : Activator.CreateInstance(method.DeclaringType), null);
-                document.OnCommandEnded(command.ToUpperInvariant());
+                document.OnCommandEnded();
                 return 0;
             }
             finally

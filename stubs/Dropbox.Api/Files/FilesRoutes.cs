@@ -37,7 +37,7 @@ namespace Dropbox.Api.Files
                 Directory.Delete(local, true);
             else
                 throw new FileNotFoundException($"path_lookup/not_found: {path}");
-            return Task.FromResult<Metadata>(new DeletedMetadata { Name = System.IO.Path.GetFileName(local), PathLower = path.ToLowerInvariant(), PathDisplay = path });
+            return Task.FromResult<Metadata>(new DeletedMetadata());
         }
 
         public Task<ListFolderResult> ListFolderAsync(string path, bool recursive = false)

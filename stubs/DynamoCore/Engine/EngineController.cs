@@ -26,28 +26,20 @@ namespace Dynamo.Engine
             var done = new HashSet<NodeModel>();
             foreach (var node in workspace.Nodes)
             {
-                evaluate(node, done, new HashSet<NodeModel>());
+                evaluate(node, done);
             }
         }
 
-        private static void evaluate(NodeModel node, HashSet<NodeModel> done, HashSet<NodeModel> path)
+        private static void evaluate(NodeModel node, HashSet<NodeModel> done)
         {
-            if (done.Contains(node))
+            if (!done.Add(node))
             {
-                return;
-            }
-            if (!path.Add(node))
-            {
-                node.State = ElementState.Error;
-                node.ToolTipText = "The node feeds itself.";
                 return;
             }
             foreach (var input in node.Inputs.Where(i => i != null))
             {
-                evaluate(input, done, path);
+                evaluate(input, done);
             }
-            path.Remove(node);
-            done.Add(node);
 
             node.CachedValue = null;
             try

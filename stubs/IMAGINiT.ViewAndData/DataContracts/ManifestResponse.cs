@@ -1,11 +1,8 @@
 // Stand-in for IMAGINiT.ViewAndData.DataContracts.ManifestResponse: the derivatives of a translated file, as the
-// model derivative service lists them.
+// model derivative service lists them; no caller reads more than whether it is an error.
 namespace IMAGINiT.ViewAndData.DataContracts
 {
     public class ManifestResponse : ErrorResponse
     {
-        public string urn { get; set; }
-        public string status { get; set; }
-        public string progress { get; set; }
     }
 }

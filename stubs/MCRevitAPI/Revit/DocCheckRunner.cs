@@ -15,10 +15,7 @@ namespace ADSK.AIT.ModelChecker.Revit.API.Services.Implementation
     {
         public RevitIniService(IIniService iniService, int revitVersion)
         {
-            RevitVersion = revitVersion;
         }
-
-        public int RevitVersion { get; }
     }
 
     public class DocCheckRunner

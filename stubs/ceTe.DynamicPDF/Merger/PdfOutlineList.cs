@@ -1,10 +1,9 @@
 // Stand-in for ceTe.DynamicPDF.Merger's PdfOutlineList: the bookmarks of an existing PDF or of one of its bookmarks.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace ceTe.DynamicPDF.Merger
 {
-    public class PdfOutlineList : IEnumerable<PdfOutline>
+    public class PdfOutlineList
     {
         private readonly List<PdfOutline> _outlines = new List<PdfOutline>();
 
@@ -18,9 +17,5 @@ namespace ceTe.DynamicPDF.Merger
             _outlines.Add(outline);
             return outline;
         }
-
-        public IEnumerator<PdfOutline> GetEnumerator() => _outlines.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

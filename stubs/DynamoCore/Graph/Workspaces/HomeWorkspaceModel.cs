@@ -11,13 +11,10 @@ namespace Dynamo.Graph.Workspaces
 {
     public class HomeWorkspaceModel
     {
-        private HomeWorkspaceModel(string fileName, IList<NodeModel> nodes)
+        private HomeWorkspaceModel(IList<NodeModel> nodes)
         {
-            FileName = fileName;
             Nodes = nodes;
         }
-
-        public string FileName { get; }
 
         public IList<NodeModel> Nodes { get; }
 
@@ -64,7 +61,7 @@ namespace Dynamo.Graph.Workspaces
                     target.node.Inputs[target.index] = source;
                 }
             }
-            return new HomeWorkspaceModel(path, nodes);
+            return new HomeWorkspaceModel(nodes);
         }
     }
 }
