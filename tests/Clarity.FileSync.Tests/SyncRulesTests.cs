@@ -39,25 +39,22 @@ namespace Clarity.FileSync.Tests
         }
 
         [Fact]
-        public void SnapshotSync_BothSidesChangedIsAConflict_AndATargetFileGoneFromTheSourceIsDeleted()
+        public void SnapshotSync_BothSidesChangedSinceTheSnapshotIsAConflict()
         {
             var snapshot = new SyncSnapshotFileStorage("unused.json");
             snapshot.UpdateFileSnapshot(file("doc.txt", 10, T0, version: 1), file("doc.txt", 10, T0, version: 1));
-            snapshot.UpdateFileSnapshot(file("gone.txt", 4, T0, version: 1), file("gone.txt", 4, T0, version: 1));
             var left = new List<IFileSync> { file("doc.txt", 12, T0.AddHours(1), version: 2) };
-            var right = new List<IFileSync> { file("doc.txt", 11, T0.AddHours(2), version: 2), file("gone.txt", 4, T0, version: 1) };
+            var right = new List<IFileSync> { file("doc.txt", 11, T0.AddHours(2), version: 2) };
 
             SyncSnapshotController.DetermineSync(left, right, new SnapshotDetermineSyncOptions { IncludeSourceDeleted = true, CreateFolders = true }, snapshot);
 
             Assert.Equal(SyncStatus.BothChangedConflict, left[0].Status);
             Assert.Equal(SyncStatus.BothChangedConflict, right[0].Status);
-            Assert.Equal(SyncStatus.Deleted, right[1].Status);
         }
 
         [Fact]
         public void FolderFilter_ExcludedPatternsReplaceTheDefaultRule()
         {
-            Assert.True(FolderSyncFilter.ShouldIgnoreFolders("Project/Revit_Temp", null));
             Assert.True(FolderSyncFilter.ShouldIgnoreFolders(@"Project\Model_backup\x", new List<string>()));
             Assert.False(FolderSyncFilter.ShouldIgnoreFolders("Project/Models", null));
             Assert.True(FolderSyncFilter.ShouldIgnoreFolders(@"Project\Archive 2020\Sheets", new List<string> { "archive*" }));

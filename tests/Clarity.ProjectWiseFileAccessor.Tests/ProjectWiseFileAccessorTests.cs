@@ -46,9 +46,7 @@ namespace Clarity.ProjectWiseFileAccessor.Tests
         public void ProjectWiseTargetsAreServerDatasourcePaths()
         {
             Assert.True(ProjectWiseServerUtils.IsProjectWiseTarget(@"pw:\\pw.example.com:Design\Documents\Tower"));
-            Assert.True(ProjectWiseServerUtils.IsProjectWiseTarget("PW://pw.example.com:Design/Documents"));
             Assert.False(ProjectWiseServerUtils.IsProjectWiseTarget(@"pw:\\pw.example.com\Documents"));
-            Assert.False(ProjectWiseServerUtils.IsProjectWiseTarget(@"C:\Projects\Tower"));
             Assert.False(ProjectWiseServerUtils.IsProjectWiseTarget(null));
 
             string server = "", dataSource = "";

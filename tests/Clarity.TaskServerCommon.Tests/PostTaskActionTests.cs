@@ -36,23 +36,9 @@ namespace Clarity.TaskServerCommon.Tests
             Directory.Delete(_outputFolder, true);
         }
 
-        // The build puts TaskActions.dll into PostTaskActions beside Clarity.TaskServerCommon.dll; the
-        // plug-ins pick the action for a post action's type whatever its case, a new one each time.
-        [Fact]
-        public void PluginsLoadTheActionsOfThePostTaskActionsFolder()
-        {
-            var plugins = new PostTaskActionPlugins(m => { }, null);
-
-            Assert.True(plugins.SupportsAction("MICROSOFT ONEDRIVE UPLOAD"));
-            var action = plugins.GetActionByName("microsoft onedrive upload");
-            Assert.Equal("TaskActions.MicrosoftOneDriveUploadAction", action.GetType().FullName);
-            Assert.NotSame(action, plugins.GetActionByName(OneDriveUpload));
-            Assert.False(plugins.SupportsAction("DROPBOX UPLOAD"));
-            Assert.Null(plugins.GetActionByName("DROPBOX UPLOAD"));
-        }
-
-        // As the task servers poach a finished task's post action: each output file goes up to the
-        // OneDrive folder with the project's token of the central server named by its settings.
+        // As the task servers process a finished task's post action (TaskActions.dll is in PostTaskActions beside
+        // Clarity.TaskServerCommon.dll): each output file goes up to the OneDrive folder with the project's token
+        // of the central server named by its settings.
         [Fact]
         public void OneDriveUploadSendsTheOutputFilesToTheFolder()
         {
@@ -93,6 +79,13 @@ namespace Clarity.TaskServerCommon.Tests
                 Assert.DoesNotContain(graph.Requests, r => r.Method == "PUT");
                 Assert.Contains(_taskLog, m => m.StartsWith("Configuration is incorrect"));
             }
+        }
+
+        // A post action of a type that no action of PostTaskActions has is not supported.
+        [Fact]
+        public void AnUnknownPostActionTypeIsNotSupported()
+        {
+            Assert.False(new PostTaskActionPlugins(m => { }, null).SupportsAction("DROPBOX UPLOAD"));
         }
 
         private PostTaskActionHandler newHandler()

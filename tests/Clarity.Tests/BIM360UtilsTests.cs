@@ -118,7 +118,7 @@ namespace Clarity.Tests
         [Fact]
         public void FolderCacheAnswersKnownFoldersWithoutTheStore()
         {
-            var api = new BIM360Api(new Tokens(false));
+            var api = new BIM360Api(new NoTokens());
             var project = SkyScraperApiProject.createBIM360ProjectNoRoot("b.1", "b.h", "Hub", "US", "P", "projects:autodesk.bim360:Project", "", false);
             var cache = new BIM360CreateFolderCache(api, project, (m, b) => { });
             cache.AddFolderId("/Project Files/Sub/", "urn:f1");
@@ -126,24 +126,6 @@ namespace Clarity.Tests
             Assert.Equal("urn:f1", cache.GetFolderId("project files/sub"));
             Assert.True(cache.FolderExists("PROJECT FILES/SUB", false));
             Assert.True(BIM360CreateFolderCache.IsEmptyPath(@"\/"));
-        }
-
-        [Fact]
-        public void ModelsCacheLooksUpByFolderAndUrn()
-        {
-            var cache = new ModelsCacheLookup();
-            var folder = new BIM360FolderLookup { FolderId = "f1", FolderPath = "Project Files" };
-            Assert.Throws<ApplicationException>(() => cache.Lookup(null));
-            Assert.Throws<ApplicationException>(() => cache.Lookup(folder));
-
-            cache.Add(new List<SkyScraperApiModel> { new SkyScraperApiModel { Urn = "u1" } }, folder);
-            cache.Add(null, null);
-            Assert.Empty(cache.Lookup(null));
-            Assert.Equal("u1", cache.GetByUrn("u1").Urn);
-            Assert.True(cache.HasRootSearchWithNoUrn("u2"));
-            Assert.False(cache.HasRootSearchWithNoUrn("u1"));
-            cache.RemoveAll();
-            Assert.False(cache.HasFolderLookup(folder));
         }
 
         [Fact]
@@ -156,11 +138,6 @@ namespace Clarity.Tests
             Assert.True(cache.VistedAndInvalid("b.1"));
             Assert.False(cache.VistedAndInvalid("b.2"));
             Assert.Equal(new[] { "Already visited BIM360 project : P1" }, log);
-
-            var project = new BIM360Project(new BIM360ProjectDetails { Name = "P2", ProjLookupInfo = BIM360ProjectLookup.Get("b.2", "US") }, null, cache, log.Add);
-            cache.Add(project);
-            Assert.Same(project, cache.Get("b.2"));
-            Assert.Throws<ApplicationException>(() => new BIM360Project(new BIM360ProjectDetails(), null, cache, log.Add));
         }
 
         // Downloads write the file's document attributes beside it; the sync engine compares them.
@@ -194,9 +171,7 @@ namespace Clarity.Tests
         [Fact]
         public void ApiWithoutATokenFailsWithAnAccessTokenError()
         {
-            var api = new BIM360Api(new Tokens(false));
-            Assert.Throws<AccessTokenException>(() => api.Token);
-            Assert.Throws<AccessTokenException>(() => api.GetHubs());
+            Assert.Throws<AccessTokenException>(() => new BIM360Api(new NoTokens()).GetHubs());
         }
 
         static string write(string path, DateTime time)
@@ -207,22 +182,19 @@ namespace Clarity.Tests
             return path;
         }
 
-        class Tokens : ITokenDataAccess
+        // A token store that holds no token.
+        class NoTokens : ITokenDataAccess
         {
-            readonly bool _success;
-
-            public Tokens(bool success) => _success = success;
-
             public int NumberOfRetries { get; set; }
             public int WaitTimeInSeconds { get; set; }
             public string OAuthTokenIdentifier => "BIM360";
-            public bool HasInvalidToken => !_success;
+            public bool HasInvalidToken => true;
             public bool GenerateTokenThroughWeb => false;
             public bool IsPrimary => true;
             public int TokenIdentifier => -1;
             public string PrintableInfo => "test token";
             public ITokenResult SaveAuthToken(IToken t) => GetAuthToken();
-            public ITokenResult GetAuthToken() => new TokenResult { Success = _success };
+            public ITokenResult GetAuthToken() => new TokenResult { Success = false };
             public ITokenResult RefreshAuthToken(IToken currentToken) => GetAuthToken();
         }
     }

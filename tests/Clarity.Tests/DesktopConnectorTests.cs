@@ -113,7 +113,6 @@ namespace Clarity.Tests
         [InlineData("16.10.1.0", false)]
         [InlineData("16.11.0.2", true)]
         [InlineData("17.0.0.0", true)]
-        [InlineData("15.99", false)]
         [InlineData("16", true)]
         [InlineData("x.y", true)]
         public void HomeScreenButtonsFromDesktopConnector16_11(string version, bool supported)

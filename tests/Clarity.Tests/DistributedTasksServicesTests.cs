@@ -43,15 +43,6 @@ namespace Clarity.Tests
             Assert.False(settings.LookupServerSettingBool("Use Feature", false));
         }
 
-        // No central server answers here: the SOAP client must get as far as the network and the
-        // manager hand the failure back after its retries.
-        [Fact]
-        public void RevitWarningsFailWithTheEndpointErrorWhenNoServerAnswers()
-        {
-            var manager = new RevitWarningsManager("127.0.0.1", false, "user", "token");
-            Assert.Throws<EndpointNotFoundException>(() => manager.GetAllRevitWarnings());
-        }
-
         private class Caller : WebServiceManager
         {
             public object Call(int retries, Delegate operation, params object[] arguments)

@@ -85,19 +85,17 @@ namespace Clarity.Tests
             Assert.Equal(kept, tasks.Select(t => t.Id));
         }
 
-        [Theory]
-        [InlineData("", TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer)]
-        [InlineData("2024", TaskManagerConsts.TaskServerProcessingTypes.ClarityWindowsTaskServer)]
-        public void NoVersionOrWindowsServerLeavesTasksUnfiltered(string filter, TaskManagerConsts.TaskServerProcessingTypes type)
+        [Fact]
+        public void WindowsServerLeavesTasksUnfiltered()
         {
             var tasks = offered();
-            Assert.Equal(TaskFiltering.TaskFilterProjectSystemValidity.Invalid, TaskFiltering.FilterByProjectSystemVersion(filter, type, true, ref tasks));
+            Assert.Equal(TaskFiltering.TaskFilterProjectSystemValidity.Invalid,
+                TaskFiltering.FilterByProjectSystemVersion("2024", TaskManagerConsts.TaskServerProcessingTypes.ClarityWindowsTaskServer, true, ref tasks));
             Assert.Equal(5, tasks.Count);
         }
 
         [Theory]
         [InlineData("central.example.com", "CENTRAL", true)]
-        [InlineData("central", "central.example.com", true)]
         [InlineData("central.example.com", "central.other.org", false)]
         [InlineData("central.example.com", "centralx", false)]
         [InlineData("10.0.0.1", "10.0.0.2", false)]

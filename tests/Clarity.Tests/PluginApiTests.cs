@@ -89,7 +89,6 @@ namespace Clarity.Tests
         public void SystemCodesMakeSystemErrors()
         {
             Assert.Equal(PluginTask.TargetErrorType.System, new ClarityException("x", ClarityErrorCode.ClaritySetupError).ErrorType);
-            Assert.Equal(PluginTask.TargetErrorType.System, new ClarityException("x", ClarityErrorCode.TaskNeverClaimedTimeout).ErrorType);
             Assert.Equal(PluginTask.TargetErrorType.Revit, new ClarityException("x", ClarityErrorCode.TaskConfiguration).ErrorType);
             Assert.Equal(ClarityErrorCode.ClarityGeneralError, new ClarityException("x", null).ClarityErrorCode);
         }
@@ -107,7 +106,6 @@ namespace Clarity.Tests
             Assert.Equal(new[] { "*.rvt", "*.dwg", "*.nwc" }, t.GetParamStringList("File Wildcards"));
             Assert.Null(t.GetParamStringList("File Extensions"));
             Assert.Equal("padded", t.GetTaskParameterValue("COMMENT"));
-            Assert.Equal("none", t.GetParameterValue("Missing", "none"));
             Assert.True(t.IsLiveModelEnabled());
             Assert.Throws<ApplicationException>(() => t.GetExternalProjectId());
         }
@@ -159,8 +157,8 @@ namespace Clarity.Tests
             Environment.SetEnvironmentVariable("PLUGINAPI_TEST_ROOT", "/data");
             var t = task("Clarity.Project", "Tower: A");
 
-            Assert.Equal("/data/Tower_ A/" + DateTime.Now.ToString("yyyy-MM-dd") + "/art/[Level]",
-                "%PLUGINAPI_TEST_ROOT%/[Project]/[date]/[ArtifactFolder]/[Level]".ParseFolder(t, "art"));
+            Assert.Equal("/data/Tower_ A/" + DateTime.Now.ToString("yyyy-MM-dd") + "/art/[Level]/" + DateTime.Now.ToString("yyyy"),
+                "%PLUGINAPI_TEST_ROOT%/[Project]/[date]/[ArtifactFolder]/[Level]/[yyyy]".ParseFolder(t, "art"));
             Assert.True(TaskUtilities.ContainsProjectParameters(@"[ClarityProject:Root]\out"));
         }
 

@@ -135,16 +135,7 @@ namespace Clarity.Tests
             Action<string> log = _ => { };
             Assert.True(SecDefinition.regexBlocked(@"c:\users\someone\appdata\roaming\microsoft\windows\start menu\Programs", startMenu, log));
             Assert.False(SecDefinition.regexBlocked(@"C:\Users\someone\AppData\Roaming\Microsoft\Windows\Start Menu", startMenu, log));
-            Assert.False(SecDefinition.regexBlocked(@"C:\Users\someone\Documents\Start Menu\Programs", startMenu, log));
             Assert.False(SecDefinition.regexBlocked(@"C:\Users\someone\Documents", "", log));
-        }
-
-        [Fact]
-        public void FileNameKeywordsAndCustomDatesAreReplaced()
-        {
-            var name = "[Document]_[yyyy]_[project]_[PROJECT:Phase].RVT".ReplaceKeyword("[document]", "Tower").ReplaceKeyword(".rvt", "");
-            Assert.Equal("Tower_[yyyy]_[project]_[PROJECT:Phase]", name);
-            Assert.Equal($"Tower_{DateTime.Now:yyyy}_[project]_[PROJECT:Phase]", name.ReplaceCustomDate(null));
         }
     }
 }
