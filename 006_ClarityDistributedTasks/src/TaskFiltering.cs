@@ -22,14 +22,12 @@ public static class TaskFiltering
             Scope = scope;
             ProjectSystem = projectSystem;
             TargetType = targetType;
-            TypeName = typeName;
         }
 
         public int Id { get; }
         public string Scope { get; }
         public string ProjectSystem { get; }
         public string TargetType { get; }
-        public string TypeName { get; }
     }
 
     /// <summary>

@@ -6,12 +6,11 @@ namespace Clarity.FileAccessor
 {
     public class DownloadedFile
     {
-        public DownloadedFile(string name, string fullPath, bool success, bool isMetadata)
+        public DownloadedFile(string name, string fullPath, bool success)
         {
             Name = name;
             FullPath = fullPath;
             Success = success;
-            IsMetadata = isMetadata;
         }
 
         /// <summary>
@@ -25,8 +24,6 @@ namespace Clarity.FileAccessor
         public string FullPath { get; private set; }
 
         public bool Success { get; private set; }
-
-        public bool IsMetadata { get; private set; }
     }
 
     /// <summary>
@@ -56,7 +53,7 @@ namespace Clarity.FileAccessor
 
         public void Add(string name, string fullPath, bool success, bool isMetadata)
         {
-            add(Path.GetFileName(name).ToUpper(), new DownloadedFile(name, fullPath, success, isMetadata));
+            add(Path.GetFileName(name).ToUpper(), new DownloadedFile(name, fullPath, success));
         }
 
         /// <summary>

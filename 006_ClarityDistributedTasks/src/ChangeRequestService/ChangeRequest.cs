@@ -9,7 +9,6 @@ namespace Clarity.DistributedTasks.ChangeRequestService
     {
         public string Id { get; set; }
         public string UniqueId { get; set; }
-        public string ModelId { get; set; }
         public long ElementId { get; set; }
         public string ChangeType { get; set; }
         public string ParameterName { get; set; }

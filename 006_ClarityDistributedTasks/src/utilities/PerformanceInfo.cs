@@ -74,13 +74,7 @@ namespace utilities
 
         public static string BytesToString(long byteCount)
         {
-            string[] suffixes = { "B", "KB", "MB", "GB", "TB", "PB" };
-            if (byteCount == 0)
-                return "0 " + suffixes[0];
-            var bytes = Math.Abs(byteCount);
-            var place = Math.Min(suffixes.Length - 1, (int)Math.Floor(Math.Log(bytes, 1024)));
-            var num = Math.Round(bytes / Math.Pow(1024, place), 1);
-            return $"{Math.Sign(byteCount) * num} {suffixes[place]}";
+            return Clarity.SysUtils.Formatting.BytesToString(byteCount);
         }
 
         // Windows tells it through GlobalMemoryStatusEx, other systems through /proc/meminfo

@@ -1,12 +1,9 @@
-using System;
-
 namespace TaskActionAPI
 {
     /// <summary>
-    /// Where a post-task action's task writes its log entries.
+    /// The logger that the task server hands to a post-task action's task.
     /// </summary>
     public interface ITaskLogger
     {
-        void AddToTaskLog(int taskId, string logEntry, DateTime created);
     }
 }

@@ -15,9 +15,7 @@ namespace Clarity.ProjectWiseUtils
                 UploadFile = uploadFile;
                 UpToProjectWise = upToProjectWise;
                 CreateSubFolders = createSubFolders;
-                CreateZip = createZip;
                 IsVersionedFile = isVersionedFile;
-                DescriptionLogic = descriptionLogic;
             }
 
             public string UploadFile { get; }
@@ -27,14 +25,8 @@ namespace Clarity.ProjectWiseUtils
             /// <summary>Creates the document's folder when it is missing.</summary>
             public bool CreateSubFolders { get; }
 
-            /// <summary>The file is a zip of the task's files.</summary>
-            public bool CreateZip { get; }
-
             /// <summary>An existing document gets a new version instead of being replaced.</summary>
             public bool IsVersionedFile { get; }
-
-            /// <summary>How the document's description is made; empty for the default.</summary>
-            public string DescriptionLogic { get; }
         }
     }
 }

@@ -50,7 +50,6 @@ namespace Telsavia.PluginAPI
             HardError = Revit,
             SoftError = Revit,
             File = Revit,
-            MainFile = Revit,
             TargetFile = Revit,
             Model = Revit,
             Controlled = Revit,
@@ -193,7 +192,6 @@ namespace Telsavia.PluginAPI
         public bool SupportsProgress { get; set; }
 
         public int Id { get { return _t.Id; } }
-        public string ExternalId { get { return _t.ExternalId; } }
         public string TypeName { get { return _t.TypeName; } }
         public string Server { get { return _t.Server; } }
         public string Processor { get { return _t.Processor; } }

@@ -25,10 +25,7 @@ namespace Clarity.SysUtils
         /// </summary>
         public static void CleanupTemp(string folder)
         {
-            if (!string.IsNullOrEmpty(folder) && Directory.Exists(folder))
-            {
-                Directory.Delete(folder, true);
-            }
+            folder.DeleteDirectory();
         }
     }
 }

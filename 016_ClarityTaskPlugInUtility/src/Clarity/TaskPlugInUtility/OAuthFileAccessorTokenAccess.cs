@@ -38,19 +38,10 @@ namespace Clarity.TaskPlugInUtility
             return access;
         }
 
-        public int NumberOfRetries { get; set; } = 4;
         public int WaitTimeInSeconds { get; set; } = 60;
         public string OAuthTokenIdentifier { get; }
         public bool HasInvalidToken { get; private set; }
-        public bool GenerateTokenThroughWeb => true;
-        public bool IsPrimary => true;
-        public int TokenIdentifier => -1;
         public string PrintableInfo => $"{OAuthTokenIdentifier} Token for Server:{_server} ProjectId:{_projectId}";
-
-        public ITokenResult SaveAuthToken(IToken t)
-        {
-            return new TokenResult { Success = false, Token = t };
-        }
 
         public ITokenResult GetAuthToken()
         {

@@ -12,7 +12,7 @@ namespace Clarity.DesktopConnectorService.DesktopConnector
         public const string PIPE_MESSAGE_DC_SELECTPROJECTS = "DCSELECTPROJECTS";
         public const string PIPE_MESSAGE_TASK_TRAY_CLOSE = "TASK_TRAY_CLOSE";
         public const string TASK_TRAY_PIPE_NAME = "ClarityTaskTrayPipe";
-        // minutes; the wait that DesktopConnectorManager.Factory uses too
+        // minutes: the longest wait for the desktop connector lock
         public const int MUTEX_WAIT_TIMEOUT_IN_MINUTES = 10;
     }
 }

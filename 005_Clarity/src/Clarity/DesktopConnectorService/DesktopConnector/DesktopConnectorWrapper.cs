@@ -20,8 +20,6 @@ namespace Clarity.DesktopConnectorService.DesktopConnector
             BIM360
         }
 
-        private const int SyncLockTimeoutInMinutes = 10;
-
         // The drive's folders under the user's profile, newest desktop connector first.
         private static readonly string[] DriveFolders = { Path.Combine("DC", "ACCDocs"), "ACCDocs", "BIM 360" };
 
@@ -57,7 +55,7 @@ namespace Clarity.DesktopConnectorService.DesktopConnector
                 {
                     try
                     {
-                        owned = mutex.WaitOne(TimeSpan.FromMinutes(SyncLockTimeoutInMinutes));
+                        owned = mutex.WaitOne(TimeSpan.FromMinutes(DesktopConnectorConsts.MUTEX_WAIT_TIMEOUT_IN_MINUTES));
                     }
                     catch (AbandonedMutexException)
                     {
@@ -66,7 +64,7 @@ namespace Clarity.DesktopConnectorService.DesktopConnector
 
                     if (!owned)
                     {
-                        throw new TimeoutException(ThreadMessage.GetMessageWithThreadId($"Timeout occurred waiting {SyncLockTimeoutInMinutes} minutes to sync {hub}\\{project} with the desktop connector."));
+                        throw new TimeoutException(ThreadMessage.GetMessageWithThreadId($"Timeout occurred waiting {DesktopConnectorConsts.MUTEX_WAIT_TIMEOUT_IN_MINUTES} minutes to sync {hub}\\{project} with the desktop connector."));
                     }
 
                     return (IList<string>)section.Execute();

@@ -19,9 +19,9 @@ namespace Clarity.Tasks.Helpers
             _forceFIPS = forceFIPS;
         }
 
-        public static string Encrypt(string value, string key, bool useHashing = true)
+        public static string Encrypt(string value, string key)
         {
-            using (Aes aes = createAes(key, useHashing, _forceFIPS))
+            using (Aes aes = createAes(key, true, _forceFIPS))
             {
                 aes.GenerateIV();
                 byte[] plain = Encoding.UTF8.GetBytes(value);

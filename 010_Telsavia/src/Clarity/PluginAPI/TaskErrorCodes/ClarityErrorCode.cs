@@ -110,7 +110,6 @@ namespace Clarity.PluginAPI.TaskErrorCodes
         BadFile = 410,
         NOT_A_VALID_FILE = 411,
         FolderNotFound = 412,
-        FolderStructureBroken = 413,
         LOCAL_DIRECTORY_NOT_ACCESSIBLE = 414,
         CouldNotImportFile = 415,
         CouldNotReadOrAppendDataFile = 416,
