@@ -67,7 +67,7 @@ namespace Clarity.FileAccessor
                         $"Checking library {iLibraryNumber++}/{filteredDlls.Count} = {dllInfo.Name}",
                         false);
                     if ((dllInfo.Name.Contains("FileAccessor")
-                        || dllInfo.Name.Contains("ClarityRevitTaskServer")
+                        || (dllInfo.Name.Contains("ClarityRevitTaskServer") && !_includeExe) // the service (exe) has its own accessors; the add-in beside it is no source
                         || dllInfo.Name.Contains("TaskCommandTester")
                         || dllInfo.Name.Contains("Clarity.TaskServerWinService.exe")
                         ))

@@ -52,6 +52,41 @@ namespace CloudStoreServer
 
         public JObject JsonBody => Body.Length == 0 ? new JObject() : JObject.Parse(Encoding.UTF8.GetString(Body));
 
+        /// <summary>The first file part of a multipart/form-data body: its file name and content; null when it has none.</summary>
+        public Tuple<string, byte[]> FormFile()
+        {
+            var type = Header("Content-Type") ?? "";
+            var at = type.IndexOf("boundary=", StringComparison.OrdinalIgnoreCase);
+            if (at < 0)
+                return null;
+            var bytes = Encoding.GetEncoding(28591); // one char per byte
+            foreach (var part in bytes.GetString(Body).Split(new[] { "--" + type.Substring(at + 9).Split(';')[0].Trim('"') }, StringSplitOptions.None))
+            {
+                var end = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+                var name = end < 0 ? null : System.Text.RegularExpressions.Regex.Match(part.Substring(0, end), "filename=\"?([^\";\r\n]*)");
+                if (name == null || !name.Success)
+                    continue;
+                var content = part.Substring(end + 4);
+                return Tuple.Create(Encoding.UTF8.GetString(bytes.GetBytes(name.Groups[1].Value)), bytes.GetBytes(content.EndsWith("\r\n") ? content.Substring(0, content.Length - 2) : content));
+            }
+            return null;
+        }
+
+        /// <summary>The value of the plain (not file) field named name of a multipart/form-data body; null when it has none.</summary>
+        public string FormField(string name)
+        {
+            var type = Header("Content-Type") ?? "";
+            var at = type.IndexOf("boundary=", StringComparison.OrdinalIgnoreCase);
+            var bytes = Encoding.GetEncoding(28591); // one char per byte
+            var field = at < 0 ? null : bytes.GetString(Body).Split(new[] { "--" + type.Substring(at + 9).Split(';')[0].Trim('"') }, StringSplitOptions.None)
+                .FirstOrDefault(p => p.IndexOf("\r\n\r\n", StringComparison.Ordinal) > 0 && !p.Substring(0, p.IndexOf("\r\n\r\n", StringComparison.Ordinal)).Contains("filename=")
+                    && System.Text.RegularExpressions.Regex.IsMatch(p.Substring(0, p.IndexOf("\r\n\r\n", StringComparison.Ordinal)), "name=\"?" + System.Text.RegularExpressions.Regex.Escape(name) + "(\"|;|\r|$)"));
+            if (field == null)
+                return null;
+            var value = field.Substring(field.IndexOf("\r\n\r\n", StringComparison.Ordinal) + 4);
+            return Encoding.UTF8.GetString(bytes.GetBytes(value.EndsWith("\r\n") ? value.Substring(0, value.Length - 2) : value));
+        }
+
         /// <summary>The folder or file of the store at a path relative to its folder ('/' separated).</summary>
         public string Local(string relativePath)
         {
@@ -63,6 +98,9 @@ namespace CloudStoreServer
 
         /// <summary>The path of a local folder or file relative to the store's folder, '/' separated.</summary>
         public string Relative(string localPath) => localPath.Length <= StoreFolder.Length ? "" : localPath.Substring(StoreFolder.Length + 1).Replace(Path.DirectorySeparatorChar, '/');
+
+        /// <summary>Adds a header to the reply (before Json or Bytes sends it).</summary>
+        public void ReplyHeader(string name, string value) => _context.Response.AddHeader(name, value);
 
         public void Json(int status, object reply) => Bytes(status, Encoding.UTF8.GetBytes(reply is string s ? s : JsonConvert.SerializeObject(reply)), "application/json");
 

@@ -3,6 +3,7 @@ using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using CloudStoreServer;
 
 namespace Clarity.Tests.Shared
@@ -17,6 +18,10 @@ namespace Clarity.Tests.Shared
 
         public static StoreServer Server => _server.Value;
 
+        /// <summary>Started as the test assembly loads, so that no client reads its address (some into static fields) before it is set.</summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void StartFirst() => _ = _server.Value;
+
         /// <summary>The folder of one store (created), e.g. Folder("box").</summary>
         public static string Folder(string store) => Directory.CreateDirectory(Path.Combine(Server.DataFolder, store)).FullName;
 
@@ -30,6 +35,13 @@ namespace Clarity.Tests.Shared
             listener.Stop();
             var server = new StoreServer(port, Path.Combine(Path.GetTempPath(), "stores_" + Guid.NewGuid().ToString("N")));
 
+            // Under Mono the first HttpUtility call (the Graph and Google clients make it) swaps the domain's configuration
+            // system for System.Web's, which reads no appSettings of the test assembly: have it swapped now, and put the client one back
+            var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
+            var system = configSystem?.GetValue(null);
+            System.Web.HttpUtility.UrlEncode(" ");
+            configSystem?.SetValue(null, system);
+
             var file = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
             var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = file }, ConfigurationUserLevel.None);
             foreach (var (key, store) in new[] {
@@ -42,7 +54,22 @@ namespace Clarity.Tests.Shared
             }
             config.Save(ConfigurationSaveMode.Modified);
             ConfigurationManager.RefreshSection("appSettings");
+            // Mono's RefreshSection does nothing once the domain has read its configuration: set the settings in the copy it keeps
+            if (system?.GetType().GetProperty("Configuration", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(system) is Configuration kept)
+                foreach (KeyValueConfigurationElement setting in config.AppSettings.Settings)
+                {
+                    kept.AppSettings.Settings.Remove(setting.Key);
+                    kept.AppSettings.Settings.Add(setting.Key, setting.Value);
+                }
             return server;
         }
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
     }
 }

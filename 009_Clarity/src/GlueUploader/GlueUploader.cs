@@ -408,10 +408,14 @@ namespace Clarity.GlueUploader
 
         }
 
+        /// <summary>The central server's task manager, whose project settings hold the Glue settings (a seam for the tests).</summary>
+        internal static Func<string, Action<string>, ITaskManager> TaskManagerFor = (server, logF) =>
+            DistributedTasksFactory.GetTaskManager(server, TaskManagerConsts.TaskServerProcessingTypes.ClientBackgroundServer.ToString(), logF, null);
+
         private void getGlueConfig(Task t)
         {
 
-            ITaskManager taskManager = DistributedTasksFactory.GetTaskManager(t.Server, TaskManagerConsts.TaskServerProcessingTypes.ClientBackgroundServer.ToString(), log, null);
+            ITaskManager taskManager = TaskManagerFor(t.Server, log);
 
             string[] settingsToLookup = { "UseGlue", "Server", "ViewerURL", "APIKey*", "SecretKey*", "UserID", "Password*", "CompanyID", "ProjectID" };
             string[] glueSettings = taskManager.GetSettingsMgr().LookupProjectSettings(t.GetParameterValue("Clarity.ProjectExternalId"), "Glue", settingsToLookup);

@@ -190,7 +190,8 @@ namespace Clarity.Integrations
         {
             
             var urlOverride = "";
-            var configLocation = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Clarity.Integrations.dll.config");
+            var assemblyLocation = Assembly.GetExecutingAssembly().Location; // empty when the plug-in loader loads it from its bytes: then the host's plugins folder
+            var configLocation = Path.Combine(string.IsNullOrEmpty(assemblyLocation) ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugins") : Path.GetDirectoryName(assemblyLocation), "Clarity.Integrations.dll.config");
             if (!File.Exists(configLocation)) { log("Unable to find Integrations.dll.config ", true); }
 
             var xDoc = new XmlDocument();
@@ -213,7 +214,7 @@ namespace Clarity.Integrations
 
                 if (!string.IsNullOrEmpty(url)) {
                     this.log("Alternate BIMTrack URL specified: " + url, false);
-                    if (!url.ToUpper().StartsWith("HTTPS://"))
+                    if (!url.ToUpper().StartsWith("HTTPS://") && !url.ToUpper().StartsWith("HTTP://"))
                     {
                         url = "https://" + url;
                     }

@@ -274,7 +274,7 @@ namespace Clarity.Integrations
                         string baseFolder = _createZip ? tmpFolder : _destinationPath;
                         string destinationFolder = baseFolder;
                         if (!string.IsNullOrEmpty(boxFile.fileRelativePath.Path) && boxFile.fileRelativePath.Path.ToUpper() != boxFile.name.ToUpper())
-                            destinationFolder = System.IO.Path.Combine(destinationFolder, boxFile.fileRelativePath.Path.Replace('/', '\\'));
+                            destinationFolder = System.IO.Path.Combine(destinationFolder, boxFile.fileRelativePath.PathWithoutFileName.Replace('/', '\\').TrimStart('\\'));
 
                         string destinationFile = System.IO.Path.Combine(destinationFolder, boxFile.name);
 
@@ -514,9 +514,9 @@ namespace Clarity.Integrations
         private static bool isInsideFolder(string baseFolder, string path)
         {
             string root = System.IO.Path.GetFullPath(string.IsNullOrEmpty(baseFolder) ? "." : baseFolder);
-            if (!root.EndsWith("\\")) root += "\\";
+            if (!root.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString())) root += System.IO.Path.DirectorySeparatorChar;
             string full = System.IO.Path.GetFullPath(path);
-            if (!full.EndsWith("\\") && string.Equals(full + "\\", root, StringComparison.OrdinalIgnoreCase))
+            if (!full.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()) && string.Equals(full + System.IO.Path.DirectorySeparatorChar, root, StringComparison.OrdinalIgnoreCase))
                 return true;
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }

@@ -254,7 +254,7 @@ namespace Clarity.Integrations
                         // create directory structure if mission
                         if (boxFile.fileRelativePath.IsEmpty() == false)
                         {
-                            directoryPath = Path.Combine(directoryPath, boxFile.fileRelativePath.Path.Replace('/', '\\').TrimStart('\\'));
+                            directoryPath = Path.Combine(directoryPath, boxFile.fileRelativePath.PathWithoutFileName.Replace('/', '\\').TrimStart('\\'));
                         }
 
                         string storagePath = Path.Combine(directoryPath, boxFile.name);
@@ -300,7 +300,7 @@ namespace Clarity.Integrations
                         // create directory structure if mission
                         if (boxFile.fileRelativePath.IsEmpty() == false)
                         {
-                            directoryPath = Path.Combine(directoryPath, boxFile.fileRelativePath.Path);
+                            directoryPath = Path.Combine(directoryPath, boxFile.fileRelativePath.PathWithoutFileName);
                         }
 
                         string storagePath = Path.Combine(directoryPath, boxFile.name);
@@ -630,7 +630,7 @@ namespace Clarity.Integrations
             string root = Path.GetFullPath(string.IsNullOrEmpty(baseFolder) ? "." : baseFolder).TrimEnd('\\', '/');
             string full = Path.GetFullPath(path).TrimEnd('\\', '/');
             return full.Equals(root, StringComparison.OrdinalIgnoreCase)
-                || full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase);
+                || full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         private void getTaskConfig()

@@ -182,8 +182,6 @@ namespace Clarity.Integrations
                             path = Path.Combine(path, EgnyteFile.fileRelativePath.Path.Replace('/', '\\').TrimStart('\\'));
 
                         _currentTask.AddToLog($"Downloading Egnyte File: {EgnyteFile.name} to {path}({Formatting.BytesToString(EgnyteFile.size)})");
-                        api.DownloadFile(EgnyteFile, path);
-
                         //make sure directory exists (in case of missing directory entry in Egnyte metadata)
                         var subFolderTarget = Path.GetDirectoryName(path);
                         lock (_folderCreationLock)
@@ -205,6 +203,7 @@ namespace Clarity.Integrations
                             }
                         }
 
+                        api.DownloadFile(EgnyteFile, path);
                         if (File.Exists(path))
                         {
                             //set the last modified date of this file to match the source

@@ -667,10 +667,10 @@ namespace Clarity.Integrations
 
         private static bool isWithinFolder(string baseFolder, string path)
         {
-            var fullBase = Path.GetFullPath(string.IsNullOrEmpty(baseFolder) ? "." : baseFolder).TrimEnd('\\') + "\\";
+            var fullBase = Path.GetFullPath(string.IsNullOrEmpty(baseFolder) ? "." : baseFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             var fullPath = Path.GetFullPath(path);
             return fullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase)
-                || string.Equals(fullPath.TrimEnd('\\') + "\\", fullBase, StringComparison.OrdinalIgnoreCase);
+                || string.Equals(fullPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, fullBase, StringComparison.OrdinalIgnoreCase);
         }
 
         private bool isErrorStatus(int filesUploaded, int filesToUpload, int filesDownloaded, int filesToDownload)

@@ -316,7 +316,7 @@ namespace Clarity.Integrations
                         string localPath = baseFolder;
                         if (!string.IsNullOrEmpty(ProcoreFile.fileRelativePath.Path) && ProcoreFile.fileRelativePath.Path.ToUpper() != ProcoreFile.name.ToUpper())
                         {
-                            localPath = Path.Combine(localPath, ProcoreFile.fileRelativePath.Path.Replace('/', '\\').Trim('\\'));
+                            localPath = Path.Combine(localPath, ProcoreFile.fileRelativePath.PathWithoutFileName.Replace('/', '\\').Trim('\\'));
                         }
 
                         if (!isInsideFolder(baseFolder, Path.Combine(localPath, ProcoreFile.name)))
@@ -371,7 +371,7 @@ namespace Clarity.Integrations
                         string localPath = tmpFolder;
                         if (!ProcoreFile.fileRelativePath.IsEmpty())
                         {
-                            localPath = Path.Combine(localPath, ProcoreFile.fileRelativePath.Path);
+                            localPath = Path.Combine(localPath, ProcoreFile.fileRelativePath.PathWithoutFileName);
                         }
 
                         if (!isInsideFolder(tmpFolder, Path.Combine(localPath, ProcoreFile.name)))
@@ -558,7 +558,7 @@ namespace Clarity.Integrations
 
         private static bool isInsideFolder(string baseFolder, string path)
         {
-            var root = Path.GetFullPath(baseFolder).TrimEnd('\\', '/') + "\\";
+            var root = Path.GetFullPath(baseFolder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             var full = Path.GetFullPath(path);
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }

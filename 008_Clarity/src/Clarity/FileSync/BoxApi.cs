@@ -32,7 +32,7 @@ namespace Clarity.FileSync
         private readonly Action<string, bool> _logFunc;
         private const int MAX_CHUNK = 50 * 1024 * 1024;
 
-        private RestClient _apiRestClient = new RestClient(RestApiConsts.RA_BOXAPI);
+        private RestClient _apiRestClient = new RestClient(new RestClientOptions(RestApiConsts.RA_BOXAPI) { FollowRedirects = false }); // a download answers 302: handled below
 
         private RestClient _uploadRestClient = new RestClient(RestApiConsts.RA_BOXUPLOADAPI);
 
@@ -327,7 +327,7 @@ namespace Clarity.FileSync
                 }
 
                 JObject postFileResponse = null;
-                string response = UploadNewVersion(bff.id, uploadFileDetails);
+                string response = UploadNewVersion(uploadFileDetails.ExistingfileSync.id, uploadFileDetails); // the Box file (bff is the file that replaces it)
                 try
                 {
                     postFileResponse = JObject.Parse(response);

@@ -1307,7 +1307,7 @@ namespace Clarity.FileSync
         if (!String.IsNullOrEmpty(uploadURL))
           {
           Uri myUri = new Uri(uploadURL);
-          RestClient client = new RestClient($"{myUri.Scheme}://{myUri.Host}");
+          RestClient client = new RestClient($"{myUri.Scheme}://{myUri.Authority}");
           Byte[] data = null;
           long fileSize = uploadFileInformation.Length;
 
@@ -1428,7 +1428,7 @@ namespace Clarity.FileSync
         }
 
         Uri myUri = new Uri(uploadURL);
-        RestClient client = new RestClient($"{myUri.Scheme}://{myUri.Host}");
+        RestClient client = new RestClient($"{myUri.Scheme}://{myUri.Authority}");
         Byte[] data = null;
         long fileSize = length;
 

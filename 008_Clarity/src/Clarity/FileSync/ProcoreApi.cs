@@ -159,7 +159,7 @@ namespace Clarity.FileSync
         {
             var slot = send<ProcoreUploadRespose>(new RestRequest($"/rest/v1.0/projects/{project.id}/uploads", Method.Post)
                 .AddJsonBody(new { response_filename = localFile.name }));
-            var request = new RestRequest(slot.url, Method.Post).AddFile("file", localFile.fullPath, localFile.name);
+            var request = new RestRequest(slot.url, Method.Post).AddFile("file", localFile.fullPath);
             foreach (var field in slot.fields ?? new Dictionary<string, string>())
                 request.AddParameter(field.Key, field.Value);
             var response = new RestClient().Execute(request);

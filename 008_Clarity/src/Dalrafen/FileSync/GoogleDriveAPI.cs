@@ -519,7 +519,7 @@ namespace Dalrafen.FileSync
 
             var request = new RestRequest("/drive/v3/files?supportsAllDrives=true", Method.Post)
                .AddHeader("Authorization", "Bearer " + _currentToken.Token.AccessToken)
-               .AddParameter("application/json", content, ParameterType.RequestBody);
+               .AddParameter("application/json", content.ToString(), ParameterType.RequestBody);
 
             var response = _googleAPIClient.Execute<GoogleDriveFileFolderData>(request);
 
@@ -556,7 +556,7 @@ namespace Dalrafen.FileSync
 
             var request = new RestRequest($"/drive/v3/files?supportsAllDrives=true", Method.Post)
                 .AddHeader("Authorization", "Bearer " + _currentToken.Token.AccessToken)
-                .AddParameter("application/json", content, ParameterType.RequestBody);
+                .AddParameter("application/json", content.ToString(), ParameterType.RequestBody);
 
             var resp = _googleAPIClient.Execute<GoogleDriveFolderSyncData>(request);
 

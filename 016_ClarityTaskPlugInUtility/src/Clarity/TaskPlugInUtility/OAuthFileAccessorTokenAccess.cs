@@ -12,6 +12,10 @@ namespace Clarity.TaskPlugInUtility
     /// </summary>
     public class OAuthFileAccessorTokenAccess : ITokenDataAccess
     {
+        /// <summary>The OAuth tokens of the central server named server.</summary>
+        internal static Func<string, IOAuthManager> OAuthManagerFor =
+            server => DistributedTasksFactory.GetOAuthManager(server, TaskManagerConsts.TaskServerProcessingTypes.ClarityWindowsTaskServer);
+
         private readonly string _server;
         private readonly string _projectId;
         private readonly Action<string, bool> _log;
@@ -53,7 +57,7 @@ namespace Clarity.TaskPlugInUtility
         {
             try
             {
-                var manager = DistributedTasksFactory.GetOAuthManager(_server, TaskManagerConsts.TaskServerProcessingTypes.ClarityWindowsTaskServer);
+                var manager = OAuthManagerFor(_server);
                 if (string.IsNullOrEmpty(_projectId))
                     manager.RefreshOAuthToken(OAuthTokenIdentifier);
                 else
@@ -77,7 +81,7 @@ namespace Clarity.TaskPlugInUtility
         {
             try
             {
-                IOAuthManager manager = DistributedTasksFactory.GetOAuthManager(_server, TaskManagerConsts.TaskServerProcessingTypes.ClarityWindowsTaskServer);
+                IOAuthManager manager = OAuthManagerFor(_server);
                 var token = string.IsNullOrEmpty(_projectId) ? manager.GetOAuthToken(OAuthTokenIdentifier) : manager.GetOAuthTokenForProject(_projectId, OAuthTokenIdentifier);
                 if (token == null || string.IsNullOrEmpty(token.AccessToken))
                 {

@@ -37,6 +37,8 @@ namespace Clarity.FileSync.Engine.Providers
             }
         }
 
+        public override string BaseFolder => _baseBoxFolder;
+
         protected override IFileSyncProviderApi GetProviderApi()
         {
             return _api;

@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Clarity.DistributedTasks;
+using Clarity.Tests.Shared;
+using Clarity.TaskPlugInUtility;
+using Clarity.TaskServerCommon;
+using CloudStoreServer;
+using Telsavia.PluginAPI;
+using Xunit;
+
+namespace Clarity.Integrations.Tests
+{
+    // The BIM 360/ACC data extraction as the Windows task service runs it, against the data-extraction API's stand-in:
+    // account "Extract Firm" with the projects "Tower" and "Annex". The plug-in waits a minute before it asks about the job.
+    public class BIM360DataExtractionTests : IDisposable
+    {
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "bde_" + Guid.NewGuid().ToString("N"));
+        private readonly string _account;
+
+        public BIM360DataExtractionTests()
+        {
+            _ = CloudStores.Server;
+            OAuthFileAccessorTokenAccess.OAuthManagerFor = server => new A360DownloadTests.Tokens();
+            _account = Path.Combine(CloudStores.Folder("bim360"), "Extract Firm");
+            Directory.CreateDirectory(Path.Combine(_account, "Tower", "Project Files"));
+            Directory.CreateDirectory(Path.Combine(_account, "Annex", "Project Files"));
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_root, true);
+            Directory.Delete(_account, true);
+        }
+
+        // A project's extraction of the admin data: the extract is downloaded and unzipped into the destination, and
+        // its projects table holds that project alone.
+        [Fact]
+        public void ExtractsTheProjectsAdminDataIntoTheDestination()
+        {
+            var task = newTask();
+            var plugin = new PluginHelper(m => { }, null).GetPlugins<ITaskProcessor>(pluginsFolder()).Single(p => p.CanProcess("BIM360 Data Extraction"));
+            ((IWindowsPlugIn)plugin).Initialize(new ExecuteContext(_root, null), new PluginExtraData(null, null, CancellationToken.None));
+
+            Assert.True(plugin.CanProcessTask(task, new PluginExtraData(null, null)));
+            Assert.True(plugin.Execute(task), task.ErrorMessage);
+
+            var target = Path.Combine(_root, "extract");
+            Assert.Equal(new[] { "admin_projects.csv", "autodesk_data_extract.zip" }, Directory.GetFiles(target).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal("id,name\r\n" + StoreRequest.IdOf("Extract Firm/Tower") + ",\"Tower\"\r\n", File.ReadAllText(Path.Combine(target, "admin_projects.csv")));
+            Assert.Equal(2, task.OutputFiles.Count);
+        }
+
+        private Telsavia.PluginAPI.Task newTask()
+        {
+            var task = TaskSerializer.DeSerialize(@"{ ""Id"": 43, ""TypeName"": ""BIM360 Data Extraction"", ""Server"": ""central"", ""Project"": ""Tower"",
+                ""Scope"": ""Project"", ""Status"": ""InProgress"", ""TaskParameters"": [
+                { ""Name"": ""Clarity.ProjectExternalId"", ""Value"": ""P1"" }, { ""Name"": ""CLARITY.HUBNAME"", ""Value"": ""Extract Firm"" },
+                { ""Name"": ""Clarity.ExternalProjectId"", ""Value"": ""b." + StoreRequest.IdOf("Extract Firm/Tower") + @""" },
+                { ""Name"": ""BIM360 Service Groups"", ""Value"": ""admin"" }, { ""Name"": ""Destination Path"", ""Value"": ""[artifactfolder]/extract"" } ] }");
+            return new Telsavia.PluginAPI.Task(task, null, Telsavia.PluginAPI.Task.EnvironmentType.WindowsTaskServer);
+        }
+
+        private static string pluginsFolder()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "Clarity.sln")))
+                dir = dir.Parent;
+            return Path.Combine(dir.FullName, "018_Clarity", "bin", "Debug", "net48", "plugins");
+        }
+    }
+}

@@ -1,0 +1,59 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Clarity.DistributedTasks;
+using Clarity.TaskPlugInUtility;
+using Clarity.TaskServerCommon;
+using Telsavia.PluginAPI;
+using Xunit;
+
+namespace Clarity.Integrations.Tests
+{
+    public class DropBoxDownloadTests : IDisposable
+    {
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "db_" + Guid.NewGuid().ToString("N"));
+        private readonly string _dropboxFolder = "T" + Guid.NewGuid().ToString("N");
+        private readonly string _store;
+
+        public DropBoxDownloadTests()
+        {
+            OAuthFileAccessorTokenAccess.OAuthManagerFor = server => new BIMTrackBackupTests.Tokens();
+            // the Dropbox stand-in keeps the Dropbox in DropboxRootFolder, else in %TEMP%/Dropbox
+            _store = Path.Combine(ConfigurationManager.AppSettings["DropboxRootFolder"] ?? Path.Combine(Path.GetTempPath(), "Dropbox"), _dropboxFolder);
+            Directory.CreateDirectory(Path.Combine(_store, "sub"));
+            File.WriteAllText(Path.Combine(_store, "A101.pdf"), "sheet A101");
+            File.WriteAllText(Path.Combine(_store, "sub", "A102.pdf"), "sheet A102");
+            File.WriteAllText(Path.Combine(_store, "notes.txt"), "notes");
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_root, true);
+            Directory.Delete(_store, true);
+        }
+
+        // As the Windows task service runs a download task: the Dropbox folder's PDFs (its subfolder's too) arrive in the
+        // destination folder, the subfolder kept.
+        [Fact]
+        public void DownloadBringsTheMatchingDropboxFilesToTheDestination()
+        {
+            var parameters = new[] { ("CLARITY.PROJECTEXTERNALID", "P1"), ("Synchronize Option", "DownloadOnly"), ("DropBox Folder", _dropboxFolder),
+                ("File Wildcards", "*.pdf"), ("Destination Path", Path.Combine(_root, "target")) }
+                .Select(p => "{ \"Name\": \"" + p.Item1 + "\", \"Value\": \"" + p.Item2 + "\" }");
+            var task = new Telsavia.PluginAPI.Task(TaskSerializer.DeSerialize(@"{ ""Id"": 44, ""TypeName"": ""DropBoxSync"", ""Server"": ""central"", ""Project"": ""Tower"",
+                ""Scope"": ""Project"", ""Status"": ""InProgress"", ""TaskParameters"": [ " + string.Join(", ", parameters) + " ] }"), null, Telsavia.PluginAPI.Task.EnvironmentType.WindowsTaskServer);
+            var plugin = new PluginHelper(m => { }, null).GetPlugins<ITaskProcessor>(BIMTrackBackupTests.PluginsFolder()).Single(p => p.CanProcess("DropBoxSync"));
+            ((IWindowsPlugIn)plugin).Initialize(new ExecuteContext(_root, null), new PluginExtraData(null, null, CancellationToken.None));
+
+            Assert.True(plugin.CanProcessTask(task, new PluginExtraData(null, null)));
+            Assert.True(plugin.Execute(task), task.ErrorMessage);
+
+            Assert.Equal("sheet A101", File.ReadAllText(Path.Combine(_root, "target", "A101.pdf")));
+            Assert.Equal("sheet A102", File.ReadAllText(Path.Combine(_root, "target", "sub", "A102.pdf")));
+            Assert.False(File.Exists(Path.Combine(_root, "target", "notes.txt")));
+        }
+
+    }
+}
