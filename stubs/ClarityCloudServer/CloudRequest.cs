@@ -14,7 +14,6 @@ namespace ClarityCloudServer
         private readonly HttpListenerContext _context;
         private readonly Dictionary<string, string> _args = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private byte[] _body;
-        private JObject _caller;
 
         internal CloudRequest(HttpListenerContext context, string dataFolder)
         {
@@ -23,7 +22,6 @@ namespace ClarityCloudServer
         }
 
         public string DataFolder { get; }
-        public string Method => _context.Request.HttpMethod;
         public string Arg(string name) => _args.TryGetValue(name, out var v) ? v : null;
         public string Query(string name) => _context.Request.QueryString[name];
         public string Header(string name) => _context.Request.Headers[name];
@@ -69,35 +67,11 @@ namespace ClarityCloudServer
         /// <summary>A value of a JSON object by its name in any case (null when missing).</summary>
         public static JToken Get(JObject o, string name) => o?.GetValue(name, StringComparison.OrdinalIgnoreCase);
 
-        /// <summary>The sign-in that the bearer token names (tokens/&lt;token&gt;.json: ApiKey, TaskServerType, ExpireDate), null when none or expired.</summary>
-        public JObject Caller
-        {
-            get
-            {
-                if (_caller == null)
-                {
-                    var auth = Header("Authorization") ?? "";
-                    var token = auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? auth.Substring(7).Trim() : "";
-                    var file = token.Length == 0 || token.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 ? null : Local("tokens/" + token + ".json");
-                    var signIn = file != null && File.Exists(file) ? JObject.Parse(File.ReadAllText(file)) : null;
-                    if (signIn != null && (DateTime)signIn["ExpireDate"] > DateTime.UtcNow)
-                        _caller = signIn;
-                }
-                return _caller;
-            }
-        }
-
-        /// <summary>The task server that signed in: its tenant's API key and its type (Windows or Revit), e.g. "key/Windows".</summary>
-        public string CallerServer => Caller == null ? null : Caller["ApiKey"] + "/" + Caller["TaskServerType"];
+        /// <summary>The task server that calls: any bearer token is taken, and the one that sign-in hands out names the tenant's API key and the server type (Windows or Revit), e.g. "key/Windows".</summary>
+        public string Caller => Header("Authorization")?.Substring("Bearer ".Length);
 
         /// <summary>A file or folder of the data folder at a '/' separated relative path.</summary>
-        public string Local(string relativePath)
-        {
-            var full = Path.GetFullPath(Path.Combine(DataFolder, relativePath.TrimStart('/').Replace('/', Path.DirectorySeparatorChar)));
-            if (!full.StartsWith(DataFolder, StringComparison.Ordinal))
-                throw new ArgumentException("outside the data folder: " + relativePath);
-            return full;
-        }
+        public string Local(string relativePath) => Path.Combine(DataFolder, relativePath.Replace('/', Path.DirectorySeparatorChar));
 
         public void Json(int status, object reply) => Bytes(status, Encoding.UTF8.GetBytes(reply is string s ? s : JsonConvert.SerializeObject(reply)), "application/json");
 

@@ -16,8 +16,5 @@ namespace ClarityCloudServer
 
         public string Method { get; }
         public string Pattern { get; }
-
-        /// <summary>Answered without a bearer token (only the sign-in).</summary>
-        public bool Anonymous { get; set; }
     }
 }

@@ -58,10 +58,7 @@ namespace ClarityCloudServer
                 {
                     if (!string.Equals(route.Method, context.Request.HttpMethod, StringComparison.OrdinalIgnoreCase) || !request.Match(pattern, segments))
                         continue;
-                    if (!route.Anonymous && request.Caller == null)
-                        request.Json(401, new { error = "no valid bearer token: sign in with POST /Authenticate" });
-                    else
-                        method.Invoke(null, new object[] { request });
+                    method.Invoke(null, new object[] { request });
                     break;
                 }
                 if (!request.Answered)

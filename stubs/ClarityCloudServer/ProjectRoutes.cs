@@ -28,8 +28,6 @@ namespace ClarityCloudServer
 
         private static string read(CloudRequest r, string project, string name)
         {
-            if (string.IsNullOrEmpty(project))
-                return null;
             var file = r.Local("projects/" + project + "/" + name);
             return File.Exists(file) ? File.ReadAllText(file) : null;
         }

@@ -11,11 +11,10 @@ namespace ClarityCloudServer
     {
         private static readonly object _lock = new object();
 
-        // The states that the task servers send (PUT /Status/{state}/{id}) and the Status they leave in the task's file.
-        private static readonly Dictionary<string, string> _states = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        // The states that the task servers send (PUT /Status/{state}/{id}) whose Status in the task's file is another; the others are kept as sent.
+        private static readonly Dictionary<string, string> _states = new Dictionary<string, string>
         {
-            { "New", "New" }, { "InProgress", "InProgress" }, { "Errored", "Error" }, { "Skipped", "Cancelled" },
-            { "Cancelling", "Cancelling" }, { "Cancelled", "Cancelled" },
+            { "Errored", "Error" }, { "Skipped", "Cancelled" },
             { "PostProcess", "Completed" }, // the stand-in has no post-processing of its own: the task ends there
         };
 
@@ -24,8 +23,8 @@ namespace ClarityCloudServer
         [CloudRoute("GET", "Task/Available")]
         internal static void Available(CloudRequest r)
         {
-            var page = int.TryParse(r.Query("pageNumber"), out var p) && p > 0 ? p : 1;
-            var size = int.TryParse(r.Query("pageSize"), out var s) && s > 0 ? s : 50;
+            var page = int.Parse(r.Query("pageNumber"));
+            var size = int.Parse(r.Query("pageSize"));
             var available = All(r).Where(t => status(t) == "New" && t["AssignedTo"] == null)
                 .OrderBy(t => (int?)CloudRequest.Get(t, "Priority") ?? 0).ThenBy(t => (int)t["Id"]).ToList();
             r.Json(200, new { Data = available.Skip((page - 1) * size).Take(size), PageNumber = page, PageSize = size, TotalRecords = available.Count });
@@ -37,14 +36,14 @@ namespace ClarityCloudServer
         {
             var body = r.JsonBody;
             var claimed = new List<int>();
-            foreach (var id in CloudRequest.Get(body, "TasksIds")?.Values<int>() ?? Enumerable.Empty<int>())
+            foreach (var id in CloudRequest.Get(body, "TasksIds").Values<int>())
             {
                 Update(r, id, t =>
                 {
                     if (status(t) != "New" || t["AssignedTo"] != null)
                         return;
                     t["Status"] = "Claimed";
-                    t["AssignedTo"] = r.CallerServer;
+                    t["AssignedTo"] = r.Caller;
                     t["TaskProcessId"] = CloudRequest.Get(body, "ProcessId");
                     claimed.Add(id);
                 });
@@ -52,24 +51,18 @@ namespace ClarityCloudServer
             r.Json(200, claimed);
         }
 
-        // The unfinished tasks claimed by the server that signed in (ToMyTaskServer) or by any server of its tenant.
+        // The unfinished tasks claimed by the server that calls (ToMyTaskServer) or by any server.
         [CloudRoute("GET", "Task/Assigned")]
         internal static void Assigned(CloudRequest r)
         {
-            var mine = !string.Equals(r.Query("queryType"), "ToAnyTaskServer", StringComparison.OrdinalIgnoreCase);
-            var tenant = r.Caller["ApiKey"] + "/";
-            r.Json(200, All(r).Where(t => _unfinished.Contains(status(t)) && t["AssignedTo"] != null
-                && (mine ? (string)t["AssignedTo"] == r.CallerServer : ((string)t["AssignedTo"]).StartsWith(tenant))));
+            var mine = r.Query("queryType") == "ToMyTaskServer";
+            r.Json(200, All(r).Where(t => _unfinished.Contains(status(t)) && t["AssignedTo"] != null && (!mine || (string)t["AssignedTo"] == r.Caller)));
         }
 
         [CloudRoute("PUT", "Status/{state}/{id}")]
         internal static void SetStatus(CloudRequest r)
         {
-            if (!_states.TryGetValue(r.Arg("state"), out var newStatus))
-            {
-                r.Json(400, new { error = "unknown state: " + r.Arg("state") });
-                return;
-            }
+            var newStatus = _states.TryGetValue(r.Arg("state"), out var s) ? s : r.Arg("state");
             var body = r.JsonBody;
             var task = Update(r, int.Parse(r.Arg("id")), t =>
             {
@@ -86,11 +79,6 @@ namespace ClarityCloudServer
                     t["ErrorType"] = CloudRequest.Get(body, "ErrorType");
                 }
             });
-            if (task == null)
-            {
-                r.Json(404, new { error = "no task " + r.Arg("id") });
-                return;
-            }
             Log(r, (int)task["Id"], "Status " + r.Arg("state") + (newStatus == "Error" ? ": " + task["ErrorMessage"] : ""));
             r.Json(200, task);
         }
@@ -102,11 +90,6 @@ namespace ClarityCloudServer
             var body = r.JsonBody;
             var id = (int)CloudRequest.Get(body, "CurrentTaskId");
             var task = Read(r, id);
-            if (task == null)
-            {
-                r.Json(404, new { error = "no task " + id });
-                return;
-            }
             Log(r, id, (string)CloudRequest.Get(body, "LogEntry"));
             r.Json(200, new { TaskId = id, IsCanceled = status(task) == "Cancelling" });
         }
@@ -135,12 +118,10 @@ namespace ClarityCloudServer
             return task;
         }
 
-        /// <summary>The Id of the task named by its Id or its ExternalId (null when there is no such task).</summary>
-        public static int? IdOf(CloudRequest r, string idOrExternalId)
+        /// <summary>The Id of the task whose ExternalId is given (as the task servers name it in their uploads).</summary>
+        public static int IdOf(CloudRequest r, string externalId)
         {
-            if (int.TryParse(idOrExternalId, out var id))
-                return Read(r, id) == null ? (int?)null : id;
-            return (int?)All(r).FirstOrDefault(t => string.Equals((string)CloudRequest.Get(t, "ExternalId"), idOrExternalId, StringComparison.OrdinalIgnoreCase))?["Id"];
+            return (int)All(r).First(t => string.Equals((string)CloudRequest.Get(t, "ExternalId"), externalId, StringComparison.OrdinalIgnoreCase))["Id"];
         }
 
         /// <summary>Changes the task's file in place; the changed task (null when there is no such task).</summary>

@@ -13,23 +13,19 @@ namespace ClarityCloudServer
         private static readonly string[] _platforms = { "Cloud", "Hybrid", "Revit", "Windows" };
         private static readonly string[] _extensions = { "Dst", "Dwg", "Empty", "Rvt" };
 
-        // The registrations of the signed-in tenant's task servers.
+        // Every registration.
         [CloudRoute("GET", "TaskServer")]
         internal static void List(CloudRequest r)
         {
             var folder = r.Local("taskservers");
             var all = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.json").Select(f => JObject.Parse(File.ReadAllText(f))) : Enumerable.Empty<JObject>();
-            r.Json(200, all.Where(s => (string)s["Tenant"] == (string)r.Caller["ApiKey"]).Select(listed));
+            r.Json(200, all.Select(listed));
         }
 
         [CloudRoute("GET", "TaskServer/{externalId}")]
         internal static void One(CloudRequest r)
         {
-            var file = r.Local("taskservers/" + r.Arg("externalId") + ".json");
-            if (File.Exists(file))
-                r.Json(200, new[] { listed(JObject.Parse(File.ReadAllText(file))) });
-            else
-                r.Json(404, new { error = "no task server " + r.Arg("externalId") });
+            r.Json(200, new[] { listed(JObject.Parse(File.ReadAllText(r.Local("taskservers/" + r.Arg("externalId") + ".json")))) });
         }
 
         [CloudRoute("POST", "TaskServer")]
@@ -41,22 +37,15 @@ namespace ClarityCloudServer
         [CloudRoute("PUT", "TaskServer/{externalId}")]
         internal static void Change(CloudRequest r)
         {
-            if (File.Exists(r.Local("taskservers/" + r.Arg("externalId") + ".json")))
-                r.Json(200, save(r, r.Arg("externalId")));
-            else
-                r.Json(404, new { error = "no task server " + r.Arg("externalId") });
+            r.Json(200, save(r, r.Arg("externalId")));
         }
 
-        // The registration as sent, with its id, its tenant and its server type by name.
+        // The registration as sent (its server type the enum's number), with its id and its server type by name.
         private static JObject save(CloudRequest r, string externalId)
         {
             var registration = r.JsonBody;
-            foreach (var name in new[] { "externalId", "serverType", "Tenant" })
-                CloudRequest.Get(registration, name)?.Parent.Remove();
-            var type = CloudRequest.Get(r.JsonBody, "serverType");
             registration["externalId"] = externalId;
-            registration["serverType"] = type?.Type == JTokenType.Integer ? _serverTypes[(int)type] : pick(type, _serverTypes, "Windows");
-            registration["Tenant"] = r.Caller["ApiKey"];
+            registration["serverType"] = _serverTypes[(int)registration["serverType"]];
             File.WriteAllText(Path.Combine(Directory.CreateDirectory(r.Local("taskservers")).FullName, externalId + ".json"), registration.ToString());
             return registration;
         }

@@ -9,20 +9,18 @@ using System.Text;
 
 namespace ClarityCloudServer
 {
-    // The task servers name the task by its ExternalId (or its Id).
+    // The task servers name the task by its ExternalId.
     public static class UploadRoutes
     {
         [CloudRoute("POST", "Upload/{id}")]
         internal static void Upload(CloudRequest r)
         {
-            var id = taskOf(r);
-            if (id == null)
-                return;
+            var id = TaskRoutes.IdOf(r, r.Arg("id"));
             var saved = new List<string>();
             foreach (var (name, bytes) in files(r))
             {
-                File.WriteAllBytes(Path.Combine(folder(r, id.Value), name), bytes);
-                TaskRoutes.Log(r, id.Value, $"Uploaded {name} ({bytes.Length} bytes)");
+                File.WriteAllBytes(Path.Combine(folder(r, id), name), bytes);
+                TaskRoutes.Log(r, id, $"Uploaded {name} ({bytes.Length} bytes)");
                 saved.Add(name);
             }
             r.Json(200, new { TaskId = id, Files = saved });
@@ -32,12 +30,10 @@ namespace ClarityCloudServer
         [CloudRoute("POST", "Upload/{id}/Chunk")]
         internal static void Chunk(CloudRequest r)
         {
-            var id = taskOf(r);
-            if (id == null)
-                return;
-            var range = (r.Header("Content-Range") ?? "").Replace("bytes", "").Trim().Split('-', '/');
+            var id = TaskRoutes.IdOf(r, r.Arg("id"));
+            var range = r.Header("Content-Range").Replace("bytes", "").Trim().Split('-', '/');
             var (name, bytes) = files(r).Single();
-            var file = Path.Combine(folder(r, id.Value), name);
+            var file = Path.Combine(folder(r, id), name);
             using (var stream = new FileStream(file, FileMode.OpenOrCreate, FileAccess.Write))
             {
                 stream.Position = long.Parse(range[0]);
@@ -45,16 +41,8 @@ namespace ClarityCloudServer
             }
             var received = new FileInfo(file).Length;
             if (received == long.Parse(range[2]))
-                TaskRoutes.Log(r, id.Value, $"Uploaded {name} ({received} bytes, in chunks)");
+                TaskRoutes.Log(r, id, $"Uploaded {name} ({received} bytes, in chunks)");
             r.Json(200, new { TaskId = id, File = name, Received = received, Total = long.Parse(range[2]) });
-        }
-
-        private static int? taskOf(CloudRequest r)
-        {
-            var id = TaskRoutes.IdOf(r, r.Arg("id"));
-            if (id == null)
-                r.Json(404, new { error = "no task " + r.Arg("id") });
-            return id;
         }
 
         private static string folder(CloudRequest r, int id) => Directory.CreateDirectory(r.Local("tasks/" + id + ".uploads")).FullName;

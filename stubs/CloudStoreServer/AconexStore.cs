@@ -132,13 +132,6 @@ namespace CloudStoreServer
 
         private static void xml(StoreRequest request, XElement reply) => request.Bytes(200, Encoding.UTF8.GetBytes(reply.ToString()), "application/xml");
 
-        // A stable document id for a store path: FNV-1a of its UTF-8 bytes, kept to 53 bits.
-        private static long idOf(string path)
-        {
-            ulong hash = 14695981039346656037;
-            foreach (var b in Encoding.UTF8.GetBytes(path))
-                hash = (hash ^ b) * 1099511628211;
-            return (long)(hash & 0x1FFFFFFFFFFFFF) | 1;
-        }
+        private static long idOf(string path) => StoreRequest.NumberOf(path);
     }
 }

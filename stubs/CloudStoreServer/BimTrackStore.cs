@@ -2,8 +2,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using Newtonsoft.Json.Linq;
 
 namespace CloudStoreServer
@@ -62,11 +60,7 @@ namespace CloudStoreServer
         }
 
         /// <summary>A stable number for a store path (BIMTrack's ids are numbers).</summary>
-        private static int number(StoreRequest request, string local)
-        {
-            using (var md5 = MD5.Create())
-                return BitConverter.ToInt32(md5.ComputeHash(Encoding.UTF8.GetBytes(request.Relative(local))), 0) & int.MaxValue;
-        }
+        private static int number(StoreRequest request, string local) => (int)(StoreRequest.NumberOf(request.Relative(local)) & int.MaxValue);
 
         private static string[] children(string folder) =>
             Directory.Exists(folder) ? Directory.GetDirectories(folder).OrderBy(d => d, StringComparer.Ordinal).ToArray() : new string[0];

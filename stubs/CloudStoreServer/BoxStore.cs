@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 
 namespace CloudStoreServer
 {
@@ -175,8 +174,7 @@ namespace CloudStoreServer
             };
             if (isFile)
             {
-                using (var sha1 = SHA1.Create())
-                    item["sha1"] = string.Concat(sha1.ComputeHash(File.ReadAllBytes(local)).Select(b => b.ToString("x2")));
+                item["sha1"] = StoreRequest.Sha1(local);
                 item["content_modified_at"] = item["modified_at"];
             }
             if (withPathCollection)

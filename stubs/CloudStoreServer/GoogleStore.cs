@@ -2,7 +2,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
@@ -145,8 +144,7 @@ namespace CloudStoreServer
             if (listed && !folder)
             {
                 reply["size"] = new FileInfo(local).Length.ToString();
-                using (var sha1 = SHA1.Create())
-                    reply["sha1Checksum"] = string.Concat(sha1.ComputeHash(File.ReadAllBytes(local)).Select(b => b.ToString("x2")));
+                reply["sha1Checksum"] = StoreRequest.Sha1(local);
             }
             return reply;
         }

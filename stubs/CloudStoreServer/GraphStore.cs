@@ -2,7 +2,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json.Linq;
 
@@ -164,8 +163,7 @@ namespace CloudStoreServer
             else
             {
                 reply["size"] = new FileInfo(local).Length;
-                using (var sha1 = SHA1.Create())
-                    reply["file"] = new JObject { ["hashes"] = new JObject { ["sha1Hash"] = string.Concat(sha1.ComputeHash(File.ReadAllBytes(local)).Select(b => b.ToString("X2"))) } };
+                reply["file"] = new JObject { ["hashes"] = new JObject { ["sha1Hash"] = StoreRequest.Sha1(local).ToUpperInvariant() } };
             }
             if (withSharepointIds)
                 reply["sharepointIds"] = new JObject { ["siteId"] = drive, ["webId"] = drive, ["listId"] = drive, ["listItemId"] = StoreRequest.IdOf(path) };

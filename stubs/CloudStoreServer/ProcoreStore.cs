@@ -3,7 +3,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
-using System.Text;
 
 namespace CloudStoreServer
 {
@@ -144,13 +143,6 @@ namespace CloudStoreServer
                 .FirstOrDefault(p => idOf(p).ToString() == id);
         }
 
-        // A stable id for a store path: FNV-1a of its UTF-8 bytes, kept to 53 bits so that every JSON reader keeps it whole.
-        private static long idOf(string path)
-        {
-            ulong hash = 14695981039346656037;
-            foreach (var b in Encoding.UTF8.GetBytes(path))
-                hash = (hash ^ b) * 1099511628211;
-            return (long)(hash & 0x1FFFFFFFFFFFFF) | 1;
-        }
+        private static long idOf(string path) => StoreRequest.NumberOf(path);
     }
 }

@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -88,13 +89,7 @@ namespace CloudStoreServer
         }
 
         /// <summary>The folder or file of the store at a path relative to its folder ('/' separated).</summary>
-        public string Local(string relativePath)
-        {
-            var full = Path.GetFullPath(Path.Combine(StoreFolder, (relativePath ?? "").TrimStart('/').Replace('/', Path.DirectorySeparatorChar)));
-            if (!full.StartsWith(StoreFolder, StringComparison.Ordinal))
-                throw new ArgumentException("outside the store: " + relativePath);
-            return full;
-        }
+        public string Local(string relativePath) => Path.GetFullPath(Path.Combine(StoreFolder, (relativePath ?? "").TrimStart('/').Replace('/', Path.DirectorySeparatorChar)));
 
         /// <summary>The path of a local folder or file relative to the store's folder, '/' separated.</summary>
         public string Relative(string localPath) => localPath.Length <= StoreFolder.Length ? "" : localPath.Substring(StoreFolder.Length + 1).Replace(Path.DirectorySeparatorChar, '/');
@@ -116,6 +111,18 @@ namespace CloudStoreServer
 
         /// <summary>A stable id for a store path: the hex of its UTF-8 bytes ("" for the store's root).</summary>
         public static string IdOf(string relativePath) => string.Concat(Encoding.UTF8.GetBytes(relativePath ?? "").Select(b => b.ToString("x2")));
+
+        /// <summary>A stable number for a store path: FNV-1a of its UTF-8 bytes, kept to 53 bits so that every JSON reader keeps it whole.</summary>
+        public static long NumberOf(string path)
+        {
+            ulong hash = 14695981039346656037;
+            foreach (var b in Encoding.UTF8.GetBytes(path))
+                hash = (hash ^ b) * 1099511628211;
+            return (long)(hash & 0x1FFFFFFFFFFFFF) | 1;
+        }
+
+        /// <summary>The SHA-1 of a file, in lower-case hex.</summary>
+        public static string Sha1(string file) => string.Concat(SHA1.Create().ComputeHash(File.ReadAllBytes(file)).Select(b => b.ToString("x2")));
 
         /// <summary>The store path of an id made by <see cref="IdOf"/>.</summary>
         public static string PathOf(string id) => Encoding.UTF8.GetString(Enumerable.Range(0, (id ?? "").Length / 2).Select(i => Convert.ToByte(id.Substring(2 * i, 2), 16)).ToArray());

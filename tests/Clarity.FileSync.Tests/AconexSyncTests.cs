@@ -4,7 +4,6 @@ using System.IO;
 using Clarity.FileSync.Engine;
 using Clarity.FileSync.Engine.Providers;
 using Clarity.FileSync.Engine.SyncSnapshot;
-using Clarity.OAuth;
 using Clarity.Tests.Shared;
 using Dalrafen.FileSync.Engine;
 using Dalrafen.FileSync.Engine.Interfaces;
@@ -21,7 +20,6 @@ namespace Clarity.FileSync.Tests
 
         public AconexSyncTests()
         {
-            _ = CloudStores.Server;
             _register = Path.Combine(CloudStores.Folder("aconex"), _project);
         }
 
@@ -50,7 +48,7 @@ namespace Clarity.FileSync.Tests
                 FilterSchemaRules = FileSyncFilterSchema.getFilterSchema(FileSyncFilterSchema.FilterSchemaType.File, new List<string> { "*.*" }, 30, false)
             };
             var query = new List<AconexProviderOptions.AconexQuery> { new AconexProviderOptions.AconexQuery { id = "filename", queryOperator = "=", value = "*.dwg" } };
-            var aconex = new AconexProvider(new Tokens(), ProviderLocation.Source,
+            var aconex = new AconexProvider(new CloudSyncTests.Tokens(), ProviderLocation.Source,
                 new AconexProviderOptions(_project, "ea1", "", false, query, new List<AconexProviderOptions.AconexField>(), null), null, log);
             var demands = new CrossProviderDemands(aconex, new NetworkProvider(network, ProviderLocation.Dest, log), null, options, log);
             var snapshot = new SyncSnapshotStorageController(new SyncSnapshotFileStorage(Path.Combine(_root, "snapshot.json")), "aconex backup task 1", log);
@@ -59,17 +57,6 @@ namespace Clarity.FileSync.Tests
 
             Assert.Equal(new[] { Path.Combine(network, "A101.dwg") }, Directory.GetFiles(network, "*", SearchOption.AllDirectories));
             Assert.Equal("drawing A101", File.ReadAllText(Path.Combine(network, "A101.dwg")));
-        }
-
-        // The task's Aconex token, valid for an hour.
-        private sealed class Tokens : ITokenDataAccess
-        {
-            public int WaitTimeInSeconds { get; set; }
-            public string OAuthTokenIdentifier => "Aconex";
-            public bool HasInvalidToken => false;
-            public string PrintableInfo => "Aconex token";
-            public ITokenResult GetAuthToken() => new TokenResult { Success = true, Token = new Token { AccessToken = "aconex-token", ExpireDate = DateTime.UtcNow.AddHours(1) } };
-            public ITokenResult RefreshAuthToken(IToken currentToken) => GetAuthToken();
         }
     }
 }

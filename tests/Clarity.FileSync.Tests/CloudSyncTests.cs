@@ -20,7 +20,6 @@ namespace Clarity.FileSync.Tests
 
         public CloudSyncTests()
         {
-            _ = CloudStores.Server;
             _box = Path.Combine(CloudStores.Folder("box"), "Sync" + Guid.NewGuid().ToString("N"));
         }
 
@@ -78,14 +77,14 @@ namespace Clarity.FileSync.Tests
             Assert.Equal("from the network, changed", File.ReadAllText(Path.Combine(_box, "a.txt")));
         }
 
-        // The task's Box token, valid for an hour.
-        private sealed class Tokens : ITokenDataAccess
+        // The task's token of the cloud store, valid for an hour.
+        internal sealed class Tokens : ITokenDataAccess
         {
             public int WaitTimeInSeconds { get; set; }
-            public string OAuthTokenIdentifier => "Box";
+            public string OAuthTokenIdentifier => "Cloud";
             public bool HasInvalidToken => false;
-            public string PrintableInfo => "Box token";
-            public ITokenResult GetAuthToken() => new TokenResult { Success = true, Token = new Token { AccessToken = "box-token", ExpireDate = DateTime.UtcNow.AddHours(1) } };
+            public string PrintableInfo => "cloud token";
+            public ITokenResult GetAuthToken() => new TokenResult { Success = true, Token = new Token { AccessToken = "token", ExpireDate = DateTime.UtcNow.AddHours(1) } };
             public ITokenResult RefreshAuthToken(IToken currentToken) => GetAuthToken();
         }
     }

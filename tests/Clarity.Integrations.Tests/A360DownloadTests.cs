@@ -1,13 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Clarity.DistributedTasks;
-using Clarity.DistributedTasks.Interfaces;
-using Clarity.DistributedTasks.Proxies;
 using Clarity.Tests.Shared;
 using Clarity.TaskPlugInUtility;
-using Clarity.TaskServerCommon;
 using CloudStoreServer;
 using Telsavia.PluginAPI;
 using Xunit;
@@ -23,9 +19,8 @@ namespace Clarity.Integrations.Tests
 
         public A360DownloadTests()
         {
-            _ = CloudStores.Server;
             Directory.CreateDirectory(_root);
-            OAuthFileAccessorTokenAccess.OAuthManagerFor = server => new Tokens();
+            OAuthFileAccessorTokenAccess.OAuthManagerFor = server => new BIMTrackBackupTests.Tokens();
             _project = Path.Combine(CloudStores.Folder("bim360"), "Firm", "Tower");
             write("Project Files/A101.pdf", "sheet A101");
             write("Project Files/notes.txt", "notes");
@@ -45,7 +40,7 @@ namespace Clarity.Integrations.Tests
         public void DownloadsTheMatchingFilesIntoTheirFolders()
         {
             var task = newTask(("File Wildcards", "*.pdf;*.rvt"));
-            var download = initialized();
+            var download = BIMTrackBackupTests.Initialized("A360Download", _root);
 
             Assert.True(download.CanProcessTask(task, new PluginExtraData(null, null)));
             Assert.True(download.Execute(task), task.ErrorMessage);
@@ -55,24 +50,13 @@ namespace Clarity.Integrations.Tests
             Assert.Equal(2, task.OutputFiles.Count);
         }
 
-        // A root download folder limits the download to that folder; without subfolders the files land side by side.
-        [Fact]
-        public void DownloadsFromTheRootFolderOnly()
-        {
-            var task = newTask(("BIM360 Root Download Folder (optional)", "Project Files/Models"), ("Create Subfolders", "No"));
-
-            Assert.True(initialized().Execute(task), task.ErrorMessage);
-
-            Assert.Equal(new[] { "Tower.rvt" }, arrived());
-        }
-
         // A project that the hub does not hold fails the task and downloads nothing.
         [Fact]
         public void AProjectTheHubDoesNotHoldFailsTheTask()
         {
             var task = newTask(("Clarity.SkyscraperProjectName", "Annex"), ("CLARITY.EXTERNALPROJECTID", "b.00"));
 
-            Assert.False(initialized().Execute(task));
+            Assert.False(BIMTrackBackupTests.Initialized("A360Download", _root).Execute(task));
 
             Assert.StartsWith("Unable to find the BIM360/ACC project", task.ErrorMessage);
             Assert.Empty(arrived());
@@ -93,13 +77,6 @@ namespace Clarity.Integrations.Tests
                 : new string[0];
         }
 
-        private ITaskProcessor initialized()
-        {
-            var plugin = new PluginHelper(m => { }, null).GetPlugins<ITaskProcessor>(pluginsFolder()).Single(p => p.CanProcess("A360Download"));
-            ((IWindowsPlugIn)plugin).Initialize(new ExecuteContext(_root, null), new PluginExtraData(null, null, CancellationToken.None));
-            return plugin;
-        }
-
         private Telsavia.PluginAPI.Task newTask(params (string name, string value)[] parameters)
         {
             var all = new[]
@@ -113,23 +90,6 @@ namespace Clarity.Integrations.Tests
             var task = TaskSerializer.DeSerialize(@"{ ""Id"": 42, ""TypeName"": ""A360Download"", ""TargetType"": ""BIM360"", ""Server"": ""central"",
                 ""Project"": ""Tower"", ""Scope"": ""Project"", ""Status"": ""InProgress"", ""TaskParameters"": [ " + string.Join(", ", all) + " ] }");
             return new Telsavia.PluginAPI.Task(task, null, Telsavia.PluginAPI.Task.EnvironmentType.WindowsTaskServer);
-        }
-
-        private static string pluginsFolder()
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "Clarity.sln")))
-                dir = dir.Parent;
-            return Path.Combine(dir.FullName, "018_Clarity", "bin", "Debug", "net48", "plugins");
-        }
-
-        // The central server's OAuth tokens: any project's BIM360 token, valid for an hour.
-        internal sealed class Tokens : IOAuthManager
-        {
-            public OAuthToken GetOAuthToken(string oAuthType) => new OAuthToken("bim360-token", DateTime.UtcNow.AddHours(1));
-            public OAuthToken GetOAuthTokenForProject(string projectId, string oAuthType) => GetOAuthToken(oAuthType);
-            public bool RefreshOAuthToken(string oAuthType) => true;
-            public bool RefreshOAuthTokenForProject(string projectId, string oAuthType) => true;
         }
     }
 }

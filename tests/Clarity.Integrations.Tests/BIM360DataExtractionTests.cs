@@ -1,11 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
-using Clarity.DistributedTasks;
 using Clarity.Tests.Shared;
 using Clarity.TaskPlugInUtility;
-using Clarity.TaskServerCommon;
 using CloudStoreServer;
 using Telsavia.PluginAPI;
 using Xunit;
@@ -21,8 +18,7 @@ namespace Clarity.Integrations.Tests
 
         public BIM360DataExtractionTests()
         {
-            _ = CloudStores.Server;
-            OAuthFileAccessorTokenAccess.OAuthManagerFor = server => new A360DownloadTests.Tokens();
+            OAuthFileAccessorTokenAccess.OAuthManagerFor = server => new BIMTrackBackupTests.Tokens();
             _account = Path.Combine(CloudStores.Folder("bim360"), "Extract Firm");
             Directory.CreateDirectory(Path.Combine(_account, "Tower", "Project Files"));
             Directory.CreateDirectory(Path.Combine(_account, "Annex", "Project Files"));
@@ -39,9 +35,10 @@ namespace Clarity.Integrations.Tests
         [Fact]
         public void ExtractsTheProjectsAdminDataIntoTheDestination()
         {
-            var task = newTask();
-            var plugin = new PluginHelper(m => { }, null).GetPlugins<ITaskProcessor>(pluginsFolder()).Single(p => p.CanProcess("BIM360 Data Extraction"));
-            ((IWindowsPlugIn)plugin).Initialize(new ExecuteContext(_root, null), new PluginExtraData(null, null, CancellationToken.None));
+            var task = BIMTrackBackupTests.NewTask("BIM360 Data Extraction", ("CLARITY.HUBNAME", "Extract Firm"),
+                ("Clarity.ExternalProjectId", "b." + StoreRequest.IdOf("Extract Firm/Tower")), ("BIM360 Service Groups", "admin"),
+                ("Destination Path", "[artifactfolder]/extract"));
+            var plugin = BIMTrackBackupTests.Initialized("BIM360 Data Extraction", _root);
 
             Assert.True(plugin.CanProcessTask(task, new PluginExtraData(null, null)));
             Assert.True(plugin.Execute(task), task.ErrorMessage);
@@ -50,24 +47,6 @@ namespace Clarity.Integrations.Tests
             Assert.Equal(new[] { "admin_projects.csv", "autodesk_data_extract.zip" }, Directory.GetFiles(target).Select(Path.GetFileName).OrderBy(n => n));
             Assert.Equal("id,name\r\n" + StoreRequest.IdOf("Extract Firm/Tower") + ",\"Tower\"\r\n", File.ReadAllText(Path.Combine(target, "admin_projects.csv")));
             Assert.Equal(2, task.OutputFiles.Count);
-        }
-
-        private Telsavia.PluginAPI.Task newTask()
-        {
-            var task = TaskSerializer.DeSerialize(@"{ ""Id"": 43, ""TypeName"": ""BIM360 Data Extraction"", ""Server"": ""central"", ""Project"": ""Tower"",
-                ""Scope"": ""Project"", ""Status"": ""InProgress"", ""TaskParameters"": [
-                { ""Name"": ""Clarity.ProjectExternalId"", ""Value"": ""P1"" }, { ""Name"": ""CLARITY.HUBNAME"", ""Value"": ""Extract Firm"" },
-                { ""Name"": ""Clarity.ExternalProjectId"", ""Value"": ""b." + StoreRequest.IdOf("Extract Firm/Tower") + @""" },
-                { ""Name"": ""BIM360 Service Groups"", ""Value"": ""admin"" }, { ""Name"": ""Destination Path"", ""Value"": ""[artifactfolder]/extract"" } ] }");
-            return new Telsavia.PluginAPI.Task(task, null, Telsavia.PluginAPI.Task.EnvironmentType.WindowsTaskServer);
-        }
-
-        private static string pluginsFolder()
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "Clarity.sln")))
-                dir = dir.Parent;
-            return Path.Combine(dir.FullName, "018_Clarity", "bin", "Debug", "net48", "plugins");
         }
     }
 }

@@ -21,7 +21,6 @@ namespace Clarity.Integrations.Tests
 
         public BIMTrackBackupTests()
         {
-            _ = CloudStores.Server;
             OAuthFileAccessorTokenAccess.OAuthManagerFor = server => new Tokens();
             // the plug-in reads BIMTrack's address from Clarity.Integrations.dll.config in the host's plugins folder
             var plugins = Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugins")).FullName;
@@ -51,12 +50,8 @@ namespace Clarity.Integrations.Tests
         [Fact]
         public void BackupZipsTheProjectIntoTheProjectArtifacts()
         {
-            var task = TaskSerializer.DeSerialize(@"{ ""Id"": 43, ""TypeName"": ""BIMTrackBackup"", ""Server"": ""central"", ""Project"": ""Tower"",
-                ""Scope"": ""Project"", ""Status"": ""InProgress"", ""TaskParameters"": [ { ""Name"": ""CLARITY.PROJECTEXTERNALID"", ""Value"": ""P1"" },
-                { ""Name"": ""Newforma Konekt Project"", ""Value"": """ + Path.GetFileName(_project) + @""" } ] }");
-            var t = new Telsavia.PluginAPI.Task(task, null, Telsavia.PluginAPI.Task.EnvironmentType.WindowsTaskServer);
-            var plugin = new PluginHelper(m => { }, null).GetPlugins<ITaskProcessor>(PluginsFolder()).Single(p => p.CanProcess("BIMTrackBackup"));
-            ((IWindowsPlugIn)plugin).Initialize(new ExecuteContext(_root, null), new PluginExtraData(null, null, CancellationToken.None));
+            var t = NewTask("BIMTrackBackup", ("Newforma Konekt Project", Path.GetFileName(_project)));
+            var plugin = Initialized("BIMTrackBackup", _root);
 
             Assert.True(plugin.CanProcessTask(t, new PluginExtraData(null, null)));
             Assert.True(plugin.Execute(t), t.ErrorMessage);
@@ -75,13 +70,27 @@ namespace Clarity.Integrations.Tests
             }
         }
 
-        // The Windows task service's plugins folder, where the build puts Clarity.Integrations.dll.
-        internal static string PluginsFolder()
+        // The plug-in for the task type as the Windows task service loads it from its plugins folder (where the build puts
+        // Clarity.Integrations.dll) and initializes it with the artifact folder.
+        internal static ITaskProcessor Initialized(string type, string artifacts)
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "Clarity.sln")))
                 dir = dir.Parent;
-            return Path.Combine(dir.FullName, "018_Clarity", "bin", "Debug", "net48", "plugins");
+            var plugins = Path.Combine(dir.FullName, "018_Clarity", "bin", "Debug", "net48", "plugins");
+            var plugin = new PluginHelper(m => { }, null).GetPlugins<ITaskProcessor>(plugins).Single(p => p.CanProcess(type));
+            ((IWindowsPlugIn)plugin).Initialize(new ExecuteContext(artifacts, null), new PluginExtraData(null, null, CancellationToken.None));
+            return plugin;
+        }
+
+        // A task of the type for the project P1, as the central server hands it to the Windows task service.
+        internal static Telsavia.PluginAPI.Task NewTask(string type, params (string name, string value)[] parameters)
+        {
+            var all = new[] { ("Clarity.ProjectExternalId", "P1") }.Concat(parameters)
+                .Select(p => "{ \"Name\": \"" + p.Item1 + "\", \"Value\": \"" + p.Item2.Replace("\\", "\\\\") + "\" }");
+            var task = TaskSerializer.DeSerialize(@"{ ""Id"": 43, ""TypeName"": """ + type + @""", ""Server"": ""central"", ""Project"": ""Tower"",
+                ""Scope"": ""Project"", ""Status"": ""InProgress"", ""TaskParameters"": [ " + string.Join(", ", all) + " ] }");
+            return new Telsavia.PluginAPI.Task(task, null, Telsavia.PluginAPI.Task.EnvironmentType.WindowsTaskServer);
         }
 
         private void write(string path, string content)

@@ -1,11 +1,7 @@
 using System;
 using System.Configuration;
 using System.IO;
-using System.Linq;
-using System.Threading;
-using Clarity.DistributedTasks;
 using Clarity.TaskPlugInUtility;
-using Clarity.TaskServerCommon;
 using Telsavia.PluginAPI;
 using Xunit;
 
@@ -39,13 +35,9 @@ namespace Clarity.Integrations.Tests
         [Fact]
         public void DownloadBringsTheMatchingDropboxFilesToTheDestination()
         {
-            var parameters = new[] { ("CLARITY.PROJECTEXTERNALID", "P1"), ("Synchronize Option", "DownloadOnly"), ("DropBox Folder", _dropboxFolder),
-                ("File Wildcards", "*.pdf"), ("Destination Path", Path.Combine(_root, "target")) }
-                .Select(p => "{ \"Name\": \"" + p.Item1 + "\", \"Value\": \"" + p.Item2 + "\" }");
-            var task = new Telsavia.PluginAPI.Task(TaskSerializer.DeSerialize(@"{ ""Id"": 44, ""TypeName"": ""DropBoxSync"", ""Server"": ""central"", ""Project"": ""Tower"",
-                ""Scope"": ""Project"", ""Status"": ""InProgress"", ""TaskParameters"": [ " + string.Join(", ", parameters) + " ] }"), null, Telsavia.PluginAPI.Task.EnvironmentType.WindowsTaskServer);
-            var plugin = new PluginHelper(m => { }, null).GetPlugins<ITaskProcessor>(BIMTrackBackupTests.PluginsFolder()).Single(p => p.CanProcess("DropBoxSync"));
-            ((IWindowsPlugIn)plugin).Initialize(new ExecuteContext(_root, null), new PluginExtraData(null, null, CancellationToken.None));
+            var task = BIMTrackBackupTests.NewTask("DropBoxSync", ("Synchronize Option", "DownloadOnly"), ("DropBox Folder", _dropboxFolder),
+                ("File Wildcards", "*.pdf"), ("Destination Path", Path.Combine(_root, "target")));
+            var plugin = BIMTrackBackupTests.Initialized("DropBoxSync", _root);
 
             Assert.True(plugin.CanProcessTask(task, new PluginExtraData(null, null)));
             Assert.True(plugin.Execute(task), task.ErrorMessage);
@@ -54,6 +46,5 @@ namespace Clarity.Integrations.Tests
             Assert.Equal("sheet A102", File.ReadAllText(Path.Combine(_root, "target", "sub", "A102.pdf")));
             Assert.False(File.Exists(Path.Combine(_root, "target", "notes.txt")));
         }
-
     }
 }

@@ -1,12 +1,6 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Threading;
-using Clarity.DistributedTasks;
-using Clarity.DistributedTasks.Interfaces;
-using Clarity.DistributedTasks.Proxies;
 using Clarity.TaskPlugInUtility;
-using Clarity.TaskServerCommon;
 using Clarity.Tests.Shared;
 using Telsavia.PluginAPI;
 using Xunit;
@@ -20,8 +14,7 @@ namespace Clarity.Integrations.Tests
 
         public EgnyteSyncTests()
         {
-            _ = CloudStores.Server;
-            OAuthFileAccessorTokenAccess.OAuthManagerFor = server => new Tokens();
+            OAuthFileAccessorTokenAccess.OAuthManagerFor = server => new BIMTrackBackupTests.Tokens();
             _store = Path.Combine(CloudStores.Folder("egnyte"), "Shared", "T" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(_store, "sub"));
             File.WriteAllText(Path.Combine(_store, "A101.pdf"), "sheet A101");
@@ -41,10 +34,10 @@ namespace Clarity.Integrations.Tests
         [Fact]
         public void SynchronizingBringsTheEgnyteFilesDownAndTheLocalFileUp()
         {
-            var task = newTask(("Synchronize Option", "SynchronizeFiles"), ("Egnyte Folder", "Shared/" + Path.GetFileName(_store)),
+            var task = BIMTrackBackupTests.NewTask("EgnyteSync",
+                ("Synchronize Option", "SynchronizeFiles"), ("Egnyte Folder", "Shared/" + Path.GetFileName(_store)),
                 ("Network Folder", Path.Combine(_root, "local")), ("File Wildcards", "*.pdf"), ("Create Subfolders", "Yes"));
-            var plugin = new PluginHelper(m => { }, null).GetPlugins<ITaskProcessor>(pluginsFolder()).Single(p => p.CanProcess("EgnyteSync"));
-            ((IWindowsPlugIn)plugin).Initialize(new ExecuteContext(_root, null), new PluginExtraData(null, null, CancellationToken.None));
+            var plugin = BIMTrackBackupTests.Initialized("EgnyteSync", _root);
 
             Assert.True(plugin.CanProcessTask(task, new PluginExtraData(null, null)));
             Assert.True(plugin.Execute(task), task.ErrorMessage);
@@ -52,32 +45,6 @@ namespace Clarity.Integrations.Tests
             Assert.Equal("sheet A101", File.ReadAllText(Path.Combine(_root, "local", "A101.pdf")));
             Assert.Equal("sheet A102", File.ReadAllText(Path.Combine(_root, "local", "sub", "A102.pdf")));
             Assert.Equal("markup M201", File.ReadAllText(Path.Combine(_store, "M201.pdf")));
-        }
-
-        private static Telsavia.PluginAPI.Task newTask(params (string name, string value)[] parameters)
-        {
-            var all = new[] { ("CLARITY.PROJECTEXTERNALID", "P1") }.Concat(parameters)
-                .Select(p => "{ \"Name\": \"" + p.Item1 + "\", \"Value\": \"" + p.Item2.Replace("\\", "\\\\") + "\" }");
-            var task = TaskSerializer.DeSerialize(@"{ ""Id"": 42, ""TypeName"": ""EgnyteSync"", ""Server"": ""central"", ""Project"": ""Tower"",
-                ""Scope"": ""Project"", ""Status"": ""InProgress"", ""TaskParameters"": [ " + string.Join(", ", all) + " ] }");
-            return new Telsavia.PluginAPI.Task(task, null, Telsavia.PluginAPI.Task.EnvironmentType.WindowsTaskServer);
-        }
-
-        private static string pluginsFolder()
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "Clarity.sln")))
-                dir = dir.Parent;
-            return Path.Combine(dir.FullName, "018_Clarity", "bin", "Debug", "net48", "plugins");
-        }
-
-        // The central server's OAuth tokens: the project's Egnyte token, valid for an hour.
-        private sealed class Tokens : IOAuthManager
-        {
-            public OAuthToken GetOAuthToken(string oAuthType) => new OAuthToken("egnyte-token", DateTime.UtcNow.AddHours(1)) { Additional = "firm" };
-            public OAuthToken GetOAuthTokenForProject(string projectId, string oAuthType) => GetOAuthToken(oAuthType);
-            public bool RefreshOAuthToken(string oAuthType) => true;
-            public bool RefreshOAuthTokenForProject(string projectId, string oAuthType) => true;
         }
     }
 }

@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
-using Clarity.DistributedTasks;
 using Clarity.DistributedTasks.Interfaces;
-using Clarity.TaskServerCommon;
 using Moq;
 using Telsavia.PluginAPI;
 using Xunit;
@@ -39,7 +36,7 @@ namespace Clarity.Integrations.Tests
         [Fact]
         public void GlueDownloadBringsTheProjectsModelsToTheDestination()
         {
-            var task = newTask("GlueDownloader", ("Include Subfolders", "Yes"), ("Create Subfolders", "Yes"), ("File Wildcards", "*.nwd"),
+            var task = BIMTrackBackupTests.NewTask("GlueDownloader", ("Include Subfolders", "Yes"), ("Create Subfolders", "Yes"), ("File Wildcards", "*.nwd"),
                 ("Destination Path", Path.Combine(_root, "target")));
 
             var glue = plugin("GlueDownloader");
@@ -56,7 +53,7 @@ namespace Clarity.Integrations.Tests
         [Fact]
         public void GlueUploaderSendsTheNewLocalModelToTheProject()
         {
-            var task = newTask("GlueUploader", ("Local Folder", Path.Combine(_root, "local")), ("File Search Pattern", "*.nwd"));
+            var task = BIMTrackBackupTests.NewTask("GlueUploader", ("Local Folder", Path.Combine(_root, "local")), ("File Search Pattern", "*.nwd"));
 
             var glue = plugin("GlueUploader");
 
@@ -77,19 +74,10 @@ namespace Clarity.Integrations.Tests
             var manager = new Mock<ITaskManager>();
             manager.Setup(m => m.GetSettingsMgr()).Returns(settings.Object);
 
-            var plugin = new PluginHelper(m => { }, null).GetPlugins<ITaskProcessor>(BIMTrackBackupTests.PluginsFolder()).Single(p => p.CanProcess(type));
+            var plugin = BIMTrackBackupTests.Initialized(type, _root);
             plugin.GetType().GetField("TaskManagerFor", BindingFlags.Static | BindingFlags.NonPublic)
                   .SetValue(null, (Func<string, Action<string>, ITaskManager>)((server, log) => manager.Object));
-            ((IWindowsPlugIn)plugin).Initialize(new ExecuteContext(_root, null), new PluginExtraData(null, null, CancellationToken.None));
             return plugin;
-        }
-
-        private static Telsavia.PluginAPI.Task newTask(string type, params (string name, string value)[] parameters)
-        {
-            var all = new[] { ("Clarity.ProjectExternalId", "P1") }.Concat(parameters).Select(p => "{ \"Name\": \"" + p.Item1 + "\", \"Value\": \"" + p.Item2 + "\" }");
-            var task = TaskSerializer.DeSerialize(@"{ ""Id"": 45, ""TypeName"": """ + type + @""", ""Server"": ""central"", ""Project"": ""Tower"",
-                ""Scope"": ""Project"", ""Status"": ""InProgress"", ""TaskParameters"": [ " + string.Join(", ", all) + " ] }");
-            return new Telsavia.PluginAPI.Task(task, null, Telsavia.PluginAPI.Task.EnvironmentType.WindowsTaskServer);
         }
     }
 }

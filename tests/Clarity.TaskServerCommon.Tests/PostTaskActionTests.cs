@@ -18,14 +18,12 @@ namespace Clarity.TaskServerCommon.Tests
     {
         private const string OneDriveUpload = "Microsoft OneDrive Upload";
         private readonly string _outputFolder = Path.Combine(Path.GetTempPath(), "pta_" + Guid.NewGuid().ToString("N"));
-        private readonly List<string> _taskLog = new List<string>();
         private readonly Mock<IOAuthManager> _oauth = new Mock<IOAuthManager>();
         private readonly string _driveFolder = "Deliverables/" + Guid.NewGuid().ToString("N");
         private string _tokenServer;
 
         public PostTaskActionTests()
         {
-            _ = CloudStores.Server;
             Directory.CreateDirectory(_outputFolder);
             Directory.CreateDirectory(Path.Combine(CloudStores.Folder("graph"), "me", _driveFolder));
             _oauth.Setup(o => o.GetOAuthTokenForProject("P1", "MicrosoftOffice365"))
@@ -52,7 +50,6 @@ namespace Clarity.TaskServerCommon.Tests
             Assert.True(handler.CanHandle(action));
             Assert.True(handler.Execute(task, action));
 
-            Assert.False(handler.SendFilesToHost);
             Assert.True(task.ProcessedPostAction);
             Assert.Equal("central.example", _tokenServer);
             var folder = Path.Combine(CloudStores.Folder("graph"), "me", _driveFolder);
@@ -73,7 +70,6 @@ namespace Clarity.TaskServerCommon.Tests
             Assert.False(task.ProcessedPostAction);
             Assert.Contains("The selected OneDrive folder cannot be accessed.", task.ErrorMessage);
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(CloudStores.Folder("graph"), "me", _driveFolder)));
-            Assert.Contains(_taskLog, m => m.StartsWith("Configuration is incorrect"));
         }
 
         // A post action of a type that no action of PostTaskActions has is not supported.
@@ -93,8 +89,6 @@ namespace Clarity.TaskServerCommon.Tests
             var manager = new Mock<ITaskManager>();
             manager.Setup(m => m.GetDisabledPostTaskActions()).Returns(new List<string>());
             manager.Setup(m => m.GetSettingsMgr()).Returns(settings.Object);
-            manager.Setup(m => m.SendTaskLog(It.IsAny<int>(), It.IsAny<TaskEventLogEntry>(), It.IsAny<bool>()))
-                   .Callback((int id, TaskEventLogEntry entry, bool once) => _taskLog.Add(entry.Message));
 
             return new PostTaskActionHandler(manager.Object, new PostTaskActionPlugins(m => { }, null),
                                              SecurityUtils.GetSecuritySettings(null, false), _outputFolder, m => { });

@@ -16,7 +16,7 @@ namespace Clarity.Tests.Shared
     {
         private static readonly Lazy<StoreServer> _server = new Lazy<StoreServer>(start);
 
-        public static StoreServer Server => _server.Value;
+        private static StoreServer Server => _server.Value;
 
         /// <summary>Started as the test assembly loads, so that no client reads its address (some into static fields) before it is set.</summary>
         [System.Runtime.CompilerServices.ModuleInitializer]

@@ -97,7 +97,7 @@ namespace Clarity.DistributedTasks.Interfaces
 
         ICollection<Task> RetrieveSuitableTaskWithSecurityContext(string versionNumber, bool enableUpgradeTasks, string securityContext);
         void SendTaskLog(int id, Proxies.TaskEventLogEntry taskEventLogEntry, bool doNotDuplicate = false);
-        void SendTaskLogs(int id, List<Proxies.TaskEventLogEntry> logs, bool doNotDuplicate = false);
+        void SendTaskLogs(int id, List<Proxies.TaskEventLogEntry> logs, bool v = false);
         bool SetTaskCompleted(Task currentTask);
         bool SetTaskInErrored(Task key);
         bool SetTaskKilled(Task key);

@@ -241,7 +241,7 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId GetSpecTypeId() => StyleType == DimensionStyleType.Angular ? SpecTypeId.Angle : SpecTypeId.Length;
     }
 
-    public enum DimensionStyleType { Linear, Angular, Radial, ArcLength, SpotElevation, SpotCoordinate, SpotSlope, Diameter, LinearFixed, AlignmentStationLabel }
+    public enum DimensionStyleType { Linear, Angular }
 
     public partial class RevitLinkInstance : Element
     {
@@ -292,8 +292,6 @@ namespace Autodesk.Revit.DB
             _elements.Add(element);
             return true;
         }
-
-        public bool Contains(Element element) => _elements.Contains(element);
     }
 
     public partial class ParameterSet : IEnumerable
@@ -301,8 +299,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Parameter> _parameters;
 
         internal ParameterSet(IEnumerable<Parameter> parameters) { _parameters = parameters.ToList(); }
-
-        public int Size => _parameters.Count;
 
         public IEnumerator GetEnumerator() => _parameters.GetEnumerator();
     }

@@ -42,7 +42,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum ScheduleFieldType { Instance, ElementType, Count, ViewBased, Formula, Percentage, Room, FromRoom, ToRoom, ProjectInfo, Material, MaterialQuantity }
+    public enum ScheduleFieldType { Instance, ElementType, Count, ViewBased, Formula, Percentage, Room, FromRoom, ToRoom, ProjectInfo, Material }
 
     public partial class ScheduleFieldId
     {

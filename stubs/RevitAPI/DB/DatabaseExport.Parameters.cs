@@ -37,8 +37,6 @@ namespace Autodesk.Revit.DB
     {
         public static ForgeTypeId Number { get; } = new ForgeTypeId("autodesk.spec:spec.double");
         public static ForgeTypeId Length { get; } = new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
-        public static ForgeTypeId Area { get; } = new ForgeTypeId("autodesk.spec.aec:area-2.0.0");
-        public static ForgeTypeId Volume { get; } = new ForgeTypeId("autodesk.spec.aec:volume-2.0.0");
         public static ForgeTypeId Angle { get; } = new ForgeTypeId("autodesk.spec.aec:angle-2.0.0");
 
         public static partial class String
@@ -64,7 +62,6 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Feet { get; } = new ForgeTypeId("autodesk.unit.unit:feet-1.0.1");
         public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
         public static ForgeTypeId Degrees { get; } = new ForgeTypeId("autodesk.unit.unit:degrees-1.0.1");
-        public static ForgeTypeId Radians { get; } = new ForgeTypeId("autodesk.unit.unit:radians-1.0.1");
     }
 
     public static partial class UnitUtils
@@ -135,28 +132,12 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Category> _categories = new List<Category>();
 
-        public int Size => _categories.Count;
-
-        public bool Insert(Category category)
-        {
-            if (_categories.Contains(category))
-            {
-                return false;
-            }
-            _categories.Add(category);
-            return true;
-        }
-
         public IEnumerator GetEnumerator() => _categories.GetEnumerator();
     }
 
     public abstract partial class ElementBinding
     {
         public CategorySet Categories { get; set; } = new CategorySet();
-    }
-
-    public partial class InstanceBinding : ElementBinding
-    {
     }
 
     public partial class TypeBinding : ElementBinding
@@ -182,8 +163,6 @@ namespace Autodesk.Revit.DB
     public partial class BindingMap
     {
         private readonly List<KeyValuePair<Definition, ElementBinding>> _bindings = new List<KeyValuePair<Definition, ElementBinding>>();
-
-        public int Size => _bindings.Count;
 
         public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(_bindings);
     }

@@ -10,7 +10,7 @@ using Autodesk.Revit.DB.Architecture;
 
 namespace Autodesk.Revit.DB
 {
-    public enum SpatialElementBoundaryLocation { Finish, Center, CoreBoundary, CoreCenter }
+    public enum SpatialElementBoundaryLocation { Finish, Center }
 
     public enum SpatialElementType { Room, Space, Area }
 

@@ -191,8 +191,6 @@ namespace Autodesk.Revit.DB
 
         internal DocumentSet(List<Document> documents) { _documents = documents; }
 
-        public int Size => _documents.Count;
-
         public IEnumerator<Document> GetEnumerator() => _documents.ToList().GetEnumerator();
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();

@@ -14,7 +14,7 @@ namespace Autodesk.Revit.DB
         // the database export's categories (doors and windows at the values its callers compare with)
         OST_Doors = -2000023, OST_Windows = -2000014, OST_AreaSchemes = -2100001, OST_Areas = -2100002, OST_CameraFrustum = -2100003, OST_Ceilings = -2100004,
         OST_CurtainWallPanels = -2100005, OST_Floors = -2100006, OST_KeynoteTags = -2100007, OST_Lines = -2100008, OST_MEPSpaces = -2100009, OST_Mass = -2100010, OST_ProjectInformation = -2100011,
-        OST_Roofs = -2100012, OST_StructuralFraming = -2100013, OST_Phases = -2100014, OST_Walls = -2100015, OST_Furniture = -2100016, OST_GenericModel = -2100017, OST_Materials = -2100018,
+        OST_Roofs = -2100012, OST_StructuralFraming = -2100013, OST_Materials = -2100018,
         OST_DuctCurves = -2100019, OST_DuctAccessory = -2100020, OST_DuctFitting = -2100021, OST_PlaceHolderDucts = -2100022, OST_MechanicalEquipment = -2100023, OST_HVAC_Zones = -2100024,
         OST_ElectricalCircuit = -2100025, OST_ElectricalLoadClassifications = -2100026, OST_ElectricalEquipment = -2100027, OST_ElectricalFixtures = -2100028, OST_TelephoneDevices = -2100029, OST_PlumbingFixtures = -2100030,
         OST_PipingSystem = -2100031, OST_PipeCurves = -2100032, OST_PlaceHolderPipes = -2100033, OST_PipeAccessory = -2100034, OST_PipeFitting = -2100035, OST_AnalyticalMember = -2100036,

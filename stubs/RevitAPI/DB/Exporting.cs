@@ -22,7 +22,7 @@ namespace Autodesk.Revit.DB
 
     public enum ExportResolution { Custom, Coarse, Medium, Fine, Level1 }
 
-    public enum NavisworksExportScope { Model, View, SelectedElements }
+    public enum NavisworksExportScope { Model, View }
 
     public enum NavisworksCoordinates { Shared, Internal }
 
@@ -158,8 +158,6 @@ namespace Autodesk.Revit.DB
         public ElementId FilterViewId { get; set; } = ElementId.InvalidElementId;
         public int SpaceBoundaryLevel { get; set; }
         public bool WallAndColumnSplitting { get; set; }
-
-        public void AddOption(string name, string value) { Options[name] = value; }
     }
 }
 

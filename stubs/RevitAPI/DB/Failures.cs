@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB
 
     public enum FailureResolutionType { Default, DeleteElements, DetachElements, UnlockConstraints }
 
-    public enum FailureProcessingResult { Continue, ProceedWithCommit, ProceedWithRollBack, WaitForUserInput }
+    public enum FailureProcessingResult { Continue, ProceedWithCommit }
 
     public partial class FailureDefinitionId : IEquatable<FailureDefinitionId>
     {

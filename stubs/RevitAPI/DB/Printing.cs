@@ -52,8 +52,6 @@ namespace Autodesk.Revit.DB
             new PaperSize("A1", 23.39, 33.11), new PaperSize("A0", 33.11, 46.81),
         };
 
-        public int Size => Standard.Length;
-
         public IEnumerator GetEnumerator() => Standard.GetEnumerator();
     }
 
@@ -269,10 +267,6 @@ namespace Autodesk.Revit.DB
                 {
                     var printing = new ViewPrintingEventArgs(_document, views[i], i, views.Count);
                     app.RaiseViewPrinting(printing);
-                    if (printing.Cancelled)
-                    {
-                        continue;
-                    }
                     var page = pdf.AddPage();
                     var portrait = parameters.PageOrientation == PageOrientationType.Portrait;
                     var shortSide = Math.Min(parameters.PaperSize.Width, parameters.PaperSize.Height) * 72;

@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors, RealisticWithEdges }
+    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering }
 
     public enum ViewDuplicateOption { Duplicate, AsDependent, WithDetailing }
 

@@ -72,7 +72,7 @@ namespace Autodesk.Revit.DB
         public IList<Workset> ToWorksets() => _worksets.ToList();
     }
 
-    public enum WorksetConfigurationOption { OpenAllWorksets, CloseAllWorksets, OpenLastViewed }
+    public enum WorksetConfigurationOption { OpenAllWorksets, CloseAllWorksets }
 
     // Which worksets to open with a model.
     public partial class WorksetConfiguration

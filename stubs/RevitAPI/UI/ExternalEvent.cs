@@ -30,11 +30,6 @@ namespace Autodesk.Revit.UI
             return created;
         }
 
-        public bool IsPending
-        {
-            get { lock (Events) return _pending; }
-        }
-
         public void Raise()
         {
             lock (Events)

@@ -51,9 +51,6 @@ namespace Telsavia.PluginAPI
                     case TaskManagerConsts.TaskStatusEnum.New:
                     case TaskManagerConsts.TaskStatusEnum.InProgress:
                     case TaskManagerConsts.TaskStatusEnum.Uploading:
-                    case TaskManagerConsts.TaskStatusEnum.Queued:
-                    case TaskManagerConsts.TaskStatusEnum.Claimed:
-                    case TaskManagerConsts.TaskStatusEnum.Cancelling:
                         numInProcess.Add(s.ToString());
                         break;
                     case TaskManagerConsts.TaskStatusEnum.Completed:
@@ -61,7 +58,6 @@ namespace Telsavia.PluginAPI
                         break;
                     case TaskManagerConsts.TaskStatusEnum.Error:
                     case TaskManagerConsts.TaskStatusEnum.Killed:
-                    case TaskManagerConsts.TaskStatusEnum.Cancelled:
                         numFailed.Add(s.ToString());
                         break;
                     case TaskManagerConsts.TaskStatusEnum.Unknown:

@@ -17,10 +17,6 @@ namespace Autodesk.Revit.DB.Events
         public View View { get; }
         public int Index { get; }
         public int TotalViews { get; }
-
-        internal bool Cancelled { get; private set; }
-
-        public void Cancel() { Cancelled = true; }
     }
 
     public partial class ViewPrintedEventArgs : EventArgs

@@ -7,15 +7,6 @@ namespace Autodesk.Revit.DB.Events
 
     public partial class ProgressChangedEventArgs : EventArgs
     {
-        internal ProgressChangedEventArgs(ProgressStage stage, string caption, int position, int lowerRange, int upperRange)
-        {
-            Stage = stage;
-            Caption = caption;
-            Position = position;
-            LowerRange = lowerRange;
-            UpperRange = upperRange;
-        }
-
         public ProgressStage Stage { get; }
         public string Caption { get; }
         public int Position { get; }
