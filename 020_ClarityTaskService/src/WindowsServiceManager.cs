@@ -153,7 +153,8 @@ namespace ClarityTaskService
             }
         }
 
-        // Apart, so that GetStartType compiles where ServiceController has no StartType (Mono).
+        // Apart, so that Mono's JIT, whose ServiceController has no StartType, fails only here at run time (caught
+        // by GetStartType), not when it compiles GetStartType.
         private static int startTypeOf(ServiceController service)
         {
             return (int) service.StartType;

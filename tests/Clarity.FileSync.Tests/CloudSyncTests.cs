@@ -14,8 +14,8 @@ namespace Clarity.FileSync.Tests
 {
     public class CloudSyncTests : IDisposable
     {
-        // Not under the temp folder: a provider's clean-up removes the folders it finds there.
-        private readonly string _root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cloud-" + Guid.NewGuid().ToString("N"));
+        // Not under the temp folder (nor beside the assembly, which may lie there): a provider's clean-up removes the folders it finds there.
+        private readonly string _root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Clarity.FileSync.Tests", "cloud-" + Guid.NewGuid().ToString("N"));
         private readonly string _box;
 
         public CloudSyncTests()

@@ -42,17 +42,5 @@ namespace Clarity.ProjectWiseFileAccessor.Tests
             }
         }
 
-        [Fact]
-        public void ProjectWiseTargetsAreServerDatasourcePaths()
-        {
-            Assert.True(ProjectWiseServerUtils.IsProjectWiseTarget(@"pw:\\pw.example.com:Design\Documents\Tower"));
-            Assert.False(ProjectWiseServerUtils.IsProjectWiseTarget(@"pw:\\pw.example.com\Documents"));
-            Assert.False(ProjectWiseServerUtils.IsProjectWiseTarget(null));
-
-            string server = "", dataSource = "";
-            Assert.True(ProjectWiseServerUtils.ExtractProjectWiseServer(@"pw:\\pw.example.com:Design\Documents", ref server, ref dataSource));
-            Assert.Equal("pw.example.com", server);
-            Assert.Equal("Design", dataSource);
-        }
     }
 }

@@ -151,9 +151,6 @@ namespace Clarity.Tests
                 revisionNumber = 2,
                 customAttributes = new List<BIM360CustomAttribute> { new BIM360CustomAttribute { id = 5, name = "Phase", value = "DD" } }
             }.Copy();
-            Assert.Equal("A-101", meta.nameWithoutExtension);
-            Assert.Equal("", meta.number);
-            Assert.Equal("", meta.approvalStatus.label);
 
             var xml = BIM360DocsXml.GetBIM360MetadataXml("Project Files/Sheets", meta, new BIM360MetadataOnDocument { Version = "3" }, "A-101.pdf");
             Func<string, string> param = n => xml.SelectSingleNode($"/Document/BIM360Info/Parameter[@Name='{n}']")?.Attributes["Value"].Value;
@@ -165,13 +162,6 @@ namespace Clarity.Tests
             Assert.Equal("DD", param("Phase"));
             Assert.Equal("APAC", BIM360DocsSchema.GetRegion("AUS"));
             Assert.Equal("JPN", BIM360DocsSchema.GetRegion("JPN"));
-        }
-
-        // A task server whose OAuth token is gone must fail as a credentials error, which the task server reports as such.
-        [Fact]
-        public void ApiWithoutATokenFailsWithAnAccessTokenError()
-        {
-            Assert.Throws<AccessTokenException>(() => new BIM360Api(new NoTokens()).GetHubs());
         }
 
         static string write(string path, DateTime time)

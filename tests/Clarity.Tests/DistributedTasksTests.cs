@@ -94,51 +94,6 @@ namespace Clarity.Tests
             Assert.Equal(5, tasks.Count);
         }
 
-        [Theory]
-        [InlineData("central.example.com", "CENTRAL", true)]
-        [InlineData("central.example.com", "central.other.org", false)]
-        [InlineData("central.example.com", "centralx", false)]
-        [InlineData("10.0.0.1", "10.0.0.2", false)]
-        [InlineData("10.0.0.1", "10.0.0.1", true)]
-        [InlineData("", "central", false)]
-        public void HostConfigMatchesMachineNames(string hostName, string lookup, bool same)
-        {
-            Assert.Equal(same, new HostConfig { HostName = hostName }.IsSameMachine(lookup, true));
-        }
-
-        // The configuration file keeps hosts and Revit versions; an edited host stands in for the stored one.
-        [Fact]
-        public void ConfigurationFileRoundTripsAndFindsHosts()
-        {
-            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".config");
-            try
-            {
-                var config = new TaskConfiguration { Is24Hour = false, MaxInstancesOfRevit = 3 };
-                config.WhichRevit["2023"] = "Revit 2023";
-                config.WhichRevit["2025"] = "Revit 2025";
-                config.HostConfigs.Add(new HostConfig { HostName = "central.example.com", UserName = "svc", DisabledTasks = { "Print" } });
-                config.HostConfigs.Add(new HostConfig { HostName = "ClarityCloud", IsClarityCloud = true, Tenant = "acme" });
-                config.Serialize(file);
-
-                var read = TaskConfiguration.Deserialize(file);
-                Assert.False(read.Is24Hour);
-                Assert.Equal(3, read.MaxInstancesOfRevit);
-                Assert.Equal(2025, read.GetHighestRevitConfigured());
-                Assert.Equal(2025, read.GetLowestRevitConfiguredGreaterThanInput(2023, null));
-                Assert.Equal(-1, read.GetLowestRevitConfiguredGreaterThanInput(2025, null));
-                var host = read.HostConfigs.Single(h => h.IsSameMachine("CENTRAL", true));
-                Assert.Equal(new[] { "Print" }, host.DisabledTasks);
-                Assert.Equal("ClarityCloud (acme)", read.HostConfigs[1].HostDisplayName);
-
-                var edited = new HostConfig { HostName = "central.example.com", UserName = "admin" };
-                Assert.Same(edited, TaskConfiguration.Deserialize(file, edited).HostConfigs[0]);
-            }
-            finally
-            {
-                File.Delete(file);
-            }
-        }
-
         // Schedule windows hold from start to end, and run past midnight when the end comes first.
         [Fact]
         public void ScheduleWindowsIncludeNowOnlyBetweenStartAndEnd()

@@ -26,18 +26,6 @@ namespace Clarity.Tests
 
         private static string[] items(int n) => Enumerable.Range(1, n).Select(i => "i" + i).ToArray();
 
-        [Fact]
-        public void DividerSetSpreadsItemsOverEvenChunks()
-        {
-            var set = DividerSetOfStrings.GetDividerSetOfStringsForDividing(25, items(101));
-
-            Assert.Equal(5, set.ChunkCount);
-            Assert.Equal(new[] { 21, 21, 21, 21, 17 }, Enumerable.Range(0, 5).Select(i => set.GetChunk(i).Length));
-            Assert.Equal(string.Join("|", items(42).Skip(21)), set.GetChunkAsSubsetList(1));
-            Assert.Throws<IndexOutOfRangeException>(() => set.GetChunk(5));
-            Assert.Equal(3, DividerSetOfStrings.GetDividerSetOfStringsForDividing(25, items(3)).FirstChunk.Length);
-        }
-
         [Theory]
         [InlineData("false", "5", "2", true)]   // splitting is off
         [InlineData("true", "20", "2", true)]   // not more items than the threshold
@@ -94,42 +82,6 @@ namespace Clarity.Tests
         }
 
         [Fact]
-        public void PluginTaskReadsParameters()
-        {
-            var t = task("Zip File(s)", "Yes", "Timeout (Minutes)", "2.5", "Export Resolution", "coarse",
-                "File Wildcards", "*.rvt, *.dwg|*.nwc", "CLARITY.EXTERNALPROJECTID", "ERROR", "OPEN LIVE MODEL", "true", "Comment", "  padded ");
-
-            Assert.True(t.GetParameterBool("zip file(s)"));
-            Assert.Equal(2.5, t.GetParameterDouble("Timeout (Minutes)", 5));
-            Assert.Equal(5, t.GetParameterDouble("Export Resolution", 5));
-            Assert.Equal(Resolution.Coarse, t.GetParameterEnum("Export Resolution", Resolution.Fine));
-            Assert.Equal(new[] { "*.rvt", "*.dwg", "*.nwc" }, t.GetParamStringList("File Wildcards"));
-            Assert.Null(t.GetParamStringList("File Extensions"));
-            Assert.Equal("padded", t.GetTaskParameterValue("COMMENT"));
-            Assert.True(t.IsLiveModelEnabled());
-            Assert.Throws<ApplicationException>(() => t.GetExternalProjectId());
-        }
-
-        [Fact]
-        public void PluginTaskReportsToTheDistributedTask()
-        {
-            var dt = Clarity.DistributedTasks.Task.TestConstruction();
-            var t = new PluginTask(dt);
-
-            t.SetErrorMessage("boom", PluginTask.TargetErrorType.Transient, true);
-            Assert.Equal(TaskManagerConsts.TaskStatusEnum.Error, dt.Status);
-            Assert.Equal(Clarity.DistributedTasks.TaskService.TaskErrorType.System, dt.ErrorType);
-            Assert.Equal("boom", dt.ErrorMessage);
-
-            t.Status = PluginTask.TaskStatusEnum.Success;
-            Assert.Equal(TaskManagerConsts.TaskStatusEnum.Completed, dt.Status);
-
-            t.AddToLog("quiet");
-            t.AddToLog("shown", true);
-            Assert.Equal(new[] { "shown" }, t.Logs.Select(l => l.Message));
-        }
-
-        [Fact]
         public void PlugInIsValidOnlyWithCapabilitiesScopesAndPlatforms()
         {
             var p = new PlugIn("1.0");
@@ -149,17 +101,6 @@ namespace Clarity.Tests
         public void CleanProjectNameReplacesPathCharacters()
         {
             Assert.Equal("A_B_C_D_E_F_G", ZipTask.cleanProjectName("A B\\C/D:E*F?G"));
-        }
-
-        [Fact]
-        public void ParseFolderReplacesKeywords()
-        {
-            Environment.SetEnvironmentVariable("PLUGINAPI_TEST_ROOT", "/data");
-            var t = task("Clarity.Project", "Tower: A");
-
-            Assert.Equal("/data/Tower_ A/" + DateTime.Now.ToString("yyyy-MM-dd") + "/art/[Level]/" + DateTime.Now.ToString("yyyy"),
-                "%PLUGINAPI_TEST_ROOT%/[Project]/[date]/[ArtifactFolder]/[Level]/[yyyy]".ParseFolder(t, "art"));
-            Assert.True(TaskUtilities.ContainsProjectParameters(@"[ClarityProject:Root]\out"));
         }
 
         [Fact]

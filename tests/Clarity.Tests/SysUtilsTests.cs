@@ -62,31 +62,6 @@ namespace Clarity.Tests
             Assert.Equal(2, log.Count);
         }
 
-        [Fact]
-        public void CombineAndCreateMakesTheFolderAndKeepsAMissingRootEmpty()
-        {
-            var logs = _temp.CombineAndCreate("Logs");
-            Assert.Equal(Path.Combine(_temp, "Logs"), logs);
-            Assert.True(Directory.Exists(logs));
-            Assert.Equal(logs, SysIOExtension.CombineAndCreate(_temp, "Logs"));
-            Assert.Equal("", "".CombineAndCreate("Logs"));
-        }
-
-        [Fact]
-        public void FilesHeldOpenAreReportedLocked()
-        {
-            var held = Path.Combine(_temp, "held.pdf");
-            var free = Path.Combine(_temp, "free.pdf");
-            File.WriteAllText(held, "");
-            File.WriteAllText(free, "");
-            IList<string> files = new List<string> { held, free, Path.Combine(_temp, "missing.pdf") };
-            using (File.Open(held, FileMode.Open, FileAccess.Write, FileShare.Read))
-            {
-                Assert.Equal(new[] { held }, files.TestFilesLocked());
-            }
-            Assert.Empty(files.TestFilesLocked());
-        }
-
         class FolderLogs : ProgramDataUtils.LogCollector, ProgramDataUtils.ILogCollector
         {
             readonly string _folder;

@@ -33,7 +33,8 @@ namespace Autodesk.Revit.DB
 
         public string GetResourceShortDisplayName() => System.IO.Path.GetFileName(InSessionPath);
 
-        public string GetResourceVersionStatus() => "Current";
+        // Current while the link's file is there; otherwise the version of the linked resource is unknown.
+        public string GetResourceVersionStatus() => System.IO.File.Exists(InSessionPath) ? "Current" : "Unknown";
     }
 
     public partial class ExternalResourceType
