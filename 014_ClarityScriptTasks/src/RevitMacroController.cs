@@ -264,7 +264,7 @@ namespace Clarity.ScriptTasks
         /// <returns></returns>
         private static string getMacroFolder()
         {
-            string folder = @"C:\ProgramData\Autodesk\Revit\Macros\<version>\<appName>\AppHookup";
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Autodesk", "Revit", "Macros", "<version>", "<appName>", "AppHookup");
 
             // 2023.1 
             Assembly executing = Assembly.GetExecutingAssembly();

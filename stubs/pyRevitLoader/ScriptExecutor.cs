@@ -1,10 +1,16 @@
-// Stand-in for pyRevit's loader: runs a Python script headless in the modeller's session; the stand-in has
-// no Python engine, so it reads the script and records the run in the log file the caller names.
+// Stand-in for pyRevit's loader: runs a Python script headless in the modeller's session, through IronPython.
+// The script gets the search paths and variables the caller gives, __revit__ (the session's UIApplication),
+// __file__ and __name__ "__main__"; what it prints goes to the log file the caller names. It succeeds unless it
+// raises (sys.exit(0) included as success); Message then holds the Python error.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Autodesk.Revit.UI;
+using IronPython.Hosting;
+using IronPython.Runtime.Exceptions;
+using Microsoft.Scripting.Hosting;
 
 namespace PyRevitLoader
 {
@@ -24,27 +30,43 @@ namespace PyRevitLoader
 
         public Result ExecuteScript(string sourcePath, IEnumerable<string> sysPaths, string logFilePath, IDictionary<string, object> variables)
         {
-            string source;
-            try
+            var engine = Python.CreateEngine(new Dictionary<string, object> { ["FullFrames"] = true });
+            engine.SetSearchPaths(engine.GetSearchPaths().Concat(sysPaths).ToList());
+            var scope = engine.CreateScope();
+            scope.SetVariable("__revit__", _uiApplication);
+            scope.SetVariable("__file__", sourcePath);
+            scope.SetVariable("__name__", "__main__");
+            foreach (var variable in variables)
             {
-                source = File.ReadAllText(sourcePath);
-            }
-            catch (Exception ex)
-            {
-                Message = ex.Message;
-                return Result.Failed;
+                scope.SetVariable(variable.Key, variable.Value);
             }
 
-            var document = _uiApplication.ActiveUIDocument?.Document;
-            var lines = new List<string>
+            using (var output = new FileStream(logFilePath, FileMode.Append, FileAccess.Write, FileShare.Read))
             {
-                $"{DateTime.Now:s} pyRevit script {sourcePath} ({source.Split('\n').Length} lines) on {document?.Title ?? "no document"}",
-                "  sys.path: " + string.Join(";", sysPaths)
-            };
-            lines.AddRange(variables.Select(v => $"  {v.Key} = {v.Value}"));
-            File.AppendAllLines(logFilePath, lines);
-            Message = "";
-            return Result.Succeeded;
+                engine.Runtime.IO.SetOutput(output, Encoding.UTF8);
+                engine.Runtime.IO.SetErrorOutput(output, Encoding.UTF8);
+                try
+                {
+                    engine.CreateScriptSourceFromFile(sourcePath, Encoding.UTF8).Execute(scope);
+                    Message = "";
+                    return Result.Succeeded;
+                }
+                catch (SystemExitException exit)
+                {
+                    exit.GetExitCode(out var code);
+                    Message = code is int status && status == 0 || code == null ? "" : "The script exited with " + code;
+                    return Message == "" ? Result.Succeeded : Result.Failed;
+                }
+                catch (Exception ex)
+                {
+                    Message = engine.GetService<ExceptionOperations>().FormatException(ex).TrimEnd();
+                    return Result.Failed;
+                }
+                finally
+                {
+                    output.Flush();
+                }
+            }
         }
     }
 }

@@ -12,9 +12,9 @@ namespace Autodesk.Revit.ApplicationServices
 
         public event EventHandler<FileExportedEventArgs> FileExported;
 
-        internal void RaiseViewPrinting(ViewPrintingEventArgs args) => ViewPrinting?.Invoke(this, args);
+        internal void RaiseViewPrinting(ViewPrintingEventArgs args) => RaiseToEachHandler(ViewPrinting, args);
 
-        internal void RaiseViewPrinted(ViewPrintedEventArgs args) => ViewPrinted?.Invoke(this, args);
+        internal void RaiseViewPrinted(ViewPrintedEventArgs args) => RaiseToEachHandler(ViewPrinted, args);
 
         internal void RaiseFileExported(FileExportedEventArgs args) => FileExported?.Invoke(this, args);
     }

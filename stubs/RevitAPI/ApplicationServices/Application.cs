@@ -94,7 +94,9 @@ namespace Autodesk.Revit.ApplicationServices
 
         public Document NewProjectDocument(UnitSystem unitSystem)
         {
-            var document = new Document(this, "", new ModelFile { Version = VersionNumber });
+            var model = new ModelFile { Version = VersionNumber };
+            model.Elements.AddRange(ViewFamilyType.NewProjectTypes());
+            var document = new Document(this, "", model);
             _documents.Add(document);
             ActiveDocument = document;
             return document;

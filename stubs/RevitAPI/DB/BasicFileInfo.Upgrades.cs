@@ -21,6 +21,6 @@ namespace Autodesk.Revit.DB
         // A family (.rfa) or family template (.rft).
         public bool IsFamilyDocument =>
             string.Equals(Path.GetExtension(PathName), ".rfa", System.StringComparison.OrdinalIgnoreCase)
-            || string.Equals(Path.GetExtension(PathName), ".rft", System.StringComparison.OrdinalIgnoreCase);
+            || string.Equals(Path.GetExtension(PathName), ".rft", System.StringComparison.OrdinalIgnoreCase) || IsEditedFamily;
     }
 }

@@ -105,7 +105,7 @@ namespace Autodesk.Revit.DB
 
     public partial class Family : Element
     {
-        public Category FamilyCategory => Document?.Settings.Categories.Find(Value("Category") ?? Category?.Name);
+        public Category FamilyCategory => Document?.Settings.Categories.Find(Value("Category") ?? Category?.Name) ?? ModelCategory(Value("Category") ?? Category?.Name);
 
         public bool IsInPlace => string.Equals(Value("In Place"), "true", StringComparison.OrdinalIgnoreCase);
 

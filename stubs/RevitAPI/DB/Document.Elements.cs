@@ -69,12 +69,12 @@ namespace Autodesk.Revit.DB
             return deleted;
         }
 
-        // Unused element types: the types (class ending in "Type") that no element names in its "Type" parameter.
+        // Unused element types: the types (class ending in "Type", family types) that no element names in its "Type" parameter.
         public ISet<ElementId> GetUnusedElements(ISet<ElementId> categories)
         {
             var used = new HashSet<string>(Elements.Values.Select(e => e.ParameterValues.TryGetValue("Type", out var t) ? t : null).Where(t => t != null));
             return new HashSet<ElementId>(Elements.Values
-                .Where(e => (e.ClassName ?? "").EndsWith("Type") && !(e is ViewFamilyType) && !used.Contains(e.Name))
+                .Where(e => ((e.ClassName ?? "").EndsWith("Type") || e is FamilySymbol) && !(e is ViewFamilyType) && !used.Contains(e.Name))
                 .Select(e => e.Id));
         }
 

@@ -1,6 +1,6 @@
 // Stand-in for the BIM modeller's API: copying elements between views, also of other documents. A copy
 // keeps the class, name, category and parameters of its element; a copy of an element drawn in the source
-// view is drawn in the destination view.
+// view is drawn in the destination view, or in the copy of the source view when that view is copied along.
 using System;
 using System.Collections.Generic;
 
@@ -25,7 +25,7 @@ namespace Autodesk.Revit.DB
                 {
                     copy.ParameterValues[p.Key] = p.Value;
                 }
-                if (element.OwnerViewId.Equals(sourceView.Id))
+                if (element.OwnerViewId.Equals(sourceView.Id) && !elementsToCopy.Contains(sourceView.Id))
                 {
                     copy.ParameterValues["View"] = destinationView.Name;
                 }

@@ -6,7 +6,7 @@ namespace Autodesk.Revit.DB
 {
     public partial class Document
     {
-        // The family's document: a new, unsaved family model holding the family's types.
+        // The family's document: a new, unsaved family model holding the family (its owner family) and its types.
         public Document EditFamily(Family family)
         {
             if (family == null || family.Document != this || !family.IsEditable)
@@ -18,7 +18,7 @@ namespace Autodesk.Revit.DB
                 throw new InvalidOperationException("A family cannot be edited while a transaction is open in " + Title);
             }
             var model = new ModelFile { Version = Model.Version };
-            foreach (var symbol in family.GetFamilySymbolIds().Select(GetElement))
+            foreach (var symbol in new Element[] { family }.Concat(family.GetFamilySymbolIds().Select(GetElement)))
             {
                 var copy = (Element)Activator.CreateInstance(symbol.GetType(), true);
                 copy.Id = symbol.Id;
@@ -31,7 +31,10 @@ namespace Autodesk.Revit.DB
                 }
                 model.Elements.Add(copy);
             }
-            return Application.AddDocument(new Document(Application, "", model));
+            return Application.AddDocument(new Document(Application, "", model) { IsEditedFamily = true });
         }
+
+        // A family opened for editing from its project: a family document before it is saved as one.
+        internal bool IsEditedFamily { get; private set; }
     }
 }

@@ -15,10 +15,11 @@ namespace Autodesk.Revit.DB
             _elements = document.Elements.Values;
         }
 
-        // The elements visible in a view: the stand-in's views show every element of their document but views.
+        // The elements visible in a view (see View.Shows).
         public FilteredElementCollector(Document document, ElementId viewId)
         {
-            _elements = document.Elements.Values.Where(e => !(e is View));
+            var view = document.GetElement(viewId) as View ?? throw new ArgumentException("Not a view of " + document.Title + ": " + viewId);
+            _elements = document.Elements.Values.Where(view.Shows);
         }
 
         public FilteredElementCollector OfClass(Type type)

@@ -1,5 +1,6 @@
-// Stand-in for the BIM modeller's API: printing. The stand-in's printers all print to PDF files: a print
-// writes one page per view (blank, of the chosen paper size, titled with the view) through PDFsharp.
+// Stand-in for the BIM modeller's API: printing. A print is a PDF of one page per view (blank, of the chosen paper
+// size, titled with the view), made through PDFsharp: printed to a file it is written to PrintToFileName, else it is
+// a job for the system's printer of that name (see PrintManager.Printing.cs).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -193,7 +194,7 @@ namespace Autodesk.Revit.DB
 
         public bool CombinedFile { get; set; }
 
-        public bool PrintToFile { get; set; } = true;
+        public bool PrintToFile { get; set; }
 
         public string PrintToFileName { get; set; } = "";
 
@@ -254,7 +255,7 @@ namespace Autodesk.Revit.DB
 
         private bool print(IList<View> views, string file)
         {
-            if (string.IsNullOrEmpty(file))
+            if (string.IsNullOrEmpty(file) && PrintToFile)
             {
                 throw new Exceptions.InvalidOperationException("No file to print to.");
             }
@@ -278,6 +279,10 @@ namespace Autodesk.Revit.DB
                 if (pdf.PageCount == 0)
                 {
                     return false;
+                }
+                if (!PrintToFile)
+                {
+                    return printOnPrinter(pdf, views.Count);
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
                 pdf.Save(file);

@@ -29,13 +29,21 @@ namespace Clarity.ProcessUtils.Utilities
         }
 
         /// <summary>
-        ///     The SID of the user this process runs as.
+        ///     The SID of the user this process runs as; null where the user has none (Mono keeps no Windows SIDs:
+        ///     its WindowsIdentity.User throws NotImplementedException).
         /// </summary>
         public static string getCurrentWindowsUserSid()
         {
             using (var identity = WindowsIdentity.GetCurrent())
             {
-                return identity.User?.Value;
+                try
+                {
+                    return identity.User?.Value;
+                }
+                catch (NotImplementedException)
+                {
+                    return null;
+                }
             }
         }
 

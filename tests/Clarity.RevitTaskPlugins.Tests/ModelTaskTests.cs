@@ -1,0 +1,148 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using Autodesk.Revit.ApplicationServices;
+using Clarity.DistributedTasks;
+using Telsavia.PluginAPI;
+using Telsavia.RevitTaskPlugins;
+using Xunit;
+
+namespace Clarity.RevitTaskPlugins.Tests
+{
+    // Jobs of 021 that read the model: each plug-in runs on a model of the test's own, as the controller hands it
+    // its task (the model open, the plug-in initialized with the artifact folder).
+    public class ModelTaskTests : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "ModelTaskTests." + Guid.NewGuid().ToString("N"));
+        private readonly TaskLog _log = new TaskLog();
+
+        public void Dispose()
+        {
+            Directory.Delete(_folder, true);
+        }
+
+        // ExtractViews: each drafting view asked for goes into a model of its own, named after the view, with the
+        // elements drawn in it (and none of the other view's or the model's).
+        [Fact]
+        public void ExtractViewsSavesEachDraftingViewWithItsElementsInAModelOfItsOwn()
+        {
+            var (plugin, task) = run(new ExtractViews(), "ExtractViews", @"
+  <Element id=""10"" class=""ViewFamilyType"" name=""Detail Drafting"" category=""Views""><Parameter name=""Family"" value=""Drafting"" /></Element>
+  <Element id=""101"" class=""ViewDrafting"" name=""Stair Detail"" category=""Views"" printable=""true""><Parameter name=""Type"" value=""Detail Drafting"" /></Element>
+  <Element id=""102"" class=""ViewDrafting"" name=""Wall Detail"" category=""Views"" printable=""true""><Parameter name=""Type"" value=""Detail Drafting"" /></Element>
+  <Element id=""201"" class=""TextNote"" name=""Tread 280"" category=""Text Notes""><Parameter name=""View"" value=""Stair Detail"" /></Element>
+  <Element id=""202"" class=""TextNote"" name=""Brick 102"" category=""Text Notes""><Parameter name=""View"" value=""Wall Detail"" /></Element>
+  <Element id=""300"" class=""Wall"" name=""Basic Wall"" category=""Walls"" />",
+                ("Drafting Views", "Stair Detail"));
+
+            Assert.True(plugin, task.ErrorMessage);
+            var extracted = Assert.Single(task.OutputFiles);
+            Assert.Equal("Stair Detail.rvt", Path.GetFileName(extracted));
+            var saved = File.ReadAllText(extracted);
+            Assert.Contains("name=\"Stair Detail\"", saved);
+            Assert.Contains("Tread 280", saved);
+            Assert.DoesNotContain("Brick 102", saved);
+            Assert.DoesNotContain("Basic Wall", saved);
+            Assert.DoesNotContain("name=\"temp\"", saved);
+        }
+
+        // Performance advisor: every rule of the modeller's adviser runs and the zipped report lists each finding
+        // with its elements: an unused family type, an in-place family (of a category the API has no built-in
+        // for), an imported drawing and a warning the model holds.
+        [Fact]
+        public void ThePerformanceAdvisorReportsTheFindingsOfEveryRule()
+        {
+            var (plugin, task) = run(new PerformanceAdvisor(), "PerformanceAdvisor", @"
+  <Element id=""20"" class=""Family"" name=""Desk"" category=""Furniture"" />
+  <Element id=""21"" class=""FamilySymbol"" name=""Desk 1600"" category=""Furniture""><Parameter name=""Family"" value=""Desk"" /></Element>
+  <Element id=""22"" class=""FamilySymbol"" name=""Desk 1800"" category=""Furniture""><Parameter name=""Family"" value=""Desk"" /></Element>
+  <Element id=""23"" class=""FamilyInstance"" name=""Desk"" category=""Furniture""><Parameter name=""Type"" value=""Desk 1600"" /></Element>
+  <Element id=""30"" class=""Family"" name=""Reception Counter"" category=""Casework""><Parameter name=""In Place"" value=""true"" /></Element>
+  <Element id=""40"" class=""ImportInstance"" name=""survey.dwg"" category=""Imports in Families"" />
+  <Element id=""50"" class=""Wall"" name=""Basic Wall"" category=""Walls"" />
+  <Failure severity=""Warning"" description=""Highlighted walls overlap."" elements=""50"" />",
+                ("Project contains unused families and types", "Yes"), ("In-place families", "Yes"),
+                ("Imported CAD drawings", "Yes"), ("Warnings in the project", "Yes"));
+
+            Assert.True(plugin, task.ErrorMessage);
+            using (var zip = ZipFile.OpenRead(task.OutputFiles.Single()))
+            using (var report = new StreamReader(zip.Entries.Single(e => e.Name.EndsWith(".html")).Open()))
+            {
+                var html = report.ReadToEnd();
+                Assert.Contains("# of issues: 4", html);
+                Assert.Contains("Desk 1800", html);
+                Assert.DoesNotContain("Desk 1600", html);
+                Assert.Contains("Reception Counter", html);
+                Assert.Contains("Casework", html);
+                Assert.Contains("survey.dwg", html);
+                Assert.Contains("Basic Wall", html);
+            }
+        }
+
+        // Room image export: a plan exports an image of each room on its level, not of the rooms of other levels.
+        [Fact]
+        public void RoomImagesComeFromTheRoomsOfThePlansLevel()
+        {
+            var (plugin, task) = run(new RoomImageExport(), "RoomImageExport", @"
+  <Element id=""1"" class=""Level"" name=""Level 1"" category=""Levels""><Parameter name=""Elevation"" value=""0"" /></Element>
+  <Element id=""2"" class=""Level"" name=""Level 2"" category=""Levels""><Parameter name=""Elevation"" value=""12"" /></Element>
+  <Element id=""101"" class=""ViewPlan"" name=""Ground"" category=""Views"" printable=""true""><Parameter name=""Associated Level"" value=""Level 1"" /></Element>
+  <Element id=""102"" class=""ViewPlan"" name=""First"" category=""Views"" printable=""true""><Parameter name=""Associated Level"" value=""Level 2"" /></Element>
+  <Element id=""201"" class=""Room"" name=""Lobby"" category=""Rooms""><Parameter name=""Level"" value=""Level 1"" /><Parameter name=""Number"" value=""101"" />
+    <Parameter name=""Boundary"" value=""0,0;20,0;20,10;0,10"" /><Parameter name=""Location"" value=""10,5,0"" /></Element>
+  <Element id=""202"" class=""Room"" name=""Office"" category=""Rooms""><Parameter name=""Level"" value=""Level 2"" /><Parameter name=""Number"" value=""201"" />
+    <Parameter name=""Boundary"" value=""0,0;10,0;10,10;0,10"" /><Parameter name=""Location"" value=""5,5,12"" /></Element>",
+                ("Image Type(s)", "2D"), ("2D View Set", "Ground"));
+
+            Assert.True(plugin, task.ErrorMessage);
+            Assert.Equal(new[] { "Room2D-201 - Ground.jpg" }, task.OutputFiles.Select(Path.GetFileName));
+        }
+
+        // Print to printer: the sheets of the view/sheet set go to the printer the task names (the CUPS queue ClarityPDF).
+        [Fact]
+        public void PrintToPrinterPrintsTheSheetsOnTheNamedPrinter()
+        {
+            var (plugin, task) = run(new PrintToPrinter(), "PrintToPrinter", @"
+  <Element id=""101"" class=""ViewSheet"" name=""Ground Floor"" category=""Sheets"" printable=""true""><Parameter name=""Sheet Number"" value=""A101"" /></Element>
+  <Element id=""102"" class=""ViewSheet"" name=""Roof"" category=""Sheets"" printable=""true""><Parameter name=""Sheet Number"" value=""A102"" /></Element>
+  <Element id=""201"" class=""ViewSheetSet"" name=""Issue"" category=""Sheets""><Parameter name=""Views"" value=""102"" /></Element>",
+                ("Printer", "ClarityPDF"), ("View/Sheet Set To Print", "Issue"));
+
+            Assert.True(plugin, task.ErrorMessage + string.Join("\n", task.OutputFiles));
+            var journal = File.ReadAllText(Path.Combine(_folder, "journal.txt"));
+            Assert.Matches("Printed 1 view\\(s\\) on ClarityPDF: request id is ClarityPDF-[0-9]+", journal);
+            Assert.Empty(task.OutputFiles);
+        }
+
+        // Opens a copy of the model (the test's elements in a model file), hands the plug-in its task and runs it.
+        private (bool, Telsavia.PluginAPI.Task) run(ITaskProcessor plugin, string type, string elements, params (string name, string value)[] parameters)
+        {
+            var model = Path.Combine(_folder, "models", "Tower.rvt");
+            Directory.CreateDirectory(Path.GetDirectoryName(model));
+            File.WriteAllText(model, "<Model version=\"2026\" workshared=\"false\" central=\"\" saves=\"1\">" + elements + "\n</Model>");
+            ((Telsavia.RevitPluginAPI.IRevitPlugin)plugin).Initialize(new Application(Path.Combine(_folder, "journal.txt")).OpenDocumentFile(model),
+                Path.Combine(_folder, "artifacts"), null);
+            var values = parameters.Select(p => $"{{ \"Name\": \"{p.name}\", \"Value\": {Newtonsoft.Json.JsonConvert.ToString(p.value)} }}");
+            var task = new Telsavia.PluginAPI.Task(TaskSerializer.DeSerialize($@"{{ ""Id"": 31, ""TypeName"": ""{type}"", ""Target"": ""Tower.rvt"",
+                ""AbsoluteTarget"": {Newtonsoft.Json.JsonConvert.ToString(model)}, ""TargetType"": ""FILE"", ""Scope"": ""File"", ""Server"": ""central"",
+                ""Project"": ""Tower"", ""OutputFiles"": [], ""TaskParameters"": [ {string.Join(", ", values)} ] }}"),
+                _log, Telsavia.PluginAPI.Task.EnvironmentType.Revit) { OriginalPath = model };
+            task.SetProjectArtifactPath(Path.Combine(_folder, "project"));
+            return (plugin.CanProcessTask(task, null) && plugin.Execute(task), task);
+        }
+    
+        // The task's log, as the controller's task logger keeps it.
+        private class TaskLog : ITaskLogger
+        {
+            internal readonly System.Text.StringBuilder Text = new System.Text.StringBuilder();
+            public string Prefix { get; set; }
+            public bool supportsQATests => false;
+            public int Id { get; set; }
+            public void Log(string message, bool visible = false) => Text.AppendLine(message);
+            public void LogToQATests(string message) { }
+            public void LogWithTimeStamp(string message, bool visible) => Text.AppendLine(message);
+            public void LogException(string message, Exception ex) => Text.AppendLine(message + ": " + ex);
+        }
+    }
+}
