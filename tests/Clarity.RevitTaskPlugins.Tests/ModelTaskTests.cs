@@ -115,6 +115,37 @@ namespace Clarity.RevitTaskPlugins.Tests
             Assert.Empty(task.OutputFiles);
         }
 
+        // Datasheet book: claimed only with the PDF printer installed, it prints a page per item of the project's
+        // datasheet data that the query passes, bookmarked by the item's number and name, into the book it names.
+        [Fact]
+        public void TheDatasheetBookHasAPagePerItemTheQueryPasses()
+        {
+            var project = "p" + Guid.NewGuid().ToString("N");
+            var data = Path.Combine(Path.GetDirectoryName(typeof(Clarity.DatasheetBatch.Controller).Assembly.Location), "DataSheets", project);
+            Directory.CreateDirectory(data);
+            File.WriteAllText(Path.Combine(data, "Rooms.xml"), @"<DataSheets>
+  <Item><Field name=""Number"" value=""101"" /><Field name=""Name"" value=""Lobby"" /><Field name=""Level"" value=""Level 1"" /></Item>
+  <Item><Field name=""Number"" value=""201"" /><Field name=""Name"" value=""Office"" /><Field name=""Level"" value=""Level 2"" /></Item>
+  <Item><Field name=""Number"" value=""102"" /><Field name=""Name"" value=""Cafe"" /><Field name=""Level"" value=""Level 1"" /></Item>
+</DataSheets>");
+            try
+            {
+                var (plugin, task) = run(new BatchDataSheetPDF(), "DataSheetBatchPDF", "",
+                    ("Category", "Rooms"), ("Filename", "Rooms.pdf"), ("Query", "Level=Level 1"), ("Sort", "Number"), ("Include TOC", "No"),
+                    ("CLARITY.PROJECTEXTERNALID", project));
+
+                Assert.True(plugin, task.ErrorMessage + _log.Text);
+                using (var book = PdfSharp.Pdf.IO.PdfReader.Open(task.OutputFiles.Single(), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+                {
+                    Assert.Equal(new[] { "101:Lobby", "102:Cafe" }, book.Outlines.Cast<PdfSharp.Pdf.PdfOutline>().Select(o => o.Title));
+                }
+            }
+            finally
+            {
+                Directory.Delete(data, true);
+            }
+        }
+
         // Opens a copy of the model (the test's elements in a model file), hands the plug-in its task and runs it.
         private (bool, Telsavia.PluginAPI.Task) run(ITaskProcessor plugin, string type, string elements, params (string name, string value)[] parameters)
         {

@@ -5,6 +5,8 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
 using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using Clarity.DistributedTasks;
 using Clarity.DistributedTasks.Interfaces;
 using DalviVia;
@@ -56,11 +58,67 @@ namespace ClarityRevitTaskServer.Tests
             manager.Verify(m => m.ClaimTasks2(It.IsAny<ICollection<Task>>(), It.IsAny<int>(), It.IsAny<string>()), Times.Never);
         }
 
-        private Task modelTask(string type, string parameters)
+        // "Start Clarity" on the modeller's ribbon: a task server that is paused takes no task; started from the button,
+        // it runs the next task the central server offers on the modeller's next pulse.
+        [Fact]
+        public void StartClarityStartsThePausedTaskServer()
+        {
+            var task = modelTask("DWG", @"{ ""Name"": ""View/Sheet Set To Print"", ""Value"": ""Ground"" }, { ""Name"": ""Output Type"", ""Value"": ""Files"" }", Plans);
+            var manager = taskManagerOffering(task);
+            manager.As<IUploadOnPrem>();
+            var controller = controllerWithItsPlugins(manager.Object);
+            var session = new Application(Path.Combine(_folder, "journal.txt"));
+            var addin = new ExternalApp();
+            addin.OnStartup(new UIControlledApplication(session));
+            typeof(ExternalApp).GetField("_controller", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(addin, controller);
+            set(null, "_lastController", controller);
+            controller.StopIdling();
+            addin.Pulse();
+            manager.Verify(m => m.ClaimTasks2(It.IsAny<ICollection<Task>>(), It.IsAny<int>(), It.IsAny<string>()), Times.Never);
+
+            var message = "";
+            Assert.Equal(Result.Succeeded, new StartServerCommand().Execute(new ExternalCommandData(new UIApplication(session)), ref message, new ElementSet()));
+            addin.Pulse();
+
+            Assert.Equal("Running", addin.GetStatus());
+            Assert.True(task.Status == TaskManagerConsts.TaskStatusEnum.Completed, task.ErrorMessage);
+            Assert.Contains("View 101: Ground", File.ReadAllText(Directory.GetFiles(Path.Combine(_folder, "artifacts"), "Tower.dwg", SearchOption.AllDirectories).Single()));
+        }
+
+        // A PDF task is claimed once the PDF printer (the CUPS queue ClarityPDF) is installed, and the plug-in writes the
+        // PDF of the views the task names, which the controller uploads.
+        [Fact]
+        public void APdfTaskIsClaimedAndWritesThePdfOfItsViews()
+        {
+            var task = modelTask("PDF", @"{ ""Name"": ""View/Sheet Set To Print"", ""Value"": ""Issue"" }", Plans);
+            var manager = taskManagerOffering(task);
+            var uploads = manager.As<IUploadOnPrem>();
+
+            controllerWithItsPlugins(manager.Object).Process();
+
+            Assert.True(task.Status == TaskManagerConsts.TaskStatusEnum.Completed, task.ErrorMessage);
+            var pdf = Directory.GetFiles(Path.Combine(_folder, "artifacts"), "*.pdf", SearchOption.AllDirectories).Single();
+            using (var document = PdfSharp.Pdf.IO.PdfReader.Open(pdf, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+            {
+                Assert.Equal(new[] { "Roof" }, document.Outlines.Cast<PdfSharp.Pdf.PdfOutline>().Select(o => o.Title));
+            }
+            uploads.Verify(u => u.UploadFilesAsync(TaskManager.UploadDestinationEnum.Artifact, It.Is<string[]>(f => f.Contains(pdf)), It.IsAny<string>()));
+        }
+
+        private const string Plans = @"<Model version=""2026"" workshared=""false"" central="""" saves=""1"">
+  <Element id=""101"" class=""ViewPlan"" name=""Ground"" category=""Views"" printable=""true"" />
+  <Element id=""102"" class=""ViewPlan"" name=""Roof"" category=""Views"" printable=""true"" />
+  <Element id=""201"" class=""ViewSheetSet"" name=""Issue"" category=""Sheets""><Parameter name=""Views"" value=""102"" /></Element>
+</Model>";
+
+        private Task modelTask(string type, string parameters, string modelFile = null)
         {
             var model = Path.Combine(_folder, "models", "Tower.rvt");
             Directory.CreateDirectory(Path.GetDirectoryName(model));
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Tower.rvt"), model);
+            if (modelFile != null)
+                File.WriteAllText(model, modelFile);
+            else
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Tower.rvt"), model);
             return TaskSerializer.DeSerialize($@"{{ ""Id"": 7, ""TypeName"": ""{type}"", ""Target"": ""Tower.rvt"",
                 ""AbsoluteTarget"": {Newtonsoft.Json.JsonConvert.ToString(model)}, ""TargetType"": ""FILE"", ""Scope"": ""File"",
                 ""ProjectSystem"": ""2026"", ""Project"": ""Tower"", ""Server"": ""central"", ""OutputFiles"": [], ""TaskParameters"": [ {parameters} ] }}");
@@ -100,6 +158,7 @@ namespace ClarityRevitTaskServer.Tests
             set(controller, "_artifactLocation", Path.Combine(_folder, "artifacts"));
             set(controller, "_centralServer", "central");
             set(controller, "_maxExceptions", 10);
+            typeof(Controller).GetMethod("initPDFDriver", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(controller, null);
             typeof(Controller).GetMethod("loadPlugins", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(controller, null);
             return controller;
         }
