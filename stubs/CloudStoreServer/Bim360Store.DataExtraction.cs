@@ -88,12 +88,12 @@ namespace CloudStoreServer
         {
             var job = StoreRequest.PathOf(jobId).Split('|');
             var groups = job.Length > 1 ? job[1].Split(',') : new string[0];
-            var projects = subfolders(account).Where(d => job[0] == "" || StoreRequest.IdOf(request.Relative(d)) == job[0]).ToList();
+            var projects = subfolders(account).Where(d => job[0] == "" || StoreRequest.GuidOf(request.Relative(d)) == job[0]).ToList();
 
             var files = new Dictionary<string, byte[]>();
             if (groups.Contains("admin"))
                 files["admin_projects.csv"] = Encoding.UTF8.GetBytes("id,name\r\n" + string.Concat(projects.Select(d =>
-                    StoreRequest.IdOf(request.Relative(d)) + ",\"" + Path.GetFileName(d).Replace("\"", "\"\"") + "\"\r\n")));
+                    StoreRequest.GuidOf(request.Relative(d)) + ",\"" + Path.GetFileName(d).Replace("\"", "\"\"") + "\"\r\n")));
 
             using (var ms = new MemoryStream())
             {

@@ -9,7 +9,8 @@ namespace CloudStoreServer
     /// <summary>
     /// The store's folder holds the hubs (accounts), in each its projects, in each project its top folders with their
     /// subfolders and files: &lt;hub&gt;/&lt;project&gt;/&lt;top folder&gt;/.../&lt;file&gt;, each file one version. Every id is
-    /// made from a store path (<see cref="StoreRequest.IdOf"/>), behind the prefix of its kind.
+    /// made from a store path, behind the prefix of its kind: a hub's and a project's is "b." and a GUID
+    /// (<see cref="StoreRequest.GuidOf"/>), as the store gives them; the others' the hex of the path (<see cref="StoreRequest.IdOf"/>).
     /// </summary>
     public partial class Bim360Store : IStore
     {
@@ -27,7 +28,9 @@ namespace CloudStoreServer
             {
                 if (request.Route.StartsWith("data-connector/v1/accounts/"))
                     handleDataConnector(request, s);
-                else if (request.Method == "GET")
+                else if (request.Method != "GET" || request.Route.EndsWith("/signeds3upload"))
+                    handleUploads(request, s);
+                else
                     handleDocuments(request, s);
             }
             catch (Exception e) when (e is FormatException || e is ArgumentException)
@@ -73,22 +76,22 @@ namespace CloudStoreServer
             return new JObject
             {
                 ["type"] = "hubs",
-                ["id"] = "b." + StoreRequest.IdOf(request.Relative(dir)),
+                ["id"] = "b." + StoreRequest.GuidOf(request.Relative(dir)),
                 ["attributes"] = new JObject { ["name"] = Path.GetFileName(dir), ["region"] = "US", ["extension"] = extension("hubs:autodesk.bim360:Account") }
             };
         }
 
         private static JObject project(StoreRequest request, string dir)
         {
-            string id = StoreRequest.IdOf(request.Relative(dir));
+            string id = StoreRequest.IdOf(request.Relative(dir)), guid = StoreRequest.GuidOf(request.Relative(dir));
             return new JObject
             {
                 ["type"] = "projects",
-                ["id"] = "b." + id,
-                ["attributes"] = new JObject { ["name"] = Path.GetFileName(dir), ["scopes"] = new JArray("b360project." + id), ["extension"] = extension("projects:autodesk.bim360:Project") },
+                ["id"] = "b." + guid,
+                ["attributes"] = new JObject { ["name"] = Path.GetFileName(dir), ["scopes"] = new JArray("b360project." + guid), ["extension"] = extension("projects:autodesk.bim360:Project") },
                 ["relationships"] = new JObject
                 {
-                    ["hub"] = reference("hubs", "b." + StoreRequest.IdOf(request.Relative(Path.GetDirectoryName(dir)))),
+                    ["hub"] = reference("hubs", "b." + StoreRequest.GuidOf(request.Relative(Path.GetDirectoryName(dir)))),
                     ["rootFolder"] = reference("folders", FolderUrn + id)
                 }
             };
@@ -164,16 +167,21 @@ namespace CloudStoreServer
 
         private static string[] subfolders(string dir) => Directory.GetDirectories(dir).OrderBy(d => d, StringComparer.Ordinal).ToArray();
 
-        /// <summary>The store path of any id of this store: the hex after its kind's prefix, before a "?version=".</summary>
-        private static string pathOf(string id)
+        /// <summary>The store path of any id of this store: the hex after its kind's prefix, before a "?version=", or the hub
+        /// or project whose GUID it is.</summary>
+        private static string pathOf(StoreRequest request, string id)
         {
             id = id.Split('?')[0];
-            return StoreRequest.PathOf(id.Substring(id.LastIndexOfAny(new[] { '.', '/' }) + 1));
+            id = id.Substring(id.LastIndexOfAny(new[] { '.', '/', ':' }) + 1);
+            if (!Guid.TryParseExact(id, "D", out _))
+                return StoreRequest.PathOf(id);
+            return subfolders(request.StoreFolder).SelectMany(h => new[] { h }.Concat(subfolders(h))).Select(request.Relative)
+                .FirstOrDefault(p => StoreRequest.GuidOf(p) == id.ToLowerInvariant()) ?? throw new ArgumentException("no hub or project " + id);
         }
 
-        private static string local(StoreRequest request, string id) => request.Local(pathOf(id));
+        private static string local(StoreRequest request, string id) => request.Local(pathOf(request, id));
 
-        private static int depth(StoreRequest request, string id) => pathOf(id).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Length;
+        private static int depth(StoreRequest request, string id) => pathOf(request, id).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Length;
 
         private string baseUrl(StoreRequest request) => "http://" + request.Header("Host") + "/" + Name + "/";
 

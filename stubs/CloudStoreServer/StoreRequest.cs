@@ -121,6 +121,9 @@ namespace CloudStoreServer
             return (long)(hash & 0x1FFFFFFFFFFFFF) | 1;
         }
 
+        /// <summary>A stable GUID for a store path (its UTF-8 MD5), for the ids that a store gives as GUIDs.</summary>
+        public static string GuidOf(string relativePath) => new Guid(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(relativePath ?? ""))).ToString();
+
         /// <summary>The SHA-1 of a file, in lower-case hex.</summary>
         public static string Sha1(string file) => string.Concat(SHA1.Create().ComputeHash(File.ReadAllBytes(file)).Select(b => b.ToString("x2")));
 

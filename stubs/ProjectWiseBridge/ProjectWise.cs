@@ -52,6 +52,13 @@ namespace ProjectWiseBridge
                 IsLoggedIn = false;
                 return fail(1, $"Unable to log in to datasource {dataSource} as {user}: no such datasource");
             }
+            // a user that the datasource lists (.projectwise/users, "user=password" a line) logs in with that password only
+            string users = Path.Combine(root, LocalIds.StateFolder, "users");
+            if (File.Exists(users) && File.ReadAllLines(users).Any(l => l.StartsWith(user + "=", StringComparison.OrdinalIgnoreCase) && l.Substring(user.Length + 1) != password))
+            {
+                IsLoggedIn = false;
+                return fail(1, $"Unable to log in to datasource {dataSource} as {user}: wrong password");
+            }
             _root = root;
             _user = user;
             DataSourceName = dataSource;

@@ -1,14 +1,23 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
+using System.Linq;
+using Clarity.FileAccessor;
 using Clarity.FileSync.Engine;
 using Clarity.FileSync.Engine.Providers;
 using Clarity.FileSync.Engine.SyncSnapshot;
+using Clarity.FileSync.SyncModels;
 using Clarity.OAuth;
+using Clarity.ProjectWiseUtils;
 using Clarity.Tests.Shared;
+using CloudStoreServer;
+using Dalrafen.FileSync;
 using Dalrafen.FileSync.Engine;
 using Dalrafen.FileSync.Engine.Interfaces;
+using Dalrafen.FileSync.Engine.Providers;
 using Xunit;
+using static Clarity.SkyScraperApiProxy.BIM360Download;
 
 namespace Clarity.FileSync.Tests
 {
@@ -16,16 +25,12 @@ namespace Clarity.FileSync.Tests
     {
         // Not under the temp folder (nor beside the assembly, which may lie there): a provider's clean-up removes the folders it finds there.
         private readonly string _root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Clarity.FileSync.Tests", "cloud-" + Guid.NewGuid().ToString("N"));
-        private readonly string _box;
-
-        public CloudSyncTests()
-        {
-            _box = Path.Combine(CloudStores.Folder("box"), "Sync" + Guid.NewGuid().ToString("N"));
-        }
+        private readonly string _name = "Sync" + Guid.NewGuid().ToString("N");
+        private readonly List<string> _stores = new List<string>();
 
         public void Dispose()
         {
-            foreach (var folder in new[] { _root, _box })
+            foreach (var folder in _stores.Concat(new[] { _root }))
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);
         }
@@ -37,44 +42,112 @@ namespace Clarity.FileSync.Tests
             File.WriteAllText(path, text);
         }
 
-        // As the sync task sets it going: the network folder and the Box folder, their cross demands, the task's snapshot, the engine.
-        private SyncEngineResults sync(string network)
+        // A folder of a store's stand-in (created; its first folder below the store's is removed after the test).
+        private string made(string store, params string[] below)
+        {
+            _stores.Add(Path.Combine(store, below[0]));
+            return Directory.CreateDirectory(Path.Combine(store, Path.Combine(below))).FullName;
+        }
+
+        // The store's side as a sync task configures it: the folder that it syncs with and the store's provider.
+        private (string folder, Func<Action<string, bool>, ISyncProvider> provider) store(string kind)
+        {
+            var tokens = new Tokens();
+            switch (kind)
+            {
+                case "Box":
+                    return (made(CloudStores.Folder("box"), _name),
+                        log => new BoxProvider(tokens, ProviderLocation.Dest, new BoxProviderOptions(BoxApi.BoxTargetType.Relative, _name, false), log));
+                case "Dropbox": // the Dropbox stand-in keeps the Dropbox in DropboxRootFolder, else in %TEMP%/Dropbox
+                    return (made(ConfigurationManager.AppSettings["DropboxRootFolder"] ?? Path.Combine(Path.GetTempPath(), "Dropbox"), _name),
+                        log => new DropBoxProvider("/" + _name, tokens, ProviderLocation.Dest, new ProviderOptions(false), log));
+                case "GoogleDrive":
+                    return (made(CloudStores.Folder("google"), _name),
+                        log => new GoogleDriveProvider(_name, tokens, ProviderLocation.Dest, new GoogleDriveProviderOptions(GoogleDriveAPI.GoogleDriveFolderType.RelativeToHome, _name, false), log));
+                case "OneDrive":
+                    return (made(CloudStores.Folder("graph"), "me", _name),
+                        log => new Office365Provider(tokens, ProviderLocation.Dest, new Office365ProviderOptions(OneDriveApi.OneDriveFolderType.RelativeToHome, OneDriveApi.Office365Type.OneDrive, _name, false, null),
+                            TransferMetadataDetails.GetDefaultMetadataDetails(), log));
+                case "Egnyte":
+                    return (made(CloudStores.Folder("egnyte"), "Shared", _name),
+                        log => new EgnyteProvider("Shared/" + _name, tokens, ProviderLocation.Dest, new ProviderOptions(false), log));
+                case "Procore": // a project of company 1, its Drawings folder
+                    return (made(CloudStores.Folder("procore"), _name, "Drawings"),
+                        log => new ProcoreProvider(tokens, ProviderLocation.Dest, new ProviderOptions(false), new ProcoreProviderDetails { CompanyId = 1, ProjectId = StoreRequest.NumberOf(_name), Folder = "Drawings" }, log));
+                case "BIM360": // a project of the hub "Firm", its top folder "Project Files"
+                    return (made(CloudStores.Folder("bim360"), "Firm", _name, "Project Files"),
+                        log => new BIM360Provider(tokens, ProviderLocation.Dest, new BIM360ProviderOptions("Project Files", "Firm", "b." + StoreRequest.GuidOf("Firm/" + _name), UnzipOptions.NO_UNZIP, false, null),
+                            TransferMetadataDetails.GetDefaultMetadataDetails(), log));
+                case "ProjectWise": // datasource "<server folder>:Design", through the file accessor that the task server loads
+                    var server = Path.Combine(_root, "pwserver");
+                    return (made(server, "Design", "Documents", _name), log =>
+                    {
+                        var manager = new ProjectFileAccessManager(log);
+                        manager.initProjectFileAccessorPlugin("ProjectWise", new Dictionary<string, string>(), log);
+                        var accessor = manager.GetProjectAccessor("PROJECTWISE");
+                        accessor.InitializeProjectData(new FileAccessorProjectData("Tower", server + ":Design", "prj-1", "alice", "secret"));
+                        return new ProjectWiseProvider(ProviderLocation.Dest, new ProjectWiseConnection { fileAccessor = accessor, Server = server, DataSource = "Design", BasePath = @"Documents\" + _name },
+                            new ProviderOptions(false), TransferMetadataDetails.GetDefaultMetadataDetails(), log);
+                    });
+            }
+            throw new ArgumentException(kind);
+        }
+
+        // As the sync task sets it going: the network folder and the store's folder, their cross demands, the task's snapshot, the engine.
+        private void sync(string kind, SyncEngineDirection direction, string network)
         {
             Action<string, bool> log = (m, visible) => { };
             var options = new SyncOptions
             {
-                Direction = SyncEngineDirection.Sync,
+                Direction = direction,
                 IncludeSubFolders = true,
                 CreateFolders = true,
+                PropagateDeletes = true,
                 FilterSchemaRules = FileSyncFilterSchema.getFilterSchema(FileSyncFilterSchema.FilterSchemaType.File, new List<string> { "*.txt" }, 30, false)
             };
-            var box = new BoxProvider(new Tokens(), ProviderLocation.Dest, new BoxProviderOptions(BoxApi.BoxTargetType.Relative, Path.GetFileName(_box), false), log);
-            var demands = new CrossProviderDemands(new NetworkProvider(network, ProviderLocation.Source, log), box, null, options, log);
-            var snapshot = new SyncSnapshotStorageController(new SyncSnapshotFileStorage(Path.Combine(_root, "snapshot.json")), "box sync task 1", log);
-            return new SyncEngine(demands.GetSp1(), demands.GetSp2(), snapshot, () => false, options, log).Synchronize();
+            var demands = new CrossProviderDemands(new NetworkProvider(network, ProviderLocation.Source, log), store(kind).provider(log), null, options, log);
+            var snapshot = new SyncSnapshotStorageController(new SyncSnapshotFileStorage(Path.Combine(_root, "snapshot.json")), kind + " sync task 1", log);
+            new SyncEngine(demands.GetSp1(), demands.GetSp2(), snapshot, () => false, options, log).Synchronize();
         }
 
-        [Fact]
-        public void Sync_TakesTheNetworkFilesUpToBox_TheBoxFilesDown_AndChangesUpAgain()
+        // A sync takes the network's new files up and the store's down, then a file changed on the network up as its new version;
+        // a sync never deletes, a backup that propagates deletes removes from the store a file deleted on the network.
+        [Theory]
+        [InlineData("Box")]
+        [InlineData("Dropbox")]
+        [InlineData("GoogleDrive")]
+        [InlineData("OneDrive")]
+        [InlineData("Egnyte")]
+        [InlineData("Procore")]
+        [InlineData("BIM360")]
+        [InlineData("ProjectWise")]
+        public void Sync_TakesNewFilesBothWaysAndChangesUp_BackupPropagatesDeletes(string kind)
         {
             var network = Path.Combine(_root, "network");
             write(network, "a.txt", "from the network");
             write(network, Path.Combine("sub", "b.txt"), "from the network's subfolder");
-            write(_box, Path.Combine("docs", "c.txt"), "from Box");
+            var storeFolder = store(kind).folder;
+            write(storeFolder, Path.Combine("docs", "c.txt"), "from the store");
 
-            sync(network);
+            sync(kind, SyncEngineDirection.Sync, network);
 
-            Assert.Equal("from the network", File.ReadAllText(Path.Combine(_box, "a.txt")));
-            Assert.Equal("from the network's subfolder", File.ReadAllText(Path.Combine(_box, "sub", "b.txt")));
-            Assert.Equal("from Box", File.ReadAllText(Path.Combine(network, "docs", "c.txt")));
+            Assert.Equal("from the network", File.ReadAllText(Path.Combine(storeFolder, "a.txt")));
+            Assert.Equal("from the network's subfolder", File.ReadAllText(Path.Combine(storeFolder, "sub", "b.txt")));
+            Assert.Equal("from the store", File.ReadAllText(Path.Combine(network, "docs", "c.txt")));
+            Assert.Equal(new[] { "a.txt", "docs/c.txt", "sub/b.txt" }, Directory.GetFiles(network, "*", SearchOption.AllDirectories)
+                .Select(f => f.Substring(network.Length + 1).Replace('\\', '/')).OrderBy(f => f, StringComparer.Ordinal));
 
-            // a file changed on the network since goes up again as a new version of the Box file
             File.WriteAllText(Path.Combine(network, "a.txt"), "from the network, changed");
             File.SetLastWriteTimeUtc(Path.Combine(network, "a.txt"), DateTime.UtcNow.AddHours(1));
+            sync(kind, SyncEngineDirection.Sync, network);
 
-            sync(network);
+            Assert.Equal("from the network, changed", File.ReadAllText(Path.Combine(storeFolder, "a.txt")));
 
-            Assert.Equal("from the network, changed", File.ReadAllText(Path.Combine(_box, "a.txt")));
+            File.Delete(Path.Combine(network, "sub", "b.txt"));
+            sync(kind, SyncEngineDirection.Backup, network);
+
+            Assert.False(File.Exists(Path.Combine(storeFolder, "sub", "b.txt")));
+            Assert.Equal("from the store", File.ReadAllText(Path.Combine(storeFolder, "docs", "c.txt")));
         }
 
         // The task's token of the cloud store, valid for an hour.

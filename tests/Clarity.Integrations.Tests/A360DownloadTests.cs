@@ -81,7 +81,7 @@ namespace Clarity.Integrations.Tests
         {
             var all = new[]
                 {
-                    ("CLARITY.EXTERNALPROJECTID", "b." + StoreRequest.IdOf("Firm/Tower")),
+                    ("CLARITY.EXTERNALPROJECTID", "b." + StoreRequest.GuidOf("Firm/Tower")),
                     ("Clarity.ProjectExternalId", "P1"), ("Clarity.HubName", "Firm"), ("Clarity.SkyscraperProjectName", "Tower"),
                     ("Destination Path", Path.Combine(_root, "target")), ("File Wildcards", "*.*")
                 }.Concat(parameters)

@@ -36,7 +36,7 @@ namespace Clarity.Integrations.Tests
         public void ExtractsTheProjectsAdminDataIntoTheDestination()
         {
             var task = BIMTrackBackupTests.NewTask("BIM360 Data Extraction", ("CLARITY.HUBNAME", "Extract Firm"),
-                ("Clarity.ExternalProjectId", "b." + StoreRequest.IdOf("Extract Firm/Tower")), ("BIM360 Service Groups", "admin"),
+                ("Clarity.ExternalProjectId", "b." + StoreRequest.GuidOf("Extract Firm/Tower")), ("BIM360 Service Groups", "admin"),
                 ("Destination Path", "[artifactfolder]/extract"));
             var plugin = BIMTrackBackupTests.Initialized("BIM360 Data Extraction", _root);
 
@@ -45,7 +45,7 @@ namespace Clarity.Integrations.Tests
 
             var target = Path.Combine(_root, "extract");
             Assert.Equal(new[] { "admin_projects.csv", "autodesk_data_extract.zip" }, Directory.GetFiles(target).Select(Path.GetFileName).OrderBy(n => n));
-            Assert.Equal("id,name\r\n" + StoreRequest.IdOf("Extract Firm/Tower") + ",\"Tower\"\r\n", File.ReadAllText(Path.Combine(target, "admin_projects.csv")));
+            Assert.Equal("id,name\r\n" + StoreRequest.GuidOf("Extract Firm/Tower") + ",\"Tower\"\r\n", File.ReadAllText(Path.Combine(target, "admin_projects.csv")));
             Assert.Equal(2, task.OutputFiles.Count);
         }
     }

@@ -112,7 +112,7 @@ namespace Clarity.FileSync
 
         public IFileSync UploadNewVersion(IFileSync originalFile, UploadExistingFileDetails uploadFileDetails)
         {
-            var folder = BaseSyncItem.GetDirectoryFromSyncItem(originalFile);
+            var folder = BaseSyncItem.GetDirectoryFromSyncItem(uploadFileDetails.ExistingfileSync); // the Dropbox file (originalFile may be the one that replaces it)
 
             Task<IFileSync> t = UploadFileAsync(DropboxFormatting.formatFolderPath(folder), uploadFileDetails, uploadFileDetails.ExistingfileSync.name);
             IFileSync result;

@@ -27,7 +27,8 @@ namespace Clarity.FileSync
             var query = FileAccessorTypeCast.getFileAccessorAndThrow<IProjectFileAccessorQuery>(connection.fileAccessor);
             var found = new List<FileAccessorModelData>();
             query.GetFolders(connection.BasePath, includeSubfolders, found);
-            return found.Select(md => ProjectWiseFolderSyncData.create(md, connection)).ToList();
+            // the accessor lists the connection's folder itself too, with an empty relative path: only the folders below it are synced
+            return found.Where(md => !md.RelativePath.IsEmpty()).Select(md => ProjectWiseFolderSyncData.create(md, connection)).ToList();
         }
     }
 }

@@ -129,7 +129,7 @@ namespace Dalrafen.FileSync
         }
         public IFileSync UploadNewVersion(IFileSync originalFile, UploadExistingFileDetails uploadFileDetails)
         {
-            if (!(originalFile is GoogleDriveFileFolderData existingFileData))
+            if (!(uploadFileDetails.ExistingfileSync is GoogleDriveFileFolderData existingFileData)) // the Drive file (originalFile may be the one that replaces it)
             { throw new ApplicationException("Expected existing file to be a GoogleDrive File, but it is " + originalFile.GetType().Name); }
 
             var serverFileID = Upload(null, existingFileData.id, uploadFileDetails);

@@ -53,7 +53,7 @@ namespace Dalrafen.FileSync
 
         public bool CheckAndCreateFolder(string fromTopFolder, string relativePath)
         {
-            return getPWApiCreate().CreateFolderPath(_projectWiseConnection.BasePath+relativePath);
+            return getPWApiCreate().CreateFolderPath(Clarity.SysUtils.PathExtension.CombinePathWithCatchAndAlternate(_projectWiseConnection.BasePath, relativePath));
         }
 
 

@@ -205,7 +205,7 @@ namespace Clarity.FileSync.Engine.Providers
             var fullPath = Path.Combine(Path.GetFullPath(_baseDirectory), relativePath.CleanAndFormatPathToSlashType());
             try
             {
-                if (File.Exists(fullPath) && !options.ForceOverwrite && string.Equals(Path.GetFullPath(fileName), fullPath, StringComparison.OrdinalIgnoreCase))
+                if (File.Exists(fullPath) && string.Equals(Path.GetFullPath(fileName), fullPath, StringComparison.OrdinalIgnoreCase)) // downloaded in place: a forced overwrite would copy the file onto itself
                 {
                     LogInfo("Direct Download " + relativePath.CleanAndFormatPathToSlashType() + ".");
                     var isSetWriteTime = setWriteTime(fullPath, modifiedDate);

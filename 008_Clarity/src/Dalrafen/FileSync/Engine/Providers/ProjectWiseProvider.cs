@@ -60,6 +60,11 @@ namespace Dalrafen.FileSync.Engine.Providers
             }
         }
 
+        // GetFile downloads into folders named by path hashes below its own temp folder, which Cleanup removes: never into the other side's folder
+        public override void SetOverrideDirectory(string overrideDir, bool flat = false)
+        {
+        }
+
         public ReliableSnapshotValues ReliableSnapshotValuesTypes
         {
             get
