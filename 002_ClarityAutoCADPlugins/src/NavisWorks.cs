@@ -103,6 +103,7 @@ namespace Clarity.AutoCADPlugins
                 {
                     _artifactFolder = Path.Combine(_artifactFolder, "_ProjectArtifacts", "nw");
                 }
+                _artifactFolder.ExistsOrCreateFolderThrow();
                 string cadConfigPath = CADPlatformFinder.GetLaunchLocationFromConfig("Clarity.ScriptExtPlugins.dll.config", _currentTask.AddToLog);
 
                 CADPlatformFinder finder = new CADPlatformFinder(_coreConsole, _cadProduct, _cadVersion, t.ClarityWindowsUserSid, _currentTask.AddToLog);
@@ -311,7 +312,7 @@ namespace Clarity.AutoCADPlugins
                 {
                     _currentTask.AddToLog("No files returned in output!", false);
                 }
-                if (taskResults.Status == Clarity.DistributedTasks.TaskManagerConsts.TaskStatusEnum.Error ||
+                if (taskResults.Status == Clarity.DistributedTasks.TaskManagerConsts.TaskStatusEnum.Failed ||
                     (taskResults.Status == Clarity.DistributedTasks.TaskManagerConsts.TaskStatusEnum.Error && !String.IsNullOrEmpty(taskResults.ErrorMessage)))
                 {
                     _currentTask.ErrorMessage = _currentTask.ErrorMessage + Environment.NewLine + taskResults.ErrorMessage;

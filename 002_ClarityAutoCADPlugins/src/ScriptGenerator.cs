@@ -55,13 +55,13 @@ namespace Clarity.AutoCADPlugins
             AddPlant3dOpenProject(t, ref sb);
 
             string p = this._cadYear >= 2025 ? "net8.0" : "net48";
-            string tempplugin = "C:\\Program Files\\VelbeDor Technologies\\Clarity Task Server for Revit\\Clarity Task Server for Windows\\"+p+"\\";
+            string tempplugin = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, p);
             string taskProcessorPath = System.IO.Path.Combine(tempplugin, "Clarity.AcadTaskProcessor.dll");
             if (!System.IO.File.Exists(taskProcessorPath))
             {
                 //log, but fall back
                 _log?.Invoke("WARN: Unable to find the framework specific version of AcadTaskProcessor. Falling back to using the net48 version");
-                taskProcessorPath = System.IO.Path.Combine("C:\\Program Files\\VelbeDor Technologies\\Clarity Task Server for Revit\\Clarity Task Server for Windows\\", "Clarity.AcadTaskProcessor.dll");
+                taskProcessorPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Clarity.AcadTaskProcessor.dll");
             }
             if (!File.Exists(taskProcessorPath))
             {

@@ -49,6 +49,7 @@ namespace Clarity.DistributedTasks
             , Cancelling
             , Queued
             , Claimed
+            , Failed
         }
 
         public enum TaskScopeEnum

@@ -22,8 +22,9 @@ namespace Clarity.AcadTaskProcessor.Tests
             return folder;
         }
 
-        // The script loads the add-in built for the CAD release found in the install path (its last year);
-        // when the add-in is not installed the script is not written and the task fails with a plug-in error.
+        // The script loads the add-in built for the CAD release found in the install path (its last year) from
+        // beside the running program; when the add-in is not there the script is not written and the task fails
+        // with a plug-in error.
         [Fact]
         public void ScriptGeneratorReadsTheReleaseYearAndStopsWithoutTheAddIn()
         {

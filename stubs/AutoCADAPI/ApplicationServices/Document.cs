@@ -7,11 +7,11 @@ namespace Autodesk.AutoCAD.ApplicationServices
 {
     public class Document
     {
-        internal Document(string fileName, Editor editor)
+        internal Document(string fileName, bool isNew)
         {
             Name = fileName;
-            Database = new Database(fileName);
-            Editor = editor;
+            Database = new Database(fileName, isNew);
+            Editor = new Editor();
         }
 
         public string Name { get; }

@@ -3,6 +3,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum FindFileHint
     {
-        Default
+        Default,
+        XRefDrawing
     }
 }

@@ -1,17 +1,15 @@
-// Stand-in for the CAD drawing program's command line (Autodesk.AutoCAD.EditorInput.Editor).
+// Stand-in for the CAD drawing program's command line (Autodesk.AutoCAD.EditorInput.Editor): messages go to the
+// program's output, prompts take the next input of the command line (AutoCADHost.CommandLine).
 using System;
-using System.Collections.Generic;
+using System.Linq;
+using AutoCADHost;
 
 namespace Autodesk.AutoCAD.EditorInput
 {
     public class Editor
     {
-        private readonly Queue<string> _answers;
-
-        // The answers typed at the command line, in order; a prompt with none left is cancelled.
-        internal Editor(IEnumerable<string> answers)
+        internal Editor()
         {
-            _answers = new Queue<string>(answers);
         }
 
         public void WriteMessage(string message, params object[] parameter)
@@ -19,14 +17,17 @@ namespace Autodesk.AutoCAD.EditorInput
             Console.Write(parameter == null || parameter.Length == 0 ? message : string.Format(message, parameter));
         }
 
+        // A prompt with no input left is cancelled.
         public PromptResult GetString(PromptStringOptions options)
         {
-            Console.Write(options.Message);
-            if (_answers.Count == 0)
-                return new PromptResult(PromptStatus.Cancel, null);
-            string answer = _answers.Dequeue();
-            Console.WriteLine(answer);
-            return new PromptResult(PromptStatus.OK, answer);
+            string answer = CommandLine.Current.Answer(options.Message);
+            return answer == null ? new PromptResult(PromptStatus.Cancel, null) : new PromptResult(PromptStatus.OK, answer);
+        }
+
+        // Runs a command at once, its prompts answered by the values that follow its name.
+        public void Command(params object[] parameter)
+        {
+            CommandLine.Current.RunNested(parameter.Select(p => Convert.ToString(p, System.Globalization.CultureInfo.InvariantCulture)).ToList());
         }
     }
 }

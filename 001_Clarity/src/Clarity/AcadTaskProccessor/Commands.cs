@@ -153,7 +153,7 @@ namespace Clarity.AcadTaskProccessor
                 if (_totalCommands>0)
                 {
                     Controller.LogTrace(String.Format("\n{0} Looking for {1} total commands finished.", DateTime.Now.ToShortTimeString(), _totalCommands));
-                    while (_totalCommands < _commandsFinished && i < 20)
+                    while (_commandsFinished < _totalCommands && i < 20)
                     {
                         Controller.LogTrace(String.Format("\n{0} - Waiting round {1} : {2}/{3}", DateTime.Now.ToShortTimeString(), i++, _commandsFinished, _totalCommands));
                         System.Threading.Thread.Sleep(5000);

@@ -17,10 +17,13 @@ namespace Clarity.ScriptExtPlugins
             { "AdskAcc", IOTypes.AdskAcc }
         };
 
-        /// <returns>false, with Network, when the value names no target</returns>
+        /// <returns>false, with a target that is none of the IOTypes (the callers' "unknown" case), when the value names no target</returns>
         public static bool TryGetTarget(string parameterValue, out IOTypes target)
         {
-            return Targets.TryGetValue((parameterValue ?? "").Replace(" ", ""), out target);
+            if (Targets.TryGetValue((parameterValue ?? "").Replace(" ", ""), out target))
+                return true;
+            target = (IOTypes)(-1);
+            return false;
         }
     }
 }

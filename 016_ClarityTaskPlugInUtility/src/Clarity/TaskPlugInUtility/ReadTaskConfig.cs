@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Xml;
 
 namespace Clarity.TaskPlugInUtility
@@ -12,6 +14,10 @@ namespace Clarity.TaskPlugInUtility
         public static string Read(string configFileName, string key, string defaultValue = "")
         {
             string configPath = Path.Combine(Path.GetDirectoryName(typeof(ReadTaskConfig).Assembly.Location), configFileName);
+            // a plug-in loaded from a folder of its own (the Windows task service's plugins folder) has its .config beside it
+            Assembly plugIn = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => string.Equals(a.GetName().Name + ".dll.config", configFileName, StringComparison.OrdinalIgnoreCase));
+            if (!File.Exists(configPath) && plugIn != null)
+                configPath = Path.Combine(Path.GetDirectoryName(plugIn.Location), configFileName);
             if (!File.Exists(configPath))
                 return defaultValue;
 
