@@ -28,13 +28,15 @@ namespace Clarity.Integrations.Tests
             Directory.Delete(_root, true);
         }
 
-        // The build puts Clarity.Integrations.dll into the plugins folder beside Clarity.TaskServerWinService.dll; the
-        // loader finds every integration plug-in there, each with its task form, and FileCopy is the one for its type.
+        // The build puts Clarity.Integrations.dll into the plugins folder beside Clarity.TaskServerWinService.dll (beside
+        // the CAD plug-ins); the loader finds every integration plug-in there, each with its task form, and FileCopy is
+        // the one for its type.
         [Fact]
         public void LoaderFindsThePluginsAndTheOneForFileCopy()
         {
-            Assert.Equal(12, _plugins.Length);
-            foreach (var p in _plugins)
+            var integrations = _plugins.Where(p => p.GetType().Assembly.GetName().Name == "Clarity.Integrations").ToList();
+            Assert.Equal(12, integrations.Count);
+            foreach (var p in integrations)
             {
                 var options = new PlugIn("1.0");
                 p.GetPlugInOptions(options);
