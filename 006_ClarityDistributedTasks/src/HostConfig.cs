@@ -65,17 +65,16 @@ namespace Clarity.DistributedTasks
 
         public static HostConfig GetHostConfig(string hostName, Action<string> loggingMethod)
         {
+            // The file's entry, else the one of the configuration this process holds (a host added, not saved yet)
             var config = TaskConfiguration.Read();
-            if (config == null)
-            {
+            var hc = find(config) ?? find(TaskConfiguration.Held);
+            if (hc == null && config == null)
                 loggingMethod?.Invoke($"No task server configuration at {TaskConfiguration.DefaultFile}: no host configuration for '{hostName}'.");
-                return null;
-            }
-
-            var hc = config.HostConfigs.FirstOrDefault(h => h.IsSameMachine(hostName, true));
-            if (hc == null)
+            else if (hc == null)
                 loggingMethod?.Invoke($"No host configuration for '{hostName}' in {TaskConfiguration.DefaultFile}.");
             return hc;
+
+            HostConfig find(TaskConfiguration c) => c?.HostConfigs?.FirstOrDefault(h => h.IsSameMachine(hostName, true));
         }
 
         private static string shortName(string hostName)

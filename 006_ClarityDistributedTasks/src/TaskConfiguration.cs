@@ -26,6 +26,17 @@ namespace Clarity.DistributedTasks
 
         private IGlobalTaskConfiguration _centralizedSettings;
 
+        // The configuration this process holds: the last one it made or read for itself (Read, a look at the file,
+        // doesn't count). HostConfig.GetHostConfig falls back on its hosts: the tray's host added but not saved yet.
+        internal static TaskConfiguration Held { get; private set; }
+        [ThreadStatic] private static bool _reading;
+
+        public TaskConfiguration()
+        {
+            if (!_reading)
+                Held = this;
+        }
+
         public List<HostConfig> HostConfigs { get; set; } = new List<HostConfig>();
 
         // Schedule: all day, or between StartingTime and EndTime (time of day only)
@@ -110,12 +121,22 @@ namespace Clarity.DistributedTasks
         public static TaskConfiguration Read()
         {
             var file = DefaultFile;
-            return File.Exists(file) ? Deserialize(file) : null;
+            if (!File.Exists(file))
+                return null;
+            _reading = true;
+            try
+            {
+                return Deserialize(file);
+            }
+            finally
+            {
+                _reading = false;
+            }
         }
 
         /// <summary>
-        /// Reads a configuration file. The host's own entry given as hc (edited, not yet saved)
-        /// stands in the result in place of the one read from the file.
+        /// Reads a configuration file. Given a host being edited (hc), only the settings are read: the
+        /// caller holds the hosts (hc among them, edited, not yet saved) and adds them itself.
         /// </summary>
         public static TaskConfiguration Deserialize(string file, HostConfig hc = null)
         {
@@ -123,13 +144,8 @@ namespace Clarity.DistributedTasks
             using (var stream = File.OpenRead(file))
                 config = (TaskConfiguration)new XmlSerializer(typeof(TaskConfiguration)).Deserialize(stream);
 
-            config.HostConfigs = config.HostConfigs ?? new List<HostConfig>();
-            if (hc != null)
-            {
-                var i = config.HostConfigs.FindIndex(h => h.IsSameMachine(hc.HostName, false));
-                if (i >= 0)
-                    config.HostConfigs[i] = hc;
-            }
+            if (config.HostConfigs == null || hc != null)
+                config.HostConfigs = new List<HostConfig>();
             return config;
         }
 
@@ -185,9 +201,10 @@ namespace Clarity.DistributedTasks
             return PerformanceInfo.GetProcessorMemoryConsumption() > MaxRevitMemoryConsumptionPercentage;
         }
 
+        /// <summary>True when a product is chosen for the version ("(None)" is saved as "").</summary>
         public bool IsRevitVersionConfigured(string version)
         {
-            return !string.IsNullOrEmpty(version) && WhichRevit != null && WhichRevit.ContainsKey(version);
+            return !string.IsNullOrEmpty(version) && WhichRevit != null && WhichRevit.TryGetValue(version, out var product) && !string.IsNullOrEmpty(product);
         }
 
         public int GetHighestRevitConfigured()
@@ -217,7 +234,7 @@ namespace Clarity.DistributedTasks
         {
             foreach (var key in WhichRevit?.Keys ?? Enumerable.Empty<string>())
             {
-                if (int.TryParse(key, out var v))
+                if (IsRevitVersionConfigured(key) && int.TryParse(key, out var v))
                     yield return v;
             }
         }

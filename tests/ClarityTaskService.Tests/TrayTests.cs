@@ -32,6 +32,12 @@ namespace ClarityTaskService.Tests
                     }
                     form.Close();
 
+                    // no modeller product here: every release is saved as "(None)", which this session launches none of
+                    var saved = field<Controller>(form, "_controller").GetConfiguration();
+                    Assert.Equal("", saved.WhichRevit["2022"]);
+                    Assert.False(saved.IsRevitVersionConfigured("2022"));
+                    Assert.Equal(0, saved.GetHighestRevitConfigured());
+
                     var read = new Controller(null).GetConfiguration();
                     Assert.Equal(7, read.PollingInterval);
                     Assert.Equal(revitTemp, read.TempFileLocation);
@@ -87,13 +93,69 @@ namespace ClarityTaskService.Tests
             }
         }
 
+        // Deleting a host that takes the central server's settings reads the file's settings again: the hosts stay those held.
         [Fact]
-        public void DiagnosticsArchiveHoldsTheReportAndTheTrayLogs()
+        public void DeletingAHostWithGlobalSettingsLeavesTheOtherHostOnce()
         {
             using (var programData = new ProgramDataScope())
             {
-                var logs = Directory.CreateDirectory(Path.Combine(programData.Folder, "Logs")).FullName;
-                File.WriteAllText(Path.Combine(logs, "ClarityTaskService.log"), "tray log line");
+                new TaskConfiguration
+                {
+                    HostConfigs = { new HostConfig { HostName = "localhost:1", UseCentralizedSettings = true }, new HostConfig { HostName = "ClarityCloud", IsClarityCloud = true } },
+                    TempFileLocation = programData.Folder,
+                    ArtifactFileLocation = Path.GetTempPath(),
+                }.Serialize(programData.ConfigFile);
+                var form = showConfigurationForm();
+                using (answerModalForms(f => f.DialogResult = DialogResult.Yes))
+                {
+                    field<ListView>(form, "lvHosts").Items[0].Selected = true;
+                    click(form, "btnHostDelete_Click");
+                    click(form, "btnOK_Click");
+                }
+                form.Close();
+
+                Assert.Equal("ClarityCloud", Assert.Single(TaskConfiguration.Deserialize(programData.ConfigFile).HostConfigs).HostName);
+            }
+        }
+
+        // A cloud host added in the host dialog gets its host controller at once, before the configuration is saved.
+        [Fact]
+        public void CloudHostAddedInTheHostDialogIsWorkedOnBeforeItIsSaved()
+        {
+            using (new ProgramDataScope())
+            {
+                var form = showConfigurationForm();
+                Action<Form> answer = f =>
+                {
+                    if (f is HostAddEditForm host)
+                    {
+                        field<RadioButton>(host, "rbClarityCloud").Checked = true;
+                        field<TextBox>(host, "tbAPIKey").Text = "office-key";
+                        field<TextBox>(host, "tbCloudAPISecret").Text = "office-secret";
+                        click(host, "btnOK_Click");
+                    }
+                    else
+                    {
+                        f.DialogResult = DialogResult.OK;
+                    }
+                };
+                using (answerModalForms(answer))
+                {
+                    click(form, "button1_Click");
+                }
+                form.Close();
+
+                var hostController = field<Controller>(form, "_controller").GetHostController("ClarityCloud");
+                Assert.True(hostController?.Config.IsClarityCloud);
+                Assert.NotNull(hostController.GetTaskManager());
+            }
+        }
+
+        [Fact]
+        public void DiagnosticsArchiveHoldsTheReportAndTheTrayLogs()
+        {
+            using (new ProgramDataScope())
+            {
                 var zip = Path.Combine(Path.GetTempPath(), "TrayDiagnostics" + Guid.NewGuid().ToString("N") + ".zip");
                 try
                 {
@@ -105,7 +167,7 @@ namespace ClarityTaskService.Tests
                         var report = read(DiagnosticsForm.DetailsEntry);
                         Assert.Contains("PollingInterval: 1", report);
                         Assert.Contains("This HostName: " + Environment.MachineName, report);
-                        Assert.Equal("tray log line", read("ClarityTaskService.log"));
+                        Assert.Contains("Starting Up...ClarityTaskService", read("ClarityTaskService.log")); // the tray's own log
                     }
                 }
                 finally
