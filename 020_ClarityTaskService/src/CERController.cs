@@ -20,7 +20,7 @@ namespace ClarityTaskService
         {
             try
             {
-                CERService.CustomerErrorReportingSoapClient client = new CERService.CustomerErrorReportingSoapClient(getBasicHttpBinding(false), new EndpointAddress("http://swservice.example/Software/CustomerErrorReporting.asmx"));
+                CERService.CustomerErrorReportingSoapClient client = new CERService.CustomerErrorReportingSoapClient(getBasicHttpBinding(false), new EndpointAddress(System.Configuration.ConfigurationManager.AppSettings["CustomerErrorReportingUrl"] ?? "http://swservice.example/Software/CustomerErrorReporting.asmx"));
 
                 CERService.ArrayOfString keywordsArray = new CERService.ArrayOfString();
                 CERService.ArrayOfString valuesArray = new CERService.ArrayOfString();
@@ -67,7 +67,7 @@ namespace ClarityTaskService
         {
             try
             {
-                CERApiServiceClient client = new CERApiServiceClient("https://software.example/v1/CustomerReport");
+                CERApiServiceClient client = new CERApiServiceClient(System.Configuration.ConfigurationManager.AppSettings["CustomerReportUrl"] ?? "https://software.example/v1/CustomerReport");
                 byte[] diagFilesBytes = null;
                 String diagFileName = null;
                 if (filesToSend != null && filesToSend.Count > 0)

@@ -5,8 +5,10 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Clarity.DistributedTasks;
+using Clarity.Tests.Shared;
 using ClarityClient.UI;
 using ClarityTaskService.UI;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace ClarityTaskService.Tests
@@ -173,6 +175,28 @@ namespace ClarityTaskService.Tests
                 finally
                 {
                     File.Delete(zip);
+                }
+            }
+        }
+
+        // The diagnostics' Send button: the report, with the tray's logs zipped, lands in the error report service's stand-in.
+        [Fact]
+        public void DiagnosticsSentLandInTheErrorReportService()
+        {
+            using (new ProgramDataScope())
+            {
+                var form = new DiagnosticsForm(new Controller(null));
+                field<TextBox>(form, "tbDescription").Text = "the tray stopped";
+                using (answerModalForms(f => f.DialogResult = DialogResult.OK))
+                {
+                    click(form, "btnSend_Click");
+                }
+
+                var report = Assert.Single(Directory.GetFiles(CloudStores.Folder("cer"), "report.json", SearchOption.AllDirectories));
+                Assert.Equal("the tray stopped", (string)JObject.Parse(File.ReadAllText(report))["ProblemDescription"]);
+                using (var zip = ZipFile.OpenRead(Assert.Single(Directory.GetFiles(Path.GetDirectoryName(report), "*.zip"))))
+                {
+                    Assert.NotNull(zip.GetEntry("ClarityTaskService.log"));
                 }
             }
         }

@@ -47,7 +47,8 @@ namespace Clarity.Tests.Shared
             foreach (var (key, store) in new[] {
                 ("BoxApiBaseUrl", "box"), ("BoxUploadApiBaseUrl", "box"), ("OneDriveApiBaseUrl", "graph"), ("MicrosoftGraphApiBaseUrl", "graph"),
                 ("GoogleDriveApiBaseUrl", "google"), ("EgnyteApiBaseUrl", "egnyte"), ("ProcoreApiBaseUrl", "procore"),
-                ("AconexApiBaseUrl", "aconex"), ("BIM360ApiBaseUrl", "bim360") })
+                ("AconexApiBaseUrl", "aconex"), ("BIM360ApiBaseUrl", "bim360"),
+                ("CustomerReportUrl", "cer/v1/CustomerReport") })
             {
                 config.AppSettings.Settings.Remove(key);
                 config.AppSettings.Settings.Add(key, $"http://localhost:{port}/{store}");
