@@ -42,7 +42,7 @@ namespace CloudStoreServer
         // The fields of the SendDiagnostics element of a SOAP request: text, or the strings of an array.
         private static JObject fromEnvelope(byte[] body)
         {
-            var call = XDocument.Parse(Encoding.UTF8.GetString(body)).Descendants().First(e => e.Name.LocalName == "SendDiagnostics");
+            var call = XDocument.Load(new MemoryStream(body)).Descendants().First(e => e.Name.LocalName == "SendDiagnostics");
             return new JObject(call.Elements().Select(e => new JProperty(e.Name.LocalName,
                 e.HasElements ? (JToken)new JArray(e.Elements().Select(i => i.Value)) : e.Value)));
         }
