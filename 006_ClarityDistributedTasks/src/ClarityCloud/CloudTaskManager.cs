@@ -24,7 +24,7 @@ using Clarity.DistributedTasks.Helpers;
 
 namespace Clarity.DistributedTasks.ClarityCloud
 {
-    public class CloudTaskManager : CloudRestClientBase, ITaskManager, IUploadCloud
+    public partial class CloudTaskManager : CloudRestClientBase, ITaskManager, IUploadCloud
     {
         private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(CloudTaskManager));
         private readonly HostConfig _hostConfig;
@@ -664,7 +664,7 @@ namespace Clarity.DistributedTasks.ClarityCloud
         }
         public IServerSettings GetSettingsMgr()
         {
-            return new CloudSettingsMgr();
+            return new CloudSettingsMgr(_hostConfig.HostName, _taskServerType);
         }
         private void setCancelled(int id)
         {
