@@ -91,7 +91,7 @@ namespace Clarity.RevitTaskPlugins.Tests
             Assert.Equal("A_101 - Ground Floor Rev C - P-042", name);
         }
 
-        private class Logger : ITaskLogger
+        internal class Logger : ITaskLogger
         {
             public string Prefix { get; set; }
             public bool supportsQATests => false;

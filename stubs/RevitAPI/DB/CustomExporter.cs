@@ -1,6 +1,7 @@
 // Stand-in for the BIM modeller's API: the custom export, which walks a 3D view and hands what it shows to
-// an export context (an add-in's writer of its own format).
+// an export context (an add-in's writer of its own format): the view, then each element of the model it shows.
 using System;
+using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
@@ -9,6 +10,23 @@ namespace Autodesk.Revit.DB
         bool Start();
 
         void Finish();
+
+        RenderNodeAction OnViewBegin(ViewNode node);
+
+        void OnViewEnd(ElementId elementId);
+
+        RenderNodeAction OnElementBegin(ElementId elementId);
+
+        void OnElementEnd(ElementId elementId);
+    }
+
+    public enum RenderNodeAction { Proceed, Skip }
+
+    public partial class ViewNode
+    {
+        internal ViewNode(ElementId viewId) { ViewId = viewId; }
+
+        public ElementId ViewId { get; }
     }
 
     public partial class CustomExporter : IDisposable
@@ -34,6 +52,15 @@ namespace Autodesk.Revit.DB
             }
             if (_context.Start())
             {
+                if (_context.OnViewBegin(new ViewNode(view.Id)) == RenderNodeAction.Proceed)
+                {
+                    foreach (var element in _document.Elements.Values.Where(e => !(e is View) && e.Category != null).ToList())
+                    {
+                        if (_context.OnElementBegin(element.Id) == RenderNodeAction.Proceed)
+                            _context.OnElementEnd(element.Id);
+                    }
+                }
+                _context.OnViewEnd(view.Id);
                 _context.Finish();
             }
         }
