@@ -27,6 +27,9 @@ namespace CloudStoreServer
             {
                 if (request.Route.StartsWith("data-connector/v1/accounts/"))
                     handleDataConnector(request, s);
+                else if (handleModels(request, s)) // cloud models (Bim360Store.Models.cs)
+                {
+                }
                 else if (request.Method == "GET")
                     handleDocuments(request, s);
             }

@@ -30,8 +30,8 @@ namespace Autodesk.Revit.ApplicationServices
 
         public string RecordingJournalFilename { get; }
 
-        // The user signed in to the cloud services; the stand-in session signs in to none.
-        public string LoginUserId => "";
+        // The user signed in to the cloud services: the stand-in session is signed in as the machine's user.
+        public string LoginUserId => Environment.UserName;
 
         public string Username => Environment.UserName;
 
