@@ -57,6 +57,30 @@ namespace ClarityRevitTaskServer.Tests
             });
         }
 
+        // Revit Server backup: the server's administration service lists its models, the modeller copies each from the
+        // server, and the backup zip keeps them.
+        [Fact]
+        public void RevitServerBackupZipsTheModelsOfTheServersFolder()
+        {
+            withStores(stores =>
+            {
+                var projects = Path.Combine(stores, "RevitServerAdminRESTService2026", "Projects");
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Tower.rvt"), Path.Combine(Directory.CreateDirectory(projects).FullName, "Tower.rvt"));
+                var backups = Directory.CreateDirectory(Path.Combine(_folder, "backups")).FullName;
+                var (plugin, task) = handed(TaskSerializer.DeSerialize(new JObject
+                {
+                    ["Id"] = 84, ["TypeName"] = "BackupRevitServer", ["Target"] = "Projects", ["TargetType"] = "REVITSERVER", ["Scope"] = "Project", ["Server"] = "ClarityCloud",
+                    ["TaskParameters"] = JArray.FromObject(new[] { new { Name = "Backup Folder", Value = backups }, new { Name = "Revit Server Path", Value = $"RSN://localhost:{_storesPort}/Projects" },
+                        new { Name = "Revit Version", Value = "2026" }, new { Name = "Clarity.ProjectExternalId", Value = "tower" } }),
+                }.ToString()));
+
+                Assert.True(plugin.Execute(task), task.ErrorMessage);
+
+                using (var zip = System.IO.Compression.ZipFile.OpenRead(task.OutputFiles.Single()))
+                    Assert.Equal(new[] { "Tower.rvt" }, zip.Entries.Select(e => e.FullName.Replace('\\', '/').TrimStart('/')).Where(n => n.EndsWith(".rvt")).OrderBy(n => n));
+            });
+        }
+
         // As the controller hands a task to the plug-in that it loaded from its plugins folder: the task with the controller's
         // task logger, the plug-in initialized on the open model.
         private (Telsavia.PluginAPI.ITaskProcessor, Telsavia.PluginAPI.Task) handed(Clarity.DistributedTasks.Task distributed)

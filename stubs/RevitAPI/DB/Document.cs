@@ -181,6 +181,10 @@ namespace Autodesk.Revit.DB
             {
                 return ModelPathUtils.ConvertModelPathToUserVisiblePath(path);
             }
+            if (path is ServerPath server)
+            {
+                return server.Fetch("2026"); // a local copy of the model server's model (ServerPath.Models.cs), of the stand-in's release
+            }
             throw new Exceptions.RevitServerUnauthorizedException("The model cannot be reached from this session: " + path);
         }
     }
