@@ -28,6 +28,9 @@ namespace CloudStoreServer
             {
                 if (request.Route.StartsWith("data-connector/v1/accounts/"))
                     handleDataConnector(request, s);
+                else if (handleModels(request, s)) // cloud models (Bim360Store.Models.cs)
+                {
+                }
                 else if (request.Method != "GET" || request.Route.EndsWith("/signeds3upload"))
                     handleUploads(request, s);
                 else
