@@ -111,8 +111,8 @@ namespace ClarityRevitTaskServer.Tests
             var hub = path.Split('/')[0];
             var project = string.Join("/", path.Split('/').Take(2));
             var all = parameters.Concat(new[] {
-                ("Clarity.ProjectExternalId", "tower"), ("CLARITY.HUBNAME", "b." + StoreRequest.GuidOf(hub)), ("CLARITY.SKYSCRAPERPROJECTNAME", "b." + StoreRequest.GuidOf(project)),
-                ("CLARITY.EXTERNALPROJECTID", "b." + StoreRequest.GuidOf(project)), ("CLARITY.MODELEXTERNALID", "urn:adsk.wipprod:dm.lineage:" + hex(path)),
+                ("Clarity.ProjectExternalId", "tower"), ("CLARITY.HUBNAME", "b." + CloudStoreServer.StoreRequest.GuidOf(hub)), ("CLARITY.SKYSCRAPERPROJECTNAME", "b." + CloudStoreServer.StoreRequest.GuidOf(project)),
+                ("CLARITY.EXTERNALPROJECTID", "b." + CloudStoreServer.StoreRequest.GuidOf(project)), ("CLARITY.MODELEXTERNALID", "urn:adsk.wipprod:dm.lineage:" + hex(path)),
                 ("CLARITY.BIM360MODELGUID", Guid.NewGuid().ToString()) });
             return TaskSerializer.DeSerialize(new JObject
             {
