@@ -56,6 +56,7 @@ namespace Telsavia.PluginAPI
                     case TaskManagerConsts.TaskStatusEnum.Completed:
                         numSuccess.Add(s.ToString());
                         break;
+                    case TaskManagerConsts.TaskStatusEnum.Failed:
                     case TaskManagerConsts.TaskStatusEnum.Error:
                     case TaskManagerConsts.TaskStatusEnum.Killed:
                         numFailed.Add(s.ToString());
