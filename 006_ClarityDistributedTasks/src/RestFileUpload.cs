@@ -82,7 +82,7 @@ public class RestFileUpload
                 request.AddHeader("FileUploadDestination", (int)uploadDestination == 0 ? "Artifacts" : "Backups");
                 request.AddHeader("SessionId", sessionId);
                 request.AddHeader("ContentRange", $"bytes {startBytes}-{endBytes - 1}/{fileUploadInfo.Length}");
-                request.AddParameter("requestBody", fileData, ParameterType.RequestBody, true);
+                request.AddParameter(new BodyParameter("requestBody", fileData, "application/stream", DataFormat.Binary));
                 // This is a workaround to get the RestClient to send the correct Content-Length: https://github.com/restsharp/RestSharp/issues/331#issuecomment-2146072987
                 request.AddParameter("Content-Length", byteRange);
                 RestResponse resp = await _restClient.ExecuteAsync(request);
@@ -139,7 +139,7 @@ public class RestFileUpload
         using (BinaryReader binaryReader = new BinaryReader(fileUploadInfo.InputStream))
         {
             byte[] fileData = binaryReader.ReadBytes((int)fileUploadInfo.Length);
-            request.AddParameter("requestBody", fileData, ParameterType.RequestBody, true);
+            request.AddParameter(new BodyParameter("requestBody", fileData, "application/stream", DataFormat.Binary));
             // This is a workaround to get the RestClient to send the correct Content-Length: https://github.com/restsharp/RestSharp/issues/331#issuecomment-2146072987
             request.AddParameter("Content-Length", fileUploadInfo.Length);
             

@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
+using Clarity.DistributedTasks;
+using Clarity.Tests.Shared;
+using Xunit;
+
+namespace Clarity.TaskServerWinService.Tests
+{
+    public class OnPremTaskServiceTests
+    {
+        // Behind the licence check, as ServiceController starts it for an on-premise host: the controller signs in to the
+        // central server (its stand-in), registers, takes the FileCopy task whose source folder it has and runs it: the
+        // task ends Completed with its log and its output (the copies, in the artifact folder) uploaded; the task whose
+        // source folder is missing is not claimed, and its log says why.
+        [Fact]
+        public void TheServiceTakesTheOnPremiseTasksItCanRunAndTheServerHasThemCompleted()
+        {
+            var root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "onpremtask_" + Guid.NewGuid().ToString("N"))).FullName;
+            var configFile = TaskConfiguration.DefaultFile;
+            var savedConfig = File.Exists(configFile) ? File.ReadAllBytes(configFile) : null;
+            try
+            {
+                using (var central = OnPremServers.Start(Path.Combine(root, "central")))
+                {
+                    new TaskConfiguration
+                    {
+                        HostConfigs = { new HostConfig { HostName = central.Host, UserName = "taskserver", Password = "secret" } },
+                        ArtifactFileLocation = Path.Combine(root, "artifacts"),
+                        TempFileLocation = Path.Combine(root, "temp"),
+                    }.Serialize(configFile);
+                    Directory.CreateDirectory(Path.Combine(root, "source"));
+                    File.WriteAllText(Path.Combine(root, "source", "A101.pdf"), "sheet A101");
+                    var target = Path.Combine(root, "artifacts", "Tower", "copies");
+                    var copy = OnPremServers.Write(central, "tasks/12.xml", fileCopy(Path.Combine(root, "source"), target));
+                    var missing = OnPremServers.Write(central, "tasks/13.xml", fileCopy(Path.Combine(root, "no-such-folder"), target));
+
+                    // as ServiceController.Start does behind the licence check, with the service's settings in this assembly's .config
+                    Telsavia.DllConfig.SetFile(typeof(OnPremTaskServiceTests).Assembly.Location + ".config");
+                    new WindowsTaskController(central.Host).Start();
+
+                    // the controller polls PollingMinutes (1) after its start
+                    string status(string file) => XElement.Load(file).Element("Status")?.Value;
+                    SpinWait.SpinUntil(() => status(copy) == "Completed" || status(copy) == "Error", TimeSpan.FromMinutes(3));
+
+                    var log = File.ReadAllText(Path.ChangeExtension(copy, ".log"));
+                    Assert.True(status(copy) == "Completed", status(copy) + ": " + log);
+                    Assert.Equal("sheet A101", File.ReadAllText(Path.Combine(target, "A101.pdf")));
+                    Assert.Contains("Copied 1/1 file(s)", log);
+                    Assert.Equal("sheet A101", File.ReadAllText(Path.Combine(central.DataFolder, "artifacts", "Tower", "copies", "A101.pdf")));
+                    Assert.Equal("New", status(missing));
+                    Assert.Null(XElement.Load(missing).Element("Processor"));
+                    Assert.Contains("does not exist", File.ReadAllText(Path.ChangeExtension(missing, ".log")));
+                }
+            }
+            finally
+            {
+                if (savedConfig != null)
+                    File.WriteAllBytes(configFile, savedConfig);
+                else
+                    File.Delete(configFile);
+                Directory.Delete(root, true);
+            }
+        }
+
+        private static string fileCopy(string source, string target)
+        {
+            return new XElement("WebTask", new XElement("TypeName", "FileCopy"), new XElement("Target", ""), new XElement("TargetType", "FILE"),
+                new XElement("Scope", "Server"), new XElement("Status", "New"), new XElement("Project", "Tower"),
+                new XElement("TaskParameters", new[] { ("Source Folder", source), ("Destination", "Folder"), ("Target Folder", target) }
+                    .Select(p => new XElement("WebTaskParameter", new XElement("Name", p.Item1), new XElement("Value", p.Item2))))).ToString();
+        }
+    }
+}
