@@ -20,7 +20,7 @@ namespace Clarity.Integrations.Tests
         public A360DownloadTests()
         {
             Directory.CreateDirectory(_root);
-            OAuthFileAccessorTokenAccess.OAuthManagerFor = server => new BIMTrackBackupTests.Tokens();
+            OnPremServers.Token("BIM360");
             _project = Path.Combine(CloudStores.Folder("bim360"), "Firm", "Tower");
             write("Project Files/A101.pdf", "sheet A101");
             write("Project Files/notes.txt", "notes");
@@ -87,7 +87,7 @@ namespace Clarity.Integrations.Tests
                 }.Concat(parameters)
                 .GroupBy(p => p.Item1).Select(g => g.Last())
                 .Select(p => "{ \"Name\": \"" + p.Item1 + "\", \"Value\": \"" + p.Item2 + "\" }");
-            var task = TaskSerializer.DeSerialize(@"{ ""Id"": 42, ""TypeName"": ""A360Download"", ""TargetType"": ""BIM360"", ""Server"": ""central"",
+            var task = TaskSerializer.DeSerialize(@"{ ""Id"": 42, ""TypeName"": ""A360Download"", ""TargetType"": ""BIM360"", ""Server"": """ + OnPremServers.Central.Host + @""",
                 ""Project"": ""Tower"", ""Scope"": ""Project"", ""Status"": ""InProgress"", ""TaskParameters"": [ " + string.Join(", ", all) + " ] }");
             return new Telsavia.PluginAPI.Task(task, null, Telsavia.PluginAPI.Task.EnvironmentType.WindowsTaskServer);
         }

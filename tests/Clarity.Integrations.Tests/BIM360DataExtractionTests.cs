@@ -18,7 +18,7 @@ namespace Clarity.Integrations.Tests
 
         public BIM360DataExtractionTests()
         {
-            OAuthFileAccessorTokenAccess.OAuthManagerFor = server => new BIMTrackBackupTests.Tokens();
+            OnPremServers.Token("BIM360");
             _account = Path.Combine(CloudStores.Folder("bim360"), "Extract Firm");
             Directory.CreateDirectory(Path.Combine(_account, "Tower", "Project Files"));
             Directory.CreateDirectory(Path.Combine(_account, "Annex", "Project Files"));

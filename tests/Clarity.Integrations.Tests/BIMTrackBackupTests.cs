@@ -21,7 +21,7 @@ namespace Clarity.Integrations.Tests
 
         public BIMTrackBackupTests()
         {
-            OAuthFileAccessorTokenAccess.OAuthManagerFor = server => new Tokens();
+            OnPremServers.Token("BIMTrack");
             // the plug-in reads BIMTrack's address from Clarity.Integrations.dll.config in the host's plugins folder
             var plugins = Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugins")).FullName;
             File.WriteAllText(Path.Combine(plugins, "Clarity.Integrations.dll.config"),
@@ -83,12 +83,12 @@ namespace Clarity.Integrations.Tests
             return plugin;
         }
 
-        // A task of the type for the project P1, as the central server hands it to the Windows task service.
+        // A task of the type for the project P1, as the central server (its stand-in) hands it to the Windows task service.
         internal static Telsavia.PluginAPI.Task NewTask(string type, params (string name, string value)[] parameters)
         {
             var all = new[] { ("Clarity.ProjectExternalId", "P1") }.Concat(parameters)
                 .Select(p => "{ \"Name\": \"" + p.Item1 + "\", \"Value\": \"" + p.Item2.Replace("\\", "\\\\") + "\" }");
-            var task = TaskSerializer.DeSerialize(@"{ ""Id"": 43, ""TypeName"": """ + type + @""", ""Server"": ""central"", ""Project"": ""Tower"",
+            var task = TaskSerializer.DeSerialize(@"{ ""Id"": 43, ""TypeName"": """ + type + @""", ""Server"": """ + OnPremServers.Central.Host + @""", ""Project"": ""Tower"",
                 ""Scope"": ""Project"", ""Status"": ""InProgress"", ""TaskParameters"": [ " + string.Join(", ", all) + " ] }");
             return new Telsavia.PluginAPI.Task(task, null, Telsavia.PluginAPI.Task.EnvironmentType.WindowsTaskServer);
         }
@@ -98,15 +98,6 @@ namespace Clarity.Integrations.Tests
             var file = Path.Combine(_project, path);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file, content);
-        }
-
-        // The central server's OAuth tokens: any project's token of any kind, valid for an hour.
-        internal sealed class Tokens : IOAuthManager
-        {
-            public OAuthToken GetOAuthToken(string oAuthType) => new OAuthToken("token", DateTime.UtcNow.AddHours(1));
-            public OAuthToken GetOAuthTokenForProject(string projectId, string oAuthType) => GetOAuthToken(oAuthType);
-            public bool RefreshOAuthToken(string oAuthType) => true;
-            public bool RefreshOAuthTokenForProject(string projectId, string oAuthType) => true;
         }
     }
 }

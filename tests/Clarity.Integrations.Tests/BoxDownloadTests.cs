@@ -14,7 +14,7 @@ namespace Clarity.Integrations.Tests
 
         public BoxDownloadTests()
         {
-            OAuthFileAccessorTokenAccess.OAuthManagerFor = server => new BIMTrackBackupTests.Tokens();
+            OnPremServers.Token("Box");
             _store = Path.Combine(CloudStores.Folder("box"), "Projects", "T" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(_store, "sub"));
             File.WriteAllText(Path.Combine(_store, "A101.pdf"), "sheet A101");

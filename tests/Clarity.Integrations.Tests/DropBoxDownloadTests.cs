@@ -3,6 +3,7 @@ using System.Configuration;
 using System.IO;
 using Clarity.TaskPlugInUtility;
 using Telsavia.PluginAPI;
+using Clarity.Tests.Shared;
 using Xunit;
 
 namespace Clarity.Integrations.Tests
@@ -15,7 +16,7 @@ namespace Clarity.Integrations.Tests
 
         public DropBoxDownloadTests()
         {
-            OAuthFileAccessorTokenAccess.OAuthManagerFor = server => new BIMTrackBackupTests.Tokens();
+            OnPremServers.Token("DropBox");
             // the Dropbox stand-in keeps the Dropbox in DropboxRootFolder, else in %TEMP%/Dropbox
             _store = Path.Combine(ConfigurationManager.AppSettings["DropboxRootFolder"] ?? Path.Combine(Path.GetTempPath(), "Dropbox"), _dropboxFolder);
             Directory.CreateDirectory(Path.Combine(_store, "sub"));

@@ -14,7 +14,7 @@ namespace Clarity.Integrations.Tests
 
         public EgnyteSyncTests()
         {
-            OAuthFileAccessorTokenAccess.OAuthManagerFor = server => new BIMTrackBackupTests.Tokens();
+            OnPremServers.Token("Egnyte");
             _store = Path.Combine(CloudStores.Folder("egnyte"), "Shared", "T" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(_store, "sub"));
             File.WriteAllText(Path.Combine(_store, "A101.pdf"), "sheet A101");

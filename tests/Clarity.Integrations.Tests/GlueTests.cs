@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using Clarity.DistributedTasks.Interfaces;
-using Moq;
+using Clarity.Tasks.Helpers;
+using Clarity.Tests.Shared;
 using Telsavia.PluginAPI;
 using Xunit;
 
@@ -63,21 +61,16 @@ namespace Clarity.Integrations.Tests
             Assert.Equal("roof model", File.ReadAllText(Path.Combine(_glue, "Tower", "Roof.nwd")));
         }
 
-        // The plug-in as the loader hands it over, reading the project's Glue settings from the central server.
+        // The plug-in as the loader hands it over; it reads the project's Glue settings from the central server (its
+        // stand-in), which keeps the secret ones encrypted.
         private ITaskProcessor plugin(string type)
         {
-            var glue = new Dictionary<string, string> { { "UseGlue", "True" }, { "Server", new Uri(_glue).AbsoluteUri }, { "ViewerURL", "" }, { "APIKey", "key" },
-                { "SecretKey", "secret" }, { "UserID", "ann" }, { "Password", "pw" }, { "CompanyID", "firm" }, { "ProjectID", "Tower" } };
-            var settings = new Mock<IServerSettings>();
-            settings.Setup(s => s.LookupProjectSettings("P1", "Glue", It.IsAny<string[]>()))
-                    .Returns((string project, string category, string[] names) => names.Select(n => glue[n.TrimEnd('*')]).ToArray());
-            var manager = new Mock<ITaskManager>();
-            manager.Setup(m => m.GetSettingsMgr()).Returns(settings.Object);
-
-            var plugin = BIMTrackBackupTests.Initialized(type, _root);
-            plugin.GetType().GetField("TaskManagerFor", BindingFlags.Static | BindingFlags.NonPublic)
-                  .SetValue(null, (Func<string, Action<string>, ITaskManager>)((server, log) => manager.Object));
-            return plugin;
+            var glue = new[] { ("UseGlue", "True"), ("Server", new Uri(_glue).AbsoluteUri), ("ViewerURL", ""), ("APIKey", encrypted("key")),
+                ("SecretKey", encrypted("secret")), ("UserID", "ann"), ("Password", encrypted("pw")), ("CompanyID", "firm"), ("ProjectID", "Tower") };
+            OnPremServers.Write(OnPremServers.Central, "projects/P1/settings/Glue.txt", string.Join(Environment.NewLine, glue.Select(s => s.Item1 + "=" + s.Item2)));
+            return BIMTrackBackupTests.Initialized(type, _root);
         }
+
+        private static string encrypted(string value) => EncryptionHelper.Encrypt(value, "YOUR_SETTINGS_KEY");
     }
 }

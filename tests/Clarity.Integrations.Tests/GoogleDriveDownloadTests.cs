@@ -15,7 +15,7 @@ namespace Clarity.Integrations.Tests
 
         public GoogleDriveDownloadTests()
         {
-            OAuthFileAccessorTokenAccess.OAuthManagerFor = server => new BIMTrackBackupTests.Tokens();
+            OnPremServers.Token("GoogleDrive");
             _store = Path.Combine(CloudStores.Folder("google"), _folder);
             Directory.CreateDirectory(Path.Combine(_store, "Sheets"));
             File.WriteAllText(Path.Combine(_store, "A101.pdf"), "sheet A101");

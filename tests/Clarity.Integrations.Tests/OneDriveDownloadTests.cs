@@ -15,7 +15,7 @@ namespace Clarity.Integrations.Tests
 
         public OneDriveDownloadTests()
         {
-            OAuthFileAccessorTokenAccess.OAuthManagerFor = server => new BIMTrackBackupTests.Tokens();
+            OnPremServers.Token("OneDrive");
             _store = Path.Combine(CloudStores.Folder("graph"), "me", _folder);
             Directory.CreateDirectory(Path.Combine(_store, "Sheets"));
             File.WriteAllText(Path.Combine(_store, "A101.pdf"), "sheet A101");

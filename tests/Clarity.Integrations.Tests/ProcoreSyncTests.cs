@@ -15,7 +15,7 @@ namespace Clarity.Integrations.Tests
 
         public ProcoreSyncTests()
         {
-            OAuthFileAccessorTokenAccess.OAuthManagerFor = server => new BIMTrackBackupTests.Tokens();
+            OnPremServers.Token("Procore");
             _project = Path.Combine(CloudStores.Folder("procore"), "Tower " + Guid.NewGuid().ToString("N"));
             _store = Path.Combine(_project, "Drawings");
             Directory.CreateDirectory(Path.Combine(_store, "sub"));

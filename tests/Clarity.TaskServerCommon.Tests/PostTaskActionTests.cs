@@ -7,8 +7,7 @@ using Clarity.DistributedTasks.Interfaces;
 using Clarity.DistributedTasks.Proxies;
 using Clarity.DistributedTasks.TaskService;
 using Clarity.Tests.Shared;
-using Moq;
-using TaskActionAPI;
+using System.Xml.Linq;
 using Xunit;
 using Task = Clarity.DistributedTasks.Task;
 
@@ -18,17 +17,15 @@ namespace Clarity.TaskServerCommon.Tests
     {
         private const string OneDriveUpload = "Microsoft OneDrive Upload";
         private readonly string _outputFolder = Path.Combine(Path.GetTempPath(), "pta_" + Guid.NewGuid().ToString("N"));
-        private readonly Mock<IOAuthManager> _oauth = new Mock<IOAuthManager>();
         private readonly string _driveFolder = "Deliverables/" + Guid.NewGuid().ToString("N");
-        private string _tokenServer;
 
         public PostTaskActionTests()
         {
             Directory.CreateDirectory(_outputFolder);
             Directory.CreateDirectory(Path.Combine(CloudStores.Folder("graph"), "me", _driveFolder));
-            _oauth.Setup(o => o.GetOAuthTokenForProject("P1", "MicrosoftOffice365"))
-                  .Returns(new OAuthToken("graph-token", DateTime.UtcNow.AddHours(1)) { AuthenticatedBy = "pat@firm.example" });
-            TaskActionConfig.OAuthManagerFor = server => { _tokenServer = server; return _oauth.Object; };
+            // the central server (its stand-in) names itself by its public name, and holds the project's Office 365 token
+            OnPremServers.Write(OnPremServers.Central, "settings/SYSTEM.txt", "Server Public Name=" + OnPremServers.Central.Host);
+            OnPremServers.Token("MicrosoftOffice365", "P1", "graph-token", "pat@firm.example");
         }
 
         public void Dispose()
@@ -37,9 +34,9 @@ namespace Clarity.TaskServerCommon.Tests
             Directory.Delete(Path.Combine(CloudStores.Folder("graph"), "me", _driveFolder), true);
         }
 
-        // As the task servers process a finished task's post action (TaskActions.dll is in PostTaskActions beside
-        // Clarity.TaskServerCommon.dll): each output file goes up to the OneDrive folder with the project's token
-        // of the central server named by its settings.
+        // As the task servers process a finished task's post action, which the central server holds for it (TaskActions.dll
+        // is in PostTaskActions beside Clarity.TaskServerCommon.dll): each output file goes up to the OneDrive folder with
+        // the project's token of the central server named by its settings.
         [Fact]
         public void OneDriveUploadSendsTheOutputFilesToTheFolder()
         {
@@ -51,7 +48,6 @@ namespace Clarity.TaskServerCommon.Tests
             Assert.True(handler.Execute(task, action));
 
             Assert.True(task.ProcessedPostAction);
-            Assert.Equal("central.example", _tokenServer);
             var folder = Path.Combine(CloudStores.Folder("graph"), "me", _driveFolder);
             Assert.Equal(new[] { "A101.pdf", "Tower.nwc" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n));
             Assert.Equal("sheet A101", File.ReadAllText(Path.Combine(folder, "A101.pdf")));
@@ -79,34 +75,27 @@ namespace Clarity.TaskServerCommon.Tests
             Assert.False(new PostTaskActionPlugins(m => { }, null).SupportsAction("DROPBOX UPLOAD"));
         }
 
+        // The handler as the Windows task service makes it, with the central server's task manager.
         private PostTaskActionHandler newHandler()
         {
-            var settings = new Mock<IServerSettings>();
-            settings.Setup(s => s.GetServerSettings(It.IsAny<string>(), It.IsAny<bool>()))
-                    .Returns((string category, bool logAsError) => category == "SYSTEM"
-                        ? new List<SystemSetting> { new SystemSetting("Server Public Name", "central.example") }
-                        : new List<SystemSetting>());
-            var manager = new Mock<ITaskManager>();
-            manager.Setup(m => m.GetDisabledPostTaskActions()).Returns(new List<string>());
-            manager.Setup(m => m.GetSettingsMgr()).Returns(settings.Object);
-
-            return new PostTaskActionHandler(manager.Object, new PostTaskActionPlugins(m => { }, null),
+            return new PostTaskActionHandler(manager(), new PostTaskActionPlugins(m => { }, null),
                                              SecurityUtils.GetSecuritySettings(null, false), _outputFolder, m => { });
         }
 
+        private static ITaskManager manager() => DistributedTasksFactory.GetTaskManager(OnPremServers.Central.Host, "ClarityWindowsTaskServer");
+
+        // The task's post action as the central server hands it over.
         private static TaskPostAction postAction(string folder)
         {
-            return new TaskPostAction(new WebTaskPostAction
-            {
-                TypeName = OneDriveUpload,
-                Parameters = new[] { new WebTaskParameter { Name = "targetFolderPath", Value = folder } }
-            });
+            OnPremServers.Write(OnPremServers.Central, "tasks/77.postaction.xml", new XElement("WebTaskPostAction", new XElement("TypeName", OneDriveUpload),
+                new XElement("Parameters", new XElement("WebTaskParameter", new XElement("Name", "targetFolderPath"), new XElement("Value", folder)))).ToString());
+            return manager().GetTaskPostAction(77);
         }
 
         private Task finishedTask(params (string name, string content)[] outputs)
         {
             var task = TaskSerializer.DeSerialize(@"{ ""Id"": 77, ""TypeName"": ""RevitFileTask"", ""Target"": ""Tower.rvt"",
-                ""TargetType"": ""FILE"", ""Server"": ""central"", ""Project"": ""Tower"", ""Scope"": ""File"",
+                ""TargetType"": ""FILE"", ""Server"": """ + OnPremServers.Central.Host + @""", ""Project"": ""Tower"", ""Scope"": ""File"",
                 ""Status"": ""Completed"", ""HasActions"": true,
                 ""TaskParameters"": [ { ""Name"": ""Clarity.ProjectExternalId"", ""Value"": ""P1"" } ] }");
             foreach (var (name, content) in outputs)

@@ -157,13 +157,9 @@ namespace Clarity.GlueDownload
                 return null;
             }
         }
-        /// <summary>The central server's task manager, whose project settings hold the Glue settings (a seam for the tests).</summary>
-        internal static Func<string, Action<string>, ITaskManager> TaskManagerFor = (server, logF) =>
-            Clarity.DistributedTasks.DistributedTasksFactory.GetTaskManager(server, TaskManagerConsts.TaskServerProcessingTypes.SingleTask.ToString(), logF);
-
         private void getGlueConfig(Task t)
         {
-            ITaskManager mgr = TaskManagerFor(t.Server, log);
+            ITaskManager mgr = Clarity.DistributedTasks.DistributedTasksFactory.GetTaskManager(t.Server, TaskManagerConsts.TaskServerProcessingTypes.SingleTask.ToString(), log);
 
             string[] results = mgr.GetSettingsMgr().LookupProjectSettings(t.GetParameterValue("Clarity.ProjectExternalId"), "Glue", new string[] { "UseGlue", "Server", "ViewerURL", "APIKey*", "SecretKey*", "UserID", "Password*", "CompanyID", "ProjectID" });
             string useGlue = results[0];

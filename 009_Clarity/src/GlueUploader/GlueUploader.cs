@@ -408,14 +408,10 @@ namespace Clarity.GlueUploader
 
         }
 
-        /// <summary>The central server's task manager, whose project settings hold the Glue settings (a seam for the tests).</summary>
-        internal static Func<string, Action<string>, ITaskManager> TaskManagerFor = (server, logF) =>
-            DistributedTasksFactory.GetTaskManager(server, TaskManagerConsts.TaskServerProcessingTypes.ClientBackgroundServer.ToString(), logF, null);
-
         private void getGlueConfig(Task t)
         {
 
-            ITaskManager taskManager = TaskManagerFor(t.Server, log);
+            ITaskManager taskManager = DistributedTasksFactory.GetTaskManager(t.Server, TaskManagerConsts.TaskServerProcessingTypes.ClientBackgroundServer.ToString(), log, null);
 
             string[] settingsToLookup = { "UseGlue", "Server", "ViewerURL", "APIKey*", "SecretKey*", "UserID", "Password*", "CompanyID", "ProjectID" };
             string[] glueSettings = taskManager.GetSettingsMgr().LookupProjectSettings(t.GetParameterValue("Clarity.ProjectExternalId"), "Glue", settingsToLookup);

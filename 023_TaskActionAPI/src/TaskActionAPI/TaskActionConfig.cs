@@ -12,10 +12,6 @@ namespace TaskActionAPI
     /// </summary>
     public class TaskActionConfig
     {
-        /// <summary>The OAuth tokens of the central server named by its public name.</summary>
-        internal static Func<string, IOAuthManager> OAuthManagerFor =
-            server => DistributedTasksFactory.GetOAuthManager(server, TaskManagerConsts.TaskServerProcessingTypes.ClarityWindowsTaskServer);
-
         private readonly Dictionary<string, Dictionary<string, string>> _settings;
 
         public TaskActionConfig(Dictionary<string, Dictionary<string, string>> settings)
@@ -41,7 +37,7 @@ namespace TaskActionAPI
         public Token GetToken(string oAuthType, string projectId)
         {
             var server = _settings?.Values.Where(s => s.ContainsKey("Server Public Name")).Select(s => s["Server Public Name"]).FirstOrDefault();
-            var manager = OAuthManagerFor(server);
+            var manager = DistributedTasksFactory.GetOAuthManager(server, TaskManagerConsts.TaskServerProcessingTypes.ClarityWindowsTaskServer);
             var token = string.IsNullOrEmpty(projectId) ? manager.GetOAuthToken(oAuthType) : manager.GetOAuthTokenForProject(projectId, oAuthType);
             if (token == null)
             {

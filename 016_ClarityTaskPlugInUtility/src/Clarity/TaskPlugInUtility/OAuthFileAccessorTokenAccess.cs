@@ -12,10 +12,6 @@ namespace Clarity.TaskPlugInUtility
     /// </summary>
     public class OAuthFileAccessorTokenAccess : ITokenDataAccess
     {
-        /// <summary>The OAuth tokens of the central server named server.</summary>
-        internal static Func<string, IOAuthManager> OAuthManagerFor =
-            server => DistributedTasksFactory.GetOAuthManager(server, TaskManagerConsts.TaskServerProcessingTypes.ClarityWindowsTaskServer);
-
         private readonly string _server;
         private readonly string _projectId;
         private readonly Action<string, bool> _log;
@@ -57,7 +53,7 @@ namespace Clarity.TaskPlugInUtility
         {
             try
             {
-                var manager = OAuthManagerFor(_server);
+                var manager = DistributedTasksFactory.GetOAuthManager(_server, TaskManagerConsts.TaskServerProcessingTypes.ClarityWindowsTaskServer);
                 if (string.IsNullOrEmpty(_projectId))
                     manager.RefreshOAuthToken(OAuthTokenIdentifier);
                 else
@@ -81,7 +77,7 @@ namespace Clarity.TaskPlugInUtility
         {
             try
             {
-                IOAuthManager manager = OAuthManagerFor(_server);
+                IOAuthManager manager = DistributedTasksFactory.GetOAuthManager(_server, TaskManagerConsts.TaskServerProcessingTypes.ClarityWindowsTaskServer);
                 var token = string.IsNullOrEmpty(_projectId) ? manager.GetOAuthToken(OAuthTokenIdentifier) : manager.GetOAuthTokenForProject(_projectId, OAuthTokenIdentifier);
                 if (token == null || string.IsNullOrEmpty(token.AccessToken))
                 {
