@@ -44,13 +44,13 @@ namespace ClarityOnPremServer
             return null;
         }
 
-        // The new, unclaimed tasks of the types that the task server registered (enabled), by priority.
+        // The new, unclaimed tasks of the types that the task server registered (enabled; any type before it registers), by priority.
         [SoapOperation("TaskService", "RetrieveSuitableTasks")]
         internal static object Suitable(SoapRequest r)
         {
             var types = registration(r)?.Elements().FirstOrDefault(e => e.Name.LocalName == "plugins")?.Elements()
-                .Where(p => value(p, "Disabled") != "true").Select(p => value(p, "Type")).ToList() ?? new List<string>();
-            return All(r).Where(t => value(t, "Status") == "New" && string.IsNullOrEmpty(value(t, "Processor")) && types.Contains(value(t, "TypeName")))
+                .Where(p => value(p, "Disabled") != "true").Select(p => value(p, "Type")).ToList();
+            return All(r).Where(t => value(t, "Status") == "New" && string.IsNullOrEmpty(value(t, "Processor")) && (types == null || types.Contains(value(t, "TypeName"))))
                 .OrderBy(t => int.TryParse(value(t, "Priority"), out var p) ? p : 0).ThenBy(t => int.Parse(value(t, "Id"))).ToList();
         }
 
@@ -134,6 +134,14 @@ namespace ClarityOnPremServer
         {
             Log(r, r.IntArg("taskId"), "Output folder root: " + r.Arg("folderRoot"));
             return null;
+        }
+
+        // papersizes.xml: the paper sizes that the server knows (<PaperSizes><WebPaperSize><Name/><Unit/><Width/><Height/></WebPaperSize>...), none when missing.
+        [SoapOperation("TaskService", "GetAllPaperSizes")]
+        internal static object GetAllPaperSizes(SoapRequest r)
+        {
+            var file = r.Local("papersizes.xml");
+            return File.Exists(file) ? XElement.Load(file).Elements().ToList() : new List<XElement>();
         }
 
         /// <summary>Every task file, as the task servers get it (<see cref="Read"/>).</summary>
