@@ -65,6 +65,68 @@ namespace Clarity.TaskServerWinService.Tests
             }
         }
 
+        // A user kills a running task on the central server: the server's hub sends the task servers the kill message, and the
+        // service cancels the task, which copies no more files. (Its source files are pipes: the copy of the first waits for
+        // a writer, so the task is still running when the message comes.)
+        [Fact]
+        public void AKillMessageFromTheCentralServerCancelsTheRunningTask()
+        {
+            var root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "onpremkill_" + Guid.NewGuid().ToString("N"))).FullName;
+            var configFile = TaskConfiguration.DefaultFile;
+            var savedConfig = File.Exists(configFile) ? File.ReadAllBytes(configFile) : null;
+            var pipes = new[] { "one.pdf", "two.pdf" }.Select(n => Path.Combine(root, "source", n)).ToList();
+            var writers = new System.Collections.Generic.List<Thread>();
+            try
+            {
+                using (var central = OnPremServers.Start(Path.Combine(root, "central")))
+                {
+                    new TaskConfiguration
+                    {
+                        HostConfigs = { new HostConfig { HostName = central.Host, UserName = "taskserver", Password = "secret" } },
+                        ArtifactFileLocation = Path.Combine(root, "artifacts"),
+                        TempFileLocation = Path.Combine(root, "temp"),
+                    }.Serialize(configFile);
+                    Directory.CreateDirectory(Path.Combine(root, "source"));
+                    foreach (var pipe in pipes)
+                        System.Diagnostics.Process.Start("mkfifo", "\"" + pipe + "\"").WaitForExit();
+                    var task = OnPremServers.Write(central, "tasks/21.xml", fileCopy(Path.Combine(root, "source"), Path.Combine(root, "target")));
+
+                    Telsavia.DllConfig.SetFile(typeof(OnPremTaskServiceTests).Assembly.Location + ".config");
+                    new WindowsTaskController(central.Host).Start();
+                    string status() => XElement.Load(task).Element("Status")?.Value;
+                    SpinWait.SpinUntil(() => status() == "InProgress", TimeSpan.FromMinutes(3));
+                    Assert.Equal("InProgress", status());
+
+                    // the user's kill, as the central server sends it to the task servers
+                    OnPremServers.Write(central, "hub/outbox/kill.json", "{ \"Method\": \"KillTask2\", \"Arguments\": [ 21, 0, \"" +
+                        Environment.MachineName.Replace("\\", "\\\\") + "\\\\ClarityWindowsTaskServer\" ] }");
+                    Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(central.DataFolder, "hub", "sent", "kill.json")), TimeSpan.FromSeconds(30)));
+                    Thread.Sleep(2000);
+                    foreach (var pipe in pipes) // the copy of the first file ends
+                    {
+                        var writer = new Thread(() => File.WriteAllText(pipe, "sheet")) { IsBackground = true };
+                        writer.Start();
+                        writers.Add(writer);
+                    }
+                    SpinWait.SpinUntil(() => status() != "InProgress", TimeSpan.FromSeconds(60));
+
+                    Assert.NotEqual("InProgress", status());
+                    Assert.NotEqual("Completed", status());
+                    Assert.True(Directory.GetFiles(Path.Combine(root, "target")).Length < 2);
+                }
+            }
+            finally
+            {
+                foreach (var pipe in pipes.Where((p, i) => i < writers.Count && writers[i].IsAlive))
+                    File.ReadAllText(pipe); // lets the writer that waits end
+                if (savedConfig != null)
+                    File.WriteAllBytes(configFile, savedConfig);
+                else
+                    File.Delete(configFile);
+                Directory.Delete(root, true);
+            }
+        }
+
         private static string fileCopy(string source, string target)
         {
             return new XElement("WebTask", new XElement("TypeName", "FileCopy"), new XElement("Target", ""), new XElement("TargetType", "FILE"),

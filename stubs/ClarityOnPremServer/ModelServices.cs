@@ -1,0 +1,92 @@
+// Stand-in for the central server's on-premise services: the corporate content index (ContentService.asmx), the
+// change requests on the projects' models (ChangeRequests.asmx) and the models' metrics (TaskService.asmx).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace ClarityOnPremServer
+{
+    public static class ModelServices
+    {
+        private static readonly object _lock = new object();
+
+        // content.xml: the indexed families of the content library (<Contents><Content><Filename/><CategoryId/><DocumentVersion/></Content>...), none when missing.
+        [SoapOperation("ContentService", "GetAllCorpContent")]
+        internal static object GetAllCorpContent(SoapRequest r)
+        {
+            var file = r.Local("content.xml");
+            return File.Exists(file) ? XElement.Load(file).Elements().ToList() : new List<XElement>();
+        }
+
+        // A re-index asked for: noted in content.log.
+        [SoapOperation("ContentService", "ReIndexContent")]
+        internal static object ReIndexContent(SoapRequest r)
+        {
+            append(r.Local("content.log"), "ReIndexContent");
+            return true;
+        }
+
+        // changerequests.xml: the change requests (<ChangeRequests><ChangeRequest><Id/><UniqueId/><ProjectId/><ModelId/>...<Status/></ChangeRequest>...);
+        // the active ones of a project's model are those of its ProjectId and ModelId that are neither Committed nor Rejected.
+        [SoapOperation("ChangeRequests", "GetActiveChangeRequests")]
+        internal static object GetActiveChangeRequests(SoapRequest r)
+        {
+            var file = changeRequests(r);
+            if (!File.Exists(file))
+                return new List<XElement>();
+            return XElement.Load(file).Elements().Where(c => TaskService.value(c, "ProjectId") == r.Arg("projectId") && TaskService.value(c, "ModelId") == r.Arg("modelId") &&
+                !new[] { "COMMITTED", "REJECTED" }.Contains((TaskService.value(c, "Status") ?? "").ToUpperInvariant())).ToList();
+        }
+
+        // Sets the status (and the comment) of the change requests named by their Id or UniqueId.
+        [SoapOperation("ChangeRequests", "UpdateChangeRequest")]
+        internal static object UpdateChangeRequest(SoapRequest r)
+        {
+            var file = changeRequests(r);
+            var ids = r.ListArg("changeRequestIds").Select(e => e.Value).ToList();
+            lock (_lock)
+            {
+                var all = File.Exists(file) ? XElement.Load(file) : new XElement("ChangeRequests");
+                var changed = all.Elements().Where(c => ids.Contains(TaskService.value(c, "Id")) || ids.Contains(TaskService.value(c, "UniqueId"))).ToList();
+                foreach (var c in changed)
+                {
+                    c.SetElementValue("Status", r.Arg("status"));
+                    c.SetElementValue("Comment", r.Arg("comment"));
+                }
+                all.Save(file);
+                return changed.Count == ids.Count;
+            }
+        }
+
+        // Each call's metrics: metrics/<application>.log, a line per metric (date, model, user, version, project, name, value).
+        [SoapOperation("TaskService", "SendModelMetrics")]
+        internal static object SendModelMetrics(SoapRequest r)
+        {
+            foreach (var metric in r.ListArg("metrics"))
+                append(r.Local("metrics/" + r.Arg("application") + ".log"), string.Join("\t", r.Arg("date"), r.Arg("modelId"), r.Arg("user"), r.Arg("version"),
+                    r.Arg("clarityProjectId"), TaskService.value(metric, "Name"), TaskService.value(metric, "Value")));
+            return true;
+        }
+
+        // A model's classification: metrics/classifications.log.
+        [SoapOperation("TaskService", "SendModelClassification")]
+        internal static object SendModelClassification(SoapRequest r)
+        {
+            append(r.Local("metrics/classifications.log"), r.Arg("modelId") + "\t" + r.Arg("classification"));
+            return true;
+        }
+
+        private static string changeRequests(SoapRequest r) => r.Local("changerequests.xml");
+
+        private static void append(string file, string line)
+        {
+            lock (_lock)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                File.AppendAllText(file, DateTime.UtcNow.ToString("u") + "\t" + line + Environment.NewLine);
+            }
+        }
+    }
+}
