@@ -57,7 +57,8 @@ namespace ClarityOnPremServer
             r.Json(200, true);
         }
 
-        // Clears the alerts of the category, type and context sent (their files go to alerts/cleared, with who cleared them).
+        // Clears the alerts of the category, type and context sent, their names in any case (their files go to alerts/cleared,
+        // with who cleared them).
         [RestRoute("POST", "CentralServerWebServices/REST/SystemAlert/Clear")]
         internal static void ClearAlerts(RestRequest r)
         {
@@ -67,9 +68,9 @@ namespace ClarityOnPremServer
             foreach (var file in Directory.Exists(folder) ? Directory.GetFiles(folder, "*.json") : new string[0])
             {
                 var alert = JObject.Parse(File.ReadAllText(file));
-                if (!new[] { "CategoryId", "TypeId", "Context" }.All(k => JToken.DeepEquals(alert[k], cleared[k])))
+                if (!new[] { "CategoryId", "TypeId", "Context" }.All(k => JToken.DeepEquals(alert.GetValue(k, StringComparison.OrdinalIgnoreCase), cleared.GetValue(k, StringComparison.OrdinalIgnoreCase))))
                     continue;
-                alert["ClearedBy"] = cleared["ClearedBy"];
+                alert["ClearedBy"] = cleared.GetValue("ClearedBy", StringComparison.OrdinalIgnoreCase);
                 File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "cleared")).FullName, Path.GetFileName(file)), alert.ToString());
                 File.Delete(file);
                 count++;

@@ -14,7 +14,7 @@ namespace Clarity.TaskServerWinService.Tests
         // Behind the licence check, as ServiceController starts it for an on-premise host: the controller signs in to the
         // central server (its stand-in), registers, takes the FileCopy task whose source folder it has and runs it: the
         // task ends Completed with its log and its output (the copies, in the artifact folder) uploaded; the task whose
-        // source folder is missing is not claimed, and its log says why.
+        // source folder is missing is not claimed, and its log says why. As it starts, it clears the server's alert that it is missing.
         [Fact]
         public void TheServiceTakesTheOnPremiseTasksItCanRunAndTheServerHasThemCompleted()
         {
@@ -36,6 +36,8 @@ namespace Clarity.TaskServerWinService.Tests
                     var target = Path.Combine(root, "artifacts", "Tower", "copies");
                     var copy = OnPremServers.Write(central, "tasks/12.xml", fileCopy(Path.Combine(root, "source"), target));
                     var missing = OnPremServers.Write(central, "tasks/13.xml", fileCopy(Path.Combine(root, "no-such-folder"), target));
+                    var alert = OnPremServers.Write(central, "alerts/1.json", "{ \"categoryId\": 2, \"typeId\": 3, \"context\": \"" +
+                        (Environment.MachineName + "\\ClarityWindowsTaskServer").Replace("\\", "\\\\") + "\", \"message\": \"The task server is missing\" }");
 
                     // as ServiceController.Start does behind the licence check, with the service's settings in this assembly's .config
                     Telsavia.DllConfig.SetFile(typeof(OnPremTaskServiceTests).Assembly.Location + ".config");
@@ -53,6 +55,7 @@ namespace Clarity.TaskServerWinService.Tests
                     Assert.Equal("New", status(missing));
                     Assert.Null(XElement.Load(missing).Element("Processor"));
                     Assert.Contains("does not exist", File.ReadAllText(Path.ChangeExtension(missing, ".log")));
+                    Assert.False(File.Exists(alert)); // the service cleared its "task server missing" alert as it started
                 }
             }
             finally
