@@ -64,6 +64,7 @@ namespace Clarity.Tests.Shared
                 else
                     File.Delete(file);
                 server.Dispose();
+                Directory.Delete(server.DataFolder, true);
             };
             return server;
         }
