@@ -605,7 +605,7 @@ namespace Telsavia.RevitTaskPlugins
                 try
                 {
                     // remove temp folders plus temp files created by opensaveas wkset mgr  
-                    SysIOExtension.DeleteDirectory(Path.GetDirectoryName(tmpFolder));
+                    SysIOExtension.DeleteDirectory(tmpFolder);
                 }
                 catch (Exception e)
                 {
@@ -657,7 +657,7 @@ namespace Telsavia.RevitTaskPlugins
                 var newURN = revitDocument.GetCloudModelUrn();
                 var newGuid = revitDocument.GetCloudModelPath().GetModelGUID();
 
-                var updated = ProjectTaskModels.UpdateTargetsWithNewInfo(_currentTask, existingFile.Urn, newURN, newGuid.ToString());
+                var updated = ProjectTaskModels.UpdateTargetsWithNewInfo(_currentTask, existingFile?.Urn ?? "", newURN, newGuid.ToString());
                 log($"Attempted to update the Model in Clarity with new URN/Guid. Success: {updated}", true);
             }
             closeDocument(revitDocument);

@@ -129,7 +129,7 @@ namespace CloudStoreServer
                     ["displayName"] = Path.GetFileName(file),
                     ["lastModifiedTime"] = File.GetLastWriteTimeUtc(file),
                     ["hidden"] = false,
-                    ["extension"] = extension("items:autodesk.bim360:File")
+                    ["extension"] = extension("items:autodesk.bim360:" + (isCloudModel(file) ? "C4RModel" : "File"))
                 },
                 ["relationships"] = new JObject
                 {
@@ -152,7 +152,7 @@ namespace CloudStoreServer
                     ["versionNumber"] = 1,
                     ["lastModifiedTime"] = File.GetLastWriteTimeUtc(file),
                     ["storageSize"] = new FileInfo(file).Length,
-                    ["extension"] = extension("versions:autodesk.bim360:File")
+                    ["extension"] = versionExtension(request, file)
                 },
                 ["relationships"] = new JObject
                 {

@@ -81,6 +81,45 @@ namespace ClarityRevitTaskServer.Tests
             });
         }
 
+        // BIM 360 migration: the source project's cloud model opens from the cloud and its uploaded model is downloaded, and
+        // each is saved as a cloud model into the target project's folder; a cloud model of a later release opens neither
+        // way, and the task says how many models it could not migrate.
+        [Fact]
+        public void BIM360MigrationSavesTheSourceModelsAsCloudModelsOfTheTargetProject()
+        {
+            withStores(stores =>
+            {
+                var from = Directory.CreateDirectory(Path.Combine(stores, "bim360", "Acme", "Old", "Project Files")).FullName;
+                var to = Directory.CreateDirectory(Path.Combine(stores, "bim360", "Acme", "New", "Project Files")).FullName;
+                var model = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Tower.rvt"));
+                File.WriteAllText(Path.Combine(from, "Tower.rvt"), model.Replace("<Model ", "<Model cloud=\"true\" "));
+                File.WriteAllText(Path.Combine(from, "Annex.rvt"), model);
+                File.WriteAllText(Path.Combine(from, "Later.rvt"), model.Replace("<Model version=\"2026\"", "<Model cloud=\"true\" version=\"2027\""));
+                oauth("BIM360");
+                var hub = "b." + CloudStoreServer.StoreRequest.GuidOf("Acme");
+                var (plugin, task) = handed(TaskSerializer.DeSerialize(new JObject
+                {
+                    ["Id"] = 85, ["TypeName"] = "BIM360Migrate", ["Target"] = "New", ["TargetType"] = "BIM360DOCS", ["Scope"] = "Project", ["Server"] = "ClarityCloud",
+                    ["TaskParameters"] = JArray.FromObject(new[] { ("From BIM360 Hub", hub), ("From BIM360 Project", "Old"), ("From BIM360 Folder", "Project Files"),
+                        ("To Folder", "Project Files"), ("File Wildcards", "[ALL]"), ("Files to Migrate", "All Files"), ("Action If File Exists", "Skip"),
+                        ("Include Subfolders", "Yes"), ("Create Subfolders", "Yes"), ("Convert Uploaded to Cloud Model", "Yes"), ("Clarity.ProjectExternalId", "tower"),
+                        ("CLARITY.HUBNAME", hub), ("CLARITY.HUBID", hub), ("CLARITY.SKYSCRAPERPROJECTNAME", "New"),
+                        ("CLARITY.EXTERNALPROJECTID", "b." + CloudStoreServer.StoreRequest.GuidOf("Acme/New")), ("CLARITY.BIM360PROJECTGUID", CloudStoreServer.StoreRequest.GuidOf("Acme/New")) }
+                        .Select(p => new { Name = p.Item1, Value = p.Item2 })),
+                }.ToString()));
+
+                Assert.False(plugin.Execute(task));
+
+                Assert.StartsWith("1/3 document(s) could not be migrated", task.ErrorMessage);
+                Assert.Equal(new[] { "Annex.rvt", "Tower.rvt" }, Directory.GetFiles(to).Select(Path.GetFileName).OrderBy(n => n));
+                foreach (var migrated in Directory.GetFiles(to).Select(System.Xml.Linq.XDocument.Load))
+                {
+                    Assert.Equal("true", (string)migrated.Root.Attribute("cloud"));
+                    Assert.Contains(migrated.Root.Elements("Element"), e => (string)e.Attribute("name") == "Basic Wall");
+                }
+            });
+        }
+
         // As the controller hands a task to the plug-in that it loaded from its plugins folder: the task with the controller's
         // task logger, the plug-in initialized on the open model.
         private (Telsavia.PluginAPI.ITaskProcessor, Telsavia.PluginAPI.Task) handed(Clarity.DistributedTasks.Task distributed)

@@ -85,7 +85,7 @@ namespace Autodesk.Revit.ApplicationServices
                 }
             }
 
-            var document = new Document(this, file, model) { IsDetached = detached };
+            var document = new Document(this, file, model) { IsDetached = detached, CloudModel = path as CloudPath };
             _documents.Add(document);
             WriteJournalComment("Opened " + file + (detached ? " (detached)" : ""), true);
             processFailures(document, "Open", model.Failures);

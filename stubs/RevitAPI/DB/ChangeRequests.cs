@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
     public abstract partial class ModelPath
     {
         // True for a model-server and a cloud path.
-        public bool ServerPath => this is Autodesk.Revit.DB.ServerPath || this is CloudModelPath;
+        public bool ServerPath => this is Autodesk.Revit.DB.ServerPath || this is CloudPath;
 
         public string CentralServerPath => (this as Autodesk.Revit.DB.ServerPath)?.CentralServerName ?? "";
     }

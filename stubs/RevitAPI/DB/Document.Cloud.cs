@@ -1,34 +1,61 @@
-// Stand-in for the BIM modeller's API: cloud models. The stand-in reaches no cloud: its documents are never
-// cloud models, and saving to the cloud fails as an unreachable model does.
+// Stand-in for the BIM modeller's API: cloud models. A document opened from a cloud path, or saved as a cloud model,
+// is a local copy of a model of the document store's stand-in (CloudPath.Models.cs); its model file says it is one.
 using System;
+using System.IO;
 
 namespace Autodesk.Revit.DB
 {
     public partial class Document
     {
-        public string GetCloudModelUrn() => throw new InvalidOperationException("The document is not a cloud model: " + Title);
+        // The cloud model that the document is a copy of; null for any other document.
+        internal CloudPath CloudModel { get; set; }
 
-        public ModelPath GetCloudModelPath() => throw new InvalidOperationException("The document is not a cloud model: " + Title);
+        public string GetCloudModelUrn() => CloudModel?.Urn ?? throw new InvalidOperationException("The document is not a cloud model: " + Title);
+
+        public ModelPath GetCloudModelPath() => CloudModel ?? throw new InvalidOperationException("The document is not a cloud model: " + Title);
 
         public bool CanEnableCloudWorksharing() => IsModelInCloud && !IsWorkshared;
 
-        public void EnableCloudWorksharing() => throw new InvalidOperationException("The document is not a cloud model: " + Title);
+        // The cloud model becomes workshared, in the cloud.
+        public void EnableCloudWorksharing()
+        {
+            if (!CanEnableCloudWorksharing())
+            {
+                throw new InvalidOperationException("The document is not a cloud model without worksharing: " + Title);
+            }
+            Model.IsWorkshared = true;
+            SaveCloudModel();
+        }
 
+        // Puts the model into the folder of the account's project as a new cloud model, which the document then is.
         public void SaveAsCloudModel(Guid accountId, Guid projectId, string folderId, string modelName)
         {
             if (string.IsNullOrEmpty(folderId))
             {
                 throw new Exceptions.ArgumentException("The folder id may not be empty.") { ParamName = "folderId" };
             }
-            throw new Exceptions.RevitServerUnauthorizedException($"The cloud project {projectId} cannot be reached from this session: {modelName}");
+            var local = Path.Combine(Path.GetTempPath(), "CloudModels", Guid.NewGuid().ToString("N"), modelName);
+            var wasCloud = Model.IsCloud;
+            Model.IsCloud = true;
+            try
+            {
+                write(local);
+                CloudModel = CloudPath.Create(accountId, projectId, folderId, modelName, local);
+            }
+            catch
+            {
+                Model.IsCloud = wasCloud;
+                throw;
+            }
+            PathName = local;
         }
     }
 
     public abstract partial class ModelPath
     {
-        public Guid GetProjectGUID() => (this as CloudModelPath)?.Project ?? Guid.Empty;
+        public Guid GetProjectGUID() => (this as CloudPath)?.Project ?? Guid.Empty;
 
-        public Guid GetModelGUID() => (this as CloudModelPath)?.Model ?? Guid.Empty;
+        public Guid GetModelGUID() => (this as CloudPath)?.Model ?? Guid.Empty;
     }
 }
 

@@ -41,7 +41,7 @@ namespace Autodesk.Revit.DB
 
         public bool IsDetached { get; internal set; }
 
-        public bool IsModelInCloud => false;
+        public bool IsModelInCloud => CloudModel != null;
 
         public bool IsLinked => false;
 
@@ -83,8 +83,10 @@ namespace Autodesk.Revit.DB
             {
                 Model.CentralPath = path;
             }
+            Model.IsCloud = false; // a copy saved to a file is no cloud model
             write(path);
             PathName = path;
+            CloudModel = null;
         }
 
         // Writes the local model to its central model (and back to the local file), giving back what the
@@ -115,7 +117,12 @@ namespace Autodesk.Revit.DB
 
         public void SaveCloudModel()
         {
-            throw new InvalidOperationException("The document is not a cloud model: " + Title);
+            if (CloudModel == null)
+            {
+                throw new InvalidOperationException("The document is not a cloud model: " + Title);
+            }
+            write(PathName);
+            CloudModel.Upload(PathName);
         }
 
         public bool Close(bool saveModified)
@@ -174,9 +181,13 @@ namespace Autodesk.Revit.DB
             IsModified = false;
         }
 
-        // The local file of a model path; the stand-in reaches no model server and no cloud.
+        // The local file of a model path: a file, or a local copy of a model server's or a cloud model.
         internal static string LocalPath(ModelPath path)
         {
+            if (path is CloudPath cloud)
+            {
+                return cloud.Fetch(); // a local copy of the cloud model (CloudPath.Models.cs)
+            }
             if (path is FilePath)
             {
                 return ModelPathUtils.ConvertModelPathToUserVisiblePath(path);

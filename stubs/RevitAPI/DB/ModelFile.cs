@@ -7,6 +7,8 @@
 //     <Link id="2001" type="RevitLink" path="..\links\site.rvt" pathType="Relative" status="Loaded" />
 //     <Failure severity="Warning" guid="..." description="..." />
 //   </Model>
+// cloud="true" on <Model>: a cloud model, which the document store's stand-in (stubs/CloudStoreServer, bim360) lists
+// as one, with the GUIDs of its place there; any other model file there is an uploaded (published) file.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,6 +23,7 @@ namespace Autodesk.Revit.DB
         internal bool IsWorkshared;
         internal string CentralPath = "";
         internal bool IsTransmitted;
+        internal bool IsCloud;
         internal int Saves;
         internal readonly List<Workset> Worksets = new List<Workset>();
         internal readonly List<Element> Elements = new List<Element>();
@@ -53,6 +56,7 @@ namespace Autodesk.Revit.DB
                 IsWorkshared = (bool?)root.Attribute("workshared") ?? false,
                 CentralPath = (string)root.Attribute("central") ?? "",
                 IsTransmitted = (bool?)root.Attribute("transmitted") ?? false,
+                IsCloud = (bool?)root.Attribute("cloud") ?? false,
                 Saves = (int?)root.Attribute("saves") ?? 0,
             };
             foreach (var w in root.Elements("Workset"))
@@ -104,6 +108,10 @@ namespace Autodesk.Revit.DB
             if (IsTransmitted)
             {
                 root.Add(new XAttribute("transmitted", true));
+            }
+            if (IsCloud)
+            {
+                root.Add(new XAttribute("cloud", true));
             }
             root.Add(Worksets.Select(w => new XElement("Workset",
                 new XAttribute("id", w.Id.IntegerValue), new XAttribute("name", w.Name),

@@ -35,10 +35,10 @@ namespace Autodesk.Revit.DB
         internal override string UserVisiblePath => "RSN://" + CentralServerName + "/" + PathOnServer.TrimStart('/');
     }
 
-    // A cloud model: the stand-in has no cloud, so such models can be named but not opened.
-    internal class CloudModelPath : ModelPath
+    // A cloud model, by its project's and its own GUID (CloudPath.Models.cs: the model in the document store's stand-in).
+    internal partial class CloudPath : ModelPath
     {
-        internal CloudModelPath(string region, Guid project, Guid model)
+        internal CloudPath(string region, Guid project, Guid model)
         {
             Region = region;
             Project = project;

@@ -8,6 +8,9 @@ namespace Autodesk.Revit.DB
     {
         private static readonly Regex ServerPathPattern = new Regex(@"^RSN://([^/\\]+)[/\\](.+)$", RegexOptions.IgnoreCase);
 
+        // a cloud path as the stand-in shows it (CloudPath): cloud://<region>/<project GUID>/<model GUID>
+        private static readonly Regex CloudPathPattern = new Regex(@"^cloud://([^/]*)/([0-9a-f-]{36})/([0-9a-f-]{36})$", RegexOptions.IgnoreCase);
+
         public static string ConvertModelPathToUserVisiblePath(ModelPath path)
         {
             if (path == null)
@@ -28,6 +31,11 @@ namespace Autodesk.Revit.DB
             {
                 return new ServerPath(match.Groups[1].Value, match.Groups[2].Value.Replace('\\', '/'));
             }
+            var cloud = CloudPathPattern.Match(path);
+            if (cloud.Success)
+            {
+                return new CloudPath(cloud.Groups[1].Value, new Guid(cloud.Groups[2].Value), new Guid(cloud.Groups[3].Value));
+            }
             return new FilePath(path);
         }
 
@@ -42,7 +50,7 @@ namespace Autodesk.Revit.DB
             {
                 throw new ArgumentException("The project and model ids of a cloud model may not be empty.");
             }
-            return new CloudModelPath(region, projectId, modelId);
+            return new CloudPath(region, projectId, modelId);
         }
     }
 }
