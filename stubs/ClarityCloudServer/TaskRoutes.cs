@@ -16,6 +16,7 @@ namespace ClarityCloudServer
         {
             { "Errored", "Error" }, { "Skipped", "Cancelled" },
             { "PostProcess", "Completed" }, // the stand-in has no post-processing of its own: the task ends there
+            { "Cancelling", "Killed" }, // what a task server sends for a task it killed (a user's Cancelling is set in the file)
         };
 
         private static readonly string[] _unfinished = { "Claimed", "Queued", "InProgress", "Uploading", "Cancelling" };
@@ -66,7 +67,9 @@ namespace ClarityCloudServer
             var body = r.JsonBody;
             var task = Update(r, int.Parse(r.Arg("id")), t =>
             {
-                t["Status"] = newStatus;
+                // a user's Cancelling stays against the task server's unfinished states until it hears it in a task log's answer (and sends Cancelled)
+                if (status(t) != "Cancelling" || !_unfinished.Contains(newStatus))
+                    t["Status"] = newStatus;
                 if (newStatus == "New")
                     t.Remove("AssignedTo"); // back to the queue
                 if (newStatus == "InProgress")

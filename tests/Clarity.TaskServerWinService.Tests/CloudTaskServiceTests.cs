@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -14,10 +15,15 @@ namespace Clarity.TaskServerWinService.Tests
     public class CloudTaskServiceTests
     {
         // Behind the licence check, as ServiceController starts it for a cloud host: the controller signs in to the
-        // cloud (its stand-in), takes the FileCopy task a user put there, runs it with the plug-in from its plugins
-        // folder, and the task ends Completed on the cloud.
+        // cloud (its stand-in), takes the FileCopy tasks users put there and runs them with the plug-in from its plugins
+        // folder (the consumer takes claimed tasks every SecondsBetweenCheckForTasks, 36 s in this assembly's .config:
+        // the poll at 66 s claims them, the consumer starts them at 72 s). A task ends Completed on the cloud, with its
+        // output. A task of many files that its user cancels while it is claimed is started all the same, hears the
+        // cancel in its first task log, stops copying and ends Killed, neither Completed nor Error. A task whose target
+        // folder is a file ends in Error, with the consumer's error type. (One start: the service's managers, kept per
+        // host for the process, keep the address of the cloud that they first reached.)
         [Fact]
-        public void TheServiceTakesACloudTaskRunsItAndTheCloudHasItCompleted()
+        public void TheServiceRunsCloudTasksAndTheCloudHasThemCompletedKilledOrFailed()
         {
             var root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cloudtask_" + Guid.NewGuid().ToString("N"))).FullName;
             var configFile = TaskConfiguration.DefaultFile;
@@ -41,30 +47,37 @@ namespace Clarity.TaskServerWinService.Tests
                     }.Serialize(configFile);
                     Directory.CreateDirectory(Path.Combine(root, "source"));
                     File.WriteAllText(Path.Combine(root, "source", "A101.pdf"), "sheet A101");
-                    var taskFile = Path.Combine(Directory.CreateDirectory(Path.Combine(cloud.DataFolder, "tasks")).FullName, "12.json");
-                    File.WriteAllText(taskFile, new JObject
-                    {
-                        ["ExternalId"] = Guid.NewGuid().ToString(), ["TypeName"] = "FileCopy", ["Target"] = "", ["TargetType"] = "FILE",
-                        ["Scope"] = "Server", ["Status"] = "New", ["Project"] = "Tower",
-                        ["TaskParameters"] = JArray.FromObject(new[] {
-                            new { Name = "Source Folder", Value = Path.Combine(root, "source") }, new { Name = "Destination", Value = "Folder" },
-                            new { Name = "Target Folder", Value = Path.Combine(root, "target") } }),
-                    }.ToString());
+                    var many = Directory.CreateDirectory(Path.Combine(root, "many")).FullName;
+                    for (var i = 0; i < 3000; i++)
+                        File.WriteAllText(Path.Combine(many, $"A{i}.pdf"), "sheet " + i);
+                    File.WriteAllText(Path.Combine(root, "file"), "");
+                    var tasks = Directory.CreateDirectory(Path.Combine(cloud.DataFolder, "tasks")).FullName;
+                    var taskFile = putFileCopy(tasks, 12, Path.Combine(root, "source"), Path.Combine(root, "target"));
+                    var cancelled = putFileCopy(tasks, 13, many, Path.Combine(root, "many target"));
+                    var failed = putFileCopy(tasks, 14, many, Path.Combine(root, "file"));
 
                     // as ServiceController.Start does behind the licence check, with the service's settings in this assembly's .config
                     Telsavia.DllConfig.SetFile(typeof(CloudTaskServiceTests).Assembly.Location + ".config");
                     new WindowsTaskController("ClarityCloud").Start();
 
-                    // the controller polls PollingMinutes (1) after its start
-                    string status() => (string)JObject.Parse(File.ReadAllText(taskFile))["Status"];
-                    SpinWait.SpinUntil(() => status() == "Completed" || status() == "Error", TimeSpan.FromMinutes(3));
+                    // the controller polls PollingMinutes (1) after its start; the user cancels task 13 once it is claimed
+                    SpinWait.SpinUntil(() => status(cancelled) != "New", TimeSpan.FromMinutes(3));
+                    var task = JObject.Parse(File.ReadAllText(cancelled));
+                    Assert.Equal("Claimed", (string)task["Status"]);
+                    task["Status"] = "Cancelling";
+                    File.WriteAllText(cancelled, task.ToString());
+                    string[] ends = { "Completed", "Killed", "Error" };
+                    SpinWait.SpinUntil(() => new[] { taskFile, cancelled, failed }.All(t => ends.Contains(status(t))), TimeSpan.FromMinutes(2));
 
-                    var log = Path.ChangeExtension(taskFile, ".log");
-                    var ended = status();
-                    Assert.True(ended == "Completed", ended == "Completed" ? "" : ended + ": " + File.ReadAllText(log));
+                    var ended = status(taskFile);
+                    Assert.True(ended == "Completed", ended == "Completed" ? "" : ended + ": " + File.ReadAllText(Path.ChangeExtension(taskFile, ".log")));
                     Assert.Equal("sheet A101", File.ReadAllText(Path.Combine(root, "target", "A101.pdf")));
                     Assert.Single(Directory.GetFiles(Path.Combine(cloud.DataFolder, "taskservers")));
                     Assert.Single(Directory.GetFiles(Path.Combine(cloud.DataFolder, "tasks", "12.uploads"), "*.zip")); // the task's output
+                    Assert.True(status(cancelled) == "Killed", status(cancelled) + ": " + File.ReadAllText(Path.ChangeExtension(cancelled, ".log")));
+                    Assert.InRange(Directory.GetFiles(Path.Combine(root, "many target")).Length, 0, 2999); // stopped while it copied
+                    Assert.Equal("Error", status(failed));
+                    Assert.Equal("NormalFailure", (string)JObject.Parse(File.ReadAllText(failed))["ErrorType"]);
                 }
             }
             finally
@@ -77,6 +90,23 @@ namespace Clarity.TaskServerWinService.Tests
                 Directory.Delete(root, true);
             }
         }
+
+        // A user's FileCopy task from the source folder to the target folder, new, in the stand-in's tasks folder.
+        private static string putFileCopy(string tasks, int id, string source, string target)
+        {
+            var taskFile = Path.Combine(tasks, id + ".json");
+            File.WriteAllText(taskFile, new JObject
+            {
+                ["ExternalId"] = Guid.NewGuid().ToString(), ["TypeName"] = "FileCopy", ["Target"] = "", ["TargetType"] = "FILE",
+                ["Scope"] = "Server", ["Status"] = "New", ["Project"] = "Tower",
+                ["TaskParameters"] = JArray.FromObject(new[] {
+                    new { Name = "Source Folder", Value = source }, new { Name = "Destination", Value = "Folder" },
+                    new { Name = "Target Folder", Value = target } }),
+            }.ToString());
+            return taskFile;
+        }
+
+        private static string status(string taskFile) => (string)JObject.Parse(File.ReadAllText(taskFile))["Status"];
 
         // ConfigurationManager.AppSettings is read-only under Mono and, once read, not refreshed: the setting goes into
         // the .config file, where the service's DllConfig reads it (the file is put back afterwards, so that no later

@@ -12,6 +12,8 @@ namespace Clarity.DistributedTasks.TaskService {
         Revit,
         
         System,
+        
+        NormalFailure,
     }
     
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.8.9032.0")]

@@ -513,7 +513,7 @@ namespace Clarity.TaskServerWinService
 
           currentTask.Status = DistributedTasks.TaskManagerConsts.TaskStatusEnum.Error;
           log.Info("Task " + currentTask.ErrorType + " Error: " + currentTask + ": " + apiTask.ErrorMessage);
-          currentTask.ErrorType = DistributedTasks.TaskService.TaskErrorType.Revit;
+          currentTask.ErrorType = DistributedTasks.TaskService.TaskErrorType.NormalFailure;
           if (icloud!=null)
           {
             icloud?.SendOutputToCloud(_manager, _configuration.ProcessFilesWithChunking);

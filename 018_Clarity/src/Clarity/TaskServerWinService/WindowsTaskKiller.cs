@@ -47,7 +47,7 @@ namespace Clarity.TaskServerWinService
             try
             {
 
-                if (_windowTasksThatCanBeKilled.TryGetValue(taskId, out CancellationTokenSource _source))
+                if (_windowTasksThatCanBeKilled.TryRemove(taskId, out CancellationTokenSource _source))
                 {
                     return _source.IsCancellationRequested;
                 }
@@ -76,7 +76,6 @@ namespace Clarity.TaskServerWinService
                 if (_windowTasksThatCanBeKilled.TryGetValue(taskId, out CancellationTokenSource _source))
                 {
                     _source.Cancel();
-                    _windowTasksThatCanBeKilled.TryRemove(taskId, out CancellationTokenSource source);
                     log.Info($"Received request to kill task {taskId}");
 
                 }
