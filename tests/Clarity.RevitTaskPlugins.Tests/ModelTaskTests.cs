@@ -2,8 +2,10 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Xml.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Clarity.DistributedTasks;
+using Clarity.Tests.Shared;
 using Telsavia.PluginAPI;
 using Telsavia.RevitTaskPlugins;
 using Xunit;
@@ -16,6 +18,7 @@ namespace Clarity.RevitTaskPlugins.Tests
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "ModelTaskTests." + Guid.NewGuid().ToString("N"));
         private readonly TaskLog _log = new TaskLog();
+        private string _server = "central";
 
         public void Dispose()
         {
@@ -146,6 +149,53 @@ namespace Clarity.RevitTaskPlugins.Tests
             }
         }
 
+        // Harvest families on an on-premise host: each family is saved as <family>.rfa under the release and its category,
+        // but for the centralized content that the central server's content service lists (the doors' family document, at
+        // the model's version).
+        [Fact]
+        public void HarvestFamiliesWritesTheFamiliesThatTheContentServiceDoesNotList()
+        {
+            _server = OnPremServers.Central.Host;
+            var version = Path.Combine(Directory.CreateDirectory(_folder).FullName, "version.rvt");
+            File.WriteAllText(version, "<Model version=\"2026\" saves=\"1\" />");
+            OnPremServers.Write(OnPremServers.Central, "content.xml", "<Contents><Content><Filename /><CategoryId>-2000023</CategoryId><DocumentVersion>" +
+                Autodesk.Revit.DB.BasicFileInfo.Extract(version).GetDocumentVersion().VersionGUID + "</DocumentVersion></Content></Contents>");
+
+            var (plugin, task) = run(new HarvestFamilies(), "HarvestFamilies", @"
+  <Element id=""20"" class=""Family"" name=""Single Flush"" category=""Doors"" />
+  <Element id=""21"" class=""FamilySymbol"" name=""0915 x 2134mm"" category=""Doors""><Parameter name=""Family"" value=""Single Flush"" /></Element>
+  <Element id=""30"" class=""Family"" name=""Fixed"" category=""Windows"" />
+  <Element id=""31"" class=""FamilySymbol"" name=""0610 x 1220mm"" category=""Windows""><Parameter name=""Family"" value=""Fixed"" /></Element>");
+
+            Assert.True(plugin, task.ErrorMessage + _log.Text);
+            Assert.Null(task.ErrorMessage);
+            var written = Assert.Single(Directory.GetFiles(Path.Combine(_folder, "artifacts"), "*.rfa", SearchOption.AllDirectories));
+            Assert.Equal(Path.Combine(_folder, "artifacts", "2026", "Windows", "Fixed.rfa"), written);
+            Assert.Contains("0610 x 1220mm", File.ReadAllText(written));
+        }
+
+        // Update the model with change requests on an on-premise host: the requests that the central server holds for the
+        // project's model are applied to it, the model is saved and the requests marked Committed; a manual one is left.
+        [Fact]
+        public void TheModelsChangeRequestsAreAppliedAndMarkedCommitted()
+        {
+            _server = OnPremServers.Central.Host;
+            var model = Path.Combine(_folder, "models", "Tower.rvt");
+            var requests = OnPremServers.Write(OnPremServers.Central, "changerequests.xml", new XElement("ChangeRequests",
+                new[] { ("cr-1", "false"), ("cr-2", "true") }.Select(r => new XElement("ChangeRequest", new XElement("Id", r.Item1), new XElement("ProjectId", "tower"),
+                    new XElement("ModelId", model), new XElement("ElementId", 300), new XElement("ChangeType", "Parameter"), new XElement("ParameterName", "Fire Rating"),
+                    new XElement("ToValue", "2 hr"), new XElement("IsManual", r.Item2), new XElement("Status", "New")))).ToString());
+
+            var (plugin, task) = run(new UpdateRevitWithModelChangeRequests(), "UpdateRevitWithModelChangeRequests", @"
+  <Element id=""300"" class=""Wall"" name=""Basic Wall"" category=""Walls""><Parameter name=""Fire Rating"" value=""1 hr"" /></Element>",
+                ("Clarity.ExternalProjectId", "tower"), ("Logging of Changes", "Detailed"));
+
+            Assert.True(plugin, task.ErrorMessage + _log.Text);
+            Assert.Contains("<Parameter name=\"Fire Rating\" value=\"2 hr\" />", File.ReadAllText(model));
+            var statuses = XElement.Load(requests).Elements().Select(r => r.Element("Status").Value);
+            Assert.Equal(new[] { "Committed", "New" }, statuses);
+        }
+
         // Opens a copy of the model (the test's elements in a model file), hands the plug-in its task and runs it.
         private (bool, Telsavia.PluginAPI.Task) run(ITaskProcessor plugin, string type, string elements, params (string name, string value)[] parameters)
         {
@@ -156,7 +206,7 @@ namespace Clarity.RevitTaskPlugins.Tests
                 Path.Combine(_folder, "artifacts"), null);
             var values = parameters.Select(p => $"{{ \"Name\": \"{p.name}\", \"Value\": {Newtonsoft.Json.JsonConvert.ToString(p.value)} }}");
             var task = new Telsavia.PluginAPI.Task(TaskSerializer.DeSerialize($@"{{ ""Id"": 31, ""TypeName"": ""{type}"", ""Target"": ""Tower.rvt"",
-                ""AbsoluteTarget"": {Newtonsoft.Json.JsonConvert.ToString(model)}, ""TargetType"": ""FILE"", ""Scope"": ""File"", ""Server"": ""central"",
+                ""AbsoluteTarget"": {Newtonsoft.Json.JsonConvert.ToString(model)}, ""TargetType"": ""FILE"", ""Scope"": ""File"", ""Server"": ""{_server}"",
                 ""Project"": ""Tower"", ""OutputFiles"": [], ""TaskParameters"": [ {string.Join(", ", values)} ] }}"),
                 _log, Telsavia.PluginAPI.Task.EnvironmentType.Revit) { OriginalPath = model };
             task.SetProjectArtifactPath(Path.Combine(_folder, "project"));

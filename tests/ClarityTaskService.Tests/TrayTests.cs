@@ -95,6 +95,30 @@ namespace ClarityTaskService.Tests
             }
         }
 
+        // The host dialog's Connect button tries an on-premise host: the central server (its stand-in) answers the sign-in,
+        // and the dialog says so.
+        [Fact]
+        public void TheHostDialogSaysTheOnPremiseHostAnswers()
+        {
+            var server = OnPremServers.Central.Host; // (its host entry is put aside with the configuration, below)
+            using (new ProgramDataScope())
+            {
+                var host = new HostAddEditForm(new Controller(null), new HostConfig(), new ConfigFormStatusUpdate(false, null, null, new TaskConfiguration()), false);
+                host.Show();
+                field<TextBox>(host, "tbCentralServer").Text = server;
+                field<TextBox>(host, "tbUser").Text = "tasks";
+                field<TextBox>(host, "tbPassword").Text = "secret";
+                string said = null;
+                using (answerModalForms(m => { said = field<string>(m, "msgbox_text"); m.DialogResult = DialogResult.OK; })) // Mono's message box's text
+                {
+                    click(host, "btnConnect_Click");
+                }
+                host.Close();
+
+                Assert.Equal("Connection Success: True", said);
+            }
+        }
+
         // Deleting a host that takes the central server's settings reads the file's settings again: the hosts stay those held.
         [Fact]
         public void DeletingAHostWithGlobalSettingsLeavesTheOtherHostOnce()

@@ -19,7 +19,7 @@ namespace Clarity.Tests.Shared
 
         /// <summary>
         /// The central server of the test assembly's tasks: one stand-in, with its host entry in ClarityTaskService.config
-        /// (the file is put back as it was when the test process ends).
+        /// (the file is put back as it was, the server stopped and its data folder removed, when the test assembly's domain unloads).
         /// </summary>
         public static OnPremServer Central => _central.Value;
 
@@ -57,7 +57,7 @@ namespace Clarity.Tests.Shared
             var saved = File.Exists(file) ? File.ReadAllBytes(file) : null;
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             new TaskConfiguration { HostConfigs = { new HostConfig { HostName = server.Host, UserName = "tests", Password = "secret" } } }.Serialize(file);
-            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            AppDomain.CurrentDomain.DomainUnload += (s, e) =>
             {
                 if (saved != null)
                     File.WriteAllBytes(file, saved);
