@@ -17,7 +17,7 @@ namespace ClarityTaskService.Tests
             var n = 90;
             while (File.Exists("/tmp/.X11-unix/X" + n) || File.Exists($"/tmp/.X{n}-lock")) n++;
             _xvfb = Process.Start(new ProcessStartInfo("Xvfb", $":{n} -screen 0 1280x1024x24 -nolisten tcp") { UseShellExecute = false });
-            for (var i = 0; i < 50 && !File.Exists("/tmp/.X11-unix/X" + n); i++) Thread.Sleep(100);
+            for (var i = 0; i < 300 && !File.Exists("/tmp/.X11-unix/X" + n); i++) Thread.Sleep(100); // up to 30 s on a busy machine
             Environment.SetEnvironmentVariable("DISPLAY", ":" + n);
         }
 
