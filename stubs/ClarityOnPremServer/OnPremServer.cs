@@ -118,7 +118,7 @@ namespace ClarityOnPremServer
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public sealed class RestRouteAttribute : Attribute
     {
-        /// <param name="pattern">the path without leading '/', with {name} for a segment given to RestRequest.Arg(name)</param>
+        /// <param name="pattern">the path without leading '/'</param>
         public RestRouteAttribute(string method, string pattern)
         {
             Method = method;

@@ -1,6 +1,5 @@
 // Stand-in for the central server's on-premise services: one request to its REST address (/CentralServerWebServices/REST/...).
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Microsoft.Owin;
@@ -12,7 +11,6 @@ namespace ClarityOnPremServer
     public sealed class RestRequest
     {
         private readonly IOwinContext _context;
-        private readonly Dictionary<string, string> _args = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private byte[] _body;
 
         internal RestRequest(IOwinContext context, string dataFolder)
@@ -22,21 +20,17 @@ namespace ClarityOnPremServer
         }
 
         public string DataFolder { get; }
-        public string Arg(string name) => _args.TryGetValue(name, out var v) ? v : null;
         public string Query(string name) => _context.Request.Query[name];
         public string Header(string name) => _context.Request.Headers[name];
         public bool Answered { get; private set; }
 
         internal bool Match(string[] pattern, string[] segments)
         {
-            _args.Clear();
             if (pattern.Length != segments.Length)
                 return false;
             for (var i = 0; i < pattern.Length; i++)
             {
-                if (pattern[i].StartsWith("{"))
-                    _args[pattern[i].Trim('{', '}')] = segments[i];
-                else if (!string.Equals(pattern[i], segments[i], StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(pattern[i], segments[i], StringComparison.OrdinalIgnoreCase))
                     return false;
             }
             return true;

@@ -17,7 +17,6 @@ namespace ClarityOnPremServer
     {
         private static readonly XNamespace _soap = "http://schemas.xmlsoap.org/soap/envelope/";
         private readonly IOwinContext _context;
-        private readonly XElement _header;
 
         internal SoapRequest(IOwinContext context, string dataFolder, string soapAction)
         {
@@ -29,7 +28,6 @@ namespace ClarityOnPremServer
             Namespace = action.Substring(0, action.LastIndexOf('/'));
             Operation = action.Substring(action.LastIndexOf('/') + 1);
             var envelope = XDocument.Load(context.Request.Body).Root;
-            _header = envelope.Element(_soap + "Header");
             Body = envelope.Element(_soap + "Body")?.Elements().FirstOrDefault() ?? new XElement(Operation);
         }
 
@@ -58,9 +56,6 @@ namespace ClarityOnPremServer
 
         /// <summary>The items of an array argument.</summary>
         public IEnumerable<XElement> ListArg(string name) => ArgElement(name)?.Elements() ?? Enumerable.Empty<XElement>();
-
-        /// <summary>A value of the SOAP header (e.g. the ClarityServiceHeader's UserName), null when none.</summary>
-        public string HeaderValue(string name) => _header?.Descendants().FirstOrDefault(e => e.Name.LocalName == name)?.Value;
 
         /// <summary>A file or folder of the data folder at a '/' separated relative path.</summary>
         public string Local(string relativePath) => Path.Combine(DataFolder, relativePath.Replace('/', Path.DirectorySeparatorChar));
