@@ -180,11 +180,15 @@ namespace ClarityTaskService.Tests
         [Fact]
         public void DiagnosticsArchiveHoldsTheReportAndTheTrayLogs()
         {
-            using (new ProgramDataScope())
+            using (var programData = new ProgramDataScope())
             {
                 var zip = Path.Combine(Path.GetTempPath(), "TrayDiagnostics" + Guid.NewGuid().ToString("N") + ".zip");
                 try
                 {
+                    // the tray's log as this test's controller writes it, not as an earlier run left it
+                    var trayLog = Path.Combine(programData.Folder, "Logs", "ClarityTaskService.log");
+                    if (File.Exists(trayLog))
+                        File.Delete(trayLog);
                     new DiagnosticsForm(new Controller(null)).SaveArchive(zip);
 
                     using (var archive = ZipFile.OpenRead(zip))
