@@ -44,7 +44,6 @@ namespace DatasmithRevitExporter
 
     public class FSettings
     {
-        public bool ExportLinks { get; set; } = true;
     }
 
     public class DatasmithRevitExportOptions

@@ -27,7 +27,6 @@ namespace BIM.IFC.Export.UI
         public bool ExportBaseQuantities { get; set; }
         public int SpaceBoundaries { get; set; }
         public bool SplitWallsAndColumns { get; set; }
-        public bool IsBuiltIn { get; set; }
 
         /// <summary>Puts the configuration into the export options, for the view whose elements are exported (or the whole model).</summary>
         public void UpdateOptions(IFCExportOptions options, ElementId filterViewId)
@@ -48,12 +47,12 @@ namespace BIM.IFC.Export.UI
 
         public void AddBuiltInConfigurations()
         {
-            add(new IFCExportConfiguration { Name = "IFC2x3 Coordination View 2.0", IFCVersion = IFCVersion.IFC2x3CV2, SpaceBoundaries = 1, IsBuiltIn = true });
-            add(new IFCExportConfiguration { Name = "IFC2x3 Coordination View", IFCVersion = IFCVersion.IFC2x3, SpaceBoundaries = 1, IsBuiltIn = true });
-            add(new IFCExportConfiguration { Name = "IFC2x3 Basic FM Handover View", IFCVersion = IFCVersion.IFC2x3BFM, ExportBaseQuantities = true, SpaceBoundaries = 1, IsBuiltIn = true });
-            add(new IFCExportConfiguration { Name = "IFC2x3 COBie 2.4 Design Deliverable", IFCVersion = IFCVersion.IFCCOBIE, ExportBaseQuantities = true, SpaceBoundaries = 1, IsBuiltIn = true });
-            add(new IFCExportConfiguration { Name = "IFC4 Reference View", IFCVersion = IFCVersion.IFC4RV, IsBuiltIn = true });
-            add(new IFCExportConfiguration { Name = "IFC4 Design Transfer View", IFCVersion = IFCVersion.IFC4DTV, IsBuiltIn = true });
+            add(new IFCExportConfiguration { Name = "IFC2x3 Coordination View 2.0", IFCVersion = IFCVersion.IFC2x3CV2, SpaceBoundaries = 1 });
+            add(new IFCExportConfiguration { Name = "IFC2x3 Coordination View", IFCVersion = IFCVersion.IFC2x3, SpaceBoundaries = 1 });
+            add(new IFCExportConfiguration { Name = "IFC2x3 Basic FM Handover View", IFCVersion = IFCVersion.IFC2x3BFM, ExportBaseQuantities = true, SpaceBoundaries = 1 });
+            add(new IFCExportConfiguration { Name = "IFC2x3 COBie 2.4 Design Deliverable", IFCVersion = IFCVersion.IFCCOBIE, ExportBaseQuantities = true, SpaceBoundaries = 1 });
+            add(new IFCExportConfiguration { Name = "IFC4 Reference View", IFCVersion = IFCVersion.IFC4RV });
+            add(new IFCExportConfiguration { Name = "IFC4 Design Transfer View", IFCVersion = IFCVersion.IFC4DTV });
         }
 
         /// <summary>The configurations saved in IFCCommandOverrideApplication.TheDocument.</summary>
