@@ -51,7 +51,9 @@ namespace Clarity.TaskServerWinService.Tests
                     Assert.True(status(copy) == "Completed", status(copy) + ": " + log);
                     Assert.Equal("sheet A101", File.ReadAllText(Path.Combine(target, "A101.pdf")));
                     Assert.Contains("Copied 1/1 file(s)", log);
-                    Assert.Equal("sheet A101", File.ReadAllText(Path.Combine(central.DataFolder, "artifacts", "Tower", "copies", "A101.pdf")));
+                    var uploaded = Path.Combine(central.DataFolder, "artifacts", "Tower", "copies", "A101.pdf");
+                    SpinWait.SpinUntil(() => File.Exists(uploaded), TimeSpan.FromSeconds(30)); // the outputs are uploaded asynchronously
+                    Assert.Equal("sheet A101", File.ReadAllText(uploaded));
                     Assert.Equal("New", status(missing));
                     Assert.Null(XElement.Load(missing).Element("Processor"));
                     Assert.Contains("does not exist", File.ReadAllText(Path.ChangeExtension(missing, ".log")));

@@ -84,7 +84,9 @@ namespace ClarityRevitTaskServer.Tests
             var status = XElement.Load(taskFile).Element("Status")?.Value;
             var log = File.ReadAllText(Path.ChangeExtension(taskFile, ".log"));
             Assert.True(status == "Completed", status + ": " + log);
-            var dwg = Directory.GetFiles(Path.Combine(_centralData, "artifacts"), "Tower.dwg", SearchOption.AllDirectories).Single();
+            string[] uploaded() => Directory.Exists(Path.Combine(_centralData, "artifacts")) ? Directory.GetFiles(Path.Combine(_centralData, "artifacts"), "Tower.dwg", SearchOption.AllDirectories) : new string[0];
+            System.Threading.SpinWait.SpinUntil(() => uploaded().Length > 0, TimeSpan.FromSeconds(30)); // the outputs are uploaded asynchronously
+            var dwg = uploaded().Single();
             Assert.Contains("View 101: Level 1", File.ReadAllText(dwg));
         }
     }
