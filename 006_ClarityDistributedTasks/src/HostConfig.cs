@@ -65,7 +65,7 @@ namespace Clarity.DistributedTasks
 
         public static HostConfig GetHostConfig(string hostName, Action<string> loggingMethod)
         {
-            // The file's entry, else the one of the configuration this process holds (a host added, not saved yet)
+            // The file's entry, else the one of the tray's configuration (a host added, not saved yet)
             var config = TaskConfiguration.Read();
             var hc = find(config) ?? find(TaskConfiguration.Held);
             if (hc == null && config == null)

@@ -62,7 +62,7 @@ namespace Clarity.DistributedTasks
 
         private static OAuthToken toToken(WebOAuthToken t)
         {
-            return t == null ? new OAuthToken() : new OAuthToken(t.AccessToken, t.ExpireDate)
+            return t == null ? null : new OAuthToken(t.AccessToken, t.ExpireDate)
             {
                 RefreshToken = t.RefreshToken,
                 Additional = t.Additional,

@@ -26,16 +26,9 @@ namespace Clarity.DistributedTasks
 
         private IGlobalTaskConfiguration _centralizedSettings;
 
-        // The configuration this process holds: the last one it made or read for itself (Read, a look at the file,
-        // doesn't count). HostConfig.GetHostConfig falls back on its hosts: the tray's host added but not saved yet.
-        internal static TaskConfiguration Held { get; private set; }
-        [ThreadStatic] private static bool _reading;
-
-        public TaskConfiguration()
-        {
-            if (!_reading)
-                Held = this;
-        }
+        // The tray's configuration, set where the tray reads or makes it. HostConfig.GetHostConfig falls back on its
+        // hosts: the tray's host added but not saved yet.
+        internal static TaskConfiguration Held { get; set; }
 
         public List<HostConfig> HostConfigs { get; set; } = new List<HostConfig>();
 
@@ -121,17 +114,7 @@ namespace Clarity.DistributedTasks
         public static TaskConfiguration Read()
         {
             var file = DefaultFile;
-            if (!File.Exists(file))
-                return null;
-            _reading = true;
-            try
-            {
-                return Deserialize(file);
-            }
-            finally
-            {
-                _reading = false;
-            }
+            return File.Exists(file) ? Deserialize(file) : null;
         }
 
         /// <summary>

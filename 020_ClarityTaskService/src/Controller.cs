@@ -342,6 +342,7 @@ namespace ClarityTaskService
                 config.HostConfigs.Add(hc);
             }
             _config = config;
+            TaskConfiguration.Held = config;
             return config;
         }
 
@@ -740,6 +741,7 @@ namespace ClarityTaskService
                 _log.Info("No config file found... Creating new configuration.");
                 _config = new TaskConfiguration();
             }
+            TaskConfiguration.Held = _config;
 
             _log.Info("New Configuration:");
             _log.Info("  Server(s):" + _config.HostConfigs.Count.ToString());

@@ -604,7 +604,7 @@ namespace Telsavia.RevitTaskPlugins
             {
                 try
                 {
-                    // remove temp folders plus temp files created by opensaveas wkset mgr  
+                    // the task's own folder only: its parent is the system's temp folder
                     SysIOExtension.DeleteDirectory(tmpFolder);
                 }
                 catch (Exception e)

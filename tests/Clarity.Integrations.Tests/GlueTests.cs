@@ -61,6 +61,20 @@ namespace Clarity.Integrations.Tests
             Assert.Equal("roof model", File.ReadAllText(Path.Combine(_glue, "Tower", "Roof.nwd")));
         }
 
+        // A project without Glue settings (the central server hands every value, the secret ones too, as ""): the download
+        // and the upload say so.
+        [Theory]
+        [InlineData("GlueDownloader", "The Clarity project is not configured to use Glue!")]
+        [InlineData("GlueUploader", "The project is not configured to use Glue!")]
+        public void GlueOfAProjectWithoutGlueSettingsSaysSo(string type, string reason)
+        {
+            OnPremServers.Write(OnPremServers.Central, "projects/P1/settings/Glue.txt", "");
+            var task = BIMTrackBackupTests.NewTask(type);
+
+            Assert.False(BIMTrackBackupTests.Initialized(type, _root).Execute(task));
+            Assert.StartsWith(reason, task.ErrorMessage);
+        }
+
         // The plug-in as the loader hands it over; it reads the project's Glue settings from the central server (its
         // stand-in), which keeps the secret ones encrypted.
         private ITaskProcessor plugin(string type)

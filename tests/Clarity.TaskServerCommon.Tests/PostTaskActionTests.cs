@@ -40,7 +40,7 @@ namespace Clarity.TaskServerCommon.Tests
         [Fact]
         public void OneDriveUploadSendsTheOutputFilesToTheFolder()
         {
-            var task = finishedTask(("A101.pdf", "sheet A101"), ("Tower.nwc", "model"));
+            var task = finishedTask("P1", ("A101.pdf", "sheet A101"), ("Tower.nwc", "model"));
             var handler = newHandler();
             var action = postAction(_driveFolder);
 
@@ -53,18 +53,20 @@ namespace Clarity.TaskServerCommon.Tests
             Assert.Equal("sheet A101", File.ReadAllText(Path.Combine(folder, "A101.pdf")));
         }
 
-        // A folder that OneDrive does not have fails the configuration test: nothing is uploaded, the
-        // task keeps the reason, and the post action is left unprocessed for the host.
-        [Fact]
-        public void OneDriveUploadToAMissingFolderFailsItsConfiguration()
+        // A folder that OneDrive does not have, or a project whose Office 365 token the central server lacks, fails the
+        // configuration test: nothing is uploaded, the task keeps the reason, and the post action is left unprocessed for the host.
+        [Theory]
+        [InlineData("P1", "/No/Such/Folder", "The selected OneDrive folder cannot be accessed.")]
+        [InlineData("P2", "", "You must authenticate Clarity with OneDrive.")]
+        public void OneDriveUploadFailsItsConfiguration(string project, string subfolder, string reason)
         {
-            var task = finishedTask(("A101.pdf", "sheet A101"));
+            var task = finishedTask(project, ("A101.pdf", "sheet A101"));
             var handler = newHandler();
 
-            Assert.False(handler.Execute(task, postAction(_driveFolder + "/No/Such/Folder")));
+            Assert.False(handler.Execute(task, postAction(_driveFolder + subfolder)));
 
             Assert.False(task.ProcessedPostAction);
-            Assert.Contains("The selected OneDrive folder cannot be accessed.", task.ErrorMessage);
+            Assert.Contains(reason, task.ErrorMessage);
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(CloudStores.Folder("graph"), "me", _driveFolder)));
         }
 
@@ -92,12 +94,12 @@ namespace Clarity.TaskServerCommon.Tests
             return manager().GetTaskPostAction(77);
         }
 
-        private Task finishedTask(params (string name, string content)[] outputs)
+        private Task finishedTask(string project, params (string name, string content)[] outputs)
         {
             var task = TaskSerializer.DeSerialize(@"{ ""Id"": 77, ""TypeName"": ""RevitFileTask"", ""Target"": ""Tower.rvt"",
                 ""TargetType"": ""FILE"", ""Server"": """ + OnPremServers.Central.Host + @""", ""Project"": ""Tower"", ""Scope"": ""File"",
                 ""Status"": ""Completed"", ""HasActions"": true,
-                ""TaskParameters"": [ { ""Name"": ""Clarity.ProjectExternalId"", ""Value"": ""P1"" } ] }");
+                ""TaskParameters"": [ { ""Name"": ""Clarity.ProjectExternalId"", ""Value"": """ + project + @""" } ] }");
             foreach (var (name, content) in outputs)
             {
                 var file = Path.Combine(_outputFolder, name);

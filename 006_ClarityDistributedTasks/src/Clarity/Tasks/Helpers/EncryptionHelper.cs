@@ -79,6 +79,10 @@ namespace Clarity.Tasks.Helpers
 
         private static string decrypt(string value, string key, bool useHashing, bool fips, bool emptyOnFailure)
         {
+            if (value == "")
+            {
+                return value; // an unset secret, as the server hands it
+            }
             try
             {
                 byte[] data = Convert.FromBase64String(value);
