@@ -75,25 +75,6 @@ namespace " + module + @" {
             }
         }
 
-        // A pyRevit script runs in the session with the model it is given (__revit__): what it writes to the output
-        // folder becomes the task's output.
-        [Fact]
-        public void APyRevitScriptReadsTheModelAndWritesTheTasksOutput()
-        {
-            var task = newTask("PyRevitScript", ("Script Path", script("ListWalls.py", @"
-from System.IO import File, Path
-doc = __revit__.ActiveUIDocument.Document
-walls = sorted(e.Name for e in FilteredElementCollector(doc) if e.Category is not None and e.Category.Name == 'Walls')
-File.WriteAllText(Path.Combine(__clarityoutputfolder__, 'walls.txt'), doc.Title + ': ' + ', '.join(walls))
-")));
-            var processor = new PyRevitScriptTask();
-
-            Assert.True(processor.CanProcessTask(task, null));
-            Assert.True(run(processor, task), task.ErrorMessage);
-
-            Assert.Equal("Tower: Basic Wall, Curtain Wall", File.ReadAllText(task.OutputFiles.Single()));
-        }
-
         // A script that raises fails its task with the code's own error, which carries the script's.
         [Fact]
         public void APyRevitScriptThatRaisesFailsItsTask()

@@ -105,6 +105,42 @@ namespace ClarityRevitTaskServer.Tests
             uploads.Verify(u => u.UploadFilesAsync(TaskManager.UploadDestinationEnum.Artifact, It.Is<string[]>(f => f.Contains(pdf)), It.IsAny<string>()));
         }
 
+        // A pyRevit script task runs in pyRevit's loader where pyRevit is installed (the add-in the modeller loaded from
+        // its manifest, its Python engine beside it): the script reads the model, and what it prints into the task's
+        // output folder becomes the task's output.
+        [Fact]
+        public void APyRevitScriptReadsTheModelAndPrintsTheTasksOutput()
+        {
+            var script = Path.Combine(Directory.CreateDirectory(Path.Combine(_folder, "scripts")).FullName, "ListRooms.py");
+            File.WriteAllText(script, @"import clr
+clr.AddReference('RevitAPI')
+from Autodesk.Revit.DB import FilteredElementCollector
+from System.IO import Path
+doc = __revit__.ActiveUIDocument.Document
+rooms = sorted(e.Name for e in FilteredElementCollector(doc) if e.Category is not None and e.Category.Name == 'Rooms')
+print('%d rooms' % len(rooms))
+with open(Path.Combine(__clarityoutputfolder__, 'rooms.txt'), 'w') as output:
+    for room in rooms:
+        print(room, file=output)
+");
+            var task = modelTask("PyRevitScript", $@"{{ ""Name"": ""Script Path"", ""Value"": {Newtonsoft.Json.JsonConvert.ToString(script)} }}", Rooms);
+            var manager = taskManagerOffering(task);
+            manager.As<IUploadOnPrem>();
+            var controller = controllerWithItsPlugins(manager.Object);
+            var session = ((RevitApplication)typeof(Controller).GetField("_app", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(controller)).GetApp();
+            RevitHost.AddinManifests.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Addins", "pyRevit.addin"), new UIControlledApplication(session));
+
+            controller.Process();
+
+            Assert.True(task.Status == TaskManagerConsts.TaskStatusEnum.Completed, task.ErrorMessage);
+            Assert.Equal("Corridor\nOffice\n", File.ReadAllText(task.OutputFiles.Single(f => Path.GetFileName(f) == "rooms.txt")));
+        }
+
+        private const string Rooms = @"<Model version=""2026"" workshared=""false"" central="""" saves=""1"">
+  <Element id=""300"" class=""Room"" name=""Office"" category=""Rooms"" />
+  <Element id=""301"" class=""Room"" name=""Corridor"" category=""Rooms"" />
+</Model>";
+
         private const string Plans = @"<Model version=""2026"" workshared=""false"" central="""" saves=""1"">
   <Element id=""101"" class=""ViewPlan"" name=""Ground"" category=""Views"" printable=""true"" />
   <Element id=""102"" class=""ViewPlan"" name=""Roof"" category=""Views"" printable=""true"" />
