@@ -133,7 +133,9 @@ with open(Path.Combine(__clarityoutputfolder__, 'rooms.txt'), 'w') as output:
             controller.Process();
 
             Assert.True(task.Status == TaskManagerConsts.TaskStatusEnum.Completed, task.ErrorMessage);
-            Assert.Equal("Corridor\nOffice\n", File.ReadAllText(task.OutputFiles.Single(f => Path.GetFileName(f) == "rooms.txt")));
+            var rooms = task.OutputFiles.Single(f => Path.GetFileName(f) == "rooms.txt");
+            Assert.Equal("Corridor\nOffice\n", File.ReadAllText(rooms));
+            Directory.Delete(Path.GetDirectoryName(rooms), true); // the task's output folder, in the temporary folder
         }
 
         private const string Rooms = @"<Model version=""2026"" workshared=""false"" central="""" saves=""1"">
