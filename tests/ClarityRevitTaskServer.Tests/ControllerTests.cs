@@ -86,23 +86,29 @@ namespace ClarityRevitTaskServer.Tests
         }
 
         // A PDF task is claimed once the PDF printer (the CUPS queue ClarityPDF) is installed, and the plug-in writes the
-        // PDF of the views the task names, which the controller uploads.
+        // PDF of the views the task names, which the controller uploads; the next PDF task of the session is claimed too,
+        // once the first has freed the printer, and writes its PDF (in the same place) again.
         [Fact]
-        public void APdfTaskIsClaimedAndWritesThePdfOfItsViews()
+        public void PdfTasksAreClaimedOneAfterTheOtherAndWriteThePdfOfTheirViews()
         {
-            var task = modelTask("PDF", @"{ ""Name"": ""View/Sheet Set To Print"", ""Value"": ""Issue"" }", Plans);
-            var manager = taskManagerOffering(task);
+            var first = modelTask("PDF", @"{ ""Name"": ""View/Sheet Set To Print"", ""Value"": ""Issue"" }", Plans);
+            var manager = taskManagerOffering(first);
             var uploads = manager.As<IUploadOnPrem>();
+            var controller = controllerWithItsPlugins(manager.Object);
+            controller.Process();
+            var second = modelTask("PDF", @"{ ""Name"": ""View/Sheet Set To Print"", ""Value"": ""Issue"" }", Plans);
+            manager.Setup(m => m.RetrieveSuitableTasks("2026", false)).Returns(new List<Task> { second });
 
-            controllerWithItsPlugins(manager.Object).Process();
+            controller.Process();
 
-            Assert.True(task.Status == TaskManagerConsts.TaskStatusEnum.Completed, task.ErrorMessage);
+            Assert.True(first.Status == TaskManagerConsts.TaskStatusEnum.Completed, first.ErrorMessage);
+            Assert.True(second.Status == TaskManagerConsts.TaskStatusEnum.Completed, second.ErrorMessage);
             var pdf = Directory.GetFiles(Path.Combine(_folder, "artifacts"), "*.pdf", SearchOption.AllDirectories).Single();
             using (var document = PdfSharp.Pdf.IO.PdfReader.Open(pdf, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
             {
                 Assert.Equal(new[] { "Roof" }, document.Outlines.Cast<PdfSharp.Pdf.PdfOutline>().Select(o => o.Title));
             }
-            uploads.Verify(u => u.UploadFilesAsync(TaskManager.UploadDestinationEnum.Artifact, It.Is<string[]>(f => f.Contains(pdf)), It.IsAny<string>()));
+            uploads.Verify(u => u.UploadFilesAsync(TaskManager.UploadDestinationEnum.Artifact, It.Is<string[]>(f => f.Contains(pdf)), It.IsAny<string>()), Times.Exactly(2));
         }
 
         private const string Plans = @"<Model version=""2026"" workshared=""false"" central="""" saves=""1"">

@@ -1587,6 +1587,7 @@ namespace DalviVia
             {
                 log($"Freeing resource mutex {_resourceSharingMutexName}", true);
                 _resourceSharingMutexName = string.Empty;
+                try { _resourceSharingMutex.ReleaseMutex(); } catch (ApplicationException) { } // only an owned mutex is released
                 _resourceSharingMutex.Close();
                 _resourceSharingMutex = null;
             }

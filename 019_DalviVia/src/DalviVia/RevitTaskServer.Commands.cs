@@ -51,7 +51,6 @@ namespace DalviVia
 			}
 
 			controller.StartIdling(true);
-			controller.ShowLog();
 
 			var status = ExternalApp.GetSingleton().GetStatus();
 			if (controller.IsStopped)

@@ -15,7 +15,7 @@ namespace Clarity.TaskPlugInUtility
         {
             string configPath = Path.Combine(Path.GetDirectoryName(typeof(ReadTaskConfig).Assembly.Location), configFileName);
             // a plug-in loaded from a folder of its own (the Windows task service's plugins folder) has its .config beside it
-            Assembly plugIn = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => string.Equals(a.GetName().Name + ".dll.config", configFileName, StringComparison.OrdinalIgnoreCase));
+            Assembly plugIn = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => string.Equals(a.GetName().Name + ".dll.config", configFileName, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(a.Location));
             if (!File.Exists(configPath) && plugIn != null)
                 configPath = Path.Combine(Path.GetDirectoryName(plugIn.Location), configFileName);
             if (!File.Exists(configPath))
