@@ -19,6 +19,8 @@ namespace Clarity.ScriptTasks.Tests
   <Element id=""200"" class=""Wall"" name=""Curtain Wall"" category=""Walls"" />
   <Element id=""201"" class=""Wall"" name=""Basic Wall"" category=""Walls"" />
   <Element id=""300"" class=""Floor"" name=""Slab"" category=""Floors"" />
+  <Element id=""400"" class=""Room"" name=""Office"" category=""Rooms"" />
+  <Element id=""401"" class=""Room"" name=""Kitchen"" category=""Rooms"" />
 </Model>";
 
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "ModellerScriptTests." + Guid.NewGuid().ToString("N"));
@@ -35,9 +37,10 @@ namespace Clarity.ScriptTasks.Tests
         }
 
         // A macro task names a module of the modeller's application macros (<program data>/Autodesk/Revit/Macros/
-        // <version>/Revit/AppHookup) and a macro of it; the macro runs and the files it lists become the task's output.
+        // <version>/Revit/AppHookup) and a macro of it; the macro runs in the session, reads the active model, and the
+        // files it lists become the task's output.
         [Fact]
-        public void AMacroOfTheModellersMacroModulesRunsAndHandsOnItsOutput()
+        public void AMacroOfTheModellersMacroModulesReadsTheActiveModelAndHandsOnItsOutput()
         {
             var module = "ClarityTests" + _id;
             var addin = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
@@ -45,27 +48,29 @@ namespace Clarity.ScriptTasks.Tests
             try
             {
                 var compiled = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(
-                    new CompilerParameters { OutputAssembly = Path.Combine(addin, module + ".dll") }, @"
-using System; using System.IO;
+                    new CompilerParameters(new[] { "System.Core.dll", typeof(Application).Assembly.Location }, Path.Combine(addin, module + ".dll")), @"
+using System; using System.IO; using System.Linq; using Autodesk.Revit.DB;
 namespace " + module + @" {
-  public class ThisApplication {
-    public void WriteReport() {
+  public class ThisApplication : Autodesk.Revit.UI.Macros.ApplicationEntryPoint {
+    public void ListRooms() {
       var id = Environment.GetEnvironmentVariable(""CLARITY_TASK_ID"");
+      var doc = ActiveUIDocument.Document;
+      var rooms = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Rooms).Select(e => e.Name).OrderBy(n => n);
       var report = Path.Combine(Path.GetTempPath(), ""MacroReport"" + id + "".txt"");
-      File.WriteAllText(report, ""Report of task "" + id);
+      File.WriteAllText(report, doc.Title + "": "" + string.Join("", "", rooms));
       File.WriteAllText(Path.Combine(Path.GetTempPath(), ""OutputFiles"" + id + "".txt""), report);
     }
   }
 }");
                 Assert.False(compiled.Errors.HasErrors, string.Join("\n", compiled.Errors.Cast<CompilerError>()));
-                var task = newTask("MACRO:" + module + ":WriteReport");
+                var task = newTask("MACRO:" + module + ":ListRooms");
                 var macro = new RevitMacro();
 
                 Assert.True(macro.CanProcessTask(task, null));
                 Assert.True(run(macro, task), task.ErrorMessage);
 
                 var report = Assert.Single(task.OutputFiles);
-                Assert.Equal("Report of task " + _id, File.ReadAllText(report));
+                Assert.Equal("Tower: Kitchen, Office", File.ReadAllText(report));
                 File.Delete(report);
                 File.Delete(Path.Combine(Path.GetTempPath(), "OutputFiles" + _id + ".txt"));
             }

@@ -11,7 +11,7 @@ namespace Autodesk.Revit.UI
     {
         public UIApplication(Application application) { Application = application; }
 
-        public Application Application { get; }
+        public Application Application { get; internal set; }
 
         public UIDocument ActiveUIDocument => Application.ActiveDocument == null ? null : new UIDocument(Application.ActiveDocument);
 
