@@ -26,14 +26,13 @@ namespace Clarity.RevitTaskPlugins.Tests
         }
 
         // ExtractViews: each drafting view asked for goes into a model of its own, named after the view, with the
-        // elements drawn in it (and none of the other view's or the model's).
+        // elements drawn in it (and none of the other view's or the model's), also when its file gives it no view type.
         [Fact]
         public void ExtractViewsSavesEachDraftingViewWithItsElementsInAModelOfItsOwn()
         {
             var (plugin, task) = run(new ExtractViews(), "ExtractViews", @"
-  <Element id=""10"" class=""ViewFamilyType"" name=""Detail Drafting"" category=""Views""><Parameter name=""Family"" value=""Drafting"" /></Element>
-  <Element id=""101"" class=""ViewDrafting"" name=""Stair Detail"" category=""Views"" printable=""true""><Parameter name=""Type"" value=""Detail Drafting"" /></Element>
-  <Element id=""102"" class=""ViewDrafting"" name=""Wall Detail"" category=""Views"" printable=""true""><Parameter name=""Type"" value=""Detail Drafting"" /></Element>
+  <Element id=""101"" class=""ViewDrafting"" name=""Stair Detail"" category=""Views"" printable=""true"" />
+  <Element id=""102"" class=""ViewDrafting"" name=""Wall Detail"" category=""Views"" printable=""true"" />
   <Element id=""201"" class=""TextNote"" name=""Tread 280"" category=""Text Notes""><Parameter name=""View"" value=""Stair Detail"" /></Element>
   <Element id=""202"" class=""TextNote"" name=""Brick 102"" category=""Text Notes""><Parameter name=""View"" value=""Wall Detail"" /></Element>
   <Element id=""300"" class=""Wall"" name=""Basic Wall"" category=""Walls"" />",

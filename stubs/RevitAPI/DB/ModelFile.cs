@@ -84,6 +84,13 @@ namespace Autodesk.Revit.DB
                 }
                 model.Elements.Add(element);
             }
+            // the view families of views that name no type get a view family type, as a new project's, when the file has none
+            var id = model.Elements.Select(e => e.Id.Value).DefaultIfEmpty().Max();
+            foreach (var family in model.Elements.OfType<View>().Where(v => !v.ParameterValues.ContainsKey("Type")).Select(v => v.Family).Distinct()
+                .Where(f => f != ViewFamily.Invalid && !model.Elements.OfType<ViewFamilyType>().Any(t => t.ViewFamily == f)).ToList())
+            {
+                model.Elements.Add(ViewFamilyType.Of(family, ++id));
+            }
             foreach (var l in root.Elements("Link"))
             {
                 model.Links.Add(new ExternalFileReference(

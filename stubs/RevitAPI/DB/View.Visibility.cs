@@ -68,16 +68,21 @@ namespace Autodesk.Revit.DB
                 {
                     continue;
                 }
-                var type = new ViewFamilyType
-                {
-                    Id = new ElementId(++id),
-                    Name = System.Text.RegularExpressions.Regex.Replace(family.ToString(), "(?<=[a-z])(?=[A-Z])", " "),
-                    ClassName = nameof(ViewFamilyType),
-                    Category = new Category { Name = "Views" },
-                };
-                type.ParameterValues["Family"] = family.ToString();
-                yield return type;
+                yield return Of(family, ++id);
             }
+        }
+
+        internal static ViewFamilyType Of(ViewFamily family, long id)
+        {
+            var type = new ViewFamilyType
+            {
+                Id = new ElementId(id),
+                Name = System.Text.RegularExpressions.Regex.Replace(family.ToString(), "(?<=[a-z])(?=[A-Z])", " "),
+                ClassName = nameof(ViewFamilyType),
+                Category = new Category { Name = "Views" },
+            };
+            type.ParameterValues["Family"] = family.ToString();
+            return type;
         }
     }
 

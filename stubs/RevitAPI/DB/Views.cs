@@ -1,7 +1,8 @@
 // Stand-in for the BIM modeller's API: views, sheets, sheet sets and view family types. The model file
 // gives a view's kind by its class (ViewSheet, ViewPlan, View3D...), a plan's and a view type's family by
 // their "Family" parameter ("Floor Plan", "Area Plan", "3D View"...), the sheet a view is placed on by the
-// view's "Sheet Number" parameter, and a sheet set's views by its "Views" parameter (element ids, in order).
+// view's "Sheet Number" parameter, and a sheet set's views by its "Views" parameter (element ids, in order). A view
+// whose file names no type ("Type") has the view family type of its family, which the model gets if its file has none.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -43,6 +44,19 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<WorksetId, WorksetVisibility> _worksetVisibility = new Dictionary<WorksetId, WorksetVisibility>();
 
         public virtual ViewType ViewType => ViewType.Internal;
+
+        // The view family of the view's kind (a drafting view's is Drafting).
+        internal ViewFamily Family =>
+            ViewType == ViewType.DraftingView ? ViewFamily.Drafting : ViewType == ViewType.DrawingSheet ? ViewFamily.Sheet
+            : ViewType == ViewType.ThreeD ? ViewFamily.ThreeDimensional : ViewFamilies.TryParse(ViewType.ToString(), out ViewFamily f) ? f : ViewFamily.Invalid;
+
+        // A view whose file names no type has the view family type of its family.
+        public override ElementId GetTypeId()
+        {
+            var type = base.GetTypeId();
+            return type != ElementId.InvalidElementId ? type
+                : Document?.Elements.Values.OfType<ViewFamilyType>().FirstOrDefault(t => t.ViewFamily == Family)?.Id ?? ElementId.InvalidElementId;
+        }
 
         public bool IsTemplate => false;
 
