@@ -234,7 +234,7 @@ namespace Clarity.DistributedTasks
             }
             else
             {
-                serialized = JsonConvert.SerializeObject(t, Formatting.None, new StringEnumConverter());
+                serialized = JsonConvert.SerializeObject((object)t.GetInternalCloudHybridTask() ?? t, Formatting.None, new StringEnumConverter());
             }
             return serialized;
         }

@@ -5,8 +5,10 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using Clarity.DistributedTasks;
+using Clarity.DistributedTasks.ClarityCloud.Models;
 using Clarity.DistributedTasks.Interfaces;
 using Moq;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
@@ -109,7 +111,7 @@ namespace Clarity.TaskServerWinService.Tests
             Assert.Equal(35, File.ReadAllLines(Assert.Single(outputs(road))).Length);
         }
 
-        // For a cloud host, the drawing's metrics land in the artifact folder.
+        // For a cloud host (its task as the cloud hands it out), the drawing's metrics land in the artifact folder.
         [Fact]
         public void AutoCADMetricsMeasureTheDrawings()
         {
@@ -222,14 +224,16 @@ namespace Clarity.TaskServerWinService.Tests
             return PlugIns.Select(p => (ITaskProcessor)Activator.CreateInstance(p)).Single(p => p.CanProcess(type));
         }
 
+        // A cloud host's task as the cloud's task manager reads it, any other as the on-premise one does.
         private static Task task(string type, string target, string server, IEnumerable<(string Name, string Value)> parameters)
         {
-            return TaskSerializer.DeSerialize(new JObject
+            string json = new JObject
             {
-                ["Id"] = 40, ["TypeName"] = type, ["Target"] = target, ["TargetType"] = "FILE", ["Scope"] = "File", ["Project"] = "Tower",
-                ["Server"] = server, ["OutputFiles"] = new JArray(),
+                ["Id"] = 40, ["ExternalId"] = Guid.NewGuid().ToString(), ["TypeName"] = type, ["Target"] = target, ["TargetType"] = "FILE",
+                ["Scope"] = "File", ["Project"] = "Tower", ["Server"] = server, ["OutputFiles"] = new JArray(),
                 ["TaskParameters"] = new JArray(parameters.Select(p => new JObject { ["Name"] = p.Name, ["Value"] = p.Value }))
-            }.ToString());
+            }.ToString();
+            return server == "ClarityCloud" ? Task.CreateCloudTask(JsonConvert.DeserializeObject<CloudTask>(json)) : TaskSerializer.DeSerialize(json);
         }
 
         private string artifacts(string drawing, string folder)

@@ -109,6 +109,7 @@ internal class CloudTask : ITask
     [JsonIgnore]
     public string? Password { get; set; }
 
+    [JsonProperty] // written for the CAD add-in, which reads the task as a WebTask
     public IList<CloudTaskParameter>? TaskParameters { private get; set; }
 
     public int? ParentId => parentId;

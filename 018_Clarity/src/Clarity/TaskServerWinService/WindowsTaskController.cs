@@ -711,7 +711,7 @@ namespace Clarity.TaskServerWinService
 					}
 
 
-					artifactDirectory = getArtifactPath(taskToProcessor.First().Key, downloadedFile);
+					artifactDirectory = getArtifactPath(oneTaskToProcessor.Key, downloadedFile);
 					WindowsTaskConsumerData task = new WindowsTaskConsumerData
 					{
 						TaskProcessor = oneTaskToProcessor.Value,
