@@ -348,7 +348,7 @@ namespace Clarity.AutoCADPlugins
                 string newName = TextReplace.ReplaceCustomDate(
                     TextReplace.ReplaceKeyword(
                     TextReplace.ReplaceKeyword(
-                    TextReplace.ReplaceKeyword(_currentTask.GetParameterValue("Navisworks FileName"), "[document]", Path.GetFileNameWithoutExtension(f)), "[date]", DateTime.Now.ToString("yyyy-MM-dd")), "[fulldate]", DateTime.Now.ToString("yyyy-MM-dd-HH-mm")), m => _currentTask.AddToLog(m, false));
+                    TextReplace.ReplaceKeyword(_currentTask.GetParameterValue("Navisworks FileName", "[document].nwc"), "[document]", Path.GetFileNameWithoutExtension(f)), "[date]", DateTime.Now.ToString("yyyy-MM-dd")), "[fulldate]", DateTime.Now.ToString("yyyy-MM-dd-HH-mm")), m => _currentTask.AddToLog(m, false));
 
                 _currentTask.AddToLog(String.Format("Processing output file {0}/{1} - {2}", ++exported, outputFiles.Count, f), true);
                 string outFile = Path.Combine(artifactFolder, Path.GetFileName(newName));
