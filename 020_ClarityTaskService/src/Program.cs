@@ -26,6 +26,7 @@ namespace ClarityTaskService
     [STAThread]
     static void Main(string[] args)
     {
+      Clarity.DistributedTasks.TaskConfigHelpers.AppSettings.ReadAsConfigured();
       CustomerErrorReport.ApplicationName = "Clarity Task Server: Tray";
       CustomerErrorReport.ApplicationVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 

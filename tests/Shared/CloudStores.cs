@@ -35,12 +35,9 @@ namespace Clarity.Tests.Shared
             listener.Stop();
             var server = new StoreServer(port, Path.Combine(Path.GetTempPath(), "stores_" + Guid.NewGuid().ToString("N")));
 
-            // Under Mono the first HttpUtility call (the Graph and Google clients make it) swaps the domain's configuration
-            // system for System.Web's, which reads no appSettings of the test assembly: have it swapped now, and put the client one back
-            var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
-            var system = configSystem?.GetValue(null);
-            System.Web.HttpUtility.UrlEncode(" ");
-            configSystem?.SetValue(null, system);
+            // as the programs do as they start, so that the appSettings are read whichever call comes first
+            Clarity.DistributedTasks.TaskConfigHelpers.AppSettings.ReadAsConfigured();
+            var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
 
             var file = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
             var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = file }, ConfigurationUserLevel.None);

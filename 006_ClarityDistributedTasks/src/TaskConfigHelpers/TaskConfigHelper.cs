@@ -1,4 +1,5 @@
 using System.Configuration;
+using System.Reflection;
 
 namespace Clarity.DistributedTasks.TaskConfigHelpers
 {
@@ -16,6 +17,23 @@ namespace Clarity.DistributedTasks.TaskConfigHelpers
                 value = Telsavia.DllConfig.GetValue(key, null);
             }
             return value;
+        }
+    }
+
+    /// <summary>The appSettings of the program's configuration.</summary>
+    public static class AppSettings
+    {
+        /// <summary>
+        /// Under Mono the first HttpUtility call swaps the domain's configuration system for System.Web's, which reads no
+        /// appSettings of the program. Called as a program starts: has that swap made now and puts the program's own
+        /// configuration system back, so that the settings are read as configured whichever call comes first.
+        /// </summary>
+        public static void ReadAsConfigured()
+        {
+            var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
+            var system = configSystem?.GetValue(null);
+            System.Web.HttpUtility.UrlEncode(" ");
+            configSystem?.SetValue(null, system);
         }
     }
 }

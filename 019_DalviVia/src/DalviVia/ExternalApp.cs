@@ -104,6 +104,7 @@ namespace DalviVia
     {
       try
       {
+        Clarity.DistributedTasks.TaskConfigHelpers.AppSettings.ReadAsConfigured();
         application.ControlledApplication.WriteJournalComment($"Initializing Clarity v{Assembly.GetExecutingAssembly().GetName().Version?.ToString()}", false);
         _extAppInt = new ExternalAppInternal(application, TaskConfiguration.Read());
 

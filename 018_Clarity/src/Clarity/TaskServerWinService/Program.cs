@@ -15,6 +15,7 @@ namespace Clarity.TaskServerWinService
         [STAThread]
         static void Main(string[] args)
         {
+            Clarity.DistributedTasks.TaskConfigHelpers.AppSettings.ReadAsConfigured();
             if (!Environment.UserInteractive && !args.Any(a => a.ToUpper() == "-INTERACTIVE"))
             {
                 XmlConfigurator.Configure(new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log4net.config")));
