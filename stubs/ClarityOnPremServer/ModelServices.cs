@@ -1,5 +1,6 @@
 // Stand-in for the central server's on-premise services: the corporate content index (ContentService.asmx), the
-// change requests on the projects' models (ChangeRequests.asmx) and the models' metrics (TaskService.asmx).
+// change requests on the projects' models (ChangeRequests.asmx), the models' metrics, performance, exports and priorities (TaskService.asmx)
+// and the modeller's warnings that the server rates (HealthServices.asmx).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -76,6 +77,56 @@ namespace ClarityOnPremServer
         {
             append(r.Local("metrics/classifications.log"), r.Arg("modelId") + "\t" + r.Arg("classification"));
             return true;
+        }
+
+        // Each model's performance reported (its open time, the memory it took): metrics/performance.log, a line per report (start, model,
+        // user, release, project, metric, accelerator, value, file size).
+        [SoapOperation("TaskService", "SendModelPerformance")]
+        internal static object SendModelPerformance(SoapRequest r)
+        {
+            append(r.Local("metrics/performance.log"), string.Join("\t", r.Arg("start"), r.Arg("modelId"), r.Arg("user"), r.Arg("revitVersion"),
+                r.Arg("clarityProjectId"), r.Arg("metric"), r.Arg("accelerator"), r.Arg("value"), r.Arg("fileSize")));
+            return null;
+        }
+
+        // A model's export (its path, date, ids, project's name) and its priority: projects/<id>/models.log.
+        [SoapOperation("TaskService", "UpdateModelExport")]
+        internal static object UpdateModelExport(SoapRequest r)
+        {
+            append(r.Local("projects/" + r.Arg("projectId") + "/models.log"), string.Join("\t", "Export", r.Arg("fullPath"), r.Arg("exportedDate"), r.Arg("modelId"),
+                r.Arg("modelExternalId"), r.Arg("projectName")));
+            return null;
+        }
+
+        [SoapOperation("TaskService", "UpdateModelPriority")]
+        internal static object UpdateModelPriority(SoapRequest r)
+        {
+            append(r.Local("projects/" + r.Arg("projectId") + "/models.log"), string.Join("\t", "Priority", r.Arg("path"), r.Arg("priority")));
+            return null;
+        }
+
+        // revitwarnings.xml: the modeller's warnings that the server rates (<RevitWarnings><RevitWarning><Guid/><Name/><Description/><Type/>
+        // <RevitSeverity/><ClaritySeverity/><Encountered/></RevitWarning>...), none when missing.
+        [SoapOperation("HealthServices", "GetRevitWarnings")]
+        internal static object GetRevitWarnings(SoapRequest r)
+        {
+            var file = r.Local("revitwarnings.xml");
+            return File.Exists(file) ? XElement.Load(file).Elements().ToList() : new List<XElement>();
+        }
+
+        // Adds to the Encountered of the warning of the Guid sent (none when the server doesn't rate it).
+        [SoapOperation("HealthServices", "RevitWarningEncountered")]
+        internal static object RevitWarningEncountered(SoapRequest r)
+        {
+            var file = r.Local("revitwarnings.xml");
+            lock (_lock)
+            {
+                var all = File.Exists(file) ? XElement.Load(file) : new XElement("RevitWarnings");
+                foreach (var w in all.Elements().Where(w => TaskService.value(w, "Guid") == TaskService.value(r.ArgElement("warning"), "Guid")))
+                    w.SetElementValue("Encountered", (int.TryParse(TaskService.value(w, "Encountered"), out var n) ? n : 0) + r.IntArg("addEncountered"));
+                all.Save(file);
+            }
+            return null;
         }
 
         private static string changeRequests(SoapRequest r) => r.Local("changerequests.xml");

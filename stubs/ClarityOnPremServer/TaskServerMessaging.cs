@@ -35,6 +35,7 @@ namespace ClarityOnPremServer
         public void UpgradeProcessorReceived(string taskServer) => received("UpgradeProcessorReceived", taskServer);
         public void GlobalConfigurationChangeReceived(string taskServer) => received("GlobalConfigurationChangeReceived", taskServer);
         public void SendDiagnosticsReceived(string taskServer, int taskId) => received("SendDiagnosticsReceived", taskServer + "\t" + taskId);
+        public void KillTaskReceived(string taskServer, int taskId) => received("KillTaskReceived", taskServer + "\t" + taskId);
 
         public override Task OnDisconnected(bool stopCalled)
         {

@@ -1,6 +1,6 @@
 // Stand-in for the central server's on-premise services: the task service (TaskService.asmx). A task is the file
 // tasks/<id>.xml, a WebTask as the service sends it (its Id from the file name), e.g.
-// <WebTask><TypeName>FileCopy</TypeName><Scope>Server</Scope><Status>New</Status><TaskParameters><WebTaskParameter><Name>Source Folder</Name><Value>/data/in</Value></WebTaskParameter></TaskParameters></WebTask>
+// <WebTask><TypeName>FileCopy</TypeName><Target></Target><TargetType>FILE</TargetType><Scope>Server</Scope><Status>New</Status><TaskParameters><WebTaskParameter><Name>Source Folder</Name><Value>/data/in</Value></WebTaskParameter></TaskParameters></WebTask>
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -85,7 +85,8 @@ namespace ClarityOnPremServer
             return claimed;
         }
 
-        // The task as the task server sends it replaces the file; its state changes go into the task's log.
+        // The task as the task server sends it replaces the file, with the stored values that it doesn't carry (the claim's
+        // Processor, TaskProcessId..., but for a task set back to New, whose claim goes); its state changes go into the task's log.
         [SoapOperation("TaskService", "UpdateTask")]
         internal static object UpdateTask(SoapRequest r)
         {
@@ -95,6 +96,8 @@ namespace ClarityOnPremServer
             if (before == null)
                 return false;
             var task = new XElement("WebTask", sent.Elements().Select(plain));
+            if (value(task, "Status") != "New")
+                task.Add(before.Elements().Where(e => task.Element(e.Name) == null));
             lock (_lock)
                 save(task, file(r, id));
             if (value(before, "Status") != value(task, "Status"))

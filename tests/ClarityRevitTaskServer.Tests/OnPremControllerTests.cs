@@ -64,30 +64,62 @@ namespace ClarityRevitTaskServer.Tests
         }
 
         // Behind the licence check, for an on-premise host: the controller signs in to the central server, registers,
-        // claims the DWG export that a user put there, runs it in the plug-in of its plugins folder, uploads the task's
-        // output to the server's artifacts and the server has the task completed.
+        // claims the tasks that a user put there, runs each in the plug-in of its plugins folder, reports each model's
+        // open time and the server has them completed: DWG exports of two models (their outputs uploaded to the
+        // server's artifacts), a harvest of families, a change request (committed) and model metrics (the model's
+        // warnings counted by the server's ratings).
         [Fact]
-        public void TheControllerRunsAnOnPremiseTaskAndTheServerHasItCompletedWithItsOutput()
+        public void TheControllerRunsOnPremiseTasksAndTheServerHasThemCompletedWithTheirOutputs()
         {
-            var model = Path.Combine(Directory.CreateDirectory(Path.Combine(_folder, "models")).FullName, "Tower.rvt");
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Tower.rvt"), model);
-            var taskFile = Path.Combine(Directory.CreateDirectory(Path.Combine(_centralData, "tasks")).FullName, "7.xml");
-            new XElement("WebTask", new XElement("TypeName", "DWG"), new XElement("Target", "Tower.rvt"), new XElement("AbsoluteTarget", model),
-                new XElement("TargetType", "FILE"), new XElement("Scope", "File"), new XElement("Status", "New"), new XElement("ProjectSystem", "2026"),
-                new XElement("Project", "Tower"),
-                new XElement("TaskParameters", new[] { ("Clarity.ProjectExternalId", "tower"), ("View/Sheet Set To Print", "Level 1"), ("Output Type", "Files") }
-                    .Select(p => new XElement("WebTaskParameter", new XElement("Name", p.Item1), new XElement("Value", p.Item2))))).Save(taskFile);
+            var models = Directory.CreateDirectory(Path.Combine(_folder, "models")).FullName;
+            var tower = Path.Combine(models, "Tower.rvt");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Tower.rvt"), tower);
+            var annex = Path.Combine(models, "Annex.rvt");
+            var overlap = Guid.NewGuid();
+            File.WriteAllText(annex, $@"<Model version=""2026"" workshared=""false"" central="""" saves=""1"">
+  <Element id=""101"" class=""ViewPlan"" name=""Level 1"" category=""Views"" printable=""true"" />
+  <Element id=""30"" class=""Family"" name=""Fixed"" category=""Windows"" />
+  <Element id=""31"" class=""FamilySymbol"" name=""0610 x 1220mm"" category=""Windows""><Parameter name=""Family"" value=""Fixed"" /></Element>
+  <Element id=""300"" class=""Wall"" name=""Basic Wall"" category=""Walls""><Parameter name=""Fire Rating"" value=""1 hr"" /></Element>
+  <Failure severity=""Warning"" guid=""{overlap}"" description=""Highlighted walls overlap."" elements=""300"" />
+</Model>");
+            var tasks = Directory.CreateDirectory(Path.Combine(_centralData, "tasks")).FullName;
+            string task(int id, string type, string model, params (string, string)[] parameters)
+            {
+                var file = Path.Combine(tasks, id + ".xml");
+                new XElement("WebTask", new XElement("TypeName", type), new XElement("Target", Path.GetFileName(model)), new XElement("AbsoluteTarget", model),
+                    new XElement("TargetType", "FILE"), new XElement("Scope", "File"), new XElement("Status", "New"), new XElement("ProjectSystem", "2026"),
+                    new XElement("Project", "Tower"),
+                    new XElement("TaskParameters", new[] { ("Clarity.ProjectExternalId", "tower"), ("Clarity.ExternalProjectId", "tower") }.Concat(parameters)
+                        .Select(p => new XElement("WebTaskParameter", new XElement("Name", p.Item1), new XElement("Value", p.Item2))))).Save(file);
+                return file;
+            }
+            var dwg = new[] { ("View/Sheet Set To Print", "Level 1"), ("Output Type", "Files") };
+            var taskFiles = new[] { task(7, "DWG", tower, dwg), task(8, "DWG", annex, dwg), task(9, "HarvestFamilies", annex),
+                task(10, "UpdateRevitWithModelChangeRequests", annex), task(11, "ModelMetrics", annex) };
+            File.WriteAllText(Path.Combine(_centralData, "changerequests.xml"), new XElement("ChangeRequests", new XElement("ChangeRequest", new XElement("Id", "cr-1"),
+                new XElement("ProjectId", "tower"), new XElement("ModelId", annex), new XElement("ElementId", 300), new XElement("ChangeType", "Parameter"),
+                new XElement("ParameterName", "Fire Rating"), new XElement("ToValue", "2 hr"), new XElement("IsManual", "false"), new XElement("Status", "New"))).ToString());
+            File.WriteAllText(Path.Combine(_centralData, "revitwarnings.xml"), new XElement("RevitWarnings", new XElement("RevitWarning", new XElement("Guid", overlap),
+                new XElement("Description", "Highlighted walls overlap."), new XElement("ClaritySeverity", "High"), new XElement("Encountered", 0))).ToString());
 
             Telsavia.DllConfig.SetFile("ClarityRevitTaskServer.dll.config");
-            CloudControllerTests.Started(_folder, _host).Process();
+            var controller = CloudControllerTests.Started(_folder, _host);
+            string status(string file) => XElement.Load(file).Element("Status")?.Value;
+            for (var pulse = 0; pulse < 6 && taskFiles.Any(f => status(f) != "Completed" && status(f) != "Error"); pulse++)
+                controller.Process();
 
-            var status = XElement.Load(taskFile).Element("Status")?.Value;
-            var log = File.ReadAllText(Path.ChangeExtension(taskFile, ".log"));
-            Assert.True(status == "Completed", status + ": " + log);
-            string[] uploaded() => Directory.Exists(Path.Combine(_centralData, "artifacts")) ? Directory.GetFiles(Path.Combine(_centralData, "artifacts"), "Tower.dwg", SearchOption.AllDirectories) : new string[0];
-            System.Threading.SpinWait.SpinUntil(() => uploaded().Length > 0, TimeSpan.FromSeconds(30)); // the outputs are uploaded asynchronously
-            var dwg = uploaded().Single();
-            Assert.Contains("View 101: Level 1", File.ReadAllText(dwg));
+            foreach (var file in taskFiles)
+                Assert.True(status(file) == "Completed", Path.GetFileName(file) + " " + status(file) + ": " + File.ReadAllText(Path.ChangeExtension(file, ".log")));
+            string[] uploaded(string name) => Directory.Exists(Path.Combine(_centralData, "artifacts")) ? Directory.GetFiles(Path.Combine(_centralData, "artifacts"), name, SearchOption.AllDirectories) : new string[0];
+            System.Threading.SpinWait.SpinUntil(() => uploaded("Tower.dwg").Length > 0 && uploaded("Annex.dwg").Length > 0, TimeSpan.FromSeconds(30)); // the outputs are uploaded asynchronously
+            Assert.Contains("View 101: Level 1", File.ReadAllText(uploaded("Tower.dwg").Single()));
+            Assert.Contains("View 101: Level 1", File.ReadAllText(uploaded("Annex.dwg").Single()));
+            Assert.Single(uploaded("Fixed.rfa"));
+            Assert.Equal("Committed", XElement.Load(Path.Combine(_centralData, "changerequests.xml")).Element("ChangeRequest").Element("Status").Value);
+            var metrics = File.ReadAllLines(Path.Combine(_centralData, "metrics", "Revit.log")).Select(l => l.Split('\t')).ToList();
+            Assert.Equal("1", metrics.Single(m => m[6] == "# of High Warnings")[7]);
+            Assert.Contains(File.ReadAllLines(Path.Combine(_centralData, "metrics", "performance.log")), l => l.Contains(tower) && l.Contains("\tOpen\t"));
         }
     }
 }
