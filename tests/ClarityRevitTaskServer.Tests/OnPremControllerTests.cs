@@ -115,7 +115,7 @@ namespace ClarityRevitTaskServer.Tests
             System.Threading.SpinWait.SpinUntil(() => uploaded("Tower.dwg").Length > 0 && uploaded("Annex.dwg").Length > 0, TimeSpan.FromSeconds(30)); // the outputs are uploaded asynchronously
             Assert.Contains("View 101: Level 1", File.ReadAllText(uploaded("Tower.dwg").Single()));
             Assert.Contains("View 101: Level 1", File.ReadAllText(uploaded("Annex.dwg").Single()));
-            Assert.Single(uploaded("Fixed.rfa"));
+            Assert.Single(Directory.GetFiles(Path.Combine(_folder, "artifacts"), "Fixed.rfa", SearchOption.AllDirectories)); // harvested into the artifact folder
             Assert.Equal("Committed", XElement.Load(Path.Combine(_centralData, "changerequests.xml")).Element("ChangeRequest").Element("Status").Value);
             var metrics = File.ReadAllLines(Path.Combine(_centralData, "metrics", "Revit.log")).Select(l => l.Split('\t')).ToList();
             Assert.Equal("1", metrics.Single(m => m[6] == "# of High Warnings")[7]);
