@@ -3,8 +3,12 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Xml.Linq;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.UI;
 using Clarity.DistributedTasks;
+using DalviVia;
 using Xunit;
 
 namespace ClarityRevitTaskServer.Tests
@@ -105,6 +109,9 @@ namespace ClarityRevitTaskServer.Tests
 
             Telsavia.DllConfig.SetFile("ClarityRevitTaskServer.dll.config");
             var controller = CloudControllerTests.Started(_folder, _host);
+            // the controller's own settings (MaxModelOpenTimeReport...), which its construction reads once the licence is granted, in the add-in as the modeller starts it
+            new ExternalApp().OnStartup(new UIControlledApplication(new Application(Path.Combine(_folder, "journal.txt"))));
+            typeof(Controller).GetMethod("initDllConfigSettings", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(controller, null);
             string status(string file) => XElement.Load(file).Element("Status")?.Value;
             for (var pulse = 0; pulse < 6 && taskFiles.Any(f => status(f) != "Completed" && status(f) != "Error"); pulse++)
                 controller.Process();
