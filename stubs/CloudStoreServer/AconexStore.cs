@@ -16,7 +16,8 @@ namespace CloudStoreServer
         public void Handle(StoreRequest request)
         {
             var parts = request.Route.Split('/');
-            if (parts.Length < 4 || parts[0] != "api" || parts[1] != "projects" || !int.TryParse(parts[2], out _))
+            // a project that the store has no folder of is refused as a wrong one is
+            if (parts.Length < 4 || parts[0] != "api" || parts[1] != "projects" || !int.TryParse(parts[2], out _) || !Directory.Exists(request.Local(parts[2])))
                 return;
             var project = parts[2];
             var route = string.Join("/", parts.Skip(3));
@@ -86,7 +87,7 @@ namespace CloudStoreServer
             return new XElement(name, new XElement("DocumentId", idOf(document)), new XElement("DocumentNumber", Path.GetFileName(document)),
                 new XElement("Title", Path.GetFileNameWithoutExtension(file.Name)), new XElement("Revision", ""), new XElement("Discipline", ""),
                 new XElement("Filename", file.Name), new XElement("FileSize", file.Length), new XElement("DateModified", file.LastWriteTimeUtc.ToString("o")),
-                new XElement("VersionNumber", 1));
+                new XElement("VersionNumber", StoreRequest.VersionOf(file.FullName)));
         }
 
         // Registers the uploaded file as a new document (numbered by its metadata, else by its file name), or as the

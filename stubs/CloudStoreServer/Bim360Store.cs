@@ -8,7 +8,7 @@ namespace CloudStoreServer
 {
     /// <summary>
     /// The store's folder holds the hubs (accounts), in each its projects, in each project its top folders with their
-    /// subfolders and files: &lt;hub&gt;/&lt;project&gt;/&lt;top folder&gt;/.../&lt;file&gt;, each file one version. Every id is
+    /// subfolders and files: &lt;hub&gt;/&lt;project&gt;/&lt;top folder&gt;/.../&lt;file&gt;, each file's version the seconds of its last change. Every id is
     /// made from a store path, behind the prefix of its kind: a hub's and a project's is "b." and a GUID
     /// (<see cref="StoreRequest.GuidOf"/>), as the store gives them; the others' the hex of the path (<see cref="StoreRequest.IdOf"/>).
     /// </summary>
@@ -133,7 +133,7 @@ namespace CloudStoreServer
                 },
                 ["relationships"] = new JObject
                 {
-                    ["tip"] = reference("versions", VersionUrn + id + "?version=1"),
+                    ["tip"] = reference("versions", VersionUrn + id + "?version=" + StoreRequest.VersionOf(file)),
                     ["parent"] = reference("folders", FolderUrn + StoreRequest.IdOf(request.Relative(Path.GetDirectoryName(file))))
                 }
             };
@@ -145,11 +145,11 @@ namespace CloudStoreServer
             return new JObject
             {
                 ["type"] = "versions",
-                ["id"] = VersionUrn + id + "?version=1",
+                ["id"] = VersionUrn + id + "?version=" + StoreRequest.VersionOf(file),
                 ["attributes"] = new JObject
                 {
                     ["name"] = Path.GetFileName(file),
-                    ["versionNumber"] = 1,
+                    ["versionNumber"] = StoreRequest.VersionOf(file),
                     ["lastModifiedTime"] = File.GetLastWriteTimeUtc(file),
                     ["storageSize"] = new FileInfo(file).Length,
                     ["extension"] = versionExtension(request, file)

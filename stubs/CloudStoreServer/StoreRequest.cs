@@ -124,6 +124,9 @@ namespace CloudStoreServer
         /// <summary>A stable GUID for a store path (its UTF-8 MD5), for the ids that a store gives as GUIDs.</summary>
         public static string GuidOf(string relativePath) => new Guid(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(relativePath ?? ""))).ToString();
 
+        /// <summary>A file's version: the seconds of its last change, so a newer content has a higher one.</summary>
+        public static long VersionOf(string file) => (long)(File.GetLastWriteTimeUtc(file) - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+
         /// <summary>The SHA-1 of a file, in lower-case hex.</summary>
         public static string Sha1(string file) => string.Concat(SHA1.Create().ComputeHash(File.ReadAllBytes(file)).Select(b => b.ToString("x2")));
 

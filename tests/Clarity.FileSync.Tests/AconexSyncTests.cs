@@ -30,7 +30,8 @@ namespace Clarity.FileSync.Tests
                     Directory.Delete(folder, true);
         }
 
-        // As the sync task sets a backup from Aconex going: the register's documents that the query finds arrive in the network folder.
+        // As the sync task sets a backup from Aconex going: the register's documents that the query finds arrive in the network
+        // folder, and in the next backup a document revised in the register.
         [Fact]
         public void Backup_BringsTheRegistersDocumentsThatTheQueryFinds()
         {
@@ -48,15 +49,25 @@ namespace Clarity.FileSync.Tests
                 FilterSchemaRules = FileSyncFilterSchema.getFilterSchema(FileSyncFilterSchema.FilterSchemaType.File, new List<string> { "*.*" }, 30, false)
             };
             var query = new List<AconexProviderOptions.AconexQuery> { new AconexProviderOptions.AconexQuery { id = "filename", queryOperator = "=", value = "*.dwg" } };
-            var aconex = new AconexProvider(new CloudSyncTests.Tokens(), ProviderLocation.Source,
-                new AconexProviderOptions(_project, "ea1", "", false, query, new List<AconexProviderOptions.AconexField>(), null), null, log);
-            var demands = new CrossProviderDemands(aconex, new NetworkProvider(network, ProviderLocation.Dest, log), null, options, log);
-            var snapshot = new SyncSnapshotStorageController(new SyncSnapshotFileStorage(Path.Combine(_root, "snapshot.json")), "aconex backup task 1", log);
+            void backup()
+            {
+                var aconex = new AconexProvider(new CloudSyncTests.Tokens(), ProviderLocation.Source,
+                    new AconexProviderOptions(_project, "ea1", "", false, query, new List<AconexProviderOptions.AconexField>(), null), null, log);
+                var demands = new CrossProviderDemands(aconex, new NetworkProvider(network, ProviderLocation.Dest, log), null, options, log);
+                var snapshot = new SyncSnapshotStorageController(new SyncSnapshotFileStorage(Path.Combine(_root, "snapshot.json")), "aconex backup task 1", log);
+                new SyncEngine(demands.GetSp1(), demands.GetSp2(), snapshot, () => false, options, log).Synchronize();
+            }
 
-            new SyncEngine(demands.GetSp1(), demands.GetSp2(), snapshot, () => false, options, log).Synchronize();
+            backup();
 
             Assert.Equal(new[] { Path.Combine(network, "A101.dwg") }, Directory.GetFiles(network, "*", SearchOption.AllDirectories));
             Assert.Equal("drawing A101", File.ReadAllText(Path.Combine(network, "A101.dwg")));
+
+            File.WriteAllText(Path.Combine(_register, "A-101", "A101.dwg"), "drawing A101, revised");
+            File.SetLastWriteTimeUtc(Path.Combine(_register, "A-101", "A101.dwg"), DateTime.UtcNow.AddHours(1));
+            backup();
+
+            Assert.Equal("drawing A101, revised", File.ReadAllText(Path.Combine(network, "A101.dwg")));
         }
     }
 }

@@ -110,7 +110,8 @@ namespace Clarity.FileSync.Tests
             new SyncEngine(demands.GetSp1(), demands.GetSp2(), snapshot, () => false, options, log).Synchronize();
         }
 
-        // A sync takes the network's new files up and the store's down, then a file changed on the network up as its new version;
+        // A sync takes the network's new files up and the store's down, then a file changed on the network up as its new version
+        // and one changed in the store down;
         // a sync never deletes, a backup that propagates deletes removes from the store a file deleted on the network.
         [Theory]
         [InlineData("Box")]
@@ -143,11 +144,17 @@ namespace Clarity.FileSync.Tests
 
             Assert.Equal("from the network, changed", File.ReadAllText(Path.Combine(storeFolder, "a.txt")));
 
+            File.WriteAllText(Path.Combine(storeFolder, "docs", "c.txt"), "from the store, changed");
+            File.SetLastWriteTimeUtc(Path.Combine(storeFolder, "docs", "c.txt"), DateTime.UtcNow.AddHours(2));
+            sync(kind, SyncEngineDirection.Sync, network);
+
+            Assert.Equal("from the store, changed", File.ReadAllText(Path.Combine(network, "docs", "c.txt")));
+
             File.Delete(Path.Combine(network, "sub", "b.txt"));
             sync(kind, SyncEngineDirection.Backup, network);
 
             Assert.False(File.Exists(Path.Combine(storeFolder, "sub", "b.txt")));
-            Assert.Equal("from the store", File.ReadAllText(Path.Combine(storeFolder, "docs", "c.txt")));
+            Assert.Equal("from the store, changed", File.ReadAllText(Path.Combine(storeFolder, "docs", "c.txt")));
         }
 
         // The task's token of the cloud store, valid for an hour.
