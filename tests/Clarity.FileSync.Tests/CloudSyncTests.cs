@@ -94,7 +94,7 @@ namespace Clarity.FileSync.Tests
         }
 
         // As the sync task sets it going: the network folder and the store's folder, their cross demands, the task's snapshot, the engine.
-        private void sync(string kind, SyncEngineDirection direction, string network)
+        private SyncEngineResults sync(string kind, SyncEngineDirection direction, string network)
         {
             Action<string, bool> log = (m, visible) => { };
             var options = new SyncOptions
@@ -107,12 +107,12 @@ namespace Clarity.FileSync.Tests
             };
             var demands = new CrossProviderDemands(new NetworkProvider(network, ProviderLocation.Source, log), store(kind).provider(log), null, options, log);
             var snapshot = new SyncSnapshotStorageController(new SyncSnapshotFileStorage(Path.Combine(_root, "snapshot.json")), kind + " sync task 1", log);
-            new SyncEngine(demands.GetSp1(), demands.GetSp2(), snapshot, () => false, options, log).Synchronize();
+            return new SyncEngine(demands.GetSp1(), demands.GetSp2(), snapshot, () => false, options, log).Synchronize();
         }
 
         // A sync takes the network's new files up and the store's down, then a file changed on the network up as its new version
         // and one changed in the store down;
-        // a sync never deletes, a backup that propagates deletes removes from the store a file deleted on the network.
+        // a sync never deletes, a backup that propagates deletes removes from the store a file deleted on the network, and counts it removed.
         [Theory]
         [InlineData("Box")]
         [InlineData("Dropbox")]
@@ -151,8 +151,9 @@ namespace Clarity.FileSync.Tests
             Assert.Equal("from the store, changed", File.ReadAllText(Path.Combine(network, "docs", "c.txt")));
 
             File.Delete(Path.Combine(network, "sub", "b.txt"));
-            sync(kind, SyncEngineDirection.Backup, network);
+            var backup = sync(kind, SyncEngineDirection.Backup, network);
 
+            Assert.Equal((1, 0), (backup.removeFromDestSucceededCount, backup.removedFromDestFailedCount));
             Assert.False(File.Exists(Path.Combine(storeFolder, "sub", "b.txt")));
             Assert.Equal("from the store, changed", File.ReadAllText(Path.Combine(storeFolder, "docs", "c.txt")));
         }

@@ -57,7 +57,7 @@ namespace Dalrafen.FileSync
             var request = new RestRequest($"/drive/v3/files/{f.id}/?supportsAllDrives=true", Method.Delete)
                 .AddHeader("Authorization", "Bearer " + _currentToken.Token.AccessToken);
 
-            var response = _googleAPIClient.Execute<GoogleDriveFolderSyncData>(request);
+            var response = _googleAPIClient.Execute(request);
 
             RestHelper.CheckResponse(response);
 
@@ -214,7 +214,7 @@ namespace Dalrafen.FileSync
             var request = new RestRequest($"/drive/v3/files/{folder.id}/?supportsAllDrives=true", Method.Delete)
                 .AddHeader("Authorization", "Bearer " + _currentToken.Token.AccessToken);
 
-            var response = _googleAPIClient.Execute<GoogleDriveFolderSyncData>(request);
+            var response = _googleAPIClient.Execute(request);
 
             RestHelper.CheckResponse(response);
         }
