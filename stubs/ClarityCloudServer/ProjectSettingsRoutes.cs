@@ -1,4 +1,5 @@
-// Stand-in for the central server's cloud service: a project's settings per category, and the viewer URNs of its models.
+// Stand-in for the central server's cloud service: the server's and a project's settings per category, and the viewer URNs of
+// a project's models.
 using System;
 using System.IO;
 using System.Linq;
@@ -14,6 +15,14 @@ namespace ClarityCloudServer
         internal static void Settings(CloudRequest r)
         {
             var file = r.Local("projects/" + r.Arg("project") + "/settings/" + r.Arg("category") + ".json");
+            r.Json(200, File.Exists(file) ? File.ReadAllText(file) : "{}");
+        }
+
+        // settings/<category>.json: the server's settings of a category, as a project's are kept; none when it is missing.
+        [CloudRoute("GET", "Settings/server/{category}")]
+        internal static void ServerSettings(CloudRequest r)
+        {
+            var file = r.Local("settings/" + r.Arg("category") + ".json");
             r.Json(200, File.Exists(file) ? File.ReadAllText(file) : "{}");
         }
 

@@ -20,7 +20,9 @@ namespace Clarity.TaskServerWinService.Tests
         // the poll at 66 s claims them, the consumer starts them at 72 s). A task ends Completed on the cloud, with its
         // output. A task of many files that its user cancels while it is claimed is started all the same, hears the
         // cancel in its first task log, stops copying and ends Killed, neither Completed nor Error. A task whose target
-        // folder is a file ends in Error, with the consumer's error type. (One start: the service's managers, kept per
+        // folder is a file ends in Error, with the consumer's error type. A task that requires a user's security context is
+        // not run, as the cloud's server setting "Custom Tasks Require User Security Context" says, without a user of the
+        // project's security manifest. (One start: the service's managers, kept per
         // host for the process, keep the address of the cloud that they first reached.)
         [Fact]
         public void TheServiceRunsCloudTasksAndTheCloudHasThemCompletedKilledOrFailed()
@@ -55,6 +57,9 @@ namespace Clarity.TaskServerWinService.Tests
                     var taskFile = putFileCopy(tasks, 12, Path.Combine(root, "source"), Path.Combine(root, "target"));
                     var cancelled = putFileCopy(tasks, 13, many, Path.Combine(root, "many target"));
                     var failed = putFileCopy(tasks, 14, many, Path.Combine(root, "file"));
+                    var secured = putFileCopy(tasks, 15, Path.Combine(root, "source"), Path.Combine(root, "secured target"), ("CLARITY.REQUIRESUSERSECURITYCONTEXT", "true"));
+                    File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(cloud.DataFolder, "settings")).FullName, "SYSTEM.json"),
+                        "{ \"Custom Tasks Require User Security Context\": \"True\" }");
 
                     // as ServiceController.Start does behind the licence check, with the service's settings in this assembly's .config
                     Telsavia.DllConfig.SetFile(typeof(CloudTaskServiceTests).Assembly.Location + ".config");
@@ -78,6 +83,7 @@ namespace Clarity.TaskServerWinService.Tests
                     Assert.InRange(Directory.GetFiles(Path.Combine(root, "many target")).Length, 0, 2999); // stopped while it copied
                     Assert.Equal("Error", status(failed));
                     Assert.Equal("NormalFailure", (string)JObject.Parse(File.ReadAllText(failed))["ErrorType"]);
+                    Assert.False(Directory.Exists(Path.Combine(root, "secured target")), status(secured));
                 }
             }
             finally
@@ -92,7 +98,7 @@ namespace Clarity.TaskServerWinService.Tests
         }
 
         // A user's FileCopy task from the source folder to the target folder, new, in the stand-in's tasks folder.
-        private static string putFileCopy(string tasks, int id, string source, string target)
+        private static string putFileCopy(string tasks, int id, string source, string target, params (string Name, string Value)[] more)
         {
             var taskFile = Path.Combine(tasks, id + ".json");
             File.WriteAllText(taskFile, new JObject
@@ -101,7 +107,7 @@ namespace Clarity.TaskServerWinService.Tests
                 ["Scope"] = "Server", ["Status"] = "New", ["Project"] = "Tower",
                 ["TaskParameters"] = JArray.FromObject(new[] {
                     new { Name = "Source Folder", Value = source }, new { Name = "Destination", Value = "Folder" },
-                    new { Name = "Target Folder", Value = target } }),
+                    new { Name = "Target Folder", Value = target } }.Concat(more.Select(p => new { p.Name, p.Value }))),
             }.ToString());
             return taskFile;
         }

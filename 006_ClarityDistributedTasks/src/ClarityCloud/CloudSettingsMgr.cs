@@ -10,8 +10,8 @@ using RestSharp;
 namespace Clarity.DistributedTasks.ClarityCloud
 {
     /// <summary>
-    /// Server settings of a cloud task server: the cloud hands out no server settings, so those
-    /// lookups give their default; a project's settings of a category come from the cloud.
+    /// Server settings of a cloud task server: the server's settings and a project's settings of a
+    /// category come from the cloud.
     /// </summary>
     internal class CloudSettingsMgr : CloudRestClientBase, IServerSettings
     {
@@ -24,19 +24,26 @@ namespace Clarity.DistributedTasks.ClarityCloud
             _serverType = serverType;
         }
 
+        /// <summary>
+        /// The server's settings of the category, as the cloud hands them out.
+        /// </summary>
         public IList<SystemSetting> GetServerSettings(string category, bool logAsError = true)
         {
-            return new List<SystemSetting>();
+            return get("LookupServerSettings", $"/Settings/server/{category}").Select(s => new SystemSetting(s.Key, s.Value)).ToList();
         }
 
+        /// <summary>
+        /// A server setting of the SYSTEM category; null when the server has none.
+        /// </summary>
         public string LookupServerSetting(string name)
         {
-            return null;
+            return GetServerSettings("SYSTEM").FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase))?.Value;
         }
 
         public bool LookupServerSettingBool(string name, bool defaultValue)
         {
-            return defaultValue;
+            var value = LookupServerSetting(name);
+            return string.IsNullOrEmpty(value) ? defaultValue : new[] { "YES", "TRUE", "1" }.Contains(value.ToUpper());
         }
 
         /// <summary>
@@ -46,18 +53,27 @@ namespace Clarity.DistributedTasks.ClarityCloud
         /// </summary>
         public string[] LookupProjectSettings(string projectId, string category, string[] names)
         {
-            var request = new RestRequest($"/Settings/project/{projectId}/{category}", Method.Get);
-            request.AddHeader("Authorization", $"Bearer {signIn(_server, _serverType)}");
-            var response = getRESTClient().Execute(request);
-            checkResponse("LookupProjectSettings", request, response, HttpStatusCode.OK);
-            var settings = new Dictionary<string, string>(JsonConvert.DeserializeObject<Dictionary<string, string>>(response.Content) ?? new Dictionary<string, string>(),
-                StringComparer.OrdinalIgnoreCase);
+            var settings = get("LookupProjectSettings", $"/Settings/project/{projectId}/{category}");
             return names.Select(n => settings.TryGetValue(n.TrimEnd('*'), out var value) ? value : null).ToArray();
         }
 
+        /// <summary>
+        /// The project's own settings: its category Clarity.
+        /// </summary>
         public Dictionary<string, string> LookupClarityProjectSettings(string projectId)
         {
-            return new Dictionary<string, string>();
+            return get("LookupClarityProjectSettings", $"/Settings/project/{projectId}/Clarity");
+        }
+
+        // The settings at the cloud's address, names and values, the names in any case.
+        private Dictionary<string, string> get(string operation, string resource)
+        {
+            var request = new RestRequest(resource, Method.Get);
+            request.AddHeader("Authorization", $"Bearer {signIn(_server, _serverType)}");
+            var response = getRESTClient().Execute(request);
+            checkResponse(operation, request, response, HttpStatusCode.OK);
+            return new Dictionary<string, string>(JsonConvert.DeserializeObject<Dictionary<string, string>>(response.Content) ?? new Dictionary<string, string>(),
+                StringComparer.OrdinalIgnoreCase);
         }
 
         public string ParseServerUrl(Task t, string pattern)
