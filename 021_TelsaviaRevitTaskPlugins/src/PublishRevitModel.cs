@@ -628,7 +628,8 @@ namespace Telsavia.RevitTaskPlugins
                 pwAccessor.DefaultLogFunction = this.log;
 
                 pwAccessor.InitializeProjectData(ProjectWiseServerUtils.getDataForProjectwiseConnection(_task.Project, _task.GetParameterValue("CLARITY.PROJECTEXTERNALID", ""),
-                    _task.Server, _pwiseServer + ":" + _pwiseDatabase, (Action<string>)((string msg) => { _task.AddToLog(msg, false); })));
+                    _task.Server, _pwiseServer + ":" + _pwiseDatabase, (Action<string>)((string msg) => { _task.AddToLog(msg, false); }),
+                    DistributedTasksFactory.GetProjectPluginSettingsManager(_task.Server)?.GetProjectSettings("PROJECTWISE", _task.GetParameterValue("CLARITY.PROJECTEXTERNALID", ""))));
 
                 // create folders for file transfers
                 IProjectFileAccessorCreate createFileAcs = FileAccessorTypeCast.getFileAccessor<IProjectFileAccessorCreate>(pwAccessor);

@@ -247,7 +247,8 @@ namespace Telsavia.RevitTaskPlugins
                     {
                         DalrafenHostServer = _currentTask.Server,
                         DalrafenProjectId = _currentTask.GetParameterValue("DALRAFEN.PROJECTEXTERNALID", ""),
-                        ProjectName = _currentTask.Project
+                        ProjectName = _currentTask.Project,
+                        ProjectWiseSettings = Clarity.DistributedTasks.DistributedTasksFactory.GetProjectPluginSettingsManager(_currentTask.Server)?.GetProjectSettings("PROJECTWISE", _currentTask.GetParameterValue("DALRAFEN.PROJECTEXTERNALID", ""))
                     };
 
                     var opts = new ProjectWiseUploadOptions.DalrafenUploadOptions()

@@ -1,6 +1,6 @@
 // Stand-in for the central server's on-premise services: its REST address, /CentralServerWebServices/REST/: the
-// artifact uploads (artifacts/<location> or backups/<location>), the system alerts (alerts/<id>.json) and the
-// projects' security manifests.
+// artifact uploads (artifacts/<location> or backups/<location>), the system alerts (alerts/<id>.json), the
+// projects' security manifests and their source plug-ins' settings.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -84,6 +84,14 @@ namespace ClarityOnPremServer
         {
             var file = r.Local("projects/" + r.Query("projectId") + "/securitymanifest.json");
             r.Json(200, File.Exists(file) ? File.ReadAllText(file) : "null");
+        }
+
+        // projects/<id>/settings/<projectType>.txt: the project's settings of a source plug-in (e.g. PROJECTWISE), as the server
+        // keeps them (a password encrypted); none when it has none.
+        [RestRoute("GET", "CentralServerWebServices/REST/ProjectPluginSettings")]
+        internal static void ProjectPluginSettings(RestRequest r)
+        {
+            r.Json(200, AdminService.Settings(r.Local("projects/" + r.Query("projectId") + "/settings/" + r.Query("projectType") + ".txt")));
         }
 
         // The file's bytes: the body, or, when the client sends a form (the bytes beside other parameters, under a content

@@ -20,8 +20,9 @@ namespace Clarity.Integrations
             IProjectFileAccessor accessor;
             if (accessors == null || !accessors.TryGetValue("PROJECTWISE", out accessor))
                 throw new ApplicationException("No ProjectWise file accessor dll found.");
-            accessor.InitializeProjectData(ProjectWiseServerUtils.getDataForProjectwiseConnection(t.Project, t.GetParameterValue("CLARITY.PROJECTEXTERNALID", ""),
-                t.Server, t.ProjectExternalDatasource, m => t.AddToLog(m, false)));
+            var projectId = t.GetParameterValue("CLARITY.PROJECTEXTERNALID", "");
+            accessor.InitializeProjectData(ProjectWiseServerUtils.getDataForProjectwiseConnection(t.Project, projectId, t.Server, t.ProjectExternalDatasource,
+                m => t.AddToLog(m, false), Clarity.DistributedTasks.DistributedTasksFactory.GetProjectPluginSettingsManager(t.Server)?.GetProjectSettings("PROJECTWISE", projectId)));
 
             string server = "", dataSource = "";
             ProjectWiseServerUtils.ExtractProjectWiseServer(pwFolder, ref server, ref dataSource);

@@ -199,7 +199,8 @@ namespace File_Accessors
 							throw new ApplicationException("Unable to get ProjectWise file accessor instance!");
 						}
 
-						fa.InitializeProjectData(ProjectWiseServerUtils.getDataForProjectwiseConnection(t.Project, t.GetTaskParam("CLARITY.PROJECTEXTERNALID", ""), t.Server, t.ProjectExternalDatasource, log));
+						fa.InitializeProjectData(ProjectWiseServerUtils.getDataForProjectwiseConnection(t.Project, t.GetTaskParam("CLARITY.PROJECTEXTERNALID", ""), t.Server, t.ProjectExternalDatasource, log,
+							Clarity.DistributedTasks.DistributedTasksFactory.GetProjectPluginSettingsManager(t.Server)?.GetProjectSettings("PROJECTWISE", t.GetTaskParam("CLARITY.PROJECTEXTERNALID", ""))));
 						if (fa is null)
 						{
 							throw new ApplicationException("Unable to get ProjectWise file accessor instance!");

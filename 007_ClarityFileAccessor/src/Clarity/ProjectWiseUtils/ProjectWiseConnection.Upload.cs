@@ -23,7 +23,7 @@ namespace Clarity.ProjectWiseUtils
                 log?.Invoke("The task's actions do not see the documents uploaded to ProjectWise.", false);
 
             accessor.InitializeProjectData(ProjectWiseServerUtils.getDataForProjectwiseConnection(project.ProjectName, project.DalrafenProjectId,
-                project.DalrafenHostServer, server + ":" + dataSource, m => log?.Invoke(m, false)));
+                project.DalrafenHostServer, server + ":" + dataSource, m => log?.Invoke(m, false), project.ProjectWiseSettings));
             string path = pwFolder.Replace('/', '\\');
             return new ProjectWiseConnection
             {

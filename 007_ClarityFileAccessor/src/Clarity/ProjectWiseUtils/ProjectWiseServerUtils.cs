@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Clarity.FileAccessor;
 
@@ -37,14 +39,16 @@ namespace Clarity.ProjectWiseUtils
 
         /// <summary>
         /// The project data a ProjectWise file accessor is initialized with for a task's project: the platform
-        /// project id is the ProjectWise datasource (server:datasource) followed by the project's id there.
+        /// project id is the ProjectWise datasource (server:datasource) followed by the project's id there; the
+        /// user and the password (as stored) are those of the project's PROJECTWISE settings on the central server.
         /// </summary>
         public static FileAccessorProjectData getDataForProjectwiseConnection(string project, string projectExternalId,
-            string centralServer, string externalDatasource, System.Action<string> log)
+            string centralServer, string externalDatasource, System.Action<string> log, IDictionary<string, string> projectWiseSettings = null)
         {
             var platformProjectId = string.IsNullOrEmpty(projectExternalId) ? externalDatasource ?? "" : $"{externalDatasource}:{projectExternalId}";
             log?.Invoke($"ProjectWise project {project}: {platformProjectId}");
-            return new FileAccessorProjectData(project, platformProjectId, "", "", "") { Server = centralServer };
+            string setting(string name) => projectWiseSettings?.FirstOrDefault(x => x.Key.ToUpper() == name.ToUpper()).Value ?? "";
+            return new FileAccessorProjectData(project, platformProjectId, projectExternalId, setting("Username"), setting("Password")) { Server = centralServer };
         }
     }
 }

@@ -17,7 +17,8 @@ namespace Clarity.ScriptExtPlugins
             {
                 DalrafenHostServer = t.Server,
                 DalrafenProjectId = t.GetParameterValue("CLARITY.PROJECTEXTERNALID", ""),
-                ProjectName = t.Project
+                ProjectName = t.Project,
+                ProjectWiseSettings = Clarity.DistributedTasks.DistributedTasksFactory.GetProjectPluginSettingsManager(t.Server)?.GetProjectSettings("PROJECTWISE", t.GetParameterValue("CLARITY.PROJECTEXTERNALID", ""))
             };
             return ProjectWiseConnection.GetUploadTaskConnection(fileAccessors, project, null, t.AddToLog, pwFolder);
         }

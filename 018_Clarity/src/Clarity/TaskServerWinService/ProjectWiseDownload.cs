@@ -36,7 +36,8 @@ namespace Clarity.TaskServerWinService
             log.Info("Target download ProjectWise file: " + t.Target);
 
             IProjectFileAccessor prjAccessPw = _fileAccessMgr.GetProjectAccessor("PROJECTWISE");
-            prjAccessPw.InitializeProjectData(ProjectWiseServerUtils.getDataForProjectwiseConnection(t.Project, t.GetTaskParam("CLARITY.PROJECTEXTERNALID", ""), t.Server, t.ProjectExternalDatasource, msg => log.Info(msg)));
+            prjAccessPw.InitializeProjectData(ProjectWiseServerUtils.getDataForProjectwiseConnection(t.Project, t.GetTaskParam("CLARITY.PROJECTEXTERNALID", ""), t.Server, t.ProjectExternalDatasource, msg => log.Info(msg),
+                DistributedTasksFactory.GetProjectPluginSettingsManager(t.Server)?.GetProjectSettings("PROJECTWISE", t.GetTaskParam("CLARITY.PROJECTEXTERNALID", ""))));
 
             FilesDownloaded files = prjAccessPw.Download(GetDownloadData(t));   // handles files
 
