@@ -1,9 +1,12 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
+using System.Text;
 using Clarity.DistributedTasks;
+using Clarity.Tasks.Helpers;
 using Clarity.Tests.Shared;
 using Xunit;
 
@@ -15,6 +18,9 @@ namespace Clarity.TaskServerWinService.Tests
         // central server (its stand-in), registers, takes the FileCopy task whose source folder it has and runs it: the
         // task ends Completed with its log and its output (the copies, in the artifact folder) uploaded; the task whose
         // source folder is missing is not claimed, and its log says why. As it starts, it clears the server's alert that it is missing.
+        // On ProjectWise (its bridge's stand-in: datasource "<server folder>:Design"), logged in with the project's PROJECTWISE
+        // settings on the central server (the password stored encrypted), a FileCopy task uploads into a ProjectWise folder,
+        // and a task on a ProjectWise document has it downloaded first (a FileCopy from the download folder shows it).
         [Fact]
         public void TheServiceTakesTheOnPremiseTasksItCanRunAndTheServerHasThemCompleted()
         {
@@ -36,6 +42,16 @@ namespace Clarity.TaskServerWinService.Tests
                     var target = Path.Combine(root, "artifacts", "Tower", "copies");
                     var copy = OnPremServers.Write(central, "tasks/12.xml", fileCopy(Path.Combine(root, "source"), target));
                     var missing = OnPremServers.Write(central, "tasks/13.xml", fileCopy(Path.Combine(root, "no-such-folder"), target));
+                    var pwServer = Path.Combine(root, "pwserver");
+                    Directory.CreateDirectory(Path.Combine(pwServer, "Design", "Documents", "Tower", "Levels"));
+                    File.WriteAllText(Path.Combine(pwServer, "Design", "Documents", "Tower", "Levels", "L1.dwg"), "level one");
+                    Directory.CreateDirectory(Path.Combine(pwServer, "Design", ".projectwise"));
+                    File.WriteAllText(Path.Combine(pwServer, "Design", ".projectwise", "users"), "alice=secret");
+                    string key = string.Concat(new[] { "Default_A", "Default_Z" }.Select(k => Encoding.UTF8.GetString(Convert.FromBase64String(ConfigurationManager.AppSettings[k]))));
+                    OnPremServers.Write(central, "projects/prj-1/settings/PROJECTWISE.txt", "Username=alice\nPassword=___aescr|||" + EncryptionHelper.Encrypt("secret", key));
+                    var toProjectWise = OnPremServers.Write(central, "tasks/14.xml", fileCopy(Path.Combine(root, "source"), $@"pw:\\{pwServer}:Design\Documents\Tower", pwServer));
+                    var downloads = Directory.CreateDirectory(Path.Combine(root, "temp", "Projects", "Tower")).FullName;
+                    var fromProjectWise = OnPremServers.Write(central, "tasks/15.xml", fileCopy(downloads, Path.Combine(root, "downloaded"), pwServer, @"Documents\Tower\Levels\L1.dwg"));
                     var alert = OnPremServers.Write(central, "alerts/1.json", "{ \"categoryId\": 2, \"typeId\": 3, \"context\": \"" +
                         (Environment.MachineName + "\\ClarityWindowsTaskServer").Replace("\\", "\\\\") + "\", \"message\": \"The task server is missing\" }");
 
@@ -45,7 +61,7 @@ namespace Clarity.TaskServerWinService.Tests
 
                     // the controller polls PollingMinutes (1) after its start
                     string status(string file) => XElement.Load(file).Element("Status")?.Value;
-                    SpinWait.SpinUntil(() => status(copy) == "Completed" || status(copy) == "Error", TimeSpan.FromMinutes(3));
+                    SpinWait.SpinUntil(() => new[] { copy, toProjectWise, fromProjectWise }.All(t => status(t) == "Completed" || status(t) == "Error"), TimeSpan.FromMinutes(3));
 
                     var log = File.ReadAllText(Path.ChangeExtension(copy, ".log"));
                     Assert.True(status(copy) == "Completed", status(copy) + ": " + log);
@@ -58,6 +74,9 @@ namespace Clarity.TaskServerWinService.Tests
                     Assert.Null(XElement.Load(missing).Element("Processor"));
                     Assert.Contains("does not exist", File.ReadAllText(Path.ChangeExtension(missing, ".log")));
                     Assert.False(File.Exists(alert)); // the service cleared its "task server missing" alert as it started
+                    foreach (var task in new[] { toProjectWise, fromProjectWise })
+                        Assert.True(status(task) == "Completed", status(task) + ": " + File.ReadAllText(Path.ChangeExtension(task, ".log")));
+                    Assert.Equal("sheet A101", File.ReadAllText(Path.Combine(pwServer, "Design", "Documents", "Tower", "A101.pdf")));
                 }
             }
             finally
@@ -132,12 +151,15 @@ namespace Clarity.TaskServerWinService.Tests
             }
         }
 
-        private static string fileCopy(string source, string target)
+        // A FileCopy task; of a project on the ProjectWise server given, on the ProjectWise document given (to download first).
+        private static string fileCopy(string source, string target, string pwServer = null, string pwDocument = null)
         {
-            return new XElement("WebTask", new XElement("TypeName", "FileCopy"), new XElement("Target", ""), new XElement("TargetType", "FILE"),
-                new XElement("Scope", "Server"), new XElement("Status", "New"), new XElement("Project", "Tower"),
-                new XElement("TaskParameters", new[] { ("Source Folder", source), ("Destination", "Folder"), ("Target Folder", target) }
-                    .Select(p => new XElement("WebTaskParameter", new XElement("Name", p.Item1), new XElement("Value", p.Item2))))).ToString();
+            return new XElement("WebTask", new XElement("TypeName", "FileCopy"), new XElement("Target", Path.GetFileName(pwDocument?.Replace('\\', '/') ?? "")),
+                new XElement("AbsoluteTarget", pwDocument), new XElement("TargetType", pwDocument != null ? "ProjectWise" : "FILE"),
+                new XElement("Scope", pwDocument != null ? "File" : "Server"), new XElement("Status", "New"), new XElement("Project", "Tower"),
+                new XElement("ProjectExternalDatasource", pwServer == null ? null : pwServer + ":Design"),
+                new XElement("TaskParameters", new[] { ("Source Folder", source), ("Destination", "Folder"), ("Target Folder", target), ("Clarity.ProjectExternalId", pwServer == null ? null : "prj-1") }
+                    .Where(p => p.Item2 != null).Select(p => new XElement("WebTaskParameter", new XElement("Name", p.Item1), new XElement("Value", p.Item2))))).ToString();
         }
     }
 }
