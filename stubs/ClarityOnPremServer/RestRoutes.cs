@@ -86,7 +86,8 @@ namespace ClarityOnPremServer
             r.Json(200, File.Exists(file) ? File.ReadAllText(file) : "null");
         }
 
-        // A project's settings for a source plug-in (projectType, e.g. PROJECTWISE): projects/<id>/settings/<projectType>.txt.
+        // projects/<id>/settings/<projectType>.txt: the project's settings of a source plug-in (e.g. PROJECTWISE), as the server
+        // keeps them (a password encrypted); none when it has none.
         [RestRoute("GET", "CentralServerWebServices/REST/ProjectPluginSettings")]
         internal static void ProjectPluginSettings(RestRequest r)
         {
