@@ -149,7 +149,7 @@ namespace Clarity.AutoCADPlugins
 
                 json = TaskJSON.FindMetricsJson(tmpFolder, msg => log(msg, false));
 
-                if (_currentTask.HostServerLocation == Telsavia.PluginAPI.Task.HostServerType.Local)
+                if (_currentTask.HostServerLocation == Telsavia.PluginAPI.Task.HostServerType.AnyHost)
                 {
                     var saveMetricsFolder = Path.Combine(SysIOExtension.CombineAndCreate(_artifactFolder, "metrics"), "metrics.json");
                     SysIOExtension.DeleteIfExists(saveMetricsFolder, msg => _currentTask.AddToLog(msg, false));

@@ -126,12 +126,12 @@ namespace Clarity.TaskServerWinService.Tests
             Assert.Equal(34, (float)metrics(_road)["Metrics"]["Entities"]);
         }
 
-        // For a local host, the counts of the drawing's Civil 3D objects land in the artifact folder.
+        // For a cloud host, the counts of the drawing's Civil 3D objects land in the artifact folder.
         [Fact]
         public void Civil3DMetricsCountTheCivilObjects()
         {
-            ran("Civil3DMetrics", _plan);
-            ran("Civil3DMetrics", _road);
+            ran("Civil3DMetrics", _plan, "ClarityCloud");
+            ran("Civil3DMetrics", _road, "ClarityCloud");
 
             Assert.All(metrics(_plan)["Metrics"].ToObject<Dictionary<string, float>>().Values, v => Assert.Equal(0, v));
             var road = metrics(_road)["Metrics"].ToObject<Dictionary<string, float>>();

@@ -454,6 +454,7 @@ namespace Clarity.TaskServerWinService
 												continue;
 											}
 
+											_resourceSharingMutex.ReleaseMutex(); // owned by this timer thread, held open till the consumer's thread closes it after the task
 											_resourceSharingMutexName = storedMutexName;
 											automateProcessorIdleSinceDictionary.Add(storedMutexName, possibleTaskOrChild.GetTask().Id);
 										}
