@@ -17,8 +17,7 @@ namespace ClarityOnPremServer
         [SoapOperation("ContentService", "GetAllCorpContent")]
         internal static object GetAllCorpContent(SoapRequest r)
         {
-            var file = r.Local("content.xml");
-            return File.Exists(file) ? XElement.Load(file).Elements().ToList() : new List<XElement>();
+            return elements(r.Local("content.xml"));
         }
 
         // A re-index asked for: noted in content.log.
@@ -110,8 +109,7 @@ namespace ClarityOnPremServer
         [SoapOperation("HealthServices", "GetRevitWarnings")]
         internal static object GetRevitWarnings(SoapRequest r)
         {
-            var file = r.Local("revitwarnings.xml");
-            return File.Exists(file) ? XElement.Load(file).Elements().ToList() : new List<XElement>();
+            return elements(r.Local("revitwarnings.xml"));
         }
 
         // Adds to the Encountered of the warning of the Guid sent (none when the server doesn't rate it).
@@ -130,6 +128,9 @@ namespace ClarityOnPremServer
         }
 
         private static string changeRequests(SoapRequest r) => r.Local("changerequests.xml");
+
+        // The elements of a list file, none when it is missing.
+        private static List<XElement> elements(string file) => File.Exists(file) ? XElement.Load(file).Elements().ToList() : new List<XElement>();
 
         private static void append(string file, string line)
         {
