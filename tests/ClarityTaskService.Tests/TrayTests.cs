@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -116,6 +117,59 @@ namespace ClarityTaskService.Tests
                 host.Close();
 
                 Assert.Equal("Connection Success: True", said);
+            }
+        }
+
+        // The Tasks tab lists the plug-ins that the task servers registered on the on-premise host, asked on the UI thread at
+        // each refresh; neither its calls nor a run of calls one after another leave their replies to the thread's
+        // synchronization context, which runs nothing while the thread waits for them (under Mono, 006's SOAP clients without
+        // their base's behaviour leave one in a few hundred there: it ended only at the binding's send timeout).
+        [Fact]
+        public void TheHostDialogsTasksTabListsThePluginsRegisteredOnTheOnPremiseHost()
+        {
+            var config = new HostConfig { HostName = OnPremServers.Central.Host, UserName = "tasks", Password = "secret" };
+            using (new ProgramDataScope())
+            {
+                TaskManager.GetTaskManager(config, "ClarityRevitTaskServer").Register(new Clarity.DistributedTasks.Proxies.TaskServerRegistrationSpecifications(), new TaskConfiguration(),
+                    new List<Plugin> { new Plugin { Type = "DWG" }, new Plugin { Type = "ModelMetrics" } });
+                var host = new HostAddEditForm(new Controller(null), config, new ConfigFormStatusUpdate(false, null, null, new TaskConfiguration()), false);
+                host.Show();
+                var ui = System.Threading.SynchronizationContext.Current;
+                var waiting = new PostsCounted();
+                System.Threading.SynchronizationContext.SetSynchronizationContext(waiting);
+                try
+                {
+                    using (answerModalForms(f => f.DialogResult = DialogResult.OK))
+                    {
+                        for (var refresh = 0; refresh < 10; refresh++)
+                            click(host, "btnRefresh_Click");
+                    }
+                    var registered = TaskManager.GetTaskManager(config, "ClarityRevitTaskServer");
+                    for (var call = 0; call < 300; call++)
+                    {
+                        registered.LookupRegistration();
+                    }
+                }
+                finally
+                {
+                    System.Threading.SynchronizationContext.SetSynchronizationContext(ui);
+                }
+                var tasks = field<TreeView>(host, "tvTaskTypes");
+                host.Close();
+
+                Assert.Equal("Revit (2)", tasks.Nodes["Revit"].Text);
+                Assert.Equal(0, waiting.Posts);
+            }
+        }
+
+        private sealed class PostsCounted : System.Threading.SynchronizationContext
+        {
+            public int Posts;
+
+            public override void Post(System.Threading.SendOrPostCallback d, object state)
+            {
+                System.Threading.Interlocked.Increment(ref Posts);
+                base.Post(d, state);
             }
         }
 

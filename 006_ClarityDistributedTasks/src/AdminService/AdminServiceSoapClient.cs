@@ -220,7 +220,7 @@ namespace Clarity.DistributedTasks.AdminService
     [MessageContract(WrapperName = "DisableUserResponse", WrapperNamespace = "http://www.vendor.example/AdminService", IsWrapped = true)]
     public class DisableUserResponse { }
 
-    internal class AdminServiceSoapClient : ClientBase<AdminServiceSoap>
+    internal class AdminServiceSoapClient : Helpers.SoapClient<AdminServiceSoap>
     {
         public AdminServiceSoapClient(Binding binding, EndpointAddress remoteAddress)
             : base(binding, remoteAddress)

@@ -39,7 +39,7 @@ namespace Clarity.DistributedTasks.ChangeRequestService
         [MessageBodyMember(Namespace = "http://www.vendor.example/ChangeRequests", Order = 0)] public bool UpdateChangeRequestResult;
     }
 
-    internal class ChangeRequestsSoapClient : ClientBase<ChangeRequestsSoap>
+    internal class ChangeRequestsSoapClient : Helpers.SoapClient<ChangeRequestsSoap>
     {
         public ChangeRequestsSoapClient(Binding binding, EndpointAddress remoteAddress)
             : base(binding, remoteAddress)

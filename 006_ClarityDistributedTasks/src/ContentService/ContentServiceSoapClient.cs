@@ -31,7 +31,7 @@ namespace Clarity.DistributedTasks.ContentService
         public bool ReIndexContentResult;
     }
 
-    internal class ContentServiceSoapClient : ClientBase<ContentServiceSoap>
+    internal class ContentServiceSoapClient : Helpers.SoapClient<ContentServiceSoap>
     {
         public ContentServiceSoapClient(Binding binding, EndpointAddress remoteAddress)
             : base(binding, remoteAddress)

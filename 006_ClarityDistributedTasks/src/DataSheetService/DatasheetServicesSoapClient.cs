@@ -3,7 +3,7 @@ namespace Clarity.DistributedTasks.DataSheetService
     using System.ServiceModel;
     using System.ServiceModel.Channels;
 
-    internal class DatasheetServicesSoapClient : ClientBase<DatasheetServicesSoap>
+    internal class DatasheetServicesSoapClient : Helpers.SoapClient<DatasheetServicesSoap>
     {
         public DatasheetServicesSoapClient(Binding binding, EndpointAddress remoteAddress)
             : base(binding, remoteAddress)

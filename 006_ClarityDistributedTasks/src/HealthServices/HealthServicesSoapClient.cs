@@ -68,7 +68,7 @@ namespace Clarity.DistributedTasks.HealthServices
     [MessageContract(WrapperName = "RefreshModelMeticsSummaryResponse", WrapperNamespace = "http://www.taskplatform.example/ServerHealth", IsWrapped = true)]
     public class RefreshModelMeticsSummaryResponse { }
 
-    internal class HealthServicesSoapClient : ClientBase<HealthServicesSoap>
+    internal class HealthServicesSoapClient : Helpers.SoapClient<HealthServicesSoap>
     {
         public HealthServicesSoapClient(Binding binding, EndpointAddress remoteAddress)
             : base(binding, remoteAddress)

@@ -94,7 +94,7 @@ namespace Clarity.DistributedTasks.OAuthService
         public bool RefreshOAuthTokenForProjectResult;
     }
 
-    internal class OAuthSoapClient : ClientBase<OAuthSoap>
+    internal class OAuthSoapClient : Helpers.SoapClient<OAuthSoap>
     {
         public OAuthSoapClient(Binding binding, EndpointAddress remoteAddress)
             : base(binding, remoteAddress)

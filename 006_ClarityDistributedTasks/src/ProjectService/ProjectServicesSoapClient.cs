@@ -52,7 +52,7 @@ namespace Clarity.DistributedTasks.ProjectService
     [MessageContract(WrapperName = "GetAllProjectFileFiltersResponse", WrapperNamespace = "http://www.taskplatform.example/ProjectServices", IsWrapped = true)]
     public class GetAllProjectFileFiltersResponse { }
 
-    internal class ProjectServicesSoapClient : ClientBase<ProjectServicesSoap>
+    internal class ProjectServicesSoapClient : Helpers.SoapClient<ProjectServicesSoap>
     {
         public ProjectServicesSoapClient(Binding binding, EndpointAddress remoteAddress)
             : base(binding, remoteAddress)

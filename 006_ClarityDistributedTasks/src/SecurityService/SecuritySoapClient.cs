@@ -36,7 +36,7 @@ namespace Clarity.DistributedTasks.SecurityService
     [MessageContract(WrapperName = "ResetPasswordResponse", WrapperNamespace = "http://www.taskplatform.example/Security", IsWrapped = true)]
     public class ResetPasswordResponse { }
 
-    internal class SecuritySoapClient : ClientBase<SecuritySoap>
+    internal class SecuritySoapClient : Helpers.SoapClient<SecuritySoap>
     {
         public SecuritySoapClient(Binding binding, EndpointAddress remoteAddress)
             : base(binding, remoteAddress)

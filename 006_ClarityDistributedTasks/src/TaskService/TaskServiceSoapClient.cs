@@ -132,7 +132,7 @@ namespace Clarity.DistributedTasks.TaskService
         string UpdateModelExport(string token, string projectId, string projectName, Guid modelId, string modelExternalId, string fullPath, DateTime exportedDate);
     }
 
-    internal class TaskServiceSoapClient : ClientBase<TaskServiceSoap>
+    internal class TaskServiceSoapClient : Helpers.SoapClient<TaskServiceSoap>
     {
         public TaskServiceSoapClient(Binding binding, EndpointAddress remoteAddress)
             : base(binding, remoteAddress)
