@@ -15,7 +15,7 @@ namespace ClarityRevitTaskServer.Tests
 {
     // Writes the task server's ClarityTaskService.config, as CloudControllerTests does: in that collection.
     [Collection(nameof(CloudControllerTests))]
-    public class OnPremControllerTests : IDisposable
+    public class OnPremControllerTests : IDisposable, IClassFixture<ClarityTaskService.Tests.Display>
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "OnPremControllerTests." + Guid.NewGuid().ToString("N"));
         private readonly string _configFile = TaskConfiguration.DefaultFile;
@@ -109,9 +109,11 @@ namespace ClarityRevitTaskServer.Tests
 
             Telsavia.DllConfig.SetFile("ClarityRevitTaskServer.dll.config");
             var controller = CloudControllerTests.Started(_folder, _host);
-            // the controller's own settings (MaxModelOpenTimeReport...), which its construction reads once the licence is granted, in the add-in as the modeller starts it
+            // the controller's own settings (MaxModelOpenTimeReport...), which its construction reads once the licence is granted, in the add-in as the modeller starts it,
+            // and its log window on the modeller's thread (whose synchronization context then runs nothing while a call waits for its reply)
             new ExternalApp().OnStartup(new UIControlledApplication(new Application(Path.Combine(_folder, "journal.txt"))));
             typeof(Controller).GetMethod("initDllConfigSettings", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(controller, null);
+            typeof(Controller).GetMethod("initializeLogging", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(controller, null);
             string status(string file) => XElement.Load(file).Element("Status")?.Value;
             for (var pulse = 0; pulse < 6 && taskFiles.Any(f => status(f) != "Completed" && status(f) != "Error"); pulse++)
                 controller.Process();
