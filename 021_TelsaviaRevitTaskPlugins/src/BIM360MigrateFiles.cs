@@ -604,7 +604,7 @@ namespace Telsavia.RevitTaskPlugins
             {
                 try
                 {
-                    // the task's own folder only: its parent is the system's temp folder
+                    // remove temp folders plus temp files created by opensaveas wkset mgr  
                     SysIOExtension.DeleteDirectory(tmpFolder);
                 }
                 catch (Exception e)

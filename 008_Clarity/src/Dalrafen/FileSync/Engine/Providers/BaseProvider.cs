@@ -580,7 +580,7 @@ public class BaseProvider : IDisposable
             _logF?.Invoke($"Disposing of {LocationType} Provider", false);
             try
             {
-                _tempDir.DeleteDirectory(); // the provider's own folder only: its parent is the system's temp folder
+                _tempDir.DeleteDirectory(); //Issue with Async Handling   Files in Temp not accessible so can't remove and causes exception so get path to parent folder which should then remove all temp content
             }
             catch (Exception ex)
             {
