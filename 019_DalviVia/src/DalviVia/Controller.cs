@@ -914,6 +914,7 @@ namespace DalviVia
                                                 {
                                                     continue;
                                                 }
+                                                _resourceSharingMutex.ReleaseMutex(); // owned by this thread, held open till the task is done
                                             }
                                             else
                                             {
@@ -1587,7 +1588,6 @@ namespace DalviVia
             {
                 log($"Freeing resource mutex {_resourceSharingMutexName}", true);
                 _resourceSharingMutexName = string.Empty;
-                try { _resourceSharingMutex.ReleaseMutex(); } catch (ApplicationException) { } // only an owned mutex is released
                 _resourceSharingMutex.Close();
                 _resourceSharingMutex = null;
             }
