@@ -82,6 +82,7 @@ namespace ClarityRevitTaskServer.Tests
             var overlap = Guid.NewGuid();
             File.WriteAllText(annex, $@"<Model version=""2026"" workshared=""false"" central="""" saves=""1"">
   <Element id=""101"" class=""ViewPlan"" name=""Level 1"" category=""Views"" printable=""true"" />
+  <Element id=""20"" class=""Family"" name=""Single Flush"" category=""Doors"" />
   <Element id=""30"" class=""Family"" name=""Fixed"" category=""Windows"" />
   <Element id=""31"" class=""FamilySymbol"" name=""0610 x 1220mm"" category=""Windows""><Parameter name=""Family"" value=""Fixed"" /></Element>
   <Element id=""300"" class=""Wall"" name=""Basic Wall"" category=""Walls""><Parameter name=""Fire Rating"" value=""1 hr"" /></Element>
@@ -104,6 +105,9 @@ namespace ClarityRevitTaskServer.Tests
             File.WriteAllText(Path.Combine(_centralData, "changerequests.xml"), new XElement("ChangeRequests", new XElement("ChangeRequest", new XElement("Id", "cr-1"),
                 new XElement("ProjectId", "tower"), new XElement("ModelId", annex), new XElement("ElementId", 300), new XElement("ChangeType", "Parameter"),
                 new XElement("ParameterName", "Fire Rating"), new XElement("ToValue", "2 hr"), new XElement("IsManual", "false"), new XElement("Status", "New"))).ToString());
+            // the doors' family is indexed content: the harvest skips it, its family document left open, and the later tasks open their model again
+            File.WriteAllText(Path.Combine(_centralData, "content.xml"), "<Contents><Content><Filename /><CategoryId>-2000023</CategoryId><DocumentVersion>" +
+                Autodesk.Revit.DB.BasicFileInfo.Extract(annex).GetDocumentVersion().VersionGUID + "</DocumentVersion></Content></Contents>");
             File.WriteAllText(Path.Combine(_centralData, "revitwarnings.xml"), new XElement("RevitWarnings", new XElement("RevitWarning", new XElement("Guid", overlap),
                 new XElement("Description", "Highlighted walls overlap."), new XElement("ClaritySeverity", "High"), new XElement("Encountered", 0))).ToString());
 

@@ -60,7 +60,7 @@ namespace Autodesk.Revit.ApplicationServices
         public Document OpenDocumentFile(ModelPath path, OpenOptions options)
         {
             var file = Path.GetFullPath(Document.LocalPath(path));
-            var open = _documents.FirstOrDefault(d => string.Equals(Path.GetFullPath(d.PathName), file, StringComparison.OrdinalIgnoreCase));
+            var open = _documents.FirstOrDefault(d => d.PathName.Length > 0 && string.Equals(Path.GetFullPath(d.PathName), file, StringComparison.OrdinalIgnoreCase));
             if (open != null)
             {
                 return open;
