@@ -20,7 +20,8 @@ namespace Clarity.TaskServerWinService.Tests
         // source folder is missing is not claimed, and its log says why. As it starts, it clears the server's alert that it is missing.
         // On ProjectWise (its bridge's stand-in: datasource "<server folder>:Design"), logged in with the project's PROJECTWISE
         // settings on the central server (the password stored encrypted), a FileCopy task uploads into a ProjectWise folder,
-        // and a task on a ProjectWise document has it downloaded first (a FileCopy from the download folder shows it).
+        // and a task on a ProjectWise document has it downloaded first (with the server's "Override ProjectWise Local Path", into the
+        // temp folder: a FileCopy from there puts the document's copy in the task's own artifact folder for its post-task actions).
         [Fact]
         public void TheServiceTakesTheOnPremiseTasksItCanRunAndTheServerHasThemCompleted()
         {
@@ -50,8 +51,9 @@ namespace Clarity.TaskServerWinService.Tests
                     string key = string.Concat(new[] { "Default_A", "Default_Z" }.Select(k => Encoding.UTF8.GetString(Convert.FromBase64String(ConfigurationManager.AppSettings[k]))));
                     OnPremServers.Write(central, "projects/prj-1/settings/PROJECTWISE.txt", "Username=alice\nPassword=___aescr|||" + EncryptionHelper.Encrypt("secret", key));
                     var toProjectWise = OnPremServers.Write(central, "tasks/14.xml", fileCopy(Path.Combine(root, "source"), $@"pw:\\{pwServer}:Design\Documents\Tower", pwServer));
+                    OnPremServers.Write(central, "settings/ProjectWise.txt", "Override ProjectWise Local Path=True");
                     var downloads = Directory.CreateDirectory(Path.Combine(root, "temp", "Projects", "Tower")).FullName;
-                    var fromProjectWise = OnPremServers.Write(central, "tasks/15.xml", fileCopy(downloads, Path.Combine(root, "downloaded"), pwServer, @"Documents\Tower\Levels\L1.dwg"));
+                    var fromProjectWise = OnPremServers.Write(central, "tasks/15.xml", fileCopy(downloads, null, pwServer, @"Documents\Tower\Levels\L1.dwg"));
                     var alert = OnPremServers.Write(central, "alerts/1.json", "{ \"categoryId\": 2, \"typeId\": 3, \"context\": \"" +
                         (Environment.MachineName + "\\ClarityWindowsTaskServer").Replace("\\", "\\\\") + "\", \"message\": \"The task server is missing\" }");
 
@@ -77,6 +79,7 @@ namespace Clarity.TaskServerWinService.Tests
                     foreach (var task in new[] { toProjectWise, fromProjectWise })
                         Assert.True(status(task) == "Completed", status(task) + ": " + File.ReadAllText(Path.ChangeExtension(task, ".log")));
                     Assert.Equal("sheet A101", File.ReadAllText(Path.Combine(pwServer, "Design", "Documents", "Tower", "A101.pdf")));
+                    Assert.Equal("level one", File.ReadAllText(Path.Combine(root, "artifacts", "Projects", "Tower", "L1.dwg", "TemporaryTaskOutput", "15_FileCopy", "L1.dwg")));
                 }
             }
             finally
@@ -151,14 +154,15 @@ namespace Clarity.TaskServerWinService.Tests
             }
         }
 
-        // A FileCopy task; of a project on the ProjectWise server given, on the ProjectWise document given (to download first).
+        // A FileCopy task (with no target folder, to its post-task actions); of a project on the ProjectWise server given, on the
+        // ProjectWise document given (to download first).
         private static string fileCopy(string source, string target, string pwServer = null, string pwDocument = null)
         {
             return new XElement("WebTask", new XElement("TypeName", "FileCopy"), new XElement("Target", Path.GetFileName(pwDocument?.Replace('\\', '/') ?? "")),
                 new XElement("AbsoluteTarget", pwDocument), new XElement("TargetType", pwDocument != null ? "ProjectWise" : "FILE"),
                 new XElement("Scope", pwDocument != null ? "File" : "Server"), new XElement("Status", "New"), new XElement("Project", "Tower"),
                 new XElement("ProjectExternalDatasource", pwServer == null ? null : pwServer + ":Design"),
-                new XElement("TaskParameters", new[] { ("Source Folder", source), ("Destination", "Folder"), ("Target Folder", target), ("Clarity.ProjectExternalId", pwServer == null ? null : "prj-1") }
+                new XElement("TaskParameters", new[] { ("Source Folder", source), ("Destination", target == null ? null : "Folder"), ("Target Folder", target), ("Clarity.ProjectExternalId", pwServer == null ? null : "prj-1") }
                     .Where(p => p.Item2 != null).Select(p => new XElement("WebTaskParameter", new XElement("Name", p.Item1), new XElement("Value", p.Item2))))).ToString();
         }
     }

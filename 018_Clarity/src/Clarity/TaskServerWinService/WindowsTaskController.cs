@@ -901,7 +901,7 @@ namespace Clarity.TaskServerWinService
 			{
 				if (downloadedFile.Contains(_tempDownloadLocation))
 				{
-					myArtifactLocation = downloadedFile.Replace(_tempDownloadLocation.TrimEnd(new char[] { '\\' }) + "\\", _artifactLocation.TrimEnd(new char[] { '\\' }) + "\\");
+					myArtifactLocation = downloadedFile.Replace(_tempDownloadLocation.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, _artifactLocation.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
 				}
 				else
 				{
