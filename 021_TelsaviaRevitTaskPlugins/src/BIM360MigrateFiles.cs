@@ -604,7 +604,7 @@ namespace Telsavia.RevitTaskPlugins
             {
                 try
                 {
-                    // remove temp folders plus temp files created by opensaveas wkset mgr  
+                    // remove the task's temp folder with the files in it (not its parent, the system's temp folder)
                     SysIOExtension.DeleteDirectory(tmpFolder);
                 }
                 catch (Exception e)

@@ -246,9 +246,9 @@ namespace Telsavia.RevitTaskPlugins
                     var projectWiseData = new ProjectWiseDalrafenProjectData
                     {
                         DalrafenHostServer = _currentTask.Server,
-                        DalrafenProjectId = _currentTask.GetParameterValue("DALRAFEN.PROJECTEXTERNALID", ""),
+                        DalrafenProjectId = _currentTask.GetParameterValue("CLARITY.PROJECTEXTERNALID", ""),
                         ProjectName = _currentTask.Project,
-                        ProjectWiseSettings = Clarity.DistributedTasks.DistributedTasksFactory.GetProjectPluginSettingsManager(_currentTask.Server)?.GetProjectSettings("PROJECTWISE", _currentTask.GetParameterValue("DALRAFEN.PROJECTEXTERNALID", ""))
+                        ProjectWiseSettings = Clarity.DistributedTasks.DistributedTasksFactory.GetProjectPluginSettingsManager(_currentTask.Server)?.GetProjectSettings("PROJECTWISE", _currentTask.GetParameterValue("CLARITY.PROJECTEXTERNALID", ""))
                     };
 
                     var opts = new ProjectWiseUploadOptions.DalrafenUploadOptions()

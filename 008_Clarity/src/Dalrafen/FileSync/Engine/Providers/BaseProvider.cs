@@ -580,7 +580,7 @@ public class BaseProvider : IDisposable
             _logF?.Invoke($"Disposing of {LocationType} Provider", false);
             try
             {
-                _tempDir.DeleteDirectory(); //Issue with Async Handling   Files in Temp not accessible so can't remove and causes exception so get path to parent folder which should then remove all temp content
+                _tempDir.DeleteDirectory(); //Issue with Async Handling   Files in Temp not accessible so can't remove and causes exception (logged below); removes the provider's own temp folder, not its parent, the system's temp folder
             }
             catch (Exception ex)
             {
