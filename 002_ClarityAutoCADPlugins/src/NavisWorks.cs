@@ -83,11 +83,11 @@ namespace Clarity.AutoCADPlugins
             string tmpFolder = "";
             try
             {
+                _currentTask = t;
                 if (t.Target.ToUpper().EndsWith("DST"))
                 {
                     throw new ClarityException("Navisworks tasks are not supported for Sheet Set Manager (DST) files.", ClarityErrorCode.CallExternalApplicationError, Task.TargetErrorType.targetErrorFatal);
                 }
-                _currentTask = t;
                 getTaskConfig();
 
                 if (_currentTask == null || String.IsNullOrEmpty(_currentTask.Server))
