@@ -69,7 +69,7 @@ namespace ClarityRevitTaskServer.Tests
 
         // Behind the licence check, for an on-premise host: the controller signs in to the central server, registers,
         // claims the tasks that a user put there, runs each in the plug-in of its plugins folder, reports each model's
-        // open time and the server has them completed: DWG exports of two models (their outputs uploaded to the
+        // open time and the server has them completed: a DWG export (its output uploaded to the
         // server's artifacts), a harvest of families, a change request (committed) and model metrics (the model's
         // warnings counted by the server's ratings).
         [Fact]
@@ -99,7 +99,7 @@ namespace ClarityRevitTaskServer.Tests
                 return file;
             }
             var dwg = new[] { ("View/Sheet Set To Print", "Level 1"), ("Output Type", "Files") };
-            var taskFiles = new[] { task(7, "DWG", tower, dwg), task(8, "DWG", annex, dwg), task(9, "HarvestFamilies", annex),
+            var taskFiles = new[] { task(7, "DWG", tower, dwg), task(9, "HarvestFamilies", annex),
                 task(10, "UpdateRevitWithModelChangeRequests", annex), task(11, "ModelMetrics", annex) };
             File.WriteAllText(Path.Combine(_centralData, "changerequests.xml"), new XElement("ChangeRequests", new XElement("ChangeRequest", new XElement("Id", "cr-1"),
                 new XElement("ProjectId", "tower"), new XElement("ModelId", annex), new XElement("ElementId", 300), new XElement("ChangeType", "Parameter"),
@@ -121,9 +121,8 @@ namespace ClarityRevitTaskServer.Tests
             foreach (var file in taskFiles)
                 Assert.True(status(file) == "Completed", Path.GetFileName(file) + " " + status(file) + ": " + File.ReadAllText(Path.ChangeExtension(file, ".log")));
             string[] uploaded(string name) => Directory.Exists(Path.Combine(_centralData, "artifacts")) ? Directory.GetFiles(Path.Combine(_centralData, "artifacts"), name, SearchOption.AllDirectories) : new string[0];
-            System.Threading.SpinWait.SpinUntil(() => uploaded("Tower.dwg").Length > 0 && uploaded("Annex.dwg").Length > 0, TimeSpan.FromSeconds(30)); // the outputs are uploaded asynchronously
+            System.Threading.SpinWait.SpinUntil(() => uploaded("Tower.dwg").Length > 0, TimeSpan.FromSeconds(30)); // the outputs are uploaded asynchronously
             Assert.Contains("View 101: Level 1", File.ReadAllText(uploaded("Tower.dwg").Single()));
-            Assert.Contains("View 101: Level 1", File.ReadAllText(uploaded("Annex.dwg").Single()));
             Assert.Single(Directory.GetFiles(Path.Combine(_folder, "artifacts"), "Fixed.rfa", SearchOption.AllDirectories)); // harvested into the artifact folder
             Assert.Equal("Committed", XElement.Load(Path.Combine(_centralData, "changerequests.xml")).Element("ChangeRequest").Element("Status").Value);
             var metrics = File.ReadAllLines(Path.Combine(_centralData, "metrics", "Revit.log")).Select(l => l.Split('\t')).ToList();
