@@ -1,4 +1,5 @@
-// Stand-in for the central server's on-premise services: sign-in (Security.asmx) and the server's settings (AdminService.asmx).
+// Stand-in for the central server's on-premise services: sign-in (Security.asmx), the server's settings and projects (AdminService.asmx)
+// and the projects' offices (TaskService.asmx). A project is a folder projects/<id>/ (its id its name).
 // Settings are kept as lines "Name=Value": settings/<category>.txt for the server's, projects/<id>/settings/<category>.txt for a project's.
 using System;
 using System.Collections.Generic;
@@ -57,6 +58,27 @@ namespace ClarityOnPremServer
         internal static object GetClarityProjectSettings(SoapRequest r)
         {
             return Settings(r.Local("projects/" + r.Arg("projectId") + "/settings/Clarity.txt")).Select(s => new XElement("WebSystemSetting", new XElement("Name", s.Key), new XElement("Value", s.Value))).ToList();
+        }
+
+        // Each folder of projects/ (its name the project's id and name).
+        [SoapOperation("AdminService", "GetAllProjects")]
+        internal static object GetAllProjects(SoapRequest r)
+        {
+            return projects(r).Select(p => new XElement("WebProject", new XElement("Id", p), new XElement("Name", p))).ToList();
+        }
+
+        // The offices that the projects' own settings name (their "Office" in projects/<id>/settings/Clarity.txt), each once.
+        [SoapOperation("TaskService", "GetProjectOffices")]
+        internal static object GetProjectOffices(SoapRequest r)
+        {
+            return projects(r).Select(p => Settings(r.Local("projects/" + p + "/settings/Clarity.txt")).TryGetValue("Office", out var o) ? o : "")
+                .Where(o => o.Length > 0).Distinct().OrderBy(o => o, StringComparer.Ordinal).ToList();
+        }
+
+        private static IEnumerable<string> projects(SoapRequest r)
+        {
+            var folder = r.Local("projects");
+            return Directory.Exists(folder) ? Directory.GetDirectories(folder).Select(Path.GetFileName).OrderBy(p => p, StringComparer.Ordinal) : Enumerable.Empty<string>();
         }
 
         /// <summary>The settings of a file of lines "Name=Value" (none when it is missing).</summary>

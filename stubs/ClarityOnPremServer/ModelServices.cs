@@ -1,11 +1,12 @@
 // Stand-in for the central server's on-premise services: the corporate content index (ContentService.asmx), the
-// change requests on the projects' models (ChangeRequests.asmx), the models' metrics, performance, exports and priorities (TaskService.asmx)
-// and the modeller's warnings that the server rates (HealthServices.asmx).
+// change requests on the projects' models (ChangeRequests.asmx), the models' metrics, performance, exports and priorities and the projects'
+// model lists (TaskService.asmx) and the modeller's warnings that the server rates (HealthServices.asmx).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using Newtonsoft.Json.Linq;
 
 namespace ClarityOnPremServer
 {
@@ -104,6 +105,47 @@ namespace ClarityOnPremServer
             return null;
         }
 
+        // projects/<id>/models.json: the project's models (a JSON list of model targets, as the cloud stand-in keeps them); none when it is missing.
+        [SoapOperation("TaskService", "GetProjectModels")]
+        internal static object GetProjectModels(SoapRequest r)
+        {
+            var file = models(r);
+            return File.Exists(file) ? File.ReadAllText(file) : "[]";
+        }
+
+        // A model moved to the cloud: the models whose ExternalId ends in the old id get the new one (and the new Guid when one is sent).
+        [SoapOperation("TaskService", "UpdateProjectModels")]
+        internal static object UpdateProjectModels(SoapRequest r)
+        {
+            var oldUrn = r.Arg("oldUrn") ?? "";
+            return changeModels(r, models =>
+            {
+                var moved = models.OfType<JObject>().Where(m => oldUrn.Length > 0 && ((string)m["ExternalId"] ?? "").Split('?')[0].Split(':').Last() == oldUrn).ToList();
+                foreach (var m in moved)
+                {
+                    m["ExternalId"] = ((string)m["ExternalId"]).Replace(oldUrn, r.Arg("newUrn"));
+                    if (!string.IsNullOrEmpty(r.Arg("newGuid")))
+                        m["Guid"] = r.Arg("newGuid");
+                }
+                return moved.Count > 0;
+            });
+        }
+
+        // Sets "ViewerURN" of the model named by the target (its name or file name); a model not listed is added.
+        [SoapOperation("TaskService", "UpdateModelViewerURN")]
+        internal static object UpdateModelViewerURN(SoapRequest r)
+        {
+            var target = r.Arg("target") ?? "";
+            return changeModels(r, models =>
+            {
+                var model = models.OfType<JObject>().FirstOrDefault(m => string.Equals(Path.GetFileName((string)m["Name"] ?? ""), Path.GetFileName(target), StringComparison.OrdinalIgnoreCase));
+                if (model == null)
+                    models.Add(model = new JObject { ["Name"] = target });
+                model["ViewerURN"] = r.Arg("objectId");
+                return null;
+            });
+        }
+
         // revitwarnings.xml: the modeller's warnings that the server rates (<RevitWarnings><RevitWarning><Guid/><Name/><Description/><Type/>
         // <RevitSeverity/><ClaritySeverity/><Encountered/></RevitWarning>...), none when missing.
         [SoapOperation("HealthServices", "GetRevitWarnings")]
@@ -125,6 +167,22 @@ namespace ClarityOnPremServer
                 all.Save(file);
             }
             return null;
+        }
+
+        private static string models(SoapRequest r) => r.Local("projects/" + r.Arg("projectId") + "/models.json");
+
+        // Changes the project's model list in place and saves it; answers what the change gives.
+        private static object changeModels(SoapRequest r, Func<JArray, object> change)
+        {
+            var file = models(r);
+            lock (_lock)
+            {
+                var list = File.Exists(file) ? JArray.Parse(File.ReadAllText(file)) : new JArray();
+                var result = change(list);
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                File.WriteAllText(file, list.ToString());
+                return result;
+            }
         }
 
         private static string changeRequests(SoapRequest r) => r.Local("changerequests.xml");

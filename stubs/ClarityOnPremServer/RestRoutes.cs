@@ -1,6 +1,6 @@
 // Stand-in for the central server's on-premise services: its REST address, /CentralServerWebServices/REST/: the
 // artifact uploads (artifacts/<location> or backups/<location>), the system alerts (alerts/<id>.json) and the
-// projects' security manifests and plug-in settings.
+// projects' security manifests, plug-in settings and models' worksets.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -84,6 +84,14 @@ namespace ClarityOnPremServer
         {
             var file = r.Local("projects/" + r.Query("projectId") + "/securitymanifest.json");
             r.Json(200, File.Exists(file) ? File.ReadAllText(file) : "null");
+        }
+
+        // projects/<id>/worksets/<model name>.json: a model's worksets ([{ "Id": "1", "Name": ... }], as the cloud stand-in keeps them); none when it is missing.
+        [RestRoute("GET", "CentralServerWebServices/REST/Workset")]
+        internal static void Worksets(RestRequest r)
+        {
+            var file = r.Local("projects/" + r.Query("projectExternalId") + "/worksets/" + r.Query("modelName") + ".json");
+            r.Json(200, File.Exists(file) ? File.ReadAllText(file) : "[]");
         }
 
         // projects/<id>/settings/<projectType>.txt: the project's settings of a source plug-in (e.g. PROJECTWISE), as the server

@@ -139,6 +139,27 @@ namespace ClarityOnPremServer
             return null;
         }
 
+        // Empties the upload folder named, artifacts/<path> (backups/<path> for backups), before a task's new outputs go there.
+        [SoapOperation("TaskService", "CleanUploadLocation")]
+        internal static object CleanUploadLocation(SoapRequest r)
+        {
+            var folder = r.Local((r.Arg("destination") == "Backups" ? "backups/" : "artifacts/") + (r.Arg("path") ?? "").Replace('\\', '/').TrimStart('/'));
+            foreach (var file in Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0])
+                File.Delete(file);
+            foreach (var sub in Directory.Exists(folder) ? Directory.GetDirectories(folder) : new string[0])
+                Directory.Delete(sub, true);
+            return null;
+        }
+
+        // A task server's alert: alerts/<new id>.xml, the WebTaskServerAlert as sent.
+        [SoapOperation("TaskService", "SendTaskServerAlert")]
+        internal static object SendTaskServerAlert(SoapRequest r)
+        {
+            new XElement("WebTaskServerAlert", r.ArgElement("alert").Elements().Select(plain))
+                .Save(Path.Combine(Directory.CreateDirectory(r.Local("alerts")).FullName, Guid.NewGuid().ToString("N") + ".xml"));
+            return null;
+        }
+
         // papersizes.xml: the paper sizes that the server knows (<PaperSizes><WebPaperSize><Name/><Unit/><Width/><Height/></WebPaperSize>...), none when missing.
         [SoapOperation("TaskService", "GetAllPaperSizes")]
         internal static object GetAllPaperSizes(SoapRequest r)

@@ -6,6 +6,7 @@ using System.Xml.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Clarity.DistributedTasks;
 using Clarity.Tests.Shared;
+using Newtonsoft.Json.Linq;
 using Telsavia.PluginAPI;
 using Telsavia.RevitTaskPlugins;
 using Xunit;
@@ -19,6 +20,7 @@ namespace Clarity.RevitTaskPlugins.Tests
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "ModelTaskTests." + Guid.NewGuid().ToString("N"));
         private readonly TaskLog _log = new TaskLog();
         private string _server = "central";
+        private string _scope = "File";
 
         public void Dispose()
         {
@@ -195,6 +197,25 @@ namespace Clarity.RevitTaskPlugins.Tests
             Assert.Equal(new[] { "Committed", "New" }, statuses);
         }
 
+        // A project's PDF on an on-premise host: the plug-in prints the models that the central server lists for the task's
+        // project (its path written with \, as on Windows), not the model it was handed.
+        [Fact]
+        public void AProjectPdfPrintsTheModelsThatTheCentralServerListsForTheProject()
+        {
+            (_server, _scope) = (OnPremServers.Central.Host, "Project");
+            var annex = Path.Combine(Directory.CreateDirectory(Path.Combine(_folder, "annex")).FullName, "Annex.rvt");
+            File.WriteAllText(annex, "<Model version=\"2026\" workshared=\"false\" central=\"\" saves=\"1\">" +
+                "<Element id=\"101\" class=\"ViewPlan\" name=\"Ground\" category=\"Views\" printable=\"true\" /><Element id=\"102\" class=\"ViewPlan\" name=\"Roof\" category=\"Views\" printable=\"true\" />" +
+                "<Element id=\"201\" class=\"ViewSheetSet\" name=\"Issue\" category=\"Sheets\"><Parameter name=\"Views\" value=\"101,102\" /></Element></Model>");
+            OnPremServers.Write(OnPremServers.Central, "projects/annex/models.json", new JArray(new JObject { ["Name"] = annex.Replace('/', '\\') }).ToString());
+
+            var (plugin, task) = run(new PDFPrint(), "PDF", "", ("Clarity.ProjectExternalId", "annex"), ("View/Sheet Set To Print", "Issue"));
+
+            Assert.True(plugin, task.ErrorMessage + _log.Text);
+            using (var pdf = PdfSharp.Pdf.IO.PdfReader.Open(task.OutputFiles.Single(), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+                Assert.Equal("Annex", pdf.Outlines.Single().Title);
+        }
+
         // Opens a copy of the model (the test's elements in a model file), hands the plug-in its task and runs it.
         private (bool, Telsavia.PluginAPI.Task) run(ITaskProcessor plugin, string type, string elements, params (string name, string value)[] parameters)
         {
@@ -205,7 +226,7 @@ namespace Clarity.RevitTaskPlugins.Tests
                 Path.Combine(_folder, "artifacts"), null);
             var values = parameters.Select(p => $"{{ \"Name\": \"{p.name}\", \"Value\": {Newtonsoft.Json.JsonConvert.ToString(p.value)} }}");
             var task = new Telsavia.PluginAPI.Task(TaskSerializer.DeSerialize($@"{{ ""Id"": 31, ""TypeName"": ""{type}"", ""Target"": ""Tower.rvt"",
-                ""AbsoluteTarget"": {Newtonsoft.Json.JsonConvert.ToString(model)}, ""TargetType"": ""FILE"", ""Scope"": ""File"", ""Server"": ""{_server}"",
+                ""AbsoluteTarget"": {Newtonsoft.Json.JsonConvert.ToString(model)}, ""TargetType"": ""FILE"", ""Scope"": ""{_scope}"", ""Server"": ""{_server}"",
                 ""Project"": ""Tower"", ""OutputFiles"": [], ""TaskParameters"": [ {string.Join(", ", values)} ] }}"),
                 _log, Telsavia.PluginAPI.Task.EnvironmentType.Revit) { OriginalPath = model };
             task.SetProjectArtifactPath(Path.Combine(_folder, "project"));

@@ -162,6 +162,29 @@ namespace ClarityTaskService.Tests
             }
         }
 
+        // The Projects tab lists the on-premise host's projects, the one that the host entry prefers checked.
+        [Fact]
+        public void TheHostDialogsProjectsTabListsTheOnPremiseHostsProjects()
+        {
+            var config = new HostConfig { HostName = OnPremServers.Central.Host, UserName = "tasks", Password = "secret", PreferredProjects = { "tower" } };
+            foreach (var project in new[] { "tower", "annex" })
+                Directory.CreateDirectory(Path.Combine(OnPremServers.Central.DataFolder, "projects", project));
+            using (new ProgramDataScope())
+            {
+                var host = new HostAddEditForm(new Controller(null), config, new ConfigFormStatusUpdate(false, null, null, new TaskConfiguration()), false);
+                host.Show();
+                using (answerModalForms(f => f.DialogResult = DialogResult.OK))
+                {
+                    field<TabControl>(host, "tabControl1").SelectedIndex = 2;
+                }
+                var projects = field<TreeView>(host, "tvProjects").Nodes["Projects"];
+                host.Close();
+
+                Assert.Equal(new[] { "annex", "tower" }, projects.Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Equal(new[] { false, true }, projects.Nodes.Cast<TreeNode>().Select(n => n.Checked));
+            }
+        }
+
         private sealed class PostsCounted : System.Threading.SynchronizationContext
         {
             public int Posts;
