@@ -213,7 +213,10 @@ namespace Clarity.RevitTaskPlugins.Tests
 
             Assert.True(plugin, task.ErrorMessage + _log.Text);
             using (var pdf = PdfSharp.Pdf.IO.PdfReader.Open(task.OutputFiles.Single(), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+            {
                 Assert.Equal("Annex", pdf.Outlines.Single().Title);
+                Assert.Equal(2, pdf.PageCount); // a page for each view of the set
+            }
         }
 
         // Opens a copy of the model (the test's elements in a model file), hands the plug-in its task and runs it.

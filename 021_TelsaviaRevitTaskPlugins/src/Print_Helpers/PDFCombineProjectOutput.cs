@@ -21,7 +21,7 @@ namespace Telsavia.RevitTaskPlugins.Print_Helpers
 
             ceTe.DynamicPDF.Outline rootbookmark = document.Outlines.Add(parentBookmarkText, new XYDestination(document.Pages.Count + 1, 0, 0));
 
-            for (int i = 1; i < pDocument.Outlines.Count; i++)
+            for (int i = 1; i <= pDocument.Outlines.Count; i++)
             {
                 ImportedPage untitledPage1 = new ImportedPage(pDocument.GetPage(i));
                 document.Pages.Add(untitledPage1);
