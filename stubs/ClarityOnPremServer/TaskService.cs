@@ -147,6 +147,15 @@ namespace ClarityOnPremServer
             return File.Exists(file) ? XElement.Load(file).Elements().ToList() : new List<XElement>();
         }
 
+        // metadatamappings/<destination>.xml: the metadata mapping of a store as its sync provider names it (BIM360, Aconex,
+        // Sharepoint, ProjectWise), an AttributeMapping whose maps a Project attribute keeps to one project; "" when none.
+        [SoapOperation("TaskService", "GetMetadataMapping")]
+        internal static object GetMetadataMapping(SoapRequest r)
+        {
+            var file = r.Local("metadatamappings/" + r.Arg("destination") + ".xml");
+            return File.Exists(file) ? File.ReadAllText(file) : "";
+        }
+
         /// <summary>Every task file, as the task servers get it (<see cref="Read"/>).</summary>
         public static IEnumerable<XElement> All(SoapRequest r)
         {
