@@ -64,7 +64,7 @@ namespace Clarity.FileAccessor
             bool isSingleSheet = allViewNodes.Count == 1;
 
             var hasBIM360Info = xml.SelectSingleNode("/Document/BIM360Info") != null;
-            var hasAconexInfo = xml.SelectSingleNode("/RegisterDocument") != null;
+            var hasAconexInfo = xml.SelectSingleNode("/RegisterDocument | /RegisterSearchSearchResultsDocument") != null;
 
             MapBehaviour selectedMapping = config.SingleSheetOption;
 

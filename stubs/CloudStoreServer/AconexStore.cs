@@ -1,4 +1,5 @@
-// Stand-in for Aconex's document register API (api/projects/{id}/register...): <data>/aconex/<project id>/<document number>/<file>.
+// Stand-in for Aconex's document register API (api/projects/{id}/register...): <data>/aconex/<project id>/<document number>/<file>,
+// the document's fields as last uploaded in <project id>/<document number>.xml.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -27,7 +28,7 @@ namespace CloudStoreServer
             if (get && route == "register")
                 search(request, project);
             else if (get && route == "register/schema")
-                xml(request, new XElement("AconexDocumentSchema", new XElement("Fields", new[] { "DocumentNumber", "Title", "Revision", "HasFile" }.Select(f => new XElement("Field", f)))));
+                xml(request, new XElement("AconexDocumentSchema", new XElement("Fields", new[] { "DocumentNumber", "Title", "Revision", "Discipline", "HasFile" }.Select(f => new XElement("Field", f)))));
             else if (get && parts[3] == "jobs" && parts.Length == 5)
                 xml(request, new XElement("AconexBackgroundJobStatus", new XElement("Status", document != null ? "COMPLETED" : "FAILED"),
                     new XElement("ErrorDetails", document != null ? "" : "no such document"), new XElement("EntityId", parts[4])));
@@ -69,7 +70,7 @@ namespace CloudStoreServer
                 var field = term.Contains(':') ? term.Substring(0, term.IndexOf(':')).ToLowerInvariant() : "*";
                 var value = new Regex("^" + Regex.Escape(term.Substring(term.IndexOf(':') + 1).Trim('"')).Replace("\\*", ".*") + "$", RegexOptions.IgnoreCase);
                 var not = negate;
-                documents = documents.Where(d => not != new[] { ("docno", Path.GetFileName(d)), ("title", Path.GetFileNameWithoutExtension(fileOf(request, d))), ("filename", Path.GetFileName(fileOf(request, d))) }
+                documents = documents.Where(d => not != new[] { ("docno", Path.GetFileName(d)), ("title", fieldOf(request, d, "Title", Path.GetFileNameWithoutExtension(fileOf(request, d)))), ("filename", Path.GetFileName(fileOf(request, d))) }
                     .Any(f => (field == f.Item1 || (field != "docno" && field != "title" && field != "filename")) && value.IsMatch(f.Item2))).ToList();
                 negate = false;
             }
@@ -85,13 +86,14 @@ namespace CloudStoreServer
         {
             var file = new FileInfo(fileOf(request, document));
             return new XElement(name, new XElement("DocumentId", idOf(document)), new XElement("DocumentNumber", Path.GetFileName(document)),
-                new XElement("Title", Path.GetFileNameWithoutExtension(file.Name)), new XElement("Revision", ""), new XElement("Discipline", ""),
+                new XElement("Title", fieldOf(request, document, "Title", Path.GetFileNameWithoutExtension(file.Name))), new XElement("Revision", fieldOf(request, document, "Revision", "")),
+                new XElement("Discipline", fieldOf(request, document, "Discipline", "")),
                 new XElement("Filename", file.Name), new XElement("FileSize", file.Length), new XElement("DateModified", file.LastWriteTimeUtc.ToString("o")),
                 new XElement("VersionNumber", StoreRequest.VersionOf(file.FullName)));
         }
 
         // Registers the uploaded file as a new document (numbered by its metadata, else by its file name), or as the
-        // document's new version; returns the document's store path.
+        // document's new version, with the fields sent (the metadata's Document element, kept beside its folder); returns the document's store path.
         private static string store(StoreRequest request, string project, string document)
         {
             var upload = request.FormFile();
@@ -108,7 +110,16 @@ namespace CloudStoreServer
             foreach (var old in Directory.GetFiles(folder))
                 File.Delete(old);
             File.WriteAllBytes(Path.Combine(folder, Path.GetFileName(upload.Item1)), upload.Item2);
+            File.WriteAllText(request.Local(document) + ".xml", request.FormField("metadata") ?? "<Document />");
             return document;
+        }
+
+        // A field of the document as last uploaded (the register's own value when it has none).
+        private static string fieldOf(StoreRequest request, string document, string name, string otherwise)
+        {
+            var fields = request.Local(document) + ".xml";
+            var value = File.Exists(fields) ? (string)XElement.Load(fields).Element(name) : null;
+            return string.IsNullOrEmpty(value) ? otherwise : value;
         }
 
         private static string fileOf(StoreRequest request, string document) => Directory.GetFiles(request.Local(document)).OrderBy(f => f, StringComparer.Ordinal).FirstOrDefault();

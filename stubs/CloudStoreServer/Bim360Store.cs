@@ -28,6 +28,8 @@ namespace CloudStoreServer
             {
                 if (request.Route.StartsWith("data-connector/v1/accounts/"))
                     handleDataConnector(request, s);
+                else if (request.Route.StartsWith("bim360/docs/v1/projects/")) // document attributes (Bim360Store.Attributes.cs)
+                    handleAttributes(request, s);
                 else if (handleModels(request, s)) // cloud models (Bim360Store.Models.cs)
                 {
                 }

@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 
 namespace CloudStoreServer
 {
-    public sealed class GraphStore : IStore
+    public sealed partial class GraphStore : IStore
     {
         private const string MyDrive = "me";
 
@@ -24,6 +24,11 @@ namespace CloudStoreServer
             if (!route.StartsWith("v1.0/", StringComparison.Ordinal))
                 return;
             route = route.Substring("v1.0/".Length);
+            if (route.StartsWith("sites/", StringComparison.Ordinal)) // a drive's list (GraphStore.Lists.cs)
+            {
+                handleList(request, route.Split('/'));
+                return;
+            }
             string path, rest;
             if (route.StartsWith("shares/", StringComparison.Ordinal))
             {

@@ -48,7 +48,8 @@ namespace CloudStoreServer
 
         private void answer(HttpListenerContext context)
         {
-            var segments = context.Request.Url.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            // the path as sent: Mono's Url takes an escaped '?' (%3F, as in a version's id) for the start of the query
+            var segments = context.Request.RawUrl.Split('?')[0].Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
             var request = new StoreRequest(context, DataFolder, segments);
             try
             {
