@@ -26,14 +26,14 @@ namespace Clarity.FileSync.Tests
 
         public MetadataSyncTests()
         {
-            _project = Path.Combine(CloudStores.Folder("bim360"), "Firm", _name);
+            _project = Path.Combine(CloudStores.Folder("bim360"), _name, "Tower"); // a hub of its own: CloudSyncTests remove the hub "Firm" as they end
             _register = Path.Combine(CloudStores.Folder("aconex"), _aconexProject);
             _library = Path.Combine(CloudStores.Folder("graph"), _name);
         }
 
         public void Dispose()
         {
-            foreach (var folder in new[] { _project, _register, _library })
+            foreach (var folder in new[] { Path.GetDirectoryName(_project), _register, _library })
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);
             File.Delete(_attributes);
@@ -48,8 +48,8 @@ namespace Clarity.FileSync.Tests
         {
             Directory.CreateDirectory(Path.Combine(_project, "Project Files"));
             File.WriteAllText(Path.Combine(_project, "Project Files", "A101.pdf"), "sheet A101");
-            File.WriteAllText(_attributes, "{ definitions: { 'Firm/" + _name + "/Project Files': [ { id: 1, name: 'Sheet Number', type: 'string' }, { id: 2, name: 'Rev', type: 'string' } ] }, "
-                + "values: { 'Firm/" + _name + "/Project Files/A101.pdf': { 'Sheet Number': 'A-101', Rev: 'C02' } } }");
+            File.WriteAllText(_attributes, "{ definitions: { '" + _name + "/Tower/Project Files': [ { id: 1, name: 'Sheet Number', type: 'string' }, { id: 2, name: 'Rev', type: 'string' } ] }, "
+                + "values: { '" + _name + "/Tower/Project Files/A101.pdf': { 'Sheet Number': 'A-101', Rev: 'C02' } } }");
             OnPremServers.Write(OnPremServers.Central, "metadatamappings/Aconex.xml", "<AttributeMapping><Map Source='BIM360' From='Sheet Number' To='DocumentNumber' /><Map Source='BIM360' From='Rev' To='Revision' /></AttributeMapping>");
             OnPremServers.Write(OnPremServers.Central, "metadatamappings/Sharepoint.xml", "<AttributeMapping><Map Source='Aconex' From='DocumentNumber' To='DocNo' /></AttributeMapping>");
             Directory.CreateDirectory(_register);
@@ -59,7 +59,7 @@ namespace Clarity.FileSync.Tests
             var mappings = new MetadataMappingLocator(DistributedTasksFactory.GetTaskManager(OnPremServers.Central.Host, "ClarityWindowsTaskServer"), "Tower", log);
             var fields = new[] { "DocumentNumber", "Title", "Revision" }.Select(f => new AconexProviderOptions.AconexField { id = f, name = f, fillOption = "Mapped" }).ToList();
 
-            backup(new BIM360Provider(tokens, ProviderLocation.Source, new BIM360ProviderOptions("Project Files", "Firm", "b." + StoreRequest.GuidOf("Firm/" + _name), UnzipOptions.NO_UNZIP, false, mappings), new TransferMetadataDetails(true), log),
+            backup(new BIM360Provider(tokens, ProviderLocation.Source, new BIM360ProviderOptions("Project Files", _name, "b." + StoreRequest.GuidOf(_name + "/Tower"), UnzipOptions.NO_UNZIP, false, mappings), new TransferMetadataDetails(true), log),
                 new AconexProvider(tokens, ProviderLocation.Dest, new AconexProviderOptions(_aconexProject, "ea1", "", false, new List<AconexProviderOptions.AconexQuery>(), fields, mappings), new TransferMetadataDetails(true), log));
 
             Assert.Equal("sheet A101", File.ReadAllText(Path.Combine(_register, "A-101", "A101.pdf")));
