@@ -267,7 +267,7 @@ namespace Telsavia.RevitTaskPlugins
                         throw new ApplicationException("Invalid ProjectWise initialization!");
 
                     // ProjectWise upload
-                    var uploadPars = new ProjectWiseUploadOptions.ClarityUploadParameters(fullFile, area2, false, false, false, "");
+                    var uploadPars = new ProjectWiseUploadOptions.ClarityUploadParameters(newTarget, area2, false, false, false, "");
                     bool dmsSuccess = ProjectWiseUploadUtils.doProjectWiseFileUpload(_projectWiseConnection,
                                                                                     _currentTask.AddToLog,
                                                                                     uploadPars

@@ -905,7 +905,7 @@ namespace Clarity.TaskServerWinService
 				}
 				else
 				{
-					var modelPath = t.Target.Replace("/", "\\");
+					var modelPath = t.Target.Replace("/", "\\").Replace('\\', Path.DirectorySeparatorChar);
 					
 					myArtifactLocation = PathExtension.CombinePathWithCatch(_artifactLocation, "Projects", t.Project, modelPath);
 				}
