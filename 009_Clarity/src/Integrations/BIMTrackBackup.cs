@@ -111,7 +111,7 @@ namespace Clarity.Integrations
                     {
                         foreach (string fn in filenames)
                         {
-                            string entryPath = fn.Replace(tmpFolder, "");
+                            string entryPath = fn.Replace(tmpFolder, "").TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                             zip.CreateEntryFromFile(fn, entryPath, CompressionLevel.Optimal);
                         }
                     }

@@ -400,7 +400,7 @@ namespace Clarity.Integrations
                 {
                     foreach (String fl in files_for_zip)
                     {
-                        string entryName = fl.Replace(tmpFolder, "");
+                        string entryName = fl.Replace(tmpFolder, "").TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                         archive.CreateEntryFromFile(fl, entryName, CompressionLevel.Optimal);
                     }
                 }

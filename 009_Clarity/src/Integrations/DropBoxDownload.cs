@@ -397,7 +397,7 @@ namespace Clarity.Integrations
                 {
                     foreach (var f in files2)
                     {
-                        string fileNameInZip = f.Replace(tmpFolder, "");
+                        string fileNameInZip = f.Replace(tmpFolder, "").TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                         System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(zipStream, f, fileNameInZip, System.IO.Compression.CompressionLevel.Optimal);
                     }
                 }

@@ -466,7 +466,7 @@ namespace Clarity.Integrations
                     {
                         foreach (var createdFile in createdFiles)
                         {
-                            var relativePath = createdFile.Replace(tmpFolder, ""); //Use raw egnyte path for zip
+                            var relativePath = createdFile.Replace(tmpFolder, "").TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar); //Use raw egnyte path for zip
                             zip.CreateEntryFromFile(createdFile, relativePath, CompressionLevel.Optimal);
                         }
                     }

@@ -541,7 +541,7 @@ namespace Clarity.Integrations
                     {
                         foreach (var filePath in files1)
                         {
-                            string newEntryName = filePath.Replace(tmpFolder, "");
+                            string newEntryName = filePath.Replace(tmpFolder, "").TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                             zipArchive.CreateEntryFromFile(filePath, newEntryName, System.IO.Compression.CompressionLevel.Optimal);
                         }
 

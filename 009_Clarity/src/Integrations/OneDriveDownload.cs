@@ -550,7 +550,7 @@ namespace Clarity.Integrations
                 {
                     foreach (string downloadedFile in downloadedFiles)
                     {
-                        var filedest = downloadedFile.Replace(tmpFolder, "");
+                        var filedest = downloadedFile.Replace(tmpFolder, "").TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                         archive.CreateEntryFromFile(downloadedFile, filedest, CompressionLevel.Optimal);
                     }
                 }

@@ -461,7 +461,7 @@ namespace Clarity.Integrations
                     {
                         foreach (var file in filesToZip)
                         {
-                            var entryPath = file.Replace(tmpFolder, "");
+                            var entryPath = file.Replace(tmpFolder, "").TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                             archive.CreateEntryFromFile(file, entryPath, CompressionLevel.Optimal);
                         }
                     }

@@ -292,7 +292,7 @@ namespace Clarity.AcadTaskProccessor
                         for (int i = 0; i < files.Length; i++)
                         {
                             //just strip to the output folder
-                            var f = files[i].Replace(outputFolder, "");
+                            var f = files[i].Replace(outputFolder, "").TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                             archive.CreateEntryFromFile(files[i], f, CompressionLevel.Optimal);
                         }
                     }
