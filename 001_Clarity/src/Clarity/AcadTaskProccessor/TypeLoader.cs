@@ -60,7 +60,7 @@ namespace Clarity.AcadTaskProccessor
                     int loaded = 0;
                     try
                     {
-                        List<Type> types = assembly.GetTypes().Where(t => typeof(ITaskProcessor).IsAssignableFrom(t) && !t.IsInterface).ToList();
+                        List<Type> types = assembly.GetTypes().Where(t => typeof(ITaskProcessor).IsAssignableFrom(t) && !t.IsInterface && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
                         log("  => initially found " + types.Count + " type(s).", false);
                         var assVer = assembly.GetName().Version;
                         foreach (Type pita in types)
