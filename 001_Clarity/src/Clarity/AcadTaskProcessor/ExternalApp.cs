@@ -24,10 +24,10 @@ namespace Clarity.AcadTaskProcessor
         {
             // Extend the DocumentManager - so that any "plugins" 
             // can be loaded
-            Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
+            Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor;
             _ed = ed;
 
-            ed.WriteMessage("Initializing Clarity Task Processor: " + Assembly.GetExecutingAssembly().GetName().FullName);
+            ed?.WriteMessage("Initializing Clarity Task Processor: " + Assembly.GetExecutingAssembly().GetName().FullName);
 
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(this.CurrentDomain_AssemblyResolve);
 
@@ -55,7 +55,7 @@ namespace Clarity.AcadTaskProcessor
                 }
                 return null;
             }
-            if (asmName.ToLower().Contains("resources"))
+            if (asmName.ToLower().EndsWith(".resources"))
             {
                 // Ignore resource bundles or resource bandles related they end in ".resources" strangely enough
                 if (logEvents)
