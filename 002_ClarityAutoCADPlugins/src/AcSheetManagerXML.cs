@@ -18,7 +18,7 @@ namespace Clarity.AutoCADPlugins
 
         public void LoadFromDstFile(string filename)
         {
-            if (!File.Exists(filename))
+            if (!File.Exists(Environment.ExpandEnvironmentVariables(filename)))
                 throw new FileNotFoundException();
 
             var ms = new MemoryStream(DecryptFile(File.ReadAllBytes(Environment.ExpandEnvironmentVariables(filename))));
