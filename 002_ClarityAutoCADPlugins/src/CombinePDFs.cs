@@ -31,11 +31,11 @@ namespace Clarity.AutoCADPlugins
         {
             var newDocument = new PdfDocument(fileName);
             var parentOutline = document.Outlines.Add(parentBookmarkText, new ceTe.DynamicPDF.XYDestination(document.Pages.Count + 1, 0, 0));
-            for (int index = newDocument.Outlines.Count, i = 1; i <= index; i++)
+            for (int index = newDocument.PageCount, i = 1; i <= index; i++)
             {
                 var result = new ImportedPage(newDocument.GetPage(i));
                 document.Pages.Add(result);
-                parentOutline.ChildOutlines.Add(Path.GetFileNameWithoutExtension(fileName) + "_" + newDocument.Outlines[i - 1].Text,
+                parentOutline.ChildOutlines.Add(Path.GetFileNameWithoutExtension(fileName) + "_" + (i <= newDocument.Outlines.Count ? newDocument.Outlines[i - 1].Text : i.ToString()),
                     new ceTe.DynamicPDF.XYDestination(document.Pages.Count, 0, 0));
             }
         }

@@ -91,6 +91,28 @@ namespace Clarity.AcadTaskProcessor.Tests
             Directory.Delete(folder, true);
         }
 
+        // A sheet with more pages than bookmarks (a plot whose later pages carry none) gives all its pages to the set.
+        [Fact]
+        public void CombinePDFsKeepsThePagesThatHaveNoBookmark()
+        {
+            string folder = tempFolder();
+            var document = new PdfDocument();
+            document.Outlines.Add("Detail", document.AddPage());
+            document.AddPage();
+            string sheet = Path.Combine(folder, "A-301.pdf");
+            document.Save(sheet);
+            string target = Path.Combine(folder, "Set.pdf");
+
+            new CombinePDFs(m => { }).CombineIntegratedPDFs(new List<string> { sheet }, target, false);
+
+            using (PdfDocument merged = PdfReader.Open(target, PdfDocumentOpenMode.Import))
+            {
+                Assert.Equal(2, merged.PageCount);
+                Assert.Equal("A-301_Detail", merged.Outlines[0].Outlines[0].Title);
+            }
+            Directory.Delete(folder, true);
+        }
+
         private static string makeSheet(string folder, string name, string bookmark)
         {
             var sheet = new PdfDocument();
