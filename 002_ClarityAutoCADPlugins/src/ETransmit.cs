@@ -280,6 +280,10 @@ namespace Clarity.AutoCADPlugins
                     throw new ClarityException(outputTask.ErrorMessage, errorCode, TargetErrorType.Source);
                 }
             }
+            catch (ClarityException)
+            {
+                throw;
+            }
             catch
             {
             }
