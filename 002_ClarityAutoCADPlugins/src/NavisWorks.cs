@@ -324,6 +324,10 @@ namespace Clarity.AutoCADPlugins
                     throw new ClarityException(taskResults.ErrorMessage, errCode, Task.TargetErrorType.targetErrorFatal);
                 }
             }
+            catch (ClarityException)
+            {
+                throw;
+            }
             catch
             {
                 // pretty likely the magic file's not there and we don't actually care
