@@ -428,6 +428,10 @@ namespace Clarity.AutoCADPlugins
                     throw new ClarityException(fileTask.ErrorMessage, errorNumber, cohorttask.TargetErrorType.Project);
                 }
             }
+            catch (ClarityException)
+            {
+                throw;
+            }
             catch
             {
                 //no task.json file;
@@ -635,7 +639,7 @@ namespace Clarity.AutoCADPlugins
             pdfFileName = _currentTask.GetParameterValue("PDF FileName");
 
             if (string.IsNullOrEmpty(pdfFileName)) 
-                pdfFileName = strippedFileName.ReplaceKeyword(".dwg", ".pdf");
+                pdfFileName = Path.ChangeExtension(strippedFileName, ".pdf");
             
             string outputFileName = pdfFileName;
 
