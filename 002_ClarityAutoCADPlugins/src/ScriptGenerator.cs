@@ -40,7 +40,7 @@ namespace Clarity.AutoCADPlugins
             {
                 year = matches[matches.Count - 1].Value;
             }
-            return int.Parse(year);
+            return int.TryParse(year, out int cadYear) ? cadYear : 0;
         }
         public Dictionary<string, string> ExtraParameters { get; internal set; }
 

@@ -35,6 +35,9 @@ namespace Clarity.AcadTaskProcessor.Tests
             var task = new Telsavia.PluginAPI.Task(TaskSerializer.DeSerialize(@"{ ""Id"": 7, ""TypeName"": ""AutoCADPDF"", ""TaskParameters"": [] }"));
             var ex = Assert.Throws<ClarityException>(() => generator.Generate("ClarityExportPDF", task));
             Assert.Equal(ClarityErrorCode.TaskPluginUnknownError, ex.ClarityErrorCode);
+            // an install path without a release year does not stop the generator: it too looks for the add-in
+            var yearless = new ScriptGenerator(folder, "AutoCADPDF", 7, "Plan.dwg", @"D:\Apps\AutoCAD\accoreconsole.exe", null);
+            Assert.Equal(ClarityErrorCode.TaskPluginUnknownError, Assert.Throws<ClarityException>(() => yearless.Generate("ClarityExportPDF", task)).ClarityErrorCode);
             Assert.Empty(Directory.GetFiles(folder, "*.scr"));
             Directory.Delete(folder, true);
         }
