@@ -101,7 +101,9 @@ namespace Clarity.BIM360Utils
                             if (regInstall != null)
                             {
                                 install = (regInstall.GetValue("InstallDir") as string);
+                                regInstall.Close();
                             }
+                            reg.Close();
                             return install;
                         }
                     }
@@ -109,6 +111,7 @@ namespace Clarity.BIM360Utils
                     {
                     }
                 }
+                reg.Close();
             }
 
             return install;
