@@ -62,8 +62,7 @@ namespace Clarity.BIM360Utils.Metadata
         /// </summary>
         public bool PopulateMetadata(string projectId, string projectRegion, IList<SkyScraperApiModel> documents)
         {
-            if (_urnValidator == null)
-                _urnValidator = new IdtoUrnValidator(BIM360ProjectLookup.Get(projectId, projectRegion));
+            _urnValidator = new IdtoUrnValidator(BIM360ProjectLookup.Get(projectId, projectRegion));
             AllMetadata = getMetadataFromBIM360(projectId, documents.Select(d => d.Urn).ToList(),
                                                 documents.ToDictionary(d => d.Urn, d => d.Description));
             return true;
@@ -74,8 +73,7 @@ namespace Clarity.BIM360Utils.Metadata
         /// </summary>
         public bool PopulateMetadata(string projectId, string projectRegion, IList<string> documentUrns, IDictionary<string, string> documentDescriptions)
         {
-            if (_urnValidator == null)
-                _urnValidator = new IdtoUrnValidator(BIM360ProjectLookup.Get(projectId, projectRegion));
+            _urnValidator = new IdtoUrnValidator(BIM360ProjectLookup.Get(projectId, projectRegion));
             AllMetadata = getMetadataFromBIM360(projectId, documentUrns, documentDescriptions);
             return true;
         }
@@ -92,6 +90,7 @@ namespace Clarity.BIM360Utils.Metadata
             _logF($"Retrieving ACC/BIM metadata for {documentUrns.Count} file(s).", false);
             var retval = new Dictionary<string, BIM360DocumentMetadata>();
             var chunks = EnumerableUtils.Chunks(documentUrns.Select(d => _urnValidator.ValidateModelUrn(d, false)).ToList(), 50);
+            documentDescription = documentDescription?.GroupBy(kv => _urnValidator.ValidateModelUrn(kv.Key, false)).ToDictionary(g => g.Key, g => g.First().Value);
             int cntr = 0;
             var totNum = chunks.ToList().Count;
             IList<string> noDescription = new List<string>();
