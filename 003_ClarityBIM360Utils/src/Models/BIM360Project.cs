@@ -162,7 +162,7 @@ namespace Clarity.BIM360Utils.Models
             }
             catch (Exception ex)
             {
-                _log("Model id " + urn + " was not found in project " + GetAsApiProject() + " details : " + ex.Message);
+                _log("Model id " + urn + " was not found in project " + Name + " details : " + ex.Message);
                 return null;
             }
         }
@@ -200,7 +200,7 @@ namespace Clarity.BIM360Utils.Models
             }
             catch (Exception ex)
             {
-                _log("No models found to in project " + GetAsApiProject() + " details : " + ex.Message);
+                _log("No models found to in project " + Name + " details : " + ex.Message);
                 return null;
             }
         }
