@@ -30,7 +30,10 @@ namespace Clarity.CadCommon
                 return 0;
             }
 
-            return proc.PrivateMemorySize64 + proc.WorkingSet64;
+            using (proc)
+            {
+                return proc.PrivateMemorySize64 + proc.WorkingSet64;
+            }
         }
 
         public bool IsLockedUp(Action<string> log)
@@ -47,47 +50,50 @@ namespace Clarity.CadCommon
                 return false;
             }
 
-            var snapshotsExceeded = memSnapshotsExceeded(proc);
-            if (snapshotsExceeded)
+            using (proc)
             {
-                log(string.Format("Max snapshots ({0}) exceeded for {1}", MAX_SNAPSHOTS, proc.Id));
-                return true;
-            }
-
-            log(string.Format("Monitoring Process: {0}. Memory Snapshots: ", proc.Id) + 
-                string.Join(",", MemSnapShots));
-
-            if (proc.MainWindowHandle == IntPtr.Zero)
-            {
-                return false;
-            }
-
-            try
-            {
-                if (!proc.Responding)
+                var snapshotsExceeded = memSnapshotsExceeded(proc);
+                if (snapshotsExceeded)
                 {
-                    System.Threading.Thread.Sleep(5000);
+                    log(string.Format("Max snapshots ({0}) exceeded for {1}", MAX_SNAPSHOTS, proc.Id));
+                    return true;
+                }
+
+                log(string.Format("Monitoring Process: {0}. Memory Snapshots: ", proc.Id) + 
+                    string.Join(",", MemSnapShots));
+
+                if (proc.MainWindowHandle == IntPtr.Zero)
+                {
+                    return false;
+                }
+
+                try
+                {
                     if (!proc.Responding)
                     {
-                        if (noLongerExists()) return false;
+                        System.Threading.Thread.Sleep(5000);
+                        if (!proc.Responding)
+                        {
+                            if (noLongerExists()) return false;
 
-                        log(string.Format("Process {0} not responding.", proc.Id));
-                        return true;
+                            log(string.Format("Process {0} not responding.", proc.Id));
+                            return true;
+                        }
                     }
                 }
-            }
-            catch (Exception)
-            {
-            }
+                catch (Exception)
+                {
+                }
 
-            return false;
+                return false;
+            }
         }
 
         private bool noLongerExists()
         {
             try
             {
-                System.Diagnostics.Process.GetProcessById(_processId);
+                System.Diagnostics.Process.GetProcessById(_processId).Dispose();
             }
             catch (ArgumentException)
             {

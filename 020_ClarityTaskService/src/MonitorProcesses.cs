@@ -88,49 +88,52 @@ namespace ClarityTaskService
                 return false;
             }
 
-            _log.Info("Testing for unresponsive Revit litmus(" + _typeOfResponsiveCheck + "):");
-            var memSnapshotsExceeded = this.memSnapshotsExceeded(proc);
-            switch (this._typeOfResponsiveCheck)
+            using (proc)
             {
-                case ResponsiveLitmas.LogAndMemory:
-                    var t2 = this.loggingChangeNotDetectedExceeded(proc);
-                    var logSnapshotsExceeded = t2.Item1;
-                    var logSuperExceeded = t2.Item2;
-                    if (memSnapshotsExceeded && logSnapshotsExceeded)
-                    {
-                        _log.Info(" => EXCEEDED Memory and log size.");
-                        return true;
-                    }
-                    else if (logSuperExceeded)
-                    {
-                        _log.Info(" => EXCEEDED super long log size.");
-                        return true;
-                    }
-                    else
-                    {
-                        _log.Info(" => Snapshots not exceeded the maximum super log size threshold.");
-                    }
-                    break;
-                case ResponsiveLitmas.MemoryAndResponsive:
-                    if (MemSnapShots.Count > 1)
-                    {
-                        var responsiveSnapshotsExceeded = this.responsiveSnapshotsExceeded(proc);
-                        if (memSnapshotsExceeded && responsiveSnapshotsExceeded)
+                _log.Info("Testing for unresponsive Revit litmus(" + _typeOfResponsiveCheck + "):");
+                var memSnapshotsExceeded = this.memSnapshotsExceeded(proc);
+                switch (this._typeOfResponsiveCheck)
+                {
+                    case ResponsiveLitmas.LogAndMemory:
+                        var t2 = this.loggingChangeNotDetectedExceeded(proc);
+                        var logSnapshotsExceeded = t2.Item1;
+                        var logSuperExceeded = t2.Item2;
+                        if (memSnapshotsExceeded && logSnapshotsExceeded)
                         {
+                            _log.Info(" => EXCEEDED Memory and log size.");
                             return true;
                         }
-                    }
-                    else
-                    {
-                        //don't check for responsiveness until we have more than 1 snapshot
-                        RespondingSnapshots.Clear();
-                    }
-                    break;
-                default:
-                    return false;
-            }
+                        else if (logSuperExceeded)
+                        {
+                            _log.Info(" => EXCEEDED super long log size.");
+                            return true;
+                        }
+                        else
+                        {
+                            _log.Info(" => Snapshots not exceeded the maximum super log size threshold.");
+                        }
+                        break;
+                    case ResponsiveLitmas.MemoryAndResponsive:
+                        if (MemSnapShots.Count > 1)
+                        {
+                            var responsiveSnapshotsExceeded = this.responsiveSnapshotsExceeded(proc);
+                            if (memSnapshotsExceeded && responsiveSnapshotsExceeded)
+                            {
+                                return true;
+                            }
+                        }
+                        else
+                        {
+                            //don't check for responsiveness until we have more than 1 snapshot
+                            RespondingSnapshots.Clear();
+                        }
+                        break;
+                    default:
+                        return false;
+                }
 
-            return false;
+                return false;
+            }
         }
 
         private long getLogSize(string logFile)
@@ -158,7 +161,10 @@ namespace ClarityTaskService
             {
                 return 0;
             }
-            return (process.PrivateMemorySize64 + process.WorkingSet64);
+            using (process)
+            {
+                return (process.PrivateMemorySize64 + process.WorkingSet64);
+            }
         }
 
         /// <summary>
