@@ -208,7 +208,15 @@ namespace Clarity.DesktopConnectorService.DesktopConnector
             }
 
             // if no processes found running
-            var filesFound = Directory.GetFiles(@"c:\Program Files\Autodesk\", "DesktopConnector.Applications.Tray.exe", SearchOption.AllDirectories);
+            string[] filesFound = Array.Empty<string>();
+            try
+            {
+                filesFound = Directory.GetFiles(@"c:\Program Files\Autodesk\", "DesktopConnector.Applications.Tray.exe", SearchOption.AllDirectories);
+            }
+            catch (Exception ex)
+            {
+                _log("Unable to search the Autodesk program folder for desktop connector. Details: " + ex.Message, false);
+            }
             if (filesFound.Any())
                 return filesFound[0];
 
@@ -272,6 +280,7 @@ namespace Clarity.DesktopConnectorService.DesktopConnector
         {
             _log("Dispose open BIM360 document mutex.", false);
             releaseMutex();
+            _openDocumentMutex?.Dispose();
             _openDocumentMutex = null;
         }
     }
