@@ -32,24 +32,26 @@ namespace Clarity.DesktopConnectorService.DesktopConnector
 
         public static String GetDesktopConnectorVersionFromRegistry()
         {
-            RegistryKey uninstallKey = Registry.LocalMachine.OpenSubKey(
-                @"Software\Microsoft\Windows\CurrentVersion\Uninstall\");
-            if (uninstallKey == null)
+            using (RegistryKey uninstallKey = Registry.LocalMachine.OpenSubKey(
+                @"Software\Microsoft\Windows\CurrentVersion\Uninstall\"))
             {
-                return string.Empty;
-            }
-
-            foreach (var subKeyName in uninstallKey.GetSubKeyNames())
-            {
-                using (RegistryKey key = uninstallKey.OpenSubKey(subKeyName))
+                if (uninstallKey == null)
                 {
-                    object displayName = key.GetValue("DisplayName");
-                    if ((displayName != null) && displayName.ToString().StartsWith("Autodesk Desktop Connector"))
+                    return string.Empty;
+                }
+
+                foreach (var subKeyName in uninstallKey.GetSubKeyNames())
+                {
+                    using (RegistryKey key = uninstallKey.OpenSubKey(subKeyName))
                     {
-                        object version = key.GetValue("DisplayVersion");
-                        if (version != null)
+                        object displayName = key.GetValue("DisplayName");
+                        if ((displayName != null) && displayName.ToString().StartsWith("Autodesk Desktop Connector"))
                         {
-                            return version.ToString();
+                            object version = key.GetValue("DisplayVersion");
+                            if (version != null)
+                            {
+                                return version.ToString();
+                            }
                         }
                     }
                 }
@@ -102,12 +104,18 @@ namespace Clarity.DesktopConnectorService.DesktopConnector
             var uninstallKeyFor16_11 = Registry.LocalMachine.OpenSubKey(
                 @"Software\Microsoft\Windows\CurrentVersion\Uninstall\{902F452E-36D0-4D90-9F6A-777C8A1621C0}");
             if (uninstallKeyFor16_11 != null)
+            {
+                uninstallKeyFor16_11.Dispose();
                 return true;
+            }
 
             var uninstallKeyFirst16 = Registry.LocalMachine.OpenSubKey(
                 @"Software\Microsoft\Windows\CurrentVersion\Uninstall\{6F0FA931-6F78-4F76-B948-24AB67D0D371}");
             if (uninstallKeyFirst16 != null)
+            {
+                uninstallKeyFirst16.Dispose();
                 return true;
+            }
 
             // check new version on file named DesktopConnector.Applications.Tray.exe - can check version of file!
             if (uninstallKeyFirst16 == null)
