@@ -30,7 +30,10 @@ namespace Clarity.DesktopConnectorService.DesktopConnector
                 return 0;
             }
 
-            return proc.PrivateMemorySize64 + proc.WorkingSet64;
+            using (proc)
+            {
+                return proc.PrivateMemorySize64 + proc.WorkingSet64;
+            }
         }
 
         public bool IsLockedUp(System.Action<string> log)
@@ -50,47 +53,51 @@ namespace Clarity.DesktopConnectorService.DesktopConnector
                 return false;
             }
 
-            if (memSnapshotsExceeded(proc))
+            using (proc)
             {
-                log($"Max snapshots ({MAX_SNAPSHOTS}) exceeded for {proc.Id}");
-                return true;
-            }
-
-            log($"Monitoring Process: {proc.Id}. Memory Snapshots: " + string.Join(",", MemSnapShots));
-
-            if (proc.MainWindowHandle == System.IntPtr.Zero)
-            {
-                return false;
-            }
-
-            try
-            {
-                if (!proc.Responding)
+                if (memSnapshotsExceeded(proc))
                 {
-                    Thread.Sleep(5000);
+                    log($"Max snapshots ({MAX_SNAPSHOTS}) exceeded for {proc.Id}");
+                    return true;
+                }
+
+                log($"Monitoring Process: {proc.Id}. Memory Snapshots: " + string.Join(",", MemSnapShots));
+
+                if (proc.MainWindowHandle == System.IntPtr.Zero)
+                {
+                    return false;
+                }
+
+                try
+                {
                     if (!proc.Responding)
                     {
-                        if (noLongerExists())
+                        Thread.Sleep(5000);
+                        proc.Refresh();
+                        if (!proc.Responding)
                         {
-                            return false;
+                            if (noLongerExists())
+                            {
+                                return false;
+                            }
+                            log($"Process {proc.Id} not responding.");
+                            return true;
                         }
-                        log($"Process {proc.Id} not responding.");
-                        return true;
                     }
                 }
-            }
-            catch (System.Exception)
-            {
+                catch (System.Exception)
+                {
 
+                }
+                return false;
             }
-            return false;
         }
 
         private bool noLongerExists()
         {
             try
             {
-                Process.GetProcessById(_processId);
+                Process.GetProcessById(_processId).Dispose();
             }
             catch (System.ArgumentException)
             {
