@@ -50,7 +50,8 @@ namespace Clarity.DesktopConnectorService.SelectSyncProjects
         }
         public override int GetHashCode()
         {
-            return (HubName + "-" + ProjectName + "-" + HubId + "-" + ProjectId).GetHashCode();
+            // Equality may match on ids or on names, so no field is common to all equal instances.
+            return 0;
         }
         public override bool Equals(object obj)
         {
