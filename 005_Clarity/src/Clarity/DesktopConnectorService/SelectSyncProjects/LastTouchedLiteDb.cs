@@ -58,7 +58,7 @@ namespace Clarity.DesktopConnectorService.SelectSyncProjects
             catch (Exception ex)
             {
                 logF?.Invoke($"Unable to open/create touched projects database: {_databaseLocation}. Error: {ex}", true);
-                return null;
+                throw;
             }
         }
 
@@ -163,7 +163,7 @@ namespace Clarity.DesktopConnectorService.SelectSyncProjects
                     logF?.Invoke("Removing excess entries from touched projects database.", false);
                     // Remove items from the DB which are only in the invalid subscriptions list 
                     var removed = dbCol.FindAll()
-                        .Where(x => !projectsByStatus.ValidSubscriptions.Any(v => v.DbId == x.DbId) && projectsByStatus.InvalidSubscriptions.Any(v => v.DbId == x.DbId));
+                        .Where(x => !projectsByStatus.ValidSubscriptions.Any(v => v.DbId == x.DbId) && projectsByStatus.InvalidSubscriptions.Any(v => v.DbId == x.DbId)).ToList();
                     foreach (var item in removed)
                     {
                         dbCol.Delete(item.DbId);
@@ -172,7 +172,7 @@ namespace Clarity.DesktopConnectorService.SelectSyncProjects
                     // Remove duplicates
                     var dups = dbCol.FindAll()
                                 .ToList()
-                                .GroupBy(x => x.ProjectName)
+                                .GroupBy(x => new { x.HubName, x.ProjectName })
                                 .Where(g => g.Count() > 1)
                                 .ToList();
                     int duplicatesRemoved = 0;
