@@ -26,14 +26,17 @@ namespace AdministratorConsole.Core.Helpers
             }
             if (myKey != null)
             {
-                foreach (string valueName in myKey.GetValueNames())
+                using (myKey)
                 {
-                    if (valueName.Trim().ToLower() == name.Trim().ToLower())
+                    foreach (string valueName in myKey.GetValueNames())
                     {
-                        return myKey.GetValue(name).ToString();
+                        if (valueName.Trim().ToLower() == name.Trim().ToLower())
+                        {
+                            return myKey.GetValue(valueName).ToString();
+                        }
                     }
+                    return string.Empty;
                 }
-                return string.Empty;
             }
             else
             {
@@ -68,9 +71,10 @@ namespace AdministratorConsole.Core.Helpers
 
         public static object GetRegistryValueNew(string keyPath, string keyName)
         {
-            RegistryKey rKey = GetRegistryKey(keyPath);
-
-            return rKey.GetValue(keyName);
+            using (RegistryKey rKey = GetRegistryKey(keyPath))
+            {
+                return rKey == null ? null : rKey.GetValue(keyName);
+            }
         }
 
 
