@@ -395,11 +395,11 @@ namespace Clarity.DistributedTasks.ClarityCloud
                 /* we'll read the size of the file and then chunk the file to 4MB chunks */
                 var fi = new FileInfo(zipFile);
                 long totalZipSize = fi.Length;
-                int partCount = (int)Math.Round((double)(totalZipSize / MAX_CHUNK)) + 1; // int division on purpose!
+                int partCount = (int)Math.Max(1, (totalZipSize + MAX_CHUNK - 1) / MAX_CHUNK); // int division on purpose!
                 if (partCount == 1)
                 {
                     /** traditional file upload **/
-                    ((IUploadCloud)this).UploadFilesAsync(taskId, zipFile);
+                    ((IUploadCloud)this).UploadFiles(taskId, zipFile);
                 }
                 else
                 {
@@ -407,14 +407,14 @@ namespace Clarity.DistributedTasks.ClarityCloud
                     bool last = false;
                     long numBytes = totalZipSize;
                     var part = 0;
-                    var byteBegin = 0;
+                    long byteBegin = 0;
                     using (var sourceStream = new FileStream(fi.FullName, FileMode.Open, FileAccess.Read))
                     {
                         using (var reader = new BinaryReader(sourceStream))
                         {
                             while (!last)
                             {
-                                var sizeBlock = Math.Min((int)numBytes, MAX_CHUNK);
+                                var sizeBlock = (int)Math.Min(numBytes, MAX_CHUNK);
                                 var buffer = reader.ReadBytes(sizeBlock);
 
                                 _log.Info($"  => {fi.Name} Chunk #{part} (bytes {byteBegin} - {byteBegin + buffer.Length - 1} / {totalZipSize}");
@@ -455,6 +455,7 @@ namespace Clarity.DistributedTasks.ClarityCloud
                 {
                     _log.Error("=> InnerException: " + taskId, ex.InnerException);
                 }
+                throw;
             }
         }
 
@@ -469,7 +470,7 @@ namespace Clarity.DistributedTasks.ClarityCloud
                 /* we'll read the size of the file and then chunk the file to 4MB chunks */
                 var fi = new FileInfo(zipFile);
                 long totalZipSize = fi.Length;
-                int partCount = (int)Math.Round((double)(totalZipSize / MAX_CHUNK)) + 1; // int division on purpose!
+                int partCount = (int)Math.Max(1, (totalZipSize + MAX_CHUNK - 1) / MAX_CHUNK); // int division on purpose!
                 if (partCount == 1)
                 {
                     /** traditional file upload **/
@@ -481,14 +482,14 @@ namespace Clarity.DistributedTasks.ClarityCloud
                     bool last = false;
                     long numBytes = totalZipSize;
                     var part = 0;
-                    var byteBegin = 0;
+                    long byteBegin = 0;
                     using (var sourceStream = new FileStream(fi.FullName, FileMode.Open, FileAccess.Read))
                     {
                         using (var reader = new BinaryReader(sourceStream))
                         {
                             while (!last)
                             {
-                                var sizeBlock = Math.Min((int)numBytes, MAX_CHUNK);
+                                var sizeBlock = (int)Math.Min(numBytes, MAX_CHUNK);
                                 var buffer = reader.ReadBytes(sizeBlock);
 
                                 _log.Info($"  => {fi.Name} Chunk #{part} (bytes {byteBegin} - {byteBegin + buffer.Length - 1} / {totalZipSize}");
@@ -549,6 +550,7 @@ namespace Clarity.DistributedTasks.ClarityCloud
             catch (System.Exception ex)
             {
                 _log.Error("Unable to upload files for task: " + taskId, ex);
+                throw;
             }
         }
         void IUploadCloud.UploadFilesAsync(string taskId, string zipFile)
