@@ -116,7 +116,7 @@ namespace Clarity.DistributedTasks
             }
             
             return hostConfig == null 
-                ? GetTaskManager(hostNameLookup, processorName) 
+                ? GetTaskManager(hostNameLookup, processorName, null, taskCancellationAction) 
                 : hostConfig.IsClarityCloud 
                     ? CloudTaskManager.GetTaskManager(hostConfig, processorName, taskCancellationAction) 
                     : TaskManager.GetTaskManager(hostConfig, processorName);
@@ -176,7 +176,7 @@ namespace Clarity.DistributedTasks
                 throw CreateCloudConfigException(server, nameof(GetTaskManager));
             }
 
-            return CloudTaskManager.GetTaskManager(hc, "ClarityRevitTaskServer", taskCancellationAction);
+            return CloudTaskManager.GetTaskManager(hc, processorName, taskCancellationAction);
         }
 
         public static ITaskManager GetTaskManager(string server, bool? useSSL, Action<string> logF = null, Action<int> taskCancellationAction = null)
@@ -232,28 +232,31 @@ namespace Clarity.DistributedTasks
             ISecurityManager mgr = null;
             var securityLookup = GetSecurityLookup(server, isNewHost, tsType);
             
-            var retval = Security.ContainsKey(securityLookup);
+            lock (Security)
+            {
+                var retval = Security.ContainsKey(securityLookup);
             
-            if (retval) return Security[securityLookup];
-
-            if (IsClarityCloud(server, isNewHost))
-            {
-                securityLookup = GetSecurityLookup(server, isNewHost, tsType);
-                retval = Security.ContainsKey(securityLookup);
                 if (retval) return Security[securityLookup];
-                mgr = new CloudSecurityManager(tsType);
-            }
-            else
-            {
-                mgr = useSSL == null ? new SecurityManager(server, true) : new SecurityManager(server, (bool)useSSL);
-            }
 
-            if (mgr != null)
-            {
-                Security[securityLookup] = mgr;
-            }
+                if (IsClarityCloud(server, isNewHost))
+                {
+                    securityLookup = GetSecurityLookup(server, isNewHost, tsType);
+                    retval = Security.ContainsKey(securityLookup);
+                    if (retval) return Security[securityLookup];
+                    mgr = new CloudSecurityManager(tsType);
+                }
+                else
+                {
+                    mgr = useSSL == null ? new SecurityManager(server, true) : new SecurityManager(server, (bool)useSSL);
+                }
 
-            return mgr;
+                if (mgr != null)
+                {
+                    Security[securityLookup] = mgr;
+                }
+
+                return mgr;
+            }
         }
 
         public static IWorksetManager GetWorksetManager(string serverName, TaskManagerConsts.TaskServerProcessingTypes processorType = TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer)
