@@ -21,6 +21,11 @@ namespace Clarity.DistributedTasks.Helpers
                 return true;
             }
 
+            if (val == null)
+            {
+                return false;
+            }
+
             if (val.ToUpper() == "TRUE")
             {
                 outVal = true;
