@@ -211,7 +211,7 @@ namespace Clarity.DistributedTasks
             }
             catch(Exception ex)
             {
-                Console.WriteLine("Exception: " + ex);
+                _log.Error("Exception during chunked download of " + fileDestinationPath, ex);
                 return false;
             }
         }
