@@ -205,7 +205,10 @@ public class RestFileUpload
             SessionModel sessionModel = JsonSerializer.Deserialize<SessionModel>(resp.Content);
             return sessionModel.SessionId;
         }
-        return null;
+        string exceptionMessage = "(" + resp.StatusCode.ToString() + ") " + resp.Content;
+        if (resp.ErrorException != null)
+            exceptionMessage += ": " + resp.ErrorException.ToString();
+        throw new Exception(exceptionMessage);
     }
 
     private class SessionModel
