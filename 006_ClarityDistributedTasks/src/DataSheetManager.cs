@@ -30,7 +30,7 @@ namespace Clarity.DistributedTasks
             if (hostConfig != null)
             {
                 var mgr = DistributedTasksFactory.GetSecurityManager(hostConfig.HostName, hostConfig.Secure, TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer);
-                var fipsUsed = mgr.SetupFIPSFromServerManifest(hostConfig.HostName, hostConfig.Password, hostConfig.Secure);
+                var fipsUsed = mgr.SetupFIPSFromServerManifest(hostConfig.HostName, hostConfig.UserName, hostConfig.Secure);
 
                 var token = mgr.SignIn(hostConfig, fipsUsed);
                 if (string.IsNullOrEmpty(token))

@@ -36,7 +36,7 @@ namespace Clarity.DistributedTasks
             {
                 ISecurityManager sm = DistributedTasksFactory.GetSecurityManager(hc.HostName, hc.Secure, TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer);
                 // check to see if it needs to use FIPS in communication
-                bool useFIPS = sm.SetupFIPSFromServerManifest(hc.HostName, hc.Password, hc.Secure);
+                bool useFIPS = sm.SetupFIPSFromServerManifest(hc.HostName, hc.UserName, hc.Secure);
                 string st = sm.SignIn(hc, useFIPS);
                 if (string.IsNullOrEmpty(st))
                 {

@@ -398,7 +398,7 @@ namespace ClarityTaskService
                 DistributedTasksFactory.GetSecurityManagerNewHost(hc.HostName, hc.Secure) : 
                 DistributedTasksFactory.GetSecurityManager(hc.HostName, hc.Secure);
 
-            bool isFIPS = securityMgr.SetupFIPSFromServerManifest(hc.HostName, hc.Password, hc.Secure);
+            bool isFIPS = securityMgr.SetupFIPSFromServerManifest(hc.HostName, hc.UserName, hc.Secure);
 
             string response = securityMgr.SignIn(hc, isFIPS);
             tenantName = securityMgr.TenantName;

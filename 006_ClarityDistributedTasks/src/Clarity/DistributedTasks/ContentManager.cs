@@ -34,7 +34,7 @@ namespace Clarity.DistributedTasks
                 throw new SystemException($@"Unable to find HostConfig using Server Name {serverName} to create the Content Manager.");
             }
             var mgr = DistributedTasksFactory.GetSecurityManager(hostConfig.HostName, hostConfig.Secure, TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer);
-            var fipsUsed = mgr.SetupFIPSFromServerManifest(hostConfig.HostName, hostConfig.Password, hostConfig.Secure);
+            var fipsUsed = mgr.SetupFIPSFromServerManifest(hostConfig.HostName, hostConfig.UserName, hostConfig.Secure);
             if (string.IsNullOrEmpty(mgr.SignIn(hostConfig, fipsUsed)))
             {
                 throw new SystemException($@"The Stored HostConfig appears to have incorrect credentials for {hostConfig.HostName}");
