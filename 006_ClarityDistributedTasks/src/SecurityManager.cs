@@ -37,9 +37,10 @@ namespace Clarity.DistributedTasks
         public bool SetupFIPSFromServerManifest(string server, string userName, bool secure = false)
         {
             bool fips = false;
+            AdminServiceSoapClient admin = null;
             try
             {
-                AdminServiceSoapClient admin = ClientFactory.CreateAdmin(server, secure);
+                admin = ClientFactory.CreateAdmin(server, secure);
 
                 ClarityServiceHeader cs_header = new ClarityServiceHeader()
                 {
@@ -71,6 +72,10 @@ namespace Clarity.DistributedTasks
                 log("Unable to read FIPS setting from manifest for server: " + server + ". Default=False.", e);
                 fips = false;
             }
+            finally
+            {
+                closeAdminClient(admin);
+            }
             return fips ? true : false;
 
         }
@@ -100,9 +105,10 @@ namespace Clarity.DistributedTasks
 
         public string GetServerName(string userName, bool secure = true)
         {
+            AdminServiceSoapClient admin = null;
             try
             {
-                AdminServiceSoapClient admin = ClientFactory.CreateAdmin(_server, secure);
+                admin = ClientFactory.CreateAdmin(_server, secure);
 
                 ClarityServiceHeader cs_header = new ClarityServiceHeader()
                 {
@@ -125,6 +131,10 @@ namespace Clarity.DistributedTasks
             catch (Exception e)
             {
                 log("Unable to read ServerName setting from manifest for server: " + _server + ".", e);
+            }
+            finally
+            {
+                closeAdminClient(admin);
             }
             return "";
         }
@@ -181,6 +191,19 @@ namespace Clarity.DistributedTasks
                 }
             }
             return manifest;
+        }
+
+        private static void closeAdminClient(AdminServiceSoapClient client)
+        {
+            if (client == null) return;
+            try
+            {
+                client.Close();
+            }
+            catch
+            {
+                client.Abort();
+            }
         }
 
         private static string KEYTRANSMIT = "YOUR_TRANSMIT_KEY";
