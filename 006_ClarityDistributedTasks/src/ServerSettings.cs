@@ -122,7 +122,7 @@ namespace Clarity.DistributedTasks
             var split = target.Split('#');
             for (int i = 0; i < split.Length; i++)
             {
-                split[i] = Uri.EscapeUriString(split[i]);
+                split[i] = Uri.EscapeDataString(split[i]);
                 split[i] = split[i].Replace("+","%20");
             }
             target = string.Join("%23",split);
