@@ -94,7 +94,7 @@ namespace System.Runtime.Caching.Configuration
 
 
         public override ConfigurationElementCollectionType CollectionType {
-            get { return ConfigurationElementCollectionType.AddRemoveClearMapAlternate; }
+            get { return ConfigurationElementCollectionType.AddRemoveClearMap; }
         }
 
 
