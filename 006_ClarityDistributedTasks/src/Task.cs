@@ -110,14 +110,19 @@ namespace Clarity.DistributedTasks
 
 		}
 
+		private SecureString _password;
+
 		[JsonProperty]
 		public SecureString Password
 		{
 			get
 			{
-				var s = new System.Net.NetworkCredential("", TaskConfigHelpers.CryptoSecurityHelper.DecryptValue(_task.Password, null)).SecurePassword;
-				_task.Password = "********";
-				return s;
+				if (_password == null)
+				{
+					_password = new System.Net.NetworkCredential("", TaskConfigHelpers.CryptoSecurityHelper.DecryptValue(_task.Password, null)).SecurePassword;
+					_task.Password = "********";
+				}
+				return _password.Copy();
 			}
 		}
 
@@ -369,7 +374,7 @@ namespace Clarity.DistributedTasks
 
 			Dictionary<string, string> dict = new Dictionary<string, string>();
 			foreach (var kvp in JsonConvert.DeserializeObject<Dictionary<string, object>>(parameterJson))
-				dict.Add(kvp.Key, kvp.Value.ToString());
+				dict.Add(kvp.Key, kvp.Value?.ToString());
 			return dict;
 		}
 	}
