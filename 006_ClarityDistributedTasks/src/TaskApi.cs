@@ -16,8 +16,8 @@ namespace Clarity.DistributedTasks
 		protected static HttpClient _HttpClient = new HttpClient();
 		private string _hostName;
 		private bool _secure;
-		private static string _token;
-		private static string _user;
+		private string _token;
+		private string _user;
 		private static Action<string> _logF;
 
 		public TaskApi(string server, bool secure)
@@ -34,15 +34,16 @@ namespace Clarity.DistributedTasks
 			if (hostConfig != null)
 			{
 				var securityManager = DistributedTasksFactory.GetSecurityManager(hostConfig.HostName, hostConfig.Secure, serverType, null);
-				var fips = securityManager.SetupFIPSFromServerManifest(hostConfig.HostName, hostConfig.Password, hostConfig.Secure);
-				_token = securityManager.SignIn(hostConfig, fips);
-				_user = hostConfig.UserName;
-				if (string.IsNullOrEmpty(_token))
+				var fips = securityManager.SetupFIPSFromServerManifest(hostConfig.HostName, hostConfig.UserName, hostConfig.Secure);
+				var token = securityManager.SignIn(hostConfig, fips);
+				if (string.IsNullOrEmpty(token))
 				{
 					throw new SystemException($"The Stored HostConfig appears to have incorrect credentials for {hostConfig.HostName}");
 				}
 
 				api = new TaskApi(hostConfig.HostName, hostConfig.Secure);
+				api._token = token;
+				api._user = hostConfig.UserName;
 				
 			}
 			else
