@@ -149,6 +149,10 @@ namespace Clarity.DistributedTasks
             {
                 return false;
             }
+            if (ex is TargetInvocationException && ex.InnerException != null)
+            {
+                return shouldRetry(name, ex.InnerException);
+            }
             return true;
         }
         private bool isNotFoundException(Exception ex)
