@@ -89,7 +89,7 @@ namespace Clarity.FileAccessor
                     computedPath = _fullPath;
                 }
 
-                if (!computedPath.EndsWith(Name))
+                if (string.IsNullOrEmpty(_fullPath) || !computedPath.EndsWith(Name))
                 {
                     computedPath = Path.Combine(FolderPath, Name);
                 }
