@@ -24,7 +24,7 @@ namespace Clarity.FileAccessor
                 orderby x.Value.Length descending
                 select x)
             {
-                if (relativePath.ToLower().StartsWith(k.Value.ToLower()))
+                if (IsFolderPrefix(relativePath, k.Value))
                 {
                     return System.IO.Path.Combine(
                         k.Key,
@@ -43,7 +43,7 @@ namespace Clarity.FileAccessor
                 orderby x.Key.Length descending
                 select x)
             {
-                if (relativePath.ToLower().StartsWith(k.Key.ToLower()))
+                if (IsFolderPrefix(relativePath, k.Key))
                 {
                     return System.IO.Path.Combine(
                         k.Value,
@@ -53,6 +53,17 @@ namespace Clarity.FileAccessor
             }
 
             return relativePath;
+        }
+
+        private static bool IsFolderPrefix(string path, string prefix)
+        {
+            if (!path.ToLower().StartsWith(prefix.ToLower()))
+            {
+                return false;
+            }
+            return prefix.Length == 0 || path.Length <= prefix.Length ||
+                prefix.EndsWith("\\") || prefix.EndsWith("/") ||
+                path[prefix.Length] == '\\' || path[prefix.Length] == '/';
         }
 
         #endregion

@@ -110,6 +110,9 @@ namespace Clarity.Tests
             Assert.Equal("PROJ\\ARCH\\MY_FILE_A_RVT", path.Key);
             Assert.Equal(Path.Combine("Long", "My  File%20A.rvt"), FileSyncRelativePathBase.GetMappedFileMatch(path.Path, mappings));
             Assert.Equal("LONG\\MY_FILE_A", path.GetKey(new PathKeyOptions { FolderMappings = mappings, RemoveExtension = true }));
+            // a mapped folder takes in only its own files, not those of a folder whose name begins with its name
+            Assert.Equal(Path.Combine("Short", "Archive\\Old.rvt"), FileSyncRelativePathBase.GetMappedFileMatch("Proj\\Archive\\Old.rvt", mappings));
+            Assert.Equal("Shortcuts\\a.rvt", new FileSyncRelativeFilePath("Shortcuts\\a.rvt").GetPath(mappings));
             Assert.Throws<ArgumentException>(() => new FileSyncRelativeFilePath("").Key);
         }
 
