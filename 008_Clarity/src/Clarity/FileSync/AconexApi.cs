@@ -128,6 +128,7 @@ namespace Clarity.FileSync
             _logFunc?.Invoke("Downloading " + file.name + " to " + targetFilename, false);
             if (rspStream != null)
             {
+                using (rspStream)
                 using (FileStream dest = File.Create(targetFilename))
                 {
                     rspStream.CopyTo(dest);
@@ -141,6 +142,7 @@ namespace Clarity.FileSync
             _logFunc?.Invoke("Downloading " + file.name + " to byte array.", false);
             byte[] arr = null;
 
+            using (src)
             using (MemoryStream memStream = new MemoryStream())
             {
                 int read = 0;
