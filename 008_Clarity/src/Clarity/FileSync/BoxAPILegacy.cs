@@ -121,6 +121,7 @@ namespace Clarity.FileSync
                     if (resultC != null && ((string)resultC).ToLower() == "item_name_in_use")
                     {
                         var id = string.Empty;
+                        var overwritten = false;
                         try
                         {
                             id = responseJ.SelectToken("context_info.conflicts.id").ToString();
@@ -151,6 +152,7 @@ namespace Clarity.FileSync
 
                                         toUpload.id = id;
                                         _boxApi.Populate(toUpload, responseJ);
+                                        overwritten = true;
                                         break;
                                     }
                                     else
@@ -170,6 +172,11 @@ namespace Clarity.FileSync
                         if (string.IsNullOrEmpty(id))
                         {
                             throw new Exception("Unable to find existing file ID for upload of " + uploadBoxFilename);
+                        }
+
+                        if (!overwritten)
+                        {
+                            throw new Exception("Unable to overwrite file in box: " + uploadBoxFilename);
                         }
 
                     }
@@ -264,6 +271,7 @@ namespace Clarity.FileSync
                     if (resultC != null && ((string)resultC).ToLower() == "item_name_in_use")
                     {
                         var id = string.Empty;
+                        var overwritten = false;
                         try
                         {
                             id = responseJ.SelectToken("context_info.conflicts.id").ToString();
@@ -283,7 +291,8 @@ namespace Clarity.FileSync
                                     }
                                     if (RestHelper.ExecuteRequest(_uploadRestClient, request, out response))
                                     {
-                                        _boxApi.Populate(toUpload, responseJ);
+                                        _boxApi.Populate(toUpload, JObject.Parse(response));
+                                        overwritten = true;
                                         break;
                                     }
                                     else
@@ -309,6 +318,11 @@ namespace Clarity.FileSync
                         if (string.IsNullOrEmpty(id))
                         {
                             throw new Exception("Unable to find existing file ID for upload of " + uploadFilename);
+                        }
+
+                        if (!overwritten)
+                        {
+                            throw new Exception("Unable to overwrite file in box: " + uploadFilename);
                         }
 
                     }
