@@ -158,6 +158,21 @@ namespace Clarity.FileSync.Tests
             Assert.Equal("from the store, changed", File.ReadAllText(Path.Combine(storeFolder, "docs", "c.txt")));
         }
 
+        // A backup puts a subfolder's files in the store's folder of that name below its folder, not in a namesake deeper down.
+        [Fact]
+        public void Backup_PutsASubfoldersFilesInItsOwnFolder_NotInANamesakeDeeperInTheStore()
+        {
+            var network = Path.Combine(_root, "network");
+            write(network, Path.Combine("sub", "b.txt"), "from the network's subfolder");
+            var storeFolder = store("Box").folder;
+            Directory.CreateDirectory(Path.Combine(storeFolder, "docs", "sub"));
+
+            sync("Box", SyncEngineDirection.Backup, network);
+
+            Assert.Equal("from the network's subfolder", File.ReadAllText(Path.Combine(storeFolder, "sub", "b.txt")));
+            Assert.False(File.Exists(Path.Combine(storeFolder, "docs", "sub", "b.txt")));
+        }
+
         // The task's token of the cloud store, valid for an hour.
         internal sealed class Tokens : ITokenDataAccess
         {

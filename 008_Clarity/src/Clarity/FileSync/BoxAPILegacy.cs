@@ -57,7 +57,7 @@ namespace Clarity.FileSync
         {
             try
             {
-                if (Token.ExpireDate < DateTime.Now.AddMinutes(10))
+                if (Token.ExpireDate < DateTime.UtcNow.AddMinutes(10))
                 {
                     var tokenResult = _access.RefreshAuthToken(_access.GetAuthToken().Token);
                     if (!tokenResult.Success)
@@ -208,7 +208,7 @@ namespace Clarity.FileSync
             try
             {
 
-                if (Token.ExpireDate < DateTime.Now.AddMinutes(10))
+                if (Token.ExpireDate < DateTime.UtcNow.AddMinutes(10))
                 {
                     var tokenResult = _access.RefreshAuthToken(_access.GetAuthToken().Token);
                     if (!tokenResult.Success)

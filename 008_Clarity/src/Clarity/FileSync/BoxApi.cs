@@ -137,7 +137,7 @@ namespace Clarity.FileSync
         {
             try
             {
-                if (Token.ExpireDate < DateTime.Now.AddMinutes(10))
+                if (Token.ExpireDate < DateTime.UtcNow.AddMinutes(10))
                 {
                     var tokenResult = _access.RefreshAuthToken(_access.GetAuthToken().Token);
                     if (!tokenResult.Success)
@@ -315,7 +315,7 @@ namespace Clarity.FileSync
 
             try
             {
-                if (Token.ExpireDate < DateTime.Now.AddMinutes(10))
+                if (Token.ExpireDate < DateTime.UtcNow.AddMinutes(10))
                 {
                     var tokenResult = _access.RefreshAuthToken(_access.GetAuthToken().Token);
                     if (!tokenResult.Success)
@@ -380,7 +380,7 @@ namespace Clarity.FileSync
             string response = string.Empty;
             try
             {
-                if (Token.ExpireDate < DateTime.Now.AddMinutes(10))
+                if (Token.ExpireDate < DateTime.UtcNow.AddMinutes(10))
                 {
                     var tokenResult = _access.RefreshAuthToken(_access.GetAuthToken().Token);
                     if (!tokenResult.Success)
@@ -706,7 +706,7 @@ namespace Clarity.FileSync
                 {
                     foreach (var f in folderItems.Where(i => i.type == "folder"))
                     {
-                        visitFolders(f.id, relativeFolder + "/" + f.name, includeSubfolders, foldersFound);
+                        visitFolders(f.id, string.IsNullOrEmpty(relativeFolder) ? f.name : relativeFolder + "/" + f.name, includeSubfolders, foldersFound);
                     }
                 }
 
@@ -738,7 +738,7 @@ namespace Clarity.FileSync
                 {
                     foreach (var f in folderItems.Where(i => i.type == "folder"))
                     {
-                        visitFilesFromFolder(f.id, relativeFolder + "/" + f.name, recurse, files);
+                        visitFilesFromFolder(f.id, string.IsNullOrEmpty(relativeFolder) ? f.name : relativeFolder + "/" + f.name, recurse, files);
                     }
                 }
 
@@ -964,7 +964,7 @@ namespace Clarity.FileSync
                     var fullPath = foundFolderPath.ToString();
                     fullPath = fullPath.TrimEnd('/') + "/" + item["name"];
 
-                    if ((string.IsNullOrEmpty(parentId) && fullPath.ToUpper() == folderPath.ToUpper()) || (!string.IsNullOrEmpty(parentId) && !string.IsNullOrEmpty(fullPath)))
+                    if ((string.IsNullOrEmpty(parentId) && fullPath.ToUpper() == folderPath.ToUpper()) || (!string.IsNullOrEmpty(parentId) && folderEntries.Count > 0 && (string)folderEntries[folderEntries.Count - 1]["id"] == parentId && ((string)item["name"] ?? "").ToUpper() == lastPath.ToUpper()))
                     { 
                         var foundFolderId = item.SelectToken("id").ToString();
                         Trace.WriteLine("Found id for " + folderPath + "  = " + foundFolderId);
