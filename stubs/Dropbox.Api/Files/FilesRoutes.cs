@@ -24,6 +24,9 @@ namespace Dropbox.Api.Files
             var local = toLocal(path);
             if (File.Exists(local))
                 throw new InvalidOperationException($"path/conflict/file: {path}");
+            if (Directory.Exists(local))
+                return Task.FromException<CreateFolderResult>(new ApiException<CreateFolderError>(
+                    new CreateFolderError.Path(new WriteError.Conflict(WriteConflictError.Folder.Instance)), $"path/conflict/folder: {path}"));
             Directory.CreateDirectory(local);
             return Task.FromResult(new CreateFolderResult { Metadata = (FolderMetadata)metadata(local) });
         }

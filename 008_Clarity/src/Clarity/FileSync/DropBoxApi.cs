@@ -66,7 +66,7 @@ namespace Clarity.FileSync
                 try
                 {
                     string fullPath = DropboxFormatting.formatFolderPath(destinationFolderParent + "/" + relativePath);
-                    var mdFolder = getClientUpload().Files.CreateFolderV2Async(fullPath, false).Result;                    
+                    var mdFolder = getClientUpload().Files.CreateFolderV2Async(fullPath, false).GetAwaiter().GetResult();                    
 
                     success = (mdFolder != null && mdFolder.Metadata.IsFolder && !String.IsNullOrEmpty(mdFolder.Metadata.PathLower));
                 }
@@ -74,6 +74,10 @@ namespace Clarity.FileSync
                 {
                     log($"Rate limited on upload: {ex.GetType()} : {ex.Message}, waiting {ex.RetryAfter}", false);
                     System.Threading.Thread.Sleep(ex.RetryAfter);
+                }
+                catch (ApiException<CreateFolderError> ex) when (ex.ErrorResponse.IsPath && ex.ErrorResponse.AsPath.Value.IsConflict && ex.ErrorResponse.AsPath.Value.AsConflict.Value.IsFolder)
+                {
+                    success = true;
                 }
                 catch (Exception ex)
                 {
@@ -175,7 +179,7 @@ namespace Clarity.FileSync
                     string strDifference = metadata.PathLower;
                     if (strDifference.StartsWith(folder.ToLower()))
                     {
-                        strDifference = strDifference.Replace(folder.ToLower(), "");
+                        strDifference = strDifference.Substring(folder.Length);
                     }
                     if (!String.IsNullOrEmpty(strDifference))
                     {
@@ -544,7 +548,7 @@ namespace Clarity.FileSync
                     }
                     else
                     {
-                        var cursor = new UploadSessionCursor(sessionId, (ulong)(chunkSize * idx));
+                        var cursor = new UploadSessionCursor(sessionId, (ulong)chunkSize * (ulong)idx);
                         if (idx == numChunks - 1)
                         {
                             fileMeta = await client.Files.UploadSessionFinishAsync(cursor, new CommitInfo(path), memStream);
