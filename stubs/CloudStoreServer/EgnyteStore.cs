@@ -83,7 +83,7 @@ namespace CloudStoreServer
                 path = "/" + relative,
                 folder_id = StoreRequest.IdOf(relative),
                 parent_id = relative.Length == 0 ? null : StoreRequest.IdOf(parentOf(relative)),
-                lastModified = Directory.GetLastWriteTimeUtc(local).Ticks,
+                lastModified = new DateTimeOffset(Directory.GetLastWriteTimeUtc(local)).ToUnixTimeMilliseconds(),
                 folders = Directory.GetDirectories(local).OrderBy(d => d, StringComparer.Ordinal).Select(d => request.Relative(d)).Select(d => new
                 {
                     is_folder = true,
@@ -91,7 +91,7 @@ namespace CloudStoreServer
                     path = "/" + d,
                     folder_id = StoreRequest.IdOf(d),
                     parent_id = StoreRequest.IdOf(relative),
-                    lastModified = Directory.GetLastWriteTimeUtc(request.Local(d)).Ticks,
+                    lastModified = new DateTimeOffset(Directory.GetLastWriteTimeUtc(request.Local(d))).ToUnixTimeMilliseconds(),
                 }),
                 files = Directory.GetFiles(local).OrderBy(f => f, StringComparer.Ordinal).Select(f => file(request, request.Relative(f))),
             };

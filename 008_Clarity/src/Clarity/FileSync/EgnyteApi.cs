@@ -86,7 +86,7 @@ namespace Clarity.FileSync
             RetryRequests.RetryOnExceptionExpBackoff(this.log, ExponentialBackoff.GetDefaultExponentalBackoff(),
                 () =>
                 {
-                    var request = new RestRequest("/pubapi/v1/fs/" + fileSync.fullPath, Method.Delete)
+                    var request = new RestRequest("/pubapi/v1/fs/" + RetryRequests.SplitUrlEncode(fileSync.fullPath), Method.Delete)
                     .AddHeader("Authorization", "Bearer " + Token.AccessToken);
 
                     requestComplete = RestHelper.ExecuteRequest(GetEgnyteAPIClient(), request, out folderResponse);
@@ -335,7 +335,7 @@ namespace Clarity.FileSync
 
                 long fileSize = file.size;
 
-                using (var fileStream = new FileStream(targetFilename, FileMode.OpenOrCreate))
+                using (var fileStream = new FileStream(targetFilename, FileMode.Create))
                 {
                     for (long start = 0; start < fileSize; start += 209715200)
                     {
@@ -360,19 +360,18 @@ namespace Clarity.FileSync
         private async Task<byte[]> DownloadChunkAsync(string filePath, long start, int length)
         {
             HttpResponseMessage response;
+            int numTry = 0;
 
             while (true)
             {
-                int numTry = 0;
                 var baseUrl = EgnyteDevAPI.Replace("{domain}", Token.Additional);
 
-                var request = new HttpRequestMessage(HttpMethod.Get, baseUrl + "/pubapi/v1/fs-content/" + filePath);
+                var request = new HttpRequestMessage(HttpMethod.Get, baseUrl + "/pubapi/v1/fs-content/" + RetryRequests.SplitUrlEncode(filePath));
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token.AccessToken);
 
                 request.Headers.Range = new RangeHeaderValue(start, start + length - 1);
 
                 response = await _downloadClient.SendAsync(request);
-                response.EnsureSuccessStatusCode();
 
                 //read responses
                 if (response == null)
@@ -430,6 +429,7 @@ namespace Clarity.FileSync
             }
 
             RestHelper.CheckMaxDailyUsageForEgnyte(response);
+            response.EnsureSuccessStatusCode();
             throw new ApplicationException("Error trying to download file: "
                                          + filePath
                                          + " " + response.StatusCode.ToString()
@@ -536,6 +536,8 @@ namespace Clarity.FileSync
 
             var baseFolderValueDictionary = getFolderDetails(baseFolder);
 
+            if (baseFolderValueDictionary == null) return false;
+
             return rootFolders.Any(x => x.id == baseFolderValueDictionary["id"].ToString());
         }
 
@@ -631,7 +633,7 @@ namespace Clarity.FileSync
                         var folderStats = getFolderStats(items["folder_id"].ToString());
 
                         var timestamp = long.Parse(items["lastModified"].ToString());
-                        DateTime lastModified = new DateTime(timestamp);
+                        DateTime lastModified = DateTimeOffset.FromUnixTimeMilliseconds(timestamp).UtcDateTime;
 
                         list.Add(new EgnyteFolderSyncData()
                         {
@@ -792,7 +794,7 @@ namespace Clarity.FileSync
                 
                 if (uploadRelativePath != null)
                 {
-                    CheckAndCreateFolder(relativePath, relativePath);
+                    CheckAndCreateFolder(egnyteFolderParent, relativePath);
                 }
                 var targetFolderPath2 = Path.Combine(relativePath, target);
 
@@ -1140,7 +1142,7 @@ namespace Clarity.FileSync
                 _foldersFound.Add(new EgnyteFolderSyncData()
                 {
                     id = json["id"].ToString(),
-                    parent_id = json["parentId"].ToString(),
+                    parent_id = json["parentId"],
                     fullPath = json["path"].ToString().Trim('/'),
                     fileRelativePath = new FileSyncRelativeFilePath(json["path"].ToString().Trim('/')),
                     filesCount = folderStats["filesCount"],
