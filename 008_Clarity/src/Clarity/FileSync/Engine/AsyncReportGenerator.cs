@@ -84,26 +84,30 @@ namespace Clarity.FileSync.Engine
             try
             {
                 string line = string.Empty;
-                if (_reportLines.TryDequeue(out line))
+                lock (_lock)
                 {
-                    // keep going until the line queue is empty
-                    while (!string.IsNullOrEmpty(line))
+                    if (_reportLines.TryDequeue(out line))
                     {
-                        try
+                        // keep going until the line queue is empty
+                        while (!string.IsNullOrEmpty(line))
                         {
-                            // lock the write so we don't ever get a concurrency issue
-                            lock (_lock)
+                            try
                             {
-                                using (StreamWriter sw = File.AppendText(reportFilename))
+                                // lock the write so we don't ever get a concurrency issue
+                                lock (_lock)
                                 {
-                                    sw.Write(line);
+                                    using (StreamWriter sw = File.AppendText(reportFilename))
+                                    {
+                                        sw.Write(line);
+                                    }
+                                    _reportLines.TryDequeue(out line);
                                 }
-                                _reportLines.TryDequeue(out line);
                             }
-                        }
-                        catch (Exception ex)
-                        {
-                            _logF($"Error writing report: {ex}, final = {final}");
+                            catch (Exception ex)
+                            {
+                                _logF($"Error writing report: {ex}, final = {final}");
+                                break;
+                            }
                         }
                     }
                 }
