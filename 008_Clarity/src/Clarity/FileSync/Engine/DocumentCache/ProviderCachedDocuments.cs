@@ -135,12 +135,12 @@ namespace Clarity.FileSync.Engine.DocumentCache
                                 existingValue.version = newValue.version;
                             }
 
-                            if (existingValue.versionId != newValue.versionId)
+                            if ((existingValue.versionId != newValue.versionId) && (existingValue.version <= newValue.version))
                             {
                                 existingValue.versionId = newValue.versionId;
                             }
 
-                            if (existingValue.modified_at != newValue.modified_at)
+                            if ((existingValue.modified_at != newValue.modified_at) && (existingValue.version <= newValue.version))
                             {
                                 existingValue.modified_at = newValue.modified_at;
                             }
