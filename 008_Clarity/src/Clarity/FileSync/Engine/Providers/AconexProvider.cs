@@ -265,7 +265,7 @@ namespace Clarity.FileSync.Engine.Providers
         AconexUploadDocumentModel uploadDoc = null;
         //We will process XML when provided
 
-        var fileNameNoExt = sourceFile.fileRelativePathCompare.FileName.Split('.')[0];
+        var fileNameNoExt = Path.GetFileNameWithoutExtension(sourceFile.fileRelativePathCompare.FileName);
 
         if (!string.IsNullOrEmpty(xmlMetadata))
         {
@@ -298,8 +298,11 @@ namespace Clarity.FileSync.Engine.Providers
         {
           _logF?.Invoke($"Uploading new copy of existing file to Aconex: {Path.GetFileName(fileName)}.", false);
           result = _api.UploadNewFileVersion(fileName, (existingCorrespondingDocument as AconexFile).DocumentId, uploadDoc);
-          result.version = existingCorrespondingDocument.version + 1;
-          result.modified_at = DateTime.Now;
+          if (result != null)
+          {
+            result.version = existingCorrespondingDocument.version + 1;
+            result.modified_at = DateTime.Now;
+          }
         }
         if (result == null)
         {
@@ -412,7 +415,7 @@ namespace Clarity.FileSync.Engine.Providers
         if (prop != null)
         {
           var val = prop.GetValue(aconexFile.SearchResultsDoc);
-          string attrValue = val.ToString();
+          string attrValue = val?.ToString() ?? string.Empty;
           outputFolder = outputFolder.Replace(match.Value, attrValue);
         }
         else
@@ -645,7 +648,7 @@ namespace Clarity.FileSync.Engine.Providers
       {
         foreach (var mm in missingMappings)
         {
-          if (_options.Fields.Any(x => x.name == mm && x.required))// if its set to required
+          if ((_options.Fields.FirstOrDefault(x => x.id == mm) ?? _options.Fields.FirstOrDefault(x => mm.ToLower().StartsWith(x.id.ToLower())))?.required == true)// if its set to required
           {
             missingRequiredMappings.Add(mm);
           }
