@@ -44,9 +44,14 @@ namespace Clarity.FileSync.Engine.Providers
       foreach (var q in queries)
       {
         string queryOperator = q.queryOperator == "=~" ? "NOT" : "AND";
-        query += query == "" ? q.id.ToLower() + ":" + q.value : " " + queryOperator + " " + q.id.ToLower() + ":" + q.value;
+        query += query == "" ? q.id.ToLower() + ":" + quoteValue(q.value) : " " + queryOperator + " " + q.id.ToLower() + ":" + quoteValue(q.value);
       }
       return query;
+    }
+
+    private static string quoteValue(string value)
+    {
+      return value != null && value.Any(char.IsWhiteSpace) ? "\"" + value + "\"" : value;
     }
 
     public string BaseId
