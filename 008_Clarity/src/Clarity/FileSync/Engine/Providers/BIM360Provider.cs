@@ -1058,7 +1058,7 @@ namespace Clarity.FileSync.Engine.Providers
 				if (ret.StartsWith(sp))
 				{
 					string subStr = ret.Substring(sp.Length);
-					if (subStr.EndsWith("\\") || subStr.EndsWith("//"))
+					if (subStr.StartsWith("\\") || subStr.StartsWith("/"))
 					{
 						ret = ret.Substring(sp.Length).Trim(new char[] { '\\', '/' });
 					}
