@@ -108,9 +108,11 @@ namespace Clarity.FileSync.Engine.Providers
 
         public IFileSync PutStream(Stream streamData, IFileSync file, DateTime? modifiedDate, TransferOptions options)
         {
-            var fullPath = Path.Combine(_baseDirectory, file.fileRelativePath.CleanAndFormatPathToSlashType());
+            var relativePath = options.GetFlattenedOrMappedFilePath(file.fileRelativePath);
+            var fullPath = Path.Combine(_baseDirectory, relativePath.CleanAndFormatPathToSlashType());
             try
             {
+                CreateFolder(new FileSyncRelativeDirectoryPath(relativePath.PathWithoutFileName));
                 using (var outStream = File.Create(fullPath))
                 {
                     if (streamData.CanSeek)
@@ -127,8 +129,8 @@ namespace Clarity.FileSync.Engine.Providers
                         name = Path.GetFileName(fullPath),
                         fullPath = fullPath
                     };
-                    diskFile.FileRelativePath = file.fileRelativePath;
-                    diskFile.fileRelativePathCompare = file.fileRelativePath;
+                    diskFile.FileRelativePath = relativePath;
+                    diskFile.fileRelativePathCompare = relativePath;
                     var info = new FileInfo(fullPath);
                     diskFile.size = info.Length;
                     diskFile.modified_at = info.LastWriteTimeUtc;
