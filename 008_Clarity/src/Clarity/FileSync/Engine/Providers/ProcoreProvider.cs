@@ -157,7 +157,7 @@ namespace Clarity.FileSync.Engine.Providers
                         );
 
                     _logF?.Invoke($"PROCORE directory created {folder}", false);
-                    _foldersFound.Add(folderCreatedProcoreFolder);
+                    _foldersFound?.Add(folderCreatedProcoreFolder);
                     currentProcoreFolder = folderCreatedProcoreFolder;
                 }
 
@@ -465,15 +465,32 @@ namespace Clarity.FileSync.Engine.Providers
                 found = Cache.GetDocument(file);
                 if (found == null)
                 {
-                    found = GetFile(file.name);
+                    found = FindFileByPath(file);
                 }
             }
             else
             {
-                found = GetFile(file.name);
+                found = FindFileByPath(file);
             }
 
             return found;
+        }
+
+        private IFileSync FindFileByPath(IFileSync file)
+        {
+            string wanted = file.fileRelativePath?.Path?.TrimStart('/', '\\');
+            IList<IFileSync> items = EnumerateItems(true);
+            IFileSync match = items?.FirstOrDefault(f =>
+                f.fileRelativePath != null
+                && string.Equals(
+                    f.fileRelativePath.Path?.TrimStart('/', '\\'),
+                    wanted,
+                    StringComparison.CurrentCultureIgnoreCase
+                )
+            );
+            if (match == null)
+                _logF?.Invoke("Error trying to find File: " + file.name + ".", true);
+            return match;
         }
 
         private ProcoreProject GetProject(long procoreProjectId)
