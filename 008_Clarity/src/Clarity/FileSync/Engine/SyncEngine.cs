@@ -321,6 +321,7 @@ namespace Clarity.FileSync.Engine
             log($"Syncing {destFiles.Count(f => f.Status == SyncEnums.SyncStatus.CopyFromThis || f.Status == SyncEnums.SyncStatus.UpdateFromThis)} files to the source location!", true);
             SetState(SyncEngineState.TransferingToDest);
             total = sourceFiles.Count + destFiles.Count + propagateDeletedFiles.Count;
+            current = 1;
             if (_syncOptions.Parallel)
             {
                 try
@@ -388,7 +389,8 @@ namespace Clarity.FileSync.Engine
                     log($"Deleting {propagateDeletedFiles.Count} target files missing from metadata!", true);
                 foreach (var file in propagateDeletedFiles)
                 {
-                    _syncTarget.RemoveFromProvider(file, ref engineResults);
+                    if (!_syncOptions.ReportOnly)
+                        _syncTarget.RemoveFromProvider(file, ref engineResults);
                     current++;
                 }
             }
@@ -470,7 +472,8 @@ namespace Clarity.FileSync.Engine
                     _logF.Invoke($"{progressIncerment} '{file.name}' to destination ({Progress * 100:f0}%)", true);
                     if (syncFileTransferResults != null)
                     {
-                        AllFileTransferResults.Add(syncFileTransferResults);
+                        lock (AllFileTransferResults)
+                            AllFileTransferResults.Add(syncFileTransferResults);
                         //update the corresponding file to the new remote file for mtadata update                        
                         file.CorrespondingFile = syncFileTransferResults.UpdatedFile;
                     }
@@ -541,7 +544,8 @@ namespace Clarity.FileSync.Engine
                     _logF.Invoke($"{progressIncerment} '{file.name}' to destination ({Progress * 100:f0}%) ", true);
                     if (syncFileTransferResults != null)
                     {
-                        AllFileTransferResults.Add(syncFileTransferResults);
+                        lock (AllFileTransferResults)
+                            AllFileTransferResults.Add(syncFileTransferResults);
                         //update the corresponding file to the new remote file for mtadata update                        
                         file.CorrespondingFile = syncFileTransferResults.UpdatedFile;
                     }
@@ -552,15 +556,16 @@ namespace Clarity.FileSync.Engine
                     _logF.Invoke($"{progressIncerment} '{file.name}' to destination ({Progress * 100:f0}%)", true);
                     if (syncFileTransferResults != null)
                     {
-                        AllFileTransferResults.Add(syncFileTransferResults);
+                        lock (AllFileTransferResults)
+                            AllFileTransferResults.Add(syncFileTransferResults);
                         //update the corresponding file to the new remote file for mtadata update                                            
                         file.CorrespondingFile = syncFileTransferResults.UpdatedFile;
                     }
                     break;
                 case SyncEnums.SyncStatus.Deleted: // remove file from both providers
                     _logF.Invoke($"Removing unused file '{file.name}' from {fileTransferSource.GetType().Name}  ({current}/{total})", false);
-                    progressIncerment = fileTransferSource.RemoveFromProvider(file, ref syncEngineResults) ? "Successfully Removed" : "Failed to Remove";
-                    progressIncerment = fileTransferTarget.RemoveFromProvider(file, ref syncEngineResults) ? "Successfully Removed" : "Failed to Remove";
+                    bool removedFromSource = fileTransferSource.RemoveFromProvider(file, ref syncEngineResults);
+                    progressIncerment = fileTransferTarget.RemoveFromProvider(file, ref syncEngineResults) && removedFromSource ? "Successfully Removed" : "Failed to Remove";
                     _logF.Invoke($"Removed unused file '{file.name}' from both sides ({Progress * 100:f0}%)", true);
                     break;
                 case SyncEnums.SyncStatus.Unknown:
@@ -615,7 +620,8 @@ namespace Clarity.FileSync.Engine
                     _logF.Invoke($"{progressIncerment} '{file.name}' to source ({Progress * 100:f0}%)", true);
                     if (syncFileTransferResults != null)
                     {
-                        AllFileTransferResults.Add(syncFileTransferResults);
+                        lock (AllFileTransferResults)
+                            AllFileTransferResults.Add(syncFileTransferResults);
                         //update the corresponding file to the new remote file for mtadata update                        
                         file.CorrespondingFile = syncFileTransferResults.UpdatedFile;
                     }
@@ -626,7 +632,8 @@ namespace Clarity.FileSync.Engine
                     _logF.Invoke($"{progressIncerment} '{file.name}' to source ({Progress * 100:f0}%) ", true);
                     if (syncFileTransferResults != null)
                     {
-                        AllFileTransferResults.Add(syncFileTransferResults);
+                        lock (AllFileTransferResults)
+                            AllFileTransferResults.Add(syncFileTransferResults);
                         //update the corresponding file to the new remote file for mtadata update                        
                         file.CorrespondingFile = syncFileTransferResults.UpdatedFile;
                     }
@@ -944,12 +951,19 @@ namespace Clarity.FileSync.Engine
             po.MaxDegreeOfParallelism = System.Environment.ProcessorCount;
             Task.Factory.StartNew(() =>
             {
-                if (IsCancelling())
+                while (!cts.IsCancellationRequested)
                 {
-                    cts.Cancel();
-                    log("Cancelling sync operation", true);
+                    if (IsCancelling())
+                    {
+                        cts.Cancel();
+                        log("Cancelling sync operation", true);
+                        break;
+                    }
+                    if (_syncState != SyncEngineState.TransferingToDest && _syncState != SyncEngineState.TransferingToSource)
+                        break;
+                    Thread.Sleep(100);
                 }
-            });
+            }, TaskCreationOptions.LongRunning);
             return po;
         }
         /// <summary>Cancel the sync operation</summary>
