@@ -290,11 +290,6 @@ namespace Clarity.FileSync.Engine
         }
         else
         {
-        if (readMetadataFromSourceFailed.Count > 0)
-          sbMetadata.AppendLine(string.Format("{0} FAILED Transfer to DESTINATION:  {1}", readMetadataFromSourceFailed.Count, readMetadataFromSourceFailedChangesList));
-        if (readMetadataFromDestinationFailed.Count > 0)
-          sbMetadata.AppendLine(string.Format("{0} FAILED Transfer to SOURCE: {1}", readMetadataFromDestinationFailed.Count, readMetadataFromDestinationFailedChangesList));
-
         if (updateMetadataFromSourceFailed.Count > 0)
           sbMetadata.AppendLine(string.Format("{0} FAILED Transfer to DESTINATION:  {1}", updateMetadataFromSourceFailed.Count, updateMetadataFromSourceFailedChangesList));
         if (updateMetadataFromDestinationFailed.Count > 0)
@@ -370,7 +365,7 @@ namespace Clarity.FileSync.Engine
       }
 
       var sbFolderResults = new StringBuilder();
-      if (transferToFolderDestinationChangesFailed.Count > 0 || transferToFolderDestinationChangesSucceeded.Count > 0)
+      if (transferToFolderDestinationChangesFailed.Count > 0 || transferToFolderDestinationChangesSucceeded.Count > 0 || transferToFolderSourceChangesSucceeded.Count > 0)
       {
         sbFolderResults.AppendLine("FOLDER TRANSFER RESULTS:");
         if (transferToFolderDestinationChangesSucceeded.Count > 0) sbFolderResults.AppendLine(
@@ -592,7 +587,14 @@ namespace Clarity.FileSync.Engine
 
     internal void AddReportLine(UnifiedSyncReportLine usReportLine)
     {
-      ReportGenerator.WriteLine(usReportLine.Type + "," + usReportLine.Name + "," + usReportLine.Path + "," + usReportLine.Action + "," + usReportLine.Details + "," + usReportLine.CompareResult + "," + usReportLine.CompareResultDetails + "," + usReportLine.SyncStatus);
+      ReportGenerator.WriteLine(CsvField(usReportLine.Type) + "," + CsvField(usReportLine.Name) + "," + CsvField(usReportLine.Path) + "," + CsvField(usReportLine.Action) + "," + CsvField(usReportLine.Details) + "," + CsvField(usReportLine.CompareResult) + "," + CsvField(usReportLine.CompareResultDetails) + "," + CsvField(usReportLine.SyncStatus));
+    }
+
+    private static string CsvField(string value)
+    {
+      if (value == null || value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0)
+        return value;
+      return "\"" + value.Replace("\"", "\"\"") + "\"";
     }
 
     internal void AddStartReporLine()
