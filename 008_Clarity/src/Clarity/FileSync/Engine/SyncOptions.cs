@@ -41,6 +41,11 @@ namespace Clarity.FileSync.Engine
         PropagateDeletes = copyS.PropagateDeletes,
         TransferMetadata = copyS.TransferMetadata,
         TransferMetadataTypeWrite = copyS.TransferMetadataTypeWrite,
+        TransferMetadataTypeRead = copyS.TransferMetadataTypeRead,
+        ForceFileBasedTransfer = copyS.ForceFileBasedTransfer,
+        IsOverriding = copyS.IsOverriding,
+        IncludeSubFolders = copyS.IncludeSubFolders,
+        MaxConcurrentTransfers = copyS.MaxConcurrentTransfers,
         FolderMappings = copyS.FolderMappings,
         CreateVersions = copyS.CreateVersions,
         ReportOnly = copyS.ReportOnly
