@@ -14,8 +14,8 @@ namespace Clarity.FileSync.Filtering
             IList<string> excludedFolders,
             Action<string> log = null)
         {
-            // Fast path: no exclusions at all
-            if ((excludedFolders == null || excludedFolders.Count == 0))
+            // Fast path: no exclusions at all and no default ignore rule applies
+            if ((excludedFolders == null || excludedFolders.Count == 0) && !ShouldIgnoreFoldersDefault(folder))
                 return true;
 
             if (ShouldIgnoreFolders(folder, excludedFolders))
