@@ -1,5 +1,6 @@
 using System;
 using System.Net.Http;
+using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 
 namespace Clarity.FileSync.Helpers
@@ -22,7 +23,8 @@ namespace Clarity.FileSync.Helpers
             int maxRetries = 3;
             int delay = 1000;
 
-            HttpResponseMessage response = new HttpResponseMessage();
+            HttpResponseMessage response = null;
+            Exception lastException = null;
 
             for (int attempt = 1; attempt <= maxRetries; attempt++)
             {
@@ -58,7 +60,7 @@ namespace Clarity.FileSync.Helpers
                                     response.StatusCode == System.Net.HttpStatusCode.Unauthorized ||
                                     response.StatusCode == System.Net.HttpStatusCode.BadRequest)
                             {
-                                log(string.Format($"Response indicates do not retry -- ResponseCode:{response.StatusCode} Content:{await response.Content.ReadAsStringAsync()}"), true);
+                                log($"Response indicates do not retry -- ResponseCode:{response.StatusCode} Content:{await response.Content.ReadAsStringAsync()}", true);
                                 return response;
                             }
                         }
@@ -66,6 +68,7 @@ namespace Clarity.FileSync.Helpers
                 }
                 catch (HttpRequestException ex)
                 {
+                    lastException = ex;
                     log(methodName + " HttpRequestException: " + ex.GetType().Name
                                          + " : " + ex.Message, false);
 
@@ -77,6 +80,7 @@ namespace Clarity.FileSync.Helpers
                 }
                 catch (Exception ex)
                 {
+                    lastException = ex;
                     log(methodName + " Exception: " + ex.GetType().Name
                                          + " : " + ex.Message, false);
 
@@ -87,6 +91,9 @@ namespace Clarity.FileSync.Helpers
                     log("StackTrace: " + ex.StackTrace, false);
                 }
             }
+
+            if (response == null && lastException != null)
+                ExceptionDispatchInfo.Capture(lastException).Throw();
 
             return response;
         }       
