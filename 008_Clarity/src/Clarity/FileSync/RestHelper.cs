@@ -80,11 +80,11 @@ namespace Clarity.FileSync
                     try
                     {
                         //Egnyte specific header to return max tokens
-                        string maxTokens = response.Headers.FirstOrDefault(x => x.Key.ToLower() == "x-accesstoken-quota-allotted").Value.ToString();
+                        string maxTokens = response.Headers.FirstOrDefault(x => x.Key.ToLower() == "x-accesstoken-quota-allotted").Value.FirstOrDefault();
                         //Egnyte specific header to return when tokens will be refreshed until
                         //Format: 
                         //  X-Quota-Reset : Thu, 27 Jun 2019 00:00:00 +0000
-                        string dateTocheck = response.Headers.FirstOrDefault(x => x.Key.ToLower() == "x-quota-reset").Value.ToString();
+                        string dateTocheck = response.Headers.FirstOrDefault(x => x.Key.ToLower() == "x-quota-reset").Value.FirstOrDefault();
 
                         throw new RESTTooManyDailyCallsException(response.StatusCode, $"Daily quota of {maxTokens} was exceeded for Egnyte token! Reset occurs on : {dateTocheck}");
                     }
@@ -104,7 +104,7 @@ namespace Clarity.FileSync
             }
             catch { }
             //This is a catch all if headers are missing for any reason.
-            return response.Headers.Any(x => x.Key.ToLower() == "x-mashery-error-code" && response.Content.ToString().ToLower().Contains("qps"));
+            return response.Headers.Any(x => x.Key.ToLower() == "x-mashery-error-code" && response.Content.ReadAsStringAsync().GetAwaiter().GetResult().ToLower().Contains("qps"));
         }
 
         public static bool RetryEgnyte(RestResponse response)
@@ -142,7 +142,7 @@ namespace Clarity.FileSync
                 }
             }
             catch { }
-            return response.Headers.Any(x => x.Key.ToLower().Contains("egnyte") && response.Content.ToString().ToLower().Contains("qps"));
+            return response.Headers.Any(x => x.Key.ToLower().Contains("egnyte") && response.Content.ReadAsStringAsync().GetAwaiter().GetResult().ToLower().Contains("qps"));
         }
         /// <summary>
         /// Execute a REST request
