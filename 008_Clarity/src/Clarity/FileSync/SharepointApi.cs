@@ -83,8 +83,7 @@ namespace Clarity.FileSync
             if (!ready) return false;
 
             SharepointDocument docFound = FindSharepointDocument(fileName, relPath);
-            if (docFound != null) updateFieldValues(docFound, fieldValues);
-            return true;
+            return docFound != null && updateFieldValues(docFound, fieldValues);
         }
 
         public bool SetFieldValues(string sharePointFolder, string fileName, Dictionary<string, string> fieldValues)
@@ -99,11 +98,7 @@ namespace Clarity.FileSync
             if (!ready) return false;
 
             SharepointDocument docFound = FindSharepointDocument(fileName);
-            if (docFound != null)
-            {
-                updateFieldValues(docFound, fieldValues);
-            }
-            return true;
+            return docFound != null && updateFieldValues(docFound, fieldValues);
         }
 
         public Dictionary<String, String> GetDocumentMetadata(string sharePointFolder, string fileName, string fileRelativePath)
@@ -235,8 +230,12 @@ namespace Clarity.FileSync
 
         private bool initializeSharepoint(string sharePointFolder, bool reset = false)
         {
-            if (spSiteUrlDetails == null || !matchesCurrentFolder(sharePointFolder))
-                InitSite(sharePointFolder);
+            if ((spSiteUrlDetails == null || !matchesCurrentFolder(sharePointFolder)) && !InitSite(sharePointFolder))
+            {
+                _currentSharepointFolder = null;
+                log($"Unable to initialize the Sharepoint site for {sharePointFolder}", false);
+                return false;
+            }
 
             if (spSiteUrlDetails.Columns == null || spSiteUrlDetails.Columns.Count == 0)
             {
@@ -460,7 +459,9 @@ namespace Clarity.FileSync
 
             return escapedType == EscapedType.None
                 ? relativeSharepointPath
-                : EscapePathIgnoringSlashes(relativeSharepointPath);
+                : escapedType == EscapedType.UriEscaped
+                    ? Uri.EscapeUriString(relativeSharepointPath)
+                    : EscapePathIgnoringSlashes(relativeSharepointPath);
         }
 
         public string EscapePathIgnoringSlashes(string relPath)
@@ -507,7 +508,7 @@ namespace Clarity.FileSync
 
             var itemsResponse = "";
             var requestComplete = false;
-            var endpoint = $"/v1.0/sites/{SiteTotalId}/lists/{spSiteUrlDetails.ListId}/items?expand=sharepointIds";
+            var endpoint = $"/v1.0/sites/{SiteTotalId}/lists/{spSiteUrlDetails.ListId}/items?expand=fields,sharepointIds";
             while (!string.IsNullOrEmpty(endpoint))
             {
 
