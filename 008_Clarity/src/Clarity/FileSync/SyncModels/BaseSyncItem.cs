@@ -33,7 +33,7 @@ namespace Clarity.FileSync.SyncModels
             this.fullPath = fileToCopy.fullPath;
             this.modified_at = fileToCopy.modified_at;
             this.versionId = fileToCopy.versionId;
-            this.id = fileToCopy.id.ToString();
+            this.id = fileToCopy.id?.ToString();
             this.Status = fileToCopy.Status;
             this.CorrespondingFile = fileToCopy.CorrespondingFile;
             this.AttachedMetadata = fileToCopy.AttachedMetadata;
