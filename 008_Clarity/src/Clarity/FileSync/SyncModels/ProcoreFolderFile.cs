@@ -26,6 +26,10 @@ namespace Clarity.FileSync.SyncModels
                 {
                         get
                         {
+                                if (_file == null)
+                                {
+                                        return null;
+                                }
                                 return _file.name_with_path;
                         }
                         set
@@ -135,7 +139,7 @@ namespace Clarity.FileSync.SyncModels
                                         return 0;
                                 }
                                 var ret = _file.file_versions.FirstOrDefault().number;
-                                return -1;
+                                return ret;
                         }
                         set
                         {
