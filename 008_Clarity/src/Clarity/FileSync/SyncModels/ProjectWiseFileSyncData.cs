@@ -61,11 +61,11 @@ namespace Clarity.FileSync.SyncModels
                 DownloadData dd = new DownloadData(file.fullPath, local, includeMetadata, false, connection.fileAccessor.DefaultLogFunction, !Path.HasExtension(file.fullPath));
                 var res = connection.fileAccessor.Download(dd);
 
-                if (res.Count >= 0)
+                if (res.Count > 0)
                 {
                     if (!File.Exists(res.First))
                     {
-                        break;
+                        continue;
                     }
 
                     connection.fileAccessor.DefaultLogFunction?.Invoke("Copying Downloaded: " + res.First + " to expected: " + local, false);
