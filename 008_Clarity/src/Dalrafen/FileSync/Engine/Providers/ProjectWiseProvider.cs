@@ -127,6 +127,7 @@ namespace Dalrafen.FileSync.Engine.Providers
                             else
                             {
                                 LogInfo("Download already unable to download at local path: " + localPath + ". Generating new path.");
+                                downloadRetryCount++;
                             }
                         }
                         catch(ApplicationException ex)
@@ -135,7 +136,7 @@ namespace Dalrafen.FileSync.Engine.Providers
                             {
                                 throw;
                             }
-                            if (downloadRetryCount < 5)
+                            if (++downloadRetryCount < 5)
                             {
                                 this.LogAggregate(ex, "Download did not succeed.");
                             }
