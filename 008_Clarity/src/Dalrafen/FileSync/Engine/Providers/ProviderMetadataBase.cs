@@ -99,7 +99,9 @@ namespace Dalrafen.FileSync.Engine.Providers
             }
             finally
             {                
-                localfilename.DeleteIfExists();
+                if (!string.Equals(Path.GetFullPath(localfilename), Path.GetFullPath(metadatafileName), StringComparison.OrdinalIgnoreCase)
+                    && !string.Equals(Path.GetFullPath(localfilename), Path.GetFullPath(fileName), StringComparison.OrdinalIgnoreCase))
+                    localfilename.DeleteIfExists();
             }
             return metadatafileName;
         }
