@@ -248,14 +248,22 @@ namespace Dalrafen.FileSync
         {
             checkToken();
 
-            var request = new RestRequest($"/drive/v3/files?q={HttpUtility.UrlEncode($"parents='{folderId}'")}%20and%20{HttpUtility.UrlEncode("trashed=false")}%20and%20{HttpUtility.UrlEncode("mimeType='application/vnd.google-apps.folder'")}&supportsAllDrives=true&includeItemsFromAllDrives=true&corpora=allDrives", Method.Get)
-                .AddHeader("Authorization", "Bearer " + _currentToken.Token.AccessToken);
+            var folders = new List<GoogleDriveFolderSyncData>();
+            var nextPage = string.Empty;
+            do
+            {
+                var request = new RestRequest($"/drive/v3/files?q={HttpUtility.UrlEncode($"parents='{folderId}'")}%20and%20{HttpUtility.UrlEncode("trashed=false")}%20and%20{HttpUtility.UrlEncode("mimeType='application/vnd.google-apps.folder'")}&supportsAllDrives=true&includeItemsFromAllDrives=true&corpora=allDrives&pageToken={HttpUtility.UrlEncode(nextPage)}", Method.Get)
+                    .AddHeader("Authorization", "Bearer " + _currentToken.Token.AccessToken);
 
-            var resp = _googleAPIClient.Execute<GoogleFolderSearch>(request);
+                var resp = _googleAPIClient.Execute<GoogleFolderSearch>(request);
 
-            RestHelper.CheckResponse(resp);
+                RestHelper.CheckResponse(resp);
 
-            return resp.Data.files;
+                if (resp.Data.files != null) { folders.AddRange(resp.Data.files); }
+                nextPage = (string)JObject.Parse(resp.Content)["nextPageToken"];
+            } while (!string.IsNullOrEmpty(nextPage));
+
+            return folders;
         }
 
         public GoogleDriveFolderSyncData GetFolderByFullPath(GoogleDriveFolderSyncData parentIfKnown, Stack<string> pieces)
@@ -426,7 +434,7 @@ namespace Dalrafen.FileSync
             bool complete = false;
             int part = 0;
             long bytesToPost = totalBytesToPost;
-            int byteIndex = 0;
+            long byteIndex = 0;
             if (uploadFileInformation.HasBytes) { throw new FileSyncApiException("Upload chunking with bytes is not supported yet!", FileSyncLocationConsts.LocationType.GoogleDrive); }
 
             {
@@ -456,7 +464,7 @@ namespace Dalrafen.FileSync
 
                             string rangeString = null;
                             chunkResp.Headers.ToList().ForEach(h => { if (h.Name.Equals("Range", StringComparison.OrdinalIgnoreCase)) { rangeString = (h.Value).ToString(); } });
-                            if (!string.IsNullOrEmpty(rangeString)) { byteIndex = int.Parse(rangeString.Split(new char[] { '-' }).Last()) + 1; }
+                            if (!string.IsNullOrEmpty(rangeString)) { byteIndex = long.Parse(rangeString.Split(new char[] { '-' }).Last()) + 1; }
 
                             bytesToPost = totalBytesToPost - byteIndex;
 
