@@ -121,6 +121,10 @@ namespace Clarity.GlueDownload
                 log(t.ErrorMessage);
                 return false;
             }
+            finally
+            {
+                AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
+            }
         }
 
         #endregion
@@ -395,7 +399,7 @@ namespace Clarity.GlueDownload
                     }
                     else
                     {
-                        var rx = new Regex(Regex.Escape(ext.Replace("*", "QQQQQQ")).Replace("QQQQQQ", "(.+)"), RegexOptions.IgnoreCase);
+                        var rx = new Regex("^" + Regex.Escape(ext.Replace("*", "QQQQQQ")).Replace("QQQQQQ", "(.+)") + "$", RegexOptions.IgnoreCase);
                         if (rx.IsMatch(node.name)) return true;
                     }
                 }
