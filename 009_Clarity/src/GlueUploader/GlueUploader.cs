@@ -104,6 +104,7 @@ namespace Clarity.GlueUploader
             {
                 _currentTask = t;
 
+                AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolve);
                 AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolve);
 
                 getGlueConfig(t);
@@ -190,14 +191,14 @@ namespace Clarity.GlueUploader
                 _fromFolder = _localSubFolder;
             }
 
+            // Now, parse tokens
+            _fromFolder = TaskUtilities.ParseFolder(_fromFolder, t, _serverArtifactPath);
+
             // We might have a 'new-style' setup for the task: WE ARE ASSUMING VERY CAREFULLY THAT THIS PATH IS A VALID PATH UNDER THE JOB FOLDER!!!!!!!!
             if (_searchFrom == SearchFromEnum.NotApplicable && !Directory.Exists(_fromFolder))
             {
                 throw new ApplicationException("The specified FROM FOLDER: " + _fromFolder + " does not exist or is not accessible by task user: " + WindowsIdentity.GetCurrent().Name);
             }
-
-            // Now, parse tokens
-            _fromFolder = TaskUtilities.ParseFolder(_fromFolder, t, _serverArtifactPath);
         }
 
         private void updateFiles(GlueClient client, IList<FileToUpload> files)
@@ -384,6 +385,7 @@ namespace Clarity.GlueUploader
             string[] filespecs = _fileSearch.Split(new char[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries);
 
             int count = 0;
+            HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (string fs in filespecs)
             {
@@ -392,6 +394,11 @@ namespace Clarity.GlueUploader
 
                     // Exclude BIMproject360 Artifacts from searches (unless that's where they are looking)
                     if (!folder.ToUpper().Contains("_PROJECTARTIFACT") && f.ToUpper().Contains("_PROJECTARTIFACT"))
+                    {
+                        continue;
+                    }
+
+                    if (!seen.Add(f))
                     {
                         continue;
                     }
