@@ -386,7 +386,7 @@ namespace Clarity.Integrations
             var bim360FolderPathFilter = _currentTask.GetParameterValue("BIM360 Root Download Folder (optional)", "");
 
             _foldersPath = !string.IsNullOrEmpty(a360FolderPathFilter) ? a360FolderPathFilter.Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries) : null;
-            _foldersPath = !string.IsNullOrEmpty(bim360FolderPathFilter) ? bim360FolderPathFilter.Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries) : null;
+            if (!string.IsNullOrEmpty(bim360FolderPathFilter)) _foldersPath = bim360FolderPathFilter.Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
 
             _projectDetails = new BIM360ProjectDetails()
             {
@@ -479,6 +479,8 @@ namespace Clarity.Integrations
                 throw new ApplicationException("Unable to find attribute mapping xml file: " + _attributeMappingFile + "!");
             }
 
+            _createZip = _currentTask.GetParameterBool("Zip File(s)", false);
+            _createMetadata = _currentTask.GetParameterBool("Include BIM360 Metadata file", false);
             _extractAutoCadMetadata = _currentTask.GetParameterBool("Extract AutoCAD Metadata", false);
 
             if (_extractAutoCadMetadata)
@@ -489,8 +491,6 @@ namespace Clarity.Integrations
                 _currentTask.AddToLog("Extracting AutoCAD Metadata is no longer supported in Clarity 2025", true);
                 return;
             }
-            _createZip = _currentTask.GetParameterBool("Zip File(s)", false);
-            _createMetadata = _currentTask.GetParameterBool("Include BIM360 Metadata file", false);
         }
 
         private void log(string msg, bool visible = true)
