@@ -119,6 +119,7 @@ namespace Clarity.Integrations
                 // wait until it is complete
                 var startTime = DateTime.Now;
                 DateTime waitTimeEnd = startTime.AddMinutes(30);
+                bool jobCompleted = false;
                 while (DateTime.Now < waitTimeEnd)
                 {
                     // wait a minute
@@ -131,11 +132,12 @@ namespace Clarity.Integrations
                     if (jobCheck.status == "complete" || jobCheck.progress == 100)
                     {
                         // stop waiting
+                        jobCompleted = true;
                         break;
                     }
                 }
 
-                if (DateTime.Now >= waitTimeEnd)
+                if (!jobCompleted)
                 {
                     throw new ClarityException("BIM 360 Timed out before completing the Data Extraction?", ClarityErrorCode.Integration, Task.TargetErrorType.Transient);
 
