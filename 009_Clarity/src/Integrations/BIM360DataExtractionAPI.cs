@@ -56,7 +56,7 @@ namespace Clarity.Integrations
             request.AddHeader("Content-Type", "application/json");
             request.AddJsonBody(requestBody);
             var response = _client.Execute<DataExtractionRequestData>(request);
-            if (response.Content.Contains("The user doesn't have executive overview access"))
+            if (response.Content != null && response.Content.Contains("The user doesn't have executive overview access"))
             {
                 throw new ClarityException("The oAuth User (" + _auth.GetAuthToken().Token.Alias + ") does not have Executive Overview permission in BIM360", Clarity.PluginAPI.TaskErrorCodes.ClarityErrorCode.RetrieveParameterFailed, Telsavia.PluginAPI.Task.TargetErrorType.Transient);
             }
@@ -163,12 +163,17 @@ namespace Clarity.Integrations
                 }
                 catch (RESTTooManyCallsException ex)
                 {
+                    if (i == 2)
+                    {
+                        throw;
+                    }
+
                     if (_logFunc != null)
                     {
                         _logFunc("Received a 429. Will wait and retry...");
                     }
 
-                    System.Threading.Thread.Sleep(3000 + ex.RetryAfter); // increase the wait time, just in case
+                    System.Threading.Thread.Sleep(3000 + ex.RetryAfter * 1000); // increase the wait time, just in case
                 }
             }
 
@@ -233,17 +238,17 @@ namespace Clarity.Integrations
             {
                 RESTTooManyCallsException exception = new RESTTooManyCallsException(response.StatusCode, "Too many calls to the Autodesk APS API. Please wait and try again!");
                 // if they provide a "Retry-After" header, parse it.
-                if (response.Headers.Any(h => h.Name == "Retry-After"))
+                if (response.Headers.Any(h => string.Equals(h.Name, "Retry-After", StringComparison.OrdinalIgnoreCase)))
                 {
 
                     int delay = -1;
-                    if (int.TryParse(response.Headers.First(h => h.Name == "Retry-After").Value.ToString(),
+                    if (int.TryParse(response.Headers.First(h => string.Equals(h.Name, "Retry-After", StringComparison.OrdinalIgnoreCase)).Value.ToString(),
                             out delay))
                     {
                         exception.RetryAfter = delay;
                     }
-                    throw exception;
                 }
+                throw exception;
             }
 
             // throw a new exception
