@@ -70,6 +70,18 @@ namespace Clarity.Integrations.Tests
             }
         }
 
+        // Without the viewpoint images the issues are still kept as BCF beside their JSON.
+        [Fact]
+        public void BackupWithoutViewpointImagesStillKeepsTheIssuesAsBCF()
+        {
+            var t = NewTask("BIMTrackBackup", ("Newforma Konekt Project", Path.GetFileName(_project)), ("Backup Viewpoint Images", "false"));
+            Assert.True(Initialized("BIMTrackBackup", _root).Execute(t), t.ErrorMessage);
+
+            var zip = Assert.Single(Directory.GetFiles(Path.Combine(_root, "_ProjectArtifacts"), "BIMTrackBackup-Tower*.zip"));
+            using (var archive = ZipFile.OpenRead(zip))
+                Assert.Contains(archive.Entries, e => e.Name == "Issues.bcfzip");
+        }
+
         // The plug-in for the task type as the Windows task service loads it from its plugins folder (where the build puts
         // Clarity.Integrations.dll) and initializes it with the artifact folder.
         internal static ITaskProcessor Initialized(string type, string artifacts)

@@ -288,7 +288,6 @@ namespace Clarity.Integrations
             this.createFolderIfNecessary(issuesFolder);
             File.WriteAllText(Path.Combine(issuesFolder, "issues.json"), issuesJson.ToString());
 
-            if (_downloadViewPoints)
             {
                 JsonConvert.DeserializeObject<List<BIMTrackIssue>>(issuesJson.ToString());
                 var imagesFolder = Path.Combine(issuesFolder, "Images");
