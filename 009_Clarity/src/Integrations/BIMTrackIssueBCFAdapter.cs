@@ -73,7 +73,7 @@ namespace Clarity.Integrations
                     // this key. Lastly the viewpoint reference attribute needs to start with either
                     // Screenshot or Snapshot
                     string vpKey = Guid.NewGuid().ToString();
-                    if (vp["Image"] != null && vp["Image"]["Name"] != null)
+                    if (vp["Image"] is JObject && vp["Image"]["Name"] != null)
                         vpKey = Path.GetFileNameWithoutExtension(vp["Image"]["Name"].ToString());
 
                     var vpElem = new XElement("Viewpoints",
@@ -156,7 +156,7 @@ namespace Clarity.Integrations
             var planes = new XElement("ClippingPlanes");
             vizRoot.Add(planes);
 
-            if (obj["ViewStateSummary"] != null && obj["ViewStateSummary"]["ClippingPlanes"] != null)
+            if (obj["ViewStateSummary"] != null && obj["ViewStateSummary"]["ClippingPlanes"] is JArray)
             {
                 foreach (var plane in obj["ViewStateSummary"]["ClippingPlanes"] as JArray)
                 {
