@@ -81,7 +81,7 @@ namespace Clarity.Integrations
         private void synchFiles(string tmpFolder, Clarity.FileSync.IFileSyncApi api, IList<Clarity.FileSync.IFileSync> files, IList<Clarity.FileSync.IFileSync> diskFiles)
         {
             int counterToDownload = files.Where(f => f.Status == Clarity.FileSync.SyncEnums.SyncStatus.DoDownload || f.Status == Clarity.FileSync.SyncEnums.SyncStatus.ReplaceTarget).Count();
-            int counterToUpload = diskFiles.Where(f => f.Status == Clarity.FileSync.SyncEnums.SyncStatus.DoDownload || f.Status == Clarity.FileSync.SyncEnums.SyncStatus.ReplaceTarget).Count();
+            int counterToUpload = diskFiles.Where(f => f.Status == Clarity.FileSync.SyncEnums.SyncStatus.DoUpload || f.Status == Clarity.FileSync.SyncEnums.SyncStatus.ReplaceTarget).Count();
 
             Int32 filesUploaded = 0, filesDownloaded = 0;
             bool pwIsTarget = _projectWiseConnection != null;
