@@ -19,10 +19,10 @@ namespace Clarity.Integrations
             try
             {
                 destFile.DeleteIfExists();
-                HttpClient h5 = new HttpClient(new HttpClientHandler()
+                using (HttpClient h5 = new HttpClient(new HttpClientHandler()
                 {
                     Credentials = new NetworkCredential(user, password, domain)
-                });
+                }))
 
                 //Use the HttpCompletionOption as ResponseHeadersRead so that the reads will return when all the response header are retrieved
                 using (var responseClient = h5.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).Result)
