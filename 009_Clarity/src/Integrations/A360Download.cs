@@ -374,6 +374,15 @@ namespace Clarity.Integrations
                 if (!Path.IsPathRooted(_destinationPath))
                     throw new ClarityException("The Target Folder must be configured as a full file path: " + _destinationPath, ClarityErrorCode.PARAMETER_INVALID);
 
+                if (SecDefinition.IsBlockedDir(_destinationPath, (m) =>
+                {
+                    _currentTask.AddToLog(m, false);
+                }))
+                {
+                    throw new ApplicationException(
+                        "The destination folder: " + _destinationPath + " is protected. Tasks cannot run against protected folder locations.");
+                }
+
                 //Lets be proactive and make sure we can access the folder and write to it before we move on.
                 _destinationPath.ExistsOrCreateFolderThrow();
                 _destinationPath.TestWritable();

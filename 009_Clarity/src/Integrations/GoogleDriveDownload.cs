@@ -360,7 +360,7 @@ namespace Clarity.Integrations
             bool isPW = _projectWiseConnection != null;
             var filesAll = files.Where(f => f.Status == SyncStatus.NEWONLOCAL || f.Status == SyncStatus.NEVERSION).ToList();
             var filesDownloaded = files.Count(f => f.Status == SyncStatus.AMALGAMATED);
-            var filesUnknown = files.Count(f => f.Status != SyncStatus.AMALGAMATED && f.Status != SyncStatus.NEWONLOCAL);
+            var filesUnknown = files.Count(f => f.Status != SyncStatus.AMALGAMATED && f.Status != SyncStatus.NEWONLOCAL && f.Status != SyncStatus.NEVERSION);
             log("File(s) to download: " + filesAll.Count, true);
             log("File(s) that are already downloaded: " + filesDownloaded, true);
             if (filesUnknown > 0)
@@ -428,9 +428,8 @@ namespace Clarity.Integrations
                             saveTo.SetLastWriteTimeUtcWithRetry(f.modified_at);
                             downloaded++;
 
+                            downloadedFiles.Add(saveTo);
                         }
-
-                        downloadedFiles.Add(saveTo);
 
                     }
                     else
@@ -770,6 +769,11 @@ namespace Clarity.Integrations
                 {
                     throw new ClarityException("The Target Folder must be configured as a full file path.", TaskErrorCodes.ClarityErrorCode.TASK_TARGET_FOLDER_ERROR,
                         Telsavia.PluginAPI.Task.TargetErrorType.FolderDoesNotExist);
+                }
+
+                if (SecDefinition.IsBlockedDir(this._destinationPath, m => log(m, false)))
+                {
+                    throw new ApplicationException("The destination folder: " + this._destinationPath + " is protected. Tasks cannot run against protected folder locations.");
                 }
 
                 if (!Directory.Exists(this._destinationPath))
