@@ -23,13 +23,15 @@ namespace Clarity.Integrations.Helpers
 		{
 			int MaxRetries = 3;
 			int Delay = 1000; // 1 second
-			HttpResponseMessage response = new();
+			HttpResponseMessage response = new(HttpStatusCode.ServiceUnavailable);
 
 			for (int attempt = 1; attempt <= MaxRetries; attempt++)
 			{
 				try
 				{
-					response = await _httpClient.SendAsync(GetRequest());
+					HttpResponseMessage next = await _httpClient.SendAsync(GetRequest());
+					response.Dispose();
+					response = next;
 
 					if (response.IsSuccessStatusCode) return response;
 					else if (response.StatusCode == HttpStatusCode.RequestTimeout || 
