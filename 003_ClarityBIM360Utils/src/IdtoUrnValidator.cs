@@ -161,7 +161,7 @@ namespace Clarity.BIM360Utils
 
         public bool IsFormattedUrn(string urn)
         {
-            if (!RegionCodesToReplace.Any(code => urn.StartsWith("urn:adsk." + code + ":")))
+            if (!RegionCodesToReplace.Any(code => urn.StartsWith("urn:adsk." + code + ":")) && !urn.StartsWith("urn:adsk.wipapac:"))
             {
                 return false; // bad urn type
             }

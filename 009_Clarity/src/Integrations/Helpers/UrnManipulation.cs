@@ -102,7 +102,7 @@ namespace Clarity.Integrations.Helpers
                 return folderId;
             }
 
-            foreach (var regionCode in RegionCodesToReplace)
+            foreach (var regionCode in RegionCodesToReplace.OrderByDescending(c => c.Length))
             {
                 if (folderId.Contains(regionCode) && regionCode != code)
                 {
@@ -115,7 +115,7 @@ namespace Clarity.Integrations.Helpers
         public bool IsFormattedUrn(string urn)
         {
             // Is this urn something we can work with?
-            var isCorrectRegion = RegionCodesToReplace.Any(code => urn.StartsWith("urn:adsk." + code + ":"));
+            var isCorrectRegion = RegionCodesToReplace.Any(code => urn.StartsWith("urn:adsk." + code + ":")) || urn.StartsWith("urn:adsk.wipapac:");
             if (!isCorrectRegion)
             {
                 return false;
