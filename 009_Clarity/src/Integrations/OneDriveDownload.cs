@@ -121,7 +121,7 @@ namespace Clarity.Integrations
             FolderSyncHelper fsh = new FolderSyncHelper(_createEmptyFolders);
 
             var diskFoldersSyncCount = onedriveFolders.Count(f => f.Status == SyncEnums.SyncStatus.SyncPullNeeded);
-            var onedriveFoldersSyncCount = diskFolders.Count(f => f.Status == SyncEnums.SyncStatus.SyncPullNeeded);
+            var onedriveFoldersSyncCount = diskFolders.Count(f => f.Status == SyncEnums.SyncStatus.SyncPushNeeded);
 
             if (_synchOption == OneDriveSynchOption.UploadOnly || _synchOption == OneDriveSynchOption.SynchronizeFiles)
             {
@@ -198,8 +198,6 @@ namespace Clarity.Integrations
                         }
 
                         _currentTask.AddToLog("Downloading OneDrive File: " + OneDriveFile.name + " to " + destPath + "(" + Formatting.BytesToString(OneDriveFile.size) + ")", true);
-                        api.DownloadFile(OneDriveFile, destPath);
-
                         string destFolder = Path.GetDirectoryName(destPath);
 
                         // Lock on folder creation.  It's not necessarily thread safe and causes issues at times
@@ -224,6 +222,8 @@ namespace Clarity.Integrations
                                 }
                             }
                         }
+
+                        api.DownloadFile(OneDriveFile, destPath);
 
                         if (File.Exists(destPath))
                         {
@@ -379,7 +379,7 @@ namespace Clarity.Integrations
                 .ConvertAll(o => (OneDriveItem)o);
 
             var alreadyDownloaded = files.Count(f => f.Status == SyncEnums.SyncStatus.SyncOK);
-            var notDownloaded = files.Count(f => f.Status != SyncEnums.SyncStatus.SyncPullNeeded && f.Status != SyncEnums.SyncStatus.SyncOK);
+            var notDownloaded = files.Count(f => f.Status != SyncEnums.SyncStatus.SyncPullNeeded && f.Status != SyncEnums.SyncStatus.SyncVersionNeeded && f.Status != SyncEnums.SyncStatus.SyncOK);
 
             _currentTask.AddToLog($"File(s) to download: {sResult.Count}", true);
             _currentTask.AddToLog($"File(s) that are already downloaded: {alreadyDownloaded}", true);
@@ -459,7 +459,7 @@ namespace Clarity.Integrations
                         var localFolder = tmpFolder;
                         if (!downloadedFile.fileRelativePath.IsEmpty())
                         {
-                            localFolder = Path.Combine(localFolder, downloadedFile.fileRelativePath.Path);
+                            localFolder = Path.Combine(localFolder, (downloadedFile.fileRelativePath.PathWithoutFileName ?? "").Replace('/', '\\').TrimStart('\\'));
                         }
                         if (!Directory.Exists(localFolder))
                         {
