@@ -14,7 +14,7 @@ namespace Clarity.Integrations
         /// <param name="contents"></param>
         public static void ProcessOutputFilesForPostTaskAction(Task t, string artifactFolder, string[] contents)
         {
-            string baseDestinationPath = Path.Combine(artifactFolder, "TemporaryTaskOutput", string.Format("{0}_{1}", t.Id, t.TypeName));
+            string baseDestinationPath = Path.Combine(artifactFolder ?? string.Empty, "TemporaryTaskOutput", string.Format("{0}_{1}", t.Id, t.TypeName));
             foreach (var file in contents)
             {
                 string fileToSend = file;
