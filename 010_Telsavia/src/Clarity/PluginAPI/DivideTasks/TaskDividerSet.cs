@@ -12,7 +12,7 @@ namespace Clarity.PluginAPI.DivideTasks
 
         protected TaskDividerSet(int batchSize, T[] items) {
             _allItems = items;
-            _batchSize = batchSize > 0 ? getSmartBatchSize(items, batchSize) : 1;
+            _batchSize = batchSize > 0 ? Math.Max(1, getSmartBatchSize(items, batchSize)) : 1;
         }
 
         private IList<T[]> Chunks
@@ -31,7 +31,7 @@ namespace Clarity.PluginAPI.DivideTasks
 
         public virtual string GetChunkAsSubsetList(int i)
         {
-            return string.Join("|", _chunks[i]);
+            return string.Join("|", Chunks[i]);
         }
 
         public virtual T[] RetrieveItems(IList<string> subTaskItems)
@@ -52,7 +52,7 @@ namespace Clarity.PluginAPI.DivideTasks
 
         // If we have a small number of items to be processed, it is more efficient to create an equal number of tasks rather than some amount and a remainder.
         private int getSmartBatchSize(T[] items, int batchSize) {
-            var roundedDivision = items.Length / batchSize + 1;
+            var roundedDivision = Math.Max(1, items.Length / batchSize + (items.Length % batchSize == 0 ? 0 : 1));
             var actualSmartSize = (items.Length + roundedDivision - 1) / roundedDivision;
             return actualSmartSize;
         }
