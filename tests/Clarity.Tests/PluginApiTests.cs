@@ -62,6 +62,7 @@ namespace Clarity.Tests
         [InlineData("Could not reach BIM360", ClarityErrorCode.BIM360GeneralError)]
         [InlineData("OAuth handshake refused", ClarityErrorCode.OAuthError)]
         [InlineData("Forge said no", ClarityErrorCode.BIM360ForgeError)]
+        [InlineData("Error creating folder X:\\Out: IOException : denied. The task is running in a user security context. Verify the user has access to the path.", ClarityErrorCode.FileSystemPermissions)]
         [InlineData("Something else", ClarityErrorCode.ClarityGeneralError)]
         public void ErrorMessagesMapToCodes(string message, ClarityErrorCode expected)
         {

@@ -129,9 +129,14 @@ namespace Telsavia.PluginAPI
 
         public static int getCodeFromErrorMessage(string errMsg)
         {
-            if (_errorMsgToCode.ContainsKey(errMsg.ToLower()))
+            string lowerMsg = errMsg.ToLower();
+            string fragment = _errorMsgToCode.Keys
+                .Where(k => lowerMsg.Contains(k))
+                .OrderByDescending(k => k.Length)
+                .FirstOrDefault();
+            if (fragment != null)
             {
-                return ((int)_errorMsgToCode[errMsg.ToLower()]);
+                return ((int)_errorMsgToCode[fragment]);
             }
 
             if (errMsg.ToUpper().Contains("BIM360"))
