@@ -84,9 +84,11 @@ namespace Telsavia.PluginAPI
         {
             var startTime = DateTime.Now;
             var checkTime = 0;
+            var noStatuses = false;
             do
             {
                 var statusFromResults = taskApi.GetTaskStatuses(taskIds);
+                noStatuses = taskIds.Count > 0 && (statusFromResults == null || statusFromResults.Count == 0);
                 if (statusFromResults != null && statusFromResults.Count > 0)
                     InterpretResults(statusFromResults.Values);
                 else
@@ -94,7 +96,7 @@ namespace Telsavia.PluginAPI
                 System.Threading.Thread.Sleep(300);
                 checkTime = (int)(DateTime.Now - startTime).TotalSeconds;
                 log.Log($"Waited {checkTime} seconds for {taskIds.Count} created tasks to finish");
-            } while (SomeProcessing && checkTime < maxWaitInSeconds);
+            } while ((noStatuses || SomeProcessing) && checkTime < maxWaitInSeconds);
 
             return this;
         }
