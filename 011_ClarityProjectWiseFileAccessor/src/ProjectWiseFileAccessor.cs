@@ -26,7 +26,7 @@ namespace Clarity.ProjectWiseFileAccessor
 
         protected Action<string, bool> _logFunction;
 
-        private IDictionary<int, Action<string, bool>> _threadToLogin = new Dictionary<int, Action<string, bool>>();
+        private IDictionary<int, Action<string, bool>> _threadToLogin = new System.Collections.Concurrent.ConcurrentDictionary<int, Action<string, bool>>();
 
         private DateTime _lastCleanCache = DateTime.MinValue;
 
@@ -129,9 +129,12 @@ namespace Clarity.ProjectWiseFileAccessor
                 }
                 _lastCleanCache = System.DateTime.Now;
                 // Store the setting to parten pwCheck
-                pwCheck.SupportsIMSLogin = _useIMSLogin;
-                InfoExt("SupportsIMSLogin: " + pwCheck.SupportsIMSLogin.ToString());
-                pwCheck.ReloginInterval = _reloginIntervalInMinutes;
+                if (pwCheck != null)
+                {
+                    pwCheck.SupportsIMSLogin = _useIMSLogin;
+                    InfoExt("SupportsIMSLogin: " + pwCheck.SupportsIMSLogin.ToString());
+                    pwCheck.ReloginInterval = _reloginIntervalInMinutes;
+                }
             }
             catch (Exception e)
             {
@@ -292,7 +295,7 @@ namespace Clarity.ProjectWiseFileAccessor
             if (_threadToLogin.TryGetValue(System.Threading.Thread.CurrentThread.ManagedThreadId, out savedFunc))
             {
                 var sendMsg = message + ". " + (ex != null ? ex.Message : "");
-                _logFunction($"[FA-{System.Threading.Thread.CurrentThread.ManagedThreadId}] => {sendMsg}", false);
+                savedFunc($"[FA-{System.Threading.Thread.CurrentThread.ManagedThreadId}] => {sendMsg}", false);
             }
             else if (_logFunction != null)
             {
@@ -416,6 +419,7 @@ namespace Clarity.ProjectWiseFileAccessor
                             if (!DateTime.TryParse(pwDocument.Update_Time, out dt))
                             {
                                 _logFunction?.Invoke("Unable to parse update time '" + pwDocument.Update_Time + "' on document " + pwDocument.Name, true);
+                                dt = DateTime.Now;
                             }
                             var modelDataItem = new FileAccessorModelData(
                              pwDocument.ProjectID.ToString(),
@@ -496,7 +500,7 @@ namespace Clarity.ProjectWiseFileAccessor
                 getFolderChildren(session, folderFound, searchSubFolders, modelDataItem, folderData, folderFound.FullPath);
                 InfoExt($"Returning model data with {modelDataItem.Count} items.");
                 InfoExt($"Returning folder data with {folderData.Count} items.");
-                return (modelDataItem.Count > 0);
+                return (folderData.Count > 0);
             }
             catch (Exception e)
             {
@@ -996,6 +1000,7 @@ namespace Clarity.ProjectWiseFileAccessor
                 if (!DateTime.TryParse(createdDoc.Update_Time, out dt))
                 {
                     _logFunction?.Invoke("Unable to parse update time '" + createdDoc.Update_Time + "' on document " + createdDoc.Name, true);
+                    dt = DateTime.Now;
                 }
 
                 var actualDate = dt;
@@ -1105,7 +1110,7 @@ namespace Clarity.ProjectWiseFileAccessor
                         if (!File.Exists(checkedoutfile))
                         {
                             ErrorExt("Upload Existing: Projectwise file " + Path.GetFileName(checkedoutfile) + " does not exist and cannot be checked in!");
-                            return null;
+                            throw new ApplicationException("Upload Existing: Projectwise file " + Path.GetFileName(checkedoutfile) + " does not exist and cannot be checked in!");
                         }
 
                         try
@@ -1116,6 +1121,7 @@ namespace Clarity.ProjectWiseFileAccessor
                         catch (Exception ex)
                         {
                             InfoExt("Upload Existing: Unable to copy new file for checkin! " + ex.Message);
+                            throw;
                         }
                     }
                     catch // Free the file if there is an error after check out so that it's not stuck checked out!
@@ -1139,7 +1145,10 @@ namespace Clarity.ProjectWiseFileAccessor
                 }
 
                 DateTime dt = DateTime.Now;
-                DateTime.TryParse(doc.Update_Time, out dt);
+                if (!DateTime.TryParse(doc.Update_Time, out dt))
+                {
+                    dt = DateTime.Now;
+                }
                 var actualdate = dt;
 
                 var returnData = new CreatedVersion(doc.Name, doc.Version, doc.DocumentID.ToString(), doc.VersionNo, doc.Size, actualdate);
@@ -1652,7 +1661,7 @@ namespace Clarity.ProjectWiseFileAccessor
 
         private void makeWriteableBeforeDownload(string newLocation)
         {
-            if (_overrideProjectWiseLocalPath)
+            if (!_overrideProjectWiseLocalPath)
             {
                 return;
             }
