@@ -90,7 +90,7 @@ namespace Clarity.ProjectWiseFileAccessor
 
         internal static string GetHash(ProjectWisePluginSettings settings)
         {
-            string combine = (settings.Server.ToLower() + "_" + settings.DataSource.ToLower() + "_" + settings.User.ToLower() + "_" + settings.Password.ToLower());
+            string combine = (settings.Server.ToLower() + "_" + settings.DataSource.ToLower() + "_" + settings.User.ToLower() + "_" + (settings.Password ?? ""));
             byte[] encodedBytes = Encoding.Unicode.GetBytes(combine);
             SHA256 alg = SHA256.Create();
             byte[] result = alg.ComputeHash(encodedBytes);
