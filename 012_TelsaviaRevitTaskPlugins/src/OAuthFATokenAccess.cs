@@ -135,6 +135,7 @@ namespace Telsavia.RevitTaskPlugins
                 }
                 else
                 {
+                    HasInvalidToken = false;
                     if (msg && !string.IsNullOrEmpty(t.AuthenticatedBy))
                         log(OAuthTokenIdentifier + " Oauth token: authenticated by " + t.AuthenticatedBy + ", project '" + _projectId + "'", false);
 

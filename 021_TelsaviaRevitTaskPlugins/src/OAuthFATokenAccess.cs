@@ -92,6 +92,7 @@ namespace Telsavia.RevitTaskPlugins
                 }
                 else
                 {
+                    this.HasInvalidToken = false;
                     if (msg && !string.IsNullOrEmpty(_oAuthToken.AuthenticatedBy))
                         log($"{OAuthTokenIdentifier} Oauth token: authenticated by {_oAuthToken.AuthenticatedBy}, project '{_projectId}'");
                     return new Token()
