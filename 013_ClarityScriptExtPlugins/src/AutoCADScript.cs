@@ -203,15 +203,20 @@ namespace Clarity.ScriptExtPlugins
                 else
                 {
                     var target = file;
-                    if (Path.GetDirectoryName(target) != this._outputFolder)
+                    if (Path.GetDirectoryName(target).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) !=
+                        this._outputFolder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
                     {
                         _currentTask.AddToLog("Moving Output File " + file + " in subfolder.");
 
                         target = Path.Combine(this._outputFolder, Path.GetFileName(target));
                         target.DeleteIfExists();
                         File.Copy(file, target, true);
+                        file.DeleteIfExists();
                         _currentTask.AddToLog("Cleaning Output File " + Path.GetDirectoryName(file) + " in subfolder.");
-                        Path.GetDirectoryName(file).DeleteDirectory();
+                        if (!Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(file)).Any())
+                        {
+                            Path.GetDirectoryName(file).DeleteDirectory();
+                        }
                     }
                     this._currentTask.OutputFiles.Add(target);
                 }
@@ -224,9 +229,9 @@ namespace Clarity.ScriptExtPlugins
                     throw new ApplicationException("No output files could be pushed to ProjectWise!");
                 }
 
-                if (uploadedCount > 0 && uploadedCount < _currentTask.OutputFiles.Count)
+                if (uploadedCount > 0 && uploadedCount < files.Count)
                 {
-                    _currentTask.AddToLog(string.Format("Task Result: {0}/{1} files uploaded to ProjectWise.", uploadedCount, _currentTask.OutputFiles.Count));
+                    _currentTask.AddToLog(string.Format("Task Result: {0}/{1} files uploaded to ProjectWise.", uploadedCount, files.Count));
                 }
             }
 
@@ -465,7 +470,7 @@ namespace Clarity.ScriptExtPlugins
                         break;
                     }
 
-                    pwFolder += folder;
+                    pwFolder += folder + "\\";
                     ++pwFolders;
                 }
             }
@@ -511,7 +516,7 @@ namespace Clarity.ScriptExtPlugins
             if (this._usesInputFiles)
             {
                 this._inputFolder = this._currentTask.GetParameterValue("Input Folder");
-                this._inputFolder.Trim();
+                this._inputFolder = this._inputFolder.Trim();
                 this._inputFolder = TaskUtilities.ParseFolder(this._inputFolder, this._currentTask, this._artifactFolder);
                 this._inputFiles = this._currentTask.GetParameterValue("Input File(s)");
 
@@ -534,7 +539,7 @@ namespace Clarity.ScriptExtPlugins
                 if (this._outputTypeProjectWise)
                 {
                     this._outputProjectWiseFolder = this._currentTask.GetParameterValue("ProjectWise Folder Or URN");
-                    this._outputProjectWiseFolder.Trim();
+                    this._outputProjectWiseFolder = this._outputProjectWiseFolder.Trim();
                     this._outputProjectWiseFolder = TaskUtilities.ParseFolder(this._outputProjectWiseFolder, this._currentTask, this._artifactFolder);
                     this._versionedFile = this._currentTask.GetParameterValue("Versioned File", "No") == "Yes";
 
@@ -546,7 +551,7 @@ namespace Clarity.ScriptExtPlugins
                 else
                 {
                     this._outputFolder = this._currentTask.GetParameterValue("Output Folder");
-                    this._outputFolder.Trim();
+                    this._outputFolder = this._outputFolder.Trim();
                     this._outputFolder = TaskUtilities.ParseFolder(this._outputFolder, this._currentTask, this._artifactFolder);
                     if (string.IsNullOrEmpty(this._outputFolder))
                     {

@@ -139,16 +139,19 @@ namespace Clarity.TaskServerWinService.Tests
         }
 
         // The user's script runs in the full CAD program on each input drawing that passes the filter; what it writes
-        // into the output folder (each drawing's layouts exported to one PDF) is the task's output.
-        [Fact]
-        public void AutoCADScriptRunsOnEachFilteredInputDrawing()
+        // into the output folder (each drawing's layouts exported to one PDF) is the task's output, also where the
+        // output folder is given with a closing separator.
+        [Theory]
+        [InlineData("")]
+        [InlineData("/")]
+        public void AutoCADScriptRunsOnEachFilteredInputDrawing(string closing)
         {
             string script = Path.Combine(_root, "export.scr");
             File.WriteAllLines(script, new[] { "_.-EXPORT", "_PDF", "_All", "_No", "", "_QUIT" });
             string output = Path.Combine(_root, "out");
 
             var t = ran("AutoCADScript", _plan, Local, ("Script Path", script), ("Script Uses Input Files", "Yes"), ("Input Folder", Path.GetDirectoryName(_plan)),
-                ("Input File(s)", "*.dwg"), ("Script Produces Output Files", "Output To Disk"), ("Output Folder", output));
+                ("Input File(s)", "*.dwg"), ("Script Produces Output Files", "Output To Disk"), ("Output Folder", output + closing));
 
             Assert.Equal(new[] { "A-101.pdf", "C-201.pdf" }, outputs(t).Select(Path.GetFileName).OrderBy(f => f));
             using (PdfDocument document = PdfReader.Open(Path.Combine(output, "A-101.pdf"), PdfDocumentOpenMode.Import))
