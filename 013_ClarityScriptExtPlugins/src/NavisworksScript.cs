@@ -803,6 +803,9 @@ namespace Clarity.ScriptExtPlugins
                     AddLog("Appearance Profiler is not supported in Navisworks versions before 2023. Skipping.", true);
                     _hasAppearanceProfiler = false;
                 }
+            }
+            if (_hasAppearanceProfiler)
+            {
                 _appearanceProfilerDATfile = _currentTask.GetParameterValue("Appearance Profiler config filename");
                 if (string.IsNullOrEmpty(_appearanceProfilerDATfile))
                 {
