@@ -154,7 +154,7 @@ namespace Clarity.ScriptTasks
                                     }
                                     InputNodes.Add(configNode);
                                 }
-                                if (type.ToUpper() == "INPUTOUTPUT" || type.ToUpper() == "OUTPUT" || type.ToUpper() == "HIDDENINPUTOUTPUT")
+                                if (type.ToUpper() == "INPUTOUTPUT" || type.ToUpper() == "OUTPUT" || type.ToUpper() == "HIDDENOUTPUT" || type.ToUpper() == "HIDDENINPUTOUTPUT")
                                 {
                                     OutputFileNodes.Add(configNode);
                                 }
