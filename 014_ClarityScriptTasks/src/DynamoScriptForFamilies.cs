@@ -144,12 +144,13 @@ namespace Clarity.ScriptTasks
                 foreach (string f in files)
                 {
                     DynamoController context = null;
+                    Document fd = null;
                     try
                     {
                         loadCount++;
                         log(string.Format("Processing: [{0}/{1}]: {2}", loadCount, files.Length, f), true);
 
-                        Document fd = app.OpenDocumentFile(f);
+                        fd = app.OpenDocumentFile(f);
 
                         //Initialize our Dynamo Context
                         context = new DynamoController(_doc.Application, fd, _artifactFolder);
@@ -162,6 +163,7 @@ namespace Clarity.ScriptTasks
 
                         //clean up since these tasks can create many documents (for multiple families)
                         context.Cleanup();
+                        context = null;
 
                         //save family document
                         if (_saveRFAs)
@@ -179,6 +181,7 @@ namespace Clarity.ScriptTasks
                         }
                         log("Closing family document", false);
                         bool closeResult =  fd.Close(false);
+                        fd = null;
                         log("Close Result: " +closeResult, false);
 
                         successCount++;
@@ -192,9 +195,20 @@ namespace Clarity.ScriptTasks
                     finally
                     {
                         // clean up if we haven't done so yet.
-                        if (context != null && loadCount == files.Length)
+                        if (context != null)
                         {
                             context.Cleanup();
+                        }
+                        if (fd != null)
+                        {
+                            try
+                            {
+                                fd.Close(false);
+                            }
+                            catch (Exception ce)
+                            {
+                                log("Unable to close family document: " + ce.GetType().Name + ": " + ce.Message, false);
+                            }
                         }
                     }
                 }
