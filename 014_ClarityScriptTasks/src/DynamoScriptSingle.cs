@@ -302,16 +302,6 @@ namespace Clarity.ScriptTasks
                     }
                 }
 
-                // clean up the env variables after ( not sure why? doesn't matter? But clean it up per memory management!) 
-                foreach (TaskParameter param in _currentTask.TaskParameters)
-                {
-                    if (!param.Name.ToUpper().StartsWith("CLARITY."))
-                    {
-                        Environment.SetEnvironmentVariable(param.Name.Replace(" ", ""), "", EnvironmentVariableTarget.Process);
-                    }
-                }
-
-
                 return true; // still here? if no exceptions, success ..
             }
             catch (ApplicationException ae)
@@ -333,6 +323,15 @@ namespace Clarity.ScriptTasks
             {
                 // make sure we un-register our event handler when we are done. (per memory leak suggestions in the mailing)
                 _doc.Application.DocumentChanged -= Application_DocumentChanged;
+
+                // clean up the env variables after ( not sure why? doesn't matter? But clean it up per memory management!) 
+                foreach (TaskParameter param in t.TaskParameters)
+                {
+                    if (!param.Name.ToUpper().StartsWith("CLARITY."))
+                    {
+                        Environment.SetEnvironmentVariable(param.Name.Replace(" ", ""), "", EnvironmentVariableTarget.Process);
+                    }
+                }
             }
 
         }
