@@ -120,9 +120,10 @@ namespace Clarity.ScriptTasks
             foreach (string scriptFile in Directory.GetFiles(scriptFolder, "*.py"))
             {
                 string fileName = Path.GetFileNameWithoutExtension(scriptFile);
-                if (fileName.Length > 250)
-                    fileName = fileName.Substring(0, 250);
-                if (string.Compare(fileName, scriptName, true) == 0)
+                string cutName = fileName;
+                if (cutName.Length > scriptName.Length)
+                    cutName = cutName.Substring(0, scriptName.Length);
+                if (string.Compare(cutName, scriptName, true) == 0)
                     return fileName;
             }
 
