@@ -70,7 +70,7 @@ namespace Clarity.ScriptTasks
             {
                 return true;
             }
-            return openLiveLocalParam.Value == "No";
+            return openLiveLocalParam.Value == "No" || openLiveLocalParam.Value == "Yes";
         }
 
         public bool DetachModel(Task t)
