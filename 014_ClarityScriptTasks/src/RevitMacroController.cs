@@ -138,7 +138,7 @@ namespace Clarity.ScriptTasks
                         var exparts = expected.Split(':');
                         if (exparts.Length >=3)
                         {
-                            if (string.Compare(macro, exparts[2]) == 0)
+                            if (string.Compare(macro, expected) == 0 || string.Compare(macro, exparts[2]) == 0)
                             {
                                 foundMacro = true;
                                 break;
