@@ -263,7 +263,7 @@ namespace Clarity.TaskPlugInUtility
                 {
                     if (!excludeFoldersRegex.Exists((f) => new System.Text.RegularExpressions.Regex(f, System.Text.RegularExpressions.RegexOptions.IgnoreCase).IsMatch(Path.GetDirectoryName(file))))
                     {
-                        ZipFileExtensions.CreateEntryFromFile(archive, file, Path.GetFileName(file), System.IO.Compression.CompressionLevel.Optimal);
+                        ZipFileExtensions.CreateEntryFromFile(archive, file, file.Replace(folderOfFiles, "").TrimStart('\\', '/'), System.IO.Compression.CompressionLevel.Optimal);
                     }
 
                 }

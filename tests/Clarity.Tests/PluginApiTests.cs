@@ -128,5 +128,28 @@ namespace Clarity.Tests
                 Directory.Delete(root, true);
             }
         }
+
+        // A published project's models of the same name in different folders each keep their own entry, under their folder.
+        [Fact]
+        public void CreateZipKeepsFilesOfTheSameNameInTheirFolders()
+        {
+            var root = Path.Combine(Path.GetTempPath(), "ziptask-" + Guid.NewGuid());
+            var src = Directory.CreateDirectory(Path.Combine(root, "publish")).FullName;
+            foreach (var folder in new[] { "Arch", "Struct" })
+                File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(src, folder)).FullName, "Tower.rvt"), folder);
+            try
+            {
+                var zip = new ZipTask((m, ui) => { }, "PublishProject").CreateZip(src, Directory.CreateDirectory(Path.Combine(root, "out")).FullName,
+                    task("ZIP Filename", "Tower-models.zip"), false, new System.Collections.Generic.List<string> { ".+_BACKUP", "REVIT_TEMP", "CENTRALCACHE" });
+
+                using (var archive = ZipFile.OpenRead(zip))
+                    Assert.Equal(new[] { Path.Combine("Arch", "Tower.rvt"), Path.Combine("Struct", "Tower.rvt") },
+                                 archive.Entries.Select(e => e.FullName).OrderBy(n => n));
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
     }
 }
