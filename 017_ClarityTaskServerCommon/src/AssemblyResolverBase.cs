@@ -127,7 +127,7 @@ namespace Clarity.TaskServerCommon
                 if (string.IsNullOrEmpty(tryfile) || !File.Exists(tryfile))
                 {
                     log("Unable to preload " + dll);
-                    return;
+                    continue;
                 }
                 log("Preload dll: " + tryfile);
                 try
