@@ -93,6 +93,7 @@ namespace Clarity.TaskServerCommon
                     log($"{OAuthTokenIdentifier} Oauth token: authenticated by {approval.AuthenticatedBy}, project '{_projectId}'");
                 }
 
+                HasInvalidToken = false;
                 return new Token()
                 {
                     AccessToken = approval.AccessToken,
@@ -149,7 +150,7 @@ namespace Clarity.TaskServerCommon
                         }
                     }
 
-                    log($"Refreshing OAuth Token (Expiration date : {newToken.ExpireDate:f})...");
+                    log($"Refreshing OAuth Token (Expiration date : {newToken?.ExpireDate:f})...");
                     IOAuthManager manager = DistributedTasksFactory.GetOAuthManager(_server, _serverType);
                     if (string.IsNullOrEmpty(_projectId))
                     {
@@ -189,6 +190,10 @@ namespace Clarity.TaskServerCommon
         private Token checkLatestAuthToken(Token priorToken)
         {
             var newToken = getLatestAuthToken();
+            if (newToken == null)
+                return null;
+            if (priorToken == null)
+                return newToken.ExpireDate > DateTime.UtcNow ? newToken : null;
             if (newToken.AccessToken != priorToken.AccessToken)
                 log($"Comparing the prior token to a DIFFERENT token aquired from api.");
             else

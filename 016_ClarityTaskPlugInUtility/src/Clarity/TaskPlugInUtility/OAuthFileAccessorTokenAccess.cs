@@ -85,6 +85,7 @@ namespace Clarity.TaskPlugInUtility
                     HasInvalidToken = true;
                     return null;
                 }
+                HasInvalidToken = false;
                 return new Token { AccessToken = token.AccessToken, RefreshToken = token.RefreshToken, Additional = token.Additional, ExpireDate = token.ExpireDate };
             }
             catch (Exception e)
