@@ -98,6 +98,27 @@ namespace Clarity.TaskServerCommon.Tests
             }
         }
 
+        // Output files of the same name from different folders each reach the deliverables.
+        [Fact]
+        public void DeliverablesKeepOutputFilesOfTheSameNameFromDifferentFolders()
+        {
+            var t = task("File");
+            foreach (var level in new[] { "Level 1", "Level 2" })
+            {
+                var file = Path.Combine(Directory.CreateDirectory(Path.Combine(_folder, level)).FullName, "A101.pdf");
+                File.WriteAllText(file, level);
+                t.OutputFiles.Add(file);
+            }
+
+            new DeliverablesCollector(t, (m, b) => { }).Collect(_folder, _folder);
+
+            using (var deliverables = ZipFile.OpenRead(Path.Combine(_folder, "outputFiles.zip")))
+            {
+                Assert.Equal(new[] { "Level 1", "Level 2" },
+                             deliverables.Entries.Select(e => new StreamReader(e.Open()).ReadToEnd()).OrderBy(c => c));
+            }
+        }
+
         // Output kept on the task server: the task goes back without its output files.
         [Fact]
         public void TaskOutputLeavesOutTheFilesWhenNotSendingThemToTheCloud()

@@ -28,6 +28,7 @@ namespace Clarity.TaskServerCommon.OutputCollection
             {
 
                 var outputFile = System.IO.Path.Combine(outputLocation, "outputFiles.zip");
+                var usedNames = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                 foreach (var item in _currentTask.OutputFiles)
                 {
@@ -35,7 +36,11 @@ namespace Clarity.TaskServerCommon.OutputCollection
                         continue;
                     var itemInfo = new System.IO.FileInfo(item);
                     log("  => Moving output file " + item + " Size:  " + Formatting.BytesToString(itemInfo.Length) + " to temp output folder: " + workingTempOut, true);
-                    var fileCopyLoc = System.IO.Path.Combine(workingTempOut, System.IO.Path.GetFileName(item));
+                    var copyName = System.IO.Path.GetFileName(item);
+                    var dupIndex = 1;
+                    while (!usedNames.Add(copyName))
+                        copyName = System.IO.Path.GetFileNameWithoutExtension(item) + "_" + dupIndex++ + System.IO.Path.GetExtension(item);
+                    var fileCopyLoc = System.IO.Path.Combine(workingTempOut, copyName);
                     try
                     {
                         if (System.IO.File.Exists(fileCopyLoc))
