@@ -235,7 +235,7 @@ namespace Clarity.TaskServerCommon
                     addToTaskLog(_mgr,t, $"Processing post task action {++paramactioncnt} of {action.Parameters.Count}: {ptaName}" + (moveOrCopyParam != "" ? $": {moveOrCopyParam}" : ""));
                     var snmoveacton = false;
                     cnt = executeSingle(t, ptaName, TaskPostAction.GetParameters(param.Value), ref snmoveacton) ? ++cnt : cnt;
-                    if (sendFiles) sendFiles = snmoveacton;
+                    if (snmoveacton) sendFiles = true;
                 }
                 catch (Exception ex)
                 {
