@@ -93,7 +93,7 @@ namespace Clarity.TaskServerCommon
                 if (plugIns.SupportsProjectWise())
                 {
                     var pMgr = DistributedTasksFactory.GetProjectPluginSettingsManager(_server);
-                    var pwSettings = pMgr?.GetProjectSettings("PROJECTWISE", _projectId);
+                    var pwSettings = pMgr?.GetProjectSettings("PROJECTWISE", _projectId) ?? new Dictionary<string, string>();
                     pwSettings["IMSLoginConfigured"] = _IMSLoginConfigured.ToString();
 
                     currSettings["PROJECTWISE"] = pwSettings;
