@@ -91,6 +91,7 @@ namespace Clarity.TaskServerCommon
             {
                 return _mutex;
             }
+            _mutex.Dispose();
             return null;
         }
 

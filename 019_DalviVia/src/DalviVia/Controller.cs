@@ -1501,6 +1501,7 @@ namespace DalviVia
             var mutex = name.GetMutexByName((m) => { _log.Info(m); });
             if (mutex.WaitOne(TimeSpan.FromSeconds(1), exitContext: true) == false)
             {
+                mutex.Dispose();
                 return null;
             }
             return mutex;
