@@ -477,7 +477,7 @@ namespace Telsavia.RevitTaskPlugins
         {
             string fileDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string assy = args.Name.Substring(0, args.Name.IndexOf(","));
-            string file = Path.Combine(_libsDir, assy + ".dll");
+            string file = Path.Combine(_libsDir ?? fileDir, assy + ".dll");
             log("Handling Lib Loading   => " + file, false);
             if (!File.Exists(file))
             {

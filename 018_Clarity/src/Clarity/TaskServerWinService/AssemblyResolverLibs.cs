@@ -28,7 +28,7 @@ namespace Clarity.TaskServerWinService
 
             if (!AssemblyResolverUtils.IsLib(asmName.ToLower())) return null;
 
-            string asmfile = Path.Combine(_libsDir, asmName + ".dll");
+            string asmfile = Path.Combine(_libsDir ?? Path.GetDirectoryName(ownerAssembly.Location), asmName + ".dll");
             log("Handling Lib Loading   => " + asmfile);
 
             if (!File.Exists(asmfile))
