@@ -28,7 +28,7 @@ namespace Clarity.TaskServerWinService
 
             if (!AssemblyResolverUtils.IsPostTaskAction(asmName.ToLower())) return null;
 
-            string asmfile = Path.Combine(_ptaDir, asmName + ".dll");
+            string asmfile = _ptaDir == null ? null : Path.Combine(_ptaDir, asmName + ".dll");
             log("Handling  Post Task Action Loading   => " + asmfile);
 
             if (!File.Exists(asmfile))
