@@ -37,7 +37,7 @@ namespace Clarity.TaskServerWinService
             _centralServer = centralServer;
             _fileAccessMgr = fileAccessMgr;
             _configuration = config;
-            _selectProjectManager = Clarity.BIM360Utils.DesktopConnector.SelectSyncProjects.AutodeskSelectProjectManager.Factory.getTaskExecuteSelectProjectMgr(true, (m, b) => { log(m); });
+            _selectProjectManager = Clarity.BIM360Utils.DesktopConnector.SelectSyncProjects.AutodeskSelectProjectManager.Factory.getTaskExecuteSelectProjectMgr(true, (m, b) => { log(m, b); });
         }
 
         /// <summary>
@@ -153,7 +153,7 @@ namespace Clarity.TaskServerWinService
                     log("User Interactive: Local Desktop connector api downloading " + (allOfProject ? "'All of Project'" : "'Current Project'") + " files.");
                     IList<string> downloadedFiles = apiWrapper.EnsureFolderIsSynced(DesktopConnectorWrapper.DriveType.BIM360, hub, proj, allOfProject ? "" : Path.GetDirectoryName(t.Target), true, Path.GetExtension(t.Target));
                     log(string.Format("User Interactive: Local Desktop connector api downloaded {0} files: {1}", downloadedFiles.Count, string.Join(",", downloadedFiles)));
-                    filename = (from x in downloadedFiles where x.ToUpper().EndsWith(Path.GetFileName(t.Target).ToUpper()) select x).FirstOrDefault();
+                    filename = (from x in downloadedFiles where string.Equals(Path.GetFileName(x), Path.GetFileName(t.Target), StringComparison.OrdinalIgnoreCase) select x).FirstOrDefault();
                     log("User Interactive: Local Desktop Connector api returned synced file: " + filename, true);
 
                     if (!string.IsNullOrEmpty(filename) && File.Exists(filename))
@@ -260,7 +260,7 @@ namespace Clarity.TaskServerWinService
                         if (Process.GetProcessesByName("ClarityTaskTray").Length == 0)
                             dcErrorMsg += " Clarity Task Tray is not running. This is required to complete 'Auto-Select Desktop Connector Projects'.";
 
-                        if (Process.GetProcessesByName("services").Length > 0)      // Is the windows services dialog open
+                        if (Process.GetProcessesByName("mmc").Any(p => p.MainWindowTitle.Contains("Services")))      // Is the windows services dialog open
                             dcErrorMsg += " Windows Services dialog is displayed on the task server and can interfere in the 'Auto-Select Desktop Connector Projects'. Please close it to allow the task to run.";
                     }
                     if (!_configuration.AdjustDesktopConnectorProjects)
@@ -281,7 +281,7 @@ namespace Clarity.TaskServerWinService
                         if (Process.GetProcessesByName("ClarityTaskTray").Length == 0)
                             errorMsg += " Clarity Task Tray is not running. This is required to complete 'Auto-Select Desktop Connector Projects'.";
 
-                        if (Process.GetProcessesByName("services").Length > 0)      // Is the windows services dialog open
+                        if (Process.GetProcessesByName("mmc").Any(p => p.MainWindowTitle.Contains("Services")))      // Is the windows services dialog open
                             errorMsg += " Windows Services dialog is displayed on the task server and can interfere in the 'Auto-Select Desktop Connector Projects'. Please close it to allow the task to run.";
                     }
 
