@@ -134,6 +134,7 @@ namespace Clarity.TaskServerWinService
                 {
                     _log.Info("Launching upgrade failed.");
                     SendStatus("Error");
+                    _setWatching?.Invoke(true);
                 }
                 else
                 {
@@ -236,9 +237,9 @@ namespace Clarity.TaskServerWinService
             }
             _log.Info("Initiating Task Server Upgrade Process.");
 
+            _stopwatch.Restart();
             _runUpgradeTimer.Start();
             _runUpgradeTimer_Elapsed(null, null);
-            _stopwatch.Start();
             return true;
         }
 
