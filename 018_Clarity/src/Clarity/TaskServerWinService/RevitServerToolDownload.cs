@@ -64,15 +64,19 @@ namespace Clarity.TaskServerWinService
                 UseShellExecute = false,
                 RedirectStandardError = true,
             };
-            Process proc = Process.Start(procStart);
-            try
+            using (Process proc = Process.Start(procStart))
             {
-                string error = proc.StandardError.ReadToEnd();
-                if (!string.IsNullOrEmpty(error) && _log != null)
-                    _log("Error downloading from Revit Server: " + error);
+                try
+                {
+                    string error = proc.StandardError.ReadToEnd();
+                    if (!string.IsNullOrEmpty(error) && _log != null)
+                        _log("Error downloading from Revit Server: " + error);
+                }
+                catch { }
+                proc.WaitForExit();
+                if (proc.ExitCode != 0)
+                    return "";
             }
-            catch { }
-            proc.WaitForExit();
             return target;
         }
 

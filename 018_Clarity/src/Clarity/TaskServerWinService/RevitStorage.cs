@@ -136,8 +136,8 @@ namespace Clarity.TaskServerWinService
                 string localTarget = Path.Combine(tmpDir, Path.GetFileName(link.FullPath));
                 try
                 {
-                    revitServerToolDownload.Download(link.FullPath, localTarget);
-                    i++;
+                    if (!string.IsNullOrEmpty(revitServerToolDownload.Download(link.FullPath, localTarget)))
+                        i++;
                 }
                 catch (Exception ex)
                 {
