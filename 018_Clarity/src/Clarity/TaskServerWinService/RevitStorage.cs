@@ -33,7 +33,7 @@ namespace Clarity.TaskServerWinService
         public bool CanDownloadFromRevitServer { get { return _rsDownload != null; } }
         public RevitStorage(string tmpDir, bool recurse = true, Action<string> log = null, RevitServerToolDownload rsDownload = null)
         {
-            _recurse = true;
+            _recurse = recurse;
             _log = log;
             _rsDownload = rsDownload;
             _tmpDir = tmpDir;
@@ -48,10 +48,14 @@ namespace Clarity.TaskServerWinService
             }
             allFilenames.Add(Path.GetFileName(filename));
 
+            string openPath = filename;
             if (!File.Exists(filename))
             {
                 if (CanDownloadFromRevitServer)
-                    _rsDownload.Download(filename, Path.Combine(_tmpDir, Path.GetFileName(filename)));
+                {
+                    openPath = Path.Combine(_tmpDir, Path.GetFileName(filename));
+                    _rsDownload.Download(filename, openPath);
+                }
                 else
                 {
                     throw new FileNotFoundException(filename);
@@ -66,7 +70,7 @@ namespace Clarity.TaskServerWinService
                 storageRoot = (StorageInfo)InvokeStorageRootMethod(
                                                   null,
                                                  "Open",
-                                                  new object[] { filename, FileMode.Open, FileAccess.Read, FileShare.Read });
+                                                  new object[] { openPath, FileMode.Open, FileAccess.Read, FileShare.Read });
 
                 success = true;
 
