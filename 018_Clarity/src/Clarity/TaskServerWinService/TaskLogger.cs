@@ -32,7 +32,7 @@ namespace Clarity.TaskServerWinService
                 bool isEnabled = false;
                 try
                 {
-                    RegistryKey ClarityQATestingKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ClarityQATesting");
+                    using (RegistryKey ClarityQATestingKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ClarityQATesting"))
                     if (ClarityQATestingKey != null)
                     {
                         var value = ClarityQATestingKey.GetValue("Enabled");
