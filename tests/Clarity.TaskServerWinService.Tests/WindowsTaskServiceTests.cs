@@ -35,7 +35,8 @@ namespace Clarity.TaskServerWinService.Tests
         }
 
         // Behind the licence check: the consumer takes tasks while fewer than its capacity (5) run; at capacity it
-        // takes more only once the host no longer lists its running tasks.
+        // takes more only once the host no longer lists its running tasks, and then drops them all, a task sequence's
+        // child too, from its running list.
         [Fact]
         public void AtCapacityTheConsumerTakesNoMoreTasksUntilTheHostListsThemFinished()
         {
@@ -45,7 +46,7 @@ namespace Clarity.TaskServerWinService.Tests
             var release = new ManualResetEventSlim();
             var consumer = consumerOf(manager);
             foreach (var t in running)
-                consumer.QueueForProcessing(container(t, new WindowsPlugin(_ => release.Wait(60000))));
+                consumer.QueueForProcessing(container(t, new WindowsPlugin(_ => release.Wait(60000)), t.Id == 5 ? task(50) : null));
 
             new Thread(consumer.StartProcessing) { IsBackground = true }.Start();
             SpinWait.SpinUntil(() => consumer.InProcessQueueCount == 5, 20000);
@@ -53,6 +54,7 @@ namespace Clarity.TaskServerWinService.Tests
             Assert.False(consumer.CanClaim());
             running = new List<Task>();
             Assert.True(consumer.CanClaim());
+            Assert.Equal(0, consumer.InProcessQueueCount);
             release.Set();
         }
 
@@ -107,6 +109,19 @@ namespace Clarity.TaskServerWinService.Tests
             Assert.Equal("No sheets to print", t.ErrorMessage);
         }
 
+        // A task whose processor is no Windows plug-in is not run: the host has it in error.
+        [Fact]
+        public void ATaskWhoseProcessorIsNoWindowsPluginIsReportedInError()
+        {
+            var t = task(7);
+            var manager = taskManager();
+
+            Assert.False(consumerOf(manager).runOneTask(container(t, Mock.Of<ITaskProcessor>()).TaskData[0]));
+
+            manager.Verify(m => m.SetTaskInErrored(t));
+            Assert.Equal(TaskManagerConsts.TaskStatusEnum.Error, t.Status);
+        }
+
         // When the service stops, its running task is failed with the reason and its claimed, not yet started task
         // goes back to the host as new.
         [Fact]
@@ -136,9 +151,14 @@ namespace Clarity.TaskServerWinService.Tests
             return new WindowsTaskConsumer(manager.Object, new Configuration(), AppDomain.CurrentDomain.BaseDirectory, new WindowsTaskKiller(), "central");
         }
 
-        private static TaskDataContainer container(Task t, ITaskProcessor plugin)
+        private static TaskDataContainer container(Task t, ITaskProcessor plugin, Task sequence = null)
         {
             var container = new TaskDataContainer { Task = t };
+            if (sequence != null)   // t runs as the child of a task sequence, whose container goes by the sequence's id
+            {
+                var wrapper = typeof(TaskDataContainer).GetProperty("TaskWrapper");
+                wrapper.SetValue(container, Activator.CreateInstance(wrapper.PropertyType, sequence, new List<Task> { t }, (Action<string>)(_ => { })));
+            }
             container.TaskData.Add(new WindowsTaskConsumerData { Task = t, TaskId = t.Id, TaskProcessor = plugin, ArtifactPath = AppDomain.CurrentDomain.BaseDirectory });
             return container;
         }

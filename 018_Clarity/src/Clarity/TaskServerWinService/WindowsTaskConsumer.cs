@@ -277,7 +277,7 @@ namespace Clarity.TaskServerWinService
         else
         {
           log.Info("Task " + currentTask + " is not a valid Windows Task Server Type!");
-          return false;
+          throw new ApplicationException("Task " + currentTask + " is not a valid Windows Task Server Type!");
         }
         if (currentTask.ParentId.HasValue)
         {
@@ -542,6 +542,8 @@ namespace Clarity.TaskServerWinService
         currentTask.ErrorMessage = e.Message;
 
         logException("EXCEPTION in Task: " + currentTask, e, true);
+        taskData.RemoveFromDSCheck();
+        taskData.FreeResources();
         if (icloud!=null)
           icloud?.SendOutputToCloud(_manager, _configuration.ProcessFilesWithChunking);
         _manager.SetTaskInErrored(currentTask);
@@ -566,6 +568,8 @@ namespace Clarity.TaskServerWinService
         currentTask.ErrorMessage = CEx.Message;
         currentTask.ErrorNumber = ((int)CEx.ClarityErrorCode);
         logException("EXCEPTION in Task: " + currentTask, CEx, false);
+        taskData.RemoveFromDSCheck();
+        taskData.FreeResources();
         if (icloud!=null) 
           icloud?.SendOutputToCloud(_manager, _configuration.ProcessFilesWithChunking);
         _manager.SetTaskInErrored(currentTask);
@@ -588,6 +592,8 @@ namespace Clarity.TaskServerWinService
         currentTask.ErrorMessage = e.Message + " Developer Info: " + e.StackTrace;
         currentTask.ErrorNumber = 1;
         logException("EXCEPTION in Task: " + currentTask, e, false);
+        taskData.RemoveFromDSCheck();
+        taskData.FreeResources();
         if (icloud!=null)
           icloud?.SendOutputToCloud(_manager, _configuration.ProcessFilesWithChunking);
         _manager.SetTaskInErrored(currentTask);
@@ -706,7 +712,7 @@ namespace Clarity.TaskServerWinService
             if (!taskStillRunning.Contains(child.TaskId))
             {
               TaskDataContainer removed;
-              if (_taskInProcessQueue.TryRemove(child.TaskId, out removed))
+              if (_taskInProcessQueue.TryRemove(keyValPair.Key, out removed))
               {
                 log.Info(string.Format("Removed task {0} from in-progress list.", child));
               }
