@@ -48,6 +48,7 @@ namespace Clarity.TaskServerWinService
         {
             log.Info($"Selecting project from desktop connector in pipe client");
 
+            PipeClient _pipeClient = null;
             try
             {
                 _pipeInstanceTypeIdentifier = "Select Project From Desktop Connector";
@@ -61,7 +62,7 @@ namespace Clarity.TaskServerWinService
 
                 log.Info($"[{_pipeInstanceTypeIdentifier}] Creating client pipe: {PipeName.GetPipeName(Constants.TASKTRAY_PIPE, Constants.TASKTRAY_NAME, PipeName.PipeNameSessionType.CurrentSession)}");
                 string _pipeName = PipeName.GetPipeName(Constants.TASKTRAY_PIPE, Constants.TASKTRAY_NAME, PipeName.PipeNameSessionType.CurrentSession);
-                PipeClient _pipeClient = new PipeClient(".", _pipeName, (p => { p.ReadStringAsync(); }));
+                _pipeClient = new PipeClient(".", _pipeName, (p => { p.ReadStringAsync(); }));
                 _pipeClient.DataReceived += (sndr, args) => { ProcessPipeMessage(args.String); };
                 _pipeClient.PipeClosed += (sndr, args) => { ProcessPipeClosed(args); };
 
@@ -84,12 +85,14 @@ namespace Clarity.TaskServerWinService
             catch (Exception ex)
             {
                 log.Info($"[{_pipeInstanceTypeIdentifier}] Error Connecting to Task Tray pipe server : " + ex.Message);
+                _pipeClient?.Stop();
 
                 return false;
             }
         }
         public bool DownloadFromDesktopConnector(string hubName, string projName, string pathToDownload, string targetFilename, bool downloadPublishedIfNoSync = false)
         {
+            PipeClient _pipeClient = null;
             try
             {
                 _pipeInstanceTypeIdentifier = "Download/Sync from Desktop Connector";
@@ -112,7 +115,7 @@ namespace Clarity.TaskServerWinService
                     log.Info($"[{_pipeInstanceTypeIdentifier}] Full Project Desktop Connector Sync, wait time will be increased.");
                 }
 
-                PipeClient _pipeClient = new PipeClient(".", _pipeName, (p => { p.ReadStringAsync(); }));
+                _pipeClient = new PipeClient(".", _pipeName, (p => { p.ReadStringAsync(); }));
                 _pipeClient.DataReceived += (sndr, args) => { ProcessPipeMessage(args.String); };
                 _pipeClient.PipeClosed += (sndr, args) => { ProcessPipeClosed(args); };
 
@@ -145,6 +148,7 @@ namespace Clarity.TaskServerWinService
             catch (Exception ex)
             {
                 log.Info($"[{_pipeInstanceTypeIdentifier}] Error Connecting to Task Tray pipe server : " + ex.Message);
+                _pipeClient?.Stop();
             }
 
             return false;
