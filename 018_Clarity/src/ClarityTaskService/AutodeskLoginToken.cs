@@ -14,6 +14,7 @@ namespace ClarityTaskService
     class AutodeskLoginToken
     {
         static readonly ILog _Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        readonly object _StateLock = new object();
         internal static AutodeskLoginToken Instance { get; private set; } = new AutodeskLoginToken();
 
         internal DateTime? CurrentTokenExpiration { get; private set; }
@@ -88,35 +89,41 @@ namespace ClarityTaskService
         internal void SetStateIsGood(DateTime currentExpiration, string appName)
         {
             _Log.Info("BIM360 Token State is GOOD until "+currentExpiration.ToString()+", thanks to "+appName);
-            Initialized = true;
-            HasEverHadAGoodToken = true;
-            var previousExpiration = CurrentTokenExpiration;
-            CurrentTokenExpiration = currentExpiration;
-            if (!IsValid)
+            lock (_StateLock)
             {
-                LastChangeDate = DateTime.Now;
-                IsValid = true;
+                Initialized = true;
+                HasEverHadAGoodToken = true;
+                var previousExpiration = CurrentTokenExpiration;
+                CurrentTokenExpiration = currentExpiration;
+                if (!IsValid)
+                {
+                    LastChangeDate = DateTime.Now;
+                    IsValid = true;
+                }
+                if (currentExpiration != previousExpiration)
+                {
+                    if (previousExpiration.HasValue)
+                        RefreshCount++;
+                }
+                AppLastChanged = appName;
             }
-            if (currentExpiration != previousExpiration)
-            {
-                if (previousExpiration.HasValue)
-                    RefreshCount++;
-            }
-            AppLastChanged = appName;
         }
 
         internal void SetStateIsBad(string appName)
         {
             _Log.Warn("BIM360 Token state is BAD. AppName: "+appName);
-            Initialized = true;
-            if (IsValid)
+            lock (_StateLock)
             {
-                LastChangeDate = DateTime.Now;
-                IsValid = false;
+                Initialized = true;
+                if (IsValid)
+                {
+                    LastChangeDate = DateTime.Now;
+                    IsValid = false;
+                }
+                CurrentTokenExpiration = null;
+                AppLastChanged = appName;
+                RefreshCount = 0;
             }
-            CurrentTokenExpiration = null;
-            AppLastChanged = appName;
-            RefreshCount = 0;
         }
 
         internal bool IsSendingAlertAppropriate()
