@@ -282,13 +282,13 @@ namespace ClarityTaskService
 
         internal void Resume()
         {
-            _log.Debug("==> SR_MESSAGING " + _serverName + ":" + _hubConnection.ConnectionId + " Resume Hub connection");
+            _log.Debug("==> SR_MESSAGING " + _serverName + ":" + _hubConnection?.ConnectionId + " Resume Hub connection");
             _isPaused = false;
         }
 
         private void pauseHubConnection()
         {
-            _log.Debug("==> SR_MESSAGING " + _serverName + ":" + _hubConnection.ConnectionId + " Pause Hub connection");
+            _log.Debug("==> SR_MESSAGING " + _serverName + ":" + _hubConnection?.ConnectionId + " Pause Hub connection");
             _isPaused = true;
         }
 

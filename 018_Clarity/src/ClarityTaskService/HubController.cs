@@ -119,7 +119,7 @@ namespace ClarityTaskService
         {
             try
             {
-                _log.Debug("==> SR_MESSAGING " + _serverName + ":" + _hubConnection.ConnectionId + " Kill Hub connection to server " + _hubConnection.State.ToString());
+                _log.Debug("==> SR_MESSAGING " + _serverName + ":" + _hubConnection?.ConnectionId + " Kill Hub connection to server " + _hubConnection?.State.ToString());
                 _isKilled = true;
                 FreeHubEvents();
                 if (_hubConnection != null)
@@ -135,7 +135,7 @@ namespace ClarityTaskService
         {
             try
             {
-                _log.Debug("==> SR_MESSAGING " + _serverName + ":" +  _hubConnection.ConnectionId + " Close Hub connection to server " + _hubConnection.State.ToString());
+                _log.Debug("==> SR_MESSAGING " + _serverName + ":" +  _hubConnection?.ConnectionId + " Close Hub connection to server " + _hubConnection?.State.ToString());
                 if (_hubConnection != null)
                 {
                     FreeHubEvents();
@@ -238,13 +238,13 @@ namespace ClarityTaskService
 
         internal void Resume()
         {
-            _log.Debug("==> SR_MESSAGING " + _serverName + ":" +  _hubConnection.ConnectionId + " Resume Hub connection" );
+            _log.Debug("==> SR_MESSAGING " + _serverName + ":" +  _hubConnection?.ConnectionId + " Resume Hub connection" );
             _isPaused = false;
         }
 
         private void pauseHubConnection()
         {
-            _log.Debug("==> SR_MESSAGING " + _serverName + ":" + _hubConnection.ConnectionId + " Pause Hub connection" );
+            _log.Debug("==> SR_MESSAGING " + _serverName + ":" + _hubConnection?.ConnectionId + " Pause Hub connection" );
             _isPaused = true;
         }
 
