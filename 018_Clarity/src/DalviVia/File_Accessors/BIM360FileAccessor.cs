@@ -34,6 +34,7 @@ namespace DalviVia.File_Accessors
 
         public FilesDownloaded Download(DownloadData dData)
         {
+            var previousLogFunction = _logFunction;
             if (dData.Log != null)
                 _logFunction = dData.Log;
             if(_logFunction != null)
@@ -46,7 +47,7 @@ namespace DalviVia.File_Accessors
                 if(string.IsNullOrEmpty(targetFolder))
                     throw new ApplicationException("Unable to get target folder from file accessor " + dData.FileTo);
                 
-                var oAuthTokenManager = new Clarity.TaskServerCommon.OAuthTokenAccess(_projectData.Server, (m) => _logFunction(m, false), _projectData.ClarityProjectId);
+                var oAuthTokenManager = new Clarity.TaskServerCommon.OAuthTokenAccess(_projectData.Server, (m) => _logFunction?.Invoke(m, false), _projectData.ClarityProjectId);
                 if(oAuthTokenManager == null)
                     throw new ApplicationException("Error accessing Clarity oAuth Api.");
                 var cToken = oAuthTokenManager.GetAuthToken();
@@ -71,14 +72,14 @@ namespace DalviVia.File_Accessors
                     Directory.CreateDirectory(targetFolder);
                 if(File.Exists(tryDownloadTo))
                 {
-                    dData.Log("Cleaning up existing target: " + tryDownloadTo, false);
+                    dData.Log?.Invoke("Cleaning up existing target: " + tryDownloadTo, false);
                     try
                     {
                         File.Delete(tryDownloadTo);
                     }
                     catch(Exception ex)
                     {
-                        dData.Log("Unable to delete existing model: " + tryDownloadTo + " Exception: " + ex.ToString(), false);
+                        dData.Log?.Invoke("Unable to delete existing model: " + tryDownloadTo + " Exception: " + ex.ToString(), false);
                     }
                 }
                 Tuple<bool,String> result = dl.GetDownloadUtil().DownloadItem(_projectData.PlatFormProjectId, null, urn, tryDownloadTo, default(BIM360Download.UnzipOptions), "");
@@ -93,17 +94,17 @@ namespace DalviVia.File_Accessors
                     return downloadedFiles;
                 }
                 var tt = DateTime.Now - dt;
-                _logFunction("Download completed", false);
+                _logFunction?.Invoke("Download completed", false);
             }
             catch (AggregateException ex)
             {
                 downloadedFiles.Add(dData.FileTo, false);
-                _logFunction("Failed to download BIM360 document:  " + Path.GetFileName(dData.FileFrom) + " to folder " + dData.FileTo + "."+ ex.GetType().Name + ": " + ex.Message, true);
+                _logFunction?.Invoke("Failed to download BIM360 document:  " + Path.GetFileName(dData.FileFrom) + " to folder " + dData.FileTo + "."+ ex.GetType().Name + ": " + ex.Message, true);
                 foreach(var iEx in ex.InnerExceptions)
                 {
-                    _logFunction("  ==> Inner Exception: " + iEx.GetType().Name + ": " + iEx.Message, true);
+                    _logFunction?.Invoke("  ==> Inner Exception: " + iEx.GetType().Name + ": " + iEx.Message, true);
                 }
-                _logFunction("StackTrace: " + ex.StackTrace, false);
+                _logFunction?.Invoke("StackTrace: " + ex.StackTrace, false);
                 return downloadedFiles;
             }
             catch (AccessTokenException ex)
@@ -121,7 +122,7 @@ namespace DalviVia.File_Accessors
             }
             finally
             {
-                _logFunction = null;
+                _logFunction = previousLogFunction;
             }
             return downloadedFiles;
         }
