@@ -80,6 +80,10 @@ namespace DalviVia
                     string pathInArtifact = Path.Combine(newPath, Path.GetFileName(filePath));
                     changedPaths.Add(pathInArtifact);
                 }
+                else
+                {
+                    changedPaths.Add(filePath);
+                }
             }
 
             _outputFiles = changedPaths;
@@ -142,7 +146,7 @@ namespace DalviVia
                     folder = getSubPathRoot(f);
 
                     // need to deal with the ArtifactSubOutputFolder stuff
-                    var re = new Regex(@"(" + Regex.Escape(Path.GetTempPath()) + @"\[0-9]{18})(.+)");
+                    var re = new Regex(@"(" + Regex.Escape(Path.GetTempPath()) + @"[0-9]{18})(.+)");
                     var m = re.Match(folder);
                     if (m.Success)
                     {
@@ -209,7 +213,7 @@ namespace DalviVia
                 _log("Uploading " + pair.Value.Count + " files to " + pair.Key, false);
                 _log(t, false);
                 // clean upload folder first, if not backups
-                if (CleanBeforeUpload)
+                if (CleanBeforeUpload && ud != TaskManager.UploadDestinationEnum.Backups)
                 {
                     CleanUpload(pair);
                 }
@@ -227,7 +231,7 @@ namespace DalviVia
                     uploadManager = _manager as IUploadOnPrem;
                 }
 
-                if (_manager == null)
+                if (uploadManager == null)
                 {
                     throw new ApplicationException("We are in the ProcessOutputFiles for on-prem, but perhaps in a Cloud Task? We shouldn't be here!");
                 }

@@ -78,6 +78,10 @@ namespace DalviVia
                     string movedFile = Path.Combine(newPath, Path.GetFileName(f));
                     newList.Add(movedFile);
                 }
+                else
+                {
+                    newList.Add(f);
+                }
             }
 
             _outputFiles = newList;
