@@ -40,7 +40,7 @@ namespace DalviVia
 				return null;
 
 			var libsDir = getLibsDir();
-			var libsFile = Path.Combine(libsDir, asmName + ".dll");
+			var libsFile = Path.Combine(libsDir ?? Path.GetDirectoryName(exe.Location), asmName + ".dll");
 			log("Handling Lib Loading   => " + libsFile);
 			if (!File.Exists(libsFile))
 			{
@@ -65,12 +65,12 @@ namespace DalviVia
 
 			if (!File.Exists(libsFile)){
 				
-				if(_libsFiles == null)
+				if(_libsFiles == null && libsDir != null)
 					_libsFiles = Directory.GetFiles(libsDir, "*.dll", SearchOption.AllDirectories).ToList();
 
-				if (_libsFiles != null & _libsFiles.Count > 0)
+				if (_libsFiles != null && _libsFiles.Count > 0)
 				{
-					var libsSearchFile = _libsFiles.Where(f => f.ToLower().EndsWith(asmName.ToLower() + ".dll")).FirstOrDefault();
+					var libsSearchFile = _libsFiles.Where(f => string.Equals(Path.GetFileName(f), asmName + ".dll", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
 
 					if (libsSearchFile != null)
 					{
