@@ -31,7 +31,7 @@ namespace DalviVia
 			if (!isPta)
 				return null;
 
-			var ptaFile = Path.Combine(_ptaDir, asmName + ".dll");
+			var ptaFile = Path.Combine(_ptaDir ?? Path.GetDirectoryName(exe.Location), asmName + ".dll");
 			log("Handling Post Task Action Loading   => " + ptaFile);
 			if (!File.Exists(ptaFile))
 			{
