@@ -30,7 +30,7 @@ namespace DalviVia
 
 			newModelOpen.NeedLocalCopy = false;
 			newModelOpen.NeedsSynchToCentral = needsSynchToCentral;
-			newModelOpen.DetachModel = !detachModel ? detachModel : modelOpened.DetachModel;
+			newModelOpen.DetachModel = detachModel ? detachModel : modelOpened.DetachModel;
 			newModelOpen.ActivateView = activateView ? activateView : modelOpened.ActivateView;
 
 			return newModelOpen;
