@@ -19,7 +19,7 @@ namespace DalviVia
             //Variable that returns the value
             string collaborationPath = string.Empty;
             //Read in addin numbers from the registry
-            RegistryKey registryKeyAddinReg = Registry.LocalMachine.OpenSubKey(subKeyAddin, false);
+            using (RegistryKey registryKeyAddinReg = Registry.LocalMachine.OpenSubKey(subKeyAddin, false))
             if (registryKeyAddinReg != null)
             {
                 foreach (string keyName in registryKeyAddinReg.GetSubKeyNames())
@@ -32,7 +32,7 @@ namespace DalviVia
                         if (keyName.ToUpper().Contains(validNavisworksPath1.ToUpper()) || keyName.ToUpper().Contains(validNavisworksPath2.ToUpper()))
                         {
                             string registryPath = subKeyAddin + string.Format(@"\{0}", keyName);
-                            RegistryKey registryKeyValues = Registry.LocalMachine.OpenSubKey(registryPath, false);
+                            using (RegistryKey registryKeyValues = Registry.LocalMachine.OpenSubKey(registryPath, false))
                             if (registryKeyValues != null)
                             {
                                 //Get the collaboration install directory
