@@ -299,6 +299,7 @@ namespace DalviVia
 
             _processTaskEvent = ExternalEvent.Create(new ProcessTaskExternalEvent());
             log("Created pulse external event.", false);
+            _cancellationToken = _cancellationTokenSource.Token;
 
             System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
@@ -602,7 +603,7 @@ namespace DalviVia
                         var msg = $"Reached maximum number of consecutive exceptions. Pausing callbacks.";
                         _log.Fatal(msg);
                         _logView?.WriteLine(msg);
-                        _cancellationTokenSource.Cancel();
+                        StopIdling();
                     }
                 }
             }
@@ -659,21 +660,21 @@ namespace DalviVia
                 }
                 if (unclaimed != null)
                 {
-                    if (!_taskConfig.WouldNowBeOk())
+                    if (_taskConfig != null && !_taskConfig.WouldNowBeOk())
                     {
                         log($"There are {unclaimed.Count} tasks, but we are not in the timeframe where tasks are run on this machine.", true);
                         unclaimed.Clear();
                         superTasksWithChildren.Clear();
                     }
 
-                    if (_taskConfig.AreWeInMaintenanceWindow())
+                    if (_taskConfig != null && _taskConfig.AreWeInMaintenanceWindow())
                     {
                         log($"There are {unclaimed.Count} tasks, but we are in a defined maintenance window.", true);
                         unclaimed.Clear();
                         superTasksWithChildren.Clear();
                     }
 
-                    if (_taskConfig.AreWeAboveTheMemoryLimit())
+                    if (_taskConfig != null && _taskConfig.AreWeAboveTheMemoryLimit())
                     {
                         log($"There are {unclaimed.Count} tasks, but we are currently over the memory consumption limit of {_taskConfig.MaxRevitMemoryConsumptionPercentage}%", true);
                         unclaimed.Clear();
@@ -684,7 +685,10 @@ namespace DalviVia
                     var toClaim = new List<Clarity.DistributedTasks.Task>();
                     if (_taskConfig != null && _taskConfig.PingTestFileTasks == true)
                     {
+                        var beforePing = new List<Clarity.DistributedTasks.Task>(unclaimed);
                         pingFileOrRSBasedTasks(unclaimed);
+                        var removedByPing = beforePing.Except(unclaimed).ToList();
+                        superTasksWithChildren.RemoveAll(w => removedByPing.Contains(w.GetTask()) || w.GetTasksToRun().Any(r => removedByPing.Contains(r)));
                     }
                     foreach (var taskWrapper in superTasksWithChildren)
                     {
@@ -1055,9 +1059,10 @@ namespace DalviVia
                     System.Media.SystemSounds.Hand.Play();
                     log("Running " + toRun.Count + " tasks...", true);
                     ret = runTasks(toRun, modelOpened.GetTaskOpenInstructions(), superTasksWithChildren);
+                    _lastActivity = DateTime.Now;
                     DisposeUserSpecificResourceMutex();
                     log($"Completed Running {ret}/{toRun.Count} tasks...", true);
-                    if (_taskConfig.AggressiveCleanupCEFCache)
+                    if (_taskConfig != null && _taskConfig.AggressiveCleanupCEFCache)
                     {
                         log($"Aggressive Cleanup of CEFCache...", true);
                         Cleanup.CleanFolder(
@@ -2187,7 +2192,7 @@ namespace DalviVia
                 t.DateStarted = DateTime.Now;
                 t.FileLoadTime = openModelOptions.LoadModelTime;
                 t.TaskProcessId = ProcessUtils.GetCurrentProcessId();
-                t.LogFileName = (doc != null) ? doc.Application.RecordingJournalFilename : _controlledUiApp.ControlledApplication.RecordingJournalFilename;
+                t.LogFileName = (doc != null) ? doc.Application.RecordingJournalFilename : (_controlledUiApp?.ControlledApplication.RecordingJournalFilename ?? _app.RecordingJournalFilename);
                 if (DllConfig.GetValueBool("EnableVerboseLoggingOfRequestApis", false) == true)
                 {
                     log("EnableVerboseLoggingOfRequestApis: TRUE", true);
@@ -2557,7 +2562,7 @@ namespace DalviVia
 
         private string getArtifactPath(Clarity.DistributedTasks.Task t, string modelPath)
         {
-            var artifactGenerator = new ArtifactDirGenerator(_artifactLocation, _tempRevitLocation, _taskConfig.ShortenArtifactPaths, t, log);
+            var artifactGenerator = new ArtifactDirGenerator(_artifactLocation, _tempRevitLocation, _taskConfig?.ShortenArtifactPaths ?? false, t, log);
             return artifactGenerator.Get(_currentTargetFile, modelPath);
 
         }
@@ -2649,7 +2654,7 @@ namespace DalviVia
                             {
                                 settings.Add("CheckOutForExistingFiles", "true");
                             }
-                            settings.Add("UseIMSLogin", Environment.UserInteractive ? _taskConfig.UseProjectWiseIMSLogin.ToString() : "false");
+                            settings.Add("UseIMSLogin", Environment.UserInteractive ? (_taskConfig?.UseProjectWiseIMSLogin ?? false).ToString() : "false");
                         }
                     }
 
@@ -2974,7 +2979,7 @@ namespace DalviVia
                     }
                     originalPath = "BIM 360://" +
                             name + "/" + Path.GetFileName(absolutePath);
-                    if (_taskConfig.SendBIM360ModelIdentMethod == "CLD")
+                    if (_taskConfig?.SendBIM360ModelIdentMethod == "CLD")
                     {
                         var ident = new Telsavia.PluginAPI.Task(t).GetModelIdentFromTask(originalPath);
                         log("Swap Model Identifier to: " + ident, false);
@@ -2984,7 +2989,7 @@ namespace DalviVia
             }
             var time = DateTime.Now - start;
             longSeconds = (int)time.TotalSeconds;
-            if (_taskConfig.SendFileOpenTimesToHost == true || _modelOpenMetrics != null)
+            if (_taskConfig?.SendFileOpenTimesToHost == true || _modelOpenMetrics != null)
             {
                 log("Document Open Time: " + time.ToString(), true);
                 if (time.TotalMinutes > _maxModelOpenTime)
@@ -3042,7 +3047,7 @@ namespace DalviVia
 
                         var pwOriginalPath = $"PROJECTWISE://{server}:{project}{t.AbsoluteTarget}";
 
-                        sendTimeToHost(originalPath, modelPath, start, time, length, memoryUsed, t.ClarityProjectId);
+                        sendTimeToHost(pwOriginalPath, modelPath, start, time, length, memoryUsed, t.ClarityProjectId);
                     }
                     else
                     {
@@ -3290,6 +3295,7 @@ namespace DalviVia
                 var fileName = Path.GetFileNameWithoutExtension(Path.GetFileName(localCopyFile));
                 fileName = fileName + "_" + DateTime.Now.Ticks.ToString();
                 localCopyFile = Path.Combine(targetDir, fileName + ".rvt");
+                _currentTargetFile = localCopyFile;
             }
 
             log("Copying file from: " + t.AbsoluteTarget, true);
@@ -4172,7 +4178,7 @@ namespace DalviVia
                 {
                     foreach (var t in types)
                     {
-                        if (typeof(ITaskProcessor).IsAssignableFrom(t) && !t.IsInterface)
+                        if (typeof(ITaskProcessor).IsAssignableFrom(t) && !t.IsInterface && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null)
                         {
                             log("Found Plugin: " + t.FullName);
                             ITaskProcessor tp = (ITaskProcessor)Activator.CreateInstance(t);
