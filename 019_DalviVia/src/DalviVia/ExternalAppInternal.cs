@@ -153,13 +153,13 @@ namespace DalviVia
                         log("==> Setting to Delete");
                         item.SetCurrentResolutionType(FailureResolutionType.DeleteElements);
                         toResolve.Add(item);
-                    }
 
-                    log("Deleting...");
-                    var c = item.GetFailingElementIds();
-                    fa.DeleteElements(new List<ElementId>(c));
-                    log("Done.");
-                    ret++;
+                        log("Deleting...");
+                        var c = item.GetFailingElementIds();
+                        fa.DeleteElements(new List<ElementId>(c));
+                        log("Done.");
+                        ret++;
+                    }
                     continue;
                 }
 
@@ -394,7 +394,7 @@ namespace DalviVia
             //Leave this option at bottom of list - other cases where no....
             if (args.DialogId.StartsWith("TaskDialog_") && !Telsavia.DllConfig.GetValueBool("TryToResolveUnknownTaskDialogWithOk", false))
             {
-                log("Ignoring unknown task dialog: {dialogid}. If you want to try to resolve it set config option: TryToResolveUnknownTaskDialogWithOk");
+                log("Ignoring unknown task dialog: " + args.DialogId + ". If you want to try to resolve it set config option: TryToResolveUnknownTaskDialogWithOk");
                 return;
             }
 
@@ -434,7 +434,7 @@ namespace DalviVia
                         {
                             if (int.TryParse(pair[1], out int val))
                             {
-                                ret.Add(pair[0], val);
+                                ret[pair[0].Trim()] = val;
                             }
                             else
                             {
