@@ -55,7 +55,7 @@ namespace DalviVia
             ret.NeedsSynchToCentral = needsSynchToCentral;
             ret.NeedsSave = doesNeedSave;
             ret.DetachModel = (!shouldDetach) ? shouldDetach : modelOpened.DetachModel;
-            ret.ActivateView = shouldActivateView ? shouldActivateView : modelOpened.ActivateView;
+            ret.ActivateView = (!shouldActivateView) ? shouldActivateView : modelOpened.ActivateView;
 
             return ret;
         }
