@@ -45,7 +45,7 @@ namespace DalviVia
                     log("Invalid Remap Instruction: PathType: " + line, false);
 
                 if (string.IsNullOrEmpty(rem.SearchFor))
-                    log("Invalid Remap Instruction: Search For Value: " + line, false);
+                { log("Invalid Remap Instruction: Search For Value: " + line, false); continue; }
 
                 ret.Add(rem);
             }
