@@ -28,6 +28,11 @@ namespace DalviVia
 
         public void WriteLine(string msg)
         {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new MethodInvoker(() => WriteLine(msg)));
+                return;
+            }
             this.richTextBox1.AppendText(msg + Environment.NewLine);
             this.richTextBox1.SelectionStart = this.richTextBox1.Text.Length;
             this.richTextBox1.ScrollToCaret();
