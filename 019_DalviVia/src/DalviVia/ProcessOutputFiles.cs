@@ -142,7 +142,7 @@ namespace DalviVia
                     {
                         folder = getSubPathRoot(f);
 
-                        Regex backupPathsHasTempGuid = new Regex(@"(" + Regex.Escape(System.IO.Path.GetTempPath()) + "\\[0-9]{18})(.+)");
+                        Regex backupPathsHasTempGuid = new Regex(@"(" + Regex.Escape(System.IO.Path.GetTempPath()) + "\\\\?[0-9]{18})(.+)");
 
                         Match matchBackupPathWithTempGuid = backupPathsHasTempGuid.Match(folder);
 
@@ -190,7 +190,7 @@ namespace DalviVia
                     msg += " (async)";
                 _log.Invoke("Uploading " + p.Value.Count + " files to " + p.Key, false);
                 _log.Invoke(msg, false);
-                if (CleanBeforeUpload)
+                if (CleanBeforeUpload && destination != TaskManager.UploadDestinationEnum.Backup)
                     CleanUpload(p);
 
                 // Lets see if we are doing a chunked or unchunked upload
@@ -200,7 +200,7 @@ namespace DalviVia
                     onPremManager = _manager as IUploadOnPrem;
                 }
 
-                if (_manager == null)
+                if (onPremManager == null)
                 {
                     throw new ApplicationException("We are in the ProcessOutputFiles for on-prem, but perhaps in a Cloud Task? We shouldn't be here!");
                 }
@@ -314,7 +314,7 @@ namespace DalviVia
             if (File.Exists(filePath))
                 result = Path.GetDirectoryName(filePath);
 
-            if (result.StartsWith(_artifactPath))
+            if (result.StartsWith(_artifactPath, StringComparison.OrdinalIgnoreCase))
             {
                 result = result.Substring(_artifactPath.Length);
             }
@@ -340,7 +340,7 @@ namespace DalviVia
                 string path = _ts.OutputFiles[i];
                 if (!string.IsNullOrEmpty(_ts.OutputFolderRoot))
                 {
-                    if (path.StartsWith(_artifactPath))
+                    if (path.StartsWith(_artifactPath, StringComparison.OrdinalIgnoreCase))
                     {
                         _manager.SendOutputFolderRoot(_ts.Id, getSubPathRoot(path));
                     }
