@@ -47,6 +47,33 @@ namespace ClarityRevitTaskServer.Tests
             Assert.Equal(TaskManagerConsts.TaskStatusEnum.Completed, task.Status);
         }
 
+        // The link remap instructions beside the add-in (a line may name several link types, "|" between them) repath
+        // the links of the model's local copy before it opens; a link that was loaded stays loaded.
+        [Fact]
+        public void TheLinkRemapInstructionsRepathTheLinksOfTheLocalCopyAndKeepThemLoaded()
+        {
+            var task = modelTask("DWG", @"{ ""Name"": ""View/Sheet Set To Print"", ""Value"": ""Ground"" }, { ""Name"": ""Output Type"", ""Value"": ""Files"" }",
+                Plans.Replace("</Model>", @"  <Link id=""2001"" type=""RevitLink"" path=""..\links\site.rvt"" pathType=""Relative"" status=""Loaded"" />
+</Model>"));
+            var manager = taskManagerOffering(task);
+            manager.As<IUploadOnPrem>();
+            var instructions = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LinkRemapInstructions.txt");
+            File.WriteAllText(instructions, @"Tower,RevitLink|CADLink,*,\links\,\sitelinks\" + Environment.NewLine);
+            try
+            {
+                controllerWithItsPlugins(manager.Object).Process();
+            }
+            finally
+            {
+                File.Delete(instructions);
+            }
+
+            Assert.True(task.Status == TaskManagerConsts.TaskStatusEnum.Completed, task.ErrorMessage);
+            var link = System.Xml.Linq.XElement.Load(Directory.GetFiles(Path.Combine(_folder, "temp"), "Tower.rvt", SearchOption.AllDirectories).Single()).Element("Link");
+            Assert.Equal(@"..\sitelinks\site.rvt", (string)link.Attribute("path"));
+            Assert.Equal("Loaded", (string)link.Attribute("status"));
+        }
+
         // A task that none of the plug-ins can process is left to other task servers: it is not claimed.
         [Fact]
         public void ATaskNoPluginCanProcessIsNotClaimed()

@@ -175,7 +175,7 @@ namespace DalviVia
                                     newPathType = extRef.PathType;
                                 }
 
-                                bool shouldLoad = extRef.GetLinkedFileStatus() == LinkedFileStatus.Unknown || extRef.GetLinkedFileStatus() == LinkedFileStatus.Unloaded;
+                                bool shouldLoad = extRef.GetLinkedFileStatus() == LinkedFileStatus.Unknown || extRef.GetLinkedFileStatus() == LinkedFileStatus.Loaded;
 
                                 if (instruction.ForceUnload) shouldLoad = false;
 
@@ -263,6 +263,10 @@ namespace DalviVia
                                 {
                                     newPath = path.Substring(lastSep + 1);
                                 }
+                                else
+                                {
+                                    newPath = path;
+                                }
                                 newMp = new FilePath(newPath);
                                 logMsg("Forcing links to relative in the same folder as the file.");
                             }
@@ -318,7 +322,7 @@ namespace DalviVia
                                     OriginalStatus = extRef.GetLinkedFileStatus()
                                 };
 
-                                bool shouldLoad = extRef.GetLinkedFileStatus() == LinkedFileStatus.Unknown || extRef.GetLinkedFileStatus() == LinkedFileStatus.Unloaded;
+                                bool shouldLoad = extRef.GetLinkedFileStatus() == LinkedFileStatus.Unknown || extRef.GetLinkedFileStatus() == LinkedFileStatus.Loaded;
 
                                 remapResult.Id = extRef.GetReferencingId();
 
@@ -358,13 +362,20 @@ namespace DalviVia
 
             try
             {
-                var t = System.Enum.Parse(targetValue.GetType(),
-                    configuredValue, true);
-                if (t == null)
-                    return false;
-
-
-                return t.ToString() == targetValue.ToString();
+                foreach (string part in configuredValue.Split('|'))
+                {
+                    try
+                    {
+                        var t = System.Enum.Parse(targetValue.GetType(),
+                            part.Trim(), true);
+                        if (t != null && t.ToString() == targetValue.ToString())
+                            return true;
+                    }
+                    catch
+                    {
+                    }
+                }
+                return false;
             }
             catch
             {
