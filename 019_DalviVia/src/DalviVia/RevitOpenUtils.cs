@@ -177,7 +177,10 @@ namespace DalviVia
                             {
                                 string regSearch = "^" + Regex.Escape(fixedWS.ToLower()) + "$";
                                 regSearch = regSearch.Replace("qqqqqqqqqqqqqqq", ".*");
-                                includedWorksets.Add(regSearch);
+                                if (!includedWorksets.Contains(regSearch))
+                                {
+                                    includedWorksets.Add(regSearch);
+                                }
                                 if (!wsRegexLookup.ContainsKey(regSearch))
                                 {
                                     wsRegexLookup.Add(regSearch, ws);
@@ -395,7 +398,7 @@ namespace DalviVia
                     {
                         if (Regex.IsMatch(ws.Name.ToLower(), expr) == true)
                         {
-                            if (ws.IsOpen) break;
+                            if (ws.IsOpen || exclusionRegex.Any(x => Regex.IsMatch(ws.Name.ToLower(), x))) break;
 
                             foundNotLocatedWorksets.Add(ws.Name);
                             break;
