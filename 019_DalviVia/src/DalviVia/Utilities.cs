@@ -24,7 +24,9 @@ namespace DalviVia
             {
                 return instructions;
             }
-            instructions = _openedModels.First();
+            instructions = ShallowCopy(_openedModels.First());
+            FieldInfo optionsField = typeof(OpenModelOption).GetField("_options", BindingFlags.Instance | BindingFlags.NonPublic);
+            optionsField.SetValue(instructions, ShallowCopy(optionsField.GetValue(instructions)));
             foreach (OpenModelOption mo in _openedModels)
             {
                 if (mo.Audit)
@@ -46,6 +48,11 @@ namespace DalviVia
                 instructions.Worksets = mo.Worksets;
             }
             return instructions;
+        }
+
+        private static T ShallowCopy<T>(T source)
+        {
+            return (T)typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(source, null);
         }
 
         internal void Clear()
