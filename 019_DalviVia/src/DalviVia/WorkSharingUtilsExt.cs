@@ -84,8 +84,9 @@ namespace DalviVia
 				else
 					_log?.Invoke("No Worksets retrieved from the Revit Api.");
 			}
-			catch
+			catch (Exception ex)
 			{
+				AddToLog($"Unable to retrieve Worksets from the Revit Api: {ex.Message}", LogType.LogMinor);
 				_savedRevitWorksets = null;
 			}
 		}
