@@ -30,6 +30,7 @@ namespace File_Accessors
         private BIM360ProjectCache _projectCache = new BIM360ProjectCache();
         private String _currentClarityProjectId = "";
         protected IValidateIds _fileAccessorValidateIds = null;
+        private String _validatorProjectKey = null;
 
         private BIM360Folders _folderUtil = null;
 
@@ -109,7 +110,7 @@ namespace File_Accessors
 
                 Tuple<bool, string> resultr = bim360Api().GetDownloadUtil().DownloadItem(proj.GetID(), proj.GetAsApiProject().Scopes, modelToDownload, localFilePath);
 
-                if (File.Exists(localFilePath))
+                if (resultr.Item1 && File.Exists(localFilePath))
                 {
                     retVal.Add(localFilePath, true);
                 }
@@ -182,8 +183,10 @@ namespace File_Accessors
 
         private IValidateIds getIdValidator()
         {
-            if (_fileAccessorValidateIds != null) { return _fileAccessorValidateIds; }
+            String key = _projectData.PlatFormProjectId + "|" + getBIM360ProjectData().Region;
+            if (_fileAccessorValidateIds != null && key == _validatorProjectKey) { return _fileAccessorValidateIds; }
             _fileAccessorValidateIds = new IdtoUrnValidator(BIM360ProjectLookup.Get(_projectData.PlatFormProjectId, getBIM360ProjectData().Region));
+            _validatorProjectKey = key;
             return _fileAccessorValidateIds;
         }
 
