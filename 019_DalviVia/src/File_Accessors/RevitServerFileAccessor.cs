@@ -74,6 +74,7 @@ namespace File_Accessors
 						else
 						{
 							log("Linked files for " + Path.GetFileName(dData.FileTo) + " cannot be downloaded from Revit Server because the dependency resolver object is missing.", true, false);
+							results.Add(dData.FileTo, true);
 						}
 					}
 					else
@@ -81,7 +82,7 @@ namespace File_Accessors
 						results.Add(dData.FileTo, true);
 					}
 
-					if ((dData.LinkRemapInstructions != null) && (dData.LinkRemapInstructions.Count > 0))
+					if ((dData.LinkRemapInstructions != null) && (dData.LinkRemapInstructions.Count > 0) && (dData.DependencyResolver != null))
 					{
 						foreach (var fp in results.GetFullPaths())
 						{
@@ -170,7 +171,7 @@ namespace File_Accessors
 				log("Downloading " + lenthTotal.ToString() + " files for " + Path.GetFileName(fileTo));
 				foreach (var child in deps)
 				{
-					var fileFrom = Path.GetFullPath(Path.Combine(folderFrom, child));
+					var fileFrom = Path.Combine(folderFrom, child);
 					var childName = Path.GetFileName(child);
 
 					if (appendDateToFile)
@@ -185,8 +186,7 @@ namespace File_Accessors
 						log(string.Format("Downloading dependent file {0}/{1} - {2}", passOn++, lenthTotal, Path.GetFileName(newLocation)));
 						if (_download(fileFrom, newLocation, includeMetadata))
 						{
-							downloadedFiles.Add(newLocation, true);
-							//Get this one's dependent docs...
+							//Get this one's dependent docs (the call records it as downloaded)...
 							downloadChildren(newLocation, folderFrom, dependencyResolver, downloadedFiles, includeMetadata, appendDateToFile);
 						}
 						else
