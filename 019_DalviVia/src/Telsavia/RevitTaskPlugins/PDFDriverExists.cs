@@ -35,14 +35,14 @@ namespace Telsavia.RevitTaskPlugins
             //maybe we cannot see the printer because it is not instantiated, so try adding it
             int result = InstallPrinter(printerName, logFunction);
 
-            //0: great
+            //nonzero: great; on 0 the error code below is read from the last Win32 error
             //1801: Invalid Parameter - Printer Name is NULL or invalid
             //1930: Incompatible Printer Driver
             //5: Access is Denied
 
-            if (result > 1)
+            if (result == 0)
             {
-                logFunction?.Invoke("Unable to install printer because " + printerResultToString(result));
+                logFunction?.Invoke("Unable to install printer because " + printerResultToString(Marshal.GetLastWin32Error()));
             }
 
             //if we did indeed add it, then it should show now
@@ -155,7 +155,7 @@ namespace Telsavia.RevitTaskPlugins
                         foreach (string subDirectory in Directory.GetDirectories(directory))
                         {
                             string lastFolderName = Path.GetFileName(Path.GetFullPath(subDirectory).TrimEnd(Path.DirectorySeparatorChar));
-                            if (driverName.Replace(" ", String.Empty).ToUpper() == DriverNameU && BioPDFPrintersSupported.Contains(lastFolderName))
+                            if (lastFolderName.Replace(" ", String.Empty).ToUpper() == DriverNameU && BioPDFPrintersSupported.Contains(lastFolderName))
                             {
                                 foundPrinter = true;
                                 break;
@@ -306,6 +306,7 @@ namespace Telsavia.RevitTaskPlugins
                     }
                     catch { }
                 }
+                regKey.Close();
             }
         }
 
@@ -389,6 +390,7 @@ namespace Telsavia.RevitTaskPlugins
         {
             try {
                 Mutex m = Mutex.OpenExisting(mutexName);
+                m.Dispose();
                 return true;
             } catch {}
             return false;
