@@ -15,7 +15,7 @@ namespace ClarityTaskService
         protected const string oxygenLogin = "OXYGENLOGIN";
         Dictionary<int, List<string>> _loopCheckStrings = new Dictionary<int, List<string>>();
         const int _a360RetryCount = 3;
-        int _a360TryAgain = 0;
+        static int _a360TryAgain = 0;
         protected Process[] _proc { get; private set; }
         protected string procName;
         List<Action<string>> _logFunctions;
@@ -116,7 +116,7 @@ namespace ClarityTaskService
 
         private bool doAutomaticResolution(AutomationElement dialogWindow)
         {
-            _a360TryAgain = 0;
+            bool a360Counted = false;
             int loopCount = 0;
             List<string> dialogControlNames = null;
             try
@@ -135,20 +135,24 @@ namespace ClarityTaskService
                         string childName = child.Current.Name == "" ? "Unnamed control" : child.Current.Name;
                         if(loopCount == 1)
                             dialogControlNames.Add(childName);
-                        if (childName.ToUpper().Contains("360 - SERVICE UNAVAILABLE") && _a360TryAgain == 0)
+                        if (childName.ToUpper().Contains("360 - SERVICE UNAVAILABLE") && !a360Counted)
                         {
                             log.Info("Retrying Autodesk 360 Login: " + _a360TryAgain);
-                            _a360TryAgain = 1;
+                            a360Counted = true;
+                            _a360TryAgain++;
                         }
-                        if (childName.ToUpper() == "A360 - SERVICE UNAVAILABLE" && _a360TryAgain == 0)
+                        if (childName.ToUpper() == "A360 - SERVICE UNAVAILABLE" && !a360Counted)
                         {
                             log.Info("Retrying A360 Login: " + _a360TryAgain);
-                            _a360TryAgain = 1;
+                            a360Counted = true;
+                            _a360TryAgain++;
                         }
                         if ((checkStrings != null && checkStrings.Contains(childName.ToUpper())) ||
                             (((loopCount == 1 && (childName.ToUpper() == "TRY AGAIN" && _a360TryAgain <= _a360RetryCount)) || (childName.ToUpper() == "OK" && _a360TryAgain > _a360RetryCount))))
                         {
                             ((InvokePattern)child.GetCurrentPattern(InvokePattern.Pattern)).Invoke();
+                            if (_a360TryAgain > _a360RetryCount)
+                                _a360TryAgain = 0;
                             log.Info("Automatically resolved button press: " + childName + " in dialog "+ dialogWindow.Current.Name);
                             return true;
                         }
