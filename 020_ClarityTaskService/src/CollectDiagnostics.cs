@@ -416,30 +416,35 @@ namespace ClarityTaskService
             if (key == null)
             {
                 // try 32 bit
+                hlm.Dispose();
                 hlm = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry32);
                 key = hlm.OpenSubKey(subkey);
             }
 
-            if (key != null)
+            using (hlm)
+            using (key)
             {
-                String[] names = key.GetValueNames();
-                foreach (String n in names)
+                if (key != null)
                 {
-                    if (n.Trim().ToLower() == name.Trim().ToLower())
+                    String[] names = key.GetValueNames();
+                    foreach (String n in names)
                     {
-                        object o = key.GetValue(name);
-                        if (o != null)
+                        if (n.Trim().ToLower() == name.Trim().ToLower())
                         {
-                            return o.ToString();
+                            object o = key.GetValue(name);
+                            if (o != null)
+                            {
+                                return o.ToString();
+                            }
                         }
                     }
+                    // not found, blank...
+                    return String.Empty;
                 }
-                // not found, blank...
-                return String.Empty;
-            }
-            else
-            {
-                return String.Empty;
+                else
+                {
+                    return String.Empty;
+                }
             }
         }
 
