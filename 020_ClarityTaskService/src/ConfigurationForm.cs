@@ -41,6 +41,7 @@ namespace ClarityTaskService
         private WindowsServiceManager _sm;
         private bool _needsServiceRestart;
         private IList<RevitWarning> _cachedWarnings;
+        private readonly ToolTip _archiveFolderToolTip = new ToolTip();
         #endregion
         #region constructor
         public ConfigurationForm(bool configFirst)
@@ -121,7 +122,7 @@ namespace ClarityTaskService
             cbAllowMultipleRevitInstances.Checked = _config.AllowMultipleRevitInstances;
             lbMaxRevits.Enabled = tbMaximumInstanceNumber.Enabled = cbAllowMultipleRevitInstances.Checked;
             lbMaxMemory.Enabled = tbMaxMemoryConsumption.Enabled = cbAllowMultipleRevitInstances.Checked;
-            cbUseOtherPDFDrivers.Enabled = cbAllowMultipleRevitInstances.Checked;
+            cbUseOtherPDFDrivers.Enabled = cbUseOtherPDFDrivers.Enabled && cbAllowMultipleRevitInstances.Checked;
             tbMaximumInstanceNumber.Text = _config.MaxInstancesOfRevit.ToString();
             tbMaxMemoryConsumption.Text = _config.MaxRevitMemoryConsumptionPercentage.ToString();
 
@@ -271,9 +272,9 @@ namespace ClarityTaskService
             tbScriptFolder.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(tbScriptFolder.Name));
             cbAllowMultiple.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(cbAllowMultiple.Name)) && cbAllowMultipleRevitInstances.Enabled;
             cbAllowMultipleRevitInstances.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(cbAllowMultipleRevitInstances.Name));
-            cbUseOtherPDFDrivers.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(cbUseOtherPDFDrivers.Name)) && cbAllowMultipleRevitInstances.Enabled;
-            tbMaximumInstanceNumber.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(tbMaximumInstanceNumber.Name)) && cbAllowMultipleRevitInstances.Enabled;
-            tbMaxMemoryConsumption.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(tbMaxMemoryConsumption.Name)) && cbAllowMultipleRevitInstances.Enabled;
+            cbUseOtherPDFDrivers.Enabled = cbUseOtherPDFDrivers.Enabled && !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(cbUseOtherPDFDrivers.Name)) && cbAllowMultipleRevitInstances.Checked;
+            tbMaximumInstanceNumber.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(tbMaximumInstanceNumber.Name)) && cbAllowMultipleRevitInstances.Checked;
+            tbMaxMemoryConsumption.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(tbMaxMemoryConsumption.Name)) && cbAllowMultipleRevitInstances.Checked;
             cbEnableUpgrades.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(cbEnableUpgrades.Name));
             cbValidatePaths.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(cbValidatePaths.Name));
             cbValidateBIM360Login.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(cbValidateBIM360Login.Name));
@@ -289,7 +290,7 @@ namespace ClarityTaskService
             cbSuppressRevitDlgs.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(cbSuppressRevitDlgs.Name));
             cbUpdateAsService.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(cbUpdateAsService.Name));
             cbOverrideUNC.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(cbOverrideUNC.Name));
-            cbUseOtherPDFDrivers.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(cbUseOtherPDFDrivers.Name));
+            cbUseOtherPDFDrivers.Enabled = cbUseOtherPDFDrivers.Enabled && !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(cbUseOtherPDFDrivers.Name));
             cbPreempt.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(cbPreempt.Name));
             comboBoxPDFDriverType.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(comboBoxPDFDriverType.Name));
             cbRevitErrorHandling.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(cbRevitErrorHandling.Name));
@@ -694,7 +695,7 @@ namespace ClarityTaskService
                 {
                     return true;
                 }
-                if (_config.PDFDefault.ToUpper() != comboBoxPDFDriverType.Text.ToUpper().Replace(" ", string.Empty))
+                if (_config.PDFDefault.ToUpper().Replace(" ", string.Empty) != comboBoxPDFDriverType.Text.ToUpper().Replace(" ", string.Empty))
                 {
                     return true;
                 }
@@ -734,8 +735,10 @@ namespace ClarityTaskService
                 {
                     if (!silent)
                     {
-                        MessageBox.Show("The specified Revit Temporary Folder does not exist: " + tbRevitFiles.Text + " - do you want to try to create it?", "Create Directory?", MessageBoxButtons.YesNoCancel);
-                        System.IO.Directory.CreateDirectory(tbRevitFiles.Text);
+                        if (MessageBox.Show("The specified Revit Temporary Folder does not exist: " + tbRevitFiles.Text + " - do you want to try to create it?", "Create Directory?", MessageBoxButtons.YesNoCancel) == DialogResult.Yes)
+                        {
+                            System.IO.Directory.CreateDirectory(tbRevitFiles.Text);
+                        }
                     }
                 }
             }
@@ -751,8 +754,10 @@ namespace ClarityTaskService
                     {
                         if (!silent)
                         {
-                            MessageBox.Show("The specified Artifact Folder does not exist: " + tbArtifactFolder.Text + " - do you want to try to create it?", "Create Directory?", MessageBoxButtons.YesNoCancel);
-                            System.IO.Directory.CreateDirectory(tbArtifactFolder.Text);
+                            if (MessageBox.Show("The specified Artifact Folder does not exist: " + tbArtifactFolder.Text + " - do you want to try to create it?", "Create Directory?", MessageBoxButtons.YesNoCancel) == DialogResult.Yes)
+                            {
+                                System.IO.Directory.CreateDirectory(tbArtifactFolder.Text);
+                            }
                         }
                     }
                     if (!System.IO.Directory.Exists(tbArtifactFolder.Text))
@@ -938,10 +943,13 @@ namespace ClarityTaskService
                 {
                     try
                     {
-                        var regKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\VelbeDor\GENERAL");
-                        if (regKey != null)
+                        using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
+                        using (var regKey = baseKey.CreateSubKey(@"SOFTWARE\VelbeDor\GENERAL"))
                         {
-                            regKey.SetValue("RefreshConfigNeeded", 1);
+                            if (regKey != null)
+                            {
+                                regKey.SetValue("RefreshConfigNeeded", 1);
+                            }
                         }
                     }
                     catch { }
@@ -1001,7 +1009,7 @@ namespace ClarityTaskService
         {
             lbMaxRevits.Enabled = tbMaximumInstanceNumber.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(tbMaximumInstanceNumber.Name)) && cbAllowMultipleRevitInstances.Checked;
             lbMaxMemory.Enabled = tbMaxMemoryConsumption.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(tbMaxMemoryConsumption.Name)) && cbAllowMultipleRevitInstances.Checked;
-            cbUseOtherPDFDrivers.Enabled = !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(cbUseOtherPDFDrivers.Name)) && cbAllowMultipleRevitInstances.Checked;
+            cbUseOtherPDFDrivers.Enabled = comboBoxPDFDriverType.Items.Count > 1 && !_config.IsConfigSettingLocked(_formControlToConfigSetting.Get(cbUseOtherPDFDrivers.Name)) && cbAllowMultipleRevitInstances.Checked;
         }
 
         void openToolStripMenuItem_Click(object sender, System.EventArgs e)
@@ -1378,7 +1386,7 @@ namespace ClarityTaskService
 
             x.DoWork += ((object o, DoWorkEventArgs args) =>
             {
-                this.archiveFolder.Clear();
+                var folders = new Dictionary<string, string>();
                 if (this._config.HostConfigs.Count >= 1)
                 {
                     foreach (HostConfig c in this._config.HostConfigs)
@@ -1387,11 +1395,12 @@ namespace ClarityTaskService
                         if(h != null )
                         {
                             var af = h.GetSetting("Project Artifact Path");
-                            this.archiveFolder.Add(c.HostName, af);
+                            folders.Add(c.HostName, af);
                         }
                         Thread.Sleep(500);
                     }
 
+                    this.archiveFolder = folders;
                     SetArchiveFolderTooltip();
                 }
             });
@@ -1460,7 +1469,7 @@ namespace ClarityTaskService
 
                 if (dict.Count > 0)
                 {
-                    var t = new ToolTip();
+                    var t = _archiveFolderToolTip;
 
                     var tip = string.Empty;
                     foreach (var entry in dict)
@@ -1605,7 +1614,7 @@ namespace ClarityTaskService
             {
                 return;
             }
-            if (lbServerStatus.Text.ToUpper() == "STOPPED")
+            if (lbServerStatus.Text.ToUpper() == "STOPPED" || lbServerStatus.Text.ToUpper() == "NOT INSTALLED")
             {
                 AddToLog("Starting Service!");
                 try
@@ -1631,7 +1640,7 @@ namespace ClarityTaskService
                     {
                         _log.Warn("Unable to start service: " + ex.Message);
                         lbServerStatus.Text = "Not Installed";
-                        btnStopStartService.Text = "Stop";
+                        btnStopStartService.Text = "Start";
                     }
                 }
                 catch (ApplicationException ex)
@@ -1715,7 +1724,7 @@ namespace ClarityTaskService
                 return;
             }
 
-            if (comboBoxPDFDriverType.SelectedValue == null)
+            if (comboBoxPDFDriverType.SelectedItem == null)
             {
                 return;
             }
