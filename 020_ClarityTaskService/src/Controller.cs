@@ -275,7 +275,7 @@ namespace ClarityTaskService
             _hubConnectionTimer.Start();
             _cleanupDialogTimer.Start();
             _bim360TokenAlertTimer.Start();
-            _checkinTimer.Start();
+            _machinePerformanceAlertTimer.Start();
             _clearAlertsTimer.Start();
             addToLog("Starting Timers...");
             foreach (HostConfig c in _config.HostConfigs)
@@ -442,7 +442,7 @@ namespace ClarityTaskService
                 var success = Connect(hc);
                 _view.UpdateServerStatus(hc, success, hc.HostName + ": " + (success ? "Good" : "Invalid"));
                 _lastConnectionError = string.Empty;
-                return true;
+                return success;
             }
             catch (UnauthorizedAccessException ex) {
                 _lastConnectionError = ex.GetType().Name + ": " + ex.Message;
@@ -786,6 +786,7 @@ namespace ClarityTaskService
                 return;
             }
             _log.Info("Setting up watch over login state file: " + fullpath );
+            _bim360Watcher?.Dispose();
             _bim360Watcher = new FileSystemWatcher( Path.GetDirectoryName( fullpath ),
                                                     Path.GetFileName( fullpath ) );
 
@@ -1201,7 +1202,7 @@ namespace ClarityTaskService
 
         private void cleanupFiles( bool immediate = false ) 
         {
-            if ( !_config.PeriodicCleanupRevitTemp && !_config.PeriodicCleanupArtifacts && !_config.PeriodicCleanupTemp && !_config.PeriodicCleanupBIM360Cache )
+            if ( !_config.PeriodicCleanupRevitTemp && !_config.PeriodicCleanupArtifacts && !_config.PeriodicCleanupTemp && !_config.PeriodicCleanupBIM360Cache && !_config.PeriodicCleanupCEFCache )
             {
                 return;
             }

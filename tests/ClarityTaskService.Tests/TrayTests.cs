@@ -306,6 +306,37 @@ namespace ClarityTaskService.Tests
             }
         }
 
+        // The periodic cleanup with only the modeller's CEF cache chosen empties that cache (of a configured release).
+        [Fact]
+        public void PeriodicCleanupWithOnlyTheCefCacheChosenEmptiesIt()
+        {
+            var localData = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "TrayTest" + Guid.NewGuid().ToString("N"))).FullName;
+            var xdgDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME"); // Mono's local application data
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", localData);
+            using (new ProgramDataScope())
+            {
+                try
+                {
+                    var cached = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Autodesk", "Revit", "Autodesk Revit 2026", "CefCache", "cache.bin");
+                    Directory.CreateDirectory(Path.GetDirectoryName(cached));
+                    File.WriteAllText(cached, "cached");
+                    var controller = new Controller(null);
+                    var config = controller.GetConfiguration();
+                    config.PeriodicCleanupCEFCache = true;
+                    config.WhichRevit["2026"] = "Autodesk Revit 2026";
+
+                    typeof(Controller).GetMethod("cleanupFiles", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(controller, new object[] { true });
+
+                    Assert.False(File.Exists(cached));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("XDG_DATA_HOME", xdgDataHome);
+                    Directory.Delete(localData, true);
+                }
+            }
+        }
+
         private static ConfigurationForm showConfigurationForm()
         {
             var form = new ConfigurationForm(true);
