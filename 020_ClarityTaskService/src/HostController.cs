@@ -353,7 +353,7 @@ namespace ClarityTaskService
                 return true;
             }
 
-            return ((string.IsNullOrEmpty(GetSetting("Project Artifact Path"))));
+            return ((!string.IsNullOrEmpty(GetSetting("Project Artifact Path"))));
         }
 
         internal string GetSetting(string settingName)
@@ -373,7 +373,7 @@ namespace ClarityTaskService
             IServerSettings sm = GetTaskManager().GetSettingsMgr();
             if (sm == null)
             {
-                return false;
+                return defaultValue;
             }
             return sm.LookupServerSettingBool(settingName, defaultValue);
         }
