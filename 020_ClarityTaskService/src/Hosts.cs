@@ -47,7 +47,10 @@ namespace ClarityTaskService
         {
             if (GetHostController(hc.HostName) != null)
             {
-                this._hostControllers.Remove(hc.HostName);
+                if (!this._hostControllers.Remove(hc.HostName))
+                {
+                    this._hostControllers.Remove(hc.HostName.ToUpper());
+                }
             }
         }
 
