@@ -145,6 +145,7 @@ namespace ClarityTaskService
                 }
 
                 _hubConnection = null;
+                _initializationState = null;
 
                 if (!_isKilled)
                     InitializeSignalR();
@@ -271,7 +272,8 @@ namespace ClarityTaskService
             _hubConnection.Error += _hubConnection_Error;
             _hubConnection.Reconnected += _hubConnection_Reconnected;
 
-            _hubConnection.TraceLevel = Microsoft.AspNet.SignalR.Client.TraceLevels.StateChanges;
+            if (!_traceSignalR)
+                _hubConnection.TraceLevel = Microsoft.AspNet.SignalR.Client.TraceLevels.StateChanges;
         }
 
         private void _hubConnection_Reconnected()

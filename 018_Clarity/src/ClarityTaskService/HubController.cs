@@ -104,6 +104,7 @@ namespace ClarityTaskService
                 if (_hubConnection != null && _Cleanup)
                     _hubConnection.Stop();
                 _hubConnection = null;
+                _initializationState = null;
                 if (!_isKilled)
                     InitializeSignalR();
 
@@ -227,7 +228,8 @@ namespace ClarityTaskService
             _hubConnection.Error += _hubConnection_Error;
             _hubConnection.Reconnected += _hubConnection_Reconnected;
 
-            _hubConnection.TraceLevel = TraceLevels.StateChanges;
+            if (!_traceSignalR)
+                _hubConnection.TraceLevel = TraceLevels.StateChanges;
 
         }
 
