@@ -70,10 +70,13 @@ namespace ClarityTaskService
                         {
                             control.ExecuteCommand(UPDATE_TASKSERVER);
                         }
+                        else
+                            return false;
                     }
                     catch (Exception ex)
                     {
                         _log.Error("Unable to pass command to Upgrader Service", ex);
+                        return false;
                     }
                 }
                 else
@@ -102,6 +105,7 @@ namespace ClarityTaskService
             catch (Exception exc)
             {
                 _log.Error("Error when launching upgrade executable! Exception: " + exc.Message);
+                return false;
             }
 
             return true;

@@ -337,6 +337,24 @@ namespace ClarityTaskService.Tests
             }
         }
 
+        // An upgrade handed to the updater service reports a failure when the service can't take it (here: there is none).
+        [Fact]
+        public void UpgradeThroughAMissingUpdaterServiceFails()
+        {
+            var launchUpgrade = Type.GetType("ClarityTaskService.LaunchUpgrade, Clarity.TaskServerWinService", true); // the tray's, compiled in the service
+            var updater = Path.Combine(Path.GetDirectoryName(launchUpgrade.Assembly.Location), "VelbeDor.Updater.exe");
+            File.WriteAllText(updater, "");
+            try
+            {
+                var upgrade = Activator.CreateInstance(launchUpgrade, new object[] { true }); // as a service
+                Assert.False((bool)launchUpgrade.GetMethod("Upgrade", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(upgrade, null));
+            }
+            finally
+            {
+                File.Delete(updater);
+            }
+        }
+
         private static ConfigurationForm showConfigurationForm()
         {
             var form = new ConfigurationForm(true);
