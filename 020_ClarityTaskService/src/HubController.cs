@@ -145,6 +145,7 @@ namespace ClarityTaskService
                 }
 
                 _hubConnection = null;
+                _initializationState = null;
 
                 if (!_isKilled)
                     InitializeSignalR();
@@ -271,7 +272,8 @@ namespace ClarityTaskService
             _hubConnection.Error += _hubConnection_Error;
             _hubConnection.Reconnected += _hubConnection_Reconnected;
 
-            _hubConnection.TraceLevel = Microsoft.AspNet.SignalR.Client.TraceLevels.StateChanges;
+            if (!_traceSignalR)
+                _hubConnection.TraceLevel = Microsoft.AspNet.SignalR.Client.TraceLevels.StateChanges;
         }
 
         private void _hubConnection_Reconnected()
@@ -282,13 +284,13 @@ namespace ClarityTaskService
 
         internal void Resume()
         {
-            _log.Debug("==> SR_MESSAGING " + _serverName + ":" + _hubConnection.ConnectionId + " Resume Hub connection");
+            _log.Debug("==> SR_MESSAGING " + _serverName + ":" + _hubConnection?.ConnectionId + " Resume Hub connection");
             _isPaused = false;
         }
 
         private void pauseHubConnection()
         {
-            _log.Debug("==> SR_MESSAGING " + _serverName + ":" + _hubConnection.ConnectionId + " Pause Hub connection");
+            _log.Debug("==> SR_MESSAGING " + _serverName + ":" + _hubConnection?.ConnectionId + " Pause Hub connection");
             _isPaused = true;
         }
 

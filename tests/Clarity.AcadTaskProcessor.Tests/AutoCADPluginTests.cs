@@ -35,6 +35,9 @@ namespace Clarity.AcadTaskProcessor.Tests
             var task = new Telsavia.PluginAPI.Task(TaskSerializer.DeSerialize(@"{ ""Id"": 7, ""TypeName"": ""AutoCADPDF"", ""TaskParameters"": [] }"));
             var ex = Assert.Throws<ClarityException>(() => generator.Generate("ClarityExportPDF", task));
             Assert.Equal(ClarityErrorCode.TaskPluginUnknownError, ex.ClarityErrorCode);
+            // an install path without a release year does not stop the generator: it too looks for the add-in
+            var yearless = new ScriptGenerator(folder, "AutoCADPDF", 7, "Plan.dwg", @"D:\Apps\AutoCAD\accoreconsole.exe", null);
+            Assert.Equal(ClarityErrorCode.TaskPluginUnknownError, Assert.Throws<ClarityException>(() => yearless.Generate("ClarityExportPDF", task)).ClarityErrorCode);
             Assert.Empty(Directory.GetFiles(folder, "*.scr"));
             Directory.Delete(folder, true);
         }
@@ -88,6 +91,28 @@ namespace Clarity.AcadTaskProcessor.Tests
             }
             Assert.Contains(log, l => l.Contains("Files not found") && l.Contains("missing.pdf"));
             Assert.False(File.Exists(sheets[0]));
+            Directory.Delete(folder, true);
+        }
+
+        // A sheet with more pages than bookmarks (a plot whose later pages carry none) gives all its pages to the set.
+        [Fact]
+        public void CombinePDFsKeepsThePagesThatHaveNoBookmark()
+        {
+            string folder = tempFolder();
+            var document = new PdfDocument();
+            document.Outlines.Add("Detail", document.AddPage());
+            document.AddPage();
+            string sheet = Path.Combine(folder, "A-301.pdf");
+            document.Save(sheet);
+            string target = Path.Combine(folder, "Set.pdf");
+
+            new CombinePDFs(m => { }).CombineIntegratedPDFs(new List<string> { sheet }, target, false);
+
+            using (PdfDocument merged = PdfReader.Open(target, PdfDocumentOpenMode.Import))
+            {
+                Assert.Equal(2, merged.PageCount);
+                Assert.Equal("A-301_Detail", merged.Outlines[0].Outlines[0].Title);
+            }
             Directory.Delete(folder, true);
         }
 

@@ -62,6 +62,7 @@ namespace Clarity.Tests
         [InlineData("Could not reach BIM360", ClarityErrorCode.BIM360GeneralError)]
         [InlineData("OAuth handshake refused", ClarityErrorCode.OAuthError)]
         [InlineData("Forge said no", ClarityErrorCode.BIM360ForgeError)]
+        [InlineData("Error creating folder X:\\Out: IOException : denied. The task is running in a user security context. Verify the user has access to the path.", ClarityErrorCode.FileSystemPermissions)]
         [InlineData("Something else", ClarityErrorCode.ClarityGeneralError)]
         public void ErrorMessagesMapToCodes(string message, ClarityErrorCode expected)
         {
@@ -121,6 +122,29 @@ namespace Clarity.Tests
                 Assert.True(ZipTask.IsZip(zip));
                 Assert.False(File.Exists(Path.Combine(src, "a.pdf")));
                 Assert.False(ZipTask.IsZip(Path.Combine(src, "sub", "b.pdf")));
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
+
+        // A published project's models of the same name in different folders each keep their own entry, under their folder.
+        [Fact]
+        public void CreateZipKeepsFilesOfTheSameNameInTheirFolders()
+        {
+            var root = Path.Combine(Path.GetTempPath(), "ziptask-" + Guid.NewGuid());
+            var src = Directory.CreateDirectory(Path.Combine(root, "publish")).FullName;
+            foreach (var folder in new[] { "Arch", "Struct" })
+                File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(src, folder)).FullName, "Tower.rvt"), folder);
+            try
+            {
+                var zip = new ZipTask((m, ui) => { }, "PublishProject").CreateZip(src, Directory.CreateDirectory(Path.Combine(root, "out")).FullName,
+                    task("ZIP Filename", "Tower-models.zip"), false, new System.Collections.Generic.List<string> { ".+_BACKUP", "REVIT_TEMP", "CENTRALCACHE" });
+
+                using (var archive = ZipFile.OpenRead(zip))
+                    Assert.Equal(new[] { Path.Combine("Arch", "Tower.rvt"), Path.Combine("Struct", "Tower.rvt") },
+                                 archive.Entries.Select(e => e.FullName).OrderBy(n => n));
             }
             finally
             {

@@ -306,6 +306,55 @@ namespace ClarityTaskService.Tests
             }
         }
 
+        // The periodic cleanup with only the modeller's CEF cache chosen empties that cache (of a configured release).
+        [Fact]
+        public void PeriodicCleanupWithOnlyTheCefCacheChosenEmptiesIt()
+        {
+            var localData = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "TrayTest" + Guid.NewGuid().ToString("N"))).FullName;
+            var xdgDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME"); // Mono's local application data
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", localData);
+            using (new ProgramDataScope())
+            {
+                try
+                {
+                    var cached = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Autodesk", "Revit", "Autodesk Revit 2026", "CefCache", "cache.bin");
+                    Directory.CreateDirectory(Path.GetDirectoryName(cached));
+                    File.WriteAllText(cached, "cached");
+                    var controller = new Controller(null);
+                    var config = controller.GetConfiguration();
+                    config.PeriodicCleanupCEFCache = true;
+                    config.WhichRevit["2026"] = "Autodesk Revit 2026";
+
+                    typeof(Controller).GetMethod("cleanupFiles", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(controller, new object[] { true });
+
+                    Assert.False(File.Exists(cached));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("XDG_DATA_HOME", xdgDataHome);
+                    Directory.Delete(localData, true);
+                }
+            }
+        }
+
+        // An upgrade handed to the updater service reports a failure when the service can't take it (here: there is none).
+        [Fact]
+        public void UpgradeThroughAMissingUpdaterServiceFails()
+        {
+            var launchUpgrade = Type.GetType("ClarityTaskService.LaunchUpgrade, Clarity.TaskServerWinService", true); // the tray's, compiled in the service
+            var updater = Path.Combine(Path.GetDirectoryName(launchUpgrade.Assembly.Location), "VelbeDor.Updater.exe");
+            File.WriteAllText(updater, "");
+            try
+            {
+                var upgrade = Activator.CreateInstance(launchUpgrade, new object[] { true }); // as a service
+                Assert.False((bool)launchUpgrade.GetMethod("Upgrade", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(upgrade, null));
+            }
+            finally
+            {
+                File.Delete(updater);
+            }
+        }
+
         private static ConfigurationForm showConfigurationForm()
         {
             var form = new ConfigurationForm(true);

@@ -374,6 +374,15 @@ namespace Clarity.Integrations
                 if (!Path.IsPathRooted(_destinationPath))
                     throw new ClarityException("The Target Folder must be configured as a full file path: " + _destinationPath, ClarityErrorCode.PARAMETER_INVALID);
 
+                if (SecDefinition.IsBlockedDir(_destinationPath, (m) =>
+                {
+                    _currentTask.AddToLog(m, false);
+                }))
+                {
+                    throw new ApplicationException(
+                        "The destination folder: " + _destinationPath + " is protected. Tasks cannot run against protected folder locations.");
+                }
+
                 //Lets be proactive and make sure we can access the folder and write to it before we move on.
                 _destinationPath.ExistsOrCreateFolderThrow();
                 _destinationPath.TestWritable();
@@ -386,7 +395,7 @@ namespace Clarity.Integrations
             var bim360FolderPathFilter = _currentTask.GetParameterValue("BIM360 Root Download Folder (optional)", "");
 
             _foldersPath = !string.IsNullOrEmpty(a360FolderPathFilter) ? a360FolderPathFilter.Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries) : null;
-            _foldersPath = !string.IsNullOrEmpty(bim360FolderPathFilter) ? bim360FolderPathFilter.Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries) : null;
+            if (!string.IsNullOrEmpty(bim360FolderPathFilter)) _foldersPath = bim360FolderPathFilter.Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
 
             _projectDetails = new BIM360ProjectDetails()
             {
@@ -479,6 +488,8 @@ namespace Clarity.Integrations
                 throw new ApplicationException("Unable to find attribute mapping xml file: " + _attributeMappingFile + "!");
             }
 
+            _createZip = _currentTask.GetParameterBool("Zip File(s)", false);
+            _createMetadata = _currentTask.GetParameterBool("Include BIM360 Metadata file", false);
             _extractAutoCadMetadata = _currentTask.GetParameterBool("Extract AutoCAD Metadata", false);
 
             if (_extractAutoCadMetadata)
@@ -489,8 +500,6 @@ namespace Clarity.Integrations
                 _currentTask.AddToLog("Extracting AutoCAD Metadata is no longer supported in Clarity 2025", true);
                 return;
             }
-            _createZip = _currentTask.GetParameterBool("Zip File(s)", false);
-            _createMetadata = _currentTask.GetParameterBool("Include BIM360 Metadata file", false);
         }
 
         private void log(string msg, bool visible = true)

@@ -111,7 +111,7 @@ namespace Clarity.Integrations
                     {
                         foreach (string fn in filenames)
                         {
-                            string entryPath = fn.Replace(tmpFolder, "");
+                            string entryPath = fn.Replace(tmpFolder, "").TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                             zip.CreateEntryFromFile(fn, entryPath, CompressionLevel.Optimal);
                         }
                     }
@@ -288,7 +288,6 @@ namespace Clarity.Integrations
             this.createFolderIfNecessary(issuesFolder);
             File.WriteAllText(Path.Combine(issuesFolder, "issues.json"), issuesJson.ToString());
 
-            if (_downloadViewPoints)
             {
                 JsonConvert.DeserializeObject<List<BIMTrackIssue>>(issuesJson.ToString());
                 var imagesFolder = Path.Combine(issuesFolder, "Images");

@@ -81,7 +81,7 @@ namespace Clarity.Integrations
         private void synchFiles(string tmpFolder, Clarity.FileSync.IFileSyncApi api, IList<Clarity.FileSync.IFileSync> files, IList<Clarity.FileSync.IFileSync> diskFiles)
         {
             int counterToDownload = files.Where(f => f.Status == Clarity.FileSync.SyncEnums.SyncStatus.DoDownload || f.Status == Clarity.FileSync.SyncEnums.SyncStatus.ReplaceTarget).Count();
-            int counterToUpload = diskFiles.Where(f => f.Status == Clarity.FileSync.SyncEnums.SyncStatus.DoDownload || f.Status == Clarity.FileSync.SyncEnums.SyncStatus.ReplaceTarget).Count();
+            int counterToUpload = diskFiles.Where(f => f.Status == Clarity.FileSync.SyncEnums.SyncStatus.DoUpload || f.Status == Clarity.FileSync.SyncEnums.SyncStatus.ReplaceTarget).Count();
 
             Int32 filesUploaded = 0, filesDownloaded = 0;
             bool pwIsTarget = _projectWiseConnection != null;
@@ -400,7 +400,7 @@ namespace Clarity.Integrations
                 {
                     foreach (String fl in files_for_zip)
                     {
-                        string entryName = fl.Replace(tmpFolder, "");
+                        string entryName = fl.Replace(tmpFolder, "").TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                         archive.CreateEntryFromFile(fl, entryName, CompressionLevel.Optimal);
                     }
                 }

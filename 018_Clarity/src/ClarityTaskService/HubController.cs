@@ -104,6 +104,7 @@ namespace ClarityTaskService
                 if (_hubConnection != null && _Cleanup)
                     _hubConnection.Stop();
                 _hubConnection = null;
+                _initializationState = null;
                 if (!_isKilled)
                     InitializeSignalR();
 
@@ -119,7 +120,7 @@ namespace ClarityTaskService
         {
             try
             {
-                _log.Debug("==> SR_MESSAGING " + _serverName + ":" + _hubConnection.ConnectionId + " Kill Hub connection to server " + _hubConnection.State.ToString());
+                _log.Debug("==> SR_MESSAGING " + _serverName + ":" + _hubConnection?.ConnectionId + " Kill Hub connection to server " + _hubConnection?.State.ToString());
                 _isKilled = true;
                 FreeHubEvents();
                 if (_hubConnection != null)
@@ -135,7 +136,7 @@ namespace ClarityTaskService
         {
             try
             {
-                _log.Debug("==> SR_MESSAGING " + _serverName + ":" +  _hubConnection.ConnectionId + " Close Hub connection to server " + _hubConnection.State.ToString());
+                _log.Debug("==> SR_MESSAGING " + _serverName + ":" +  _hubConnection?.ConnectionId + " Close Hub connection to server " + _hubConnection?.State.ToString());
                 if (_hubConnection != null)
                 {
                     FreeHubEvents();
@@ -227,7 +228,8 @@ namespace ClarityTaskService
             _hubConnection.Error += _hubConnection_Error;
             _hubConnection.Reconnected += _hubConnection_Reconnected;
 
-            _hubConnection.TraceLevel = TraceLevels.StateChanges;
+            if (!_traceSignalR)
+                _hubConnection.TraceLevel = TraceLevels.StateChanges;
 
         }
 
@@ -238,13 +240,13 @@ namespace ClarityTaskService
 
         internal void Resume()
         {
-            _log.Debug("==> SR_MESSAGING " + _serverName + ":" +  _hubConnection.ConnectionId + " Resume Hub connection" );
+            _log.Debug("==> SR_MESSAGING " + _serverName + ":" +  _hubConnection?.ConnectionId + " Resume Hub connection" );
             _isPaused = false;
         }
 
         private void pauseHubConnection()
         {
-            _log.Debug("==> SR_MESSAGING " + _serverName + ":" + _hubConnection.ConnectionId + " Pause Hub connection" );
+            _log.Debug("==> SR_MESSAGING " + _serverName + ":" + _hubConnection?.ConnectionId + " Pause Hub connection" );
             _isPaused = true;
         }
 
