@@ -60,9 +60,10 @@ namespace ClarityTaskService
 
       try
       {
-        if (_watchWsCounter) _wsCounter = new PerformanceCounter("Process", "Working Set - Private", p.ProcessName);
-        if (_watchThreadCounter) _threadCounter = new PerformanceCounter("Process", "Thread Count", p.ProcessName);
-        if (_watchHandleCounter) _handleCounter = new PerformanceCounter("Process", "Handle Count", p.ProcessName);
+        string instanceName = getInstanceName(p);
+        if (_watchWsCounter) _wsCounter = new PerformanceCounter("Process", "Working Set - Private", instanceName);
+        if (_watchThreadCounter) _threadCounter = new PerformanceCounter("Process", "Thread Count", instanceName);
+        if (_watchHandleCounter) _handleCounter = new PerformanceCounter("Process", "Handle Count", instanceName);
       }
       catch
       {
@@ -70,6 +71,28 @@ namespace ClarityTaskService
         return false;
       }
       return true;
+    }
+
+    private static string getInstanceName(Process p)
+    {
+      PerformanceCounterCategory category = new PerformanceCounterCategory("Process");
+      foreach (string instance in category.GetInstanceNames())
+      {
+        if (!string.Equals(instance, p.ProcessName, StringComparison.OrdinalIgnoreCase) &&
+            !instance.StartsWith(p.ProcessName + "#", StringComparison.OrdinalIgnoreCase)) continue;
+        try
+        {
+          using (PerformanceCounter idCounter = new PerformanceCounter("Process", "ID Process", instance, true))
+          {
+            if ((int)idCounter.RawValue == p.Id) return instance;
+          }
+        }
+        catch (InvalidOperationException)
+        {
+          // The instance exited between enumeration and reading; try the next one.
+        }
+      }
+      return p.ProcessName;
     }
 
     private void _performanceOutputTimer_Elapsed(object sender, ElapsedEventArgs e)
