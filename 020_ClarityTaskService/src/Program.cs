@@ -96,7 +96,7 @@ namespace ClarityTaskService
             {
               // Case-insensitive match anywhere in the arguments, so "-config" and "-Config" both
               // work.
-              if (args[i].ToUpper() == "-CONFIG") isConfigure = true;
+              if (args[i].ToUpperInvariant() == "-CONFIG") isConfigure = true;
             }
           }
 
