@@ -237,7 +237,7 @@ namespace ClarityTaskService
                                 StartRevit(extraTaskItems.Value, hControl.Config, extraTaskItems.Key, view, separateRes,
                                     taskExtraLaunchDetails.smEx);
                                 requirementsLaunchedAlready.Add(specialRequirement);
-                                canStartNewVersion(ref msg);
+                                if (!canStartNewVersion(ref msg)) break;
                             }
                         }
                         else
@@ -280,6 +280,7 @@ namespace ClarityTaskService
                         "Unable to launch Revit instances in with a specific user security context because the Clarity Task Tray is elevated as an administrator.";
                     _log.Info(error);
                     view?.AddToLog(error);
+                    _releaseTimer?.Start();
                     return -1;
                 }
 
@@ -306,6 +307,7 @@ namespace ClarityTaskService
 
                         //handle badly formed tasks from web on credential download and security lookup
                         _log.Error($"Tried to start on server {System.Environment.MachineName} but the credentials for {userSecurityContext} did not exist or were incorrect. Details: {e.Message}");
+                        _releaseTimer?.Start();
                         return -1;
                     }
                 }
@@ -334,7 +336,8 @@ namespace ClarityTaskService
             var revitProduct = revits.FirstOrDefault(p => p.Name == targetVersion);
             if (revitProduct == null)
             {
-                throw new ApplicationException("The selected Revit Product does not exist: " + _config.WhichRevit);
+                _releaseTimer?.Start();
+                throw new ApplicationException("The selected Revit Product does not exist: " + targetVersion);
             }
 
             _launchedRevitRecently = true;
@@ -353,6 +356,7 @@ namespace ClarityTaskService
                     view?.ShowStatus("Waiting for " + br.Product.Name);
                 }
 
+                _releaseTimer?.Start();
                 return -1;
             }
 
@@ -421,6 +425,7 @@ namespace ClarityTaskService
                         $"Tried to start on server {System.Environment.MachineName} but the credentials for {userSecurityContext} did not exist or were incorrect. Details: {e1.Message}");
                 }
 
+                _releaseTimer?.Start();
                 throw e1;
             }
 
@@ -495,7 +500,14 @@ namespace ClarityTaskService
                     var revitProduct = revits.FirstOrDefault(p => p.Version.ToString() == "Revit" + pair.Key && p.Name.ToUpper() == targetVersion.ToUpper());
                     if (revitProduct == null) continue;
                     _log.Debug("Removing Addin from Revit instance " + pair.Key + ": " + targetVersion);
-                    BackgroundRevitManager.RemoveAddin(revitProduct, _config.UseUserFolderForAddin);
+                    try
+                    {
+                        BackgroundRevitManager.RemoveAddin(revitProduct, _config.UseUserFolderForAddin);
+                    }
+                    catch (Exception ex)
+                    {
+                        _log.Warn("Unable to remove Addin from Revit instance " + pair.Key + ": " + targetVersion, ex);
+                    }
                 }
             }
             catch
@@ -1111,7 +1123,7 @@ namespace ClarityTaskService
                         _log.Warn("Unknown status type " + statusType);
                     }
 
-                    if (setStatusError)
+                    if (!setStatusError)
                     {
                         _log.Info("Unable to set Task " + t + " to " + statusType + "!");
                         return;
