@@ -35,11 +35,11 @@ namespace ClarityTaskService
                 }
             }
 
+            _extraDetailsNeededForLaunch = getAllResourcesNeededForTasks(tasksToRun);
+
             var results = new FilteredResults();
             var filteredTasks = GetFilteredTasks(tasksToRun, results, securityContextDetails != null && securityContextDetails.RequiresSecurityContextuser);
             results.Output();
-
-            _extraDetailsNeededForLaunch = getAllResourcesNeededForTasks(tasksToRun);
 
 
             _tasksToLaunch = FindRevitInstancesToLaunch(filteredTasks);
@@ -221,6 +221,8 @@ namespace ClarityTaskService
                 List<string> resultResources = new List<string>();
 
                 if (t.ParentId != null && t.ParentId > 0) continue;
+
+                _resourcesNotApproved.Remove(t.Id);
 
                 if (t.ChildTasks != null && t.ChildTasks.Count > 0)
                 {
