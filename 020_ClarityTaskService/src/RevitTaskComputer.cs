@@ -109,6 +109,7 @@ namespace ClarityTaskService
                 revits = revits.Where(r => r.SessionId != current.SessionId).ToArray();
             }
 
+            current.Dispose();
             return revits;
         }
 
@@ -124,6 +125,8 @@ namespace ClarityTaskService
 
             if (revits == null)
                 return 0;
+
+            System.Diagnostics.Process[] allRevits = revits;
 
             foreach (System.Diagnostics.Process revit in revits)
             {
@@ -169,7 +172,11 @@ namespace ClarityTaskService
                         revit.SessionId);
                 }
 
-                return revits.Length;
+                int found = revits.Length;
+                foreach (System.Diagnostics.Process p in allRevits)
+                    p.Dispose();
+                current.Dispose();
+                return found;
             }
             
             return 0;
