@@ -346,6 +346,7 @@ namespace ClarityTaskService.UI
 						string.IsNullOrEmpty( this.tbUser.Text ) ||
 						string.IsNullOrEmpty( this.tbPassword.Text ) )
 					{
+						this.tvTaskTypes.Nodes.Clear();
 						this.tvTaskTypes.Nodes.Add( "No configuration" );
 						this.tvTaskTypes.Enabled = false;
 						this.btnRefresh.Enabled = false;
@@ -365,12 +366,15 @@ namespace ClarityTaskService.UI
 					if ( string.IsNullOrEmpty( this.tbCentralServer.Text ) ||
 						string.IsNullOrEmpty( this.tbUser.Text ) ||
 						string.IsNullOrEmpty( this.tbPassword.Text ) ) {
+						this.tvProjects.Nodes.Clear();
 						this.tvProjects.Nodes.Add( "No configuration" );
 						this.tvProjects.Enabled = false;
 						this.btnRefresh.Enabled = false;
 						this.radioButtonDisable.Enabled = false;
 						this.radioButtonEnable.Enabled = false;
 					} else {
+						this.radioButtonDisable.Enabled = true;
+						this.radioButtonEnable.Enabled = true;
 						radioButtonDisable.Checked = _original.PreferredProjects.Count == 0;
 						radioButtonEnable.Checked = !radioButtonDisable.Checked;
 						tvProjects.Enabled = !radioButtonDisable.Checked;
