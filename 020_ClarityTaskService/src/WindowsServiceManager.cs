@@ -244,6 +244,7 @@ namespace ClarityTaskService
 
             if (serviceHandle == IntPtr.Zero)
             {
+                CloseServiceHandle(scManagerHandle);
                 throw new ExternalException("Open Service Error");
             }
 
@@ -263,6 +264,8 @@ namespace ClarityTaskService
             if (!bResult)
             {
                 System.ComponentModel.Win32Exception win32Exception = new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+                CloseServiceHandle(serviceHandle);
+                CloseServiceHandle(scManagerHandle);
                 throw new ExternalException("Could not change service start type: " + win32Exception.Message);
             }
 
