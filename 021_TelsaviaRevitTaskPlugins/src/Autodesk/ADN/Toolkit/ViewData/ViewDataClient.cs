@@ -299,7 +299,7 @@ namespace Autodesk.ADN.Toolkit.ViewData
             // an exception that carries the status and the body.
             if (response.StatusCode != HttpStatusCode.OK)
                 throw new SystemException("Error on GetObjectDetails: " + response.StatusCode + " " + response.Content);
-            if (response.Data.IsOk() && response.Data == null)
+            if (response.Data == null)
                 throw new SystemException("GetObjectDetails returns no objects for those keys!");
             return response.Data;
         }
@@ -619,13 +619,13 @@ namespace Autodesk.ADN.Toolkit.ViewData
             {
                 // The default form asks for a single upload URL and carries only the expiry
                 // minutes.
-                var endpoint = $"oss/v2/buckets/{bucketKey}/objects/{HttpUtility.UrlEncode(objectKey)}/signeds3upload?minutesExpiration={SignedUploadMinutesExpiration}";
+                var endpoint = $"oss/v2/buckets/{bucketKey}/objects/{objectKey}/signeds3upload?minutesExpiration={SignedUploadMinutesExpiration}";
                 // A positive part count switches to the multipart form, which names the number of
                 // parts and the 1-based first part of this batch.
                 if (chunksCount > 0)
                 {
                     //Use Forge's max of 25 parts
-                    endpoint = $"oss/v2/buckets/{bucketKey}/objects/{HttpUtility.UrlEncode(objectKey)}/signeds3upload?parts={chunksCount}&firstPart={firstPart}&minutesExpiration={SignedUploadMinutesExpiration}";
+                    endpoint = $"oss/v2/buckets/{bucketKey}/objects/{objectKey}/signeds3upload?parts={chunksCount}&firstPart={firstPart}&minutesExpiration={SignedUploadMinutesExpiration}";
                     // An empty upload key starts a new multipart upload; a non-empty one adds URLs
                     // to the upload already begun.
                     if (!string.IsNullOrEmpty(uploadKey))
@@ -649,7 +649,8 @@ namespace Autodesk.ADN.Toolkit.ViewData
                 // before the exception is thrown.
                 if (response.StatusCode != HttpStatusCode.OK)
                 {
-                    response.Data.Error.StatusCode = response.StatusCode;
+                    if (response.Data?.Error != null)
+                        response.Data.Error.StatusCode = response.StatusCode;
                     throw new SystemException("Bad Response from Forge: " + response.StatusCode + ": " + response.Content);
                 }
                 // A 200 whose body does not report IsOk falls through and the method returns null.
