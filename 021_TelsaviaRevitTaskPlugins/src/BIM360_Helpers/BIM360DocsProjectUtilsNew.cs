@@ -23,7 +23,7 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
         protected DalviVia.RevitApplication _revitApp = null;
         private Telsavia.PluginAPI.ITaskLogger _logger;
 
-        private static Clarity.SkyScraperApiProxy.BIM360Api _bim360Api = null;
+        private Clarity.SkyScraperApiProxy.BIM360Api _bim360Api = null;
         BIM360ProjectAndFolderDetails _projectAndFolderDetails = null;
         string _server = null;
         string _clarityProjectId = null;
@@ -79,7 +79,7 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
         {
             if (_folderCache == null)
             {
-                _folderCache = new BIM360CreateFolderCache(_bim360Api, _projectAndFolderDetails.createBIM360ProjectNoRoot(), (m, b) => { _logger.Log(m, true); });
+                _folderCache = new BIM360CreateFolderCache(getApi(), _projectAndFolderDetails.createBIM360ProjectNoRoot(), (m, b) => { _logger.Log(m, true); });
             }
             return _folderCache;
         }
@@ -168,7 +168,7 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
         {
             var timeStart = DateTime.Now;
             IList<SkyScraperApiModel> models = new List<SkyScraperApiModel>();
-            if (getApi().GetModelsInProjects(models, new List<SkyScraperApiProject>() { _projectAndFolderDetails.createBIM360ProjectNoRoot() }) && models.Count == 0)
+            if (!getApi().GetModelsInProjects(models, new List<SkyScraperApiProject>() { _projectAndFolderDetails.createBIM360ProjectNoRoot() }) || models.Count == 0)
             {
                 _logger.Log("No models found to publish in project '" + _projectAndFolderDetails.Name + "'", true);
                 return ePublishStatus.PublishFailure;
@@ -214,21 +214,17 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
                 _logger.Log("Watching " + publishedModels.Count.ToString() + " published files until finished", true);
                
                 bool done2 = false;
+                timedOutModels.AddRange(publishedModels);
                 DateTime endBy = DateTime.Now.AddHours(publishedModels.Count / 2.0);
                 while (!done2 && DateTime.Now < endBy)
                 {
-                    foreach (var publishedModel in publishedModels)
+                    foreach (var publishedModel in timedOutModels.ToList())
                     {
-                        done2 = publishUtil.IsPublishFinished(publishedModel, withLinks);
-                        if (done2)
+                        if (publishUtil.IsPublishFinished(publishedModel, withLinks))
                         {
                             done++;
-                            if (timedOutModels.Contains(publishedModel))
-                                timedOutModels.Remove(publishedModel);
-                        }
-                        else
-                        {
-                            timedOutModels.Add(publishedModel);
+                            timedOutModels.Remove(publishedModel);
+                            done2 = timedOutModels.Count == 0;
                         }
                         
                     }
@@ -327,6 +323,12 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
                 (string ms, bool b) => _logger.Log(ms, b)
                 ).Get();
 
+            if (model == null)
+            {
+                _logger.Log("No model found with id " + modelUrn + " to publish!", true);
+                versionBeforePublish = "";
+                return ePublishStatus.PublishFailure;
+            }
             if (!model.IsCloudModel)
             {
                 versionBeforePublish = "";
@@ -520,6 +522,10 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
 
                 case BIM360ProjectDetailsParameterOverridesEnum.ProjectNameParameter:
                     this.ProjectNameParameter = parameterValue;
+                    return true;
+
+                case BIM360ProjectDetailsParameterOverridesEnum.ProjectIdParameter:
+                    this.ProjectIdParameter = parameterValue;
                     return true;
 
                 default:
