@@ -93,7 +93,7 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
                     }
                     else
                     {
-                        if (projectId.StartsWith("b."))
+                        if (!string.IsNullOrEmpty(projectId) && projectId.StartsWith("b."))
                         {
                             Log($"Empty Project GUID found with reflection for {projectName}, Using id {projectId}", true);
                             // Drops the first two characters, e.g. "b.12ab" becomes "12ab", and
@@ -231,7 +231,7 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
                         // Matches on id first, ignoring case, so "B.12AB" finds "b.12ab". The name
                         // is compared only when that fails or no id was given, also ignoring case.
                         CollaborateDBProject foundHub = string.IsNullOrEmpty(projId) ? null : projectInHub.FirstOrDefault(x => x.Id.ToUpper() == projId.ToUpper());
-                        if (foundHub == null)
+                        if (foundHub == null && !string.IsNullOrEmpty(projectName))
                         {
                             foundHub = projectInHub.FirstOrDefault(x => x.Name.ToUpper() == projectName.ToUpper());
                         }
@@ -266,7 +266,7 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
                     Log("Found  " + projectInHub.Count + " projects from cloud resource manager. " + string.Join(",", projectInHub.Select(x => x.Name)));
 
                     CollaborateDBProject foundHub = string.IsNullOrEmpty(projId) ? null : projectInHub.FirstOrDefault(x => x.Id.ToUpper() == projId.ToUpper());
-                    if (foundHub == null)
+                    if (foundHub == null && !string.IsNullOrEmpty(projectName))
                     {
                         foundHub = projectInHub.FirstOrDefault(x => x.Name.ToUpper() == projectName.ToUpper());
                     }
@@ -347,9 +347,9 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
                 {
                     try
                     {
-                        // No region selects the one-argument form; otherwise hub id and region are
-                        // passed as two arguments.
-                        if (string.IsNullOrEmpty(hubRegion))
+                        // A one-parameter method or no region selects the one-argument form;
+                        // otherwise hub id and region are passed as two arguments.
+                        if (parms.Length == 1 || string.IsNullOrEmpty(hubRegion))
                         {
                             projectsObject = getProjectsMeth.Invoke(cloudResourceMgr, new object[] { hubId  });
                         }
@@ -563,7 +563,7 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
 
                     // Dictionary.Add throws on a second hub with the same upper-cased name, and
                     // the outer catch then turns the whole listing into false.
-                    hubNameToInfo.Add(name.ToUpper(), new HubInfo() { Id = id, Region = region });
+                    hubNameToInfo.Add(name.ToUpper(), new HubInfo() { Id = id, Name = name, Region = region });
                     Log($"Found hub {name}, {id}, {region}");
                 }
             }
