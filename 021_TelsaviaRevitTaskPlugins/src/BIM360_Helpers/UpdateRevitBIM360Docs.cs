@@ -308,7 +308,7 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
                     {
                         case eFileExistsAction.FE_SKIP:
                             _currentTask?.AddToLog($"Model {fileNameOnCloud}' in the BIM360 Docs Project ");
-                            break;
+                            return false;
                         case eFileExistsAction.FE_DELETE:
                             bFileDeleted = DeleteFile(filename, new FileAccessorFolderDetails()
                             {
@@ -507,7 +507,7 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
                                         }
                                         else
                                         {
-                                            log($" => Update Link [{li}]: NOT FOUND Linked Model {{elem.Name}} in API Search Results");
+                                            log($" => Update Link [{li}]: NOT FOUND Linked Model {elem.Name} in API Search Results");
                                         }
                                     }
                                     else
@@ -669,7 +669,7 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
             }
 
             log("***** Phase 2 Completed *****");
-            return 0;
+            return fails;
         }
 
         private Guid GetServerId()
@@ -913,17 +913,17 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
             if (filename.ToLower().Contains("project files"))
             {
                 addHomeFolder = "Project Files";
-                mtchExpr = $@"BIM360://(.+)/(Project Files/.+)/{Path.GetFileName(filename)}";
+                mtchExpr = $@"BIM360://(.+)/(Project Files/.+)/{Regex.Escape(Path.GetFileName(filename))}";
             }
             else if (filename.ToLower().Contains("plans"))
             {
                 addHomeFolder = "Plans";
-                mtchExpr = $@"BIM360://(.+)/(Plans/.+)/{Path.GetFileName(filename)}";
+                mtchExpr = $@"BIM360://(.+)/(Plans/.+)/{Regex.Escape(Path.GetFileName(filename))}";
             }
             else
             {
                 if (string.IsNullOrEmpty(projectName)) { return ""; }
-                mtchExpr=$@"BIM360://{Regex.Escape(projectName)}/(.+)/{Path.GetFileName(filename)}";
+                mtchExpr=$@"BIM360://{Regex.Escape(projectName)}/(.+)/{Regex.Escape(Path.GetFileName(filename))}";
             }
 
             if (string.IsNullOrEmpty(mtchExpr)) { return ""; }
@@ -1136,7 +1136,7 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
                 catch (Exception e)
                 {
                     _currentTask.AddToLog($"Error acquiring guids (input) '{projectGuid}': {e.GetType()} : {e.Message}");
-                    ProjectGuid = DerivedProjectGuid = Guid.Empty;
+                    ProjectGuid = Guid.Empty;
                 }
             }
 
@@ -1203,9 +1203,9 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
                 try
                 {
 
-                    if (!validProjectGuid())
+                    if (!validDerivedProjectGuid())
                     {
-                        throw new ApplicationException($"Invalid default project guid: {ProjectGuid}.");
+                        throw new ApplicationException($"Invalid derived project guid: {DerivedProjectGuid}.");
                     }
                     _currentTask.AddToLog($"First: Trying with derived guid : {DerivedProjectGuid}, ModelName = {modelName},  FolderId = {folderId}", false);
                     docToPush.SaveAsCloudModel(AccountGuid, DerivedProjectGuid, folderId, modelName);
