@@ -175,6 +175,8 @@ namespace Telsavia.RevitTaskPlugins
                 }
 
                 log("Checking Revit Server ini file...", false);
+                try
+                {
                 using (RevitServerIni revitIni = new RevitServerIni(remoteProjectHost, this._revitVersion))
                 {
                     var requestTimeoutSeconds = 3;
@@ -289,8 +291,16 @@ namespace Telsavia.RevitTaskPlugins
                     this.cleanupFolder(tempZipFolder);
 
                     log("Cleaning up standard backup location");
-                    this.removeAllButLatestBackups(backupFolder, backupZipName, this._cleanupLatestCopies);
+                    this.removeAllButLatestBackups(backupFolder, finalBackupZip, this._cleanupLatestCopies);
                     log("Summary: " + numCopied.ToString() + " file(s) successfully backed up. " + numErrors.ToString() + " file(s) with errors.");
+                }
+                }
+                finally
+                {
+                    if (System.IO.Directory.Exists(tempZipFolder))
+                    {
+                        this.cleanupFolder(tempZipFolder);
+                    }
                 }
                 if (numErrors > 0)
                 {
@@ -359,7 +369,7 @@ namespace Telsavia.RevitTaskPlugins
                 HostConfig myConfig = configuration.HostConfigs.FirstOrDefault(h => h.IsSameMachine(t.Server, true));
                 if (myConfig == null)
                 {
-                    return null;
+                    return new Tuple<string, string>(serverAuthToken, signInUser);
                 }
 
                 signInUser = myConfig.UserName;
