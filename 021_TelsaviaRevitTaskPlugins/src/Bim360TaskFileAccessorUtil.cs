@@ -56,9 +56,9 @@ namespace Telsavia.RevitTaskPlugins
             }
 
             //Set local target path
-            filename = Path.Combine(target, fName);
+            filename = Path.Combine(target, Path.GetFileName(filename));
 
-            FilesDownloaded downloadedFiles = GetProjectAccessor(string.Empty, file.ExternalId).Download(CreateDownloadData(String.IsNullOrEmpty(file.ExternalId) ? file.ExternalId : file.Name, filename,false));
+            FilesDownloaded downloadedFiles = GetProjectAccessor(string.Empty, file.ExternalId).Download(CreateDownloadData(String.IsNullOrEmpty(file.ExternalId) ? file.Name : file.ExternalId, filename,false));
 
             //No downloaded files raise an exception
             if (downloadedFiles == null || downloadedFiles.Count == 0)
