@@ -120,7 +120,7 @@ namespace Telsavia.RevitTaskPlugins
                 log("Retrieved BIM360/ACC Project. : " + _bim360ProjectDetails.Name, false);
 
                 bool withLinks = t.GetParameterBool("Publish With Links", true);
-                bool forcePublish = false;
+                bool forcePublish = t.GetParameterBool("Force Publish", false);
 
                 ePublishStatus stat = ePublishStatus.PublishErrorUnknown;
                 string modelName;
@@ -168,6 +168,14 @@ namespace Telsavia.RevitTaskPlugins
                                         {
                                             UpdateRevitFile.OpenDocument(fp, GetOpenOptions(t).Audit, _revitApp, log, t.TargetType, GetOpenOptions(t).DetachModel ? DetachFromCentralOption.DetachAndPreserveWorksets : DetachFromCentralOption.DoNotDetach);
                                         }
+                                        else
+                                        {
+                                            log("  WARNING: Unable to download the model to reopen it after publish.", true);
+                                        }
+                                    }
+                                    else
+                                    {
+                                        log("  WARNING: No file accessor available to reopen the model after publish.", true);
                                     }
                                 }
                             }
@@ -316,7 +324,7 @@ namespace Telsavia.RevitTaskPlugins
                 log("Updating Metadata.... " + toUpdate.Count.ToString() + " attributes...");
 
                 
-                foreach (KeyValuePair<int, String> pair in toUpdate)
+                foreach (KeyValuePair<int, String> pair in toUpdate.ToList())
                 {
                     string logLabel = pair.Key.ToString();
                     CustomAttributeResults defn = bim360MetadatDefinitions.results.FirstOrDefault(d => d.id == pair.Key); 
@@ -429,7 +437,7 @@ namespace Telsavia.RevitTaskPlugins
                     }
 
 
-                    if (foundIt.value != null && kvp.Value != null && foundIt.value != kvp.Value)
+                    if (kvp.Value != null && foundIt.value != kvp.Value)
                     {
                         sure = true;
                     }
