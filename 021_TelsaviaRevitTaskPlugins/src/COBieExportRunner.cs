@@ -329,6 +329,8 @@ namespace Telsavia.RevitTaskPlugins
                         //need to collect the Validation.ListValidateResults to return and log single but unspecified invalid results
                         object validateResults = cobieWrapper.GetListValidateResults();
 
+                        try
+                        {
                         if (!cobieWrapper.InitializeExportClassProperties(revitUIDocument, commandExportService, _settings))
                         {
                             t.ErrorMessage = "Failed to initialize COBie export  class instance: " + String.Format("{0}", cobieWrapper.Name);
@@ -375,9 +377,16 @@ namespace Telsavia.RevitTaskPlugins
                         {
                             if (!String.IsNullOrEmpty(exportErrorMessage))
                                 t.ErrorMessage = exportErrorMessage;
+                            t.CreateActivity = false;
+                            t.ErrorType = Task.TargetErrorType.TaskInternal;
+                            return false;
                         }
 
-                        commandExportService.close();
+                        }
+                        finally
+                        {
+                            commandExportService.close();
+                        }
 
 
                         //log any validation error results but continue and don't consider this fatal
@@ -407,6 +416,11 @@ namespace Telsavia.RevitTaskPlugins
                     }
 
                     success = true;
+                }
+                else
+                {
+                    t.ErrorMessage = "No COBie spreadsheet template found: " + String.Format("{0}", cobieWrapper.Name);
+                    t.ErrorType = Task.TargetErrorType.TaskConfiguration;
                 }
 
                 t.AddToLog("Export Completed. Success: " + success.ToString(), true);
