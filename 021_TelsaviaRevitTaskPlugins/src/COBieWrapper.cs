@@ -46,7 +46,7 @@ namespace Telsavia.RevitTaskPlugins
         {
             string templateName = Path.Combine(TemplateDirectory,"COBie.Extension.Template.USA.xlsx");
             var utilType = _cobieRevitApiAsm.GetType("ADSK.AIT.COBie.Revit.API.UtilityRevit");
-            if (utilType == null) { _logger.Log("Template settings not found", true); }
+            if (utilType == null) { _logger.Log("Template settings not found", true); throw new ApplicationException("Template settings not found"); }
             var getmethod = utilType.GetMethod("GetDocumentRepository",BindingFlags.Static|BindingFlags.Public);
 
             object[] param = new object[] { _doc };
