@@ -32,6 +32,8 @@ namespace Clarity.RevitTaskPlugins.BIM360_Helpers
         public bool Equals(BIM360FolderPaths other)
         {
             if (other == null) return false;
+            if (AllFolderPathsAr == null || other.AllFolderPathsAr == null) return AllFolderPathsAr == other.AllFolderPathsAr;
+            if (AllFolderPathsAr.Length != other.AllFolderPathsAr.Length) return false;
             int i = 0;
             foreach (string item in AllFolderPathsAr)
             {
@@ -99,7 +101,7 @@ namespace Clarity.RevitTaskPlugins.BIM360_Helpers
             HubName = string.IsNullOrEmpty(projectToReturn.HubName) ? HubName : projectToReturn.HubName;
             HubType = string.IsNullOrEmpty(projectToReturn.HubType) ? HubType : projectToReturn.HubType;
             GuidDerived = string.IsNullOrEmpty(projectToReturn.Id)
-                ? "" : Clarity.BIM360Utils.Validator.IdValidator.GetProjectGuid(projectToReturn.Id).ToString();
+                ? GuidDerived : Clarity.BIM360Utils.Validator.IdValidator.GetProjectGuid(projectToReturn.Id).ToString();
             Region = string.IsNullOrEmpty(projectToReturn.Region) ? Region : projectToReturn.Region;
         }
 
@@ -216,7 +218,7 @@ namespace Clarity.RevitTaskPlugins.BIM360_Helpers
             int i2 = 0;
             foreach (string folderPath in sourceSplitPaths)
             {
-                if (folderPath.ToLower().StartsWith("[same"))
+                if (folderPath.ToLower().StartsWith("[same") && i2 < targetSplitPaths.Length)
                     fp.Add(targetSplitPaths[i2]);
                 else
                     fp.Add(folderPath);
