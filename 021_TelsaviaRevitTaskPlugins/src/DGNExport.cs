@@ -157,18 +157,21 @@ namespace Telsavia.RevitTaskPlugins
             }
             catch (ClarityException ce)
             {
+                didExport = false;
                 t.ErrorMessage = ce.Message;
                 t.ErrorType = ce.ErrorType;
                 t.ErrorNumber = (int)ce.ClarityErrorCode;
             }
             catch(Autodesk.Revit.Exceptions.ApplicationException ae)
             {
+                didExport = false;
                 t.ErrorType = Task.TargetErrorType.NotRetrying;
                 t.ErrorMessage = ae.Message;
 
             } catch (Exception ex)
 
             {
+                didExport = false;
                 t.ErrorType = Task.TargetErrorType.NotRetrying;
                 t.ErrorMessage = ex.Message;
             }
@@ -313,7 +316,7 @@ namespace Telsavia.RevitTaskPlugins
             FilteredElementCollector fec = new FilteredElementCollector(_doc);
             fec.OfCategory(BuiltInCategory.OST_Sheets);
             IList<Element> el = fec.ToElements();
-            if (el == null || el.Count == 0) return null;
+            if (el == null || el.Count == 0) return getAllPrintableViews();
             List<ViewSheet> lv = el.Cast<ViewSheet>().ToList();
             IList<ElementId> ret = new List<ElementId>();
             foreach (ViewSheet v in lv)
