@@ -216,6 +216,7 @@ namespace Telsavia.RevitTaskPlugins
 			}
 			catch (ClarityException cex)
 			{
+				result = false;
 				t.ErrorMessage = cex.Message;
 				t.Status = Task.TaskStatusEnum.Error;
 				t.ErrorNumber = (int)cex.ClarityErrorCode;
@@ -223,11 +224,13 @@ namespace Telsavia.RevitTaskPlugins
 			}
 			catch (Autodesk.Revit.Exceptions.ApplicationException aex) //  FYI...Revit wraps lots of exceptions in ApplicationException, so this "Should" catch most problems...
 			{
+				result = false;
 				t.ErrorType = Task.TargetErrorType.HardError;
 				t.ErrorMessage = aex.Message;
 			}
 			catch (System.Exception gex)
 			{
+				result = false;
 				t.ErrorType = Task.TargetErrorType.SoftError;
 				log(gex, "General DWF processing");
 				t.ErrorMessage = gex.Message;
@@ -284,7 +287,7 @@ namespace Telsavia.RevitTaskPlugins
 			string paramValue = getTaskParameterFileNameOldNew(t);
 			legacyDWFFile = false;
 
-			if (String.Compare(Path.GetExtension(paramValue).ToUpper(), ".DWF") == 0)
+			if (String.Compare(Path.GetExtension(paramValue), ".DWF", true) == 0)
 				legacyDWFFile = true;
 		}
 
@@ -318,7 +321,7 @@ namespace Telsavia.RevitTaskPlugins
 		{
 			string result = getTaskParameterFileNameOldNew(t);
 			string defaultexstention = ".dwfx";
-			if (String.Compare(Path.GetExtension(result).ToUpper(), ".DWF") == 0)
+			if (String.Compare(Path.GetExtension(result), ".DWF", true) == 0)
 				defaultexstention = ".dwf";
 
 			//  See if we have parameter substitutions...
