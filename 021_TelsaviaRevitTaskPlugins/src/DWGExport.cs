@@ -334,12 +334,14 @@ namespace Telsavia.RevitTaskPlugins
             }
             catch (ClarityException ce)
             {
+                ret = false;
                 t.ErrorMessage = ce.Message;
                 t.ErrorType = ce.ErrorType;
                 t.ErrorNumber = (int)ce.ClarityErrorCode;
             }
             catch(Autodesk.Revit.Exceptions.ApplicationException e)
             {
+                ret = false;
                 t.ErrorType = Task.TargetErrorType.DataProblem;
                 t.ErrorMessage = e.Message;
             }
@@ -470,7 +472,7 @@ namespace Telsavia.RevitTaskPlugins
                     try
                     {
                         //Generate the full name of the destination object
-                        var destObject = file.ToUpper().Replace(_workingFolder.ToUpper(), _targetFolder.ToUpper());
+                        var destObject = Path.Combine(_targetFolder, Path.GetFileName(file));
 
                         //Overwrite an existing copy
                         if (File.Exists(destObject))
