@@ -78,7 +78,7 @@ namespace DalviVia
                                 status == LinkedFileStatus.Loaded
                                 || status == LinkedFileStatus.ReferenceChanged;
                             
-                            td.SetDesiredReferenceData(erId, fpNewPath, PathType.Absolute, isLoaded);
+                            td.SetDesiredReferenceData(erId, fpNewPath, PathType.Relative, isLoaded);
                             changed = true;
                         }
                     }
