@@ -95,14 +95,17 @@ namespace DalviVia
                 else
                     _log?.Invoke("No Worksets retrieved from the Revit Api.");
             }
-            catch
+            catch (Exception ex)
             {
                 _savedRevitWorksets = null;
+                _log?.Invoke($"Unable to retrieve Worksets from the Revit Api: {ex.Message}");
             }
         }
 
         internal static bool HasSpecifiedWorksets(string selectedWorksets)
         {
+            if (string.IsNullOrEmpty(selectedWorksets))
+                return false;
             // There's some indication of selected worksets
             if (HasAllWorksets(selectedWorksets)) return false;
             if (HasNoWorksets(selectedWorksets)) return false;
