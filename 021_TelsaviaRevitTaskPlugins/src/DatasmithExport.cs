@@ -97,6 +97,8 @@ namespace Telsavia.RevitTaskPlugins
             {
                 _originalTitle = Path.GetFileName(t.OriginalPath);
                 var DataSmithAsm = getDataSmithAsm();
+                if (DataSmithAsm == null)
+                    throw new ClarityException("Unable to find the Datasmith addin info on " + Environment.MachineName + ". Please ensure that it is installed!", ClarityErrorCode.ResourceUnhandledError);
                 log("Found Datasmith Exporter: " + DataSmithAsm.GetName().Version?.ToString());
                 Type datasmithExportCtxType = DataSmithAsm.GetType("DatasmithRevitExporter.FDatasmithRevitExportContext");
                 Type datasmithDocumentType = DataSmithAsm.GetType("DatasmithRevitExporter.FDocument");
@@ -214,10 +216,10 @@ namespace Telsavia.RevitTaskPlugins
                 //Cleanup if needed..
                 if (_created3dView)
                 {
+                    Autodesk.Revit.DB.Transaction trans = null;
                     try
                     {
                         log("Deleting the temporary 3D View", true);
-                        Autodesk.Revit.DB.Transaction trans = null;
                         if (!_doc.IsModifiable)
                         {
                             trans = new Autodesk.Revit.DB.Transaction(_doc, "Cleanup temp view");
@@ -234,7 +236,13 @@ namespace Telsavia.RevitTaskPlugins
                     catch(Exception ex)
                     {
                         log("An error was encountered removing the temporary 3D View: " + ex.GetType().Name + ": " + ex.Message, true);
+                        if (trans != null && trans.HasStarted() && !trans.HasEnded())
+                            trans.RollBack();
                         log("Continuing...");
+                    }
+                    finally
+                    {
+                        trans?.Dispose();
                     }
                 }
 

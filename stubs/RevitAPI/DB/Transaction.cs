@@ -32,6 +32,8 @@ namespace Autodesk.Revit.DB
 
         public bool HasStarted() => _status == TransactionStatus.Started;
 
+        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
+
         public TransactionStatus Commit()
         {
             if (!HasStarted())
