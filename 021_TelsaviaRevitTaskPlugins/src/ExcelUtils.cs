@@ -52,7 +52,7 @@ namespace Telsavia.RevitTaskPlugins
             int worksheetCopies = 0;
             if(CheckIfWorsheetExists(sheetName, out worksheetCopies))
             {
-                return;
+                sheetName = GetValidSheetName(sheetName);
             }
             IWorksheet newWs = _workbook.Worksheets.Add();
             newWs.Name = sheetName;
