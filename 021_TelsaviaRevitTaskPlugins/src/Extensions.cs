@@ -4,7 +4,7 @@ internal static class Extensions
 {
     public static string Right(this string value, int length)
     {
-        return value.Substring(value.Length - length);
+        return value.Length <= length ? value : value.Substring(value.Length - length);
     }
 
     public static string Left(this string value, int maxLength)
