@@ -185,6 +185,10 @@ namespace Telsavia.RevitTaskPlugins
 
                         // Create a new temp view matching the view's properties
                         var tempView = CreateTempView(view);
+                        if (tempView == null)
+                        {
+                            throw new Exception("Could not create view " + view.Name + " in the new document.");
+                        }
 
                         // Copy the view and its elements to the new document
                         CopyViewAndElements(view, tempView);
@@ -205,12 +209,18 @@ namespace Telsavia.RevitTaskPlugins
 
                         _destination.SaveAs(filePath, new SaveAsOptions() { OverwriteExistingFile = true });
                         _destination.Close(false);
+                        _destination = null;
 
                         t.OutputFiles.Add(filePath);
                     }
                     catch (Exception vex)
                     {
                         log("Error exporting view " + view.Name + ": " + vex.Message, true);
+                        if (_destination != null)
+                        {
+                            try { _destination.Close(false); } catch { }
+                            _destination = null;
+                        }
                     }
                 }
 
@@ -444,6 +454,17 @@ namespace Telsavia.RevitTaskPlugins
                 {
                     t.Start();
 
+                    // the extracted view takes the source view's name; a template view of that name gives way to it
+                    var sameNamedView = new FilteredElementCollector(_destination)
+                        .OfClass(typeof(Autodesk.Revit.DB.View))
+                        .Cast<Autodesk.Revit.DB.View>()
+                        .FirstOrDefault(v => v.Name == sourceView.Name && v.Id != tempView.Id);
+                    if (sameNamedView != null)
+                    {
+                        _destination.Delete(sameNamedView.Id);
+                    }
+                    tempView.Name = sourceView.Name;
+
                     ElementTransformUtils.CopyElements(
                         sourceView,
                         elementsToCopy.Select(e => e.Id).ToList(),
@@ -452,11 +473,7 @@ namespace Telsavia.RevitTaskPlugins
                         new CopyPasteOptions());
 
                     // Set view properties after copying elements
-                    var destView = new FilteredElementCollector(_destination)
-                        .OfClass(typeof(Autodesk.Revit.DB.View))
-                        .Cast<Autodesk.Revit.DB.View>()
-                        .FirstOrDefault(v => v.Name == sourceView.Name);
-
+                    var destView = tempView;
                     if (destView != null)
                     {
                         destView.Scale = sourceView.Scale;
@@ -495,16 +512,14 @@ namespace Telsavia.RevitTaskPlugins
                                 catch { } // ignore any errors setting the parameter
                             }
                         }
-
-                        // delete the tempView to ensure only the source view is exported
-                        _destination.Delete(tempView.Id);
-                        t.Commit();
                     }
+                    t.Commit();
                 }
             }
             catch (Exception ex)
             {
                 log("Error copying elements: " + ex.Message, true);
+                throw;
             }
         }
 
