@@ -111,7 +111,7 @@ namespace Telsavia.RevitTaskPlugins
                         log("Exporting View: " + currentView.Name + " to file: " + fileName);
                         ViewSet singularViewSet = new ViewSet();
                         singularViewSet.Insert(currentView);
-                        exportResult = _doc.Export(_targetFolder, fileName, singularViewSet, options);
+                        exportResult = _doc.Export(_targetFolder, fileName, singularViewSet, options) && (i == 1 || exportResult);
                         string outputPath = Path.Combine(_targetFolder, fileName);
                         if (File.Exists(outputPath)) {
                             t.OutputFiles.Add(outputPath);
@@ -169,6 +169,7 @@ namespace Telsavia.RevitTaskPlugins
                     int lod = 1;
                     if (int.TryParse(lodText, out lod)) {
                         options.LevelsOfDetailValue = lod;
+                        options.UseLevelsOfDetail = true;
                     }
                 }
             }
