@@ -210,6 +210,7 @@ namespace Telsavia.RevitTaskPlugins
 
                         // and write it out.
                         bm.Save(targetPath, ImageFormat.Jpeg);
+                        bm.Dispose();
                     }
                 }
             }
