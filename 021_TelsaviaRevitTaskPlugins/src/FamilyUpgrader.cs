@@ -81,16 +81,18 @@ namespace Telsavia.RevitTaskPlugins
                 int errorCount = 0;
                 for (int i = 0; i < files.Count; i++) {
                     string fileToUpgrade = files[i];
+                    Document upgradeDoc = null;
                     try {
                         log("Processing " + (i + 1) + "/" + files.Count + ": " + fileToUpgrade);
                         if (isAlreadyInThisVersion(fileToUpgrade)) {
                             log(" => Already in this version of Revit. Skipping.");
                             continue;
                         }
-                        Document upgradeDoc = null;
+                        upgradeDoc = null;
                         upgradeDoc = _app.OpenDocumentFile(fileToUpgrade);
                         if (!upgradeDoc.IsFamilyDocument) {
                             log("WARNING: " + fileToUpgrade + " is NOT A FAMILY?");
+                            upgradeDoc.Close(false);
                             continue;
                         }
                         if (t.GetParameterBool("Purge", false)) { 
@@ -115,6 +117,9 @@ namespace Telsavia.RevitTaskPlugins
                     } catch (Exception e) {
                         errorCount++;
                         log("Error: " + e.GetType().Name + ": " + e.Message + " on " + fileToUpgrade);
+                        if (null != upgradeDoc && upgradeDoc.IsValidObject) {
+                            try { upgradeDoc.Close(false); } catch (Exception) { }
+                        }
                     }
                 }
                 log("Summary: " + successCount + " file(s) successfully re-saved. " + errorCount + " file(s) with errors.");
