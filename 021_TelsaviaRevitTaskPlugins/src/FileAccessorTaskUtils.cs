@@ -31,7 +31,7 @@ namespace Telsavia.RevitTaskPlugins
         /// <returns></returns>
         public static IFileAccessorTaskUtils GetFileAccessorUtils(Telsavia.PluginAPI.Task t, IDictionary<string, IProjectFileAccessor> mgr, string appVersion)
         {
-            switch (t.TargetType) {
+            switch (t.TargetType.ToUpper()) {
                 case "REVITSERVER":
                     return new RevitServerTaskFileAccessorUtil(t, mgr[t.TargetType.ToUpper()], appVersion);
                 case "BIM360DOCS":
