@@ -134,6 +134,7 @@ namespace Telsavia.RevitTaskPlugins
                 int cnt = 0;
                 foreach (Element famElem in familyElemList)
                 {
+                    Autodesk.Revit.DB.Document famDoc = null;
                     try
                     {
                         log(string.Format("Checking family {0}/{1} - {2}", ++cnt, collector.Count(), famElem.Name));
@@ -152,7 +153,7 @@ namespace Telsavia.RevitTaskPlugins
                         }
 
                         // Open the family as a Document
-                        Autodesk.Revit.DB.Document famDoc = _doc.EditFamily(fam);
+                        famDoc = _doc.EditFamily(fam);
 
                         if (null == famDoc)
                         {
@@ -164,7 +165,7 @@ namespace Telsavia.RevitTaskPlugins
                         Category cat = getCategory(fam);
                         string catName = cat?.Name ?? "UnknownCategory";
 
-                        if (skipCentralizedFamily(famDoc, cat?.Id ?? ElementId.InvalidElementId))
+                        if (!_includeCentralizedContent && skipCentralizedFamily(famDoc, cat?.Id ?? ElementId.InvalidElementId))
                         {
                             log("Unable to open family: " + fam.Name + ". Skipping...");
                             continue;
@@ -222,12 +223,18 @@ namespace Telsavia.RevitTaskPlugins
                         errorCount++;
                         _curTask.TaskLogger.LogException("Exception when copying family file: " + famElem.Name, copyEx);
                     }
+                    finally
+                    {
+                        if (famDoc != null)
+                            famDoc.Close(false);
+                    }
                 }
             }
             catch (Autodesk.Revit.Exceptions.ApplicationException aex)
             {
                 t.ErrorType = Telsavia.PluginAPI.Task.TargetErrorType.UserError;
                 t.ErrorMessage = aex.Message;
+                return false;
             }
             catch (Exception ex)
             {
@@ -235,6 +242,7 @@ namespace Telsavia.RevitTaskPlugins
                 t.ErrorMessage = ex.Message;
                 t.ErrorType = Telsavia.PluginAPI.Task.TargetErrorType.SystemError;
                 log("Exception: " + ex.GetType().Name + ": " + ex.Message + ": " + ex.StackTrace);
+                return false;
             }
 
             log("Summary: " + westatus + " family file(s) successfully harvested. " + errorCount + " file(s) with errors.");
@@ -291,11 +299,11 @@ namespace Telsavia.RevitTaskPlugins
             if (cen != null)
             {
                 // check document version of the actual content file vs. what's in the database
-                Guid docGuid = Autodesk.Revit.DB.Document.GetDocumentVersion(_doc).VersionGUID;
+                Guid docGuid = Autodesk.Revit.DB.Document.GetDocumentVersion(familyDoc).VersionGUID;
                 string strdocGuid = docGuid.ToString();
                 if (cen.DocumentVersion != strdocGuid)
                 {
-                    log(string.Format("Content version {0} is different than document {1} version {2}", cen.DocumentVersion, _doc.Title, strdocGuid));
+                    log(string.Format("Content version {0} is different than document {1} version {2}", cen.DocumentVersion, familyDoc.Title, strdocGuid));
                     return false;
                 }
                 return true;

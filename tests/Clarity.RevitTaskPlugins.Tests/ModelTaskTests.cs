@@ -152,13 +152,13 @@ namespace Clarity.RevitTaskPlugins.Tests
 
         // Harvest families on an on-premise host: each family is saved as <family>.rfa under the release and its category,
         // but for the centralized content that the central server's content service lists (the doors' family document, at
-        // the model's version).
+        // the version of the family's document, not the model's).
         [Fact]
         public void HarvestFamiliesWritesTheFamiliesThatTheContentServiceDoesNotList()
         {
             _server = OnPremServers.Central.Host;
             var version = Path.Combine(Directory.CreateDirectory(_folder).FullName, "version.rvt");
-            File.WriteAllText(version, "<Model version=\"2026\" saves=\"1\" />");
+            File.WriteAllText(version, "<Model version=\"2026\" saves=\"0\" />");
             OnPremServers.Write(OnPremServers.Central, "content.xml", "<Contents><Content><Filename /><CategoryId>-2000023</CategoryId><DocumentVersion>" +
                 Autodesk.Revit.DB.BasicFileInfo.Extract(version).GetDocumentVersion().VersionGUID + "</DocumentVersion></Content></Contents>");
 
