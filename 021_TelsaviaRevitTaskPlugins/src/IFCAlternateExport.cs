@@ -257,7 +257,7 @@ namespace Telsavia.RevitTaskPlugins
                             
                             // have to create a list of one. this route calls the Sheets from View method, which
                             // will handle the scenario of only a view but that's fine.
-                            AssociateXml.CreateViewSheetXML(new List<View>() { view }, _doc, name, "", "");
+                            AssociateXml.CreateViewSheetXML(new List<View>() { view }, _doc, name, _originalTitle, filePath);
                         }
 
                         cnt++;
@@ -296,7 +296,6 @@ namespace Telsavia.RevitTaskPlugins
                     }
 
 
-                    return success;
                 }
                 if (activateTransaction)
                 {
