@@ -175,7 +175,7 @@ namespace Telsavia.RevitTaskPlugins
                             string xmlFilename = Path.ChangeExtension(pdfFullName, "xml");
                             View specificView = v as View;
                             List<View> incViews = new List<View> { specificView };
-                            AssociateXml.CreateViewSheetXML(incViews, _doc, xmlFilename, "", "");
+                            AssociateXml.CreateViewSheetXML(incViews, _doc, xmlFilename, _originalTitle, pdfFullName);
                         }
 
                         viewCounter++;
