@@ -224,6 +224,7 @@ namespace Telsavia.RevitTaskPlugins
         {
             t.AddToLog("Renaming file(s)", true);
             string[] files = Directory.GetFiles(_targetFolder, "*.*");
+            HashSet<string> usedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach ( KeyValuePair<long, string> kvp in viewFileNames)
             {
@@ -243,6 +244,11 @@ namespace Telsavia.RevitTaskPlugins
 
                 // replace the view name
                 string newPath = Path.Combine(_targetFolder, kvp.Value + extensions);
+                if (!usedPaths.Add(newPath))
+                {
+                    newPath = Path.Combine(_targetFolder, kvp.Value + "-" + kvp.Key.ToString() + extensions);
+                    usedPaths.Add(newPath);
+                }
 
                 if (newPath.ToUpper() == AutoFile.ToUpper()) log("Error in file renaming: files are the same? " + AutoFile); // oddball but maybe
                 else
