@@ -381,7 +381,7 @@ namespace Telsavia.RevitTaskPlugins
         {
             try
             {
-                var dir = System.IO.Path.GetDirectoryName(_htmlPath);
+                var dir = _htmlPath;
                 if (System.IO.Directory.Exists(dir) == false)
                 {
                     log("Trying to create HTML folder: " + _htmlPath);
