@@ -99,7 +99,8 @@ namespace Telsavia.RevitTaskPlugins
                 outputRootFolder = parseName(t, outputRootFolder);
                 _inputFolder = inputRootFolder;
 
-                _inputFolder = Clarity.TaskPlugInUtility.TaskUtilities.ParseFolder(_inputFolder, t, _artifactFolder);
+                inputRootFolder = Clarity.TaskPlugInUtility.TaskUtilities.ParseFolder(_inputFolder, t, _artifactFolder);
+                _inputFolder = inputRootFolder;
                 outputRootFolder = Clarity.TaskPlugInUtility.TaskUtilities.ParseFolder(outputRootFolder, t, _artifactFolder);
                 
                 if (!Directory.Exists(inputRootFolder)) {
@@ -138,6 +139,7 @@ namespace Telsavia.RevitTaskPlugins
                     FileInfo f = new FileInfo(m);
                     r.Size = Clarity.SysUtils.Formatting.BytesToString(f.Length);
                     results.Add(r);
+                    Document newDoc = null;
 
                     try {
                         log("Processing " + (i + 1).ToString() + "/" + models.Count + ": " + name);
@@ -157,7 +159,7 @@ namespace Telsavia.RevitTaskPlugins
                         // we need to specify the right kind of worksharing open option, which is a user setting in Revit.
                         //    Also, if you do a detach and preserve worksets, it will attempt to *open* worksets set to default (in most cases will be all), which is not ideal.
                         openOptions.SetOpenWorksetsConfiguration(new WorksetConfiguration(WorksetConfigurationOption.CloseAllWorksets));
-                        Document newDoc = _app.OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(m), openOptions);
+                        newDoc = _app.OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(m), openOptions);
                         
                         captureErrorList(extApp, r);
                         if (overWrite) {                            
@@ -210,6 +212,13 @@ namespace Telsavia.RevitTaskPlugins
                         log("Error: " + ex.GetType().Name + ": " + ex.Message + " on " + m);
                         r.Status = STATUS_ERROR;
                         r.Message = ex.GetType().Name + ": " + ex.Message;
+                        if (newDoc != null && newDoc.IsValidObject) {
+                            try {
+                                newDoc.Close(false);
+                            } catch (Exception closeEx) {
+                                log("Unable to close document: " + closeEx.GetType().Name + ": " + closeEx.Message);
+                            }
+                        }
                     } 
                 }
                 if (_desktopConnectorManager != null) {
@@ -241,6 +250,10 @@ namespace Telsavia.RevitTaskPlugins
                 log(t.ErrorMessage);
                 log(ex.StackTrace);
                 return false;
+            } finally {
+                if (_app != null) {
+                    _app.ProgressChanged -= _app_ProgressChanged;
+                }
             }
         }
 
