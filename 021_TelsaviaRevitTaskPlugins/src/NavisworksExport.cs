@@ -106,6 +106,8 @@ namespace Telsavia.RevitTaskPlugins
             _currentTask = t;
             bool createdAFile = false;
             int exportCount = 0;
+            bool exportFailed = false;
+            DateTime startTime = DateTime.Now;
             try
             {
                 _originalTitle = Path.GetFileName(t.OriginalPath);
@@ -124,7 +126,7 @@ namespace Telsavia.RevitTaskPlugins
                 ViewSet viewsToOutput = getter.GetSpecifiedViews(viewsToExport, true);
                 log("Exporting " + viewsToOutput.Size + " view(s)...");
                 var skippedDubToLackOfGeometry = new List<string>();
-                var startTime = DateTime.Now;
+                startTime = DateTime.Now;
 
                 int viewCounter = 0;
                 foreach (View v in viewsToOutput)
@@ -203,19 +205,27 @@ namespace Telsavia.RevitTaskPlugins
                 t.Status = Task.TaskStatusEnum.Error;
                 t.ErrorNumber = (int)eop.ClarityErrorCode;
                 t.ErrorType = eop.ErrorType;
+                exportFailed = true;
             }
             catch (Autodesk.Revit.Exceptions.ApplicationException aeo)
             {
                 t.ErrorType = Task.TargetErrorType.Model;
                 t.ErrorMessage = aeo.Message;
+                exportFailed = true;
             }
             catch (Exception e)
             {
                 t.ErrorMessage = e.Message;
                 t.ErrorType = Task.TargetErrorType.Clarity;
+                exportFailed = true;
                 log("Exception while processing Navisworks Export: " + e.GetType().Name + ": " + e.Message + " Trace: " + e.StackTrace);
             }
 
+            if (exportFailed && createdAFile)
+            {
+                t.OutputFiles = TaskUtilities.RetrieveFilesSince(_targetFolder, startTime);
+                createdAFile = false;
+            }
             t.CreateActivity = createdAFile;
             t.ActivityMessage = "Created " + exportCount + " Navisworks NWC for File: " + System.IO.Path.GetFileName(t.OriginalPath);
             t.ActivityURL = "{Base}/RevitFile/More/{Project}/{ModelPath}";
