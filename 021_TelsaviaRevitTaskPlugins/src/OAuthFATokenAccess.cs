@@ -132,7 +132,7 @@ namespace Telsavia.RevitTaskPlugins
                         if (latestToken.RefreshToken == null)
                         {
                             Token nonExpiringToken = new Token() { 
-                                    AccessToken = latestToken.AccessToken, RefreshToken = null,  
+                                    AccessToken = latestToken.AccessToken, RefreshToken = null, Additional = latestToken.Additional,
                                     ExpireDate = DateTime.UtcNow.AddDays(10) // Push this expiration date out
                             };
                             log($"Long Running OAuth token for {_serverType} Setting new Expiration date to:  {nonExpiringToken.ExpireDate})...");
