@@ -292,15 +292,28 @@ namespace Telsavia.RevitTaskPlugins
                 t.Start();
             }
 
-            var threeD = new FilteredElementCollector(_doc);
-            var types = threeD.OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().ToList();
-            var families = types.Where(v => (v as ViewFamilyType).ViewFamily == ViewFamily.ThreeDimensional).ToList();
-            // Uses the first 3D view family type found; a model without one makes First throw,
-            // which Execute reports as a system error.
-            View3D view = View3D.CreateIsometric(_doc, families.First().Id);
+            View3D view = null;
+            try
+            {
+                var threeD = new FilteredElementCollector(_doc);
+                var types = threeD.OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().ToList();
+                var families = types.Where(v => (v as ViewFamilyType).ViewFamily == ViewFamily.ThreeDimensional).ToList();
+                // Uses the first 3D view family type found; a model without one makes First throw,
+                // which Execute reports as a system error.
+                view = View3D.CreateIsometric(_doc, families.First().Id);
 
 
-            if (t != null) t.Commit();
+                if (t != null) t.Commit();
+            }
+            catch
+            {
+                if (t != null && t.HasStarted()) t.RollBack();
+                throw;
+            }
+            finally
+            {
+                if (t != null) t.Dispose();
+            }
 
             ret.Insert(view);
 
