@@ -633,8 +633,9 @@ namespace Telsavia.RevitTaskPlugins
         {
           setDefaultPaperSizeInModel(v);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+          log("Unable to set paper size for view " + v.ViewName(_doc) + ": " + ex.Message, true);
           return false;
         }
       }
