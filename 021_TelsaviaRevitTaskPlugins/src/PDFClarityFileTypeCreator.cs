@@ -122,6 +122,7 @@ namespace Telsavia.RevitTaskPlugins {
             TaskDivider<View> subTasker = null;  
             Transaction tr = null;
             bool result = false;
+            string createdTempDir = null;
             try
             {
                 if (_doc == null)
@@ -220,6 +221,7 @@ namespace Telsavia.RevitTaskPlugins {
                 string tempTarget = "ClarityPDF";
 
                 tempDir = tempDir.CombineAndCreate(tempTarget + DateTime.Now.Ticks);
+                createdTempDir = tempDir;
 
                 log("Uses Named SheetSet: " + _viewSetFinder.UsesNamedSet);
 
@@ -259,9 +261,15 @@ namespace Telsavia.RevitTaskPlugins {
                     {
                         _app.ViewPrinting += _app_ViewPrintingGenericLogging;
                         _app.ViewPrinted += _app_ViewPrintedGenericLogging;
-                        result = printAndCombineClarity(t, tempDir, viewsToPrint);
-                        _app.ViewPrinting -= _app_ViewPrintingGenericLogging;
-                        _app.ViewPrinted -= _app_ViewPrintedGenericLogging;
+                        try
+                        {
+                            result = printAndCombineClarity(t, tempDir, viewsToPrint);
+                        }
+                        finally
+                        {
+                            _app.ViewPrinting -= _app_ViewPrintingGenericLogging;
+                            _app.ViewPrinted -= _app_ViewPrintedGenericLogging;
+                        }
                     }
                     else
                     {
@@ -341,15 +349,21 @@ namespace Telsavia.RevitTaskPlugins {
                     {
                         _app.ViewPrinting += _app_ViewPrinting;
                         _app.ViewPrinted += _app_ViewPrinted;
-                        collationList = printIndividualViaRevit(t, ref result, viewsToPrint, tempDir, _app);
+                        try
+                        {
+                            collationList = printIndividualViaRevit(t, ref result, viewsToPrint, tempDir, _app);
+                        }
+                        finally
+                        {
+                            _app.ViewPrinting -= _app_ViewPrinting;
+                            _app.ViewPrinted -= _app_ViewPrinted;
+                        }
 
                         groupAbsoluteCount = collationList.Count;
                         if (PrintToFile)
                         {
                             validateFilesExist(t, _targetFolder, collationList, 10, _waitTimePerSheet * collationList.Count);
                         }
-                        _app.ViewPrinting -= _app_ViewPrinting;
-                        _app.ViewPrinted -= _app_ViewPrinted;
                     }
                     else
                     {
@@ -358,7 +372,15 @@ namespace Telsavia.RevitTaskPlugins {
                             _app.ViewPrinting += _app_ViewPrintingGenericLogging;
                             _app.ViewPrinted += _app_ViewPrintedGenericLogging;
 
-                            collationList = printIndividualViaClarity(t, ref result, viewsToPrint);
+                            try
+                            {
+                                collationList = printIndividualViaClarity(t, ref result, viewsToPrint);
+                            }
+                            finally
+                            {
+                                _app.ViewPrinting -= _app_ViewPrintingGenericLogging;
+                                _app.ViewPrinted -= _app_ViewPrintedGenericLogging;
+                            }
 
                             groupAbsoluteCount = collationList.Count;
                             validateFilesExist(t, _targetFolder, collationList, 10 , _waitTimePerSheet * collationList.Count);
@@ -370,8 +392,6 @@ namespace Telsavia.RevitTaskPlugins {
                                 t.ErrorMessage = $"Found {collationList.Count - uniqueCollationFiles.Count}/{collationList.Count} duplicates in the original file list.  Check the task PDF FileName settings to verify it will not produce the same file with different sheets.  Clarity will skip the duplicate values as output.";
                                 collationList = uniqueCollationFiles;
                             }
-                            _app.ViewPrinting -= _app_ViewPrintingGenericLogging;
-                            _app.ViewPrinted -= _app_ViewPrintedGenericLogging;
                         }
                     }
 
@@ -498,9 +518,24 @@ namespace Telsavia.RevitTaskPlugins {
                     subTasker.LogAllSubTasksCurrentStatuses();
                 }
 
-                if (_outputWatcherClarityPDF != null && _outputWatcherClarityPDF.EnableRaisingEvents)
+                if (_outputWatcherClarityPDF != null)
                 {
+                    _outputWatcherClarityPDF.EnableRaisingEvents = false;
                     _outputWatcherClarityPDF.Created -= _outputWatcher_CreatedViaClarityPDF;
+                    _outputWatcherClarityPDF.Dispose();
+                    _outputWatcherClarityPDF = null;
+                }
+
+                if (createdTempDir != null && Directory.Exists(createdTempDir))
+                {
+                    try
+                    {
+                        Directory.Delete(createdTempDir, true);
+                    }
+                    catch (Exception E)
+                    {
+                        log("Exception while deleting the temp directory: " + createdTempDir + " : " + E.GetType().Name + ": " + E.Message);
+                    }
                 }
 
                 // Notice that we rollback the transaction in all cases because
@@ -538,6 +573,7 @@ namespace Telsavia.RevitTaskPlugins {
             while (!allNonZero && (DateTime.Now < endTime))
             {
                 int countOfZero = 0;
+                sumLengths = 0;
                 allNonZero = true;
                 log("Checking to make sure that no zero-size PDFs exist.", false);
                 foreach (string f in filenames)
@@ -733,17 +769,18 @@ namespace Telsavia.RevitTaskPlugins {
                 {
                     log("WARNING: Full filename is more than 256 characters - may exceed maximum path length. Consider changing PDF filename or the underlying data", true);
                 }
-                success = printManagerSubmit(fullFile, v, null, false);
+                bool made = printManagerSubmit(fullFile, v, null, false);
+                success = made || outFilenames.Count > 0;
 
 
-                if (!success)
+                if (!made)
                 {
                     log("Note: Print did not return success from Revit submit for : " + _printManager.PrintToFileName, true);
                 }
                 PostSubmit(fullFile, v);
                 log("Post Submit Printed View: " + v.Name + " to " + fullFile, false);
 
-                if (success)
+                if (made)
                 {
                     Clarity.SysUtils.ProgressiveWait.Wait(maxWaitMilliseconds, () => { return File.Exists(fullFile); }, (a) => log(a),"files to appear on disk");
 
