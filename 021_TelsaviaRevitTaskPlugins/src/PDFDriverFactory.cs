@@ -121,7 +121,17 @@ namespace Telsavia.RevitTaskPlugins
 
         protected UserSidRegistryUtils _userSidRegistryUtils;
 
-        public string WindowsUserSid { get; set; }
+        private string _windowsUserSid;
+
+        public string WindowsUserSid
+        {
+            get { return _windowsUserSid; }
+            set
+            {
+                _windowsUserSid = value;
+                _userSidRegistryUtils = new UserSidRegistryUtils(value);
+            }
+        }
 
         public void InitPrintingPreferences(Task t)
         { }
@@ -143,7 +153,10 @@ namespace Telsavia.RevitTaskPlugins
                 {
                     key = _userSidRegistryUtils.GetBaseKey().CreateSubKey(_userSidRegistryUtils.GetSubKey(this.RegistrySubKey), true);
                 }
-                key.SetValue(valueName, value);
+                using (key)
+                {
+                    key.SetValue(valueName, value);
+                }
             }
             catch (Exception ex)
             {
@@ -180,6 +193,7 @@ namespace Telsavia.RevitTaskPlugins
                 {
                     key = _userSidRegistryUtils.GetBaseKey().CreateSubKey(_userSidRegistryUtils.GetSubKey(this.RegistrySubKey), false);
                 }
+                using (key)
                 if (key != null)
                 {
                     result = key.GetValue(valueName);
@@ -205,6 +219,7 @@ namespace Telsavia.RevitTaskPlugins
                 {
                     key = _userSidRegistryUtils.GetBaseKey().CreateSubKey(_userSidRegistryUtils.GetSubKey(cuRegKey), true);
                 }
+                using (key)
                 key.SetValue(valueName, value);
             }
             catch (Exception ex)
@@ -226,6 +241,7 @@ namespace Telsavia.RevitTaskPlugins
                 {
                     key = _userSidRegistryUtils.GetBaseKey().CreateSubKey(_userSidRegistryUtils.GetSubKey(cuRegKey), false);
                 }
+                using (key)
                 return key.GetValue(valueName);
             }
             catch (Exception ex)
@@ -249,6 +265,7 @@ namespace Telsavia.RevitTaskPlugins
                 {
                     key = _userSidRegistryUtils.GetBaseKey().CreateSubKey(_userSidRegistryUtils.GetSubKey(this.RegistrySubKey), false);
                 }
+                using (key)
                 if (key != null)
                 {
 
@@ -281,6 +298,7 @@ namespace Telsavia.RevitTaskPlugins
                 {
                     key = _userSidRegistryUtils.GetBaseKey().CreateSubKey(_userSidRegistryUtils.GetSubKey(this.RegistrySubKey), false);
                 }
+                using (key)
                 if (key != null)
                 {
 
@@ -313,9 +331,11 @@ namespace Telsavia.RevitTaskPlugins
                 }
                 else
                 {
-                    log("Deleting Windows User key " + _userSidRegistryUtils.GetSubKey(this.RegistrySubKey), false);
-                    key = _userSidRegistryUtils.GetBaseKey().OpenSubKey(_userSidRegistryUtils.GetSubKey(this.RegistrySubKey), true);
+                    string targetKey = String.IsNullOrEmpty(subKey) ? this.RegistrySubKey : subKey;
+                    log("Deleting Windows User key " + _userSidRegistryUtils.GetSubKey(targetKey), false);
+                    key = _userSidRegistryUtils.GetBaseKey().OpenSubKey(_userSidRegistryUtils.GetSubKey(targetKey), true);
                 }
+                using (key)
                 if (key != null)
                 {
                     key.DeleteValue(val);
