@@ -128,10 +128,10 @@ namespace Telsavia.RevitTaskPlugins
 
                         if (!MissingLinks.AreLinksOk(t, _doc))
                         {
+                            projectTaskOpen.CloseAndResetDocumentToOriginal(_doc, null);
+                            desktopConnectorManager?.releaseMutex();
                             return false;
                         }
-
-                        _pdfJobNumber++;
 
                         revitTransaction = new Transaction(_doc, "PDF Task");
 
@@ -232,6 +232,8 @@ namespace Telsavia.RevitTaskPlugins
 
                         if ((results == null) || (results.Length == 0))
                         {
+                            revitTransaction.RollBack();
+                            projectTaskOpen.CloseAndResetDocumentToOriginal(_doc, null);
                             throw new ClarityException("No files were created with Revit Export!", ClarityErrorCode.CodeE1_Error_Parsing_Input_Parameters);
                         }
 
@@ -288,6 +290,12 @@ namespace Telsavia.RevitTaskPlugins
                             t.AddToLog($"Closing Document: {Path.GetFileName(modelTarget.Name)}", force: true);
                             projectTaskOpen.CloseAndResetDocumentToOriginal(_doc, null);
 
+                            _pdfJobNumber++;
+                        }
+                        else
+                        {
+                            revitTransaction.RollBack();
+                            projectTaskOpen.CloseAndResetDocumentToOriginal(_doc, null);
                         }
 
                     } //first try
