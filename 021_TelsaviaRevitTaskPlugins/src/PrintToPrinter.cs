@@ -308,24 +308,29 @@ namespace Telsavia.RevitTaskPlugins
             List<string> checkedprinters = new List<string>();
             int maxPrinters = this.maxPrintersToFind();
             // get printers from print server
-            PrintQueueCollection myPrintQueues = myLocalPrintServer.GetPrintQueues();
-
-            foreach (PrintQueue pq in myPrintQueues)
+            using (myLocalPrintServer)
+            using (PrintQueueCollection myPrintQueues = myLocalPrintServer.GetPrintQueues())
             {
-                if ((maxPrinters > 0) && (MyPrinters.Count() >= maxPrinters))
+                foreach (PrintQueue pq in myPrintQueues)
                 {
-                    break;
-                }
-                checkedprinters.Add(pq.Name.ToUpper());
-                if (pq.GetPrintCapabilities().DuplexingCapability.Count > 0
-                     && !pq.IsNotAvailable) // is in print queue and has Duplex capabilities
-                {
-                    MyPrinters.Add(pq.Name);
+                    using (pq)
+                    {
+                        if ((maxPrinters > 0) && (MyPrinters.Count() >= maxPrinters))
+                        {
+                            break;
+                        }
+                        checkedprinters.Add(pq.Name.ToUpper());
+                        if (pq.GetPrintCapabilities().DuplexingCapability.Count > 0
+                             && !pq.IsNotAvailable) // is in print queue and has Duplex capabilities
+                        {
+                            MyPrinters.Add(pq.Name);
+                        }
+                    }
                 }
             }
             if (!PrinterSettingsUtils.CanQueryInstalledPrinters())
             {
-                return null;
+                return MyPrinters;
             }
 
             // get printers from computer
