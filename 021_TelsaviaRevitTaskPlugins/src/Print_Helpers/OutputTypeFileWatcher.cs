@@ -68,7 +68,7 @@ namespace Telsavia.RevitTaskPlugins.Print_Helpers
             _log = log;
             _stopAtOutputFile = stopAtOutputFile;
             _watchingAll = false;
-            if (string.IsNullOrEmpty(_extensions))
+            if (string.IsNullOrEmpty(_extensions) && string.IsNullOrEmpty(_stopAtOutputFile))
             {
                 _watchingAll = true;
             }
@@ -169,6 +169,7 @@ namespace Telsavia.RevitTaskPlugins.Print_Helpers
             {
                 this._outputWatcher.Changed -= fsw_Changed;
                 this._outputWatcher.Created -= _outputWatcher_Created;
+                this._outputWatcher.Dispose();
             }
 
         }
