@@ -143,8 +143,8 @@ namespace Telsavia.RevitTaskPlugins.Print_Helpers
             // a new pdf for every entry in this map
             Dictionary<int, string> pagenames = new Dictionary<int, string>();
             getPageNamesFromOutlines(doc, pagenames);
-            int maxListSize = pagenames.Keys.ToList().Max();
-            for (int cnt = 1; cnt < maxListSize; cnt++)
+            int maxListSize = doc.PageCount;
+            for (int cnt = 1; cnt <= maxListSize; cnt++)
             {
                 if(!pagenames.ContainsKey(cnt)) { pagenames.Add(cnt, "UnknownPage" + cnt.ToString()); };
             }
