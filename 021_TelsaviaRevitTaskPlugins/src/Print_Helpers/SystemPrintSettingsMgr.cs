@@ -76,7 +76,7 @@ namespace Telsavia.RevitTaskPlugins.Print_Helpers
                     return true;
                 }
             }
-            return true;
+            return false;
         }
 
         public bool FindPrinterSizeForHeightAndWidth(string driverName, double origHeight, double origWidth, out string newSize, out PageOrientationType orientation, bool warnOnToleranceTooMuch = false)
