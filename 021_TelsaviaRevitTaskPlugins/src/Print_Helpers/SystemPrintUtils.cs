@@ -33,6 +33,7 @@ namespace Telsavia.RevitTaskPlugins.Print_Helpers
                         else
                         {
                             log($"Sorry... Printer Settings appear to say that {printerSettings.PrinterName} does not support Color?");
+                            return false;
                         }
                     }
                 }
