@@ -134,12 +134,14 @@ namespace Telsavia.RevitTaskPlugins
 
             if (_doc == null)
             {
+                AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolve);
                 throw new Exception("The plugin has not been initialized with a document!");
             }
 
             _currentTask = t;
             Boolean createActivity = false;
             int addedFiles = 0;
+            Boolean hasDesignViews = false;
             try
             {
                 _originalTitle = Path.GetFileName(t.OriginalPath);
@@ -162,7 +164,6 @@ namespace Telsavia.RevitTaskPlugins
                 List<string> skippedViews = new List<string>();
                 List<FileViewModel> filesToPublish = new List<FileViewModel>();
 
-                Boolean hasDesignViews = false;
                 int count = 0;
 
                 foreach (View v in viewsToPrint)
@@ -221,6 +222,7 @@ namespace Telsavia.RevitTaskPlugins
                     if (File.Exists(finalFilename))
                     {
                         filesToPublish.Add(new FileViewModel(finalFilename, v == null || v.ViewName(_doc) == null ? "" : v.ViewName(_doc)));
+                        addedFiles++;
                     }
                     else
                     {
@@ -228,7 +230,6 @@ namespace Telsavia.RevitTaskPlugins
                     }
 
                     log("Files added : " + addedFiles);
-                    addedFiles++;
                 }
 
                 if (createActivity)
@@ -275,6 +276,18 @@ namespace Telsavia.RevitTaskPlugins
                 t.ErrorType = Task.TargetErrorType.UnknownError;
 
                 log("Exception while processing Navisworks Export: " + e.GetType().Name + ": " + e.Message + " Trace: " + e.StackTrace);
+            }
+            finally
+            {
+                if (!hasDesignViews && !String.IsNullOrEmpty(_targetFolder) && Directory.Exists(_targetFolder))
+                {
+                    try
+                    {
+                        Directory.Delete(_targetFolder, true);
+                    }
+                    catch { }
+                }
+                AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolve);
             }
 
             t.CreateActivity = createActivity;
