@@ -236,6 +236,7 @@ namespace Telsavia.RevitTaskPlugins
             finally
             {
                 TempLocationUtils.CleanupTemp(tempFolder);
+                AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolve);
             }
 
             return true;
@@ -419,7 +420,7 @@ namespace Telsavia.RevitTaskPlugins
 
                     IWorksetManager worksetManager = DistributedTasksFactory.GetWorksetManager(t.Server);
                     if (worksetManager == null)
-                        log("Unable to get the WorksetManager for " + t.Server);
+                        throw new ApplicationException("Unable to get the WorksetManager for " + t.Server);
 
                     ds = new WorkSharingUtilsExt(worksetManager.GetWorksets(TaskParameterUtilities.GetTaskParameterValue(t, "Clarity.ProjectExternalID"), Path.GetFileName(projectModel.Name)), currentWorksets, worksetLog);
 
@@ -508,6 +509,17 @@ namespace Telsavia.RevitTaskPlugins
                                 relinquishAllMine(newDoc);
                             }
 
+                            if (_makeXMLs)
+                            {
+                                _task.AddToLog("Making document metadata file...", true);
+                                string xmlFile = Path.ChangeExtension(newPath, "xml");
+                                AssociateXml.CreateDocumentXML(newDoc, xmlFile, Path.GetFileName(newPath), "");
+                                if (File.Exists(xmlFile))
+                                {
+                                    t.OutputFiles.Add(xmlFile);
+                                }
+                            }
+
                             try
                             {
                                 log("Attempting to close document...", false);
@@ -520,17 +532,6 @@ namespace Telsavia.RevitTaskPlugins
 
                             if (_cleanFolder)
                                 cleanFolder(Path.GetDirectoryName(newPath));
-
-                            if (_makeXMLs)
-                            {
-                                _task.AddToLog("Making document metadata file...", true);
-                                string xmlFile = Path.ChangeExtension(newPath, "xml");
-                                AssociateXml.CreateDocumentXML(newDoc, xmlFile, Path.GetFileName(newPath), "");
-                                if (File.Exists(xmlFile))
-                                {
-                                    t.OutputFiles.Add(xmlFile);
-                                }
-                            }
 
                         }
                     }
@@ -552,6 +553,7 @@ namespace Telsavia.RevitTaskPlugins
                 {
                     log("Unable to publish file : " + projectModel.Name + ". Details: " + exc.ToString() + ".  Continuing to publish other files...", false);
                     log("Unable to publish file : " + projectModel.Name + ". Details: " + exc.Message + ".  Continuing to publish other files...", true);
+                    hadErrorsDuringProcessing = true;
                 }
             }
 
@@ -1248,7 +1250,7 @@ namespace Telsavia.RevitTaskPlugins
 
                 // Log Summary
                 int successCount = revitLinks.Count(r => r.Item4 == "Success");
-                int failCount = revitLinks.Count(r => r.Item4 == "Failed");
+                int failCount = revitLinks.Count(r => r.Item4.StartsWith("Failed"));
                 int existsCount = revitLinks.Count(r => r.Item4 == "Previously Downloaded");
                 int totalCount = revitLinks.Count;
 
