@@ -119,7 +119,6 @@ public class PublishToGlue : ITaskProcessor, IRevitPlugin
 
     public bool Execute(Task t)
     {
-        AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
         _task = t;
 
         if (_doc == null)
@@ -136,6 +135,7 @@ public class PublishToGlue : ITaskProcessor, IRevitPlugin
         bool returnValue = false;
         try
         {
+            AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
             tr = new Transaction(_doc, "Glue Task");
             tr.Start();
 
@@ -193,9 +193,10 @@ public class PublishToGlue : ITaskProcessor, IRevitPlugin
                     string name = getFileName(t, v);
                     ViewSet set = new ViewSet();
                     set.Insert(v);
-                    returnValue = _doc.Export(_targetFolder, name, set, CurrentOptions);
+                    bool exported = _doc.Export(_targetFolder, name, set, CurrentOptions);
+                    returnValue = returnValue || exported;
                     cnt++;
-                    log("  Exported view (" + cnt.ToString() + "/" + viewsToPrint.Size.ToString() + "): " + v.ViewName(_doc) + " Result: " + returnValue.ToString());
+                    log("  Exported view (" + cnt.ToString() + "/" + viewsToPrint.Size.ToString() + "): " + v.ViewName(_doc) + " Result: " + exported.ToString());
 
                     //Find the file
                     string filePath = Path.Combine(_targetFolder, name);
@@ -230,6 +231,7 @@ public class PublishToGlue : ITaskProcessor, IRevitPlugin
         {
             t.ErrorType = Task.TargetErrorType.skipped;
             t.ErrorMessage = revEx.Message;
+            returnValue = false;
         }
         catch (Exception ex)
         {
@@ -240,6 +242,7 @@ public class PublishToGlue : ITaskProcessor, IRevitPlugin
         }
         finally
         {
+            AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
             if (tr != null)
             {
                 if (tr.HasStarted())
