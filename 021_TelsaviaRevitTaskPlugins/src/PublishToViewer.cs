@@ -105,6 +105,7 @@ public class PublishToViewer : ITaskProcessor, IRevitPlugin
     // since initialize was never called
     if (_doc == null)
     {
+      AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
       throw new Exception("The plugin has not been initialized with a document!");
     }
 
@@ -158,6 +159,7 @@ public class PublishToViewer : ITaskProcessor, IRevitPlugin
     }
     finally
     {
+      AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
       if (!string.IsNullOrEmpty(tempDir) && System.IO.File.Exists(tempDir))
       {
         // cleanup temporary file.
@@ -233,7 +235,7 @@ public class PublishToViewer : ITaskProcessor, IRevitPlugin
     {
       throw new ApplicationException("The Viewer Secret Key must be configured");
     }
-    switch (bucketPolicy.ToUpper())
+    switch ((bucketPolicy ?? "").ToUpper())
     {
       case "PERMANENT":
         _bucketPolicy = DataContracts.StorageLifetime.kPersistent;
@@ -582,13 +584,14 @@ public class PublishToViewer : ITaskProcessor, IRevitPlugin
 
       log("Starting Model Derivative Job for: " + System.IO.Path.GetFileName(filename));
       DataContracts.JobResponse result = client.CreateJob(uploadResult.objectId, System.IO.Path.GetFileName(filename));
-      log("Job Result: " + result.result);
+      log("Job Result: " + result?.result);
 
       // clean up the zip files:
-      TaskUtilities.CleanupFile(outputFilename, "Forge Viewer Upload Zip");
+      if (!string.Equals(outputFilename, t.OriginalPath, StringComparison.OrdinalIgnoreCase))
+        TaskUtilities.CleanupFile(outputFilename, "Forge Viewer Upload Zip");
 
       // remove .rvt file from tempFolder.
-      if (System.IO.File.Exists(filename))
+      if (System.IO.File.Exists(filename) && !string.Equals(filename, t.OriginalPath, StringComparison.OrdinalIgnoreCase))
       {
         TaskUtilities.CleanupFile(filename, "Forge Viewer upload file");
       }
