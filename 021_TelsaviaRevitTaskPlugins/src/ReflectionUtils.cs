@@ -20,7 +20,10 @@ namespace Telsavia.RevitTaskPlugins
                 if(!string.IsNullOrEmpty(fileName))
                 {
                     System.Diagnostics.FileVersionInfo version = System.Diagnostics.FileVersionInfo.GetVersionInfo(fileName);
-                    foundVersion = new Version(version.FileVersion);
+                    if (!Version.TryParse(version.FileVersion, out foundVersion))
+                    {
+                        return false;
+                    }
                     return foundVersion >= minVersion;
                 }
             }
@@ -46,6 +49,7 @@ namespace Telsavia.RevitTaskPlugins
         public static Assembly getAssembly(string titleIn, Application app, Action<string> logFunc = null)
         {
             UIApplication uiApp = new UIApplication(app);
+            Assembly partialMatch = null;
             foreach (IExternalApplication addIn in uiApp.LoadedApplications)
             {
                 Assembly asm = addIn.GetType().Assembly;
@@ -60,20 +64,21 @@ namespace Telsavia.RevitTaskPlugins
                 {
                     return asm;
                 }
-                else if (mostRecentAssemblyTitle != null && mostRecentAssemblyTitle.Title.Contains(titleIn))
+                else if (partialMatch == null && mostRecentAssemblyTitle != null && mostRecentAssemblyTitle.Title.Contains(titleIn))
                 {
-                    return asm;
+                    partialMatch = asm;
                 }
 
             }
 
-            return null;
+            return partialMatch;
         }
 
 
         public static Assembly getAssembly(string titleIn, Document doc)
         {
             UIDocument uiDoc = new UIDocument(doc);
+            Assembly partialMatch = null;
             foreach (IExternalApplication addIn in uiDoc.Application.LoadedApplications)
             {
                 Assembly asm = addIn.GetType().Assembly;
@@ -88,14 +93,14 @@ namespace Telsavia.RevitTaskPlugins
                 {
                     return asm;
                 }
-                else if (mostRecentAssemblyTitle != null && mostRecentAssemblyTitle.Title.ToUpper().Contains(titleIn.ToUpper()))
+                else if (partialMatch == null && mostRecentAssemblyTitle != null && mostRecentAssemblyTitle.Title.ToUpper().Contains(titleIn.ToUpper()))
                 {
-                    return asm;
+                    partialMatch = asm;
                 }
 
             }
 
-            return null;
+            return partialMatch;
         }
 
         public static bool IsDomainLoadedAssembly(string asmNameSubString)
