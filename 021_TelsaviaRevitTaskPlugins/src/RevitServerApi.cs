@@ -158,8 +158,11 @@ namespace Telsavia.RevitTaskPlugins
 
             #endregion
 
+            var subFolders = new List<string>();
             XmlDictionaryReaderQuotas readerQuotas = new XmlDictionaryReaderQuotas();
-            XmlDictionaryReader xmlReader = JsonReaderWriterFactory.CreateJsonReader(wr.GetResponse().GetResponseStream(), readerQuotas);
+            using (WebResponse response = wr.GetResponse())
+            using (XmlDictionaryReader xmlReader = JsonReaderWriterFactory.CreateJsonReader(response.GetResponseStream(), readerQuotas))
+            {
 
             while (xmlReader.Read())
             {
@@ -176,7 +179,7 @@ namespace Telsavia.RevitTaskPlugins
                         {
                             xmlReader.Read();
                             var content = xmlReader.ReadContentAsString();
-                            recurseGetAllDocumentsInProject(url, mainFolder, folder + "|" + content, files);
+                            subFolders.Add(folder + "|" + content);
                         }
                     }
                 }
@@ -217,6 +220,12 @@ namespace Telsavia.RevitTaskPlugins
                         }
                     }
                 }
+            }
+            }
+
+            foreach (var subFolder in subFolders)
+            {
+                recurseGetAllDocumentsInProject(url, mainFolder, subFolder, files);
             }
 
             if ((string.Compare(mainFolder, folder, StringComparison.InvariantCultureIgnoreCase) == 0) && files.Count == 0)
@@ -291,9 +300,11 @@ namespace Telsavia.RevitTaskPlugins
                 wr.Headers.Add("Operation-GUID", Guid.NewGuid().ToString());
 
                 XmlDictionaryReaderQuotas readerQuotas = new XmlDictionaryReaderQuotas();
-                XmlDictionaryReader xmlReader = JsonReaderWriterFactory.CreateJsonReader(wr.GetResponse().GetResponseStream(), readerQuotas);
 
                 string aitpath = "";
+                using (WebResponse response = wr.GetResponse())
+                using (XmlDictionaryReader xmlReader = JsonReaderWriterFactory.CreateJsonReader(response.GetResponseStream(), readerQuotas))
+                {
                 while (xmlReader.Read())
                 {
                     if (xmlReader.NodeType == XmlNodeType.Element && xmlReader.Name == "LastModifiedBy")
@@ -334,6 +345,7 @@ namespace Telsavia.RevitTaskPlugins
                             aitpath += xmlReader.Value;
                         }
                     }
+                }
                 }
 
                 if (!string.IsNullOrEmpty(aitpath))
