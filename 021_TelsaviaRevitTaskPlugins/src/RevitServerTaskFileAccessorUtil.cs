@@ -42,7 +42,7 @@ namespace Telsavia.RevitTaskPlugins
             // PROCESS DOWNLOAD
             _t.AddToLog("Downloading Local File from Server: " + _t.Server + " Location: " + file, true);
 
-            filesDownloaded = GetProjectAccessor().Download(CreateDownloadData(file.Name, filename, false));
+            GetProjectAccessor().Download(CreateDownloadData(file.Name, filename, false));
 
             //Update log that download is complete
             _t.AddToLog("Download complete", false);
