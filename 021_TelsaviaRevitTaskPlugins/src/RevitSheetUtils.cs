@@ -34,6 +34,11 @@ namespace Telsavia.RevitTaskPlugins
                 return false;
             }
 
+            if (parm.StorageType == StorageType.Integer || parm.StorageType == StorageType.Double)
+            {
+                return true;
+            }
+
             double d = 0;
 
             return double.TryParse(parm.AsString(), out d);
