@@ -885,7 +885,11 @@ namespace Telsavia.RevitTaskPlugins
                     if (er.ExternalFileReferenceType != ExternalFileReferenceType.RevitRegionLink && er.ExternalFileReferenceType != ExternalFileReferenceType.CADLink)
                     {
                         Element e = doc.GetElement(id);
-                        if(!e.IsValidObject)
+                        if (e == null)
+                        {
+                            doc.Application.WriteJournalComment($"The element (id:{id}) no longer exists. Skipping.", false);
+                        }
+                        else if(!e.IsValidObject)
                         {
                             doc.Application.WriteJournalComment($"The element {e.Name} (id:{id}) is not a valid element. Skipping?", false);
                         }
@@ -1011,6 +1015,7 @@ namespace Telsavia.RevitTaskPlugins
                 doc.Application.WriteJournalComment("Exception while attempting to delete revision(s) " + ex.GetType().Name + ": " + ex.Message, true);
                 if (t != null)
                     t.RollBack();
+                return 0;
             }
 
 
@@ -1334,7 +1339,9 @@ namespace Telsavia.RevitTaskPlugins
                 List<ElementId> deleteList = new List<ElementId>(); // we can batch delete
                 foreach(View view in views)
                 {
-                    if (view.IsTemplate || view.ViewType == ViewType.DrawingSheet || view.ViewType == ViewType.Rendering || view.ViewType == ViewType.Walkthrough || view.ViewType == ViewType.SystemBrowser)
+                    if (view.IsTemplate || view.ViewType == ViewType.DrawingSheet || view.ViewType == ViewType.Rendering || view.ViewType == ViewType.Walkthrough || view.ViewType == ViewType.SystemBrowser ||
+                        view.ViewType == ViewType.ProjectBrowser ||
+                        (view.ViewType == ViewType.Internal && !view.Name.EndsWith(" (Working View)")))
                         continue; // can't delete templates
 
                     // We can't delete the view being displayed for us:
@@ -1484,10 +1491,11 @@ namespace Telsavia.RevitTaskPlugins
                                     var placed = sheet.GetAllPlacedViews();
                                     foreach (var id in placed)
                                     {
-                                        if (id == v.Id && !views.Contains(sheet.Id))
+                                        if (id == v.Id)
                                         {
                                             foundView = true;
-                                            views.Add(sheet.Id);
+                                            if (!views.Contains(sheet.Id))
+                                                views.Add(sheet.Id);
                                         }
                                     }
 
@@ -1563,7 +1571,7 @@ namespace Telsavia.RevitTaskPlugins
                 // wildcard?
                 if (option.Contains("*"))
                 {
-                    string pattern = Regex.Escape(option).Replace(@"\*", ".+");
+                    string pattern = "^" + Regex.Escape(option).Replace(@"\*", ".+") + "$";
                     Regex r = new Regex(pattern, RegexOptions.IgnoreCase);
                     if (r.IsMatch(name))
                         return true;

@@ -91,6 +91,14 @@ namespace Clarity.RevitTaskPlugins.Tests
             Assert.Equal("A_101 - Ground Floor Rev C - P-042", name);
         }
 
+        [Fact]
+        public void AWildcardNameMatchesWholeViewNamesOnly()
+        {
+            var sheets = new FilteredElementCollector(_doc).OfClass(typeof(ViewSheet)).ToElements();
+
+            Assert.Equal(new[] { "Roof" }, RevitUtils.FilterByNameWithWildcard(sheets, new[] { "R*" }).Select(e => e.Name));
+        }
+
         internal class Logger : ITaskLogger
         {
             public string Prefix { get; set; }
