@@ -190,7 +190,7 @@ namespace Telsavia.RevitTaskPlugins
                     var points = rbs.GetCurve().Tessellate();
                     for (int i = 1; i < points.Count; i++)
                     {
-                        raw.Add(new Point64(points[i - 1].X * scaleMultiplier, points[i - 1].Y * scaleMultiplier));
+                        raw.Add(new Point64(points[i].X * scaleMultiplier, points[i].Y * scaleMultiplier));
                     }
                 }
             }
