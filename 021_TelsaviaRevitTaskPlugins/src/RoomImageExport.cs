@@ -160,6 +160,7 @@ namespace Telsavia.RevitTaskPlugins
                 t.ErrorNumber = (int)clarEx.ClarityErrorCode;
                 log("Exception info: " + clarEx.Message, false);
                 log("Stack: " + clarEx.StackTrace, false);
+                return false;
             }
             catch (Autodesk.Revit.Exceptions.ApplicationException aex)
             {
@@ -268,6 +269,8 @@ namespace Telsavia.RevitTaskPlugins
                     View myView = view;
                     Transaction trans = new Transaction(_doc, "Room Image Task");
                     trans.Start();
+                    try
+                    {
                     if (_createViews && view.CanViewBeDuplicated(ViewDuplicateOption.WithDetailing))
                     {
                         ElementId newViewId = view.Duplicate(ViewDuplicateOption.WithDetailing);
@@ -312,6 +315,11 @@ namespace Telsavia.RevitTaskPlugins
                         trans.Commit(); // Keep the copied view for viewing?
                     else
                         trans.RollBack(); // Remove the copied view            
+                    }
+                    finally
+                    {
+                        trans.Dispose();
+                    }
                 }
             }
 
@@ -482,6 +490,8 @@ namespace Telsavia.RevitTaskPlugins
             trGroup.Start();
 
             int returnCount = 0;
+            try
+            {
 
             foreach (SpatialElement rm in rooms)
             {
@@ -508,6 +518,11 @@ namespace Telsavia.RevitTaskPlugins
             }
 
             trGroup.RollBack();
+            }
+            finally
+            {
+                trGroup.Dispose();
+            }
 
             return returnCount;
         }
@@ -531,6 +546,7 @@ namespace Telsavia.RevitTaskPlugins
                             {
                                 leadEnds.Add(tag.GetLeaderEnd(r));
                             }
+                            if (leadEnds.Count > 0) return leadEnds;
                         }
                         catch { } // Not available on materials
                     }
@@ -585,7 +601,7 @@ namespace Telsavia.RevitTaskPlugins
             {
                 switch (take.ToUpper())
                 {
-                    case "BOTH": _mode = exportModeEnum.Both; break;
+                    case "BOTH": _mode = exportModeEnum.Both; _3dTemplateView = get3DTemplate(t, _doc); break;
                     case "2D": _mode = exportModeEnum.TwoD; break;
                     case "3D":
                         _mode = exportModeEnum.ThreeD;
@@ -832,10 +848,10 @@ namespace Telsavia.RevitTaskPlugins
                     switch (p.StorageType)
                     {
                         case StorageType.Integer:
-                            p.AsInteger();
+                            outName = TextReplace.ReplaceKeyword(outName, "[" + s + "]", p.AsInteger().ToString());
                             break;
                         case StorageType.Double:
-                            p.AsDouble();
+                            outName = TextReplace.ReplaceKeyword(outName, "[" + s + "]", p.AsDouble().ToString());
                             break;
                         case StorageType.ElementId:
                             var pid = p.AsElementId();
@@ -845,10 +861,11 @@ namespace Telsavia.RevitTaskPlugins
                                 if (linked == null)
                                     continue;
                                 var extra = linked.Name;
+                                outName = TextReplace.ReplaceKeyword(outName, "[" + s + "]", extra ?? "");
                             }
                             break;
                         default:
-                            p.AsString();
+                            outName = TextReplace.ReplaceKeyword(outName, "[" + s + "]", p.AsString() ?? "");
                             break;
                     }
                 }
@@ -896,6 +913,8 @@ namespace Telsavia.RevitTaskPlugins
 
             Transaction trans = new Transaction(_doc, "RoomViewImageUpdate");
             trans.Start();
+            try
+            {
             SubTransaction subTrans = new SubTransaction(_doc);
             subTrans.Start();
 
@@ -922,6 +941,11 @@ namespace Telsavia.RevitTaskPlugins
             _doc.ExportImage(options);
 
             trans.RollBack();
+            }
+            finally
+            {
+                trans.Dispose();
+            }
         }
 
         private IList<SpatialElement> getAllRooms()

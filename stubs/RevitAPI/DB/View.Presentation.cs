@@ -236,5 +236,7 @@ namespace Autodesk.Revit.DB
         }
 
         public TransactionStatus RollBack() => TransactionStatus.RolledBack;
+
+        public void Dispose() { }
     }
 }
