@@ -167,7 +167,7 @@ namespace Telsavia.RevitTaskPlugins
 
                     t.OutputFolderRoot = _targetFolder;
                     t.OutputFiles = TaskUtilities.RetrieveFilesSince(_targetFolder, whenWeStarted);
-                    return true;
+                    success = true;
                 }
                 else 
                 {
