@@ -126,6 +126,9 @@ namespace Telsavia.RevitTaskPlugins {
           }
           t.OutputFolderRoot = _targetFolder;
           t.OutputFiles = Clarity.TaskPlugInUtility.TaskUtilities.RetrieveFilesSince(_targetFolder, processStarted);
+          t.CreateActivity = true;
+          t.ActivityMessage = "Created an STL for File: " + System.IO.Path.GetFileName(t.OriginalPath);
+          t.ActivityURL = "{Base}/RevitFile/More/{Project}/{ModelPath}";
           return true;
         }
         else {
