@@ -118,11 +118,11 @@ namespace Telsavia.RevitTaskPlugins
                         {
                             log("Saving schedule", true);
                             excelUtils.Save(_targetFolder);
-                            log("Making XML metadata file for schedule", true);
-                            string xmlPath = Path.ChangeExtension(outputFileName, "xml");
-                            AssociateXml.CreateViewSheetXML(new List<View>() { viewSchedule }, _doc, xmlPath, "", "");
-                            if (zipFile == false)
+                            if (includeXml == true)
                             {
+                                log("Making XML metadata file for schedule", true);
+                                string xmlPath = Path.ChangeExtension(outputFileName, "xml");
+                                AssociateXml.CreateViewSheetXML(new List<View>() { viewSchedule }, _doc, xmlPath, "", "");
                                 outputFiles.Add(xmlPath);
                             }
                         }
@@ -282,6 +282,10 @@ namespace Telsavia.RevitTaskPlugins
                                     if (canFormatNumber == false)
                                     {
                                         canFormatNumber = Autodesk.Revit.DB.UnitFormatUtils.TryParse(_doc.GetUnits(), cell.CellUnit, cell.Value, out formattedValue);
+                                        if (canFormatNumber == true)
+                                        {
+                                            formattedValue = UnitUtils.ConvertFromInternalUnits(formattedValue, _doc.GetUnits().GetFormatOptions(cell.CellUnit).GetUnitTypeId());
+                                        }
                                     }
                                 }
 
