@@ -16,10 +16,10 @@ namespace Telsavia.RevitTaskPlugins {
     internal bool IncludeExtraSubfolders { get; }
     public TargetFileConverter(string sourceFolder, string targetFolder, Action<string, bool> log, bool includeExtraSubFolders = true) {
       if(sourceFolder is null) SourceFolder = "";
-      else SourceFolder = sourceFolder.Trim(new char[] { '/', '\\' }).Replace('\\', '/');
+      else SourceFolder = sourceFolder.TrimEnd(new char[] { '/', '\\' }).Replace('\\', '/');
 
       if(targetFolder is null) TargetFolder = "";
-      else TargetFolder = targetFolder.Trim(new char[] { '/', '\\' }).Replace('\\', '/');
+      else TargetFolder = targetFolder.TrimEnd(new char[] { '/', '\\' }).Replace('\\', '/');
 
       IncludeExtraSubfolders = includeExtraSubFolders;
 
@@ -37,7 +37,7 @@ namespace Telsavia.RevitTaskPlugins {
       if(!IncludeExtraSubfolders) return "";
       string sourcePath = SourceFolder;
       string sourceFolder = fullPathOfSourceFile.PathGetDirectoryNameLongPath().Replace('\\', '/');
-      if(sourceFolder.StartsWith(sourcePath)) sourceFolder = sourceFolder.Remove(0, sourcePath.Length);
+      if(sourceFolder.StartsWith(sourcePath, StringComparison.OrdinalIgnoreCase) && (sourceFolder.Length == sourcePath.Length || sourceFolder[sourcePath.Length] == '/')) sourceFolder = sourceFolder.Remove(0, sourcePath.Length);
 
       _logF?.Invoke($"Converted TARGET Base folder '{sourcePath}' to subfolder: '{sourceFolder}'", false);
       return sourceFolder.Trim(new char[] { '/', '\\' });
