@@ -110,16 +110,21 @@ namespace Telsavia.RevitTaskPlugins {
     internal void RunTests() {
       string oldPrefix = _logPrefix;
       _logPrefix = "Logger:RunTests:";
-      if(!File.Exists(_logFile))
-        throw new Exception("Log File not created.");
+      try {
+        log("Test LogToFile", LogType.File);
+        if(!File.Exists(_logFile))
+          throw new Exception("Log File not created.");
 
-      log("Test LogToRevit", LogType.Revit);
+        log("Test LogToRevit", LogType.Revit);
 
-      if(_curT is null)
-        throw new Exception("Log File doesn't have a task.");
+        if(_curT is null)
+          throw new Exception("Log File doesn't have a task.");
 
-      log("Test LogToHost", LogType.Host);
-      _logPrefix = oldPrefix;
+        log("Test LogToHost", LogType.Host);
+      }
+      finally {
+        _logPrefix = oldPrefix;
+      }
     }
 
     internal bool IsValid() {
