@@ -66,6 +66,7 @@ namespace Telsavia.RevitTaskPlugins
         public bool Execute(PluginAPI.Task t)
         {
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(currentDomain_AssemblyResolve);
+            string folderForPaths = null;
             try
             {
                 _currentTask = t;
@@ -146,7 +147,7 @@ namespace Telsavia.RevitTaskPlugins
                     if (!String.IsNullOrEmpty(recordCopyPath)) 
                         updater.MakeRecordCopy(t, completedFiles, recordCopyPath);
 
-                    string folderForPaths = null;
+                    folderForPaths = null;
                     if (remapLinks)
                     {
                         // 1. first copy the folder to a special temp folder for when we are remapping links (because we need write access to the files)
@@ -204,6 +205,7 @@ namespace Telsavia.RevitTaskPlugins
                     {
                         log("Cleaning up temporary folder...");
                         UpdateRevitFile.CleanFolder(folderForPaths, t.TaskLogger);
+                        folderForPaths = null;
                     }
 
                     // return true if no errors encountered.
@@ -233,6 +235,13 @@ namespace Telsavia.RevitTaskPlugins
                 t.ErrorMessage = "An unexpected error occurred: " + ex.GetType().Name + ": " + ex.Message + ": See journal file " + _revitApp.RecordingJournalFilename + " for more information";
                 return false;
             }
+            finally
+            {
+                AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(currentDomain_AssemblyResolve);
+                // cleanup temporary folder if it was not cleaned on the normal path
+                if (folderForPaths != null)
+                    UpdateRevitFile.CleanFolder(folderForPaths, t.TaskLogger);
+            }
         }
 
         /// <summary>
@@ -256,7 +265,7 @@ namespace Telsavia.RevitTaskPlugins
                 {
                     Assembly assembly = Assembly.LoadFrom(fileName);
                     //store the loaded assembly in the dictionary
-                    _loadedAssemblies.Add(assemblyName[0].Trim().ToUpper(), assembly);
+                    _loadedAssemblies[assemblyName[0].Trim().ToUpper()] = assembly;
                     return assembly;
                 }
             }
