@@ -156,7 +156,15 @@ namespace Telsavia.RevitTaskPlugins
 
                     log("Replacing " + t.OriginalPath + " with " + downloadedFile);
 
-                    return updater.ReplaceModel(t, _doc, downloadedFile, targetFilename, remapLinkInstructions, options);
+                    try
+                    {
+                        return updater.ReplaceModel(t, _doc, downloadedFile, targetFilename, remapLinkInstructions, options);
+                    }
+                    finally
+                    {
+                        if (File.Exists(downloadedFile))
+                            File.Delete(downloadedFile);
+                    }
                 }
 
                 if (t.Scope == Task.TaskScopeEnum.PROJECT)
@@ -207,7 +215,6 @@ namespace Telsavia.RevitTaskPlugins
                     }
 
                     // cleanup temporary folder
-                    if (_remapLinks)
                     {
                         log("Cleaning up temporary folder...");
                         UpdateRevitFile.CleanFolder(localFolder, _currentTask.TaskLogger);
@@ -241,6 +248,10 @@ namespace Telsavia.RevitTaskPlugins
                 t.ErrorMessage = "An unexpected error occurred: " + ex.GetType().Name + ": " + ex.Message + ": See journal file " + _revitApp.RecordingJournalFilename + " for more information";
                 return false;
             }
+            finally
+            {
+                AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(CurrentDomain_AssemblyResolve);
+            }
         }
 
         /// <summary>
@@ -264,7 +275,7 @@ namespace Telsavia.RevitTaskPlugins
                 {
                     Assembly assembly = Assembly.LoadFrom(fileName);
                     //store the loaded assembly in the dictionary
-                    _loadedAssemblies.Add(assemblyName[0].Trim().ToUpper(), assembly);
+                    _loadedAssemblies[assemblyName[0].Trim().ToUpper()] = assembly;
                     return assembly;
                 }
             }
