@@ -231,7 +231,8 @@ namespace Telsavia.RevitTaskPlugins
             else
             {
                 // Just reject the changes...
-                this._manager.UpdateRequests(changes.Select(c => c.UniqueId).ToList(), "REJECTED", "Rejected via a Clarity Task");
+                if (!this._manager.UpdateRequests(changes.Select(c => c.UniqueId).ToList(), "REJECTED", "Rejected via a Clarity Task"))
+                    throw new ApplicationException("Unable to update Change Requests to rejected status. Check the log!");
                 return changes.Count;   // ALWAYS return the # of changes attempted to make...                
             }
         }
@@ -483,11 +484,17 @@ namespace Telsavia.RevitTaskPlugins
                 }
                 else if (acceptedChanges.Count > 0 && rejectedChanges.Count > 0)
                 {
-                    throw new ApplicationException("ONLY SOME of the requested changes could successfully be applied. Check the log!");
+                    this.log("ONLY SOME of the requested changes could successfully be applied. Check the log!", true);
                 }
             }
             catch
             {
+                if (transaction != null)
+                {
+                    Transaction failedTransaction = transaction;
+                    transaction = null;
+                    failedTransaction.RollBack();
+                }
                 throw; // Pass along...
             }
             finally
