@@ -81,7 +81,6 @@ namespace Telsavia.RevitTaskPlugins
         public bool Execute(Task t)
         {
             _currentTask = t;
-            AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(currentDomain_AssemblyResolve);
             if (_doc == null)
                 throw new Exception("The plugin has not been initialized with a document!");
 
@@ -89,6 +88,8 @@ namespace Telsavia.RevitTaskPlugins
 
             Transaction trans = null;
             bool retVal = false;
+            string tmpFolder = null;
+            AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(currentDomain_AssemblyResolve);
             try
             {
                 _originalTitle = Path.GetFileName(t.OriginalPath);
@@ -103,7 +104,7 @@ namespace Telsavia.RevitTaskPlugins
                     if (!_a360LoginEnabled.HasValue || !_a360LoginEnabled.Value)
                         throw new ApplicationException("Task Server " + Environment.MachineName + " does not have a logged in Autodesk 360 User, and so can not Upload models to Collaboration for Revit.");
                 }
-                string tmpFolder = Path.GetTempPath().CombineAndCreate(DateTime.Now.Ticks.ToString());
+                tmpFolder = Path.GetTempPath().CombineAndCreate(DateTime.Now.Ticks.ToString());
 
                 if (_uploadType == UploadType.UploadFile)
                     retVal = uploadFile(t, tmpFolder);
@@ -136,6 +137,12 @@ namespace Telsavia.RevitTaskPlugins
                     //cleanup the transaction
                     if (trans.HasStarted())
                         trans.RollBack();
+                }
+                AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(currentDomain_AssemblyResolve);
+                if (!string.IsNullOrEmpty(tmpFolder) && Directory.Exists(tmpFolder))
+                {
+                    try { Directory.Delete(tmpFolder, true); }
+                    catch { }
                 }
             }
 
@@ -242,6 +249,9 @@ namespace Telsavia.RevitTaskPlugins
                 }
             }
 
+            if (!File.Exists(destPath))
+                throw new ApplicationException("Unable to save or retrieve the model to upload: " + destPath);
+
             InitializeBIM360Utils(t);
 
             _currentTask.AddToLog("Uploading file to BIM360", true);
@@ -316,7 +326,7 @@ namespace Telsavia.RevitTaskPlugins
                 if (File.Exists(fullPath))
                 {
                     var retVal = System.Reflection.Assembly.LoadFrom(fullPath);
-                    _loadedAssemblies.Add(nameInfo[0].Trim().ToUpper(), retVal);
+                    _loadedAssemblies[nameInfo[0].Trim().ToUpper()] = retVal;
                     return retVal;
                 }
             }
@@ -360,10 +370,8 @@ namespace Telsavia.RevitTaskPlugins
 
             _uploadType = TaskParameterUtilities.GetTaskParameterEnum(t, "Upload/Copy", UploadType.UploadFile);
 
-            if (String.IsNullOrEmpty(_targetFolder))
-                return;
-
-        _currentTask.AddToLog("Target Folder: " + _targetFolder, true);
+            if (!String.IsNullOrEmpty(_targetFolder))
+                _currentTask.AddToLog("Target Folder: " + _targetFolder, true);
 
             _bim360ProjectDetails = BIM360ProjectAndFolderDetails.createFromTaskParameters(_currentTask, BIM360ProjectDetailsParameterOverrides.Create());
 
