@@ -68,7 +68,7 @@ namespace Telsavia.RevitTaskPlugins
                 _tl?.Log($"Found {sameFileNames.Count()} duplicates: {string.Join(",", sameFileNames)}");
 
                 //if any exist delete them
-                foreach (var sameName in sameFileNames)
+                foreach (var sameName in sameFileNames.ToList())
                 {
                     _a360CloudModelsUpdatedOrExistingBefore.Remove(sameName); //delete the existing file so we will getting a clean save
                 }
@@ -106,7 +106,7 @@ namespace Telsavia.RevitTaskPlugins
                     _tl?.Log($"Found {sameFileNames.Count()} duplicates: {string.Join(",", sameFileNames)}");
 
                     //if any exist delete them
-                    foreach (var sameName in sameFileNames)
+                    foreach (var sameName in sameFileNames.ToList())
                     {
                         _a360CloudModelsUpdatedOrExistingBeforeUrn.Remove(sameName); //delete the existing file so we will getting a clean save
                     }
@@ -131,7 +131,7 @@ namespace Telsavia.RevitTaskPlugins
             //Save the path to the file
             try
             {
-                _a360CloudModelsUpdatedFilePath.Add(fileName.ToUpper(), modelPath);
+                _a360CloudModelsUpdatedFilePath[fileName.ToUpper()] = modelPath;
             }
             catch (Exception ex)
             {
@@ -183,7 +183,7 @@ namespace Telsavia.RevitTaskPlugins
             string directory = Path.GetDirectoryName(file).ToUpper();
 
             //filename will always be the same So lets first filter the results
-            var matchingFiles = allFiles.Where(x => x.ToUpper().EndsWith(fileName.ToUpper())).ToList();
+            var matchingFiles = allFiles.Where(x => Path.GetFileName(x).ToUpper() == fileName).ToList();
 
             if (matchingFiles == null || matchingFiles.Count == 0)
             {
@@ -245,7 +245,7 @@ namespace Telsavia.RevitTaskPlugins
             _tl?.Log($"Find matching existing file by filename ony comparison for {file}");
 
             //filename and directory didn't match, lets assume filename match is good enough
-            var fileFoundByFileName = allFiles.FirstOrDefault(x => x.ToUpper().EndsWith(fileName.ToUpper()));
+            var fileFoundByFileName = allFiles.FirstOrDefault(x => Path.GetFileName(x).ToUpper() == fileName);
             if (fileFoundByFileName != null)
             {
                 fileKeyFound = fileFoundByFileName;
