@@ -19,7 +19,8 @@ namespace Telsavia.RevitTaskPlugins
         {
             try
             {
-                return userSidRegUtils.GetBaseKey().OpenSubKey(userSidRegUtils.GetSubKey(subKey)).GetValue(null);
+                using (RegistryKey openedKey = userSidRegUtils.GetBaseKey().OpenSubKey(userSidRegUtils.GetSubKey(subKey)))
+                    return openedKey.GetValue(null);
             }
             catch { }
             return null;
@@ -56,9 +57,11 @@ namespace Telsavia.RevitTaskPlugins
         {
             try
             {
-                RegistryKey subKey = Registry.LocalMachine.OpenSubKey(key, false);
-                if(subKey!=null)
-                    return (T)subKey.GetValue(valueName);
+                using (RegistryKey subKey = Registry.LocalMachine.OpenSubKey(key, false))
+                {
+                    if(subKey!=null)
+                        return (T)subKey.GetValue(valueName, defaultValue);
+                }
             }
             catch { }
             return defaultValue;
