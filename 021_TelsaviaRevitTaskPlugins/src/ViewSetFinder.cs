@@ -674,7 +674,7 @@ namespace Telsavia.RevitTaskPlugins
                 {
                     if (skippedViews > 1)
                     {
-                        _log.Invoke("NOTE: Needed to scan " + skippedViews + " views before finding the " + parm + " parameter"); 
+                        _log?.Invoke("NOTE: Needed to scan " + skippedViews + " views before finding the " + parm + " parameter"); 
                     }
                     return p; 
                 }
@@ -750,7 +750,7 @@ namespace Telsavia.RevitTaskPlugins
                 {
                     View v = o; 
                     v = _doc.GetElement(o.Id) as View; 
-                    _log.Invoke("Retrieved View: " + o.GetType().Name + " Id: " + o.Id?.ToString() + ": " + o.Name + "  but converted it into a " + v.GetType().Name);
+                    _log?.Invoke("Retrieved View: " + o.GetType().Name + " Id: " + o.Id?.ToString() + ": " + o.Name + "  but converted it into a " + v.GetType().Name);
                     views2.Add(v);
                 }
             }
@@ -767,7 +767,7 @@ namespace Telsavia.RevitTaskPlugins
             IReadOnlyList<View> ordered = vs.OrderedViewList;
             List<View> o = new List<View>();
             o.AddRange(ordered);
-            _log.Invoke($"Retrieved Ordered View List of {ordered.Count} views in '{name}' sheet set.");
+            _log?.Invoke($"Retrieved Ordered View List of {ordered.Count} views in '{name}' sheet set.");
             return o; 
         }
 
