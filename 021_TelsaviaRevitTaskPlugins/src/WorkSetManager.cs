@@ -64,11 +64,11 @@ namespace Telsavia.RevitTaskPlugins
         {
             _fileName = (this._newDoc != null) ? this._newDoc.PathName : fullFile;
 
+            Document doc = null;
             try
             {
                 log("Initializing Workset Manager for " + _fileName);
 
-                Document doc = null;
                 if (this._newDoc != null)
                 {
                     doc = this._newDoc;
@@ -127,6 +127,10 @@ namespace Telsavia.RevitTaskPlugins
             catch (Exception e)
             {
                 _log?.Invoke("Unable to find workset for file " + _fileName + ". Details : " + e.Message, true);
+                if (this._newDoc == null && doc != null)
+                {
+                    try { doc.Close(false); } catch { }
+                }
                 return false;
             }
             return true;
@@ -389,7 +393,7 @@ namespace Telsavia.RevitTaskPlugins
                     {
                         _log?.Invoke("Renaming " + m.Value.Name + " to " + m.Key, false);
                         WorksetTable.RenameWorkset(doc, m.Value.Id, m.Key);
-                        oldNameLookup.Add(m.Value.Name, m.Value.Id);
+                        oldNameLookup.Add(m.Key, m.Value.Id);
                     }
                     catch (Exception e)
                     {
