@@ -30,8 +30,8 @@ namespace Telsavia.RevitTaskPlugins
                     }
                     catch
                     {
-                        _logger.Log("Template not found to COBie Export :" + templateName, true);
-                        return;
+                        _logger.Log("Unable to replace existing COBie Export file :" + filename, true);
+                        throw;
                     }
                 }
 
