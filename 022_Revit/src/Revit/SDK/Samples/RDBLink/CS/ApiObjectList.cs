@@ -325,7 +325,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
                 return new List<DataRow>();
             }
 
-            string modelRefIdColumn = APIObjectList.ColumnRes("ColN_CST_ModelReferenceId");
+            string modelRefIdColumn = APIObjectList.ColumnRes("ColN_CST_ModelRefId");
             string uidColumn = APIObjectList.ColumnRes("ColN_CST_UniqueId");
 
             List<DataRow> ret = new List<DataRow>();
