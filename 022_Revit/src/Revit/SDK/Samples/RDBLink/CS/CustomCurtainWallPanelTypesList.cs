@@ -18,7 +18,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
             }
             else if (element.Category != null && element.Category.Id == new ElementId(BuiltInCategory.OST_CurtainWallPanels))
             {
-                return false;
+                return element is ElementType;
             }
             return false;
         }
