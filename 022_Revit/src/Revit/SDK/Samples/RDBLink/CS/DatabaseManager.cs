@@ -263,11 +263,11 @@ namespace Revit.SDK.Samples.RDBLink.CS
                 strBuilder.Append(fkName);
                 strBuilder.Append(" FOREIGN KEY(");
                 // The column and the referenced column are each bracketed as a single identifier.
-                strBuilder.Append("[" + fk.ColumnName + "]");
+                strBuilder.Append("[" + fk.ColumnName.Replace(",", "],[") + "]");
                 strBuilder.Append(") REFERENCES ");
                 strBuilder.Append(fk.RefTableName);
                 strBuilder.Append("(");
-                strBuilder.Append("[" + fk.RefColumnName + "]");
+                strBuilder.Append("[" + fk.RefColumnName.Replace(",", "],[") + "]");
                 strBuilder.Append(")");
                 fkList.Add(strBuilder.ToString());
             }
@@ -716,9 +716,12 @@ namespace Revit.SDK.Samples.RDBLink.CS
 
         private void releaseSchemaLock(SQLDriver sqlDriver)
         {
-            // Sets Writing to 0 on every row without checking which server holds the lock;
+            // Sets Writing to 0 only on the row this process holds;
             // ServerName and StartTime keep the last owner's values.
-            sqlDriver.ExecuteSQL("UPDATE ExportSchemaUpdates SET Writing = 0");
+            string mname = Environment.MachineName + "(" + Process.GetCurrentProcess().Id.ToString() + ")";
+            List<IDataParameter> parameters = new List<IDataParameter>();
+            parameters.Add(new SqlParameter("p1", mname));
+            sqlDriver.ExecuteSQLWithParams("UPDATE ExportSchemaUpdates SET Writing = 0 WHERE ServerName = @p1", parameters);
         }
 
         // This will grab the schema lock via a reoptimistic concurrency update from our read. 
