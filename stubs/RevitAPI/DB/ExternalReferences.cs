@@ -69,6 +69,8 @@ namespace Autodesk.Revit.DB
         public static ExternalFileReference GetExternalFileReference(Document document, ElementId id) =>
             document.Model.Links.FirstOrDefault(l => l.GetReferencingId().Equals(id));
 
+        public static bool IsExternalFileReference(Document document, ElementId id) => GetExternalFileReference(document, id) != null;
+
         // The link elements, made for the links of the model file when first asked for.
         internal static IList<Element> linkElements(Document document)
         {

@@ -252,7 +252,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
       {
         ElementId elemId = new ElementId(elid);
 
-        if (_allResIds.Contains(elemId))
+        if (_allResIds.Contains(elemId) || ExternalFileUtils.IsExternalFileReference(ActiveDocument, elemId))
         {
           return ActiveDocument.GetElement(elemId);
         }
