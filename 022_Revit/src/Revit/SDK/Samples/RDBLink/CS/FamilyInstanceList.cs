@@ -126,7 +126,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
                         }
                         else
                         {
-                            Parameter pStatus = fam.get_Parameter(BuiltInParameter.FAMILY_HOSTING_BEHAVIOR);
+                            Parameter pStatus = fam.get_Parameter(BuiltInParameter.ROOM_CALCULATION_POINT);
                             if (null == pStatus || pStatus.AsInteger() == 0) // not a spatial family, or is not enabled, so store null 
                             {
                                 _spatialElementOffsets.Add(fam.Id.ToLong(), null);
