@@ -46,7 +46,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
           row[APIObjectList.ColumnRes("ColN_CST_OmniClassNumber")] = family.get_Parameter(BuiltInParameter.OMNICLASS_CODE).AsString();
           row[APIObjectList.ColumnRes("ColN_CST_OmniClassTitle")] = family.get_Parameter(BuiltInParameter.OMNICLASS_DESCRIPTION).AsString();
           row[APIObjectList.ColumnRes("ColN_CST_Shared")] = family.get_Parameter(BuiltInParameter.FAMILY_SHARED).AsInteger();
-          row[APIObjectList.ColumnRes("ColN_CST_Host")] = family.get_Parameter(BuiltInParameter.FAMILY_ALLOW_CUT_WITH_VOIDS).AsInteger();
+          row[APIObjectList.ColumnRes("ColN_CST_Host")] = family.get_Parameter(BuiltInParameter.FAMILY_HOSTING_BEHAVIOR).AsInteger();
           row[APIObjectList.ColumnRes("ColN_CST_IsInPlace")] = family.IsInPlace? "Yes": "No";
 
         }
