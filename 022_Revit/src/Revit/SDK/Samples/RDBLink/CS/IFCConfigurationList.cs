@@ -58,8 +58,8 @@ namespace Revit.SDK.Samples.RDBLink.CS
                         IDictionary<string, string> dict = elem.GetEntity(legacyConfigNameSchema).Get<IDictionary<string, string>>("MapField");
                         if (dict.Count > 0)
                         {
-                            string name = dict["Name"];
-                            if (!string.IsNullOrEmpty(name))
+                            string name;
+                            if (dict.TryGetValue("Name", out name) && !string.IsNullOrEmpty(name))
                             {
                                 _currentNames.Add(name);
                             }
