@@ -61,6 +61,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
                 }
             }
             // starting to export.
+            if (m_elements != null)
             foreach (Element element in m_elements)
             {
                 InsertDbRow(element, false);
