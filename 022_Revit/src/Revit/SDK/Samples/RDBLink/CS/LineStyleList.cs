@@ -35,7 +35,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
 
                 ILookup<int, Color> colorLookup = Enum.GetValues(typeof(KnownColor))
                     .Cast<KnownColor>()
-                    .Where(c => c > KnownColor.Transparent && c < KnownColor.Yellow)
+                    .Where(c => c > KnownColor.Transparent && c <= KnownColor.YellowGreen)
                     .Select(Color.FromKnownColor)
                     .ToLookup(c => c.ToArgb());
 
