@@ -24,13 +24,13 @@ namespace Revit.SDK.Samples.RDBLink.CS
         #region Properties
 
         /// <summary>
-        /// Whether the definition is an external (shared) definition. Setting has no effect.
+        /// Whether the definition is a project (non-shared) definition. Setting has no effect.
         /// </summary>
         public bool ParameterIsProject
         {
-            // True when the definition is an ExternalDefinition, that is a shared parameter; any
-            // other definition gives false.
-            get { return m_definition is ExternalDefinition; }
+            // False when the definition is an ExternalDefinition, that is a shared parameter; any
+            // other definition gives true.
+            get { return !(m_definition is ExternalDefinition); }
             set { }
         }
 
