@@ -53,7 +53,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
                 else
                 {
                     var ld = rl.GetLinkDocument();
-                    if(ld != null && ld.ActiveProjectLocation != null)
+                    if(ld != null && ld.ActiveProjectLocation == null)
                     {
                         row[APIObjectList.ColumnRes("ColN_CST_SharedProjectLocation")] = 0; // SharedPointLocation = "unchecked"
                     }
