@@ -185,7 +185,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
                           category = e.Category.Name;
                         }
 
-                        if (ofLevelId == null)
+                        if (ofLevelId == ElementId.InvalidElementId)
                         {
                           ofLevelId = e.LevelId;
                         }
@@ -210,7 +210,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
                           category = e.Category.Name;
                         }
 
-                        if (ofLevelId == null)
+                        if (ofLevelId == ElementId.InvalidElementId)
                         {
                           ofLevelId = e.LevelId;
                         }
@@ -221,13 +221,13 @@ namespace Revit.SDK.Samples.RDBLink.CS
 
                 // Ensure proper specificity for the Revit category that caused the warnings,
                 // not the most specific SubCategory of warning due to limited generalization
-                while( null != c.Parent)
+                while( null != c && null != c.Parent)
                 {
                   log(string.Format("Using Parent Category '{2}' instead of SubCategory '{1}' in warning: {0}", dataRow[ColumnRes("ColN_CST_FailureDefShortName")], category, c.Parent.Name));
                   c = c.Parent;
                 }
 
-                dataRow[ColumnRes("ColN_CST_CategoryId")] = ElementList.GetUniqueIdValue(c.Id);
+                dataRow[ColumnRes("ColN_CST_CategoryId")] = ElementList.GetUniqueIdValue(null != c ? c.Id : ElementId.InvalidElementId);
                 dataRow[ColumnRes("ColN_CST_LevelId")] = ElementList.GetUniqueIdValue(ofLevelId);
                 dataRow[ColumnRes("ColN_CST_RevitSeverity")] = warn.GetSeverity().ToString();
                 dataRow[ColumnRes("ColN_CST_ClaritySeverity")] = claritySeverity;
