@@ -39,6 +39,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
 
             // Changes need an open transaction; when the caller already has one, the
             // SubTransaction below nests inside it instead.
+            _ourTransaction = null;
             if (!APIObjectList.ActiveDocument.IsModifiable)
             {
                 // make a copy of our Transaction member, so we can rollback/undo changes to the model
