@@ -98,6 +98,8 @@ namespace Revit.SDK.Samples.RDBLink.CS
                 t.Start("Room Proximity Test");
             }
 
+            try
+            {
             var otherRooms = new List<Room>();
 
 
@@ -153,6 +155,13 @@ namespace Revit.SDK.Samples.RDBLink.CS
 
             if (t != null && t.HasStarted())
                 t.Commit();
+            }
+            finally
+            {
+                if (t != null && t.HasStarted())
+                    t.RollBack();
+                t?.Dispose();
+            }
 
             return potList;
         }
@@ -282,7 +291,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
         private void indexRows(DataTable dt)
         {
             var Col_Id = APIObjectList.ColumnRes("ColN_CST_Id");
-            var Col_MRId = APIObjectList.ColumnRes("ColN_CST_ModelReferenceId");
+            var Col_MRId = APIObjectList.ColumnRes("ColN_CST_ModelRefId");
 
             foreach (DataRow r in dt.Rows)
             {
@@ -551,7 +560,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
             if (!isSuitable(rm))
                 return null;
 
-            var departmentName = rm.get_Parameter(BuiltInParameter.ROOM_DEPARTMENT).AsString();
+            var departmentName = LimitByParameter ? getParameter(rm, MatchingRoomParameter)?.AsString() : string.Empty;
             if (string.IsNullOrEmpty(departmentName))
                 departmentName = "(None)";
 
@@ -582,7 +591,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
                 if (!isSuitable(otherRoom))
                     continue;
 
-                var osn = otherRoom.get_Parameter(BuiltInParameter.ROOM_DEPARTMENT).AsString();
+                var osn = LimitByParameter ? getParameter(otherRoom, MatchingRoomParameter)?.AsString() : string.Empty;
                 if (string.IsNullOrEmpty(osn))
                     osn = "(None)";
 
