@@ -164,10 +164,9 @@ namespace Revit.SDK.Samples.RDBLink.CS
                 Transform tfBetween = null;
                 if (linkedDCT == null)
                 {
-                    getModelOffset(linkedMod[modelColName].ToString());
                     Transform lmodTrans = getModelTransformFromDB(linkedMod[modelColName].ToString());
                     if (lmodTrans == null)
-                        return;
+                        continue;
 
                     if (lmodTrans.IsIdentity || thisDocTrans.IsIdentity)
                     {
@@ -214,9 +213,10 @@ namespace Revit.SDK.Samples.RDBLink.CS
                                             (double)mrefrow[APIObjectList.ColumnRes("ColN_CST_Ycoord")],
                                             (double)mrefrow[APIObjectList.ColumnRes("ColN_CST_Zcoord")]));
                                         double rot = (double)(mrefrow[APIObjectList.ColumnRes("ColN_CST_Angle")]);
+                                        XYZ rotItLocation = itemLocation;
                                         if (rot != 0.0)
-                                            itemLocation = Transform.CreateRotation(XYZ.BasisZ, rot).OfPoint(itemLocation);
-                                        XYZ adjItLocation = translation.OfPoint(itemLocation);
+                                            rotItLocation = Transform.CreateRotation(XYZ.BasisZ, rot).OfPoint(itemLocation);
+                                        XYZ adjItLocation = translation.OfPoint(rotItLocation);
                                         SpatialElement spatialP = GetSpatialElementAtPoint(adjItLocation, p);
                                         if (spatialP != null)
                                         {
@@ -504,7 +504,9 @@ namespace Revit.SDK.Samples.RDBLink.CS
                 }
                 XYZ dOrigin = new XYZ(Convert.ToDouble(modelrows[0][APIObjectList.ColumnRes("ColN_CST_Xcoord")]), Convert.ToDouble(modelrows[0][APIObjectList.ColumnRes("ColN_CST_Ycoord")]), Convert.ToDouble(modelrows[0][APIObjectList.ColumnRes("ColN_CST_Zcoord")]));
                 double dAngle = Convert.ToDouble(modelrows[0][APIObjectList.ColumnRes("ColN_CST_Angle")]);
-                return Transform.CreateRotationAtPoint(XYZ.BasisZ, dAngle, XYZ.Zero);
+                Transform modelTrans = Transform.CreateRotationAtPoint(XYZ.BasisZ, dAngle, XYZ.Zero);
+                modelTrans.Origin = dOrigin;
+                return modelTrans;
             }
             else
                 return Transform.Identity;
