@@ -269,8 +269,13 @@ namespace Revit.SDK.Samples.RDBLink.CS
 								// User Could not create a legit schedule for this field,  so we skip it.
 								continue;
 							}
+							if (sched == null)
+							{
+								continue;
+							}
 							IList<SchedulableField> schedFields = sched.Definition.GetSchedulableFields();
 							IList<Element> collectedElementsForCat = null;
+							ScheduleFieldType collectedFieldType = ScheduleFieldType.Instance;
 							TableInfo tableinfo = null;
 							foreach (SchedulableField field in schedFields)
 							{
@@ -307,8 +312,9 @@ namespace Revit.SDK.Samples.RDBLink.CS
 												if (!tableinfo.ContainsColumn(columnName))
 												{
 													// Find at LEAST one element that contains the named parameter (we don't want to include something that doesn't actually have a value for this parameter)
-													if (collectedElementsForCat == null)
+													if (collectedElementsForCat == null || collectedFieldType != field.FieldType)
 													{
+														collectedFieldType = field.FieldType;
 														FilteredElementCollector dbElements = new FilteredElementCollector(doc);
 														dbElements.OfCategoryId(sched.Definition.CategoryId);
 														if (field.FieldType == ScheduleFieldType.Instance)
@@ -476,6 +482,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
 						}
 					}
 					IList<Element> collectedElementsForCat = null;
+					ScheduleFieldType collectedFieldType = ScheduleFieldType.Instance;
 					foreach (ScheduleFieldId fid in fieldIds)
 					{
 						ScheduleField field = vs.Definition.GetField(fid);
@@ -526,8 +533,9 @@ namespace Revit.SDK.Samples.RDBLink.CS
 							continue;
 						}
 						// Find at LEAST one element that contains the named parameter (we don't want to include something that doesn't actually have a value for this parameter)
-						if (collectedElementsForCat == null)
+						if (collectedElementsForCat == null || collectedFieldType != field.FieldType)
 						{
+							collectedFieldType = field.FieldType;
 							FilteredElementCollector dbElements = new FilteredElementCollector(doc);
 							dbElements.OfCategoryId(vs.Definition.CategoryId);
 							if (field.FieldType == ScheduleFieldType.Instance)
