@@ -15,6 +15,7 @@ namespace Revit.SDK.Samples.RDBLink.CS {
 	/// </summary>
 	public class TableLevelSet : List<TableLevel>  {
 		TableInfoSet _tableInfoSet;
+		List<string> _visiting = new List<string>();
 
 		public TableLevelSet(TableInfoSet tableInfoSet)
 		{
@@ -41,11 +42,13 @@ namespace Revit.SDK.Samples.RDBLink.CS {
 
 			if (currTable.ForeignKeys.Count > 0) currLevel++;
 
+			_visiting.Add(tableId);
 			foreach (ForeignKey fk in currTable.ForeignKeys) {
-				if (fk.RefTableId == tableId) continue;  // Don't bother with self links
+				if (fk.RefTableId == tableId || _visiting.Contains(fk.RefTableId)) continue;  // Don't bother with self links or links back into the current chain
 				int level = this.GetLevel(fk.RefTableId) + 1;	// increment the Parent's reference Level
 				currLevel = level > currLevel ? level : currLevel;	// track the the highest level of depedency
 			}
+			_visiting.Remove(tableId);
 			return currLevel;
 		}
 
