@@ -105,9 +105,10 @@ namespace Revit.SDK.Samples.RDBLink.CS
           }
         }
       }
-      catch
+      catch (Exception ex)
       {
-        Logger.WriteLine("Exception reading workset data. ActiveDocumentPath: " + ActiveDocumentPath);
+        Logger.WriteLine("Exception reading workset data. ActiveDocumentPath: " + ActiveDocumentPath + " " + ex.ToString());
+        throw;
       }
     }
 
