@@ -61,7 +61,8 @@ namespace RevitDBExport
                 var attKey = node.Attributes["key"];
                 var attVal = node.Attributes["value"];
 
-                values.Add(attKey.InnerText, attVal.InnerText);
+                if (attKey == null || attVal == null) continue;
+                values[attKey.InnerText] = attVal.InnerText;
             }
         }
 
