@@ -29,7 +29,7 @@ namespace RevitDBExport
         internal int NumErrors { get; set; } = 0;
 
         internal int TotalFamilies => _totalFamilies;
-        int _totalFamilies = 1;
+        int _totalFamilies = 0;
         List<FamilyContentResult> _results = new List<FamilyContentResult>();
         Document _doc;
         SQLDriver _sql;
@@ -75,7 +75,7 @@ namespace RevitDBExport
 				}
 				catch (Exception ex)
 				{
-					_logFunc("Exception while processing family: " + fam.FamilyCategory.Name + ": " + fam.Name + " Id=" + fam.Id?.ToString(), true);
+					_logFunc("Exception while processing family: " + fam.FamilyCategory?.Name + ": " + fam.Name + " Id=" + fam.Id?.ToString(), true);
 					_logFunc("Exception Info: " + ex.GetType().Name + ": " + ex.Message, true);
 					NumErrors++;
 				}
@@ -182,9 +182,9 @@ namespace RevitDBExport
 
 				size = RevitFileUtils.getFileSize(_doc, _task);
 			
-                float TotalMatches = (float)_results.Where(r => r.Match == FamilyContentResult.MatchEnum.CorporateContent).Count() / (float)_totalFamilies * 100.0F;
-                float ProjectMatches = (float)_results.Where(r => r.Match == FamilyContentResult.MatchEnum.ProjectContent).Count() / (float)_totalFamilies * 100.0F;
-                float NoMatches = (float)_results.Where(r => r.Match == FamilyContentResult.MatchEnum.Unmatched).Count() / (float)_totalFamilies * 100.0F;
+                float TotalMatches = (float)_results.Where(r => r.Match == FamilyContentResult.MatchEnum.CorporateContent).Count() / (float)Math.Max(_totalFamilies, 1) * 100.0F;
+                float ProjectMatches = (float)_results.Where(r => r.Match == FamilyContentResult.MatchEnum.ProjectContent).Count() / (float)Math.Max(_totalFamilies, 1) * 100.0F;
+                float NoMatches = (float)_results.Where(r => r.Match == FamilyContentResult.MatchEnum.Unmatched).Count() / (float)Math.Max(_totalFamilies, 1) * 100.0F;
 
                 Dictionary<string, float> metrics = new Dictionary<string, float>();
                 metrics.Add("% of Corporate Content", TotalMatches);
@@ -231,9 +231,11 @@ namespace RevitDBExport
 
         void testFamily(Family f)
         {
+            Document familyDoc = null;
+            int resultCount = _results.Count;
             try
             {
-                Document familyDoc = _doc.EditFamily(f);
+                familyDoc = _doc.EditFamily(f);
                 int catId = (int)f.FamilyCategoryId.AsLong();
                 string filename = f.Name.ToUpper();
                 if (!filename.ToUpper().EndsWith(".RFA"))
@@ -315,12 +317,18 @@ namespace RevitDBExport
 
                     existingUsage["UsageCount"] = count;
                 }
-                familyDoc.Close(false);
 
             }
             catch(Exception ex)
             {
                 _logFunc("Error handling content: " + f.Name + ": " + ex.GetType().Name + ": " + ex.Message, true);
+                _results.RemoveRange(resultCount, _results.Count - resultCount);
+                throw;
+            }
+            finally
+            {
+                if (familyDoc != null)
+                    familyDoc.Close(false);
             }
         }
 
