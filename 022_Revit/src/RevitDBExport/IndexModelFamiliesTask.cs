@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using Telsavia.PluginAPI;
 using Telsavia.RevitPluginAPI;
@@ -47,7 +48,7 @@ namespace RevitDBExport
 				
 				if (cI.GenerateReport)
 				{
-					cI.ReportFile = Path.Combine(_artifactPath, "Reports", "ContentReport" + DateTime.Now.ToString("yyyyddMM") + ".html");
+					cI.ReportFile = Path.Combine(_artifactPath, "Reports", "ContentReport" + DateTime.Now.ToString("yyyyMMdd") + ".html");
 					string rptDir = Path.GetDirectoryName(cI.ReportFile);
 					if (!Directory.Exists(rptDir))
 						Directory.CreateDirectory(rptDir);
@@ -164,8 +165,7 @@ namespace RevitDBExport
 			
 			newDBConnectStr = TaskPlugin.getDBInstanceValue(dbInstance);
 
-			newDBConnectStr = newDBConnectStr.ToUpper();
-			newDBConnectStr = newDBConnectStr.Replace("(LOCAL)", t.Server);
+			newDBConnectStr = Regex.Replace(newDBConnectStr, Regex.Escape("(LOCAL)"), m => t.Server, RegexOptions.IgnoreCase);
 
 			string errVal = string.Empty;
 			SQLDriver sqlDriver = null;
@@ -173,7 +173,7 @@ namespace RevitDBExport
 			// Successful with the current configuration db string
 			if (TaskPlugin.testDBConnect(newDBConnectStr, db, out errVal, out sqlDriver))
 			{
-				Logger.WriteLine("Database connection is good: " + newDBConnectStr);
+				Logger.WriteLine("Database connection is good.");
 			}
 			// Possibly the config is wrong. Lets try with the Default Database instance to see if we can connect with that.
 			else if (newDBConnectStr.Contains(@"\"))
