@@ -732,7 +732,7 @@ namespace RevitDBExport
                             log("Unable to get the Warnings Manager for " + clarityHostServerName,false);
                         }
 
-                        warningRules = revitWarningsManager.GetAllRevitWarnings();
+                        warningRules = revitWarningsManager?.GetAllRevitWarnings() ?? new List<RevitWarning>();
                         if (warningRules.Count == 0)
                         {
                             log("No Revit warnings were found in the database.",false);
@@ -810,7 +810,7 @@ namespace RevitDBExport
 
                                 try
                                 {
-                                    revitWarningsManager.SetWarningEncountered(foundWarning.Value.Warning, foundWarning.Value.Count);
+                                    revitWarningsManager?.SetWarningEncountered(foundWarning.Value.Warning, foundWarning.Value.Count);
                                 }
                                 catch (Exception ex)
                                 {
@@ -921,7 +921,7 @@ namespace RevitDBExport
                     if (element is not null)
                     {
                         ModelPath modelPath = element.GetExternalFileReference()?.GetAbsolutePath();
-                        m_list.Add(modelPath?.CentralServerPath);
+                        m_list.Add(modelPath == null ? null : ModelPathUtils.ConvertModelPathToUserVisiblePath(modelPath));
                     }
                 }
             }
@@ -1378,7 +1378,7 @@ namespace RevitDBExport
             // and look for them on a sheet, and whatnot
             foreach (ScheduleSheetInstance inst in schedules.ToList())
             {
-                viewIds.Add(inst.Id);
+                viewIds.Add(inst.ScheduleId);
             }
             
             // go through all the views and count the ones that are on sheets
