@@ -195,7 +195,7 @@ internal static class ModelClassification
         {
             doc.Application.WriteJournalComment($" => {modelCount.Class.ToString()}: {modelCount.Count}: {modelCount.Percentage:F1}%", false);
         }
-        logElemInfo(doc.Title, modelCounts);
+        logElemInfo(doc.Title, modelCounts.OrderBy(c => c.Class).ToList());
             
         if (modelCounts.First().Percentage >= 85.0)
         {
@@ -239,11 +239,17 @@ internal static class ModelClassification
         var sb = new StringBuilder();
         if (!File.Exists(exportPath))
         {
-            sb.AppendLine("Model," + string.Join(",", counts.Keys.Select(s => s.ToString()).ToList()));
+            sb.AppendLine("Model," + string.Join(",", Enum.GetValues(typeof(ViewDiscipline)).Cast<ViewDiscipline>().Select(s => s.ToString()).ToList()));
         }
             
-        sb.AppendLine($"{modelId}," + string.Join(",", counts.Values.ToList()));
-        File.AppendAllText(exportPath, sb.ToString());
+        sb.AppendLine($"{modelId}," + string.Join(",", Enum.GetValues(typeof(ViewDiscipline)).Cast<ViewDiscipline>().Select(d => counts.TryGetValue(d, out var n) ? n : 0).ToList()));
+        try
+        {
+            File.AppendAllText(exportPath, sb.ToString());
+        }
+        catch (IOException)
+        {
+        }
     }
         
     private static void logElemInfo(string modelId, IList<ModelClassCount> counts)
@@ -257,6 +263,12 @@ internal static class ModelClassification
         }
             
         sb.AppendLine($"{modelId}," + string.Join(",", counts.Select(s => s.Count.ToString()).ToList()));
-        File.AppendAllText(exportPath, sb.ToString());
+        try
+        {
+            File.AppendAllText(exportPath, sb.ToString());
+        }
+        catch (IOException)
+        {
+        }
     }
 }
