@@ -52,9 +52,9 @@ namespace RevitDBExport.Objects
             // The position is taken at XYZ.Zero, so the angle and offsets describe that origin
             // point.
             var position = projLoc.GetProjectPosition(XYZ.Zero);
-            // The angle is multiplied by π/180 before storing; an angle of 45 is stored as about
-            // 0.7854, while the offsets and elevation are stored as returned.
-            row[RevitLinkAPI.APIObjectList.ColumnRes("ColN_CST_Angle")] = position.Angle * Math.PI / 180.0;
+            // The angle is converted from radians to degrees before storing; an angle of about
+            // 0.7854 is stored as 45, while the offsets and elevation are stored as returned.
+            row[RevitLinkAPI.APIObjectList.ColumnRes("ColN_CST_Angle")] = position.Angle * 180.0 / Math.PI;
             row[RevitLinkAPI.APIObjectList.ColumnRes("ColN_CST_EastWest")] = position.EastWest;
             row[RevitLinkAPI.APIObjectList.ColumnRes("ColN_CST_NorthSouth")] = position.NorthSouth;
             row[RevitLinkAPI.APIObjectList.ColumnRes("ColN_CST_Elevation")] = position.Elevation;
