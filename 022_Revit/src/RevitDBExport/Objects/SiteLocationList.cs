@@ -42,10 +42,10 @@ namespace RevitDBExport.Objects
             row[RevitLinkAPI.APIObjectList.ColumnRes("ColN_BP_ID_PARAM")] = RevitLinkAPI.ElementList.GetElementId(element);
 	        row[RevitLinkAPI.APIObjectList.ColumnRes("ColN_CST_Name")] = site.PlaceName;
             row[RevitLinkAPI.APIObjectList.ColumnRes("ColN_CST_Elevation")] = site.Elevation;
-            // Latitude and longitude are multiplied by π/180 before storing; for example, a value
-            // of 90 is stored as about 1.5708.
-            row[RevitLinkAPI.APIObjectList.ColumnRes("ColN_CST_Latitude")] = site.Latitude * Math.PI / 180.0;
-            row[RevitLinkAPI.APIObjectList.ColumnRes("ColN_CST_Longitude")] = site.Longitude * Math.PI / 180.0;
+            // Latitude and longitude are multiplied by 180/π before storing; for example, a value
+            // of about 1.5708 is stored as 90.
+            row[RevitLinkAPI.APIObjectList.ColumnRes("ColN_CST_Latitude")] = site.Latitude * 180.0 / Math.PI;
+            row[RevitLinkAPI.APIObjectList.ColumnRes("ColN_CST_Longitude")] = site.Longitude * 180.0 / Math.PI;
             row[RevitLinkAPI.APIObjectList.ColumnRes("ColN_CST_TimeZone")] = site.TimeZone;
             row[RevitLinkAPI.APIObjectList.ColumnRes("ColN_CST_WeatherStation")] = site.WeatherStationName;
 	        // A null or empty coordinate system id is stored as DBNull, so the column holds null
