@@ -405,8 +405,7 @@ namespace RevitDBExport
                 dataSource = getDBInstanceValue(db.Value);    // hostname\instance
             }
 
-            dataSource = dataSource.ToUpper();
-            dataSource = dataSource.Replace("(LOCAL)", centralServer);
+            dataSource = Regex.Replace(dataSource, Regex.Escape("(LOCAL)"), m => centralServer, RegexOptions.IgnoreCase);
 
             dbErrorMessage = String.Empty;
 
@@ -414,7 +413,7 @@ namespace RevitDBExport
             // First Try with value specified in config file
             if (testDBConnect(dataSource, tp.Value, out dbErrorMessage, out driver))
             {
-                Logger.WriteLine("Database connection is good: " + dataSource);
+                Logger.WriteLine("Database connection is good.");
                 bConnect = true;
             }
             // If Data Source value contains "\", Try without it
@@ -433,7 +432,7 @@ namespace RevitDBExport
         {
             if (p.ToUpper().Contains("DATA SOURCE="))
             {
-                Regex r = new System.Text.RegularExpressions.Regex(@"Data Source=(.+);", RegexOptions.IgnoreCase);
+                Regex r = new System.Text.RegularExpressions.Regex(@"Data Source=([^;]+)", RegexOptions.IgnoreCase);
                 Match m = r.Match(p);
                 if (m.Success)
                 {
@@ -724,13 +723,15 @@ namespace RevitDBExport
                     transaction.Rollback();
                 }
             }
-
-            if (updateErrorCount > 0 && _CurrentTask != null)
+            finally
             {
-                _CurrentTask.AddToLog("NOTE: There were " + updateErrorCount + " database errors!", true);
-            }
+                if (updateErrorCount > 0 && _CurrentTask != null)
+                {
+                    _CurrentTask.AddToLog("NOTE: There were " + updateErrorCount + " database errors!", true);
+                }
 
-            TraceTime();
+                TraceTime();
+            }
         }
 
         /// <summary>
@@ -895,8 +896,10 @@ namespace RevitDBExport
             String dbPort = ConfigFile.GetValue("DatabasePort", "");
             String configCommandTimeout = ConfigFile.GetValue("CommandTimeout", "");
 
-            if (configCommandTimeout != null && !String.IsNullOrEmpty(configCommandTimeout) && Int32.TryParse(configCommandTimeout, out _dbCommandTimeout))
+            int parsedCommandTimeout;
+            if (configCommandTimeout != null && !String.IsNullOrEmpty(configCommandTimeout) && Int32.TryParse(configCommandTimeout, out parsedCommandTimeout))
             {
+                _dbCommandTimeout = parsedCommandTimeout;
                 Logger.WriteLine("Command Timeout set to: " + _dbCommandTimeout);
             }
 
