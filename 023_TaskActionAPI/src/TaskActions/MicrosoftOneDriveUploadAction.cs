@@ -19,7 +19,7 @@ namespace TaskActions
         #region constants
         // The file size limit for folder upload endpoint is 4 MB
         // https://docs.microsoft.com/en-us/onedrive/developer/rest-api/api/driveitem_put_content?view=odsp-graph-online#http-request
-        private const int MAX_CHUNK = 4000000;
+        private const int MAX_CHUNK = 320 * 1024 * 12;
         #endregion
  
         RestClient _graphAPIClient = new RestClient(ConfigurationManager.AppSettings["MicrosoftGraphApiBaseUrl"] ?? "https://graph.microsoft.com");
@@ -72,6 +72,7 @@ namespace TaskActions
 
             if (Initialize(log, action))
             {
+                bool allUploaded = true;
                 foreach (string filePath in t.OutputFiles) 
                 {
                     FileInfo fileInf = new FileInfo(filePath); 
@@ -80,7 +81,7 @@ namespace TaskActions
                         // file over 4mb use chunk upload
                         if (fileInf.Length > MAX_CHUNK)
                         {
-                            UploadChunked(log, fileInf);
+                            allUploaded = UploadChunked(log, fileInf) && allUploaded;
                         }
                         //Simple upload
                         else
@@ -91,11 +92,12 @@ namespace TaskActions
                     catch (Exception e)
                     {
                         log.AppendLine("Error Uploading file: " + fileInf.FullName + ": " + e.Message);
+                        allUploaded = false;
                     }
                 }
 
                 message = log.ToString();
-                return true;
+                return allUploaded;
             }
             message = log.ToString();
             return false;
@@ -423,7 +425,7 @@ namespace TaskActions
                 {
                 
                     JObject childrenObjects = JObject.Parse(URLResponse);
-                    foreach (JToken childFolderObject in childrenObjects["children"])
+                    foreach (JToken childFolderObject in childrenObjects["value"])
                     {
                         folderList.Add(childFolderObject["name"].ToString());
                         folderList.AddRange(GetAllFolderChildren(childFolderObject, log));
@@ -632,7 +634,7 @@ namespace TaskActions
 
             if(RestHelper.PostWebRequest(
                 _graphAPIClient, 
-                "/v1.0//drives/" + _folderDetails["driveId"] + "/items/" + _folderDetails["folderId"] + ":/" + uploadFileInformation.Name + ":/createUploadSession", new Dictionary<string, string>
+                "/v1.0//drives/" + _folderDetails["driveId"] + "/items/" + _folderDetails["folderId"] + ":/" + HttpUtility.UrlEncode(uploadFileInformation.Name).Replace("+", "%20") + ":/createUploadSession", new Dictionary<string, string>
                 {
                     {"Authorization", "bearer " + _oauthToken.AuthToken},
                     {"Content-Type", "application/json"}
