@@ -233,6 +233,7 @@ namespace ClarityTaskService
                 {
                     //wait a little and then test again to see, this responsive flag may just be temporary for a long running process.
                     System.Threading.Thread.Sleep(5 * 1000);
+                    proc.Refresh();
                     if (!proc.Responding)
                     {
                         RespondingSnapshots.Push(false);
