@@ -143,8 +143,9 @@ namespace Telsavia.RevitTaskPlugins
                 ltf.Log(result);
 
                 return result;
-            } catch
+            } catch (Exception ex)
             {
+                ltf.Log("Unable to build config info: " + ex.ToString());
                 return null;
             }
         }
@@ -391,6 +392,11 @@ namespace Telsavia.RevitTaskPlugins
                         if (PrintHelper.ClaritySizeDimensions.GetClaritySizeDimensions(_hostName, psValue, ref w, ref h, ref unit))
                         {
                             log("Found Clarity Size dimensions: " + w.ToString() + "w X " + h.ToString() + "h : " + orientation.ToString() + " orientation, units: " + unit.ToString(), true);
+                        }
+                        else
+                        {
+                            log("Unable to find Clarity Size dimensions for: " + psValue + ", the default will be used.", true);
+                            return;
                         }
                     }
 
