@@ -103,6 +103,21 @@ namespace Clarity.RevitTaskPlugins.Tests
             Assert.Equal(new[] { "Room2D-201 - Ground.jpg" }, task.OutputFiles.Select(Path.GetFileName));
         }
 
+        // Room image export: a parameter token in the filename pattern is replaced by the room's value.
+        [Fact]
+        public void RoomImageNamesTakeTheRoomsParameterFromThePattern()
+        {
+            var (plugin, task) = run(new RoomImageExport(), "RoomImageExport", @"
+  <Element id=""1"" class=""Level"" name=""Level 1"" category=""Levels""><Parameter name=""Elevation"" value=""0"" /></Element>
+  <Element id=""101"" class=""ViewPlan"" name=""Ground"" category=""Views"" printable=""true""><Parameter name=""Associated Level"" value=""Level 1"" /></Element>
+  <Element id=""201"" class=""Room"" name=""Lobby"" category=""Rooms""><Parameter name=""Level"" value=""Level 1"" /><Parameter name=""Number"" value=""101"" />
+    <Parameter name=""Boundary"" value=""0,0;20,0;20,10;0,10"" /><Parameter name=""Location"" value=""10,5,0"" /></Element>",
+                ("Image Type(s)", "2D"), ("2D View Set", "Ground"), ("2D Output Filename Pattern", "Room-[Number]"));
+
+            Assert.True(plugin, task.ErrorMessage);
+            Assert.Equal(new[] { "Room-101.jpg" }, task.OutputFiles.Select(Path.GetFileName));
+        }
+
         // Print to printer: the sheets of the view/sheet set go to the printer the task names (the CUPS queue ClarityPDF).
         [Fact]
         public void PrintToPrinterPrintsTheSheetsOnTheNamedPrinter()
