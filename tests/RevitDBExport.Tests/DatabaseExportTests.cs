@@ -93,6 +93,30 @@ namespace RevitDBExport.Tests
             Assert.Equal(4, table.Rows.Count);
         }
 
+        [Fact]
+        public void CurtainPanelTypesButNotPanelsFillThePanelTypesTable()
+        {
+            // A curtain panel type (400) and a panel of it (401): only the type is a row of the panel types table.
+            var model = APIObjectList.ActiveDocumentPath;
+            File.WriteAllText(model, File.ReadAllText(model).Replace("</Model>",
+                "<Element id=\"400\" class=\"FamilySymbol\" name=\"Glazed\" category=\"Curtain Wall Panels\" />" +
+                "<Element id=\"401\" class=\"FamilyInstance\" name=\"Glazed\" category=\"Curtain Wall Panels\" /></Model>"));
+            var doc = new Application(Path.Combine(_folder, "journal.txt")).OpenDocumentFile(model);
+            APIObjectList.ActiveDocument = doc;
+            var panelTypes = new TableInfoSet(doc)["TabN_OST_CurtainWallPanels_SYMBOL"];
+            var table = emptyTable(panelTypes);
+            // Every element, type or not, is offered to a custom table.
+            foreach (var element in new FilteredElementCollector(doc).WhereElementIsElementType().ToElements()
+                .Concat(new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElements()))
+            {
+                (panelTypes.ObjectList as ElementList).TryAppend(element);
+            }
+
+            panelTypes.ObjectList.Export(table);
+
+            Assert.Equal(APIObjectList.ActiveDocumentId + ":400", table.Rows.Cast<DataRow>().Single()["UniqueId"]);
+        }
+
         // TaskPlugin's categorizing: each element goes to the tables of its category and class, and is offered to
         // every custom table.
         private void categorize(TableInfoSet tables)
