@@ -117,6 +117,28 @@ namespace RevitDBExport.Tests
             Assert.Equal(APIObjectList.ActiveDocumentId + ":400", table.Rows.Cast<DataRow>().Single()["UniqueId"]);
         }
 
+        // The modeller gives latitude, longitude and the project's angle in radians; they are stored in degrees.
+        [Fact]
+        public void LocationsAreStoredInDegrees()
+        {
+            var model = Path.Combine(_folder, "Site.rvt");
+            File.WriteAllText(model, "<Model version=\"2026\"><Element id=\"500\" class=\"SiteLocation\" name=\"Site\"><Parameter name=\"Latitude\" value=\"0.5\" />"
+                + "<Parameter name=\"Longitude\" value=\"-1\" /></Element><Element id=\"501\" class=\"ProjectLocation\" name=\"North\"><Parameter name=\"Angle\" value=\"30\" /></Element></Model>");
+            var doc = new Application(Path.Combine(_folder, "site.txt")).OpenDocumentFile(model);
+            var tables = new TableInfoSet(_doc);
+            var sites = emptyTable(tables["TabN_SiteLocations"]);
+            var locations = emptyTable(tables["TabN_ProjectLocations"]);
+            (tables["TabN_SiteLocations"].ObjectList as ElementList).Append(doc.GetElement(new ElementId(500L)));
+            (tables["TabN_ProjectLocations"].ObjectList as ElementList).Append(doc.GetElement(new ElementId(501L)));
+
+            tables["TabN_SiteLocations"].ObjectList.Export(sites);
+            tables["TabN_ProjectLocations"].ObjectList.Export(locations);
+
+            Assert.Equal(0.5 * 180 / Math.PI, (double)sites.Rows[0]["Latitude"], 6);
+            Assert.Equal(-180 / Math.PI, (double)sites.Rows[0]["Longitude"], 6);
+            Assert.Equal(30.0, (double)locations.Rows[0]["Angle"], 6);
+        }
+
         // TaskPlugin's categorizing: each element goes to the tables of its category and class, and is offered to
         // every custom table.
         private void categorize(TableInfoSet tables)
