@@ -412,6 +412,7 @@ namespace Telsavia.RevitTaskPlugins
             finally
             {
                 cleanupTemp(tmpFolder);
+                AppDomain.CurrentDomain.AssemblyResolve -= currentDomain_AssemblyResolve;
             }
         }
 
@@ -427,7 +428,7 @@ namespace Telsavia.RevitTaskPlugins
                 if (File.Exists(location))
                 {
                     Assembly result = Assembly.LoadFrom(location);
-                    _loadedAssemblies.Add(sp[0].Trim().ToUpper(), result);
+                    _loadedAssemblies[sp[0].Trim().ToUpper()] = result;
                     return result;
                 }
             }
