@@ -16,7 +16,7 @@ namespace Clarity.TaskServerWinService
         static void Main(string[] args)
         {
             Clarity.DistributedTasks.TaskConfigHelpers.AppSettings.ReadAsConfigured();
-            if (!Environment.UserInteractive && !args.Any(a => a.ToUpper() == "-INTERACTIVE"))
+            if (!Environment.UserInteractive && !args.Any(a => a.ToUpperInvariant() == "-INTERACTIVE"))
             {
                 XmlConfigurator.Configure(new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log4net.config")));
                 ServiceBase.Run(new TaskWinService());
