@@ -63,6 +63,11 @@ namespace Clarity.TaskServerWinService.Tests
 
                     // as ServiceController.Start does behind the licence check, with the service's settings in this assembly's .config
                     Telsavia.DllConfig.SetFile(typeof(CloudTaskServiceTests).Assembly.Location + ".config");
+                    // This process may also host the controllers that earlier tests started (the service has no stop but
+                    // its process's end), each consumer's loop holding a pool thread. On a 2-core machine the pool's minimum
+                    // (the core count) would leave each task's calls to the cloud queued for seconds, and the task of many
+                    // files would copy on before the answer to its first log came back.
+                    ThreadPool.SetMinThreads(32, 32);
                     new WindowsTaskController("ClarityCloud").Start();
 
                     // the controller polls PollingMinutes (1) after its start; the user cancels task 13 once it is claimed
@@ -70,7 +75,8 @@ namespace Clarity.TaskServerWinService.Tests
                     var task = JObject.Parse(File.ReadAllText(cancelled));
                     Assert.Equal("Claimed", (string)task["Status"]);
                     task["Status"] = "Cancelling";
-                    File.WriteAllText(cancelled, task.ToString());
+                    File.WriteAllText(cancelled + ".new", task.ToString());
+                    File.Replace(cancelled + ".new", cancelled, null); // whole, for the stand-in that reads it meanwhile
                     string[] ends = { "Completed", "Killed", "Error" };
                     SpinWait.SpinUntil(() => new[] { taskFile, cancelled, failed }.All(t => ends.Contains(status(t))), TimeSpan.FromMinutes(2));
 
