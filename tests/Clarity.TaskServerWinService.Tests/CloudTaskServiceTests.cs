@@ -75,8 +75,7 @@ namespace Clarity.TaskServerWinService.Tests
                     var task = JObject.Parse(File.ReadAllText(cancelled));
                     Assert.Equal("Claimed", (string)task["Status"]);
                     task["Status"] = "Cancelling";
-                    File.WriteAllText(cancelled + ".new", task.ToString());
-                    File.Replace(cancelled + ".new", cancelled, null); // whole, for the stand-in that reads it meanwhile
+                    File.WriteAllText(cancelled, task.ToString());
                     string[] ends = { "Completed", "Killed", "Error" };
                     SpinWait.SpinUntil(() => new[] { taskFile, cancelled, failed }.All(t => ends.Contains(status(t))), TimeSpan.FromMinutes(2));
 
