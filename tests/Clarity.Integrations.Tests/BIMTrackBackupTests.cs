@@ -89,7 +89,7 @@ namespace Clarity.Integrations.Tests
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "Clarity.sln")))
                 dir = dir.Parent;
-            var plugins = Path.Combine(dir.FullName, "018_Clarity", "bin", "Debug", "net48", "plugins");
+            var plugins = Path.Combine(dir.FullName, "Clarity.TaskServerWinService", "bin", "Debug", "net48", "plugins");
             var plugin = new PluginHelper(m => { }, null).GetPlugins<ITaskProcessor>(plugins).Single(p => p.CanProcess(type));
             ((IWindowsPlugIn)plugin).Initialize(new ExecuteContext(artifacts, null), new PluginExtraData(null, null, CancellationToken.None));
             return plugin;

@@ -108,7 +108,7 @@ namespace Clarity.Integrations.Tests
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "Clarity.sln")))
                 dir = dir.Parent;
-            return Path.Combine(dir.FullName, "018_Clarity", "bin", "Debug", "net48", "plugins");
+            return Path.Combine(dir.FullName, "Clarity.TaskServerWinService", "bin", "Debug", "net48", "plugins");
         }
     }
 }

@@ -1,2 +1,0 @@
-// The CAD add-in (001's TypeLoader) takes its task types from the assemblies beside it marked as AutoCAD plug-ins.
-[assembly: AssemblyPluginType("AutoCAD")]
