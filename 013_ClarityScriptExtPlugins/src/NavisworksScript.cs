@@ -414,7 +414,7 @@ namespace Clarity.ScriptExtPlugins
             }
             if (_stillNeedToRetrieveDAT)
             {
-                var files2 = new List<string>();
+                var modelFiles = new List<string>();
                 foreach (var fl in files)
                 {
                     if (fl.ToLower().EndsWith(_appearanceProfilerDATfile.ToLower()))
@@ -424,14 +424,14 @@ namespace Clarity.ScriptExtPlugins
                         _currentTask.AddToLog("NOTE: Found appearance profiler file: " + _appearanceProfilerDATfile, true);
                     }
                     else
-                        files2.Add(fl);
+                        modelFiles.Add(fl);
                 }
 
                 if (_stillNeedToRetrieveDAT)
                 {
                     throw new ClarityException("Looked for specified appearance profiler in the input folders, but did not find: " + _appearanceProfilerDATfile, ClarityErrorCode.INVALID_INPUT_FILE_LOCATION);
                 }
-                files = files2.ToArray();
+                files = modelFiles.ToArray();
             }
             FileFiltersModelData filter = new FileFiltersModelData((msg) => { _currentTask.AddToLog(msg, true); });
             var filteredFiles = filter.filterForExtensionsAndFiles(files.ToList(), _inputFiles);
@@ -706,29 +706,29 @@ namespace Clarity.ScriptExtPlugins
 
         private string getFromPath(FileAccessorModelData doc, ProjectWiseConnection pwSettings)
         {
-            string[] strArray = doc.FolderPath.Split(new char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
-            int length = 0;
+            string[] splitPath = doc.FolderPath.Split(new char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
+            int pwFolders = 0;
             string pwtarget = "";
             if (pwSettings.FolderPath != null)
             {
-                foreach (string str in pwSettings.FolderPath)
+                foreach (string folder in pwSettings.FolderPath)
                 {
-                    length = 0;
-                    if (str == strArray[0])
+                    pwFolders = 0;
+                    if (folder == splitPath[0])
                     {
                         break;
                     }
-                    pwtarget = pwtarget + str;
-                    ++length;
+                    pwtarget = pwtarget + folder;
+                    ++pwFolders;
                 }
             }
-            string q = string.Format("pw:\\\\{0}:{1}\\", pwSettings.Server, pwSettings.DataSource);
-            string str1 = q + pwtarget + doc.FolderPath;
-            if (str1.EndsWith(doc.Name))
+            string dataSourcePath = string.Format("pw:\\\\{0}:{1}\\", pwSettings.Server, pwSettings.DataSource);
+            string linkFromPath = dataSourcePath + pwtarget + doc.FolderPath;
+            if (linkFromPath.EndsWith(doc.Name))
             {
-                return str1;
+                return linkFromPath;
             }
-            return Path.Combine(str1, doc.Name);
+            return Path.Combine(linkFromPath, doc.Name);
         }
         private void validateTargetFolder()
         {
@@ -798,8 +798,8 @@ namespace Clarity.ScriptExtPlugins
             _hasAppearanceProfiler = _currentTask.GetParameterBool("Apply Appearance Profiler?", false);
             if (_hasAppearanceProfiler)
             {
-                int tmpv;
-                if (int.TryParse(_nwVersion, out tmpv) && tmpv < 2023) { 
+                int nwYear;
+                if (int.TryParse(_nwVersion, out nwYear) && nwYear < 2023) { 
                     AddLog("Appearance Profiler is not supported in Navisworks versions before 2023. Skipping.", true);
                     _hasAppearanceProfiler = false;
                 }
