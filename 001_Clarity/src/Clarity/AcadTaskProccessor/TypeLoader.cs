@@ -51,10 +51,10 @@ namespace Clarity.AcadTaskProccessor
             {
                 var lastVersion = getVersionToLookFor(Application.Version);
                 //Load all Assemblies
-                HashSet<Assembly> pitas = getPluginAssembliesInDirectory(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), lastVersion);
-                log("Loading Task Types from  " + pitas.Count + " assemblies...", true);
+                HashSet<Assembly> pluginAssemblies = getPluginAssembliesInDirectory(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), lastVersion);
+                log("Loading Task Types from  " + pluginAssemblies.Count + " assemblies...", true);
                 //Iterate through the Assemblies and build a list of available Tasks
-                foreach (var assembly in pitas)
+                foreach (var assembly in pluginAssemblies)
                 {
                     log("Loading tasks from " + assembly.GetName().FullName, false);
                     int loaded = 0;
@@ -63,9 +63,9 @@ namespace Clarity.AcadTaskProccessor
                         List<Type> types = assembly.GetTypes().Where(t => typeof(ITaskProcessor).IsAssignableFrom(t) && !t.IsInterface && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
                         log("  => initially found " + types.Count + " type(s).", false);
                         var assVer = assembly.GetName().Version;
-                        foreach (Type pita in types)
+                        foreach (Type taskType in types)
                         {
-                            ITaskProcessor plugin = Activator.CreateInstance(pita) as ITaskProcessor;
+                            ITaskProcessor plugin = Activator.CreateInstance(taskType) as ITaskProcessor;
                             if (plugin != null)
                             {
                                 PlugIn options = new PlugIn(assVer.ToString()); 
@@ -76,7 +76,7 @@ namespace Clarity.AcadTaskProccessor
                                 }
                                 foreach (string s in options.Capabilities)
                                 {
-                                    _TaskTypes[s.ToUpper()] = pita;
+                                    _TaskTypes[s.ToUpper()] = taskType;
                                     loaded++;
                                 }
                             }
@@ -110,9 +110,9 @@ namespace Clarity.AcadTaskProccessor
         private static HashSet<Assembly> getPluginAssembliesInDirectory(string pluginFolder, string autoCADVersion)
         {
             var plugins = new HashSet<Assembly>();
-            string[] pitas = Directory.GetFiles(pluginFolder, "*.dll", SearchOption.TopDirectoryOnly); //no recursion
-            if (pitas == null || pitas.Length == 0) return plugins;
-            foreach (var t in pitas)
+            string[] dllFiles = Directory.GetFiles(pluginFolder, "*.dll", SearchOption.TopDirectoryOnly); //no recursion
+            if (dllFiles == null || dllFiles.Length == 0) return plugins;
+            foreach (var t in dllFiles)
             {
                 if (Path.GetFileName(t).ToLower().StartsWith("aec")) // don't taks aec trees
                 {
@@ -143,17 +143,17 @@ namespace Clarity.AcadTaskProccessor
 
                     try
                     {
-                        var atts = a.GetCustomAttributes().FirstOrDefault(x => x.GetType().Name == "AssemblyPluginTypeAttribute");
-                        if (atts != null)
+                        var pluginTypeAttribute = a.GetCustomAttributes().FirstOrDefault(x => x.GetType().Name == "AssemblyPluginTypeAttribute");
+                        if (pluginTypeAttribute != null)
                         {
                             bool plugInType = false;
-                            var plugInTypeMethod = atts.GetType().GetMethod("IsAutoCAD", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                            var plugInTypeMethod = pluginTypeAttribute.GetType().GetMethod("IsAutoCAD", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                             if (plugInTypeMethod != null)
                             {
-                                var method = plugInTypeMethod.Invoke(atts, new object[0]);
-                                if (method != null)
+                                var isAutoCAD = plugInTypeMethod.Invoke(pluginTypeAttribute, new object[0]);
+                                if (isAutoCAD != null)
                                 {
-                                    plugInType = (bool)method;
+                                    plugInType = (bool)isAutoCAD;
                                 }
                                 if (plugInType)
                                 {
