@@ -82,15 +82,15 @@ namespace Clarity.AutoCADPlugins
         }
         internal class ACMBase
         {
-            protected string subsetName;
+            protected string sheetSetFile;
             protected Action<string> _log;
             protected XmlNode subsetNodeItem;
 
             public ACMBase(
-                XmlNode subsetNodeItem1, string subsetName, Action<string> log)
+                XmlNode subsetNodeItem1, string sheetSetFile, Action<string> log)
             {
                 subsetNodeItem = subsetNodeItem1;
-                this.subsetName = subsetName;
+                this.sheetSetFile = sheetSetFile;
                 _log = log;
             }
 
@@ -129,8 +129,8 @@ namespace Clarity.AutoCADPlugins
         {
 
             public ACMSheet(
-                XmlNode subsetNodeItem1, string subsetName, Action<string> log) 
-                : base(subsetNodeItem1, subsetName, log)
+                XmlNode subsetNodeItem1, string sheetSetFile, Action<string> log) 
+                : base(subsetNodeItem1, sheetSetFile, log)
             {
             }
             public string FormattedTitle
@@ -178,7 +178,7 @@ namespace Clarity.AutoCADPlugins
                     {
                         string path = Path.GetFullPath(
                             Path.Combine(
-                                Path.GetDirectoryName(subsetName), 
+                                Path.GetDirectoryName(sheetSetFile), 
                                 relativeFilenameNode.InnerText));
 
                         if (string.IsNullOrEmpty(path))
@@ -234,8 +234,8 @@ namespace Clarity.AutoCADPlugins
         private class ACMSheetSubset : ACMBase
         {
             public ACMSheetSubset(
-                XmlNode subsetNodeItem1, string subsetName, Action<string> log)
-                : base(subsetNodeItem1, subsetName, log)
+                XmlNode subsetNodeItem1, string sheetSetFile, Action<string> log)
+                : base(subsetNodeItem1, sheetSetFile, log)
             {
             }
 
@@ -253,7 +253,7 @@ namespace Clarity.AutoCADPlugins
                         subsetNodeItem.SelectNodes("./AcSmSubset"))
                     {
                         result.Add(
-                            new ACMSheetSubset(subset, subsetName, _log));
+                            new ACMSheetSubset(subset, sheetSetFile, _log));
                     }
                     return result;
                 }
