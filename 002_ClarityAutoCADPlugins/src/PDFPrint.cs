@@ -138,7 +138,7 @@ namespace Clarity.AutoCADPlugins
 
                 validateTargetFolder();
 
-                ScriptGenerator ipcGenerator = new ScriptGenerator(tmpFolder, t.TypeName, t.Id, _documentPath,  
+                ScriptGenerator scriptGenerator = new ScriptGenerator(tmpFolder, t.TypeName, t.Id, _documentPath,  
                                                             location, 
                                                             msg => _currentTask.AddToLog(msg));
 
@@ -150,13 +150,13 @@ namespace Clarity.AutoCADPlugins
                     t.AddToLog($"Sending {_fileToProcess.Count} files to be processed: {String.Join(",", _fileToProcess.Select(x => x.DwgFullPath).ToList())}.");
                 }
 
-                ipcGenerator.ExtraParameters = getExtraParameters( _fileToProcess);
+                scriptGenerator.ExtraParameters = getExtraParameters( _fileToProcess);
 
                 string productCommandArg = CADPlatformFinder.GetProductArg(_cadProduct, _currentTask.AddToLog);
                 
                 int success = cm.LaunchScript(_fileToProcess.Select(x => x.DwgFullPath).ToList(), new ScriptDetails()
                 {
-                    ScriptName = ipcGenerator.Generate("ClarityExportPDF", t),
+                    ScriptName = scriptGenerator.Generate("ClarityExportPDF", t),
                     NeedsModifiedEnvVars = NeedsModifiedScript(),
                     OutputFolder = FileSystemUtils.AppendDirectorySeparatorChar(_artifactFolder),
                     ExtraArgs = (string.IsNullOrEmpty(productCommandArg)) ? null : new List<string>() { productCommandArg }
@@ -222,9 +222,9 @@ namespace Clarity.AutoCADPlugins
                 _currentTask.AddToLog(t.ErrorMessage, true);
                 t.ErrorType = cohorttask.TargetErrorType.Task;
 
-                foreach (var vari in ae.InnerExceptions)
+                foreach (var inner in ae.InnerExceptions)
                 {
-                    _currentTask.AddToLog($"=> Inner Exception: {vari.GetType().Name}: {vari.Message}", true);
+                    _currentTask.AddToLog($"=> Inner Exception: {inner.GetType().Name}: {inner.Message}", true);
                 }
 
                 _currentTask.AddToLog($"Developer Info: ");
