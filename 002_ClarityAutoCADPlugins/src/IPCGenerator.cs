@@ -25,17 +25,17 @@ namespace Clarity.AutoCADPlugins
         private const string PARAM_JSON_FILE = "params.json";
         private readonly Dictionary<string, string> _extraParameters;
 
-        public IPCGenerator(string tmpFolder, Action<string> p)
+        public IPCGenerator(string tmpFolder, Action<string> log)
         {
             this.tmpFolder = tmpFolder;
-            _log = p;
+            _log = log;
             _extraParameters = null;
         }
 
-        public IPCGenerator(string tmpFolder, Action<string> p, Dictionary<string, string> extraParams)
+        public IPCGenerator(string tmpFolder, Action<string> log, Dictionary<string, string> extraParams)
         {
             this.tmpFolder = tmpFolder;
-            _log = p;
+            _log = log;
             _extraParameters = extraParams;
         }
 
