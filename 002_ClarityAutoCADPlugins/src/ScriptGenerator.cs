@@ -54,9 +54,9 @@ namespace Clarity.AutoCADPlugins
 
             AddPlant3dOpenProject(t, ref sb);
 
-            string p = this._cadYear >= 2025 ? "net8.0" : "net48";
-            string tempplugin = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, p);
-            string taskProcessorPath = System.IO.Path.Combine(tempplugin, "Clarity.AcadTaskProcessor.dll");
+            string framework = this._cadYear >= 2025 ? "net8.0" : "net48";
+            string frameworkFolder = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, framework);
+            string taskProcessorPath = System.IO.Path.Combine(frameworkFolder, "Clarity.AcadTaskProcessor.dll");
             if (!System.IO.File.Exists(taskProcessorPath))
             {
                 //log, but fall back
@@ -142,11 +142,11 @@ namespace Clarity.AutoCADPlugins
                 var projectFile = t.GetParameterValue("Plant3D Project XML", "");
                 if (!string.IsNullOrEmpty(projectFile))
                 {
-                    string d = GetPlant3dDefaultProjectPath(t);
-                    if (d != string.Empty)
+                    string defaultProject = GetPlant3dDefaultProjectPath(t);
+                    if (defaultProject != string.Empty)
                     {
                         //According to Autodesk people: First you must call OPENPROJECT to open one project in default project folder ("8.4"), and then call OPENPROJECT again to open another project.
-                        sb.AppendLine("OPENPROJECT \""+ d+"\"");
+                        sb.AppendLine("OPENPROJECT \""+ defaultProject+"\"");
                     }
                     sb.AppendLine("OPENPROJECT \""+projectFile+"\"");
                 }
