@@ -151,9 +151,9 @@ namespace Clarity.AutoCADPlugins
 
                 if (_currentTask.HostServerLocation == Telsavia.PluginAPI.Task.HostServerType.AnyHost)
                 {
-                    var saveMetricsFolder = Path.Combine(SysIOExtension.CombineAndCreate(_artifactFolder, "metrics"), "metrics.json");
-                    SysIOExtension.DeleteIfExists(saveMetricsFolder, msg => _currentTask.AddToLog(msg, false));
-                    File.Copy(json, saveMetricsFolder);
+                    var saveMetricsFile = Path.Combine(SysIOExtension.CombineAndCreate(_artifactFolder, "metrics"), "metrics.json");
+                    SysIOExtension.DeleteIfExists(saveMetricsFile, msg => _currentTask.AddToLog(msg, false));
+                    File.Copy(json, saveMetricsFile);
                 }
                 else
                 {
