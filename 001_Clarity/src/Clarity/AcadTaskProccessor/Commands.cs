@@ -328,9 +328,9 @@ namespace Clarity.AcadTaskProccessor
             return instructionFile;
         }
 
-        private void log(string v)
+        private void log(string message)
         {
-            Controller.LogTrace("\nClarityAutoCADTask:{0}", v);
+            Controller.LogTrace("\nClarityAutoCADTask:{0}", message);
         }
 
         #endregion

@@ -256,10 +256,10 @@ namespace Clarity.AcadTaskProccessor
             if (!File.Exists(cfgFilePath)) return null;
             try
             {
-                var lstCfg = TaskConfiguration.Deserialize(cfgFilePath);
-                if (lstCfg != null)
+                var config = TaskConfiguration.Deserialize(cfgFilePath);
+                if (config != null)
                 {
-                    return lstCfg;
+                    return config;
                 }
             }
             catch
@@ -354,9 +354,9 @@ namespace Clarity.AcadTaskProccessor
 
         }
 
-        private void log(string v)
+        private void log(string message)
         {
-            LogTrace("\nClarityAutoCADTask:{0}", v);
+            LogTrace("\nClarityAutoCADTask:{0}", message);
         }
 
         void selfShutdownOverTaskCancel(int taskId)
