@@ -259,8 +259,7 @@ namespace Clarity.AutoCADPlugins
 
         private List<string> getFilesToProcess(string tmpFolder)
         {
-            var files = new List<string> {_documentPath};
-            return files;
+            return new List<string> {_documentPath};
         }
 
         //In some cases a script in needs to run modified so as to bypass CAD dialog screens.  This method returns true or false to

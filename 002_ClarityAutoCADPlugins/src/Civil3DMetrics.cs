@@ -310,9 +310,7 @@ namespace Clarity.AutoCADPlugins
 
         private string getSupportedPlatforms()
         {
-            var platforms = PlugIn.defaultWindowsPlatform;
-
-            return platforms;
+            return PlugIn.defaultWindowsPlatform;
         }
 
         public string[] GetCapabilities()

@@ -644,7 +644,7 @@ namespace Clarity.AutoCADPlugins
             string outputFileName = pdfFileName;
 
             if (!String.IsNullOrEmpty(strippedFileName))
-                outputFileName = outputFileName.ReplaceKeyword("[document]", Path.GetFileNameWithoutExtension(_documentPath).ToString());
+                outputFileName = outputFileName.ReplaceKeyword("[document]", Path.GetFileNameWithoutExtension(_documentPath));
             
             outputFileName = outputFileName.ReplaceKeyword("[date]", DateTime.Now.ToString("yyyy-MM-dd"));
             outputFileName = outputFileName.ReplaceKeyword("[fulldate]", DateTime.Now.ToString("yyyy-MM-dd-HH-mm"));

@@ -33,7 +33,7 @@ namespace Clarity.AutoCADPlugins
 
         internal int GetCADYearFromInstallLocation(string cadInstallLocation)
         {
-            string year = ""; ;
+            string year = "";
             string pattern = @"\b(\d{4})\b";
             var matches = Regex.Matches(cadInstallLocation, pattern);
             if (matches.Count > 0)
