@@ -160,7 +160,7 @@ namespace Clarity.TaskServerCommon
                     {
                         manager.RefreshOAuthTokenForProject(_projectId, OAuthTokenIdentifier);
                     }
-                    ProgressiveWait.Wait(Convert.ToInt32(WaitTimeInSeconds * 1000),
+                    ProgressiveWait.Wait(WaitTimeInSeconds * 1000,
                         () => { return checkLatestAuthToken(newToken) != null; }, log, "refreshed oAuth token", 2000);
                     var refreshedToken = checkLatestAuthToken(newToken);
                     if (refreshedToken == null)

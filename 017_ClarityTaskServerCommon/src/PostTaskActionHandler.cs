@@ -78,7 +78,7 @@ namespace Clarity.TaskServerCommon
 
             // wait for a few seconds for the got file.
             _logF?.Invoke($"Checking if {t.OutputFiles.Count} output files are locked.");
-            ProgressiveWait.WaitForFilesInUse(Convert.ToInt32(_waitTimeForFilesInSeconds * 1000), t.OutputFiles, log);
+            ProgressiveWait.WaitForFilesInUse(_waitTimeForFilesInSeconds * 1000, t.OutputFiles, log);
 
             var filesInUse = Clarity.SysUtils.SysIOExtension.TestFilesLocked(t.OutputFiles, (m) => { _mgr.SendTaskLog(t.Id, new TaskEventLogEntry()
             {

@@ -71,7 +71,7 @@ namespace Clarity.TaskServerWinService
                 log.Info($"[{_pipeInstanceTypeIdentifier}] Writing to pipe: DCSELECTPROJECTS{Constants.TASKTRAY_PIPE_DELIMITER}{hubName}{Constants.TASKTRAY_PIPE_DELIMITER}{projName}");
 
                 //Convert to milliseconds
-                ProgressiveWait.Wait(Convert.ToInt32(WaitTimeInSecondsSelectProjects * 1000), () => { return _processedPipeReturnedMessage != null; }, (m) => { log.Info(m); }, $"[{_pipeInstanceTypeIdentifier}] Desktop Connector select projects completed.", 2000);
+                ProgressiveWait.Wait(WaitTimeInSecondsSelectProjects * 1000, () => { return _processedPipeReturnedMessage != null; }, (m) => { log.Info(m); }, $"[{_pipeInstanceTypeIdentifier}] Desktop Connector select projects completed.", 2000);
                 
                 if (_processedPipeReturnedMessage == null || !_processedPipeReturnedMessage.Item2)
                 {
@@ -124,7 +124,7 @@ namespace Clarity.TaskServerWinService
                 log.Info($"[{_pipeInstanceTypeIdentifier}] Writing to pipe: {Constants.TASKTRAY_PIPE_DC_SYNC_CMD}{Constants.TASKTRAY_PIPE_DELIMITER}{hubName}{Constants.TASKTRAY_PIPE_DELIMITER}{projName}{Constants.TASKTRAY_PIPE_DELIMITER}{pathToDownload}{Constants.TASKTRAY_PIPE_DELIMITER}{targetFilename}{Constants.TASKTRAY_PIPE_DELIMITER}{downloadPublishedIfNoSync}");
 
                 //Convert to milliseconds
-                ProgressiveWait.Wait(Convert.ToInt32(_waitTime * 1000), () => { return _processedPipeReturnedMessage != null; }, (m) => { log.Info(m); }, $"[{_pipeInstanceTypeIdentifier}] Desktop Connector file sync completed.", 2000);
+                ProgressiveWait.Wait(_waitTime * 1000, () => { return _processedPipeReturnedMessage != null; }, (m) => { log.Info(m); }, $"[{_pipeInstanceTypeIdentifier}] Desktop Connector file sync completed.", 2000);
                 
                 if (_processedPipeReturnedMessage != null)
                 {
