@@ -22,10 +22,10 @@ namespace Clarity.TaskServerCommon
         #region Force Resolution or Listing of Loaded Dlls for Debugging
         public static void ListLoadedDlls(Action<string> logF)
         {
-            var ar2 = AppDomain.CurrentDomain.GetAssemblies();
+            var loadedAssemblies = AppDomain.CurrentDomain.GetAssemblies();
             var i = 0;
             logF?.Invoke("Listing Loaded Assemblies: ");
-            foreach (var asm in ar2)
+            foreach (var asm in loadedAssemblies)
             {
                 logF?.Invoke($"{++i} : {asm.GetName().Name}, V: {asm.GetName().Version.ToString()}");
             }
@@ -132,7 +132,7 @@ namespace Clarity.TaskServerCommon
                 log("Preload dll: " + tryfile);
                 try
                 {
-                    var preloadasm = Assembly.LoadFrom(tryfile);
+                    Assembly.LoadFrom(tryfile);
                 }
                 catch (Exception ex)
                 {
