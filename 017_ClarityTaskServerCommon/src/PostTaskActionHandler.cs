@@ -233,9 +233,9 @@ namespace Clarity.TaskServerCommon
                 {
                     // each parameter is executed separately one at a time.
                     addToTaskLog(_mgr,t, $"Processing post task action {++paramactioncnt} of {action.Parameters.Count}: {ptaName}" + (moveOrCopyParam != "" ? $": {moveOrCopyParam}" : ""));
-                    var snmoveacton = false;
-                    cnt = executeSingle(t, ptaName, TaskPostAction.GetParameters(param.Value), ref snmoveacton) ? ++cnt : cnt;
-                    if (snmoveacton) sendFiles = true;
+                    var actionSendsFiles = false;
+                    cnt = executeSingle(t, ptaName, TaskPostAction.GetParameters(param.Value), ref actionSendsFiles) ? ++cnt : cnt;
+                    if (actionSendsFiles) sendFiles = true;
                 }
                 catch (Exception ex)
                 {

@@ -51,7 +51,7 @@ namespace DalviVia
             //
             // Task output will be written to a temp directory with an appended unique id
             //            
-            var tempOutputDiDirectory = TempLocationUtils.CreateTempLocation("TaskOut_" + taskId);
+            var tempOutputDirectory = TempLocationUtils.CreateTempLocation("TaskOut_" + taskId);
 
             //
             // Generate a temporary file to hold the compressed output before moving it to the cloud
@@ -77,8 +77,8 @@ namespace DalviVia
                 //
                 // Create subdirectories for the specific types of output materials
                 //
-                string logs = tempOutputDiDirectory.CombineAndCreate("logs");
-                string outputs = tempOutputDiDirectory.CombineAndCreate("outputs");
+                string logs = tempOutputDirectory.CombineAndCreate("logs");
+                string outputs = tempOutputDirectory.CombineAndCreate("outputs");
 
                 //
                 // Pull together the output from the job and the log files
@@ -104,7 +104,7 @@ namespace DalviVia
                 // 1) Create the zip file from the temp directory
                 // 2) Return the path to the caller for uploading and eventual deletion
                 //
-                tempOutputDiDirectory.ZipFolder(tempSendFilePath, (m, bToUI) => log(m, bToUI));
+                tempOutputDirectory.ZipFolder(tempSendFilePath, (m, bToUI) => log(m, bToUI));
 
 
                 ZipCloudOutputFile = tempSendFilePath;
@@ -118,7 +118,7 @@ namespace DalviVia
             finally
             {
 
-                tempOutputDiDirectory.DeleteDirectory();
+                tempOutputDirectory.DeleteDirectory();
             }
         }
 

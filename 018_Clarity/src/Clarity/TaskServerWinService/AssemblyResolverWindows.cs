@@ -37,12 +37,12 @@ namespace Clarity.TaskServerWinService
         {
             AssemblyResolverLibs resolver = new AssemblyResolverLibs( (m) => log(m));
             AssemblyResolverFallback fallbackResolver = new AssemblyResolverFallback((m) => log(m));
-            AssemblyResolverPTA p = new AssemblyResolverPTA((m) => log(m) );
+            AssemblyResolverPTA ptaResolver = new AssemblyResolverPTA((m) => log(m) );
 
             //order here means the call priority to resolve.  Careful modifying order.
             _assemblyResolvers.Add(resolver);
             _assemblyResolvers.Add(fallbackResolver);
-            _assemblyResolvers.Add(p);
+            _assemblyResolvers.Add(ptaResolver);
 
         }
 

@@ -320,10 +320,10 @@ namespace Clarity.TaskServerWinService
         }
         else
         {
-          string U = "";
-          string D = "";
-          ClarityUserUtils.SplitUserAndDomain(userName, ref U, ref D);
-          SafeAccessTokenHandle safeAccessTokenHandle = TokenUtilsSafe.GetUserTokenSafe(U, password, D);
+          string user = "";
+          string domain = "";
+          ClarityUserUtils.SplitUserAndDomain(userName, ref user, ref domain);
+          SafeAccessTokenHandle safeAccessTokenHandle = TokenUtilsSafe.GetUserTokenSafe(user, password, domain);
           if (safeAccessTokenHandle.IsInvalid)
           {
             throw new ApplicationException("User " + taskData.SecurityApi.UserName + " login is invalid!");
@@ -654,10 +654,10 @@ namespace Clarity.TaskServerWinService
         //do 'er and we succeeded! Continue to normal completion.
         if (taskData.SecurityApi != null && !string.IsNullOrEmpty(taskData.SecurityApi.Name))
         {
-          string U = "";
-          string D = "";
-          ClarityUserUtils.SplitUserAndDomain(taskData.SecurityApi.UserName, ref U, ref D);
-          SafeAccessTokenHandle safeAccessTokenHandle = TokenUtilsSafe.GetUserTokenSafe(U, taskData.SecurityApi.Password, D);
+          string user = "";
+          string domain = "";
+          ClarityUserUtils.SplitUserAndDomain(taskData.SecurityApi.UserName, ref user, ref domain);
+          SafeAccessTokenHandle safeAccessTokenHandle = TokenUtilsSafe.GetUserTokenSafe(user, taskData.SecurityApi.Password, domain);
           log.Info(string.Format("Executing Post Task Action {0} as impersonated user  {1}", currentTask, taskData.SecurityApi.UserName));
           WindowsIdentity.RunImpersonated(safeAccessTokenHandle, delegate
           {
