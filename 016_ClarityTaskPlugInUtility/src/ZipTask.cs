@@ -128,14 +128,14 @@ namespace Clarity.TaskPlugInUtility
                     }
                 }
 
-                var storp = Path.Combine(directory, zipName);
-                if (File.Exists(storp))
+                var zipPath = Path.Combine(directory, zipName);
+                if (File.Exists(zipPath))
                 {
-                    log("Removing existing zip file: " + storp, false);
-                    File.Delete(storp);
+                    log("Removing existing zip file: " + zipPath, false);
+                    File.Delete(zipPath);
                 }
 
-                return storp;
+                return zipPath;
             }
             else
             {

@@ -559,10 +559,10 @@ namespace ClarityTaskService
                 return;
             }
 
-            string why1 = "";
-            if ( !LaunchUpgrade.CanUpgrade( _config.UpdateAsAService, out why1 ) )
+            string reasonForCancel = "";
+            if ( !LaunchUpgrade.CanUpgrade( _config.UpdateAsAService, out reasonForCancel ) )
             {
-                addToLog( "Upgrade message sent from host but he current application can not run upgrades.  Reason: " + why1 );
+                addToLog( "Upgrade message sent from host but he current application can not run upgrades.  Reason: " + reasonForCancel );
                 return;
             }
             if ( _checkinTimer != null )
@@ -932,22 +932,22 @@ namespace ClarityTaskService
                     {
                         krw.SetProjectWiseLogin( _pwiseCreds );
                     }
-                    int whackus = 0;
+                    int tries = 0;
                     bool found = false;
                     do
                     {
-                        _log.Info( (++whackus).ToString() + " try to find sign in dialog for Desktop connector." );
+                        _log.Info( (++tries).ToString() + " try to find sign in dialog for Desktop connector." );
                         krw.closeSignInWindows();
                         found = krw.DialogsKilled > 0;
                         if ( found )
                         {
-                            _log.Info( whackus.ToString() + " found " + krw.DialogsKilled.ToString() + " sign in dialogs.  Finished with explorer launch." );
+                            _log.Info( tries.ToString() + " found " + krw.DialogsKilled.ToString() + " sign in dialogs.  Finished with explorer launch." );
                         }
                         else
                         {
                             Thread.Sleep( 4000 );
                         }
-                    } while ( whackus < 5 && !found );
+                    } while ( tries < 5 && !found );
                     _log.Info( "Trying to kill windows explorer created for Autodesk 360 login" );
                     KillExplorerWindows ker = new KillExplorerWindows();
                     ker.Kill( launchedExplProcess.Id );

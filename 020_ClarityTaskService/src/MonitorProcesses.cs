@@ -95,9 +95,9 @@ namespace ClarityTaskService
                 switch (this._typeOfResponsiveCheck)
                 {
                     case ResponsiveLitmas.LogAndMemory:
-                        var t2 = this.loggingChangeNotDetectedExceeded(proc);
-                        var logSnapshotsExceeded = t2.Item1;
-                        var logSuperExceeded = t2.Item2;
+                        var logExceeded = this.loggingChangeNotDetectedExceeded(proc);
+                        var logSnapshotsExceeded = logExceeded.Item1;
+                        var logSuperExceeded = logExceeded.Item2;
                         if (memSnapshotsExceeded && logSnapshotsExceeded)
                         {
                             _log.Info(" => EXCEEDED Memory and log size.");

@@ -117,16 +117,16 @@ namespace ClarityTaskService
     {
       if (_handleCounter == null) return;
       // NextValue returns a float, which Convert.ToInt32 rounds to the nearest integer.
-      int hanldeCount = Convert.ToInt32(_handleCounter.NextValue());
-      string strMsg = "Handle Count: " + hanldeCount;
-      if (_lastHandleCount != 0 && Math.Abs(hanldeCount - _lastHandleCount) > 0)
-        strMsg += " / Delta: " + (hanldeCount - _lastHandleCount);
+      int handleCount = Convert.ToInt32(_handleCounter.NextValue());
+      string strMsg = "Handle Count: " + handleCount;
+      if (_lastHandleCount != 0 && Math.Abs(handleCount - _lastHandleCount) > 0)
+        strMsg += " / Delta: " + (handleCount - _lastHandleCount);
 
       // Logs only the first reading or a change. Example: last 500, now 512 logs "Handle Count:
       // 512 / Delta: 12"; 512 again logs nothing.
-      if (_lastHandleCount == 0 || Math.Abs(hanldeCount - _lastHandleCount) > 0) _log.Info(strMsg);
+      if (_lastHandleCount == 0 || Math.Abs(handleCount - _lastHandleCount) > 0) _log.Info(strMsg);
 
-      _lastHandleCount = hanldeCount;
+      _lastHandleCount = handleCount;
     }
 
     private void processThreadCounter()

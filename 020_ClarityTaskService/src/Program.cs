@@ -36,7 +36,7 @@ namespace ClarityTaskService
       // When true, the Global mutex below applies across all sessions on the machine; a
       // configuration with AllowMultipleHostAppSessions set makes it false, and the session-local
       // mutex limits only one instance per session.
-      bool allowsdMultipleInstances = true;
+      bool allowsMultipleInstances = true;
       try
       {
         var f = Controller.GetFilename(Assembly.GetExecutingAssembly().GetName().Version.Major.ToString());
@@ -45,7 +45,7 @@ namespace ClarityTaskService
         if (File.Exists(f))
         {
           var config = TaskConfiguration.Deserialize(f, null);
-          if (config.AllowMultipleHostAppSessions) allowsdMultipleInstances = false;
+          if (config.AllowMultipleHostAppSessions) allowsMultipleInstances = false;
         }
       }
       catch { }
@@ -60,7 +60,7 @@ namespace ClarityTaskService
       securitySettings.AddAccessRule(allowEveryoneRule);
 
       // createdNew is set only by the Global branch and is not read afterwards.
-      if (allowsdMultipleInstances)
+      if (allowsMultipleInstances)
         mutex = new Mutex(true, @"Global\{0D5F5E73-8B16-4B3F-A2AC-5A9B0D73521C}", out createdNew, securitySettings);
       else
         mutex = new Mutex(true, "{0D5F5E73-8B16-4B3F-A2AC-5A9B0D73521C}");

@@ -215,7 +215,7 @@ namespace Clarity.TaskServerWinService
             internal RevitLink Add(XmlNode link, string parentFullPath)
             {
                 string elementID = "";
-                string lsp = "";
+                string lastSavedPath = "";
                 string absolutePath = "";
                 string lastSavedPathType = "";
 
@@ -229,7 +229,7 @@ namespace Clarity.TaskServerWinService
                             elementID = child.InnerText;
                             break;
                         case "LastSavedPath":
-                            lsp = child.InnerText;
+                            lastSavedPath = child.InnerText;
                             break;
                         case "LastSavedAbsolutePath":
                             absolutePath = child.InnerText;
@@ -241,7 +241,7 @@ namespace Clarity.TaskServerWinService
                     }
                 }
 
-                string key = Path.GetFileName(lsp).ToUpper();
+                string key = Path.GetFileName(lastSavedPath).ToUpper();
                 if (string.IsNullOrEmpty(key))
                 {
                     key = Path.GetFileName(absolutePath).ToUpper();
@@ -260,7 +260,7 @@ namespace Clarity.TaskServerWinService
                 }
 
 
-                newLink = new RevitLink(elementID, lsp, absolutePath, lastSavedPathType, parentFullPath);
+                newLink = new RevitLink(elementID, lastSavedPath, absolutePath, lastSavedPathType, parentFullPath);
                 Links.Add(key, newLink);
                 return newLink;
             }

@@ -179,9 +179,9 @@ namespace DalviVia.File_Accessors
 
         public bool InitializeProjectData(FileAccessorProjectData d)
         {
-            var d1 = (BIM360FileAccessorProjectData)d;
-            _projectData = d1;
-            _fileAccessorValidateIds = new IdtoUrnValidator(BIM360ProjectLookup.Get(d.PlatFormProjectId, d1.Region));
+            var bim360Data = (BIM360FileAccessorProjectData)d;
+            _projectData = bim360Data;
+            _fileAccessorValidateIds = new IdtoUrnValidator(BIM360ProjectLookup.Get(d.PlatFormProjectId, bim360Data.Region));
             return true;
         }
 
