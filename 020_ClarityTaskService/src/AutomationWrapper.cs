@@ -222,8 +222,7 @@ namespace ClarityTaskService
             {
                 log.Debug("findChildPopupWindowWpfWindow(): Exception when testing for exited process. " + x);
             }
-            var toReturn = elemParent.FindAll(TreeScope.Descendants, condWindow);
-            return toReturn;
+            return elemParent.FindAll(TreeScope.Descendants, condWindow);
         }
 
         public bool FindParentWithName(AutomationElement dialogWindow, string procNameToFind)

@@ -72,9 +72,7 @@ namespace ClarityTaskService
             long totMemValue = PerformanceInfo.GetTotalMemoryInMiB();
             double usedvalue = (((double)physMemAvailable / (double)totMemValue) * 100);
 
-            int retval = (int)(100 - usedvalue);
-
-            return retval;
+            return (int)(100 - usedvalue);
         }
 
         private static readonly log4net.ILog _log =

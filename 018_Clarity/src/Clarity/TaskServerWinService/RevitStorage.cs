@@ -248,7 +248,7 @@ namespace Clarity.TaskServerWinService
                 }
                 if (string.IsNullOrEmpty(key))
                 {
-                    log.Error("Unable to find a valid id in the File Reference XML " + passKey.ToString());
+                    log.Error("Unable to find a valid id in the File Reference XML " + passKey);
                     return null;
                 }
 
