@@ -28,8 +28,8 @@ namespace Clarity.TaskServerWinService
         Action _refreshConfiguration;
         Action<bool> _setWatching;
 
-        readonly string PROCESSORNAME = DistributedTasks.TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer.ToString(); // "Revit";
-        readonly string PROCESSORNAMECLOUD = DistributedTasks.TaskManagerConsts.TaskServerProcessingTypes.ClarityCloudTaskServer.ToString(); // "RevitTransfer";
+        readonly string PROCESSORNAME = DistributedTasks.TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer.ToString();
+        readonly string PROCESSORNAMECLOUD = DistributedTasks.TaskManagerConsts.TaskServerProcessingTypes.ClarityCloudTaskServer.ToString();
         readonly string _revitVersion;
         bool _serviceUpgrade;
         CollectDiagnostics _collectDiagnostics;
