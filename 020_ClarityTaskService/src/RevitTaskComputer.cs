@@ -70,9 +70,9 @@ namespace ClarityTaskService
         {
             long physMemAvailable = PerformanceInfo.GetPhysicalAvailableMemoryInMiB();
             long totMemValue = PerformanceInfo.GetTotalMemoryInMiB();
-            double usedvalue = (((double)physMemAvailable / (double)totMemValue) * 100);
+            double availablePercent = (((double)physMemAvailable / (double)totMemValue) * 100);
 
-            return (int)(100 - usedvalue);
+            return (int)(100 - availablePercent);
         }
 
         private static readonly log4net.ILog _log =
