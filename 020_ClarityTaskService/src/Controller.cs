@@ -170,10 +170,10 @@ namespace ClarityTaskService
         private Assembly CurrentDomain_AssemblyResolve( object sender, ResolveEventArgs args )
         {
             string assemblyNameOnly = args.Name.Split( ',' )[ 0 ].Trim();
-            string currentAsseblyLoadRequest = string.Empty;
+            string requestingAssemblyName = string.Empty;
             if ( args.RequestingAssembly != null )
             {
-                currentAsseblyLoadRequest = args.RequestingAssembly.GetName().ToString().ToLower();
+                requestingAssemblyName = args.RequestingAssembly.GetName().ToString().ToLower();
             }
 
             if ( assemblyNameOnly.ToLower() == "clarity.distributedtasks.xmlserializers" )
@@ -187,7 +187,7 @@ namespace ClarityTaskService
 
             Assembly thisAssembly = System.Reflection.Assembly.GetExecutingAssembly();
 
-            _log.Info( "CurrentDomain/Assembly Clarity Resolve loading: " + args.Name + " to asm: " + currentAsseblyLoadRequest );
+            _log.Info( "CurrentDomain/Assembly Clarity Resolve loading: " + args.Name + " to asm: " + requestingAssemblyName );
             string fullLibName = "";
             if ( IsLib( assemblyNameOnly.ToLower() ) )
             {

@@ -293,13 +293,13 @@ namespace ClarityTaskService
         {
             try
             {
-                var archvAssem = Assembly.GetExecutingAssembly();
-                var ver = archvAssem.GetName().Version;
+                var executingAssembly = Assembly.GetExecutingAssembly();
+                var ver = executingAssembly.GetName().Version;
 
                 var clarityVersion = ver.Major + "." + ver.Minor + "." + ver.Build;
                 var updateVersionString = "";
 
-                var updateVersionFilePath = Path.Combine(Path.GetDirectoryName(archvAssem.Location), "UpdateVersion.txt");
+                var updateVersionFilePath = Path.Combine(Path.GetDirectoryName(executingAssembly.Location), "UpdateVersion.txt");
 
                 if (File.Exists(updateVersionFilePath))
                 {

@@ -199,24 +199,24 @@ namespace ClarityTaskService
             List<Process> okProcesses = new List<Process>();
             foreach (Process proc in revits)
             {
-                bool goForIt = false;
+                bool ignoreProcess = false;
                 foreach (ProcessThread pt in proc.Threads)
                 {
                     if (pt.ThreadState == System.Diagnostics.ThreadState.Wait && pt.WaitReason == System.Diagnostics.ThreadWaitReason.Suspended)
-                        goForIt = true;
+                        ignoreProcess = true;
                 }
 
                 // Double check....Process may not be suspended.
                 //
                 // Check private memory size too....
                 // If this process has a private memory size of less than 50 KB then also set it to be removed....
-                if (!goForIt)
+                if (!ignoreProcess)
                 {
                     if (proc.PrivateMemorySize64 < 0 || proc.PrivateMemorySize64 / 1024 < _tolBytes)
-                        goForIt = true;
+                        ignoreProcess = true;
                 }
 
-                if (!goForIt)
+                if (!ignoreProcess)
                     okProcesses.Add(proc);
                 else
                     _log.InfoFormat("Ignoring suspeded Revit instance {0} in Session {1}", 
