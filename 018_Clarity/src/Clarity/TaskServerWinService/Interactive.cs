@@ -30,7 +30,7 @@ namespace Clarity.TaskServerWinService
 
             appender.ActivateOptions();
 
-            BasicConfigurator.Configure((((log4net.Repository.Hierarchy.Hierarchy)LogManager.GetRepository())));
+            BasicConfigurator.Configure(LogManager.GetRepository());
             ((log4net.Repository.Hierarchy.Logger)logger.Logger).Hierarchy.Root.AddAppender(appender);
             logger.Info("Windows Task Server : Started logging.");
 
