@@ -35,7 +35,7 @@ namespace Clarity.TaskServerWinService
         {
             if (_claritySecurity)
             {
-                source = string.Format(@"Projects\{0}", source);
+                source = string.Format(@"{0}\{1}", CLARITYPREFIX, source);
             }
             else    // non clarity revit server security path, need to scrub out central server path
             {
