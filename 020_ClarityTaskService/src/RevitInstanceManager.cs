@@ -139,7 +139,7 @@ namespace ClarityTaskService
                 bool useSecurityContext =
                     hControl?.GetSettingBool("Custom Tasks Require User Security Context") == true;
                 var toLaunch = _findRevitInstances.FindRevitToLaunch(tasksToRun,
-                    (object)securityManager != null
+                    securityManager != null
                         ? new SecurityContextDetails(securityManager, useSecurityContext)
                         : null);
                 if (toLaunch == null)
