@@ -78,7 +78,7 @@ namespace Clarity.TaskServerCommon
 
             // wait for a few seconds for the got file.
             _logF?.Invoke($"Checking if {t.OutputFiles.Count} output files are locked.");
-            ProgressiveWait.WaitForFilesInUse(Convert.ToInt32(_waitTimeForFilesInSeconds * 1000), t.OutputFiles, log);
+            ProgressiveWait.WaitForFilesInUse(_waitTimeForFilesInSeconds * 1000, t.OutputFiles, log);
 
             var filesInUse = Clarity.SysUtils.SysIOExtension.TestFilesLocked(t.OutputFiles, (m) => { _mgr.SendTaskLog(t.Id, new TaskEventLogEntry()
             {
@@ -233,9 +233,9 @@ namespace Clarity.TaskServerCommon
                 {
                     // each parameter is executed separately one at a time.
                     addToTaskLog(_mgr,t, $"Processing post task action {++paramactioncnt} of {action.Parameters.Count}: {ptaName}" + (moveOrCopyParam != "" ? $": {moveOrCopyParam}" : ""));
-                    var snmoveacton = false;
-                    cnt = executeSingle(t, ptaName, TaskPostAction.GetParameters(param.Value), ref snmoveacton) ? ++cnt : cnt;
-                    if (snmoveacton) sendFiles = true;
+                    var actionSendsFiles = false;
+                    cnt = executeSingle(t, ptaName, TaskPostAction.GetParameters(param.Value), ref actionSendsFiles) ? ++cnt : cnt;
+                    if (actionSendsFiles) sendFiles = true;
                 }
                 catch (Exception ex)
                 {
