@@ -70,8 +70,8 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
         try
         {
             IList<ProjectTaskModelTargetEx> projectFiles = ProjectTaskModels.getProjectFiles(t);
-            string textValue = t.GetParameterValue("Filename Wildcards", "*");
-            if (string.IsNullOrEmpty(textValue) || textValue == "*")
+            string filter = t.GetParameterValue("Filename Wildcards", "*");
+            if (string.IsNullOrEmpty(filter) || filter == "*")
             {
                 log("There are " + projectFiles.Count + " file(s) to create PDF from the project.", true);
                 if (projectFiles.Count == 0)
@@ -82,10 +82,10 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
             }
             else
             {
-                IList<ProjectTaskModelTargetEx> projectFiles2 = ProjectTaskModels.FilterList(projectFiles, textValue);
-                log("Filtered to create PDFs for " + projectFiles2.Count + " out of " + projectFiles.Count +
+                IList<ProjectTaskModelTargetEx> filteredList = ProjectTaskModels.FilterList(projectFiles, filter);
+                log("Filtered to create PDFs for " + filteredList.Count + " out of " + projectFiles.Count +
                     " files in the project.", true);
-                projectFiles = projectFiles2;
+                projectFiles = filteredList;
                 if (projectFiles.Count == 0)
                 {
                     throw new ClarityException("There were no files meeting the file task filters to publish?",
@@ -108,20 +108,20 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
             foreach (ProjectTaskModelTargetEx projectFile in projectFiles)
             {
                 log($"{++num}/{projectFiles.Count} creating PDF for {projectFile.Name}", true);
-                Autodesk.Revit.DB.Transaction? t2 = null;
+                Autodesk.Revit.DB.Transaction? revitTransaction = null;
                 bool commitTransaction = false;
                 string filePath = projectFile.Name.Replace("/", "\\");
-                string textValue2 = tempDir.CombineAndCreate(Path.GetFileNameWithoutExtension(filePath) ?? "");
+                string tempRevitOpenLocation = tempDir.CombineAndCreate(Path.GetFileNameWithoutExtension(filePath) ?? "");
                 
                 try
                 {
-                    _doc = revitOpenUtils.Open(projectFile, textValue2);
+                    _doc = revitOpenUtils.Open(projectFile, tempRevitOpenLocation);
                     if (!MissingLinks.AreLinksOk(t, _doc))
                     {
                         continue;
                     }
-                    t2 = new Autodesk.Revit.DB.Transaction(_doc, "PDF Task");
-                    t2.Start();
+                    revitTransaction = new Autodesk.Revit.DB.Transaction(_doc, "PDF Task");
+                    revitTransaction.Start();
                     _viewSetFinder = new ViewSetFinder(_doc, _doc.Title, delegate (string m)
                     {
                         t.AddToLog(m, false);
@@ -151,9 +151,9 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
                         if (viewsToPrint == null || viewsToPrint.Count == 0)
                         {
                             log("  File: " + _originalTitle + " : There were no printable views that matched the request.", true);
-                            if (t2 != null && t2.HasStarted())
+                            if (revitTransaction != null && revitTransaction.HasStarted())
                             {
-                                t2.RollBack();
+                                revitTransaction.RollBack();
                             }
                             log("  Closing file: " + _originalTitle, false);
                             revitOpenUtils.CloseAndResetDocumentToOriginal(_doc, null, true);
@@ -163,9 +163,9 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
                     catch (ApplicationException ex)
                     {
                         log(ex.Message, true);
-                        if (t2 != null && t2.HasStarted())
+                        if (revitTransaction != null && revitTransaction.HasStarted())
                         {
-                            t2.RollBack();
+                            revitTransaction.RollBack();
                         }
 
                         log("  Closing the model: " + projectFile.Name);
@@ -187,7 +187,7 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
                     if (_printSingle)
                     {
                         log("Printing Single for Document (" + _pdfJobNumber + "): " + Path.GetFileName(projectFile.Name));
-                        commitTransaction = printSingle(t, viewsToPrint, textValue2, outResults);
+                        commitTransaction = printSingle(t, viewsToPrint, tempRevitOpenLocation, outResults);
                     }
                     else
                     {
@@ -200,58 +200,58 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
                         _pdfJobNumber++;
                     }
 
-                    if (t2 != null && t2.HasStarted())
+                    if (revitTransaction != null && revitTransaction.HasStarted())
                     {
-                        t2.RollBack();
+                        revitTransaction.RollBack();
                     }
                     log("Closing Document: " + Path.GetFileName(projectFile.Name));
                     revitOpenUtils.CloseAndResetDocumentToOriginal(_doc, null, true);
                 }
-                catch (ClarityException ex5)
+                catch (ClarityException cex)
                 {
-                    log("Clarity Exception thrown:  (" + _pdfJobNumber + "): " + ex5.Message, true);
-                    t.ErrorMessage = ex5.Message;
+                    log("Clarity Exception thrown:  (" + _pdfJobNumber + "): " + cex.Message, true);
+                    t.ErrorMessage = cex.Message;
                     t.Status = Task.TaskStatusEnum.TERMINATE;
-                    t.ErrorNumber = (int)ex5.ClarityErrorCode;
-                    t.ErrorType = ex5.ErrorType;
+                    t.ErrorNumber = (int)cex.ClarityErrorCode;
+                    t.ErrorType = cex.ErrorType;
                 }
-                catch (Autodesk.Revit.Exceptions.ApplicationException ex6)
+                catch (Autodesk.Revit.Exceptions.ApplicationException autoEx)
                 {
-                    log("Autodesk.Revit.Exceptions.ApplicationException thrown:  (" + _pdfJobNumber + "): " + ex6.Message);
-                    log("Autodesk error '" + ex6.Message + "' occurred processing file: " + projectFile.Name, true);
-                    t.SetErrorMessage("Autodesk error '" + ex6.Message + "' occurred processing file: " + projectFile.Name, Task.TargetErrorType.EXTERNAL_ERROR, true);
+                    log("Autodesk.Revit.Exceptions.ApplicationException thrown:  (" + _pdfJobNumber + "): " + autoEx.Message);
+                    log("Autodesk error '" + autoEx.Message + "' occurred processing file: " + projectFile.Name, true);
+                    t.SetErrorMessage("Autodesk error '" + autoEx.Message + "' occurred processing file: " + projectFile.Name, Task.TargetErrorType.EXTERNAL_ERROR, true);
                 }
-                catch (System.ApplicationException ex7)
+                catch (System.ApplicationException ex)
                 {
                     if (_doc != null)
                     {
-                        _doc.Application.WriteJournalComment("Exception! " + ex7.GetType().Name + ": " + ex7.Message, true);
+                        _doc.Application.WriteJournalComment("Exception! " + ex.GetType().Name + ": " + ex.Message, true);
                     }
 
-                    log(ex7.StackTrace);
-                    log("Application error '" + ex7.Message + "' occurred processing file: " + projectFile.Name, true);
+                    log(ex.StackTrace);
+                    log("Application error '" + ex.Message + "' occurred processing file: " + projectFile.Name, true);
                     t.SetErrorMessage(
-                        "Application error '" + ex7.Message + "' occurred processing file: " + projectFile.Name,
+                        "Application error '" + ex.Message + "' occurred processing file: " + projectFile.Name,
                         Task.TargetErrorType.EXTERNAL_ERROR, true);
                 }
-                catch (Exception ex8)
+                catch (Exception ex)
                 {
                     if (_doc != null)
                     {
-                        _doc.Application.WriteJournalComment("Exception! " + ex8.GetType().Name + ": " + ex8.Message, true);
+                        _doc.Application.WriteJournalComment("Exception! " + ex.GetType().Name + ": " + ex.Message, true);
                     }
 
-                    log(ex8.StackTrace);
-                    log("Unknown error '" + ex8.Message + "' occurred processing file: " + projectFile.Name, true);
-                    t.SetErrorMessage("Unknown error '" + ex8.Message + "' occurred processing file: " + projectFile.Name +
-                                      ".Trace: " + ex8.StackTrace, Task.TargetErrorType.INTERNAL_ERROR, true);
+                    log(ex.StackTrace);
+                    log("Unknown error '" + ex.Message + "' occurred processing file: " + projectFile.Name, true);
+                    t.SetErrorMessage("Unknown error '" + ex.Message + "' occurred processing file: " + projectFile.Name +
+                                      ".Trace: " + ex.StackTrace, Task.TargetErrorType.INTERNAL_ERROR, true);
                 }
                 finally
                 {
                     pdfDriver.PrintCleanup();
-                    if (t2 != null && t2.HasStarted())
+                    if (revitTransaction != null && revitTransaction.HasStarted())
                     {
-                        t2.RollBack();
+                        revitTransaction.RollBack();
                     }
                 }
             }
@@ -296,26 +296,26 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
 
             log(result.ToString(), true);
         }
-        catch (ClarityException ex11)
+        catch (ClarityException cex)
         {
-            t.ErrorMessage = ex11.Message;
+            t.ErrorMessage = cex.Message;
             t.Status = Task.TaskStatusEnum.TERMINATE;
-            t.ErrorNumber = (int)ex11.ClarityErrorCode;
-            t.ErrorType = ex11.ErrorType;
+            t.ErrorNumber = (int)cex.ClarityErrorCode;
+            t.ErrorType = cex.ErrorType;
         }
-        catch (Autodesk.Revit.Exceptions.ApplicationException ex12)
+        catch (Autodesk.Revit.Exceptions.ApplicationException autoEx)
         {
-            t.SetErrorMessage(ex12.Message);
+            t.SetErrorMessage(autoEx.Message);
         }
-        catch (System.ApplicationException ex13)
+        catch (System.ApplicationException ex)
         {
-            t.AddToLog(ex13.StackTrace);
-            t.SetErrorMessage(ex13.Message);
+            t.AddToLog(ex.StackTrace);
+            t.SetErrorMessage(ex.Message);
         }
-        catch (Exception ex14)
+        catch (Exception ex)
         {
-            t.AddToLog(ex14.StackTrace);
-            t.SetErrorMessage(ex14.Message + "Trace: " + ex14.StackTrace, Task.TargetErrorType.INTERNAL_ERROR);
+            t.AddToLog(ex.StackTrace);
+            t.SetErrorMessage(ex.Message + "Trace: " + ex.StackTrace, Task.TargetErrorType.INTERNAL_ERROR);
         }
         finally
         {
