@@ -168,9 +168,7 @@ namespace Telsavia.RevitTaskPlugins
 
                     ProgressiveWait.Wait(Convert.ToInt32(WaitTimeInSeconds * 1000), () =>
                     {
-                        var result = checkLatestAuthToken(latestToken);
-                        bool toReturn = result != null;
-                        return toReturn;
+                        return checkLatestAuthToken(latestToken) != null;
                     }, m => log(m), "refreshed " + OAuthTokenIdentifier + " oAuth token", 2000);
 
                     Token newToken = checkLatestAuthToken(latestToken);

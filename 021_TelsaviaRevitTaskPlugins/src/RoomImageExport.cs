@@ -641,8 +641,7 @@ namespace Telsavia.RevitTaskPlugins
 
         public OpeningOptions GetOpenOptions(Task t)
         {
-            var oo = OpeningOptions.DefaultOpeningOptions();
-            return oo;
+            return OpeningOptions.DefaultOpeningOptions();
         }
 
         private bool hasLocalElementId(IndependentTag tag)
@@ -748,8 +747,7 @@ namespace Telsavia.RevitTaskPlugins
                                         System.Reflection.BindingFlags.Instance |
                                         System.Reflection.BindingFlags.Public,
                                         null, new Type[] { }, null);
-            PropertyItem itm = (PropertyItem)cons.Invoke(null);
-            return itm;
+            return (PropertyItem)cons.Invoke(null);
         }
 
         private string rename2DFile(string targetFolder, SpatialElement rm, string newNamePattern)

@@ -25,8 +25,7 @@ namespace Clarity.RevitTaskPlugins.BIM360_Helpers
                 return null;
             }
 
-            string t = AllFolderPathsAr[i].Trim(new char[] { '\\', '/' }).Replace('/', '\\');
-            return t;
+            return AllFolderPathsAr[i].Trim(new char[] { '\\', '/' }).Replace('/', '\\');
         }
 
         public bool Equals(BIM360FolderPaths other)
