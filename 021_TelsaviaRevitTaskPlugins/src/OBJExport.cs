@@ -297,7 +297,7 @@ namespace Telsavia.RevitTaskPlugins
             {
                 var threeD = new FilteredElementCollector(_doc);
                 var types = threeD.OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().ToList();
-                var families = types.Where(v => (v as ViewFamilyType).ViewFamily == ViewFamily.ThreeDimensional).ToList();
+                var families = types.Where(v => v.ViewFamily == ViewFamily.ThreeDimensional).ToList();
                 // Uses the first 3D view family type found; a model without one makes First throw,
                 // which Execute reports as a system error.
                 view = View3D.CreateIsometric(_doc, families.First().Id);

@@ -509,7 +509,7 @@ namespace Telsavia.RevitTaskPlugins
             {
                 drows.Add(r); 
             }
-            NaturalSortRowComparer ssc = new NaturalSortRowComparer(cols as IList<string>); 
+            NaturalSortRowComparer ssc = new NaturalSortRowComparer(cols); 
             drows.Sort(ssc); 
             foreach (ElementId id in drows.Select((r) => new ElementId((long)r[0])).ToList())
             {
