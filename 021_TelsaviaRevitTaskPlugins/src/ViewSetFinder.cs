@@ -513,19 +513,19 @@ namespace Telsavia.RevitTaskPlugins
             drows.Sort(ssc); 
             foreach (ElementId id in drows.Select((r) => new ElementId((long)r[0])).ToList())
             {
-                View doomedToBeBlackSoon = views.FirstOrDefault((v) => v.Id == id); 
-                if (doomedToBeBlackSoon == null)
+                View sortedView = views.FirstOrDefault((v) => v.Id == id); 
+                if (sortedView == null)
                 {
                     throw new ApplicationException("Bad View Sorting. Couldn't find original elementId: " + id?.ToString()); 
                 }
-                sorted.Add(doomedToBeBlackSoon);
-                if (doomedToBeBlackSoon is ViewSheet)
+                sorted.Add(sortedView);
+                if (sortedView is ViewSheet)
                 {
-                    _log?.Invoke("  Sorted Sheet: " + (doomedToBeBlackSoon as ViewSheet).SheetNumber + ": " + doomedToBeBlackSoon.ViewName(_doc));
+                    _log?.Invoke("  Sorted Sheet: " + (sortedView as ViewSheet).SheetNumber + ": " + sortedView.ViewName(_doc));
                 }
                 else
                 {
-                    _log?.Invoke("  Sorted View Name: " + (doomedToBeBlackSoon.ViewName(_doc)));
+                    _log?.Invoke("  Sorted View Name: " + (sortedView.ViewName(_doc)));
                 }
             }
             return sorted;

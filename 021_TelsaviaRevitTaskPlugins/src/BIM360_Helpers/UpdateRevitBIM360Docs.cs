@@ -986,10 +986,10 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
                 var cloudPathProperty = docToPush.GetType().GetProperties(BindingFlags.Instance | BindingFlags.NonPublic).ToList().FirstOrDefault(i => i.Name.ToLower() == "cloudmodelguid");
                 if (cloudPathProperty != null)
                 {
-                    var vvv = cloudPathProperty.GetValue(docToPush);
-                    if (vvv != null)
+                    var cloudModelGuid = cloudPathProperty.GetValue(docToPush);
+                    if (cloudModelGuid != null)
                     {
-                        guidToCloudMdl = (Guid)vvv;
+                        guidToCloudMdl = (Guid)cloudModelGuid;
                     }
                 }
             }
