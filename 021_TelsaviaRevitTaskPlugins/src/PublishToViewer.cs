@@ -12,11 +12,7 @@ using System;
 using System.Collections.Generic;
 using DataContracts = Autodesk.ADN.Toolkit.ViewData.DataContracts;
 using Task = Telsavia.PluginAPI.Task;
-using ViewData = Autodesk.ADN.Toolkit.ViewData.ViewDataClient;
-using CreateBucketInfo = Autodesk.ADN.Toolkit.ViewData.DataContracts.CreateBucketRequest;
-using ACM_Entry = Autodesk.ADN.Toolkit.ViewData.DataContracts.AccessMode;
-using Request = IMAGINiT.ViewAndData.FileUploadInfo;
-using RefreshReferencesRequest = Autodesk.ADN.Toolkit.ViewData.DataContracts.ReferenceData;
+using FileUploadInfo = IMAGINiT.ViewAndData.FileUploadInfo;
 
 namespace Telsavia.RevitTaskPlugins;
 
@@ -116,7 +112,7 @@ public class PublishToViewer : ITaskProcessor, IRevitPlugin
       getViewerConfig(t);
 
       log("Signing in to View/Data API");
-      ViewData data = new ViewData(_viewerUrl, _viewerAPIkey, _viewerSecretkey, true);
+      ViewDataClient data = new ViewDataClient(_viewerUrl, _viewerAPIkey, _viewerSecretkey, true);
       data.Authenticate();
 
       _projectId = TaskParameterUtilities.GetTaskParameterValue(t, "Clarity.ProjectExternalId");
@@ -126,7 +122,7 @@ public class PublishToViewer : ITaskProcessor, IRevitPlugin
       if ((bucketDet == null) || (!bucketDet.IsOk()))
       {
         log("Creating the Bucket...");
-        data.CreateBucket(new CreateBucketInfo(_bucketKey, _bucketPolicy, ACM_Entry.full, _viewerAPIkey));
+        data.CreateBucket(new CreateBucketRequest(_bucketKey, _bucketPolicy, AccessMode.full, _viewerAPIkey));
       }
 
       bool result = true;
@@ -314,7 +310,7 @@ public class PublishToViewer : ITaskProcessor, IRevitPlugin
   }
   #endregion
 
-  private bool executeFile(Task t, ViewData client)
+  private bool executeFile(Task t, ViewDataClient client)
   {
     if (TaskParameterUtilities.GetTaskParameterBool(t, "Link Models", false))
     {
@@ -329,7 +325,7 @@ public class PublishToViewer : ITaskProcessor, IRevitPlugin
     System.IO.FileInfo modelFile = new System.IO.FileInfo(t.OriginalPath);
     log("Uploading the model...Size: " + modelFile.Length);
     DataContracts.ObjectDetails uploadResult =
-        client.UploadFile(_bucketKey, Request.CreateFromFile(System.IO.Path.GetFileName(t.OriginalPath), t.OriginalPath));
+        client.UploadFile(_bucketKey, FileUploadInfo.CreateFromFile(System.IO.Path.GetFileName(t.OriginalPath), t.OriginalPath));
 
     if ((uploadResult == null) || (!uploadResult.IsOk()))
     {
@@ -376,7 +372,7 @@ public class PublishToViewer : ITaskProcessor, IRevitPlugin
     return true;
   }
 
-  private bool executeProject(Task t, ViewData client)
+  private bool executeProject(Task t, ViewDataClient client)
   {
 
     List<ProjectTaskModelTargetEx> files = ProjectTaskModels.getProjectFiles(t);
@@ -408,7 +404,7 @@ public class PublishToViewer : ITaskProcessor, IRevitPlugin
 
         log("Uploading the model...Size: " + modelFile.Length);
         DataContracts.ObjectDetails uploadResult =
-            client.UploadFile(_bucketKey, Request.CreateFromFile(checkResult, result));
+            client.UploadFile(_bucketKey, FileUploadInfo.CreateFromFile(checkResult, result));
         if ((uploadResult == null) || (!uploadResult.IsOk()))
         {
           t.ErrorMessage = "The upload for: " + filename.Name + " was unsuccessful.";
@@ -482,7 +478,7 @@ public class PublishToViewer : ITaskProcessor, IRevitPlugin
             log("  WARNING: File " + checkResult + " does not have a fileId?");
             continue;
           }
-          RefreshReferencesRequest rr = new RefreshReferencesRequest(fileIdMap[checkResult.ToUpper()], checkResult);
+          ReferenceData rr = new ReferenceData(fileIdMap[checkResult.ToUpper()], checkResult);
           foreach (var link in links)
           {
             string linkCheckResult = System.IO.Path.GetFileName(link);
@@ -513,7 +509,7 @@ public class PublishToViewer : ITaskProcessor, IRevitPlugin
   /// <param name="t"></param>
   /// <param name="mainFolder">the folder contains all the files.</param>
   /// <param name="filenames"></param>
-  void zipAndSend(Task t, ViewData client, string mainFolder, IList<string> filenames)
+  void zipAndSend(Task t, ViewDataClient client, string mainFolder, IList<string> filenames)
   {
     Dictionary<string, string> fileMap = new Dictionary<string, string>();
     foreach (var str in filenames)
@@ -566,7 +562,7 @@ public class PublishToViewer : ITaskProcessor, IRevitPlugin
       {
         log("Uploading single file...");
       }
-      DataContracts.ObjectDetails uploadResult = client.UploadFile(_bucketKey, Request.CreateFromFile(System.IO.Path.GetFileName(outputFilename), outputFilename));
+      DataContracts.ObjectDetails uploadResult = client.UploadFile(_bucketKey, FileUploadInfo.CreateFromFile(System.IO.Path.GetFileName(outputFilename), outputFilename));
       if ((uploadResult == null) || (!uploadResult.IsOk()))
       {
         string err = "Error while uploading file to Autodesk Forge. ";
