@@ -5,12 +5,11 @@
  * per target.
  */
 using System;
-using ContainerAttributeBase = Newtonsoft.Json.JsonContainerAttribute;
 
 namespace Newtonsoft.Json
 {
     [AttributeUsage (AttributeTargets.Class | AttributeTargets.Interface, AllowMultiple=false)]
-    internal sealed class NullItemsContainerAttribute : ContainerAttributeBase
+    internal sealed class NullItemsContainerAttribute : JsonContainerAttribute
     {
         bool _allowNullItems;
         public bool AllowNullItems
