@@ -482,20 +482,20 @@ namespace Telsavia.RevitTaskPlugins
             var creationObject = Activator.CreateInstance(cType);
             if (creationObject == null) return false;
             _cobieInstance = creationObject;
-            var corersm = this.CobieAsm.GetReferencedAssemblies().FirstOrDefault(a => a.Name == "AIT.COBie.Core");
-            if (corersm != null)
+            var coreAsmName = this.CobieAsm.GetReferencedAssemblies().FirstOrDefault(a => a.Name == "AIT.COBie.Core");
+            if (coreAsmName != null)
             {
-                _cobieCoreAsm = Assembly.Load(corersm);
+                _cobieCoreAsm = Assembly.Load(coreAsmName);
             }
-            var apisam = this.CobieAsm.GetReferencedAssemblies().FirstOrDefault(a => a.Name == "AIT.COBie.API");
-            if (apisam != null)
+            var apiAsmName = this.CobieAsm.GetReferencedAssemblies().FirstOrDefault(a => a.Name == "AIT.COBie.API");
+            if (apiAsmName != null)
             {
-                _cobieApiAsm = Assembly.Load(apisam);
+                _cobieApiAsm = Assembly.Load(apiAsmName);
             }
-            var rapisam = this.CobieAsm.GetReferencedAssemblies().FirstOrDefault(a => a.Name == "AIT.COBie.RevitAPI");
-            if (rapisam != null)
+            var revitApiAsmName = this.CobieAsm.GetReferencedAssemblies().FirstOrDefault(a => a.Name == "AIT.COBie.RevitAPI");
+            if (revitApiAsmName != null)
             {
-                _cobieRevitApiAsm = Assembly.Load(rapisam);
+                _cobieRevitApiAsm = Assembly.Load(revitApiAsmName);
             }
 
             return true;

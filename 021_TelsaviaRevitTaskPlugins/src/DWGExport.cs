@@ -632,11 +632,11 @@ namespace Telsavia.RevitTaskPlugins
             }
             else if (viewsSetToPrint.ToUpper() == "[FIRST SHEET]")
             {
-                var sheends = getAllSheets();
-                if (sheends == null)
+                var sheets = getAllSheets();
+                if (sheets == null)
                     return null;
 
-                return new List<ElementId>() { sheends.First() };
+                return new List<ElementId>() { sheets.First() };
             }
 
             //Else fall back to ViewSet first, Sheet, then View

@@ -104,7 +104,7 @@ namespace Telsavia.RevitTaskPlugins
             _curTask = t;
             bool success = false;
             int errorCount = 0;
-            int westatus = 0;
+            int successCount = 0;
 
             try
             {
@@ -215,7 +215,7 @@ namespace Telsavia.RevitTaskPlugins
                         log("Saving to " + targetFilePath, false);
                         
                         famDoc.SaveAs(new FilePath(targetFilePath), new SaveAsOptions() { Compact = true, OverwriteExistingFile = true });
-                        westatus++;
+                        successCount++;
                         success = true;
                     }
                     catch (Exception copyEx)
@@ -245,7 +245,7 @@ namespace Telsavia.RevitTaskPlugins
                 return false;
             }
 
-            log("Summary: " + westatus + " family file(s) successfully harvested. " + errorCount + " file(s) with errors.");
+            log("Summary: " + successCount + " family file(s) successfully harvested. " + errorCount + " file(s) with errors.");
             if (errorCount > 0)
                 t.ErrorMessage = "There were " + errorCount + " families that failed. See logs.";
 

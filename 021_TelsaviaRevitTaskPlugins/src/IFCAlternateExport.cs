@@ -361,9 +361,9 @@ namespace Telsavia.RevitTaskPlugins
             if (viewSpec.Contains("="))
             {
                 log("Retrieving views by expression...");
-                IList<View> vurs = ViewSetFinder.GetViewsFromExpression(_doc, viewSpec, null);
-                log("Retrieved " + vurs.Count.ToString() + " view results.");
-                foreach (View v in vurs)
+                IList<View> matchedViews = ViewSetFinder.GetViewsFromExpression(_doc, viewSpec, null);
+                log("Retrieved " + matchedViews.Count.ToString() + " view results.");
+                foreach (View v in matchedViews)
                 {
                     if (v is View3D)
                         views.Add(v as View3D);

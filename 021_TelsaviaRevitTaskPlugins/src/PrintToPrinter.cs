@@ -86,14 +86,14 @@ namespace Telsavia.RevitTaskPlugins
                 if (t.Scope == Task.TaskScopeEnum.File)
                 {
 
-                    PDFClarityFileTypeCreator fileCreatort = new PDFClarityFileTypeCreator(new PDFParamBuilder().
+                    PDFClarityFileTypeCreator fileCreator = new PDFClarityFileTypeCreator(new PDFParamBuilder().
                         WithPDFDriver(_pdfPrinter).
                         WithHostName(_hostName).
                         WithApp(_app).
                         WithDoc(_doc).
                         Build(), t, _printerName);
 
-                    return fileCreatort.execute(t);
+                    return fileCreator.execute(t);
                 }
                 else if (t.Scope == Task.TaskScopeEnum.Project)
                 {
