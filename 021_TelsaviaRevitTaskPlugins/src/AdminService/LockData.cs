@@ -1,4 +1,4 @@
-// Data contract of the model server's admin service, written from its uses in the client (what the server adds stays in ExtensionData).
+// Data contract of the model server's admin service (what the server adds stays in ExtensionData).
 namespace Telsavia.RevitTaskPlugins.AdminService
 {
     [System.Runtime.Serialization.DataContractAttribute(Name = "LockData", Namespace = "http://schemas.datacontract.org/2004/07/DataStorage.Admin.Service")]

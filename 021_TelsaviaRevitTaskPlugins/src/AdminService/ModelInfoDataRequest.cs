@@ -1,4 +1,4 @@
-// Message contract of the model server's admin service, written from its uses in the client.
+// Message contract of the model server's admin service.
 namespace Telsavia.RevitTaskPlugins.AdminService
 {
     [System.ServiceModel.MessageContractAttribute(WrapperName = "ModelInfoData", WrapperNamespace = "http://tempuri.org/", IsWrapped = true)]
