@@ -58,13 +58,13 @@ namespace Telsavia.RevitTaskPlugins
 
                 Stream myFileXmlStream = Assembly.GetExecutingAssembly()
                     .GetManifestResourceStream("Telsavia.RevitTaskPlugins.DGNExport-Config.xml");
-                string foo = null;
+                string configuration = null;
                 using (StreamReader textStreamReader = new StreamReader(myFileXmlStream))
                 {
-                    foo = textStreamReader.ReadToEnd();
+                    configuration = textStreamReader.ReadToEnd();
                 }
 
-                return foo;
+                return configuration;
             }
             catch { return null; }
 

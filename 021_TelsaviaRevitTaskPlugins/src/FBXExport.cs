@@ -214,8 +214,8 @@ namespace Telsavia.RevitTaskPlugins
                     return viewSet;
                 }
             }
-            RevitUtils revThingy = new RevitUtils(_doc);
-            ElementId template3DFamilyId = revThingy.LookupViewFamilyTemplate(ViewFamily.ThreeDimensional);
+            RevitUtils revitUtils = new RevitUtils(_doc);
+            ElementId template3DFamilyId = revitUtils.LookupViewFamilyTemplate(ViewFamily.ThreeDimensional);
             if (null == template3DFamilyId || template3DFamilyId == ElementId.InvalidElementId) throw new ApplicationException("Unable to find the ViewFamilyTemplate for 3D!");
             View3D new3DView = View3D.CreateIsometric(_doc, template3DFamilyId);
             _doc.Regenerate();

@@ -489,10 +489,10 @@ public class PublishToGlue : ITaskProcessor, IRevitPlugin
     {
         DWFExportOptions value = new DWFExportOptions { ExportingAreas = true, ExportObjectData = true, ImageFormat = DWFImageFormat.Lossless, ImageQuality = DWFImageQuality.High, MergedViews = true };
 
-        string what = getTaskParameterValue(t, "Export Areas");
-        if (what != null)
+        string exportAreas = getTaskParameterValue(t, "Export Areas");
+        if (exportAreas != null)
         {
-            value.ExportingAreas = what.ToUpper() == "YES";
+            value.ExportingAreas = exportAreas.ToUpper() == "YES";
         }
 
         value.ExportObjectData = true;

@@ -226,10 +226,10 @@ namespace Telsavia.RevitTaskPlugins
                 RelinquishOptions ro = new RelinquishOptions(true);
                 TransactWithCentralOptions tmOptions = new TransactWithCentralOptions();
                 tmOptions.SetLockCallback(this);
-                var dontCare = WorksharingUtils.RelinquishOwnership(newDoc, ro, tmOptions);
-                if (dontCare != null)
+                var relinquished = WorksharingUtils.RelinquishOwnership(newDoc, ro, tmOptions);
+                if (relinquished != null)
                 {
-                    log("  Relinquished " + dontCare.GetRelinquishedWorksets().Count + " workset(s) and " + dontCare.GetRelinquishedElements().Count + " element(s)");
+                    log("  Relinquished " + relinquished.GetRelinquishedWorksets().Count + " workset(s) and " + relinquished.GetRelinquishedElements().Count + " element(s)");
                 }
 
 
