@@ -213,10 +213,10 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
             {
                 _logger.Log("Watching " + publishedModels.Count.ToString() + " published files until finished", true);
                
-                bool done2 = false;
+                bool allFinished = false;
                 timedOutModels.AddRange(publishedModels);
                 DateTime endBy = DateTime.Now.AddHours(publishedModels.Count / 2.0);
-                while (!done2 && DateTime.Now < endBy)
+                while (!allFinished && DateTime.Now < endBy)
                 {
                     foreach (var publishedModel in timedOutModels.ToList())
                     {
@@ -224,7 +224,7 @@ namespace Telsavia.RevitTaskPlugins.BIM360_Helpers
                         {
                             done++;
                             timedOutModels.Remove(publishedModel);
-                            done2 = timedOutModels.Count == 0;
+                            allFinished = timedOutModels.Count == 0;
                         }
                         
                     }

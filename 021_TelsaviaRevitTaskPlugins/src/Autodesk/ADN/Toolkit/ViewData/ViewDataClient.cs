@@ -400,8 +400,8 @@ namespace Autodesk.ADN.Toolkit.ViewData
                         using (System.IO.BinaryReader br = new System.IO.BinaryReader(fi.InputStream))
                         {
                             int loops = 0;
-                            int iterations2 = 0;
-                            // loops counts parts already sent, starting at 0, and iterations2
+                            int urlBatches = 0;
+                            // loops counts parts already sent, starting at 0, and urlBatches
                             // counts URL batches already requested.
                             while (cd.DataStillSending)
                             {
@@ -412,7 +412,7 @@ namespace Autodesk.ADN.Toolkit.ViewData
                                 if (loops % partsPerSignedUrl == 0)
                                 {
                                     //note that these values are 1-based, meaning that the first part would be firstPart=1 and partsToAskFor=1
-                                    firstPart = (iterations2 == 0 ? 0 : iterations2 * partsPerSignedUrl);
+                                    firstPart = (urlBatches == 0 ? 0 : urlBatches * partsPerSignedUrl);
                                     //read signed url and get upload id
                                     partsToAskFor = (fi.ChunksCount - firstPart) < partsPerSignedUrl ? (fi.ChunksCount - firstPart) : partsPerSignedUrl;
                                     // The service numbers parts from 1, so the zero-based start
@@ -422,8 +422,8 @@ namespace Autodesk.ADN.Toolkit.ViewData
                                     // Every batch after the first passes the upload key from the
                                     // previous batch, so all URLs belong to the same multipart
                                     // upload that completeUpload later closes.
-                                    token = getSignedUploadUrl(bucketKey.ToLower(), objectKey, firstPart, partsToAskFor, iterations2 > 0 ? token.UploadKey : "");
-                                    iterations2++;
+                                    token = getSignedUploadUrl(bucketKey.ToLower(), objectKey, firstPart, partsToAskFor, urlBatches > 0 ? token.UploadKey : "");
+                                    urlBatches++;
                                 }
 
                                 //PUT methods
