@@ -776,7 +776,7 @@ namespace Telsavia.RevitTaskPlugins
         public static Revision GetRevisionByNumber(Document doc, string number)
         {
             FilteredElementCollector collector = new FilteredElementCollector(doc);
-            var revsc = collector.OfCategory(BuiltInCategory.OST_Revisions).ToList().Cast<Element>();
+            var revsc = collector.OfCategory(BuiltInCategory.OST_Revisions).ToList();
             foreach (Element rev in revsc.ToList())
             {
                 Parameter p = rev.get_Parameter(BuiltInParameter.PROJECT_REVISION_REVISION_NUM);
@@ -801,7 +801,7 @@ namespace Telsavia.RevitTaskPlugins
         public static Revision GetLatestRevision(Document doc, bool issuedOnly)
         {
             FilteredElementCollector collector = new FilteredElementCollector(doc);
-            var revs = collector.OfCategory(BuiltInCategory.OST_Revisions).ToList().Cast<Element>();
+            var revs = collector.OfCategory(BuiltInCategory.OST_Revisions).ToList();
             if (revs.Count() == 0)
                 return null;
 
