@@ -53,7 +53,7 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
     public bool execute(Task t)
     {
         t.ErrorType = Task.TargetErrorType.EXTERNAL_ERROR;
-        int num = 0;
+        int fileNumber = 0;
         _pdfJobNumber = 0;
         if (t.TargetType == "PROJECTWISE")
         {
@@ -107,7 +107,7 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
             }
             foreach (ProjectTaskModelTargetEx projectFile in projectFiles)
             {
-                log($"{++num}/{projectFiles.Count} creating PDF for {projectFile.Name}", true);
+                log($"{++fileNumber}/{projectFiles.Count} creating PDF for {projectFile.Name}", true);
                 Autodesk.Revit.DB.Transaction? revitTransaction = null;
                 bool commitTransaction = false;
                 string filePath = projectFile.Name.Replace("/", "\\");
@@ -134,8 +134,8 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
 
                     _printManager = PDFUtilities.GetPrintManager(_doc, PrinterName, t.TaskLogger);
                     getOptionsFromParameters(t, "",
-                        num <= 1);
-                    if (num <= 1)
+                        fileNumber <= 1);
+                    if (fileNumber <= 1)
                     {
                         log("re-doing parameter set up a second time, to avoid first time issue...");
                         _printManager = PDFUtilities.GetPrintManager(_doc, PrinterName, t.TaskLogger);
@@ -472,17 +472,17 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
         }
         _viewSetFinder.PopulateViewTable(_viewTable, viewsToPrint);
 
-        int num = 0;
+        int viewNumber = 0;
         foreach (View view in viewsToPrint)
         {
-            num++;
+            viewNumber++;
             string viewName = view.Name;
             if (view is ViewSheet sheet)
             {
                 viewName = sheet.SheetNumber + ": " + view.Name;
             }
             log("  Printing View/Sheet: " + viewName);
-            t.AddToLog($"  Printing View ({num}/{viewsToPrint.Count}): {viewName}");
+            t.AddToLog($"  Printing View ({viewNumber}/{viewsToPrint.Count}): {viewName}");
 
             string fileName = _PrintCounter + ".pdf";
             var printFile = Path.Combine(tempDir, fileName).Replace("/", "\\");
@@ -522,12 +522,12 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
         }
 
         ViewSheetSetting viewSheetSetting = _printManager.ViewSheetSetting;
-        int num = 0;
+        int viewNumber = 0;
         List<string> outputForEachFile = new List<string>();
         foreach (View wrapme in viewSet)
         {
-            num++;
-            t.AddToLog($"  Printing View ({num}/{viewSet.Size}): {wrapme.Name}");
+            viewNumber++;
+            t.AddToLog($"  Printing View ({viewNumber}/{viewSet.Size}): {wrapme.Name}");
             var vSet = new ViewSet();
             vSet.Insert(wrapme);
             viewSheetSetting.CurrentViewSheetSet.Views = vSet;
