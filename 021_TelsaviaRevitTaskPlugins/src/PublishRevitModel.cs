@@ -274,12 +274,12 @@ namespace Telsavia.RevitTaskPlugins
             try
             {
                 System.IO.Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("Telsavia.RevitTaskPlugins.PublishRevitModel-Config.xml");
-                string s2 = null;
+                string configuration = null;
                 using (System.IO.StreamReader reader = new System.IO.StreamReader(s))
                 {
-                    s2 = reader.ReadToEnd();
+                    configuration = reader.ReadToEnd();
                 }
-                return s2;
+                return configuration;
             }
             catch
             {
