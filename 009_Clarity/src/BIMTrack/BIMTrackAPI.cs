@@ -32,7 +32,7 @@ namespace BIMTrack
         {
             RestRequest request = new RestRequest("/v3/hubs", Method.Get);
 
-            RestResponse<List<BIMTrackHub>> response = (RestResponse<List<BIMTrackHub>>)_client.Execute<List<BIMTrackHub>>(request);
+            RestResponse<List<BIMTrackHub>> response = _client.Execute<List<BIMTrackHub>>(request);
 
             if (response.ErrorException != null)
             {
@@ -59,7 +59,7 @@ namespace BIMTrack
             RestRequest request = new RestRequest("/v3/hubs/{hubid}/projects", Method.Get);
             request.AddUrlSegment("hubid", hubId);
 
-            RestResponse<List<BIMTrackProject>> response = (RestResponse<List<BIMTrackProject>>)_client.Execute<List<BIMTrackProject>>(request);
+            RestResponse<List<BIMTrackProject>> response = _client.Execute<List<BIMTrackProject>>(request);
 
             if (response.ErrorException != null)
             {
@@ -88,7 +88,7 @@ namespace BIMTrack
             request.AddUrlSegment("hubid", hubId);
             request.AddUrlSegment("projectId", projectId.ToString());
 
-            RestResponse<List<BIMTrackModel>> response = (RestResponse<List<BIMTrackModel>>)_client.Execute<List<BIMTrackModel>>(request);
+            RestResponse<List<BIMTrackModel>> response = _client.Execute<List<BIMTrackModel>>(request);
 
             if (response.ErrorException != null)
             {
@@ -117,7 +117,7 @@ namespace BIMTrack
             request.AddUrlSegment("hubid", hubId);
             request.AddUrlSegment("projectId", projectId.ToString());
 
-            RestResponse<List<BIMTrackSheet>> response = (RestResponse<List<BIMTrackSheet>>)_client.Execute<List<BIMTrackSheet>>(request);
+            RestResponse<List<BIMTrackSheet>> response = _client.Execute<List<BIMTrackSheet>>(request);
 
             if (response.ErrorException != null)
             {
@@ -148,7 +148,7 @@ namespace BIMTrack
             request.AddUrlSegment("projectId", projectId.ToString());
             request.AddUrlSegment("sheetId", sheetId.ToString());
 
-            RestResponse<BIMTrackSheet> response = (RestResponse<BIMTrackSheet>)_client.Execute<BIMTrackSheet>(request);
+            RestResponse<BIMTrackSheet> response = _client.Execute<BIMTrackSheet>(request);
 
             if (response.ErrorException != null)
             {
@@ -178,7 +178,7 @@ namespace BIMTrack
             request.AddUrlSegment("projectId", projectId.ToString());
             request.AddUrlSegment("modelId", modelId.ToString());
 
-            RestResponse<List<BIMTrackRevision>> response = (RestResponse<List<BIMTrackRevision>>)_client.Execute<List<BIMTrackRevision>>(request);
+            RestResponse<List<BIMTrackRevision>> response = _client.Execute<List<BIMTrackRevision>>(request);
 
             if (response.ErrorException != null)
             {
@@ -211,7 +211,7 @@ namespace BIMTrack
             request.AddUrlSegment("modelId", modelId.ToString());
             request.AddUrlSegment("revisionId", revisionId.ToString());
 
-            RestResponse<BIMTrackRevision> response = (RestResponse<BIMTrackRevision>)_client.Execute<BIMTrackRevision>(request);
+            RestResponse<BIMTrackRevision> response = _client.Execute<BIMTrackRevision>(request);
 
             if (response.ErrorException != null)
             {
@@ -232,7 +232,7 @@ namespace BIMTrack
             request.AddUrlSegment("hubid", hubId);
             request.AddUrlSegment("projectId", projectId.ToString());
 
-            RestResponse<BIMTrackProject> response = (RestResponse<BIMTrackProject>)_client.Execute<BIMTrackProject>(request);
+            RestResponse<BIMTrackProject> response = _client.Execute<BIMTrackProject>(request);
 
             if (response.ErrorException != null)
             {
@@ -255,7 +255,7 @@ namespace BIMTrack
             request.AddUrlSegment("modelId", modelId.ToString());
             request.AddUrlSegment("revisionId", revisionId.ToString());
 
-            RestResponse<BIMTrackRevision> response = (RestResponse<BIMTrackRevision>)_client.Execute<BIMTrackRevision>(request);
+            RestResponse<BIMTrackRevision> response = _client.Execute<BIMTrackRevision>(request);
 
             if (response.ErrorException != null)
             {
@@ -277,7 +277,7 @@ namespace BIMTrack
             request.AddUrlSegment("projectId", projectId.ToString());
             request.AddUrlSegment("sheetId", sheetId.ToString());
 
-            RestResponse response = (RestResponse)_client.Execute(request);
+            RestResponse response = _client.Execute(request);
 
             if (response.ErrorException != null)
             {
@@ -298,7 +298,7 @@ namespace BIMTrack
             request.AddUrlSegment("hubid", hubId.ToString());
             request.AddUrlSegment("projectId", projectId.ToString());
 
-            RestResponse response = (RestResponse)_client.Execute(request);
+            RestResponse response = _client.Execute(request);
 
             if (response.ErrorException != null)
             {
@@ -337,7 +337,7 @@ namespace BIMTrack
 
             while (nextLinkAvailable)
             {
-                RestResponse response = (RestResponse)_client.Execute(request);
+                RestResponse response = _client.Execute(request);
 
                 if (response.ErrorException != null)
                 {

@@ -247,7 +247,7 @@ namespace Clarity.Integrations
                 t.AddToLog("Encountered Error: " + ex.Message, true);
                 t.AddToLog(ex.StackTrace, false);
                 t.ErrorMessage = ex.Message;
-                t.ErrorNumber = (int)1;
+                t.ErrorNumber = 1;
                 t.ErrorType = Task.TargetErrorType.Transient;
                 return false;
             }
@@ -257,7 +257,7 @@ namespace Clarity.Integrations
                 t.AddToLog(msg, true);
                 t.AddToLog(ex.StackTrace, false);
                 t.ErrorMessage = msg;
-                t.ErrorNumber = (int)1;
+                t.ErrorNumber = 1;
                 t.ErrorType = Task.TargetErrorType.Persistent;
                 return false;
             }

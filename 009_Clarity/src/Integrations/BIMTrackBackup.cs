@@ -309,7 +309,7 @@ namespace Clarity.Integrations
 
                     bcfFile.AddContentToTopic(issueBcf.UniqueId, "markup.bcf", issueBcf.Markup.ToString());
 
-                    var percentComplete = (int)((((double)counter) / (double)total) * 100D);
+                    var percentComplete = (int)((((double)counter) / total) * 100D);
                     if (percentComplete%10 == 0) { this.log($"Downloading files: {percentComplete}% completed.", true); }
 
                     //if we are downloading images and there is an image available

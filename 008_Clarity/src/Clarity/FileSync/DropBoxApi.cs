@@ -297,7 +297,7 @@ namespace Clarity.FileSync
                         downloadedBytes += bytesRead;
                         fs.Write(fileAsBytes, 0, bytesRead);
                         var localFsPercent = (100 * (ulong)fs.Length) / fileSize;
-                        if (localFsPercent % ((ulong)10) == 0)
+                        if (localFsPercent % 10 == 0)
                         {
                             log($"Downloading {f.name} Progress: {localFsPercent}%", false);
                         }

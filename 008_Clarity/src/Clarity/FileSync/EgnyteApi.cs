@@ -92,11 +92,11 @@ namespace Clarity.FileSync
                     requestComplete = RestHelper.ExecuteRequest(GetEgnyteAPIClient(), request, out folderResponse);
                 }, new List<Type> { typeof(RESTTooManyCallsException) });
 
-            _UNIQUE_REQ.Push("DELETE:" + ":/pubapi/v1/fs/" + ((FileSyncRelativeFilePath)fileSync.fileRelativePath).Path);
+            _UNIQUE_REQ.Push("DELETE:" + ":/pubapi/v1/fs/" + fileSync.fileRelativePath.Path);
 
             if (!requestComplete)
             {
-                log("Error Deleting file: " + ((FileSyncRelativeFilePath)fileSync.fileRelativePath).Path + ": "
+                log("Error Deleting file: " + fileSync.fileRelativePath.Path + ": "
                     + folderResponse, true);
                 return false;
             }

@@ -245,7 +245,7 @@ namespace Clarity.FileSync
 
           if(requestDuration.TotalMilliseconds > 0)
           {
-                double kbSec = ((double)fi.Length / (double)1024) / requestDuration.TotalSeconds;
+                double kbSec = ((double)fi.Length / 1024) / requestDuration.TotalSeconds;
                 logWithMemory(String.Format("Uploaded file {0} in {1} kbps",uploadFileDetails.FileName, kbSec), false);
           }
 
@@ -286,7 +286,7 @@ namespace Clarity.FileSync
                 string ParentFolderUrl = oneDriveFolder;
                 var folderDetails = getFolderDetails(ParentFolderUrl);
 
-                if (!String.IsNullOrEmpty(((FileSyncRelativePathBase)toUpload).Path))
+                if (!String.IsNullOrEmpty(toUpload.Path))
                 {
 
                     string RelativePath = toUpload.PathWithoutFileName;
@@ -324,7 +324,7 @@ namespace Clarity.FileSync
 
                 if (requestDuration.TotalMilliseconds > 0)
                 {
-                    double kbSec = ((double)bytes.Length / (double)1024) / requestDuration.TotalSeconds;
+                    double kbSec = ((double)bytes.Length / 1024) / requestDuration.TotalSeconds;
                     logWithMemory(String.Format("Uploaded file {0} in {1} kbps", fileName, kbSec), false);
                 }
 
@@ -377,7 +377,7 @@ namespace Clarity.FileSync
 
             if (requestDuration.TotalMilliseconds > 0)
             {
-                double kbSec = ((double)fi.Length / (double)1024) / requestDuration.TotalSeconds;
+                double kbSec = ((double)fi.Length / 1024) / requestDuration.TotalSeconds;
                 logWithMemory(String.Format("Uploaded file {0} in {1} kbps", uploadFileDetails.FileName, kbSec), false);
             }
 
@@ -495,7 +495,7 @@ namespace Clarity.FileSync
 
                 if (requestDuration.TotalMilliseconds > 0)
                 {
-                    double kbSec = ((double)bytes.Length / (double)1024) / requestDuration.TotalSeconds;
+                    double kbSec = ((double)bytes.Length / 1024) / requestDuration.TotalSeconds;
                     logWithMemory(String.Format("Uploaded file {0} in {1} kbps", fileName, kbSec), false);
                 }
 
@@ -541,7 +541,7 @@ namespace Clarity.FileSync
 
             if (requestDuration.TotalMilliseconds > 0)
             {
-                double kbSec = ((double)fi.Length / (double)1024) / requestDuration.TotalSeconds;
+                double kbSec = ((double)fi.Length / 1024) / requestDuration.TotalSeconds;
                 logWithMemory(String.Format("Uploaded file {0} in {1} kbps",  df.name, kbSec), false);
             }
             return uploadSuccess;
@@ -926,7 +926,7 @@ namespace Clarity.FileSync
         foreach (OneDriveFolder f in items.Where(i => i.type == "FolderWithChildren" || i.type == "FolderWithoutChildren").Cast<OneDriveFolder>().ToList())
           {
           f.folderRelativePath = new FileSyncRelativeDirectoryPath(String.IsNullOrEmpty(relativeFolder) ? f.name : relativeFolder + "/" + f.name);
-          foldersFound.Add((OneDriveFolder)f);
+          foldersFound.Add(f);
           }
 
         if (recurse == true)
@@ -1026,7 +1026,7 @@ namespace Clarity.FileSync
         childrenUrl = (nextLink != null) ? (String)(nextLink) : "";
         foreach (JObject jo in childrenValues)
           {
-          if (((JToken)jo).SelectToken("file") == null)  // it's a folder
+          if (jo.SelectToken("file") == null)  // it's a folder
             {
             if (jo["deleted"] != null)
               {
@@ -1154,7 +1154,7 @@ namespace Clarity.FileSync
         return null;
       }
 
-      file = ((JToken)jo).SelectToken("file");
+      file = jo.SelectToken("file");
       if (jo["deleted"] != null)
       {
         return null; // it is deleted
@@ -1323,7 +1323,7 @@ namespace Clarity.FileSync
               {
               chunkNumber++;
               int nextChunkSize = (int)Math.Min(totalBytesRemaining, MAX_CHUNK);
-              data = br.ReadBytes((int)nextChunkSize); //read the file's data in.
+              data = br.ReadBytes(nextChunkSize); //read the file's data in.
               log($"  => {uploadFileInformation.Name} Chunk #{chunkNumber}", false);
 
               totalBytesRemaining -= nextChunkSize;
@@ -1444,7 +1444,7 @@ namespace Clarity.FileSync
           {
             chunkNumber++;
             int nextChunkSize = (int)Math.Min(totalBytesRemaining, MAX_CHUNK);
-            data = br.ReadBytes((int)nextChunkSize); //read the file's data in.
+            data = br.ReadBytes(nextChunkSize); //read the file's data in.
             log($"  => {name} Chunk #{chunkNumber}", false);
 
             totalBytesRemaining -= nextChunkSize;

@@ -406,7 +406,7 @@ namespace Clarity.FileSync.Engine.Providers
                     // and then upload a new version of it
                     var procoreExistingFile = new ProcoreFolderFile(
                         folderPath,
-                        newProcoreSyncFile as ProcoreSyncFile
+                        newProcoreSyncFile
                     );
                     createFile = _api.UploadNewVersion(project, procoreExistingFile, newLocalFile);
                 }
