@@ -110,8 +110,7 @@ namespace Clarity.FileSync
 
         public async Task<IFileSync> UploadNewFile(string baseFolder, UploadFileDetails uploadFileDetails, FileSyncRelativeFilePath toUploadRelativePath)
         {
-            var uploadFileResult = await UploadFileAsync(baseFolder, uploadFileDetails, toUploadRelativePath.Path);            
-            return uploadFileResult;   
+            return await UploadFileAsync(baseFolder, uploadFileDetails, toUploadRelativePath.Path);
         }
 
         public IFileSync UploadNewVersion(IFileSync originalFile, UploadExistingFileDetails uploadFileDetails)

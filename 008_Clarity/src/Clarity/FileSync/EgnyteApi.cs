@@ -381,14 +381,12 @@ namespace Clarity.FileSync
                 else if (response.StatusCode == System.Net.HttpStatusCode.PartialContent)
                 {
                     //save the file out
-                    var raw = await response.Content.ReadAsByteArrayAsync();
-                    return raw;
+                    return await response.Content.ReadAsByteArrayAsync();
                 }
                 else if (response.StatusCode == System.Net.HttpStatusCode.OK)
                 {
                     //save the file out
-                    var raw = await response.Content.ReadAsByteArrayAsync();
-                    return raw;
+                    return await response.Content.ReadAsByteArrayAsync();
                 }
                 else if (response.StatusCode == System.Net.HttpStatusCode.Accepted)    //EG-35231: Egnyte sends the file but says it's not ready for us to download it
                 {

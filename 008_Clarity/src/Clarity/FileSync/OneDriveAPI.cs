@@ -194,8 +194,7 @@ namespace Clarity.FileSync
 
     public Boolean UploadNewFile(string folder, IFileSync toUpload, bool createSubfolder = false)
       {
-      var result = this.UploadNewFile(folder, new UploadNewFileDetails(toUpload.fullPath, toUpload.modified_at), new FileSyncRelativeFilePath("")) != null;
-      return result; 
+      return this.UploadNewFile(folder, new UploadNewFileDetails(toUpload.fullPath, toUpload.modified_at), new FileSyncRelativeFilePath("")) != null;
       }
 
     public IFileSync UploadNewFile(string oneDriveFolder, UploadNewFileDetails uploadFileDetails, FileSyncRelativeFilePath uploadRelativePath)

@@ -21,8 +21,7 @@ namespace Dalrafen.FileSync
 
         internal static ProjectWiseApi GetProjectWiseApi(ProjectWiseConnection projectWiseConnection, Action<string, bool> logF)
         {
-            var pwApi = new ProjectWiseApi(projectWiseConnection, logF);
-            return pwApi;
+            return new ProjectWiseApi(projectWiseConnection, logF);
         }
 
         public List<IFileSync> GetFiles(IFileSyncSearchParameters searchParameters)

@@ -291,8 +291,7 @@ namespace Clarity.DesktopConnectorService.SelectSyncProjects
                 var dbItems = col.FindAll().ToList();
 
                 var itemsToDelete = dbItems.Except(items).ToList();
-                var tmp = items.Except(dbItems);
-                var itemsToAdd = tmp.Reverse().ToList();
+                var itemsToAdd = items.Except(dbItems).Reverse().ToList();
 
                 foreach (var item in itemsToDelete)
                 {

@@ -138,8 +138,7 @@ namespace Clarity.FileSync.SyncModels
                                 {
                                         return 0;
                                 }
-                                var ret = _file.file_versions.FirstOrDefault().number;
-                                return ret;
+                                return _file.file_versions.FirstOrDefault().number;
                         }
                         set
                         {

@@ -58,8 +58,7 @@ namespace Clarity.FileSync.Engine.Providers
         {
             get
             {
-                var types = new ReliableSnapshotValues();
-                return types;
+                return new ReliableSnapshotValues();
             }
         }
 

@@ -37,16 +37,14 @@ namespace Clarity.FileSync.Engine.Providers
 
         internal static FilePathCompareGenerator getGeneralComparer(ProviderIdentifierMapping identityMapping, Action<string, bool> logF)
         {
-            var m = new FilePathCompareGenerator(identityMapping, logF);
-            return m;
+            return new FilePathCompareGenerator(identityMapping, logF);
         }
 
         internal static FilePathCompareGenerator getMetadataComparer(ProviderIdentifierMapping identityMapping, AttributeMappingConfig attributeMappingConfig, Action<string, bool> logF, Func<string, bool> isUnsupportedFile=null)
         {
             if (identityMapping.MappingType == ProviderIdentifierMapping.UniqueIdentifierMapping.MappedMetadata && attributeMappingConfig == null)
                 throw new ProviderException("No metadata mapping file found for mapping of unique identifiers!");
-            var m = new FilePathCompareGenerator(identityMapping, attributeMappingConfig, logF, isUnsupportedFile);
-            return m;
+            return new FilePathCompareGenerator(identityMapping, attributeMappingConfig, logF, isUnsupportedFile);
         }
 
 

@@ -42,8 +42,7 @@ namespace Clarity.FileSync.Engine.Providers
             {
                 throw new ProviderMetadataReadException($"Unable to find  {LocationType}  Metadata for : {file.fileRelativePath.Key}!");
             }
-            MetadataInfo metadataInfo = new MetadataInfo(saveMetadataToString(metadataToFileAttributes, file.name), NormalizeMetadata);
-            return metadataInfo;
+            return new MetadataInfo(saveMetadataToString(metadataToFileAttributes, file.name), NormalizeMetadata);
         }
 
         protected override string NormalizeMetadata(string metadata)
