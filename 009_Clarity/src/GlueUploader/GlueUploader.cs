@@ -289,7 +289,7 @@ namespace Clarity.GlueUploader
             string[] folders = _targetGlueFolder.Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
             List<GlueNode> currNodes = theProject.folder_tree;
 
-            List<GlueNode> sarfolders = theProject.folder_tree.Where(f => f.type == "FOLDER" ).ToList();
+            List<GlueNode> existingFolders = theProject.folder_tree.Where(f => f.type == "FOLDER" ).ToList();
 
             GlueNode rootFolder = theProject.folder_tree.FirstOrDefault(f => f.type == "FOLDER" && f.name == "Models");
             GlueNode folder = null;
@@ -311,7 +311,7 @@ namespace Clarity.GlueUploader
 
                     if (folder == null)
                     {
-                        throw new ApplicationException("Looking for Glue Folder '" + _targetGlueFolder + "' but could not find it! Existing Folders: " + string.Join(",", sarfolders.Select(f => f.name)));
+                        throw new ApplicationException("Looking for Glue Folder '" + _targetGlueFolder + "' but could not find it! Existing Folders: " + string.Join(",", existingFolders.Select(f => f.name)));
                     }
                 }
 

@@ -292,8 +292,8 @@ namespace Clarity.Integrations
             }
 
             var accounts = api.GetHubs();
-            string hubName2 = t.GetParameterValue("BIM360 Account Name");
-            SkyScraperApiHub itemFolder = accounts.FirstOrDefault(h => h.Name.ToUpperInvariant() == hubName2.ToUpperInvariant());
+            string accountName = t.GetParameterValue("BIM360 Account Name");
+            SkyScraperApiHub itemFolder = accounts.FirstOrDefault(h => h.Name.ToUpperInvariant() == accountName.ToUpperInvariant());
 
             if (itemFolder != null)
             {
@@ -301,7 +301,7 @@ namespace Clarity.Integrations
             }
 
             throw new ClarityException(
-                "The specified BIM360 Hub: " + hubName2 +
+                "The specified BIM360 Hub: " + accountName +
                 " could not be seen by this oAuth user?", ClarityErrorCode.RetrieveParameterFailed, Task.TargetErrorType.Transient);
         }
 

@@ -19,13 +19,13 @@ namespace Clarity.Integrations
             try
             {
                 destFile.DeleteIfExists();
-                using (HttpClient h5 = new HttpClient(new HttpClientHandler()
+                using (HttpClient httpClient = new HttpClient(new HttpClientHandler()
                 {
                     Credentials = new NetworkCredential(user, password, domain)
                 }))
 
                 //Use the HttpCompletionOption as ResponseHeadersRead so that the reads will return when all the response header are retrieved
-                using (var responseClient = h5.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).Result)
+                using (var responseClient = httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).Result)
                 {
                     responseClient.EnsureSuccessStatusCode();
                     using (Stream contentStream = await responseClient.Content.ReadAsStreamAsync())

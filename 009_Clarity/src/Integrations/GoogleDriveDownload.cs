@@ -727,7 +727,7 @@ namespace Clarity.Integrations
             }
 
             var now = DateTime.UtcNow;
-            var yesterday = now.AddDays(-1 * Math.Abs(this._numberOfDays));
+            var cutOff = now.AddDays(-1 * Math.Abs(this._numberOfDays));
 
 
             if (_expressions.Count > 0)
@@ -748,7 +748,7 @@ namespace Clarity.Integrations
                 }
             }
 
-            if (_dateFilter && file.modified_at < yesterday)
+            if (_dateFilter && file.modified_at < cutOff)
             {
                 return false;
             }

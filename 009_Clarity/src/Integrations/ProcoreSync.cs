@@ -716,9 +716,9 @@ namespace Clarity.Integrations
         private bool extractServer(string folder, ref string server, ref string database)
         {
             var pwExpr = @"pw:\\\\(.+):([^\\]+)\\(.+)"; //pw:\\server:database\folderpath
-            Regex regex1 = new Regex(pwExpr, RegexOptions.IgnoreCase);
+            Regex regex = new Regex(pwExpr, RegexOptions.IgnoreCase);
 
-            var match = regex1.Match(folder);
+            var match = regex.Match(folder);
             if (match.Success)
             {
                 server = match.Groups[1].Value;

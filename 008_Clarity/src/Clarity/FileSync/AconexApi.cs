@@ -271,7 +271,7 @@ namespace Clarity.FileSync
         }
 
 
-        public IFileSync UploadNewVersion(IFileSync bff, UploadExistingFileDetails uploadFileDetails)
+        public IFileSync UploadNewVersion(IFileSync originalFile, UploadExistingFileDetails uploadFileDetails)
         {
             throw new NotSupportedException();
         }

@@ -106,7 +106,7 @@ namespace Clarity.FileSync
             throw new NotSupportedException();
         }
 
-        public IFileSync UploadNewVersion(IFileSync bff, UploadExistingFileDetails uploadFileDetails)
+        public IFileSync UploadNewVersion(IFileSync originalFile, UploadExistingFileDetails uploadFileDetails)
         {
             throw new NotSupportedException();
         }

@@ -61,7 +61,7 @@ namespace Dalrafen.FileSync
             throw new NotSupportedException();
         }
 
-        public IFileSync UploadNewVersion(IFileSync bff, UploadExistingFileDetails uploadFileDetails)
+        public IFileSync UploadNewVersion(IFileSync originalFile, UploadExistingFileDetails uploadFileDetails)
         {
             throw new NotSupportedException();
         }

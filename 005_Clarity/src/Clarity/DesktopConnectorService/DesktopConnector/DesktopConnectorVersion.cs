@@ -21,9 +21,9 @@ namespace Clarity.DesktopConnectorService.DesktopConnector
             if (!string.IsNullOrEmpty(version))
                 return version;
 
-            var version2 = getDesktopConnectorVersionFromFile();
-            if (!string.IsNullOrEmpty(version2))
-                return version2;
+            var versionFromFile = getDesktopConnectorVersionFromFile();
+            if (!string.IsNullOrEmpty(versionFromFile))
+                return versionFromFile;
 
             if (Is16PlusDesktopConnectorInstalled()) return "16.5.0.0";
 

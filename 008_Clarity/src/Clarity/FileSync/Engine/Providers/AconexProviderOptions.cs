@@ -87,15 +87,15 @@ namespace Clarity.FileSync.Engine.Providers
  
       this.AddMetadataMappingsLocator(locator);
       //Standard query objects for testing
-      var pro = new AconexQuery() { id = "author", name = "Created By", queryOperator = "=", value = "Sample Builders Co" };
-      var pr2 = new AconexQuery() { id = "filetype", name = "File Type", queryOperator = "=", value = "dwg" };
-      var pros = new List<AconexQuery>();
-      pros.Add(pr2);
-      pros.Add(pro);
+      var authorQuery = new AconexQuery() { id = "author", name = "Created By", queryOperator = "=", value = "Sample Builders Co" };
+      var fileTypeQuery = new AconexQuery() { id = "filetype", name = "File Type", queryOperator = "=", value = "dwg" };
+      var queries = new List<AconexQuery>();
+      queries.Add(fileTypeQuery);
+      queries.Add(authorQuery);
 
       this.Fields = new List<AconexField>();
 
-      _searchQuery = createQuery(pros);
+      _searchQuery = createQuery(queries);
 
       //using Standard Fields
       this.Fields = GetDefaultFieldTest();
