@@ -460,7 +460,6 @@ namespace Clarity.Integrations
         public void GetPlugInOptions(PlugIn plugIn)
         {
             // option defintion
-            PlugIn pi = plugIn;
 
             var caps = GetCapabilities();
             var config = GetConfiguration();
@@ -470,7 +469,7 @@ namespace Clarity.Integrations
             string defaultWindowsPlatform = PlugIn.defaultWindowsPlatformBeforeOAuthsImplemented;
 
             // populate this object with the respective params
-            pi.Set(caps, config, scopes, description, GetHelpURL(), true, "", null,
+            plugIn.Set(caps, config, scopes, description, GetHelpURL(), true, "", null,
                 defaultWindowsPlatform, "Synchronization", "DropBox Download", true, "");
 
 

@@ -699,14 +699,13 @@ namespace Clarity.Integrations
 
         private string getDestinationLocation(GoogleDriveFileFolderData model)
         {
-            string destPath = this._destinationPath;
             if (_createZip == false && ProjectWiseServerUtils.IsProjectWiseTarget(this._destinationPath) && _createSubfolders)
             {
                 return Path.Combine(this._destinationPath,
                     model.fileRelativePath.Path.Replace('/', '\\').Trim('\\'));
             }
 
-            return Path.Combine(destPath, model.name);
+            return Path.Combine(this._destinationPath, model.name);
         }
 
         private bool postFilter(IFileSync file)

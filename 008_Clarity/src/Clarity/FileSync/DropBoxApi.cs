@@ -104,8 +104,7 @@ namespace Clarity.FileSync
 
         IFileSync IFileSyncProviderApi.UploadNewFile(string baseFolder, UploadNewFileDetails uploadFileDetails, FileSyncRelativeFilePath uploadRelativePath)
         {   
-            var result = this.UploadNewFile(baseFolder, uploadFileDetails, uploadRelativePath);            
-            return result.Result;
+            return this.UploadNewFile(baseFolder, uploadFileDetails, uploadRelativePath).Result;
         }
 
         public async Task<IFileSync> UploadNewFile(string baseFolder, UploadFileDetails uploadFileDetails, FileSyncRelativeFilePath toUploadRelativePath)
