@@ -216,8 +216,8 @@ namespace Clarity.GlueDownload
             _createSubFolders = t.GetParameterBool("Create Subfolders", false);
             _fileWildcards = t.GetParamStringList("File Wildcards");
 
-            string dlvalue = t.GetParameterValue("Date Filter", "All Files");
-            _dateFilter = (dlvalue != "All Files");
+            string dateFilterValue = t.GetParameterValue("Date Filter", "All Files");
+            _dateFilter = (dateFilterValue != "All Files");
             if (_dateFilter)
             {
                 _numberOfDays = t.GetParameterDouble("Number of Days", 1.0);

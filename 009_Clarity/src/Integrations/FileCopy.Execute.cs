@@ -59,7 +59,7 @@ namespace Clarity.Integrations
                         t.OutputFiles.Add(target);
                     }
                     copied++;
-                    cx("Copied " + file + " to " + target);
+                    logWithoutHost("Copied " + file + " to " + target);
                 }
 
                 log("Copied " + copied + "/" + files.Length + " file(s) to " + _destinationPath, true);

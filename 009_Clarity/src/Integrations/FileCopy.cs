@@ -132,7 +132,7 @@ namespace Clarity.Integrations
             return TaskProcessorOptions.ReadTaskConfigXML("FileCopy-Config.xml", "Clarity.ClarityIntegrations");
         }
 
-        private void cx(string m)
+        private void logWithoutHost(string m)
         {
             // Passes the message to log without sending it to the host.
             log(m);
