@@ -27,8 +27,8 @@ namespace Clarity.Integrations
                 _oAuthTokenAccess = OAuthFileAccessorTokenAccess.Get(t.Server, t.AddToLog, t.GetClarityProjectId(), "DropBox");
                 var api = DropBoxApiLegacy.GetDropBoxAPILegacy(_oAuthTokenAccess, t.AddToLog);
 
-                t.AddToLog("Retrieving File(s) from DropBox: " + _boxFolder, true);
-                IList<IFileSync> files = api.GetFiles(_boxFolder, _includeSubfolders).Where(postFilter).ToList();
+                t.AddToLog("Retrieving File(s) from DropBox: " + _dropBoxFolder, true);
+                IList<IFileSync> files = api.GetFiles(_dropBoxFolder, _includeSubfolders).Where(postFilter).ToList();
                 IList<IFileSync> diskFiles = SyncTargetFolder.Files(_projectWiseConnection, _destinationPath, _includeSubfolders).Where(postFilter).ToList();
                 t.AddToLog("Determining synchronization of DropBox/Local files...", false);
                 SyncController.DetermineSync(files, diskFiles);

@@ -27,7 +27,7 @@ namespace Clarity.Integrations
         private string _artifactFolder;
         private CancellationToken _cancelToken;
         private DropBoxSynchOption _synchOption = DropBoxSynchOption.SynchronizeFiles;
-        private string _boxFolder;
+        private string _dropBoxFolder;
         private string _destinationPath = "";
         private IList<string> _fileWildcards = new List<string>();
         private double _numberOfDays = 30;
@@ -85,21 +85,21 @@ namespace Clarity.Integrations
 
             if (_synchOption != DropBoxSynchOption.UploadOnly)
             {
-                Parallel.ForEach(files, boxFile =>
+                Parallel.ForEach(files, dropBoxFile =>
                 {
-                    if (boxFile.Status == SyncEnums.SyncStatus.Outdated || boxFile.Status == SyncEnums.SyncStatus.NewFile)
+                    if (dropBoxFile.Status == SyncEnums.SyncStatus.Outdated || dropBoxFile.Status == SyncEnums.SyncStatus.NewFile)
                     {
                         string sourceFile = _destinationPath;
 
                         // create directory structure if mission
-                        if (!boxFile.fileRelativePath.IsEmpty())
+                        if (!dropBoxFile.fileRelativePath.IsEmpty())
                         {
-                            sourceFile = Path.Combine(sourceFile, boxFile.fileRelativePath.Path.Replace('/', '\\').TrimStart('\\'));
+                            sourceFile = Path.Combine(sourceFile, dropBoxFile.fileRelativePath.Path.Replace('/', '\\').TrimStart('\\'));
                         }
 
                         if (!isInsideFolder(_destinationPath, sourceFile))
                         {
-                            _currentTask.AddToLog("Skipping DropBox file outside the destination folder: " + boxFile.name, true);
+                            _currentTask.AddToLog("Skipping DropBox file outside the destination folder: " + dropBoxFile.name, true);
                             return;
                         }
 
@@ -125,13 +125,13 @@ namespace Clarity.Integrations
                             }
 
                         // overwrite destination dir path
-                        _currentTask.AddToLog("Downloading DropBox File: " + boxFile.name + " to " + sourceFile + "(" + boxFile.size.BytesToString() + ")", true);
+                        _currentTask.AddToLog("Downloading DropBox File: " + dropBoxFile.name + " to " + sourceFile + "(" + dropBoxFile.size.BytesToString() + ")", true);
 
-                        api.DownloadFileAsync(boxFile, sourceFile).Wait();
+                        api.DownloadFileAsync(dropBoxFile, sourceFile).Wait();
 
                         if (System.IO.File.Exists(sourceFile))
                         {
-                            sourceFile.SetLastWriteTimeUtcWithRetry(boxFile.modified_at);
+                            sourceFile.SetLastWriteTimeUtcWithRetry(dropBoxFile.modified_at);
                             Interlocked.Increment(ref filesDownloaded);
                         }
 
@@ -170,7 +170,7 @@ namespace Clarity.Integrations
                 {
                     _currentTask.AddToLog("Uploading a new file to DropBox: " + df.name + "(" + df.size.BytesToString() + ")", true);
 
-                    var t = api.UploadFileAsync(_boxFolder, df);
+                    var t = api.UploadFileAsync(_dropBoxFolder, df);
                     t.Wait();
 
                     if (t.Result)
@@ -242,26 +242,26 @@ namespace Clarity.Integrations
 
             if (simpleDownloadFiles.Count > 0)
 
-                foreach (IFileSync boxFile in simpleDownloadFiles)
+                foreach (IFileSync dropBoxFile in simpleDownloadFiles)
                 {
                     numberOfFiles++;
-                    _currentTask.AddToLog("=> Downloading File (" + numberOfFiles.ToString() + "/" + simpleDownloadFiles.Count + "): " + boxFile.name + "(" + boxFile.size.BytesToString() + ")", true);
+                    _currentTask.AddToLog("=> Downloading File (" + numberOfFiles.ToString() + "/" + simpleDownloadFiles.Count + "): " + dropBoxFile.name + "(" + dropBoxFile.size.BytesToString() + ")", true);
 
                     if (isProjWiseInput == false)
                     {
                         string baseFolder = _createZip ? tmpFolder : _destinationPath;
                         string directoryPath = baseFolder;
                         // create directory structure if mission
-                        if (boxFile.fileRelativePath.IsEmpty() == false)
+                        if (dropBoxFile.fileRelativePath.IsEmpty() == false)
                         {
-                            directoryPath = Path.Combine(directoryPath, boxFile.fileRelativePath.PathWithoutFileName.Replace('/', '\\').TrimStart('\\'));
+                            directoryPath = Path.Combine(directoryPath, dropBoxFile.fileRelativePath.PathWithoutFileName.Replace('/', '\\').TrimStart('\\'));
                         }
 
-                        string storagePath = Path.Combine(directoryPath, boxFile.name);
+                        string storagePath = Path.Combine(directoryPath, dropBoxFile.name);
 
                         if (!isInsideFolder(baseFolder, directoryPath) || !isInsideFolder(baseFolder, storagePath))
                         {
-                            _currentTask.AddToLog("Skipping DropBox file outside the destination folder: " + boxFile.name, true);
+                            _currentTask.AddToLog("Skipping DropBox file outside the destination folder: " + dropBoxFile.name, true);
                             continue;
                         }
 
@@ -283,11 +283,11 @@ namespace Clarity.Integrations
                             }
                         }
 
-                        api.DownloadFileAsync(boxFile, storagePath).Wait();
+                        api.DownloadFileAsync(dropBoxFile, storagePath).Wait();
 
                         if (File.Exists(storagePath))
                         {
-                            storagePath.SetLastWriteTimeUtcWithRetry(boxFile.modified_at);
+                            storagePath.SetLastWriteTimeUtcWithRetry(dropBoxFile.modified_at);
                             downloadedReallyFiles++;
                         }
 
@@ -298,16 +298,16 @@ namespace Clarity.Integrations
 
                         string directoryPath = tmpFolder;
                         // create directory structure if mission
-                        if (boxFile.fileRelativePath.IsEmpty() == false)
+                        if (dropBoxFile.fileRelativePath.IsEmpty() == false)
                         {
-                            directoryPath = Path.Combine(directoryPath, boxFile.fileRelativePath.PathWithoutFileName);
+                            directoryPath = Path.Combine(directoryPath, dropBoxFile.fileRelativePath.PathWithoutFileName);
                         }
 
-                        string storagePath = Path.Combine(directoryPath, boxFile.name);
+                        string storagePath = Path.Combine(directoryPath, dropBoxFile.name);
 
                         if (!isInsideFolder(tmpFolder, directoryPath) || !isInsideFolder(tmpFolder, storagePath))
                         {
-                            _currentTask.AddToLog("Skipping DropBox file outside the download folder: " + boxFile.name, true);
+                            _currentTask.AddToLog("Skipping DropBox file outside the download folder: " + dropBoxFile.name, true);
                             continue;
                         }
 
@@ -316,16 +316,16 @@ namespace Clarity.Integrations
                             Directory.CreateDirectory(directoryPath);
                         }
 
-                        api.DownloadFileAsync(boxFile, storagePath).Wait();
+                        api.DownloadFileAsync(dropBoxFile, storagePath).Wait();
 
                         if (File.Exists(storagePath))
                         {
                             if (!_createZip)
                             {
-                                _currentTask.AddToLog("Uploading " + boxFile.name + " to ProjectWise...", true);
+                                _currentTask.AddToLog("Uploading " + dropBoxFile.name + " to ProjectWise...", true);
 
                                 var cpup = new ProjectWiseUploadOptions.ClarityUploadParameters(
-                                            storagePath /*uploadFile*/, getDestinationLocation(boxFile) /*upToProjectWise*/,
+                                            storagePath /*uploadFile*/, getDestinationLocation(dropBoxFile) /*upToProjectWise*/,
                                             _createSubfolders /*createSubFolders*/,
                                             _createZip /*createZip*/,
                                             _versionedFile /*isVersionedFile*/,
@@ -334,7 +334,7 @@ namespace Clarity.Integrations
                                 if (ProjectWiseUploadUtils.doProjectWiseFileUpload(_projectWiseConnection, t.AddToLog, cpup) == false)
                                 {
                                     // exceptions are sent to the log
-                                    _currentTask.AddToLog($"Unable to upload {numberOfFiles} - {boxFile.name}.", true);
+                                    _currentTask.AddToLog($"Unable to upload {numberOfFiles} - {dropBoxFile.name}.", true);
                                 }
                                 else
                                 {
@@ -638,21 +638,21 @@ namespace Clarity.Integrations
             _synchOption = _currentTask.GetParameterEnum<DropBoxSynchOption>("Synchronize Option", DropBoxSynchOption.SynchronizeFiles);
 
             // get the folder id to sync
-            _boxFolder = _currentTask.GetParameterValue("DropBox Folder");
-            _boxFolder = _boxFolder.Replace('\\', '/');
+            _dropBoxFolder = _currentTask.GetParameterValue("DropBox Folder");
+            _dropBoxFolder = _dropBoxFolder.Replace('\\', '/');
 
-            if (_boxFolder.StartsWith("https://www.dropbox.com"))
+            if (_dropBoxFolder.StartsWith("https://www.dropbox.com"))
             {
-                _boxFolder = _boxFolder.Replace("https://www.dropbox.com/home", "");
-                _boxFolder = _boxFolder.Replace("https://www.dropbox.com/work", "");
+                _dropBoxFolder = _dropBoxFolder.Replace("https://www.dropbox.com/home", "");
+                _dropBoxFolder = _dropBoxFolder.Replace("https://www.dropbox.com/work", "");
             }
 
 
-            _boxFolder = System.Web.HttpUtility.UrlDecode(_boxFolder);
+            _dropBoxFolder = System.Web.HttpUtility.UrlDecode(_dropBoxFolder);
 
-            if (!_boxFolder.StartsWith("/"))
+            if (!_dropBoxFolder.StartsWith("/"))
             {
-                _boxFolder = "/" + _boxFolder;
+                _dropBoxFolder = "/" + _dropBoxFolder;
             }
 
 
