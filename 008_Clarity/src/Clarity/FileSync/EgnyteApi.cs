@@ -794,15 +794,15 @@ namespace Clarity.FileSync
                 {
                     CheckAndCreateFolder(egnyteFolderParent, relativePath);
                 }
-                var targetFolderPath2 = Path.Combine(relativePath, target);
+                var targetFolderPath = Path.Combine(relativePath, target);
 
                 if (!string.IsNullOrEmpty(relativePath))
                 {
-                    targetFolderPath2 = egnyteFolderParent + "/" + relativePath.Replace("\\", "/") + "/" + target;
+                    targetFolderPath = egnyteFolderParent + "/" + relativePath.Replace("\\", "/") + "/" + target;
                 }
                 else
                 {
-                    targetFolderPath2 = egnyteFolderParent + "/" + target;
+                    targetFolderPath = egnyteFolderParent + "/" + target;
                 }
 
                 //chunked is not compatible with records module agents cloued version, so using simple upload for all files
@@ -810,7 +810,7 @@ namespace Clarity.FileSync
 
                 Tuple<bool, string> result = null;
 
-                result = UploadSimple(targetFolderPath2, uploadFileDetails.FullFilenameToUpload, fileInfo.LastWriteTimeUtc);
+                result = UploadSimple(targetFolderPath, uploadFileDetails.FullFilenameToUpload, fileInfo.LastWriteTimeUtc);
 
                 if (!result.Item1)
                 {
