@@ -412,8 +412,7 @@ namespace Clarity.FileSync
                 return string.Empty;
             }
 
-            string noHTMLString = Regex.Replace(originalContent, "<.*?>", string.Empty);
-            return noHTMLString;
+            return Regex.Replace(originalContent, "<.*?>", string.Empty);
         }
     }
 }

@@ -308,8 +308,7 @@ namespace Clarity.FileSync
 
         private string getRelPath(string fileName)
         {
-            var relPath = Path.GetDirectoryName(fileName.Replace(spSiteUrlDetails.WebUrl, "")).Trim('\\');
-            return relPath;
+            return Path.GetDirectoryName(fileName.Replace(spSiteUrlDetails.WebUrl, "")).Trim('\\');
         }
 
         private class SharepointColumns
@@ -419,8 +418,7 @@ namespace Clarity.FileSync
             if (skipFields.Count > 0 )
                 log($"Skipping field value set for because column is read-only Sharepoint list: " + string.Join(",", skipFields), false);
 
-            var jsonFields = body.ToString(Formatting.None);
-            return jsonFields;
+            return body.ToString(Formatting.None);
         }
 
         private SharepointDocument lookForEscapedDataFile(string fileName)

@@ -874,8 +874,7 @@ namespace Clarity.FileSync.Engine
                 }
                 if (file.size <= 0)
                     seResultsLine = "No File Size";
-                var reportLine = new SyncEngineResults.UnifiedSyncReportLine { Action = seResultsLine, Type = SyncEngineResults.ReportEntryType.FILE.ToString(), Name = file.name, Path = file.fileRelativePath.Path, Details = toSource ? "To Left Side" : "To Right Side", CompareResult = SyncEnums.SyncEnumToString(file.Status), CompareResultDetails = SyncEnums.SyncStatusChangeTypeEnumToString(file.SyncStatusChangeType) };
-                return reportLine;
+                return new SyncEngineResults.UnifiedSyncReportLine { Action = seResultsLine, Type = SyncEngineResults.ReportEntryType.FILE.ToString(), Name = file.name, Path = file.fileRelativePath.Path, Details = toSource ? "To Left Side" : "To Right Side", CompareResult = SyncEnums.SyncEnumToString(file.Status), CompareResultDetails = SyncEnums.SyncStatusChangeTypeEnumToString(file.SyncStatusChangeType) };
             }
             catch (Exception ex)
             {
