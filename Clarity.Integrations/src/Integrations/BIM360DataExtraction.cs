@@ -247,7 +247,7 @@ namespace Clarity.Integrations
                 t.AddToLog("Encountered Error: " + ex.Message, true);
                 t.AddToLog(ex.StackTrace, false);
                 t.ErrorMessage = ex.Message;
-                t.ErrorNumber = (int)1;
+                t.ErrorNumber = 1;
                 t.ErrorType = Task.TargetErrorType.Transient;
                 return false;
             }
@@ -257,7 +257,7 @@ namespace Clarity.Integrations
                 t.AddToLog(msg, true);
                 t.AddToLog(ex.StackTrace, false);
                 t.ErrorMessage = msg;
-                t.ErrorNumber = (int)1;
+                t.ErrorNumber = 1;
                 t.ErrorType = Task.TargetErrorType.Persistent;
                 return false;
             }
@@ -292,8 +292,8 @@ namespace Clarity.Integrations
             }
 
             var accounts = api.GetHubs();
-            string hubName2 = t.GetParameterValue("BIM360 Account Name");
-            SkyScraperApiHub itemFolder = accounts.FirstOrDefault(h => h.Name.ToUpperInvariant() == hubName2.ToUpperInvariant());
+            string accountName = t.GetParameterValue("BIM360 Account Name");
+            SkyScraperApiHub itemFolder = accounts.FirstOrDefault(h => h.Name.ToUpperInvariant() == accountName.ToUpperInvariant());
 
             if (itemFolder != null)
             {
@@ -301,7 +301,7 @@ namespace Clarity.Integrations
             }
 
             throw new ClarityException(
-                "The specified BIM360 Hub: " + hubName2 +
+                "The specified BIM360 Hub: " + accountName +
                 " could not be seen by this oAuth user?", ClarityErrorCode.RetrieveParameterFailed, Task.TargetErrorType.Transient);
         }
 

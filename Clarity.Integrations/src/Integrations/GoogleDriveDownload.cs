@@ -699,14 +699,13 @@ namespace Clarity.Integrations
 
         private string getDestinationLocation(GoogleDriveFileFolderData model)
         {
-            string destPath = this._destinationPath;
             if (_createZip == false && ProjectWiseServerUtils.IsProjectWiseTarget(this._destinationPath) && _createSubfolders)
             {
                 return Path.Combine(this._destinationPath,
                     model.fileRelativePath.Path.Replace('/', '\\').Trim('\\'));
             }
 
-            return Path.Combine(destPath, model.name);
+            return Path.Combine(this._destinationPath, model.name);
         }
 
         private bool postFilter(IFileSync file)
@@ -727,7 +726,7 @@ namespace Clarity.Integrations
             }
 
             var now = DateTime.UtcNow;
-            var yesterday = now.AddDays(-1 * Math.Abs(this._numberOfDays));
+            var cutOff = now.AddDays(-1 * Math.Abs(this._numberOfDays));
 
 
             if (_expressions.Count > 0)
@@ -748,7 +747,7 @@ namespace Clarity.Integrations
                 }
             }
 
-            if (_dateFilter && file.modified_at < yesterday)
+            if (_dateFilter && file.modified_at < cutOff)
             {
                 return false;
             }

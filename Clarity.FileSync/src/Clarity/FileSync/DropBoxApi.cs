@@ -104,14 +104,12 @@ namespace Clarity.FileSync
 
         IFileSync IFileSyncProviderApi.UploadNewFile(string baseFolder, UploadNewFileDetails uploadFileDetails, FileSyncRelativeFilePath uploadRelativePath)
         {   
-            var result = this.UploadNewFile(baseFolder, uploadFileDetails, uploadRelativePath);            
-            return result.Result;
+            return this.UploadNewFile(baseFolder, uploadFileDetails, uploadRelativePath).Result;
         }
 
         public async Task<IFileSync> UploadNewFile(string baseFolder, UploadFileDetails uploadFileDetails, FileSyncRelativeFilePath toUploadRelativePath)
         {
-            var uploadFileResult = await UploadFileAsync(baseFolder, uploadFileDetails, toUploadRelativePath.Path);            
-            return uploadFileResult;   
+            return await UploadFileAsync(baseFolder, uploadFileDetails, toUploadRelativePath.Path);
         }
 
         public IFileSync UploadNewVersion(IFileSync originalFile, UploadExistingFileDetails uploadFileDetails)
@@ -297,7 +295,7 @@ namespace Clarity.FileSync
                         downloadedBytes += bytesRead;
                         fs.Write(fileAsBytes, 0, bytesRead);
                         var localFsPercent = (100 * (ulong)fs.Length) / fileSize;
-                        if (localFsPercent % ((ulong)10) == 0)
+                        if (localFsPercent % 10 == 0)
                         {
                             log($"Downloading {f.name} Progress: {localFsPercent}%", false);
                         }

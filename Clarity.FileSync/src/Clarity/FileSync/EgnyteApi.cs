@@ -92,11 +92,11 @@ namespace Clarity.FileSync
                     requestComplete = RestHelper.ExecuteRequest(GetEgnyteAPIClient(), request, out folderResponse);
                 }, new List<Type> { typeof(RESTTooManyCallsException) });
 
-            _UNIQUE_REQ.Push("DELETE:" + ":/pubapi/v1/fs/" + ((FileSyncRelativeFilePath)fileSync.fileRelativePath).Path);
+            _UNIQUE_REQ.Push("DELETE:" + ":/pubapi/v1/fs/" + fileSync.fileRelativePath.Path);
 
             if (!requestComplete)
             {
-                log("Error Deleting file: " + ((FileSyncRelativeFilePath)fileSync.fileRelativePath).Path + ": "
+                log("Error Deleting file: " + fileSync.fileRelativePath.Path + ": "
                     + folderResponse, true);
                 return false;
             }
@@ -381,14 +381,12 @@ namespace Clarity.FileSync
                 else if (response.StatusCode == System.Net.HttpStatusCode.PartialContent)
                 {
                     //save the file out
-                    var raw = await response.Content.ReadAsByteArrayAsync();
-                    return raw;
+                    return await response.Content.ReadAsByteArrayAsync();
                 }
                 else if (response.StatusCode == System.Net.HttpStatusCode.OK)
                 {
                     //save the file out
-                    var raw = await response.Content.ReadAsByteArrayAsync();
-                    return raw;
+                    return await response.Content.ReadAsByteArrayAsync();
                 }
                 else if (response.StatusCode == System.Net.HttpStatusCode.Accepted)    //EG-35231: Egnyte sends the file but says it's not ready for us to download it
                 {
@@ -796,15 +794,15 @@ namespace Clarity.FileSync
                 {
                     CheckAndCreateFolder(egnyteFolderParent, relativePath);
                 }
-                var targetFolderPath2 = Path.Combine(relativePath, target);
+                var targetFolderPath = Path.Combine(relativePath, target);
 
                 if (!string.IsNullOrEmpty(relativePath))
                 {
-                    targetFolderPath2 = egnyteFolderParent + "/" + relativePath.Replace("\\", "/") + "/" + target;
+                    targetFolderPath = egnyteFolderParent + "/" + relativePath.Replace("\\", "/") + "/" + target;
                 }
                 else
                 {
-                    targetFolderPath2 = egnyteFolderParent + "/" + target;
+                    targetFolderPath = egnyteFolderParent + "/" + target;
                 }
 
                 //chunked is not compatible with records module agents cloued version, so using simple upload for all files
@@ -812,7 +810,7 @@ namespace Clarity.FileSync
 
                 Tuple<bool, string> result = null;
 
-                result = UploadSimple(targetFolderPath2, uploadFileDetails.FullFilenameToUpload, fileInfo.LastWriteTimeUtc);
+                result = UploadSimple(targetFolderPath, uploadFileDetails.FullFilenameToUpload, fileInfo.LastWriteTimeUtc);
 
                 if (!result.Item1)
                 {

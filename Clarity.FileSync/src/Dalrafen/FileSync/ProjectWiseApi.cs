@@ -21,8 +21,7 @@ namespace Dalrafen.FileSync
 
         internal static ProjectWiseApi GetProjectWiseApi(ProjectWiseConnection projectWiseConnection, Action<string, bool> logF)
         {
-            var pwApi = new ProjectWiseApi(projectWiseConnection, logF);
-            return pwApi;
+            return new ProjectWiseApi(projectWiseConnection, logF);
         }
 
         public List<IFileSync> GetFiles(IFileSyncSearchParameters searchParameters)
@@ -62,7 +61,7 @@ namespace Dalrafen.FileSync
             throw new NotSupportedException();
         }
 
-        public IFileSync UploadNewVersion(IFileSync bff, UploadExistingFileDetails uploadFileDetails)
+        public IFileSync UploadNewVersion(IFileSync originalFile, UploadExistingFileDetails uploadFileDetails)
         {
             throw new NotSupportedException();
         }
