@@ -30,8 +30,7 @@ namespace Clarity.ScriptTasks
         {
             Type t = asm.GetType(fullTypeName, false, true);
             if (t == null) { return null; }
-            MethodInfo result = t.GetMethod(methodName, flags, null, args.ToArray(), null);
-            return result;
+            return t.GetMethod(methodName, flags, null, args.ToArray(), null);
         }
 
         internal static MethodInfo LookupMethod(Type t
@@ -39,8 +38,7 @@ namespace Clarity.ScriptTasks
             , BindingFlags flags
             , IList<Type> args)
         {
-            MethodInfo result = t.GetMethod(methodName, flags, null, args.ToArray(),null);
-            return result;
+            return t.GetMethod(methodName, flags, null, args.ToArray(),null);
         }
 
         internal static bool PropertyExists(Type t, string propertyName, BindingFlags flags)

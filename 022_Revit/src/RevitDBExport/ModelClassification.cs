@@ -27,8 +27,7 @@ internal static class ModelClassification
         doc.Application.WriteJournalComment("Attempting to determine classification of model...", false);
         var viewsResult = getResultFromViews(doc);
         var elemResult = getResultFromElements(doc);
-        var result = viewsResult != ModelClassEnum.Unknown ? viewsResult : elemResult;
-        return result;
+        return viewsResult != ModelClassEnum.Unknown ? viewsResult : elemResult;
     }
 
     private static ModelClassEnum getResultFromViews(Document doc)

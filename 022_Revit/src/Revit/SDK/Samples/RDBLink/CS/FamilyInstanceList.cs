@@ -165,8 +165,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
                 SpatialElementCalculationPoint scpt = cpts.FirstElement() as SpatialElementCalculationPoint;
                 if (null != scpt)
                 {
-                    XYZ cpt = scpt.Position;
-                    return cpt;
+                    return scpt.Position;
                 }
                 throw new ApplicationException("Did not find expected Room Calculation Point in family!");
             }
