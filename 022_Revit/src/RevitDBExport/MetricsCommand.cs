@@ -277,7 +277,7 @@ namespace RevitDBExport
                     .OfCategory(BuiltInCategory.OST_Lines)
                     .ToElements().Count(e => e.OwnerViewId != ElementId.InvalidElementId);
 
-                metrics["# of Detail Lines"] = (float)count;
+                metrics["# of Detail Lines"] = count;
             }
             catch (Exception e)
             {

@@ -36,7 +36,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
 	        row[APIObjectList.ColumnRes("ColN_CST_ModelReferenceId")] = APIObjectList.ActiveDocumentId;
 	        row[APIObjectList.ColumnRes("ColN_CST_ElementId")] = GetElementId(element);
 	        row[APIObjectList.ColumnRes("ColN_CST_ElementGuid")] = element.UniqueId;
-	        row[APIObjectList.ColumnRes("ColN_CST_FamilyId")] = GetUniqueIdValue((Element)fs.Family);
+	        row[APIObjectList.ColumnRes("ColN_CST_FamilyId")] = GetUniqueIdValue(fs.Family);
 
 		      //This one is specific to export symbol, and uses the name overriding logic of Export in the parent classes
 		      //that handles how to handle null type instances where the family type is sometimes displayed as a string
