@@ -91,9 +91,8 @@ namespace Revit.SDK.Samples.RDBLink.CS
 
             BuiltInCategory c = ElementList.GetCategoryId(element);
 
-            // Only elements whose category, compared as a long, equals one of these two values
-            // pass.
-            if ((long)c != -2000023 && (long)c != -2000014)
+            // Only doors and windows pass.
+            if (c != BuiltInCategory.OST_Doors && c != BuiltInCategory.OST_Windows)
                 return false;
 
             // must have a phase...
