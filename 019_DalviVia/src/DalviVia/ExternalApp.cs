@@ -190,17 +190,17 @@ namespace DalviVia
                                                              Assembly.GetExecutingAssembly().Location, "DalviVia.StartServerCommand")
         {
           ToolTip = "Start the Clarity Task Server"
-        }; var startButton = startCommandData;
+        };
 
-        panel.AddItem(startButton);
+        panel.AddItem(startCommandData);
 
         PushButtonData aboutData = new PushButtonData("ClarityAbout", "About Clarity", 
                                                       Assembly.GetExecutingAssembly().Location, "DalviVia.AboutCommand") {
           ToolTip = "About the Clarity Task Server",
           LongDescription = "NOTE: The dialog may be suppressed if the task server is currently running."
-        }; var aboutButton = aboutData;
+        };
 
-        panel.AddItem(aboutButton);
+        panel.AddItem(aboutData);
 
       }
       catch (Exception ex)
