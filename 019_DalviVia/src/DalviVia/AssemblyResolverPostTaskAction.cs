@@ -17,9 +17,9 @@ namespace DalviVia
 		private Action<string> _logF;
 		private string _ptaDir;
 
-		public AssemblyResolverPostTaskAction(Action<string> p)
+		public AssemblyResolverPostTaskAction(Action<string> logF)
 		{
-			_logF = p;
+			_logF = logF;
 			initializePTADirectory();
 		}
 

@@ -91,7 +91,7 @@ namespace DalviVia
                 log(m);
             });
 
-            var postTskActNameRes = new AssemblyResolverPostTaskAction((m) =>
+            var postTaskActionResolver = new AssemblyResolverPostTaskAction((m) =>
             {
                 log(m);
             });
@@ -109,7 +109,7 @@ namespace DalviVia
             _assemblyResolvers.Add(libsResolver);
             _assemblyResolvers.Add(fallbackResolver);
             _assemblyResolvers.Add(modelCheckerResolver);
-            _assemblyResolvers.Add(postTskActNameRes);
+            _assemblyResolvers.Add(postTaskActionResolver);
             _assemblyResolvers.Add(pyRevitResolver);
            
         }

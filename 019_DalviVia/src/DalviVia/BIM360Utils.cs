@@ -14,8 +14,8 @@ namespace DalviVia
         {
             string subKeyAddin = String.Format(@"SOFTWARE\Autodesk\Revit\{0}\Add-Ons\", RevitApplication.GetRevitVersion());
             //Sets names to search for in regsitry
-            string validNavisworksPath1 = @"Collaboration for Revit";
-            string validNavisworksPath2 = @"Cloud Models for Revit";
+            string collaborationAddinName = @"Collaboration for Revit";
+            string cloudModelsAddinName = @"Cloud Models for Revit";
             //Variable that returns the value
             string collaborationPath = string.Empty;
             //Read in addin numbers from the registry
@@ -29,7 +29,7 @@ namespace DalviVia
                     try
                     {
                         //Find the add-on key whose name matches one of the collaboration names
-                        if (keyName.ToUpper().Contains(validNavisworksPath1.ToUpper()) || keyName.ToUpper().Contains(validNavisworksPath2.ToUpper()))
+                        if (keyName.ToUpper().Contains(collaborationAddinName.ToUpper()) || keyName.ToUpper().Contains(cloudModelsAddinName.ToUpper()))
                         {
                             string registryPath = subKeyAddin + string.Format(@"\{0}", keyName);
                             using (RegistryKey registryKeyValues = Registry.LocalMachine.OpenSubKey(registryPath, false))

@@ -225,19 +225,19 @@ namespace DalviVia
                 return;
             }
 
-            var p1 = System.Diagnostics.Process.GetProcesses().FirstOrDefault(pp => pp.ProcessName.StartsWith("ClarityTaskTray"));
-            if (p1 == null)
+            var trayProcess = System.Diagnostics.Process.GetProcesses().FirstOrDefault(pp => pp.ProcessName.StartsWith("ClarityTaskTray"));
+            if (trayProcess == null)
             {
                 return; // we are not started from the user
             }
 
             try
             {
-                var power1a = ProcessUtils.GetProcessOwner(System.Diagnostics.Process.GetCurrentProcess().Id);
-                var power1b = ProcessUtils.GetProcessOwner(p1.Id);
-                var power1c = UserUtils.GetWindowsSessionUserName(System.Diagnostics.Process.GetCurrentProcess().SessionId, true);
-                log(string.Format("Current user {0}, Active Windows User: {1}", power1a, power1c), false);
-                if (UserUtils.IsSame(power1a, power1c) == true)
+                var currentUser = ProcessUtils.GetProcessOwner(System.Diagnostics.Process.GetCurrentProcess().Id);
+                var trayOwner = ProcessUtils.GetProcessOwner(trayProcess.Id);
+                var activeWindowsUser = UserUtils.GetWindowsSessionUserName(System.Diagnostics.Process.GetCurrentProcess().SessionId, true);
+                log(string.Format("Current user {0}, Active Windows User: {1}", currentUser, activeWindowsUser), false);
+                if (UserUtils.IsSame(currentUser, activeWindowsUser) == true)
                 {
                     return; //we are running as the user directly.
                 }
@@ -3730,7 +3730,7 @@ namespace DalviVia
                     }
                     var viewIds = new ViewSet();
                     viewIds.Insert(v);
-                    var wilOptions = new DWFXExportOptions
+                    var dwfxOptions = new DWFXExportOptions
                     {
                         ExportingAreas = true,
                         ExportObjectData = true,
@@ -3740,7 +3740,7 @@ namespace DalviVia
                         PaperFormat = ExportPaperFormat.Default,
                         PortraitLayout = false
                     };
-                    _originalDoc.Export(Path.GetTempPath(), "junk.dwfx", viewIds, wilOptions);
+                    _originalDoc.Export(Path.GetTempPath(), "junk.dwfx", viewIds, dwfxOptions);
                     var imageExport = new ImageExportOptions()
                     {
                         ExportRange = ExportRange.SetOfViews,
