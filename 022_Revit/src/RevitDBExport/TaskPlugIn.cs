@@ -129,14 +129,14 @@ namespace RevitDBExport
             {
                 Stream strm = Assembly.GetExecutingAssembly().
                      GetManifestResourceStream("RevitDBExport.DBExport-Config.xml");
-                String prxs = null;
+                String configXml = null;
 
                 using (StreamReader reader = new StreamReader(strm))
                 {
-                    prxs = reader.ReadToEnd();
+                    configXml = reader.ReadToEnd();
                 }
 
-                return prxs;
+                return configXml;
             }
             catch (Exception ex)
             {

@@ -187,11 +187,11 @@ namespace Revit.SDK.Samples.RDBLink.CS
                     //  build query string for phase to select corresponding phase in linked model and other criteria
                     //  as we are using the CST Instance flat table, this trusts that the phasecreated and phasedemolished
                     //  are sequential.
-                    string jointlhaseQuery = buildFamilyInstanceSelection((int)linkedMod[modelColName], p, linkedDCT);
-                    if (jointlhaseQuery != null)
+                    string phaseQuery = buildFamilyInstanceSelection((int)linkedMod[modelColName], p, linkedDCT);
+                    if (phaseQuery != null)
                     {
                         //  Get Table of Familyinstances from Main (i.e. linked model for the Space Export 2/19/2018)
-                        DataRow[] FamInstanceRows = fitable.Select(jointlhaseQuery);
+                        DataRow[] FamInstanceRows = fitable.Select(phaseQuery);
                         //  foreach item in family instance table, insert a new CST Space or Area and NC_CST_spaceanns rows. 
                         foreach (DataRow fiRow in FamInstanceRows)
                         {
@@ -240,7 +240,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
                                 } //  for the normal non-quantity associations - individual items rather than when at the quantity level
                             }
                         }  //   Foreach Family Instance
-                    } // endif jointlhaseQuery <> null
+                    } // endif phaseQuery <> null
                 }  //  foreach Phase
             }  // foreach relevant linked model
             return;
