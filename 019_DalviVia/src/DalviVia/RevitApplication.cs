@@ -164,9 +164,9 @@ namespace DalviVia
             return _app;
         }
 
-        internal void CopyModel(ModelPath mp, string targetFile, bool v)
+        internal void CopyModel(ModelPath mp, string targetFile, bool overwrite)
         {
-            _app.CopyModel(mp, targetFile, v);
+            _app.CopyModel(mp, targetFile, overwrite);
         }
 
         internal Document OpenDocumentFile(ModelPath mp, OpenOptions options)
@@ -201,9 +201,9 @@ namespace DalviVia
             doc.SaveAs(newPath, sao);
         }
 
-        internal void WriteJournalComment(string v1, bool v2)
+        internal void WriteJournalComment(string comment, bool timeStamp)
         {
-            _app.WriteJournalComment(v1, v2);
+            _app.WriteJournalComment(comment, timeStamp);
         }
     }
 }

@@ -259,11 +259,11 @@ namespace Telsavia.RevitTaskPlugins
             //iterate through all printers, is there one that looks like DriverName?
             System.Boolean isInstalled = false;
             List<String> installedDriverNames = new List<string>();
-            foreach (var x in PrinterSettings.InstalledPrinters)
+            foreach (var printer in PrinterSettings.InstalledPrinters)
             {
-                String y = ((String)x).ToUpper().Replace(" ", String.Empty);
-                installedDriverNames.Add(y);
-                if (y == DriverNameU)
+                String installedName = ((String)printer).ToUpper().Replace(" ", String.Empty);
+                installedDriverNames.Add(installedName);
+                if (installedName == DriverNameU)
                 { isInstalled = true; }
             }
 
