@@ -910,7 +910,7 @@ namespace DalviVia
                                                 _resourceSharingMutex = new Mutex();
 
                                             }
-                                            var newMutex = "{96188ffc-0348-49a2-94c6-8d854786f502}" + config.HasUserSpecificResources + _pdfDriver;
+                                            var newMutex = PDFDriverExists.TASKSERVERMUTEX_USERSPECIFICRESOURCES + config.HasUserSpecificResources + _pdfDriver;
                                             if(_resourceSharingMutexName != newMutex)
                                             {
                                                 log($"Aquiring mutex {newMutex}", true);
