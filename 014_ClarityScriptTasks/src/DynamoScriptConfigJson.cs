@@ -50,12 +50,12 @@ namespace Clarity.ScriptTasks
             XmlDocument doc = new XmlDocument();
             System.Xml.XmlElement e = doc.CreateElement("TaskParameters");
             doc.AppendChild(e);
-            var controlHeading = createComboParam(doc, OPEN_LIVE_LOCAL, "No", new string[] { "No", "Yes" });
-            controlHeading.Attributes["hintTip"].Value = OPEN_LIVE_LOCAL_HINT;
-            e.AppendChild(controlHeading);
-            var controlHeading2 = createComboParam(doc, REQUIRE_ACTIVE_VIEW, "No", new string[] { "No", "Yes" });
-            controlHeading2.Attributes["hintTip"].Value = "Choose this option if the Dynamo Script requires the view be active.";
-            e.AppendChild(controlHeading2);
+            var openLiveLocalParam = createComboParam(doc, OPEN_LIVE_LOCAL, "No", new string[] { "No", "Yes" });
+            openLiveLocalParam.Attributes["hintTip"].Value = OPEN_LIVE_LOCAL_HINT;
+            e.AppendChild(openLiveLocalParam);
+            var activeViewParam = createComboParam(doc, REQUIRE_ACTIVE_VIEW, "No", new string[] { "No", "Yes" });
+            activeViewParam.Attributes["hintTip"].Value = "Choose this option if the Dynamo Script requires the view be active.";
+            e.AppendChild(activeViewParam);
 
             List<DynamoJsonNode> nodes = _json.Nodes;
             if (nodes == null)
@@ -172,11 +172,11 @@ namespace Clarity.ScriptTasks
                                 break; //This one needs to be declared as an input.
                             var selIdx = node.SelectedIndex;
                             nodeValue = lookupCategoryIndex(selIdx);
-                            var textParamA = createTextParam(doc, nname, nodeValue);
-                            var attrA0 = doc.CreateAttribute("autocomplete");
-                            attrA0.Value = "SELECT DISTINCT Name FROM Categories ORDER BY Name";
-                            textParamA.Attributes.Append(attrA0); //For Greg SQL autocomplete function
-                            e.AppendChild(textParamA);
+                            var categoryParam = createTextParam(doc, nname, nodeValue);
+                            var autocompleteAttr = doc.CreateAttribute("autocomplete");
+                            autocompleteAttr.Value = "SELECT DISTINCT Name FROM Categories ORDER BY Name";
+                            categoryParam.Attributes.Append(autocompleteAttr); //For Greg SQL autocomplete function
+                            e.AppendChild(categoryParam);
                             InputNodes.Add(new DynamoConfigNode { Id = node.Id });
                             break;
                         //Revit ElementTypes Selector

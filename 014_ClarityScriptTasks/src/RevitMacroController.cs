@@ -52,12 +52,12 @@ namespace Clarity.ScriptTasks
             // First look specifically for the named module.
             UIMacroManager mgr = UIMacroManager.GetMacroManager(new UIApplication(_app));
             bool foundModuleAndMacro = false;
-            foreach (MacroModule module1 in mgr.MacroManager)
+            foreach (MacroModule macroModule in mgr.MacroManager)
             {
                 // This shows the module names the same as if you had installed them via the Macro Manager.
-                if (module1.Name.ToUpper() == module.ToUpper())
+                if (macroModule.Name.ToUpper() == module.ToUpper())
                 {
-                    Macro mac = module1.GetMacro(macro);
+                    Macro mac = macroModule.GetMacro(macro);
                     if (mac != null)
                     {
                         foundModuleAndMacro = true;
@@ -294,8 +294,8 @@ namespace Clarity.ScriptTasks
 
             try
             {
-                var fileinfo = new FileInfo(Process.GetCurrentProcess().MainModule.FileName).Directory;
-                return fileinfo.Name.Substring(0, fileinfo.Name.LastIndexOf(' ')).Trim();
+                var exeFolder = new FileInfo(Process.GetCurrentProcess().MainModule.FileName).Directory;
+                return exeFolder.Name.Substring(0, exeFolder.Name.LastIndexOf(' ')).Trim();
             }
             catch (Exception e)
             {
