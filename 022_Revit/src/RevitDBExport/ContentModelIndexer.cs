@@ -312,8 +312,8 @@ namespace RevitDBExport
                     {
                         lstSymbols.Add(new FamilyInstanceFilter(_doc, eid));
                     }
-                    LogicalOrFilter msvf = new LogicalOrFilter(lstSymbols);
-                    int count = new FilteredElementCollector(_doc).WherePasses(msvf).GetElementCount();
+                    LogicalOrFilter symbolFilter = new LogicalOrFilter(lstSymbols);
+                    int count = new FilteredElementCollector(_doc).WherePasses(symbolFilter).GetElementCount();
 
                     existingUsage["UsageCount"] = count;
                 }
@@ -334,7 +334,7 @@ namespace RevitDBExport
 
         DataRow[] lookupStandard(int catId, string name)
         {
-            return _standards.Select("CategoryId=" + catId.ToString() + " AND Filename='" + unescapeSQL(name) + "'");
+            return _standards.Select("CategoryId=" + catId.ToString() + " AND Filename='" + escapeSQL(name) + "'");
         }
 
         DataRow lookupExistingUsage(int contentId)
@@ -358,7 +358,7 @@ namespace RevitDBExport
             }
         }
 
-        string unescapeSQL(string input)
+        string escapeSQL(string input)
         {
             return input.Replace("'", "''");
         }
@@ -369,16 +369,16 @@ namespace RevitDBExport
 			SqlCommand com = _sql.CreateCommand();
 			_standards = new DataTable(tablename);
 			SqlDataAdapter adapterStandard = new SqlDataAdapter(com);
-			SqlCommandBuilder cmdBuild2 = new SqlCommandBuilder(adapterStandard);
-			cmdBuild2.QuotePrefix = "[";
-            cmdBuild2.QuoteSuffix = "]";
+			SqlCommandBuilder standardCmdBuilder = new SqlCommandBuilder(adapterStandard);
+			standardCmdBuilder.QuotePrefix = "[";
+            standardCmdBuilder.QuoteSuffix = "]";
 
-            cmdBuild2.DataAdapter.SelectCommand.CommandText = "SELECT * FROM " + tablename + 
+            standardCmdBuilder.DataAdapter.SelectCommand.CommandText = "SELECT * FROM " + tablename + 
                 " WHERE ProjectId IS NULL";
-            cmdBuild2.DataAdapter.SelectCommand.CommandText += 
+            standardCmdBuilder.DataAdapter.SelectCommand.CommandText += 
                 " OR ProjectId=@projectId";
-            cmdBuild2.DataAdapter.SelectCommand.Parameters.AddWithValue("@projectId", ProjectId ?? "");
-            cmdBuild2.RefreshSchema();
+            standardCmdBuilder.DataAdapter.SelectCommand.Parameters.AddWithValue("@projectId", ProjectId ?? "");
+            standardCmdBuilder.RefreshSchema();
 
             adapterStandard.Fill(_standards);
             if(_standards.Rows.Count == 0)

@@ -70,7 +70,7 @@ namespace RevitDBExport
                 if (sqlCon == null)
                     throw new ApplicationException("Unable to get database connection!");
 
-                int favsIndexed = 0;
+                int familiesIndexed = 0;
                 int errors = 0;
                 int updated = 0;
                 string parentId = null;
@@ -80,28 +80,28 @@ namespace RevitDBExport
 
                 foreach (var folder in folders)
                 {
-                    ContentIndexer cI = new ContentIndexer(_doc.Application, sqlCon, folder, parentId, log)
+                    ContentIndexer indexer = new ContentIndexer(_doc.Application, sqlCon, folder, parentId, log)
                     {
                         ForceRescan = t.GetParameterBool("Force Rescan", false),
                         CleanupOldEntries = t.GetParameterBool("Clean Old Entries", false),
                         ExtractThumbnails = true,
                     };
-                    cI.CustomParameter = t.GetParameterValue("Custom Parameter", "").Trim();
+                    indexer.CustomParameter = t.GetParameterValue("Custom Parameter", "").Trim();
 
-                    cI.Execute();
+                    indexer.Execute();
 
-                    favsIndexed += cI.FamilyCount;
-                    errors += cI.ErrorCount;
-                    updated += cI.UpdatedCount;
+                    familiesIndexed += indexer.FamilyCount;
+                    errors += indexer.ErrorCount;
+                    updated += indexer.UpdatedCount;
 
-                    if (cI.ErrorCount > 0)
+                    if (indexer.ErrorCount > 0)
                     {
                         t.ErrorType = Task.TargetErrorType.Script;
-                        t.ErrorMessage = t.ErrorMessage + "Encountered " + cI.ErrorCount + " errors processing " + folder + ". ";
+                        t.ErrorMessage = t.ErrorMessage + "Encountered " + indexer.ErrorCount + " errors processing " + folder + ". ";
                     }
                 }
 
-                if (favsIndexed == 0)
+                if (familiesIndexed == 0)
                 {
                     t.ErrorMessage = "There were no families found in the specified folder(s).";
                     t.ErrorType = Task.TargetErrorType.Script;

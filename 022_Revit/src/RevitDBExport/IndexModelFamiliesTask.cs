@@ -44,35 +44,35 @@ namespace RevitDBExport
 				string parentId = null;
 				parentId = t.GetParameterValue("Clarity.ProjectExternalId");
 				
-				var cI = new ContentModelIndexer(_doc, sqlCon, t, parentId, t.Target, log) { Server = t.Server, GenerateReport = t.GetParameterBool("Generate Report", true) };
+				var indexer = new ContentModelIndexer(_doc, sqlCon, t, parentId, t.Target, log) { Server = t.Server, GenerateReport = t.GetParameterBool("Generate Report", true) };
 				
-				if (cI.GenerateReport)
+				if (indexer.GenerateReport)
 				{
-					cI.ReportFile = Path.Combine(_artifactPath, "Reports", "ContentReport" + DateTime.Now.ToString("yyyyMMdd") + ".html");
-					string rptDir = Path.GetDirectoryName(cI.ReportFile);
+					indexer.ReportFile = Path.Combine(_artifactPath, "Reports", "ContentReport" + DateTime.Now.ToString("yyyyMMdd") + ".html");
+					string rptDir = Path.GetDirectoryName(indexer.ReportFile);
 					if (!Directory.Exists(rptDir))
 						Directory.CreateDirectory(rptDir);
 				}
-				cI.GenerateMetrics = t.GetParameterBool("Generate Metrics", true);
-				cI.MetricId = t.AbsoluteTarget;
+				indexer.GenerateMetrics = t.GetParameterBool("Generate Metrics", true);
+				indexer.MetricId = t.AbsoluteTarget;
 				if (t.TargetType != null && t.TargetType.ToUpper() == "REVITSERVER")
 				{
-					cI.MetricId = t.GetParameterValue("CLARITY.MODELEXTERNALID");
+					indexer.MetricId = t.GetParameterValue("CLARITY.MODELEXTERNALID");
 				}
 				if (t.TargetType == "BIM360DOCS")
 				{
 					var modelExternalId = t.TaskParameters.FirstOrDefault(p => p.Name.ToUpper() == "CLARITY.MODELEXTERNALID");
 					if (modelExternalId != null)
-						cI.MetricId = "BIM360://" + modelExternalId.Value;
+						indexer.MetricId = "BIM360://" + modelExternalId.Value;
 				}
 				
 				// Execute the Process.
-				cI.Execute();
+				indexer.Execute();
 
-                if (cI.NumErrors > 0)
+                if (indexer.NumErrors > 0)
                 {
                     t.ErrorType = Task.TargetErrorType.Script;
-                    t.ErrorMessage = "Encountered " + cI.NumErrors + " errors during processing of " + cI.TotalFamilies + " Families. See task log.";
+                    t.ErrorMessage = "Encountered " + indexer.NumErrors + " errors during processing of " + indexer.TotalFamilies + " Families. See task log.";
                 }
 
                 return true;

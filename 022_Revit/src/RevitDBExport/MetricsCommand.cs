@@ -743,9 +743,9 @@ namespace RevitDBExport
 
                     IList<FailureMessage> warnings = _doc.GetWarnings();
 
-                    int ncount = 0;
-                    int rcount = 0;
-                    int ccount = 0;
+                    int highCount = 0;
+                    int mediumCount = 0;
+                    int lowCount = 0;
 
                     if (warnings != null)
                     {
@@ -761,13 +761,13 @@ namespace RevitDBExport
                                 switch (foundwarning.ClaritySeverity.ToUpper())
                                 {
                                     case "LOW":
-                                        ccount++;
+                                        lowCount++;
                                         break;
                                     case "HIGH":
-                                        ncount++;
+                                        highCount++;
                                         break;
                                     default:
-                                        rcount++;
+                                        mediumCount++;
                                         break;
                                 }
 
@@ -827,9 +827,9 @@ namespace RevitDBExport
                         // yes?  only do this locally...
                         if (_currentTask.Environment != Task.EnvironmentType.Cloud)
                         {
-                            metrics["# of High Warnings"] = ncount;
-                            metrics["# of Medium Warnings"] = rcount;
-                            metrics["# of Low Warnings"] = ccount;
+                            metrics["# of High Warnings"] = highCount;
+                            metrics["# of Medium Warnings"] = mediumCount;
+                            metrics["# of Low Warnings"] = lowCount;
                         }
                     }
                 }
