@@ -23,16 +23,16 @@ namespace DalviVia
 
             if (allBuiltInFailures.ContainsKey(fid))
             {
-                string s2 = allBuiltInFailures[fid];
-                if (matchingTest.Contains(s2)){
+                string failureName = allBuiltInFailures[fid];
+                if (matchingTest.Contains(failureName)){
                     return true;
                 }
             }
             
             if (allBuiltInTypes.ContainsKey(fid))
             {
-                string s3 = allBuiltInTypes[fid];
-                if (matchingTest.Contains(s3))
+                string failureTypeName = allBuiltInTypes[fid];
+                if (matchingTest.Contains(failureTypeName))
                 {
                     return true;
                 }
