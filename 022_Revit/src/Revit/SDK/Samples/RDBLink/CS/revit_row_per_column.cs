@@ -404,9 +404,9 @@ namespace Revit.SDK.Samples.RDBLink.CS
             }
             // Uses the unit the document currently formats this spec in, so the output follows the
             // project's unit settings; an angle of pi internal radians shown in degrees gives 180.
-            var ut1 = ActiveDocument.GetUnits().GetFormatOptions(st).GetUnitTypeId();
+            var unitTypeId = ActiveDocument.GetUnits().GetFormatOptions(st).GetUnitTypeId();
 
-            return Autodesk.Revit.DB.UnitUtils.ConvertFromInternalUnits(input, ut1);
+            return Autodesk.Revit.DB.UnitUtils.ConvertFromInternalUnits(input, unitTypeId);
         }
     }
 }
