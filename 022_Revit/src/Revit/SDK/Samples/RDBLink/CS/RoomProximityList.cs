@@ -505,9 +505,9 @@ namespace Revit.SDK.Samples.RDBLink.CS
                             if (l1.Direction.IsAlmostEqualTo(l2.Direction) ||
                                 l1.Direction.IsAlmostEqualTo(l2.Direction.Negate()))
                             {
-                                var pt = (c1 as Curve).GetEndPoint(0);
+                                var pt = c1.GetEndPoint(0);
 
-                                var result = (c2 as Curve).Project(pt);
+                                var result = c2.Project(pt);
                                 if (result != null)
                                     if (result.Distance < tolerance)
                                         return true;
