@@ -118,14 +118,14 @@ namespace Revit.SDK.Samples.RDBLink.CS
 		/// Each InstanceTableInfo gets its own new InstanceList, which the base constructor links
 		/// back to it.
 		/// </summary>
-		public InstanceTableInfo(string resId) : base(resId,(APIObjectList) new InstanceList()) {
+		public InstanceTableInfo(string resId) : base(resId, new InstanceList()) {
 		}
 	}
 	/// <summary>
 	/// table metadata representing all types
 	/// </summary>
 	public class SymbolTableInfo : TableInfo {
-		public SymbolTableInfo(string resId) : base(resId,(APIObjectList) new SymbolList())  {
+		public SymbolTableInfo(string resId) : base(resId, new SymbolList())  {
 		}
 	}
 }
