@@ -232,28 +232,26 @@ namespace Revit.SDK.Samples.RDBLink.CS
             // Stored before the loop so that CollectGarbageRows scans the same table afterwards.
             DataTable = dataTable;
 
-            foreach (RevitLinkType ll in m_elements)
+            foreach (RevitLinkType linkType in m_elements)
             {
                 // Unloaded links are logged and skipped, so none of their mappings enter
                 // _foundIds.
-                if (!RevitLinkType.IsLoaded(APIObjectList.ActiveDocument, ll.Id))
+                if (!RevitLinkType.IsLoaded(APIObjectList.ActiveDocument, linkType.Id))
                 {
-                    RevitDBExport.Logger.WriteLine("NOTE: Cannot check Link:PhaseMap when the link is unloaded: " + ll.Id?.ToString());
+                    RevitDBExport.Logger.WriteLine("NOTE: Cannot check Link:PhaseMap when the link is unloaded: " + linkType.Id?.ToString());
                     continue;
                 }
-
-                RevitLinkType l = ll as RevitLinkType;
 
                 try
                 {
                     // Need a custom export for this type due to the compound primary key
                     // Should only include phase map values that differ from default
-                    IDictionary<ElementId, ElementId> phaseMap = l.GetPhaseMap();
+                    IDictionary<ElementId, ElementId> phaseMap = linkType.GetPhaseMap();
 
                     foreach (KeyValuePair<ElementId, ElementId> phaseMapping in phaseMap)
                     {
                         // this type forms it's own primary key.
-                        String uniqueId = String.Format("{0}:{1}:{2}:{3}", APIObjectList.ActiveDocumentId, l.Id, phaseMapping.Key, phaseMapping.Value);
+                        String uniqueId = String.Format("{0}:{1}:{2}:{3}", APIObjectList.ActiveDocumentId, linkType.Id, phaseMapping.Key, phaseMapping.Value);
 
                         _foundIds.Add(uniqueId);
                         // Looks for an existing row by this compound id; only a newly made row
@@ -264,7 +262,7 @@ namespace Revit.SDK.Samples.RDBLink.CS
                             row = dataTable.NewRow();
                             row[APIObjectList.ColumnRes("ColN_CST_UniqueId")] = uniqueId;
                         }
-                        PopulateDbRow(l, row, phaseMapping.Key, phaseMapping.Value);
+                        PopulateDbRow(linkType, row, phaseMapping.Key, phaseMapping.Value);
                         // Only rows created above are still Detached, while rows found in the
                         // table are updated in place; populating before Rows.Add means the row
                         // already holds its values when the table checks its constraints.
