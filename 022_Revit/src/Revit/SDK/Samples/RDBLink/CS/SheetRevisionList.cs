@@ -77,8 +77,8 @@ namespace Revit.SDK.Samples.RDBLink.CS
             }
 
             //these are used to just to make the logic less verbose?
-            object sheetuniquId = GetUniqueIdValue(vs);
-            object revuniqueId = GetUniqueIdValue(revId);
+            object sheetUniqueId = GetUniqueIdValue(vs);
+            object revisionUniqueId = GetUniqueIdValue(revId);
 
             if(isElementCreated)
             {
@@ -91,19 +91,19 @@ namespace Revit.SDK.Samples.RDBLink.CS
             dataRow[APIObjectList.ColumnRes("ColN_CST_ModelReferenceId")] = APIObjectList.ActiveDocumentId;
 
             //Unique Id Values to populate row
-            dataRow[APIObjectList.ColumnRes("ColN_CST_Sheet")] = sheetuniquId;
+            dataRow[APIObjectList.ColumnRes("ColN_CST_Sheet")] = sheetUniqueId;
 
             //Element Id doesn't need to identify the Revision uniquely (UniqueId Does), just allows us to print
             //it on the drawings (hidden fields) :
             dataRow[APIObjectList.ColumnRes("ColN_BP_ID_PARAM")] = revId.Value;
-            dataRow[APIObjectList.ColumnRes("ColN_CST_Revision")] = revuniqueId;
+            dataRow[APIObjectList.ColumnRes("ColN_CST_Revision")] = revisionUniqueId;
 
             dataRow[APIObjectList.ColumnRes("ColN_CST_RevRefType")] = isAdditional;
 
             // Create the index and indexed value.
             // When finished we can idenify Records to delete in the collectGarbageRows method at the
             // cost of memory usage for the HashTable.
-            string val = sheetuniquId.ToString() + "_" + revuniqueId.ToString();
+            string val = sheetUniqueId.ToString() + "_" + revisionUniqueId.ToString();
             _index.Add(val);
 
         }
