@@ -27,29 +27,29 @@ namespace Revit.SDK.Samples.RDBLink.CS
 
         protected override void PopulateDbRow(Element element, DataRow row)
         {
-            Grid sg = element as Grid;
+            Grid grid = element as Grid;
 
             row[APIObjectList.ColumnRes("ColN_CST_UniqueId")] = ElementList.GetUniqueIdValue(element);
             row[APIObjectList.ColumnRes("ColN_CST_ModelReferenceId")] = APIObjectList.ActiveDocumentId;
             row[APIObjectList.ColumnRes("ColN_BP_ID_PARAM")] = ElementList.GetElementId(element);
 
-            row[APIObjectList.ColumnRes("ColN_CST_Name")] = sg.Name;
+            row[APIObjectList.ColumnRes("ColN_CST_Name")] = grid.Name;
             row[APIObjectList.ColumnRes("ColN_BP_SYMBOL_ID_PARAM")] = ElementList.GetUniqueIdValueByParameter(element, BuiltInParameter.ELEM_TYPE_PARAM);
-            row[APIObjectList.ColumnRes("ColN_CST_IsCurve")] = sg.IsCurved;
+            row[APIObjectList.ColumnRes("ColN_CST_IsCurve")] = grid.IsCurved;
             // The workset number is prefixed with the document id, so document 7 and workset 12
             // give "7:12", and the same workset number in different models gives different values.
-            row[APIObjectList.ColumnRes("ColN_CST_WorksetId")] = APIObjectList.ActiveDocumentId.ToString() + ":" + sg.WorksetId.IntegerValue.ToString();
-            row[APIObjectList.ColumnRes("ColN_CST_IsPinned")] = sg.Pinned;
-            row[APIObjectList.ColumnRes("ColN_CST_IsMonitoringLink")] = sg.IsMonitoringLinkElement();
+            row[APIObjectList.ColumnRes("ColN_CST_WorksetId")] = APIObjectList.ActiveDocumentId.ToString() + ":" + grid.WorksetId.IntegerValue.ToString();
+            row[APIObjectList.ColumnRes("ColN_CST_IsPinned")] = grid.Pinned;
+            row[APIObjectList.ColumnRes("ColN_CST_IsMonitoringLink")] = grid.IsMonitoringLinkElement();
 
             // Curved grids, and straight grids whose curve is not a Line, keep angle 0. AngleTo is
             // unsigned, so a grid along either Y direction gives 90.00 and one pointing along -X
             // gives 180.00.
             double angle = 0;
-            if (false == sg.IsCurved)
+            if (false == grid.IsCurved)
             {
                 {
-                    Line l = sg.Curve as Line;
+                    Line l = grid.Curve as Line;
                     if (null != l)
                     {
                         angle = l.Direction.AngleTo(XYZ.BasisX);
