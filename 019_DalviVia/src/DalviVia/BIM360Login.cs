@@ -29,8 +29,8 @@ namespace DalviVia
 			if (app != null)
 				if (string.IsNullOrEmpty(app.LoginUserId))
 				{
-					var logout = "Unable to process Collaboration for Revit tasks, because there is no logged in user.";
-					log.Invoke(logout);
+					var message = "Unable to process Collaboration for Revit tasks, because there is no logged in user.";
+					log.Invoke(message);
 					return !validateBIM360Login;
 				}
 
