@@ -99,9 +99,9 @@ namespace Revit.SDK.Samples.RDBLink.CS
 
 					viewCollector.OfClass(typeof(ViewSheet));
 					var elems = viewCollector.ToElements();
-					foreach (Element vse in elems)
+					foreach (Element sheet in elems)
 					{
-					  Parameter parameter = vse.get_Parameter(BuiltInParameter.SHEET_SHEET_SET);
+					  Parameter parameter = sheet.get_Parameter(BuiltInParameter.SHEET_SHEET_SET);
 						if(parameter != null)
 						{
 						  ElementId eid = parameter.AsElementId();
