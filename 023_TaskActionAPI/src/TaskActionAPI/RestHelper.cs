@@ -25,15 +25,15 @@ namespace TaskActionAPI
 
             try
             {
-                Parameter header = response.Headers.FirstOrDefault((x => ((string)x.Name).ToLower() == "x-mashery-error-code"));
+                Parameter header = response.Headers.FirstOrDefault((x => x.Name.ToLower() == "x-mashery-error-code"));
                 if (header != null && header.Value.ToString() == "ERR_403_DEVELOPER_OVER_RATE")
                 {
                     string allowedUsageValue;
                     string resetTime;
                     try
                     {
-                        allowedUsageValue = response.Headers.FirstOrDefault((x => ((string)x.Name).ToLower() == "x-accesstoken-quota-allotted")).Value.ToString();
-                        resetTime = response.Headers.FirstOrDefault((x => ((string)x.Name).ToLower() == "x-quota-reset")).Value.ToString();
+                        allowedUsageValue = response.Headers.FirstOrDefault((x => x.Name.ToLower() == "x-accesstoken-quota-allotted")).Value.ToString();
+                        resetTime = response.Headers.FirstOrDefault((x => x.Name.ToLower() == "x-quota-reset")).Value.ToString();
                     }
                     catch 
                     {
@@ -50,7 +50,7 @@ namespace TaskActionAPI
             {
             }
 
-            return response.Headers.Any((x => ((string)x.Name).ToLower() == "x-mashery-error-code" && response.Content.ToLower().Contains("qps")));
+            return response.Headers.Any((x => x.Name.ToLower() == "x-mashery-error-code" && response.Content.ToLower().Contains("qps")));
         }
 
         public static bool RetryEgnyte(IRestResponse response)
@@ -62,7 +62,7 @@ namespace TaskActionAPI
 
             try
             {
-                Parameter header = response.Headers.FirstOrDefault((x => ((string)x.Name).ToLower() == "x-mashery-error-code"));
+                Parameter header = response.Headers.FirstOrDefault((x => x.Name.ToLower() == "x-mashery-error-code"));
                 if (header != null && header.Value.ToString() == "ERR_403_DEVELOPER_OVER_QPS")
                 {
                     return true;
@@ -72,7 +72,7 @@ namespace TaskActionAPI
             {
             }
 
-            return response.Headers.Any((x => ((string)x.Name).ToLower().Contains("egnyte") && response.Content.ToLower().Contains("qps")));
+            return response.Headers.Any((x => x.Name.ToLower().Contains("egnyte") && response.Content.ToLower().Contains("qps")));
         }
 
         public static bool GetWebRequest(string url, IDictionary<string, string> headers, out string responseContent, string returnHeaderValue = null)
@@ -301,7 +301,7 @@ namespace TaskActionAPI
             if (response.StatusCode == (HttpStatusCode)429 || RetryEgnyte(response))
             {
                 RateLimitException exe = new RateLimitException(response.StatusCode, response.ErrorMessage + " " + response.Content);
-                Parameter retry = response.Headers.FirstOrDefault((h => ((string)h.Name).ToUpper() == "RETRY-AFTER"));
+                Parameter retry = response.Headers.FirstOrDefault((h => h.Name.ToUpper() == "RETRY-AFTER"));
                 int delaySeconds;
                 if (retry != null && int.TryParse(retry.Value.ToString(), out delaySeconds))
                 {
@@ -344,7 +344,7 @@ namespace TaskActionAPI
             if (responseT.StatusCode == (HttpStatusCode)429 || RetryEgnyte(responseT))
             {
                 RateLimitException exe = new RateLimitException(responseT.StatusCode, responseT.ErrorMessage + " " + responseT.Content);
-                Parameter retry = responseT.Headers.FirstOrDefault((h => ((string)h.Name).ToUpper() == "RETRY-AFTER"));
+                Parameter retry = responseT.Headers.FirstOrDefault((h => h.Name.ToUpper() == "RETRY-AFTER"));
                 int delaySeconds;
                 if (retry != null && int.TryParse(retry.Value.ToString(), out delaySeconds))
                 {
