@@ -23,8 +23,7 @@ public class RestFileUpload
         RestClientOptions restClientOptions = new RestClientOptions(baseUrl);
         restClientOptions.ThrowOnAnyError = throwOnAnyError;
         restClientOptions.MaxTimeout = maxTimeout;
-        RestClient restClient = new RestClient(restClientOptions);
-        return restClient;
+        return new RestClient(restClientOptions);
     }
     public RestFileUpload(string hostName, bool useSSL)
     {

@@ -99,8 +99,7 @@ namespace Clarity.DistributedTasks
             const string EncryptionIndicator = "ENCRYPTED::";
             if (value.ToUpper().StartsWith(EncryptionIndicator))
                 value = value.Substring(EncryptionIndicator.Length);
-            string val = EncryptionHelper.Decrypt(value, KEYTRANSMIT);
-            return val;
+            return EncryptionHelper.Decrypt(value, KEYTRANSMIT);
         }
 
         public string GetServerName(string userName, bool secure = true)

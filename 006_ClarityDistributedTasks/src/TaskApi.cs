@@ -122,8 +122,7 @@ namespace Clarity.DistributedTasks
 			if (response.IsSuccessStatusCode)
 			{
 				log(@"Reading results from response");
-				var result = JsonConvert.DeserializeObject<List<int>>(await response.Content.ReadAsStringAsync());
-				return result;
+				return JsonConvert.DeserializeObject<List<int>>(await response.Content.ReadAsStringAsync());
 				
 			}
 			checkResponse( "CreateTask", request, response, HttpStatusCode.OK, HttpStatusCode.Created); // Throws exception if needed

@@ -214,8 +214,7 @@ namespace Clarity.DistributedTasks
         public static string SerializeStaticIdentityTask(Task t)
         {
             var min = new TaskMinComparer(t.GetInternalITaskInterface());
-            string s = JsonConvert.SerializeObject(min);
-            return s;
+            return JsonConvert.SerializeObject(min);
         }
 
         /// <summary>
