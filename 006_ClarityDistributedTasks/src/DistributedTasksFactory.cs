@@ -264,9 +264,9 @@ namespace Clarity.DistributedTasks
             return IsClarityCloud(serverName) ? new CloudWorksetManager(serverName, processorType) as IWorksetManager : WorksetManager.GetWorksetManager(serverName);
         }
 
-        public static TaskManagerConsts.TaskServerProcessingTypes ConvertProcessorName(string pROCESSORNAME)
+        public static TaskManagerConsts.TaskServerProcessingTypes ConvertProcessorName(string processorName)
         {
-            return string.IsNullOrEmpty(pROCESSORNAME) || pROCESSORNAME.ToUpper().StartsWith("CLARITYREVITTASK") ? TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer : TaskManagerConsts.TaskServerProcessingTypes.ClarityWindowsTaskServer;
+            return string.IsNullOrEmpty(processorName) || processorName.ToUpper().StartsWith("CLARITYREVITTASK") ? TaskManagerConsts.TaskServerProcessingTypes.ClarityRevitTaskServer : TaskManagerConsts.TaskServerProcessingTypes.ClarityWindowsTaskServer;
         }
 
         public static ITaskApi GetTaskCreateApi(string server, string serverType, Action<string> log)
