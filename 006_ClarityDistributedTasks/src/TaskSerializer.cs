@@ -199,7 +199,7 @@ namespace Clarity.DistributedTasks
         }
         public static string GenerateDASecurityToken(string json)
         {
-            return EncryptionHelper.HasToReadable256(json, "DA_SECURITY_KEY_PLACEHOLDER");
+            return EncryptionHelper.HashToReadable256(json, "DA_SECURITY_KEY_PLACEHOLDER");
         }
         public static CloudParams DeSerializeParams(string input)
         {

@@ -69,7 +69,7 @@ namespace Clarity.Tasks.Helpers
             }
         }
 
-        public static string HasToReadable256(string value, string key)
+        public static string HashToReadable256(string value, string key)
         {
             using (HMAC hmac = new HMACSHA256(Encoding.UTF8.GetBytes(key)))
             {
