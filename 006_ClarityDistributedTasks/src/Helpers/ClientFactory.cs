@@ -141,78 +141,78 @@ namespace Clarity.DistributedTasks.Helpers
 
         private static NetTcpBinding getNetTcpStreamedBinding()
         {
-            var botTCP = new NetTcpBinding();
-            botTCP.CloseTimeout = TimeSpan.FromHours(3);
-            botTCP.MaxBufferPoolSize = int.MaxValue;
-            botTCP.MaxBufferSize = int.MaxValue;
-            botTCP.MaxReceivedMessageSize = int.MaxValue;
-            botTCP.Name = "NetTCPStreaming";
-            botTCP.OpenTimeout = TimeSpan.FromHours(3);
-            botTCP.ReaderQuotas.MaxArrayLength = int.MaxValue;
-            botTCP.ReaderQuotas.MaxBytesPerRead = int.MaxValue;
-            botTCP.ReaderQuotas.MaxDepth = int.MaxValue;
-            botTCP.ReaderQuotas.MaxNameTableCharCount = int.MaxValue;
-            botTCP.ReaderQuotas.MaxStringContentLength = int.MaxValue;
-            botTCP.ReceiveTimeout = TimeSpan.FromSeconds(60);
-            botTCP.ReliableSession.InactivityTimeout = TimeSpan.FromHours(3);
-            botTCP.Security.Mode = SecurityMode.None;
-            botTCP.SendTimeout = TimeSpan.FromHours(3);
-            botTCP.TransferMode = TransferMode.Streamed;
-            return botTCP;
+            var binding = new NetTcpBinding();
+            binding.CloseTimeout = TimeSpan.FromHours(3);
+            binding.MaxBufferPoolSize = int.MaxValue;
+            binding.MaxBufferSize = int.MaxValue;
+            binding.MaxReceivedMessageSize = int.MaxValue;
+            binding.Name = "NetTCPStreaming";
+            binding.OpenTimeout = TimeSpan.FromHours(3);
+            binding.ReaderQuotas.MaxArrayLength = int.MaxValue;
+            binding.ReaderQuotas.MaxBytesPerRead = int.MaxValue;
+            binding.ReaderQuotas.MaxDepth = int.MaxValue;
+            binding.ReaderQuotas.MaxNameTableCharCount = int.MaxValue;
+            binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
+            binding.ReceiveTimeout = TimeSpan.FromSeconds(60);
+            binding.ReliableSession.InactivityTimeout = TimeSpan.FromHours(3);
+            binding.Security.Mode = SecurityMode.None;
+            binding.SendTimeout = TimeSpan.FromHours(3);
+            binding.TransferMode = TransferMode.Streamed;
+            return binding;
         }
 
         private static NetTcpBinding getNetTcpBufferedBinding()
         {
-            var botTCP = new NetTcpBinding();
-            botTCP.CloseTimeout = TimeSpan.FromHours(3);
-            botTCP.MaxBufferPoolSize = int.MaxValue;
-            botTCP.MaxBufferSize = int.MaxValue;
-            botTCP.MaxReceivedMessageSize = int.MaxValue;
-            botTCP.Name = "NetTCPBuffered";
-            botTCP.OpenTimeout = TimeSpan.FromHours(3);
-            botTCP.ReaderQuotas.MaxArrayLength = int.MaxValue;
-            botTCP.ReaderQuotas.MaxBytesPerRead = int.MaxValue;
-            botTCP.ReaderQuotas.MaxDepth = int.MaxValue;
-            botTCP.ReaderQuotas.MaxNameTableCharCount = int.MaxValue;
-            botTCP.ReaderQuotas.MaxStringContentLength = int.MaxValue;
-            botTCP.ReceiveTimeout = TimeSpan.FromSeconds(60);
-            botTCP.ReliableSession.InactivityTimeout = TimeSpan.FromHours(3);
-            botTCP.Security.Mode = SecurityMode.None;
-            botTCP.SendTimeout = TimeSpan.FromHours(3);
-            botTCP.TransferMode = TransferMode.Buffered;
-            return botTCP;
+            var binding = new NetTcpBinding();
+            binding.CloseTimeout = TimeSpan.FromHours(3);
+            binding.MaxBufferPoolSize = int.MaxValue;
+            binding.MaxBufferSize = int.MaxValue;
+            binding.MaxReceivedMessageSize = int.MaxValue;
+            binding.Name = "NetTCPBuffered";
+            binding.OpenTimeout = TimeSpan.FromHours(3);
+            binding.ReaderQuotas.MaxArrayLength = int.MaxValue;
+            binding.ReaderQuotas.MaxBytesPerRead = int.MaxValue;
+            binding.ReaderQuotas.MaxDepth = int.MaxValue;
+            binding.ReaderQuotas.MaxNameTableCharCount = int.MaxValue;
+            binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
+            binding.ReceiveTimeout = TimeSpan.FromSeconds(60);
+            binding.ReliableSession.InactivityTimeout = TimeSpan.FromHours(3);
+            binding.Security.Mode = SecurityMode.None;
+            binding.SendTimeout = TimeSpan.FromHours(3);
+            binding.TransferMode = TransferMode.Buffered;
+            return binding;
         }
         #endregion
 
         #region Private Basic-http-Binding Factory Methods
         private static BasicHttpBinding getBasicHttpBinding(bool secure)
         {
-            var bab = new BasicHttpBinding();
-            bab.CloseTimeout = TimeSpan.FromMinutes(3);
-            bab.OpenTimeout = TimeSpan.FromMinutes(3);
-            bab.ReceiveTimeout = TimeSpan.FromMinutes(10);
-            bab.SendTimeout = TimeSpan.FromMinutes(6);
-            bab.AllowCookies = false;
-            bab.BypassProxyOnLocal = false;
-            bab.MaxBufferSize = int.MaxValue;
-            bab.MaxBufferPoolSize = 524288;
-            bab.MaxReceivedMessageSize = int.MaxValue;
-            bab.MessageEncoding = WSMessageEncoding.Text;
-            bab.TextEncoding = Encoding.UTF8;
-            bab.ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max;
-            bab.UseDefaultWebProxy = true;
+            var binding = new BasicHttpBinding();
+            binding.CloseTimeout = TimeSpan.FromMinutes(3);
+            binding.OpenTimeout = TimeSpan.FromMinutes(3);
+            binding.ReceiveTimeout = TimeSpan.FromMinutes(10);
+            binding.SendTimeout = TimeSpan.FromMinutes(6);
+            binding.AllowCookies = false;
+            binding.BypassProxyOnLocal = false;
+            binding.MaxBufferSize = int.MaxValue;
+            binding.MaxBufferPoolSize = 524288;
+            binding.MaxReceivedMessageSize = int.MaxValue;
+            binding.MessageEncoding = WSMessageEncoding.Text;
+            binding.TextEncoding = Encoding.UTF8;
+            binding.ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max;
+            binding.UseDefaultWebProxy = true;
 
             if(secure)
             {
-                bab.Security.Mode = BasicHttpSecurityMode.Transport;
-                bab.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
+                binding.Security.Mode = BasicHttpSecurityMode.Transport;
+                binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
             }
             else
             {
-                bab.Security.Mode = BasicHttpSecurityMode.None;
+                binding.Security.Mode = BasicHttpSecurityMode.None;
             }
 
-            return bab;
+            return binding;
         }
         #endregion
         #endregion
