@@ -91,12 +91,12 @@ namespace Clarity.FileAccessor
                                 loadProjectWiseBridge(projectWiseBridgeDll);
                             }                           
                                 
-                            AssemblyCatalog catalog2 = new AssemblyCatalog(Assembly.LoadFile(dllInfo.FullName));
+                            AssemblyCatalog assemblyCatalog = new AssemblyCatalog(Assembly.LoadFile(dllInfo.FullName));
                             //reading the parts forces them to load, so an invalid
                             //file accessor fails here before it is added
-                            var partDefinitions = catalog2.Parts.ToArray();
+                            var partDefinitions = assemblyCatalog.Parts.ToArray();
 
-                            catalog.Catalogs.Add(catalog2);
+                            catalog.Catalogs.Add(assemblyCatalog);
                         }
                         catch (Exception ex)
                         {
