@@ -1331,24 +1331,24 @@ namespace Clarity.ProjectWiseFileAccessor
             var outDocs = new List<ProjectWiseDocument>();
             var foldersUsed = new List<string>();
 
-            foreach (var doc1 in docsInProject)
+            foreach (var doc in docsInProject)
             {
-                var thisDocKey = $"{doc1.Name}__{doc1.ProjectID}__{doc1.DocGuid}__{doc1.VersionNo}";
+                var thisDocKey = $"{doc.Name}__{doc.ProjectID}__{doc.DocGuid}__{doc.VersionNo}";
                 if (foldersUsed.Contains(thisDocKey))
                 {
                     DebugExt("Skipping check for " + thisDocKey);
                     continue;
                 }
 
-                var docs3 = docsInProject.Where(x => x.Name == doc1.Name && x.ProjectID == doc1.ProjectID).ToList();
-                int maxVersionNew = docs3.Max(x => x.VersionNo);
+                var docVersions = docsInProject.Where(x => x.Name == doc.Name && x.ProjectID == doc.ProjectID).ToList();
+                int maxVersionNew = docVersions.Max(x => x.VersionNo);
 
-                var newDoc = docs3.FirstOrDefault(x => x.VersionNo == maxVersionNew);
+                var newDoc = docVersions.FirstOrDefault(x => x.VersionNo == maxVersionNew);
 
                 // Mark that the folder is used
-                if (docs3.Count > 1)
+                if (docVersions.Count > 1)
                 {
-                    foreach (var docToMark in docs3)
+                    foreach (var docToMark in docVersions)
                     {
                         thisDocKey = $"{docToMark.Name}__{docToMark.ProjectID}__{docToMark.DocGuid}__{docToMark.VersionNo}";
                         if (!foldersUsed.Contains(thisDocKey))
