@@ -8,20 +8,20 @@ namespace Telsavia.PluginAPI
 {
     public sealed class TaskStatusResults
     {
-        public bool Success { get { return numSuccess.Count == taskIds.Count && numFailed.Count == 0; } }
-        public bool SomeFailures { get { return (numSuccess.Count > 0 || numInProcess.Count > 0) && numFailed.Count > 0; } }
-        public bool AllFailures { get { return numSuccess.Count == 0 && numFailed.Count > 0; } }
-        public bool SomeProcessing { get { return numInProcess.Count > 0; } }
-        public int NumberFailures { get { return numFailed.Count; } }
-        public int NumberStillProcessing { get { return numInProcess.Count; } }
-        public string StillProcessingList { get { return string.Join(", ", numInProcess);  } }
-        public string FailedList { get { return string.Join(", ", numFailed); } }
+        public bool Success { get { return succeededTasks.Count == taskIds.Count && failedTasks.Count == 0; } }
+        public bool SomeFailures { get { return (succeededTasks.Count > 0 || tasksInProcess.Count > 0) && failedTasks.Count > 0; } }
+        public bool AllFailures { get { return succeededTasks.Count == 0 && failedTasks.Count > 0; } }
+        public bool SomeProcessing { get { return tasksInProcess.Count > 0; } }
+        public int NumberFailures { get { return failedTasks.Count; } }
+        public int NumberStillProcessing { get { return tasksInProcess.Count; } }
+        public string StillProcessingList { get { return string.Join(", ", tasksInProcess);  } }
+        public string FailedList { get { return string.Join(", ", failedTasks); } }
 
         private List<int> taskIds;
 
-        IList<String> numSuccess = new List<String>();
-        IList<String> numFailed = new List<String>();
-        IList<String> numInProcess = new List<String>();
+        IList<String> succeededTasks = new List<String>();
+        IList<String> failedTasks = new List<String>();
+        IList<String> tasksInProcess = new List<String>();
 
         private readonly ITaskApi taskApi;
         private readonly ITaskLogger log;
@@ -35,12 +35,12 @@ namespace Telsavia.PluginAPI
 
         internal void InterpretResults(ICollection<Clarity.DistributedTasks.Task> statusFromResults)
         {
-            numInProcess.Clear();
-            numSuccess.Clear();
-            numFailed.Clear();
+            tasksInProcess.Clear();
+            succeededTasks.Clear();
+            failedTasks.Clear();
             if (statusFromResults == null)
             {
-                numFailed = taskIds.ConvertAll(x => x.ToString());
+                failedTasks = taskIds.ConvertAll(x => x.ToString());
                 return;
             }
             verifyAllReturned(statusFromResults);
@@ -51,15 +51,15 @@ namespace Telsavia.PluginAPI
                     case TaskManagerConsts.TaskStatusEnum.New:
                     case TaskManagerConsts.TaskStatusEnum.InProgress:
                     case TaskManagerConsts.TaskStatusEnum.Uploading:
-                        numInProcess.Add(s.ToString());
+                        tasksInProcess.Add(s.ToString());
                         break;
                     case TaskManagerConsts.TaskStatusEnum.Completed:
-                        numSuccess.Add(s.ToString());
+                        succeededTasks.Add(s.ToString());
                         break;
                     case TaskManagerConsts.TaskStatusEnum.Failed:
                     case TaskManagerConsts.TaskStatusEnum.Error:
                     case TaskManagerConsts.TaskStatusEnum.Killed:
-                        numFailed.Add(s.ToString());
+                        failedTasks.Add(s.ToString());
                         break;
                     case TaskManagerConsts.TaskStatusEnum.Unknown:
                     default:
