@@ -4,25 +4,25 @@ namespace Clarity.FileAccessor.Models
     {
         #region The Members
 
-        public FileAccessorModelDataBase(string n, string mId)
+        public FileAccessorModelDataBase(string name, string id)
         {
-            this.n = n;
-            this.mId = mId;
+            this.name = name;
+            this.id = id;
         }
 
         /// <summary>
         /// The name of the model, could refer to names with ".rvt" or Folder Mapping friendly names.
         /// </summary>
-        public string Name => n;
+        public string Name => name;
 
         /// <summary>
         /// The full id of the project folder or model
         /// </summary>
-        public string Id => mId;
+        public string Id => id;
 
         #endregion
 
-        private string n;
-        private string mId;
+        private string name;
+        private string id;
     }
 }
