@@ -13,24 +13,24 @@ namespace Clarity.FileAccessor
             ChildCount = -1;
         }
 
-        public FileAccessorModelData(string pId, string mId, string mUrn, string n, string folderId,
-            string fullFolderPath, string guid, string pGuid) : this(n, mId)
+        public FileAccessorModelData(string projectId, string modelId, string modelUrn, string name, string folderId,
+            string fullFolderPath, string guid, string projectGuid) : this(name, modelId)
         {
-            ProjectId = pId;
-            Urn = mUrn;
+            ProjectId = projectId;
+            Urn = modelUrn;
             FolderId = folderId;
             FolderPath = fullFolderPath;
             Guid = guid;
-            ProjectGuid = pGuid;
+            ProjectGuid = projectGuid;
         }
 
-        public FileAccessorModelData(string pId, string mId, string n,
-            string fullFolderPath, string guid, string pGuid, string fullPath) : this(n, mId)
+        public FileAccessorModelData(string projectId, string modelId, string name,
+            string fullFolderPath, string guid, string projectGuid, string fullPath) : this(name, modelId)
         {
-            this.ProjectId = pId;
+            this.ProjectId = projectId;
             this.FolderPath = fullFolderPath;
             this.Guid = guid;
-            this.ProjectGuid = pGuid;
+            this.ProjectGuid = projectGuid;
             this.FullPath = fullPath;
         }
 
