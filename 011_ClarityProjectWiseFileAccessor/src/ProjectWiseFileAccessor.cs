@@ -1003,8 +1003,7 @@ namespace Clarity.ProjectWiseFileAccessor
                     dt = DateTime.Now;
                 }
 
-                var actualDate = dt;
-                var returnData = new FileAccessor.CreatedVersion(createdDoc.Name, createdDoc.Version, createdDoc.DocumentID.ToString(), createdDoc.VersionNo, createdDoc.Size, actualDate);
+                var returnData = new FileAccessor.CreatedVersion(createdDoc.Name, createdDoc.Version, createdDoc.DocumentID.ToString(), createdDoc.VersionNo, createdDoc.Size, dt);
 
                 // Update metadata
                 if (!string.IsNullOrEmpty(metaDataFile))
@@ -1149,9 +1148,8 @@ namespace Clarity.ProjectWiseFileAccessor
                 {
                     dt = DateTime.Now;
                 }
-                var actualdate = dt;
 
-                var returnData = new CreatedVersion(doc.Name, doc.Version, doc.DocumentID.ToString(), doc.VersionNo, doc.Size, actualdate);
+                var returnData = new CreatedVersion(doc.Name, doc.Version, doc.DocumentID.ToString(), doc.VersionNo, doc.Size, dt);
 
                 // Update metadata
                 if (!string.IsNullOrEmpty(metaDataFile))
