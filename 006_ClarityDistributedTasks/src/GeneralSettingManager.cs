@@ -29,7 +29,7 @@ namespace Clarity.DistributedTasks
             throw new SystemException($@"Unable to find HostConfig using Server Name {serverName} to create GeneralSettingManager.");
         }
 
-        public static GeneralSettingManager GetSystemAlertManager(string serverName, bool secure)
+        public static GeneralSettingManager GetGeneralSettingManager(string serverName, bool secure)
         {
             return new GeneralSettingManager(serverName, secure);
         }
