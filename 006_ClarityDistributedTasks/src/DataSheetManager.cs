@@ -48,33 +48,28 @@ namespace Clarity.DistributedTasks
         {
             _token = SecurityHelper.GenerateServiceToken();
             var call = new FourStringsGivesDataSet(_client.GetDataSheetTables);
-            var table = attemptCallWithRetry(3, 100, call, new object[] { _token, category, template, _projectId }) as DataSet;
-            return table;
+            return attemptCallWithRetry(3, 100, call, new object[] { _token, category, template, _projectId }) as DataSet;
         }
 
         public IList<string> GetDataSheetItems(string category, string template)
         {
             _token = SecurityHelper.GenerateServiceToken();
             var call = new FourStringsGivesAnArray(_client.GetDataSheetItems);
-            var list = attemptCallWithRetry(3, 100, call, new object[] { _token, category, template, _projectId }) as string[];
-            return list;
+            return attemptCallWithRetry(3, 100, call, new object[] { _token, category, template, _projectId }) as string[];
         }
 
         public string GetDataSheetContent(string category, string template, string itemId)
         {
             _token = SecurityHelper.GenerateServiceToken();
             var call = new FiveStringsGivesAString(_client.GetDataSheetPrintable);
-            var content = attemptCallWithRetry(3, 100, call, new object[] { _token, category, template, _projectId, itemId }) as string;
-
-            return content;
+            return attemptCallWithRetry(3, 100, call, new object[] { _token, category, template, _projectId, itemId }) as string;
         }
 
         public IList<string> GetDataSheetTemplates(string category)
         {
             _token = SecurityHelper.GenerateServiceToken();
             var call = new ThreeStringsGivesAnArray(_client.GetDataSheetTemplates);
-            var list = attemptCallWithRetry(3, 100, call, new object[] { _token, category, _projectId }) as string[];
-            return list;
+            return attemptCallWithRetry(3, 100, call, new object[] { _token, category, _projectId }) as string[];
         }
 
         private delegate DataSet FourStringsGivesDataSet(string token, string s1, string s2, string s3);
