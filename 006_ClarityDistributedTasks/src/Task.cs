@@ -191,8 +191,6 @@ namespace Clarity.DistributedTasks
 
 		internal static Task CreateOnPremiseTask(TaskService.WebTask wt)
 		{
-			_ = wt.ExternalProjectId;
-
 			if (string.IsNullOrEmpty(wt.ExternalProjectId))
 			{
 				var p = wt.TaskParameters.FirstOrDefault(p => p.Name.ToUpper() == "CLARITY.EXTERNALPROJECTID".ToUpper());
