@@ -67,10 +67,10 @@ namespace Clarity.DistributedTasks.ClarityCloud
         public void Register(TaskServerRegistrationSpecifications taskServerSpecs, TaskConfiguration taskConfig, List<Plugin> plugins)
         {
             TaskConfig = taskConfig;
-            var taskTypesRequest = new RestRequest("/TaskServer", Method.Get);
-            taskTypesRequest.AddHeader("Authorization", $"Bearer {getCloudAuthenticationToken()}");
-            var response = getRESTClient().Execute<List<CloudTaskServersRegistered>>(taskTypesRequest);
-            checkResponse("GetTaskServers", taskTypesRequest, response, new HttpStatusCode[] { HttpStatusCode.OK });
+            var serversRequest = new RestRequest("/TaskServer", Method.Get);
+            serversRequest.AddHeader("Authorization", $"Bearer {getCloudAuthenticationToken()}");
+            var response = getRESTClient().Execute<List<CloudTaskServersRegistered>>(serversRequest);
+            checkResponse("GetTaskServers", serversRequest, response, new HttpStatusCode[] { HttpStatusCode.OK });
 
             CloudTaskServerRegistrations r = new CloudTaskServerRegistrations(JsonConvert.DeserializeObject<List<CloudTaskServerRegistration>>(response.Content));
             var reg = r.FindOneOrFail(this.ServerName, _taskServerType);
@@ -147,10 +147,10 @@ namespace Clarity.DistributedTasks.ClarityCloud
                 restEndpoint = $"/TaskServer/{externalId}";
                 Log.Info("lookup registration by name: " + restEndpoint);
             }
-            var taskTypesRequest = new RestRequest(restEndpoint, Method.Get);
-            taskTypesRequest.AddHeader("Authorization", $"Bearer {getCloudAuthenticationToken()}");
-            var response = getRESTClient().Execute<List<CloudTaskServersRegistered>>(taskTypesRequest);
-            checkResponse("GetTaskServers", taskTypesRequest, response, new HttpStatusCode[] { HttpStatusCode.OK });
+            var request = new RestRequest(restEndpoint, Method.Get);
+            request.AddHeader("Authorization", $"Bearer {getCloudAuthenticationToken()}");
+            var response = getRESTClient().Execute<List<CloudTaskServersRegistered>>(request);
+            checkResponse("GetTaskServers", request, response, new HttpStatusCode[] { HttpStatusCode.OK });
             var serverReg = CloudTaskServersRegistered.FromJson(response.Content).FirstOrDefault(x => x.ServerName.ToLower() == this.ServerName.ToLower() &&
                                     x.ServerType == GetCloudServerType(this._taskServerType).ToString());
 
@@ -231,12 +231,12 @@ namespace Clarity.DistributedTasks.ClarityCloud
                 TasksIds = tasksToClaim.Select(x => x.Id).ToList(),
                 ProcessId = processId
             };
-            var taskTypesRequest = new RestRequest("/Task/Claim", Method.Put);
-            taskTypesRequest.AddHeader("Authorization", $"Bearer {getCloudAuthenticationToken()}");
-            taskTypesRequest.RequestFormat = DataFormat.Json;
-            taskTypesRequest.AddJsonBody(request);
-            var response = getRESTClient().Execute<TaskClaimRequest>(taskTypesRequest);
-            checkResponse("ClaimTasks", taskTypesRequest, response, new HttpStatusCode[] { HttpStatusCode.OK });
+            var claimRequest = new RestRequest("/Task/Claim", Method.Put);
+            claimRequest.AddHeader("Authorization", $"Bearer {getCloudAuthenticationToken()}");
+            claimRequest.RequestFormat = DataFormat.Json;
+            claimRequest.AddJsonBody(request);
+            var response = getRESTClient().Execute<TaskClaimRequest>(claimRequest);
+            checkResponse("ClaimTasks", claimRequest, response, new HttpStatusCode[] { HttpStatusCode.OK });
             var typedResponse = JsonConvert.DeserializeObject<List<int>>(response.Content);
             foreach (var t in typedResponse)
             {
@@ -361,14 +361,14 @@ namespace Clarity.DistributedTasks.ClarityCloud
         IList<Task> ITaskManager.RetrieveMyTasks(bool allProcessorsOnServer)
         {
             var target = allProcessorsOnServer ? QueryTaskServerAssignedType.ToAnyTaskServer : QueryTaskServerAssignedType.ToMyTaskServer;
-            var taskTypesRequest = new RestRequest($"/Task/Assigned?queryType={target.ToString()}", Method.Get)
+            var request = new RestRequest($"/Task/Assigned?queryType={target.ToString()}", Method.Get)
             {
                 RequestFormat = DataFormat.Json
             };
 
-            taskTypesRequest.AddHeader("Authorization", $"Bearer {getCloudAuthenticationToken()}");
-            var response = getRESTClient().Execute(taskTypesRequest);
-            checkResponse("GetAsignedTasks", taskTypesRequest, response, new HttpStatusCode[] { HttpStatusCode.OK });
+            request.AddHeader("Authorization", $"Bearer {getCloudAuthenticationToken()}");
+            var response = getRESTClient().Execute(request);
+            checkResponse("GetAsignedTasks", request, response, new HttpStatusCode[] { HttpStatusCode.OK });
             var r = JsonConvert.DeserializeObject<List<CloudTask>>(response.Content);
             if (r == null || r.Count == 0)
             {
