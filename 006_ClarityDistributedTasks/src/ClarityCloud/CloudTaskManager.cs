@@ -53,11 +53,11 @@ namespace Clarity.DistributedTasks.ClarityCloud
                     return CloudTaskServerRegistration.TaskServerType.Windows;
             }
         }
-        public CloudTaskManager(HostConfig hc, string PROCESSORNAME, Action<int> taskCancelAction)
+        public CloudTaskManager(HostConfig hc, string processorName, Action<int> taskCancelAction)
         {
             _hostConfig = hc;
             TaskConfig = null;
-            _taskServerType = DistributedTasksFactory.ConvertProcessorName(PROCESSORNAME);
+            _taskServerType = DistributedTasksFactory.ConvertProcessorName(processorName);
             _taskCancelAction = taskCancelAction;
         }
 
@@ -660,9 +660,9 @@ namespace Clarity.DistributedTasks.ClarityCloud
             throw new NotSupportedException("No diagnostics supported in Cloud Task Servers!");
         }
 
-        public static ITaskManager GetTaskManager(HostConfig hc, string PROCESSORNAME, Action<int> taskCancelAction)
+        public static ITaskManager GetTaskManager(HostConfig hc, string processorName, Action<int> taskCancelAction)
         {
-            return new CloudTaskManager(hc, PROCESSORNAME, taskCancelAction);
+            return new CloudTaskManager(hc, processorName, taskCancelAction);
         }
         public IServerSettings GetSettingsMgr()
         {
