@@ -156,8 +156,7 @@ namespace Clarity.DistributedTasks.ClarityCloud
 
             if (serverReg?.TaskServerData?.TaskDefinitions != null)
             {
-                var es = serverReg.ExternalId;
-                if (es != Guid.Empty)
+                if (serverReg.ExternalId != Guid.Empty)
                 {
                     _serverToExternalId[$"{ServerName.ToLower()}___{CloudTaskManager.GetCloudServerType(this._taskServerType).ToString().ToLower()}"] = serverReg.ExternalId.ToString();
                 }
