@@ -241,9 +241,9 @@ namespace Clarity.DistributedTasks
                 call(s => { s.SendTaskLogs(_token, id, toSend.ToArray()); return true; });
         }
 
-        public void SendOutputFolderRoot(int id, string v)
+        public void SendOutputFolderRoot(int id, string folderRoot)
         {
-            call(s => { s.SendOutputFolderRoot(_token, id, v); return true; });
+            call(s => { s.SendOutputFolderRoot(_token, id, folderRoot); return true; });
         }
 
         public void CleanUploadLocation(UploadDestinationEnum artifacts, string key)
@@ -316,19 +316,19 @@ namespace Clarity.DistributedTasks
             call(s => { s.SendModelPerformance(_token, modelId, user, revitVersion, metric, accelerator, val, start, fileSize, clarityProjectId); return true; });
         }
 
-        public bool SendAutoCADMetrics(string v1, string v2, string version, Dictionary<string, float> metrics, DateTime utcNow, long fileSize, string clarityProjectId)
+        public bool SendAutoCADMetrics(string modelId, string user, string version, Dictionary<string, float> metrics, DateTime utcNow, long fileSize, string clarityProjectId)
         {
-            return call(s => s.SendModelMetrics(_token, "AutoCAD", v1, v2, version, toMetrics(metrics), utcNow, fileSize, clarityProjectId));
+            return call(s => s.SendModelMetrics(_token, "AutoCAD", modelId, user, version, toMetrics(metrics), utcNow, fileSize, clarityProjectId));
         }
 
-        public bool SendModelMetrics(string modelId, string v, string version, Dictionary<string, float> metrics, DateTime now, long fileSize, string clarityProjectId)
+        public bool SendModelMetrics(string modelId, string user, string version, Dictionary<string, float> metrics, DateTime now, long fileSize, string clarityProjectId)
         {
-            return call(s => s.SendModelMetrics(_token, "Revit", modelId, v, version, toMetrics(metrics), now, fileSize, clarityProjectId));
+            return call(s => s.SendModelMetrics(_token, "Revit", modelId, user, version, toMetrics(metrics), now, fileSize, clarityProjectId));
         }
 
-        public bool SendModelMetric(string modelid, string v1, string v2, string metricName, float failCount, DateTime utcNow, long filesize, string clarityProjectId)
+        public bool SendModelMetric(string modelid, string user, string version, string metricName, float failCount, DateTime utcNow, long filesize, string clarityProjectId)
         {
-            return SendModelMetrics(modelid, v1, v2, new Dictionary<string, float> { { metricName, failCount } }, utcNow, filesize, clarityProjectId);
+            return SendModelMetrics(modelid, user, version, new Dictionary<string, float> { { metricName, failCount } }, utcNow, filesize, clarityProjectId);
         }
 
         public bool SendModelClassification(string modelId, string classification)
@@ -336,9 +336,9 @@ namespace Clarity.DistributedTasks
             return call(s => s.SendModelClassification(_token, modelId, classification));
         }
 
-        public void UpdateModelViewerURN(string projectId, string v, string objectId)
+        public void UpdateModelViewerURN(string projectId, string target, string objectId)
         {
-            call(s => { s.UpdateModelViewerURN(_token, projectId, v, objectId); return true; });
+            call(s => { s.UpdateModelViewerURN(_token, projectId, target, objectId); return true; });
         }
 
         public void UpdateModelPriority(string projectId, string path, int priority)

@@ -14,11 +14,11 @@ namespace Clarity.DistributedTasks.ClarityCloud
     /// </summary>
     public partial class CloudTaskManager : ILocalModelInfoTaskManager
     {
-        public void UpdateModelViewerURN(string projectId, string v, string objectId)
+        public void UpdateModelViewerURN(string projectId, string target, string objectId)
         {
             var request = new RestRequest($"/Task/Models/project/{projectId}/models/ViewerURN", Method.Put);
             request.AddHeader("Authorization", $"Bearer {getCloudAuthenticationToken()}");
-            request.AddStringBody(new JObject { ["target"] = v, ["objectId"] = objectId }.ToString(), DataFormat.Json);
+            request.AddStringBody(new JObject { ["target"] = target, ["objectId"] = objectId }.ToString(), DataFormat.Json);
             var response = getRESTClient().Execute(request);
             checkResponse("UpdateModelViewerURN", request, response, HttpStatusCode.OK, HttpStatusCode.NoContent);
         }
@@ -33,13 +33,13 @@ namespace Clarity.DistributedTasks.ClarityCloud
             notImplemented(nameof(SendModelPerformance));
         }
 
-        public bool SendAutoCADMetrics(string v1, string v2, string version, Dictionary<string, float> metrics, DateTime utcNow, long fileSize, string clarityProjectId) =>
+        public bool SendAutoCADMetrics(string modelId, string user, string version, Dictionary<string, float> metrics, DateTime utcNow, long fileSize, string clarityProjectId) =>
             notImplemented(nameof(SendAutoCADMetrics));
 
-        public bool SendModelMetrics(string modelId, string v, string version, Dictionary<string, float> metrics, DateTime now, long fileSize, string clarityProjectId) =>
+        public bool SendModelMetrics(string modelId, string user, string version, Dictionary<string, float> metrics, DateTime now, long fileSize, string clarityProjectId) =>
             notImplemented(nameof(SendModelMetrics));
 
-        public bool SendModelMetric(string modelid, string v1, string v2, string metricName, float failCount, DateTime utcNow, long filesize, string clarityProjectId) =>
+        public bool SendModelMetric(string modelid, string user, string version, string metricName, float failCount, DateTime utcNow, long filesize, string clarityProjectId) =>
             notImplemented(nameof(SendModelMetric));
 
         public bool SendModelClassification(string modelId, string classification) => notImplemented(nameof(SendModelClassification));

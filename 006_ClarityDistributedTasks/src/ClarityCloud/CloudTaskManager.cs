@@ -321,7 +321,7 @@ namespace Clarity.DistributedTasks.ClarityCloud
             return true;
         }
 
-        void ITaskManager.SendTaskLog(int id, TaskEventLogEntry taskEventLogEntry, bool v)
+        void ITaskManager.SendTaskLog(int id, TaskEventLogEntry taskEventLogEntry, bool doNotDuplicate)
         {
             if (_killedTasks.Contains(id))
             {
@@ -585,12 +585,12 @@ namespace Clarity.DistributedTasks.ClarityCloud
         {
             return null;
         }
-        void ITaskManager.SendOutputFolderRoot(int id, string v)
+        void ITaskManager.SendOutputFolderRoot(int id, string folderRoot)
         {
             throw new NotImplementedException();
         }
 
-        void ITaskManager.SendTaskLogs(int id, List<TaskEventLogEntry> logs, bool v)
+        void ITaskManager.SendTaskLogs(int id, List<TaskEventLogEntry> logs, bool doNotDuplicate)
         {
             throw new NotImplementedException();
         }

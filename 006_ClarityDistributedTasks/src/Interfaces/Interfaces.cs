@@ -28,11 +28,11 @@ namespace Clarity.DistributedTasks.Interfaces
     {
         void SendModelPerformance(string modelId, string user, string revitVersion, string operation, string accelerator, TimeSpan span, DateTime start, long fileSize, string clarityProjectId);
         void SendModelPerformance(string modelId, string user, string revitVersion, string metric, string accelerator, float val, DateTime start, long fileSize, string clarityProjectId);
-        bool SendAutoCADMetrics(string v1, string v2, string version, Dictionary<string, float> metrics, DateTime utcNow, long fileSize, string clarityProjectId);
-        bool SendModelMetrics(string modelId, string v, string version, Dictionary<string, float> metrics, DateTime now, long fileSize, string clarityProjectId);
-        bool SendModelMetric(string modelid, string v1, string v2, string metricName, float failCount, DateTime utcNow, long filesize, string clarityProjectId);
+        bool SendAutoCADMetrics(string modelId, string user, string version, Dictionary<string, float> metrics, DateTime utcNow, long fileSize, string clarityProjectId);
+        bool SendModelMetrics(string modelId, string user, string version, Dictionary<string, float> metrics, DateTime now, long fileSize, string clarityProjectId);
+        bool SendModelMetric(string modelid, string user, string version, string metricName, float failCount, DateTime utcNow, long filesize, string clarityProjectId);
         bool SendModelClassification(string modelId, string classification);
-        void UpdateModelViewerURN(string projectId, string v, string objectId);
+        void UpdateModelViewerURN(string projectId, string target, string objectId);
         void UpdateModelPriority(string projectId, string path, int priority);
         Task<string> UpdateModelExport(string projectId, string projectName, Guid modelId, string modelExternalId, string fullPath, DateTime exportedDate);
     }
@@ -97,7 +97,7 @@ namespace Clarity.DistributedTasks.Interfaces
 
         ICollection<Task> RetrieveSuitableTaskWithSecurityContext(string versionNumber, bool enableUpgradeTasks, string securityContext);
         void SendTaskLog(int id, Proxies.TaskEventLogEntry taskEventLogEntry, bool doNotDuplicate = false);
-        void SendTaskLogs(int id, List<Proxies.TaskEventLogEntry> logs, bool v = false);
+        void SendTaskLogs(int id, List<Proxies.TaskEventLogEntry> logs, bool doNotDuplicate = false);
         bool SetTaskCompleted(Task currentTask);
         bool SetTaskInErrored(Task key);
         bool SetTaskKilled(Task key);
@@ -107,7 +107,7 @@ namespace Clarity.DistributedTasks.Interfaces
         Task GetTaskStatusDetailed(int taskId);
         IList<string> GetDisabledPostTaskActions();
         void CleanUploadLocation(TaskManager.UploadDestinationEnum artifacts, string key);
-        void SendOutputFolderRoot(int id, string v);
+        void SendOutputFolderRoot(int id, string folderRoot);
         IList<Telsavia.Tasks.ProjectFileFilter> GetProjectFilters(string validProjectId);
         IList<Plugin> LookupRegistration();
         bool SendEmail(string v1, string emailRecipients, string v2, string content, bool v3);
