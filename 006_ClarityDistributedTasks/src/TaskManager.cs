@@ -246,9 +246,9 @@ namespace Clarity.DistributedTasks
             call(s => { s.SendOutputFolderRoot(_token, id, folderRoot); return true; });
         }
 
-        public void CleanUploadLocation(UploadDestinationEnum artifacts, string key)
+        public void CleanUploadLocation(UploadDestinationEnum destination, string folderRelativePath)
         {
-            call(s => { s.CleanUploadLocation(_token, toDestination(artifacts), key); return true; });
+            call(s => { s.CleanUploadLocation(_token, toDestination(destination), folderRelativePath); return true; });
         }
 
         public IList<ProjectFileFilter> GetProjectFilters(string validProjectId)

@@ -99,14 +99,14 @@ namespace Clarity.DistributedTasks.Interfaces
         void SendTaskLog(int id, Proxies.TaskEventLogEntry taskEventLogEntry, bool doNotDuplicate = false);
         void SendTaskLogs(int id, List<Proxies.TaskEventLogEntry> logs, bool doNotDuplicate = false);
         bool SetTaskCompleted(Task currentTask);
-        bool SetTaskInErrored(Task key);
-        bool SetTaskKilled(Task key);
+        bool SetTaskInErrored(Task t);
+        bool SetTaskKilled(Task t);
         bool SetTaskInProgress(Task currentTask);
-        bool SetTaskSkipped(Task key);
+        bool SetTaskSkipped(Task t);
         bool ResetTaskToNew(Task t);
         Task GetTaskStatusDetailed(int taskId);
         IList<string> GetDisabledPostTaskActions();
-        void CleanUploadLocation(TaskManager.UploadDestinationEnum artifacts, string key);
+        void CleanUploadLocation(TaskManager.UploadDestinationEnum destination, string folderRelativePath);
         void SendOutputFolderRoot(int id, string folderRoot);
         IList<Telsavia.Tasks.ProjectFileFilter> GetProjectFilters(string validProjectId);
         IList<Plugin> LookupRegistration();
