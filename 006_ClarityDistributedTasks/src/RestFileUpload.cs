@@ -78,7 +78,7 @@ public class RestFileUpload
                 request.AddHeader("Token", serviceToken);
                 request.AddHeader("Content-Type", "application/stream");
                 request.AddHeader("EncodedLocation", Convert.ToBase64String(Encoding.UTF8.GetBytes(location)));
-                request.AddHeader("FileUploadDestination", (int)uploadDestination == 0 ? "Artifacts" : "Backups");
+                request.AddHeader("FileUploadDestination", uploadDestination == FileUploadDestination.Artifacts ? "Artifacts" : "Backups");
                 request.AddHeader("SessionId", sessionId);
                 request.AddHeader("ContentRange", $"bytes {startBytes}-{endBytes - 1}/{fileUploadInfo.Length}");
                 request.AddParameter(new BodyParameter("requestBody", fileData, "application/stream", DataFormat.Binary));
@@ -134,7 +134,7 @@ public class RestFileUpload
         request.AddHeader("Token", serviceToken);
         request.AddHeader("Content-Type", "application/stream");
         request.AddHeader("EncodedLocation", Convert.ToBase64String(Encoding.UTF8.GetBytes(location)));
-        request.AddHeader("FileUploadDestination", (int)uploadDestination == 0 ? "Artifacts" : "Backups");
+        request.AddHeader("FileUploadDestination", uploadDestination == FileUploadDestination.Artifacts ? "Artifacts" : "Backups");
         using (BinaryReader binaryReader = new BinaryReader(fileUploadInfo.InputStream))
         {
             byte[] fileData = binaryReader.ReadBytes((int)fileUploadInfo.Length);
