@@ -53,11 +53,11 @@ namespace Clarity.DistributedTasks.ClarityCloud
                     return CloudTaskServerRegistration.TaskServerType.Windows;
             }
         }
-        public CloudTaskManager(HostConfig hc, string PROCESSORNAME, Action<int> taskCancelAction)
+        public CloudTaskManager(HostConfig hc, string processorName, Action<int> taskCancelAction)
         {
             _hostConfig = hc;
             TaskConfig = null;
-            _taskServerType = DistributedTasksFactory.ConvertProcessorName(PROCESSORNAME);
+            _taskServerType = DistributedTasksFactory.ConvertProcessorName(processorName);
             _taskCancelAction = taskCancelAction;
         }
 
@@ -67,10 +67,10 @@ namespace Clarity.DistributedTasks.ClarityCloud
         public void Register(TaskServerRegistrationSpecifications taskServerSpecs, TaskConfiguration taskConfig, List<Plugin> plugins)
         {
             TaskConfig = taskConfig;
-            var taskTypesRequest = new RestRequest("/TaskServer", Method.Get);
-            taskTypesRequest.AddHeader("Authorization", $"Bearer {getCloudAuthenticationToken()}");
-            var response = getRESTClient().Execute<List<CloudTaskServersRegistered>>(taskTypesRequest);
-            checkResponse("GetTaskServers", taskTypesRequest, response, new HttpStatusCode[] { HttpStatusCode.OK });
+            var serversRequest = new RestRequest("/TaskServer", Method.Get);
+            serversRequest.AddHeader("Authorization", $"Bearer {getCloudAuthenticationToken()}");
+            var response = getRESTClient().Execute<List<CloudTaskServersRegistered>>(serversRequest);
+            checkResponse("GetTaskServers", serversRequest, response, new HttpStatusCode[] { HttpStatusCode.OK });
 
             CloudTaskServerRegistrations r = new CloudTaskServerRegistrations(JsonConvert.DeserializeObject<List<CloudTaskServerRegistration>>(response.Content));
             var reg = r.FindOneOrFail(this.ServerName, _taskServerType);
@@ -147,17 +147,16 @@ namespace Clarity.DistributedTasks.ClarityCloud
                 restEndpoint = $"/TaskServer/{externalId}";
                 Log.Info("lookup registration by name: " + restEndpoint);
             }
-            var taskTypesRequest = new RestRequest(restEndpoint, Method.Get);
-            taskTypesRequest.AddHeader("Authorization", $"Bearer {getCloudAuthenticationToken()}");
-            var response = getRESTClient().Execute<List<CloudTaskServersRegistered>>(taskTypesRequest);
-            checkResponse("GetTaskServers", taskTypesRequest, response, new HttpStatusCode[] { HttpStatusCode.OK });
+            var request = new RestRequest(restEndpoint, Method.Get);
+            request.AddHeader("Authorization", $"Bearer {getCloudAuthenticationToken()}");
+            var response = getRESTClient().Execute<List<CloudTaskServersRegistered>>(request);
+            checkResponse("GetTaskServers", request, response, new HttpStatusCode[] { HttpStatusCode.OK });
             var serverReg = CloudTaskServersRegistered.FromJson(response.Content).FirstOrDefault(x => x.ServerName.ToLower() == this.ServerName.ToLower() &&
                                     x.ServerType == GetCloudServerType(this._taskServerType).ToString());
 
             if (serverReg?.TaskServerData?.TaskDefinitions != null)
             {
-                var es = serverReg.ExternalId;
-                if (es != Guid.Empty)
+                if (serverReg.ExternalId != Guid.Empty)
                 {
                     _serverToExternalId[$"{ServerName.ToLower()}___{CloudTaskManager.GetCloudServerType(this._taskServerType).ToString().ToLower()}"] = serverReg.ExternalId.ToString();
                 }
@@ -231,12 +230,12 @@ namespace Clarity.DistributedTasks.ClarityCloud
                 TasksIds = tasksToClaim.Select(x => x.Id).ToList(),
                 ProcessId = processId
             };
-            var taskTypesRequest = new RestRequest("/Task/Claim", Method.Put);
-            taskTypesRequest.AddHeader("Authorization", $"Bearer {getCloudAuthenticationToken()}");
-            taskTypesRequest.RequestFormat = DataFormat.Json;
-            taskTypesRequest.AddJsonBody(request);
-            var response = getRESTClient().Execute<TaskClaimRequest>(taskTypesRequest);
-            checkResponse("ClaimTasks", taskTypesRequest, response, new HttpStatusCode[] { HttpStatusCode.OK });
+            var claimRequest = new RestRequest("/Task/Claim", Method.Put);
+            claimRequest.AddHeader("Authorization", $"Bearer {getCloudAuthenticationToken()}");
+            claimRequest.RequestFormat = DataFormat.Json;
+            claimRequest.AddJsonBody(request);
+            var response = getRESTClient().Execute<TaskClaimRequest>(claimRequest);
+            checkResponse("ClaimTasks", claimRequest, response, new HttpStatusCode[] { HttpStatusCode.OK });
             var typedResponse = JsonConvert.DeserializeObject<List<int>>(response.Content);
             foreach (var t in typedResponse)
             {
@@ -322,7 +321,7 @@ namespace Clarity.DistributedTasks.ClarityCloud
             return true;
         }
 
-        void ITaskManager.SendTaskLog(int id, TaskEventLogEntry taskEventLogEntry, bool v)
+        void ITaskManager.SendTaskLog(int id, TaskEventLogEntry taskEventLogEntry, bool doNotDuplicate)
         {
             if (_killedTasks.Contains(id))
             {
@@ -361,14 +360,14 @@ namespace Clarity.DistributedTasks.ClarityCloud
         IList<Task> ITaskManager.RetrieveMyTasks(bool allProcessorsOnServer)
         {
             var target = allProcessorsOnServer ? QueryTaskServerAssignedType.ToAnyTaskServer : QueryTaskServerAssignedType.ToMyTaskServer;
-            var taskTypesRequest = new RestRequest($"/Task/Assigned?queryType={target.ToString()}", Method.Get)
+            var request = new RestRequest($"/Task/Assigned?queryType={target.ToString()}", Method.Get)
             {
                 RequestFormat = DataFormat.Json
             };
 
-            taskTypesRequest.AddHeader("Authorization", $"Bearer {getCloudAuthenticationToken()}");
-            var response = getRESTClient().Execute(taskTypesRequest);
-            checkResponse("GetAsignedTasks", taskTypesRequest, response, new HttpStatusCode[] { HttpStatusCode.OK });
+            request.AddHeader("Authorization", $"Bearer {getCloudAuthenticationToken()}");
+            var response = getRESTClient().Execute(request);
+            checkResponse("GetAsignedTasks", request, response, new HttpStatusCode[] { HttpStatusCode.OK });
             var r = JsonConvert.DeserializeObject<List<CloudTask>>(response.Content);
             if (r == null || r.Count == 0)
             {
@@ -586,12 +585,12 @@ namespace Clarity.DistributedTasks.ClarityCloud
         {
             return null;
         }
-        void ITaskManager.SendOutputFolderRoot(int id, string v)
+        void ITaskManager.SendOutputFolderRoot(int id, string folderRoot)
         {
             throw new NotImplementedException();
         }
 
-        void ITaskManager.SendTaskLogs(int id, List<TaskEventLogEntry> logs, bool v)
+        void ITaskManager.SendTaskLogs(int id, List<TaskEventLogEntry> logs, bool doNotDuplicate)
         {
             throw new NotImplementedException();
         }
@@ -660,9 +659,9 @@ namespace Clarity.DistributedTasks.ClarityCloud
             throw new NotSupportedException("No diagnostics supported in Cloud Task Servers!");
         }
 
-        public static ITaskManager GetTaskManager(HostConfig hc, string PROCESSORNAME, Action<int> taskCancelAction)
+        public static ITaskManager GetTaskManager(HostConfig hc, string processorName, Action<int> taskCancelAction)
         {
-            return new CloudTaskManager(hc, PROCESSORNAME, taskCancelAction);
+            return new CloudTaskManager(hc, processorName, taskCancelAction);
         }
         public IServerSettings GetSettingsMgr()
         {
