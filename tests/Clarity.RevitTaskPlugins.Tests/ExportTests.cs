@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Clarity.RevitTaskPlugins.Tests
 {
-    // The export plug-ins (group B of 021), run on the modeller stand-in's documents.
+    // The export plug-ins, run on the modeller stand-in's documents.
     public class ExportTests : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "ExportTests." + Guid.NewGuid().ToString("N"));

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Clarity.RevitTaskPlugins.Tests
 {
-    // Jobs of 021 that read the model: each plug-in runs on a model of the test's own, as the controller hands it
+    // Plug-ins that read the model: each plug-in runs on a model of the test's own, as the controller hands it
     // its task (the model open, the plug-in initialized with the artifact folder).
     public class ModelTaskTests : IDisposable
     {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Clarity.RevitTaskPlugins.Tests
 {
-    // Publishing jobs (group C of 021), run on the modeller stand-in's documents.
+    // The publishing plug-ins, run on the modeller stand-in's documents.
     public class PublishingTests : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "PublishingTests." + Guid.NewGuid().ToString("N"));

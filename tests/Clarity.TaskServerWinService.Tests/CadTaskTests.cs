@@ -18,11 +18,12 @@ using Task = Clarity.DistributedTasks.Task;
 
 namespace Clarity.TaskServerWinService.Tests
 {
-    // CAD tasks as the Windows service runs them: the plug-ins (002, 013) loaded from the plugins folder beside the
-    // service as its controller loads them, asked whether they can take the task, and run by the task consumer on the
-    // task's drawing. They launch the CAD program's stand-in (stubs/AutoCADAPI, the 2024 release) with a script, which
-    // loads the CAD add-in (001) from the framework folder beside the service (net48), whose task processor
-    // (Clarity.AutoCADTasks2024) works on the drawing; or Navisworks' batch utility's stand-in (stubs/FileToolsTaskRunner).
+    // CAD tasks as the Windows service runs them: the plug-ins (Clarity.AutoCADPlugins, Clarity.ScriptExtPlugins)
+    // loaded from the plugins folder beside the service as its controller loads them, asked whether they can take the
+    // task, and run by the task consumer on the task's drawing. They launch the CAD program's stand-in
+    // (stubs/AutoCADAPI, the 2024 release) with a script, which loads the CAD add-in (Clarity.AcadTaskProcessor) from
+    // the framework folder beside the service (net48), whose task processor (Clarity.AutoCADTasks2024) works on the
+    // drawing; or Navisworks' batch utility's stand-in (stubs/FileToolsTaskRunner).
     public class CadTaskTests : IDisposable
     {
         private static readonly string Service = AppDomain.CurrentDomain.BaseDirectory;

@@ -208,7 +208,7 @@ with open(Path.Combine(__clarityoutputfolder__, 'rooms.txt'), 'w') as output:
 
         // The state the controller's constructor leaves when the licence is granted, which the stand-in licence
         // manager never does: a session with its start model open, the central server's task manager, and the
-        // plug-ins loaded from the plugins folder beside the add-in (where the build of 021 puts its plug-ins).
+        // plug-ins loaded from the plugins folder beside the add-in (where Clarity.RevitTaskPlugins' build puts them).
         private Controller controllerWithItsPlugins(ITaskManager manager)
         {
             var app = new Application(Path.Combine(_folder, "journal.txt"));

@@ -122,7 +122,7 @@ namespace ClarityTaskService.Tests
 
         // The Tasks tab lists the plug-ins that the task servers registered on the on-premise host, asked on the UI thread at
         // each refresh; neither its calls nor a run of calls one after another leave their replies to the thread's
-        // synchronization context, which runs nothing while the thread waits for them (under Mono, 006's SOAP clients without
+        // synchronization context, which runs nothing while the thread waits for them (under Mono, the SOAP clients without
         // their base's behaviour leave one in a few hundred there: it ended only at the binding's send timeout).
         [Fact]
         public void TheHostDialogsTasksTabListsThePluginsRegisteredOnTheOnPremiseHost()
