@@ -66,7 +66,7 @@ namespace Autodesk.Revit.DB
         public string VendorCode => S("VendorCode");
         public double Weight => Number("Weight");
         public double CenterlineLength => Number("CenterlineLength");
-        public ulong? GeometryChecksum => ulong.TryParse(Value("GeometryChecksum"), out var c) ? c : (ulong?)null;
+        public ulong? GeometryChecksum => ulong.TryParse(Value("GeometryChecksum"), out var c) ? c : null;
     }
 
     public partial class FabricationConfiguration

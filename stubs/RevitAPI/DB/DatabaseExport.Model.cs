@@ -252,7 +252,7 @@ namespace Autodesk.Revit.DB
                 case StorageType.Double:
                     return new DoubleParameterValue { Value = double.Parse(value, CultureInfo.InvariantCulture) };
                 default:
-                    return value == null ? (ParameterValue)new NullParameterValue() : new StringParameterValue { Value = value };
+                    return value == null ? new NullParameterValue() : new StringParameterValue { Value = value };
             }
         }
 
