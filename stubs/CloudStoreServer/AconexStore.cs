@@ -69,8 +69,7 @@ namespace CloudStoreServer
                 }
                 var field = term.Contains(':') ? term.Substring(0, term.IndexOf(':')).ToLowerInvariant() : "*";
                 var value = new Regex("^" + Regex.Escape(term.Substring(term.IndexOf(':') + 1).Trim('"')).Replace("\\*", ".*") + "$", RegexOptions.IgnoreCase);
-                var not = negate;
-                documents = documents.Where(d => not != new[] { ("docno", Path.GetFileName(d)), ("title", fieldOf(request, d, "Title", Path.GetFileNameWithoutExtension(fileOf(request, d)))), ("filename", Path.GetFileName(fileOf(request, d))) }
+                documents = documents.Where(d => negate != new[] { ("docno", Path.GetFileName(d)), ("title", fieldOf(request, d, "Title", Path.GetFileNameWithoutExtension(fileOf(request, d)))), ("filename", Path.GetFileName(fileOf(request, d))) }
                     .Any(f => (field == f.Item1 || (field != "docno" && field != "title" && field != "filename")) && value.IsMatch(f.Item2))).ToList();
                 negate = false;
             }
