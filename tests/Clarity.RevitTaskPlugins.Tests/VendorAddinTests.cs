@@ -58,7 +58,7 @@ namespace Clarity.RevitTaskPlugins.Tests
         [Fact]
         public void AlternateIfcExportUsesTheConfigurationSavedInTheModel()
         {
-            var task = execute(new IFCAlternateExport(), "IFCAlternate", ("Configuration Name", "Campus IFC4"), ("IFC Filename", "[Document].ifc"));
+            execute(new IFCAlternateExport(), "IFCAlternate", ("Configuration Name", "Campus IFC4"), ("IFC Filename", "[Document].ifc"));
 
             var ifc = File.ReadAllText(Path.Combine(_folder, "artifacts", "ifcs", "Campus.ifc"));
             Assert.Contains("IFC export of Campus (IFC4RV)", ifc);
