@@ -125,5 +125,44 @@ namespace Clarity.Tests
             Assert.Equal(new[] { "No", "Yes" }, p.Items);
             Assert.Equal(new[] { "color" }, notFound);
         }
+
+        public class Timing
+        {
+            public string Name { get; set; }
+        }
+
+        // A user settings file not there yet reads as empty until the first save writes it; a value updated before any
+        // read of the file joins what the file holds, and the save keeps its values and object lists.
+        [Fact]
+        public void UserSettingsKeepWhatTheFileHolds()
+        {
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".config");
+            try
+            {
+                Telsavia.DllConfig.SetUserFile(file, true);
+                Assert.Equal("none", Telsavia.DllConfig.GetUserValue("Office", "none"));
+                Assert.Equal(3, Telsavia.DllConfig.GetUserValueInt("Count", 3));
+                Telsavia.DllConfig.UpdateUserValue("Office", "North");
+                Telsavia.DllConfig.SetUserConfigObjects("Timing", new[] { new Timing { Name = "A" } });
+                Telsavia.DllConfig.SaveUserFile();
+
+                Telsavia.DllConfig.SetUserFile(file, true);
+                Telsavia.DllConfig.UpdateUserValue("Count", "4");
+                Assert.Equal("A", Telsavia.DllConfig.GetUserConfigObjects<Timing>("Timing", true).Single().Name);
+                Telsavia.DllConfig.SaveUserFile();
+
+                Telsavia.DllConfig.SetUserFile(file, true);
+                Assert.Equal("North", Telsavia.DllConfig.GetUserValue("Office", "none"));
+                Assert.Equal(4, Telsavia.DllConfig.GetUserValueInt("Count", 3));
+                Assert.Single(Telsavia.DllConfig.GetUserConfigObjects<Timing>("Timing", true));
+
+                Telsavia.DllConfig.SetUserFile(file + ".new", true);
+                Assert.Equal("none", Telsavia.DllConfig.GetUserValue("Office", "none"));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
     }
 }

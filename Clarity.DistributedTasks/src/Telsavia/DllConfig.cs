@@ -21,9 +21,7 @@ namespace Telsavia
     public class DllConfig
     {
         /// <summary>
-        /// SetUserFile sets this to true when the named file exists, and no shown code sets it back
-        /// to false, so once an existing file has been named it stays true for the rest of the
-        /// process.
+        /// SetUserFile sets this to whether the named file exists at that time.
         /// </summary>
         private static bool userFileExists = false;
         private static string configFile = null;
@@ -116,8 +114,7 @@ namespace Telsavia
             {
                 // The file need not exist yet; a missing file is later treated as an empty
                 // settings document that SaveUserFile can create.
-                if (File.Exists(strFilename))
-                    userFileExists = true;
+                userFileExists = File.Exists(strFilename);
 
                 userConfigFile = strFilename;
 
@@ -188,9 +185,8 @@ namespace Telsavia
                 if (userConfigFile == null)
                     throw new Exception("The Configuration File is not set. Please set it before calling this...");
 
-                // When the file existed it is parsed once; otherwise only an empty
-                // configuration/appSettings skeleton is built in userXml and userValues stays
-                // unset.
+                // When the file existed it is parsed once; otherwise an empty dictionary and an
+                // empty configuration/appSettings skeleton in userXml are built once.
                 if (userFileExists)
                 {
                     if (userValues != null)
@@ -226,7 +222,12 @@ namespace Telsavia
                     }
                 }
                 else
-                    initializeUserXml();
+                {
+                    if (userValues == null)
+                        userValues = new Dictionary<string, string>();
+                    if (userXml == null)
+                        initializeUserXml();
+                }
             }
         }
 
@@ -491,10 +492,10 @@ namespace Telsavia
 
         public static void UpdateUserValue(string key, string value)
         {
-            // Unlike UpdateValue, this works before any load by starting an empty dictionary;
-            // later getters then see userValues as non-null and do not read the file.
+            // Unlike UpdateValue, this works before any load by loading the user file first, so
+            // the change joins the stored settings that a later save keeps.
             if (userValues == null)
-                userValues = new Dictionary<string, string>();
+                readUserData();
 
             if (userValues.ContainsKey(key))
                 userValues[key] = value;
@@ -568,8 +569,8 @@ namespace Telsavia
                 throw new Exception("Please initialize first - User Config file path not set!");
 
             XmlElement appSettings = null;
-            // With no document yet, for example when values were set before any load, a fresh
-            // skeleton is built so the save has an appSettings node to fill.
+            // With no document yet, a fresh skeleton is built so the save has an appSettings node
+            // to fill.
             if (userXml == null)
             {
                 userXml = new XmlDocument();
