@@ -1,7 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.ServiceModel;
 using Clarity.DistributedTasks;
+using Clarity.DistributedTasks.ClarityCloud;
+using Clarity.DistributedTasks.Interfaces;
+using ClarityCloudServer;
 using Clarity.DistributedTasks.TaskConfigHelpers;
 using Clarity.Tasks.Helpers;
 using Xunit;
@@ -80,6 +86,41 @@ namespace Clarity.Tests
             Func<string, string> failing = token => { calls++; throw new InvalidOperationException("down"); };
             Assert.Throws<InvalidOperationException>(() => new Caller().Call(2, failing, "t"));
             Assert.Equal(3, calls);
+        }
+
+        // A file of several chunks is in the cloud, whole, once the chunked upload returns.
+        [Fact]
+        public void ChunkedUploadToTheCloudEndsWithTheWholeFile()
+        {
+            var root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "upload_" + Guid.NewGuid().ToString("N"))).FullName;
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            try
+            {
+                using (var cloud = new CloudServer(port, Path.Combine(root, "cloud")))
+                {
+                    File.WriteAllText(Path.Combine(root, "app.config"), $"<configuration><appSettings><add key=\"{CloudRestClientBase.CloudApiUrlSetting}\" value=\"http://localhost:{port}/\" /></appSettings></configuration>");
+                    Telsavia.DllConfig.SetFile(Path.Combine(root, "app.config"));
+                    var externalId = Guid.NewGuid().ToString();
+                    File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(cloud.DataFolder, "tasks")).FullName, "5.json"), $"{{ \"ExternalId\": \"{externalId}\" }}");
+                    var zip = Path.Combine(root, "output.zip");
+                    var bytes = new byte[9 * 1000 * 1000];
+                    new Random(5).NextBytes(bytes);
+                    File.WriteAllBytes(zip, bytes);
+
+                    var manager = new CloudTaskManager(new HostConfig { HostName = "ClarityCloud", IsClarityCloud = true, UserName = "office-key", Password = "office-secret", Secure = true }, "ClarityWindowsTaskServer", null);
+                    typeof(CloudTaskManager).GetProperty(nameof(CloudTaskManager.TaskConfig)).SetValue(manager, new TaskConfiguration());
+                    ((IUploadCloud)manager).UploadFilesInChunksAsync(externalId, zip);
+
+                    Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(cloud.DataFolder, "tasks", "5.uploads", "output.zip")));
+                }
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
         }
     }
 }

@@ -510,7 +510,8 @@ namespace Clarity.DistributedTasks.ClarityCloud
                                 debug.AppendLine($"File: {Path.GetFileName(zipFile)}");
                                 _log.Info("Request Headers: " + debug.ToString());
 
-                                var response = getRESTClient().ExecuteAsync(request);
+                                var response = getRESTClient().Execute(request);
+                                checkResponse("UploadFileChunk", request, response, new HttpStatusCode[] { HttpStatusCode.OK });
                                 byteBegin += buffer.Length;
                                 numBytes = totalZipSize - byteBegin;
                                 reader.BaseStream.Position = byteBegin;
