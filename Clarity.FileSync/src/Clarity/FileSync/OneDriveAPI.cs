@@ -1313,7 +1313,7 @@ namespace Clarity.FileSync
           log($"Calling UploadInChunks/Single File: {uploadFileInformation.Name} Size: {uploadFileInformation.Length:N0}", false);
           long totalBytesRemaining = fileSize;
           int chunkNumber = 0;
-          int currentBytePosition = 0;
+          long currentBytePosition = 0;
 
           using (FileStream fs = new FileStream(uploadFileInformation.FullName, FileMode.Open, FileAccess.Read))//open file for reading
           using (BinaryReader br = new BinaryReader(fs))//create the reader
@@ -1362,7 +1362,7 @@ namespace Clarity.FileSync
     {
       using (FileStream fs = new FileStream(uploadFileInformation.FullName, FileMode.Open, FileAccess.Read))//open file for reading
       {
-        return this.uploadChunkedInternal(uploadDetails, uploadFileInformation.Name, fs, (int)uploadFileInformation.Length, newVersion);
+        return this.uploadChunkedInternal(uploadDetails, uploadFileInformation.Name, fs, uploadFileInformation.Length, newVersion);
       }
     }
 
@@ -1374,7 +1374,7 @@ namespace Clarity.FileSync
       }
     }
 
-    private IFileSync uploadChunkedInternal(Dictionary<String, String> uploadDetails, String name, Stream fs, Int32 length, Boolean newVersion = false)
+    private IFileSync uploadChunkedInternal(Dictionary<String, String> uploadDetails, String name, Stream fs, Int64 length, Boolean newVersion = false)
     {
       this.validateToken();
       log($"Creating the upload session", false);
@@ -1434,7 +1434,7 @@ namespace Clarity.FileSync
         log($"Calling UploadInChunks/Single File: {name} Size: {length:N0}", false);
         long totalBytesRemaining = fileSize;
         int chunkNumber = 0;
-        int currentBytePosition = 0;
+        long currentBytePosition = 0;
         String fileResponse = "";
 
         using (BinaryReader br = new BinaryReader(fs))//create the reader
