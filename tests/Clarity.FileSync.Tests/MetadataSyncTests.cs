@@ -72,6 +72,16 @@ namespace Clarity.FileSync.Tests
             Assert.Equal(JObject.Parse("{ DocNo: 'A-101', Rev: 'C02' }"), JObject.Parse(File.ReadAllText(_library + ".list.json"))["items"]["Tower/A101.pdf"], JToken.EqualityComparer);
         }
 
+        // Updating the attributes of no file fails none.
+        [Fact]
+        public void UpdatingTheAttributesOfNoFile_FailsNone()
+        {
+            var mappings = new MetadataMappingLocator(DistributedTasksFactory.GetTaskManager(OnPremServers.Central.Host, "ClarityWindowsTaskServer"), "Tower", log);
+            var library = new Office365Provider(new CloudSyncTests.Tokens(), ProviderLocation.Dest, new Office365ProviderOptions(OneDriveApi.OneDriveFolderType.OneDriveFolderURL, OneDriveApi.Office365Type.Sharepoint, "https://store.sharepoint.com/" + _name + "/Tower", false, mappings), new TransferMetadataDetails(true), log);
+
+            Assert.True(library.UpdateAttributes(new List<IFileSync>(), new Dictionary<string, string>()));
+        }
+
         private static void log(string message, bool visible)
         {
         }

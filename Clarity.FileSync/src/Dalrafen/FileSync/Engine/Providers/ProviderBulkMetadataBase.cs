@@ -53,7 +53,8 @@ namespace Dalrafen.FileSync.Engine.Providers
             {
                 try
                 {
-                    updateAttributesForFile(f, allSourceFileMetadataXML, ref result);
+                    if (!updateAttributesForFile(f, allSourceFileMetadataXML, ref result))
+                        result.FailedToTransferProperties.Add(f.fileRelativePath.FileName);
                     updatedAttributes++;
                     currentBatchCounter++;
                     if (updatedAttributes % 50 == 0)
@@ -107,7 +108,7 @@ namespace Dalrafen.FileSync.Engine.Providers
             {
                 LogInfo(string.Format("FAILED to transfer metadata properties. {0} failed:   {1}", result.FailedToTransferProperties.Count, string.Join(",", result.FailedToTransferProperties.ToList())));
             }
-            if (result.TransferProperties.Count == 0)
+            if (files.Count > 0 && result.FailedToTransferProperties.Count == files.Count)
             {
                 throw new ApplicationException("Error in attribute update: Every file failed!");
             }
