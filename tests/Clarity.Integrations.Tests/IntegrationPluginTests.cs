@@ -76,6 +76,19 @@ namespace Clarity.Integrations.Tests
             Assert.True(File.Exists(copy));
         }
 
+        // Run again, the task's output folder already holds the copies from the first run; they are replaced.
+        [Fact]
+        public void FileCopyHandsTheFilesToThePostTaskActionsAgainOnARerun()
+        {
+            Assert.True(initialized().Execute(newTask(("File Wildcards", "*.txt"))));
+            File.WriteAllText(Path.Combine(_root, "source", "notes.txt"), "notes rev B");
+            var task = newTask(("File Wildcards", "*.txt"));
+
+            Assert.True(initialized().Execute(task), task.ErrorMessage);
+
+            Assert.Equal("notes rev B", File.ReadAllText(Assert.Single(task.OutputFiles)));
+        }
+
         // A task whose source folder is not on this server is not claimed.
         [Fact]
         public void FileCopyDoesNotClaimATaskWithoutItsSourceFolder()

@@ -29,7 +29,7 @@ namespace Clarity.Integrations
                         Directory.CreateDirectory(baseDestinationPath);
                     }
                     string destFile = Path.Combine(baseDestinationPath, Path.GetFileName(file));
-                    File.Copy(file, destFile);
+                    File.Copy(file, destFile, true);
                     t.OutputFiles.Add(destFile);
                 }
                 else
