@@ -47,5 +47,26 @@ namespace Clarity.Integrations.Tests
             Assert.Equal("sheet A102", File.ReadAllText(Path.Combine(_root, "target", "sub", "A102.pdf")));
             Assert.False(File.Exists(Path.Combine(_root, "target", "notes.txt")));
         }
+
+        // Synchronized, files changed locally replace their Dropbox files, in the root and in a subfolder.
+        [Fact]
+        public void SyncUploadsTheLocallyChangedFilesToTheirDropboxFiles()
+        {
+            Directory.CreateDirectory(Path.Combine(_root, "target", "sub"));
+            foreach (var name in new[] { "A101.pdf", Path.Combine("sub", "A102.pdf") })
+            {
+                var local = Path.Combine(_root, "target", name);
+                File.WriteAllText(local, "rev B");
+                File.SetLastWriteTimeUtc(local, DateTime.UtcNow.AddDays(1));
+            }
+            var task = BIMTrackBackupTests.NewTask("DropBoxSync", ("Synchronize Option", "SynchronizeFiles"), ("DropBox Folder", _dropboxFolder),
+                ("File Wildcards", "*.pdf"), ("Destination Path", Path.Combine(_root, "target")));
+
+            Assert.True(BIMTrackBackupTests.Initialized("DropBoxSync", _root).Execute(task), task.ErrorMessage);
+
+            Assert.Equal("rev B", File.ReadAllText(Path.Combine(_store, "A101.pdf")));
+            Assert.Equal("rev B", File.ReadAllText(Path.Combine(_store, "sub", "A102.pdf")));
+            Assert.False(Directory.Exists(Path.Combine(_store, "sub", "sub")));
+        }
     }
 }

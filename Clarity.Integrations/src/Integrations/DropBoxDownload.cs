@@ -184,7 +184,7 @@ namespace Clarity.Integrations
                     _currentTask.AddToLog("Uploading a new version to DropBox of " + df.name + "(" + df.size.BytesToString() + ")", true);
                     var udpateFile = df.CorrespondingFile;
 
-                    int lastSlash = udpateFile.fullPath.LastIndexOf('/');
+                    int lastSlash = udpateFile.fullPath.Length - udpateFile.fileRelativePath.Path.Length - 1;
                     var folder = udpateFile.fullPath.Substring(0, Math.Max(1, lastSlash));
 
                     var t = api.UploadFileAsync(folder, df);
