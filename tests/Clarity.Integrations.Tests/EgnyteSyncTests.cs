@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 using Clarity.TaskPlugInUtility;
 using Clarity.Tests.Shared;
 using Telsavia.PluginAPI;
@@ -45,6 +47,22 @@ namespace Clarity.Integrations.Tests
             Assert.Equal("sheet A101", File.ReadAllText(Path.Combine(_root, "local", "A101.pdf")));
             Assert.Equal("sheet A102", File.ReadAllText(Path.Combine(_root, "local", "sub", "A102.pdf")));
             Assert.Equal("markup M201", File.ReadAllText(Path.Combine(_store, "M201.pdf")));
+        }
+
+        // A download-only run into one zip: the zip holds the Egnyte folder's files, its subfolder's file under the subfolder.
+        [Fact]
+        public void DownloadingIntoAZipKeepsTheSubfolderFile()
+        {
+            var task = BIMTrackBackupTests.NewTask("EgnyteSync",
+                ("Synchronize Option", "DownloadOnly"), ("Egnyte Folder", "Shared/" + Path.GetFileName(_store)),
+                ("Network Folder", Path.Combine(_root, "local")), ("File Wildcards", "*.pdf"), ("Create Subfolders", "Yes"), ("Zip File(s)", "Yes"));
+            var plugin = BIMTrackBackupTests.Initialized("EgnyteSync", _root);
+
+            Assert.True(plugin.Execute(task), task.ErrorMessage);
+
+            var zip = Assert.Single(Directory.GetFiles(Path.Combine(_root, "local"), "EgnyteDownload-*.zip"));
+            using (var archive = ZipFile.OpenRead(zip))
+                Assert.Equal(new[] { "A101.pdf", "sub/A102.pdf" }, archive.Entries.Select(e => e.FullName.Replace('\\', '/')).OrderBy(n => n));
         }
     }
 }

@@ -364,7 +364,7 @@ namespace Clarity.Integrations
                             //Adjust the folder to handle pre-existing subFolders
                             var downloadFolder = _createZip ? tmpFolder : _destinationPath;
                             if (!string.IsNullOrEmpty(item.fileRelativePath.PathWithoutFileName))
-                                downloadFolder = $"{downloadFolder}{item.fileRelativePath.PathWithoutFileName}";
+                                downloadFolder = Path.Combine(downloadFolder, item.fileRelativePath.PathWithoutFileName);
 
                             if (!Directory.Exists(downloadFolder))
                             {
@@ -394,7 +394,7 @@ namespace Clarity.Integrations
                         {
                             var pwFolder = tmpFolder;
                             if (!item.fileRelativePath.IsEmpty())
-                                pwFolder = Path.Combine(pwFolder, item.fileRelativePath.Path);
+                                pwFolder = Path.Combine(pwFolder, item.fileRelativePath.PathWithoutFileName);
 
                             if (!Directory.Exists(pwFolder))
                             {
