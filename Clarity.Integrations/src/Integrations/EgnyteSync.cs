@@ -364,7 +364,7 @@ namespace Clarity.Integrations
                             //Adjust the folder to handle pre-existing subFolders
                             var downloadFolder = _createZip ? tmpFolder : _destinationPath;
                             if (!string.IsNullOrEmpty(item.fileRelativePath.PathWithoutFileName))
-                                downloadFolder = $"{downloadFolder}{item.fileRelativePath.PathWithoutFileName}";
+                                downloadFolder = Path.Combine(downloadFolder, item.fileRelativePath.PathWithoutFileName);
 
                             if (!Directory.Exists(downloadFolder))
                             {
@@ -394,7 +394,7 @@ namespace Clarity.Integrations
                         {
                             var pwFolder = tmpFolder;
                             if (!item.fileRelativePath.IsEmpty())
-                                pwFolder = Path.Combine(pwFolder, item.fileRelativePath.Path);
+                                pwFolder = Path.Combine(pwFolder, item.fileRelativePath.PathWithoutFileName);
 
                             if (!Directory.Exists(pwFolder))
                             {
@@ -540,7 +540,7 @@ namespace Clarity.Integrations
             _egnyteFolder = _egnyteFolder.Replace('\\', '/').Trim('/');
 
             var destinationTypeRaw = _currentTask.GetParameterValue("Destination Type", "Network Folder");
-            _destinationType = destinationTypeRaw == "Sharepoint Folder" ? FileSyncLocationConsts.LocationType.Sharepoint : FileSyncLocationConsts.LocationType.Network;
+            _destinationType = destinationTypeRaw.StartsWith("ProjectWise") ? FileSyncLocationConsts.LocationType.ProjectWise : FileSyncLocationConsts.LocationType.Network;
             _includeSubfolders = _currentTask.GetParameterBool("Include Subfolders", true);
             _createSubfolders = _currentTask.GetParameterValue("Create Subfolders", "No") != "No";
             _createEmptyFolders = _currentTask.GetParameterValue("Create Subfolders", "No") == "Yes (Including empty folders)";
