@@ -109,13 +109,14 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
             {
                 log($"{++fileNumber}/{projectFiles.Count} creating PDF for {projectFile.Name}", true);
                 Autodesk.Revit.DB.Transaction? revitTransaction = null;
+                Document? projectDoc = null;
                 bool commitTransaction = false;
                 string filePath = projectFile.Name.Replace("/", "\\");
                 string tempRevitOpenLocation = tempDir.CombineAndCreate(Path.GetFileNameWithoutExtension(filePath) ?? "");
                 
                 try
                 {
-                    _doc = revitOpenUtils.Open(projectFile, tempRevitOpenLocation);
+                    _doc = projectDoc = revitOpenUtils.Open(projectFile, tempRevitOpenLocation);
                     if (!MissingLinks.AreLinksOk(t, _doc))
                     {
                         continue;
@@ -252,6 +253,10 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
                     if (revitTransaction != null && revitTransaction.HasStarted())
                     {
                         revitTransaction.RollBack();
+                    }
+                    if (projectDoc != null && projectDoc.IsValidObject)
+                    {
+                        revitOpenUtils.CloseAndResetDocumentToOriginal(projectDoc, null, true);
                     }
                 }
             }

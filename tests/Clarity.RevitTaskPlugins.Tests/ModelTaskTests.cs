@@ -21,6 +21,7 @@ namespace Clarity.RevitTaskPlugins.Tests
         private readonly TaskLog _log = new TaskLog();
         private string _server = "central";
         private string _scope = "File";
+        private Application _app;
 
         public void Dispose()
         {
@@ -234,13 +235,34 @@ namespace Clarity.RevitTaskPlugins.Tests
             }
         }
 
+        // Print a project to a printer: a model that fails (here on a link that is not found) is closed again, as a printed
+        // one is; the session goes back to its start model.
+        [Fact]
+        public void PrintingAProjectClosesAModelThatFails()
+        {
+            (_server, _scope) = (OnPremServers.Central.Host, "Project");
+            var project = "p" + Guid.NewGuid().ToString("N");
+            var annex = Path.Combine(Directory.CreateDirectory(Path.Combine(_folder, "annex")).FullName, "Annex.rvt");
+            File.WriteAllText(annex, "<Model version=\"2026\" workshared=\"false\" central=\"\" saves=\"1\">" +
+                "<Link id=\"2001\" type=\"RevitLink\" path=\"site.rvt\" pathType=\"Relative\" status=\"NotFound\" /></Model>");
+            File.WriteAllText(Path.Combine(_folder, "start.rvt"), "<Model version=\"2026\" workshared=\"false\" central=\"\" saves=\"1\" />");
+            OnPremServers.Write(OnPremServers.Central, "projects/" + project + "/models.json", new JArray(new JObject { ["Name"] = annex.Replace('/', '\\') }).ToString());
+            _app = new Application(Path.Combine(_folder, "journal.txt"));
+            _app.OpenDocumentFile(Path.Combine(_folder, "start.rvt"));
+
+            var (_, task) = run(new PrintToPrinter(), "PrintToPrinter", "", ("Clarity.ProjectExternalId", project), ("Printer", "ClarityPDF"));
+
+            Assert.Contains("Missing Model Problem", task.ErrorMessage);
+            Assert.DoesNotContain(_app.Documents.Cast<Autodesk.Revit.DB.Document>(), d => d.Title == "Annex");
+        }
+
         // Opens a copy of the model (the test's elements in a model file), hands the plug-in its task and runs it.
         private (bool, Telsavia.PluginAPI.Task) run(ITaskProcessor plugin, string type, string elements, params (string name, string value)[] parameters)
         {
             var model = Path.Combine(_folder, "models", "Tower.rvt");
             Directory.CreateDirectory(Path.GetDirectoryName(model));
             File.WriteAllText(model, "<Model version=\"2026\" workshared=\"false\" central=\"\" saves=\"1\">" + elements + "\n</Model>");
-            ((Telsavia.RevitPluginAPI.IRevitPlugin)plugin).Initialize(new Application(Path.Combine(_folder, "journal.txt")).OpenDocumentFile(model),
+            ((Telsavia.RevitPluginAPI.IRevitPlugin)plugin).Initialize((_app ?? new Application(Path.Combine(_folder, "journal.txt"))).OpenDocumentFile(model),
                 Path.Combine(_folder, "artifacts"), null);
             var values = parameters.Select(p => $"{{ \"Name\": \"{p.name}\", \"Value\": {Newtonsoft.Json.JsonConvert.ToString(p.value)} }}");
             var task = new Telsavia.PluginAPI.Task(TaskSerializer.DeSerialize($@"{{ ""Id"": 31, ""TypeName"": ""{type}"", ""Target"": ""Tower.rvt"",
