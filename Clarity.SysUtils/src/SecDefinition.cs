@@ -48,7 +48,7 @@ namespace Clarity.SysUtils
             {
                 return false;
             }
-            var blocked = systemDirectory.Replace(Environment.UserName, ".+") + "(.+)";
+            var blocked = systemDirectory.Replace(Environment.UserName, ".+") + "(.*)";
             var regex = new Regex(Regex.Replace(blocked, @"\\", @"\\"), RegexOptions.IgnoreCase);
 
             if (regex.IsMatch(dir))

@@ -102,14 +102,14 @@ namespace Clarity.Tests
             Assert.Equal(new[] { newer }, new FolderLogs(_temp, 1).Collect(0, null));
         }
 
-        // A per-user folder (start menu, cookies) is blocked for every user, not only the one running.
+        // A per-user folder (start menu, cookies) is blocked for every user, not only the one running, the folder itself too.
         [Fact]
         public void RegexRuleBlocksTheSameFolderOfAnyUser()
         {
             var startMenu = $@"C:\Users\{Environment.UserName}\AppData\Roaming\Microsoft\Windows\Start Menu";
             Action<string> log = _ => { };
             Assert.True(SecDefinition.regexBlocked(@"c:\users\someone\appdata\roaming\microsoft\windows\start menu\Programs", startMenu, log));
-            Assert.False(SecDefinition.regexBlocked(@"C:\Users\someone\AppData\Roaming\Microsoft\Windows\Start Menu", startMenu, log));
+            Assert.True(SecDefinition.regexBlocked(@"C:\Users\someone\AppData\Roaming\Microsoft\Windows\Start Menu", startMenu, log));
             Assert.False(SecDefinition.regexBlocked(@"C:\Users\someone\Documents", "", log));
         }
     }
