@@ -82,6 +82,21 @@ namespace Clarity.Tests
             Assert.Equal(ClarityErrorCode.ClarityGeneralError, new ClarityException("x", null).ClarityErrorCode);
         }
 
+        // With the add flag a second error joins the one already set; without it, or on an empty message, it replaces it.
+        [Fact]
+        public void AddedErrorMessageJoinsTheOneAlreadySet()
+        {
+            var t = task();
+            t.SetErrorMessage("1/2 files were not uploaded", true);
+            t.SetErrorMessage("1/3 files were not downloaded", true);
+            Assert.Equal("1/2 files were not uploaded 1/3 files were not downloaded", t.ErrorMessage);
+
+            t.SetErrorMessage("Error on file A", PluginTask.TargetErrorType.System, true, false);
+            t.SetErrorMessage("Error on file B", PluginTask.TargetErrorType.Revit, true, true);
+            Assert.Equal("Error on file A Error on file B", t.ErrorMessage);
+            Assert.Equal(PluginTask.TargetErrorType.Revit, t.ErrorType);
+        }
+
         [Fact]
         public void PlugInIsValidOnlyWithCapabilitiesScopesAndPlatforms()
         {

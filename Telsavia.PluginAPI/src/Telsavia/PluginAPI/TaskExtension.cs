@@ -9,10 +9,10 @@ namespace Telsavia.PluginAPI
         public static void SetErrorMessage(this Task t, string s, bool add = false)
         {
             //for winforms
-            if (add && t.ErrorMessage == "")
-                t.ErrorMessage += s;
-
-            t.ErrorMessage = s;
+            if (add && !string.IsNullOrEmpty(t.ErrorMessage))
+                t.ErrorMessage += " " + s;
+            else
+                t.ErrorMessage = s;
         }
 
         public static void SetErrorMessage(this Task t, string s, Task.TargetErrorType type, bool errorStatus = true)
@@ -25,10 +25,10 @@ namespace Telsavia.PluginAPI
         public static void SetErrorMessage(this Task t, string s, Task.TargetErrorType type, bool errorStatus, bool add = false)
         {
             //for winforms
-            if (add && t.ErrorMessage == "")
-                t.ErrorMessage += s;
-
-            t.ErrorMessage = s;
+            if (add && !string.IsNullOrEmpty(t.ErrorMessage))
+                t.ErrorMessage += " " + s;
+            else
+                t.ErrorMessage = s;
             t.ErrorType = type;
             if (errorStatus) t.Status = Task.TaskStatusEnum.Error;
         }
