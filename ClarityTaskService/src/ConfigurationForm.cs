@@ -1601,7 +1601,8 @@ namespace ClarityTaskService
             int currentTasks = getCurrentWindowsTasksRunningOnServer().Count;
             while (currentTasks > 0 && retries < 2)
             {
-                Thread.Sleep(1000 * 120);
+                for (DateTime until = DateTime.Now.AddMilliseconds(1000 * 120); DateTime.Now < until; Thread.Sleep(100))
+                    Application.DoEvents();
                 currentTasks = getCurrentWindowsTasksRunningOnServer().Count;
                 retries++;
             }
