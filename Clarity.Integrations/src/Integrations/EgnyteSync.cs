@@ -540,7 +540,7 @@ namespace Clarity.Integrations
             _egnyteFolder = _egnyteFolder.Replace('\\', '/').Trim('/');
 
             var destinationTypeRaw = _currentTask.GetParameterValue("Destination Type", "Network Folder");
-            _destinationType = destinationTypeRaw.StartsWith("ProjectWise") ? FileSyncLocationConsts.LocationType.ProjectWise : FileSyncLocationConsts.LocationType.Network;
+            _destinationType = destinationTypeRaw == "ProjectWise Folder" ? FileSyncLocationConsts.LocationType.ProjectWise : FileSyncLocationConsts.LocationType.Network;
             _includeSubfolders = _currentTask.GetParameterBool("Include Subfolders", true);
             _createSubfolders = _currentTask.GetParameterValue("Create Subfolders", "No") != "No";
             _createEmptyFolders = _currentTask.GetParameterValue("Create Subfolders", "No") == "Yes (Including empty folders)";
