@@ -116,6 +116,7 @@ namespace Telsavia.RevitTaskPlugins
                 foreach (ProjectTaskModelTargetEx modelTarget in projectTaskModelTargetEx)
                 {
                     Transaction revitTransaction = null;
+                    Document projectDoc = null;
 
                     bool projectPdfGood = false;
 
@@ -124,7 +125,7 @@ namespace Telsavia.RevitTaskPlugins
                     try
                     {
                         // open
-                        _doc = projectTaskOpen.Open(modelTarget, tempRevitOpenLocation);
+                        _doc = projectDoc = projectTaskOpen.Open(modelTarget, tempRevitOpenLocation);
 
                         if (!MissingLinks.AreLinksOk(t, _doc))
                         {
@@ -339,6 +340,10 @@ namespace Telsavia.RevitTaskPlugins
                         {
                             // per task, we need to roll back the transaction to leave the model untouched!
                             revitTransaction.RollBack();
+                        }
+                        if ((projectDoc != null) && projectDoc.IsValidObject)
+                        {
+                            projectTaskOpen.CloseAndResetDocumentToOriginal(projectDoc, null);
                         }
                     }
                 }

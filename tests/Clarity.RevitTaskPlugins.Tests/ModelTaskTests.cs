@@ -235,10 +235,12 @@ namespace Clarity.RevitTaskPlugins.Tests
             }
         }
 
-        // Print a project to a printer: a model that fails (here on a link that is not found) is closed again, as a printed
-        // one is; the session goes back to its start model.
-        [Fact]
-        public void PrintingAProjectClosesAModelThatFails()
+        // Print a project to a printer, or to PDF by the modeller's own export: a model that fails (here on a link that is
+        // not found) is closed again, as a printed one is; the session goes back to its start model.
+        [Theory]
+        [InlineData(typeof(PrintToPrinter), "PrintToPrinter")]
+        [InlineData(typeof(PDFPrint), "PDF")]
+        public void PrintingAProjectClosesAModelThatFails(Type plugin, string type)
         {
             (_server, _scope) = (OnPremServers.Central.Host, "Project");
             var project = "p" + Guid.NewGuid().ToString("N");
@@ -250,7 +252,7 @@ namespace Clarity.RevitTaskPlugins.Tests
             _app = new Application(Path.Combine(_folder, "journal.txt"));
             _app.OpenDocumentFile(Path.Combine(_folder, "start.rvt"));
 
-            var (_, task) = run(new PrintToPrinter(), "PrintToPrinter", "", ("Clarity.ProjectExternalId", project), ("Printer", "ClarityPDF"));
+            var (_, task) = run((ITaskProcessor)Activator.CreateInstance(plugin), type, "", ("Clarity.ProjectExternalId", project), ("Printer", "ClarityPDF"));
 
             Assert.Contains("Missing Model Problem", task.ErrorMessage);
             Assert.DoesNotContain(_app.Documents.Cast<Autodesk.Revit.DB.Document>(), d => d.Title == "Annex");
