@@ -64,6 +64,7 @@ namespace Telsavia.RevitTaskPlugins
         public bool ReplaceModel(Task task, Document doc, string fullFile, string target,
             List<LinkRemapInstruction> remapInstructions, IFCImportOptions ifcOpts)
         {
+            Document newDoc = null;
             try
             {
                 WorkSetManager wsM = null;
@@ -71,7 +72,6 @@ namespace Telsavia.RevitTaskPlugins
                 if (_remapLinks) remapResults = remapRevitLinks(task, fullFile, remapInstructions);
                 
                
-                Document newDoc = null;
                 if (fullFile.ToUpper().EndsWith(".IFC"))
                 {
                     if (ifcOpts == null) newDoc = _revitApp.GetApp().OpenIFCDocument(fullFile);
@@ -294,6 +294,7 @@ namespace Telsavia.RevitTaskPlugins
                 task.ErrorMessage = "An unexpected error occurred: " + ex.GetType().Name + ": " + ex.Message + ": See journal file " + _revitApp.RecordingJournalFilename + " for more information";
                 if (task.ErrorMessage.ToUpper().Contains("PROJECTWISE"))
                     task.ErrorNumber = 506;
+                if (newDoc != null && newDoc.IsValidObject) CloseDocument(newDoc);
                 return false;
             }
         }
