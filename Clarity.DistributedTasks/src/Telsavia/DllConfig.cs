@@ -133,8 +133,8 @@ namespace Telsavia
         {
             lock (_fileLock)
             {
-                // Already loaded: later calls, including ones that passed GetValue's unlocked null
-                // check at the same time, return without parsing again.
+                // Already loaded: later calls, including ones that passed an unlocked null check
+                // at the same time, return without parsing again.
                 if (values != null)
                     return;
 
@@ -233,27 +233,33 @@ namespace Telsavia
 
         public static string GetValue(string key)
         {
-            // This null check is outside the lock; readData repeats it under _fileLock, so
-            // concurrent first calls parse the file only once.
-            if (values == null)
-                readData();
+            // The whole lookup runs under _fileLock, so concurrent first calls parse the file only
+            // once and no read sees the dictionary while readData fills it or SetFile clears it.
+            lock (_fileLock)
+            {
+                if (values == null)
+                    readData();
 
-            // A missing key gives an empty string, which the typed getters below treat as absent.
-            if (values.ContainsKey(key))
-                return values[key];
+                // A missing key gives an empty string, which the typed getters below treat as absent.
+                if (values.ContainsKey(key))
+                    return values[key];
 
-            return String.Empty;
+                return String.Empty;
+            }
         }
 
         public static string GetValue(string key, string defaultValue)
         {
-            if (values == null)
-                readData();
+            lock (_fileLock)
+            {
+                if (values == null)
+                    readData();
 
-            if (values.ContainsKey(key))
-                return values[key];
+                if (values.ContainsKey(key))
+                    return values[key];
 
-            return defaultValue;
+                return defaultValue;
+            }
         }
 
         /// <summary>
