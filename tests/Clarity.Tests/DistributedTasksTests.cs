@@ -164,5 +164,24 @@ namespace Clarity.Tests
                 File.Delete(file);
             }
         }
+
+        // A stored user value read on one thread while another thread adds user values is always found.
+        [Fact]
+        public void UserValueReadWhileAnotherThreadUpdates()
+        {
+            for (int round = 0; round < 10; round++)
+            {
+                Telsavia.DllConfig.SetUserFile(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".config"), true);
+                Telsavia.DllConfig.UpdateUserValue("Office", "North");
+                var writer = System.Threading.Tasks.Task.Run(() =>
+                {
+                    for (int i = 0; i < 20000; i++)
+                        Telsavia.DllConfig.UpdateUserValue("Key" + i, "v");
+                });
+                while (!writer.IsCompleted)
+                    Assert.Equal("North", Telsavia.DllConfig.GetUserValue("Office", "none"));
+                writer.Wait();
+            }
+        }
     }
 }

@@ -336,22 +336,25 @@ namespace Telsavia
 
         public static void RemoveUserValue(string key)
         {
-            // Nothing is loaded yet, so the call does nothing.
-            if (userValues == null)
-                return;
-            if (userValues.ContainsKey(key))
+            lock (_userFileLock)
             {
-                userValues.Remove(key);
-            }
+                // Nothing is loaded yet, so the call does nothing.
+                if (userValues == null)
+                    return;
+                if (userValues.ContainsKey(key))
+                {
+                    userValues.Remove(key);
+                }
 
-            // The element must also be removed from userXml, because SaveUserFile only adds or
-            // updates elements for keys still in userValues and would otherwise leave the old
-            // entry in the saved file.
-            if (userXml != null)
-            {
-                XmlNode nd = userXml.SelectSingleNode("/configuration/appSettings/add[@key='" + key + "']");
-                if (nd != null)
-                    nd.ParentNode.RemoveChild(nd);
+                // The element must also be removed from userXml, because SaveUserFile only adds or
+                // updates elements for keys still in userValues and would otherwise leave the old
+                // entry in the saved file.
+                if (userXml != null)
+                {
+                    XmlNode nd = userXml.SelectSingleNode("/configuration/appSettings/add[@key='" + key + "']");
+                    if (nd != null)
+                        nd.ParentNode.RemoveChild(nd);
+                }
             }
 
         }
@@ -487,26 +490,32 @@ namespace Telsavia
         {
             // Changes go only to the in-memory dictionary, which must already be loaded; SaveFile
             // writes them.
-            if (values == null)
-                throw new Exception("Please initialize first!");
+            lock (_fileLock)
+            {
+                if (values == null)
+                    throw new Exception("Please initialize first!");
 
-            if (values.ContainsKey(key))
-                values[key] = value;
-            else
-                values.Add(key, value);
+                if (values.ContainsKey(key))
+                    values[key] = value;
+                else
+                    values.Add(key, value);
+            }
         }
 
         public static void UpdateUserValue(string key, string value)
         {
             // Unlike UpdateValue, this works before any load by loading the user file first, so
             // the change joins the stored settings that a later save keeps.
-            if (userValues == null)
-                readUserData();
+            lock (_userFileLock)
+            {
+                if (userValues == null)
+                    readUserData();
 
-            if (userValues.ContainsKey(key))
-                userValues[key] = value;
-            else
-                userValues.Add(key, value);
+                if (userValues.ContainsKey(key))
+                    userValues[key] = value;
+                else
+                    userValues.Add(key, value);
+            }
 
         }
 
