@@ -356,6 +356,7 @@ namespace Telsavia.RevitTaskPlugins
             }
             catch
             {
+                throw;
             }
         }
 

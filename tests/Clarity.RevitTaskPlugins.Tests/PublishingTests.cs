@@ -61,6 +61,39 @@ namespace Clarity.RevitTaskPlugins.Tests
             Assert.Throws<ClarityException>(() => FileAccessorTaskUtils.GetFileAccessorUtils(fileTask("DROPBOX"), new Dictionary<string, IProjectFileAccessor>(), "2026"));
         }
 
+        // The Revit Server backup's listing: a model whose details the server fails to give is not listed by its bare name
+        // (a wrong path for a model in a subfolder); the listing fails, as it does when a folder's contents can't be read.
+        [Fact]
+        public void TheRevitServerListingFailsWhenAModelsDetailsFail()
+        {
+            Directory.CreateDirectory(_folder);
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            using (var server = new System.Net.HttpListener { Prefixes = { $"http://localhost:{port}/" } })
+            {
+                server.Start();
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    while (server.IsListening)
+                    {
+                        var context = server.GetContext();
+                        var url = context.Request.RawUrl;
+                        var body = url.EndsWith("/Projects/Contents") ? "{\"Folders\":[{\"Name\":\"Sub\"}],\"Models\":[]}"
+                            : url.EndsWith("Sub/Contents") ? "{\"Folders\":[],\"Models\":[{\"Name\":\"Tower.rvt\"}]}" : null; // modelInfo fails
+                        context.Response.StatusCode = body == null ? 500 : 200;
+                        var bytes = System.Text.Encoding.UTF8.GetBytes(body ?? "");
+                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        context.Response.Close();
+                    }
+                });
+                var files = new List<string>();
+
+                Assert.False(new RevitServerApi("", "").GetAllDocumentsInProject($"RSN://localhost:{port}/Projects", "2026", files, (m, b) => { }), string.Join(", ", files));
+            }
+        }
+
         private static Telsavia.PluginAPI.Task fileTask(string targetType) =>
             new Telsavia.PluginAPI.Task(TaskSerializer.DeSerialize($@"{{ ""Id"": 12, ""TypeName"": ""PublishToViewer"", ""TargetType"": ""{targetType}"", ""TaskParameters"": [] }}"),
                 null, Telsavia.PluginAPI.Task.EnvironmentType.Revit);
