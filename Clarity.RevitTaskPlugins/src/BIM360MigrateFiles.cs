@@ -506,7 +506,7 @@ namespace Telsavia.RevitTaskPlugins
         }
 
         /// <summary>
-        /// Retrieves BIM360 Files to potentially migrate, one source folder per call
+        /// Retrieves BIM360 Files to potentially migrate, one source folder per call (a folder without documents is passed over)
         /// </summary>
         /// <returns>True while files are found for the next source folder, otherwise false.</returns>
         private bool getModelsToMigrate(SkyScraperApiProject bim360SourceProject, ref IList<SkyScraperApiModel> fromBIM360Documents, BIM360ProjectAndFolderDetails fromBIM360ProjectDetails, BIM360ProjectAndFolderDetails toBIM360ProjectDetails, ref string sourceFolder, ref string targetFolder)
@@ -545,7 +545,7 @@ namespace Telsavia.RevitTaskPlugins
                 else if (fromBIM360Documents == null || (fromBIM360Documents.Count == 0))
                 {
                     _currentTask.AddToLog($"No documents found in BIM360 project '{fromBIM360ProjectDetails.Name}', Folder '{sourceFolder}' to copy!", true);
-                    return false;
+                    return getModelsToMigrate(bim360SourceProject, ref fromBIM360Documents, fromBIM360ProjectDetails, toBIM360ProjectDetails, ref sourceFolder, ref targetFolder);
                 }
             }
             else
