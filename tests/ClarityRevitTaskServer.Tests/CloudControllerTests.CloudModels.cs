@@ -120,6 +120,36 @@ namespace ClarityRevitTaskServer.Tests
             });
         }
 
+        // BIM 360 migration of several source folders: a folder without documents is passed over, and the next folder's
+        // model is still migrated.
+        [Fact]
+        public void BIM360MigrationPassesOverAnEmptySourceFolder()
+        {
+            withStores(stores =>
+            {
+                var from = Directory.CreateDirectory(Path.Combine(stores, "bim360", "Acme", "Old", "Project Files")).FullName;
+                Directory.CreateDirectory(Path.Combine(from, "Empty"));
+                var to = Directory.CreateDirectory(Path.Combine(stores, "bim360", "Acme", "New", "Project Files")).FullName;
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Tower.rvt"), Path.Combine(from, "Tower.rvt"));
+                oauth("BIM360");
+                var hub = "b." + CloudStoreServer.StoreRequest.GuidOf("Acme");
+                var (plugin, task) = handed(TaskSerializer.DeSerialize(new JObject
+                {
+                    ["Id"] = 86, ["TypeName"] = "BIM360Migrate", ["Target"] = "New", ["TargetType"] = "BIM360DOCS", ["Scope"] = "Project", ["Server"] = "ClarityCloud",
+                    ["TaskParameters"] = JArray.FromObject(new[] { ("From BIM360 Hub", hub), ("From BIM360 Project", "Old"), ("From BIM360 Folder", "Project Files/Empty;Project Files"),
+                        ("To Folder", "Project Files;Project Files"), ("File Wildcards", "[ALL]"), ("Files to Migrate", "All Files"), ("Action If File Exists", "Skip"),
+                        ("Include Subfolders", "No"), ("Create Subfolders", "Yes"), ("Convert Uploaded to Cloud Model", "Yes"), ("Clarity.ProjectExternalId", "tower"),
+                        ("CLARITY.HUBNAME", hub), ("CLARITY.HUBID", hub), ("CLARITY.SKYSCRAPERPROJECTNAME", "New"),
+                        ("CLARITY.EXTERNALPROJECTID", "b." + CloudStoreServer.StoreRequest.GuidOf("Acme/New")), ("CLARITY.BIM360PROJECTGUID", CloudStoreServer.StoreRequest.GuidOf("Acme/New")) }
+                        .Select(p => new { Name = p.Item1, Value = p.Item2 })),
+                }.ToString()));
+
+                plugin.Execute(task);
+
+                Assert.Equal(new[] { "Tower.rvt" }, Directory.GetFiles(to).Select(Path.GetFileName));
+            });
+        }
+
         // As the controller hands a task to the plug-in that it loaded from its plugins folder: the task with the controller's
         // task logger, the plug-in initialized on the open model.
         private (Telsavia.PluginAPI.ITaskProcessor, Telsavia.PluginAPI.Task) handed(Clarity.DistributedTasks.Task distributed)
