@@ -344,6 +344,11 @@ namespace Clarity.FileSync.Engine
                         {
                             if (item.Item2)
                                 syncBiDirectionalActionToSource(item.Item1, ref engineResults, ref syncTransferResultsToSource);
+                            else if (propagateDeletedFiles.Contains(item.Item1)) // a deleted target file is removed from the target only
+                            {
+                                if (!_syncOptions.ReportOnly)
+                                    _syncTarget.RemoveFromProvider(item.Item1, ref engineResults);
+                            }
                             else
                                 syncBiDirectionalActionToTarget(item.Item1, ref engineResults, ref syncTransferResultsToTarget);
                         }
