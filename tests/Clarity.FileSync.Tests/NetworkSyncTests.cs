@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Clarity.FileSync.Engine;
 using Clarity.FileSync.Engine.Providers;
 using Clarity.FileSync.Engine.SyncSnapshot;
+using Clarity.FileSync.SyncModels;
 using Dalrafen.FileSync.Engine;
 using Dalrafen.FileSync.Engine.Interfaces;
 using Telsavia.PluginAPI;
@@ -76,6 +78,19 @@ namespace Clarity.FileSync.Tests
             Assert.Equal("first, changed", File.ReadAllText(Path.Combine(target, "a.txt")));
             Assert.False(File.Exists(Path.Combine(target, "sub", "b.txt")));
             Assert.Equal("new", File.ReadAllText(Path.Combine(target, "d.txt")));
+        }
+
+        [Fact]
+        public void GetFiles_ListsTheGivenFolder_MatchingThePattern()
+        {
+            var source = Path.Combine(_root, "source");
+            write(source, "a.txt", "in the base folder");
+            write(source, Path.Combine("sub", "b.txt"), "in the subfolder");
+            write(source, Path.Combine("sub", "c.log"), "not a txt");
+
+            var files = NetworkApi.GetNetworkApi(source, null).GetFiles(new SyncSearchParameters(Path.Combine(source, "sub"), "*.txt", true));
+
+            Assert.Equal(new[] { "b.txt" }, files.Select(f => f.fileRelativePath.Path));
         }
 
         [Fact]

@@ -13,10 +13,10 @@ namespace Clarity.FileSync
     /// </summary>
     public static class FileSystemSearch
     {
-        public static IList<IFileSync> Search(string baseDirectory, bool recurse)
+        public static IList<IFileSync> Search(string baseDirectory, bool recurse, string searchPattern = null)
         {
             var root = Path.GetFullPath(baseDirectory);
-            return Directory.EnumerateFiles(root, "*", recurse ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
+            return Directory.EnumerateFiles(root, string.IsNullOrEmpty(searchPattern) ? "*" : searchPattern, recurse ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
                 .Select(f => (IFileSync)new DiskFile(f, relativeTo(root, f)))
                 .ToList();
         }

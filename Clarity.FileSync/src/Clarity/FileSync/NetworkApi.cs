@@ -33,7 +33,7 @@ namespace Clarity.FileSync
         public List<IFileSync> GetFiles(IFileSyncSearchParameters searchParameters)
         {
             log("Network API: GetFiles", false);
-            return FileSystemSearch.Search(_baseDirectory, searchParameters.Recurse).ToList<IFileSync>();
+            return FileSystemSearch.Search(searchParameters.FolderOrId, searchParameters.Recurse, searchParameters.SearchPattern).ToList<IFileSync>();
         }
 
         public List<IFolderSync> GetFolders(string folder, bool includeSubfolders)
