@@ -173,6 +173,20 @@ namespace Clarity.FileSync.Tests
             Assert.False(File.Exists(Path.Combine(storeFolder, "docs", "sub", "b.txt")));
         }
 
+        // A file larger than one upload chunk goes up through an upload session, under its own name where that holds a '%'.
+        [Fact]
+        public void Backup_UploadsALargeFileUnderItsOwnNameToOneDrive()
+        {
+            var network = Directory.CreateDirectory(Path.Combine(_root, "network")).FullName;
+            using (var big = File.Create(Path.Combine(network, "Plan%20A.txt")))
+                big.SetLength(50 * 1024 * 1024 + 1);
+            var storeFolder = store("OneDrive").folder;
+
+            sync("OneDrive", SyncEngineDirection.Backup, network);
+
+            Assert.Equal(50 * 1024 * 1024 + 1, new FileInfo(Path.Combine(storeFolder, "Plan%20A.txt")).Length);
+        }
+
         // The task's token of the cloud store, valid for an hour.
         internal sealed class Tokens : ITokenDataAccess
         {

@@ -1276,7 +1276,7 @@ namespace Clarity.FileSync
         { "name", uploadFileInformation.Name }
         };
       String createSessionResponse;
-      String createSessionRequestString = @"/v1.0//drives/" + uploadDetails["driveId"] + "/items/" + uploadDetails["id"] + ":/" + uploadFileInformation.Name + ":/createUploadSession";
+      String createSessionRequestString = @"/v1.0//drives/" + uploadDetails["driveId"] + "/items/" + uploadDetails["id"] + ":/" + HttpUtility.UrlEncode(uploadFileInformation.Name).Replace("+", "%20") + ":/createUploadSession";
       if (newVersion) // this will upload a new version...
         {
         createSessionRequestString = @"/v1.0//drives/" + uploadDetails["driveId"] + "/items/" + uploadDetails["id"] + "/createUploadSession";
@@ -1389,7 +1389,7 @@ namespace Clarity.FileSync
         { "name", name }
         };
       String createSessionResponse;
-      String createSessionRequestString = @"/v1.0//drives/" + uploadDetails["driveId"] + "/items/" + uploadDetails["id"] + ":/" + name + ":/createUploadSession";
+      String createSessionRequestString = @"/v1.0//drives/" + uploadDetails["driveId"] + "/items/" + uploadDetails["id"] + ":/" + HttpUtility.UrlEncode(name).Replace("+", "%20") + ":/createUploadSession";
       if (newVersion) // this will upload a new version...
       {
         createSessionRequestString = @"/v1.0//drives/" + uploadDetails["driveId"] + "/items/" + uploadDetails["id"] + "/createUploadSession";
