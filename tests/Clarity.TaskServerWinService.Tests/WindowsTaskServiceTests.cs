@@ -139,6 +139,32 @@ namespace Clarity.TaskServerWinService.Tests
             Assert.Equal(TaskManagerConsts.TaskStatusEnum.New, claimed.Status);
         }
 
+        // A sync of the whole project (no folder) through the task tray's pipe waits longer than the wait time of a
+        // folder's sync for the tray's answer.
+        [Fact]
+        public void AFullProjectSyncThroughTheTaskTrayWaitsLongerForItsAnswer()
+        {
+            var tray = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tray-" + Guid.NewGuid().ToString("N"), Utilities.Constants.TASKTRAY_NAME);
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(tray));
+            System.IO.File.Copy("/bin/sleep", tray);
+            var trayProcess = System.Diagnostics.Process.Start(tray, "60");
+            var server = new ProcessUtils.PipeServer(ProcessUtils.PipeName.GetPipeName(Utilities.Constants.TASKTRAY_PIPE, Utilities.Constants.TASKTRAY_NAME), p => p.ReadStringAsync(), null);
+            server.DataReceived += (s, e) => { Thread.Sleep(4000); server.WriteString("/sync/Tower.dwg"); };
+            try
+            {
+                var client = new WindowsToTaskTrayPipeClient { WaitTimeInSeconds = 1 };
+
+                Assert.True(client.DownloadFromDesktopConnector("Hub", "Tower", "", "Tower.dwg"));
+                Assert.Equal("/sync/Tower.dwg", client.DownloadedFile);
+            }
+            finally
+            {
+                server.Stop();
+                trayProcess.Kill();
+                System.IO.Directory.Delete(System.IO.Path.GetDirectoryName(tray), true);
+            }
+        }
+
         private static Mock<ITaskManager> taskManager()
         {
             var manager = new Mock<ITaskManager>();

@@ -113,6 +113,7 @@ namespace Clarity.TaskServerWinService
                 if (string.IsNullOrEmpty(pathToDownload))
                 {
                     log.Info($"[{_pipeInstanceTypeIdentifier}] Full Project Desktop Connector Sync, wait time will be increased.");
+                    _waitTime = WaitTimeInSeconds * 10;
                 }
 
                 _pipeClient = new PipeClient(".", _pipeName, (p => { p.ReadStringAsync(); }));
