@@ -97,6 +97,14 @@ namespace Clarity.Tests
             Assert.Equal(PluginTask.TargetErrorType.Revit, t.ErrorType);
         }
 
+        // A parameter whose value is unset is passed over like one that holds "Error".
+        [Fact]
+        public void ParameterValueErrorPassesOverUnsetValues()
+        {
+            Assert.Equal("B2", task("Sheet", null, "Sheet", "Error", "Sheet", " B2 ").GetTaskParameterValueError("sheet"));
+            Assert.Null(task("Sheet", null).GetTaskParameterValueError("Sheet"));
+        }
+
         [Fact]
         public void PlugInIsValidOnlyWithCapabilitiesScopesAndPlatforms()
         {

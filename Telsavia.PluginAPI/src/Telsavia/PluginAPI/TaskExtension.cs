@@ -153,7 +153,7 @@ namespace Telsavia.PluginAPI
         }
 
         /// <summary>
-        /// This Task extension method returns null if the param is not found or all of its values are "Error".
+        /// This Task extension method returns null if the param is not found or all of its values are unset or "Error".
         /// Otherwise, it will return the first Trim'ed value that is not "Error"
         /// </summary>
         /// <param name="t"></param>
@@ -167,8 +167,8 @@ namespace Telsavia.PluginAPI
 
             foreach (var tp in tps)
             {
-                var v = tp.Value.Trim();
-                if (v.ToUpper() != "ERROR")
+                var v = tp.Value?.Trim();
+                if (v != null && v.ToUpper() != "ERROR")
                     return v;
             }
 
