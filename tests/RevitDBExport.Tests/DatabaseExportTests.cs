@@ -117,6 +117,38 @@ namespace RevitDBExport.Tests
             Assert.Equal(APIObjectList.ActiveDocumentId + ":400", table.Rows.Cast<DataRow>().Single()["UniqueId"]);
         }
 
+        // An instance of a linked model that the models table turns a quarter is placed in the room of the exported model
+        // that holds it after that turn: with the exported model at the origin, and with both moved east alike.
+        [Theory]
+        [InlineData(0.0)]
+        [InlineData(100.0)]
+        public void LinkedInstancesAreAssociatedWithRoomsThroughTheModelsPositions(double eastWest)
+        {
+            var tables = new TableInfoSet(_doc);
+            var data = export(tables);
+            Func<string, string> c = APIObjectList.ColumnRes;
+            DataRow add(string table, params object[] nameValues)
+            {
+                var row = data.Tables[c(table)].NewRow();
+                for (int i = 0; i < nameValues.Length; i += 2)
+                    row[c((string)nameValues[i])] = nameValues[i + 1];
+                data.Tables[c(table)].Rows.Add(row);
+                return row;
+            }
+            data.Tables[c("TabN_RevitModels")].Rows[0][c("ColN_CST_Xcoord")] = eastWest;
+            add("TabN_RevitModels", "ColN_CST_Id", 12, "ColN_CST_Xcoord", eastWest, "ColN_CST_Ycoord", 0.0, "ColN_CST_Zcoord", 0.0, "ColN_CST_Angle", Math.PI / 2)["Name"] = "Site.rvt";
+            add("TabN_OST_Phases_INSTANCE", "ColN_CST_ModelReferenceId", 12, "ColN_BP_PHASE_NAME", "New Construction", "ColN_BP_PHASE_SEQUENCE_NUMBER", 2);
+            add("TabN_CST_FamilyInstance", "ColN_CST_UniqueId", "12:900", "ColN_CST_ModelReferenceId", 12, "ColN_CST_PhaseCreatedSeq", 1,
+                "ColN_CST_Xcoord", 5.0, "ColN_CST_Ycoord", -15.0, "ColN_CST_Zcoord", 1.0);
+            var associations = tables["TabN_CST_RoomAssociations"];
+            ((SpatialAssociationsList)associations.ObjectList).ProcessExternalAssociations = true;
+
+            associations.ObjectList.Export(data.Tables[associations.Name]);
+
+            var association = data.Tables[associations.Name].Select(c("ColN_CST_Id") + "='12:900'").Single();
+            Assert.Equal(APIObjectList.ActiveDocumentId + ":300", association[c("ColN_CST_RoomId")].ToString());
+        }
+
         // The modeller gives latitude, longitude and the project's angle in radians; they are stored in degrees.
         [Fact]
         public void LocationsAreStoredInDegrees()

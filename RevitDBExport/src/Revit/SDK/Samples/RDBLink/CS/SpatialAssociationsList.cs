@@ -168,13 +168,13 @@ namespace Revit.SDK.Samples.RDBLink.CS
                     if (lmodTrans == null)
                         continue;
 
-                    if (lmodTrans.IsIdentity || thisDocTrans.IsIdentity)
+                    if (lmodTrans.IsIdentity && thisDocTrans.IsIdentity)
                     {
                         RevitDBExport.Logger.WriteLine("  Looking at rooms from " + linkedMod[modelColName] + " compared to " + APIObjectList.ActiveDocumentIdString);
                         RevitDBExport.Logger.WriteLine("    current Transform Ident: " + lmodTrans.IsIdentity + "  Active Transform Ident: " + thisDocTrans.IsIdentity + "  ===> Not going to transform!");
                         hasTransForm = false;
                     }
-                    tfBetween = lmodTrans.Multiply(thisDocTrans.Inverse);
+                    tfBetween = thisDocTrans.Inverse.Multiply(lmodTrans);
                 }
                 else
                     tfBetween = linkedDCT.Transform;
