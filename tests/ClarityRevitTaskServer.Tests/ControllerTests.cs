@@ -74,6 +74,22 @@ namespace ClarityRevitTaskServer.Tests
             Assert.Equal("Loaded", (string)link.Attribute("status"));
         }
 
+        // An instruction for relative links only leaves an absolute link that holds the searched text as it is.
+        [Fact]
+        public void ALinkRemapInstructionForRelativePathsLeavesAbsoluteLinks()
+        {
+            var model = Path.Combine(_folder, "Tower.rvt");
+            Directory.CreateDirectory(_folder);
+            File.WriteAllText(model, Plans.Replace("</Model>", @"  <Link id=""2001"" type=""RevitLink"" path=""..\links\site.rvt"" pathType=""Relative"" status=""Loaded"" />
+  <Link id=""2002"" type=""RevitLink"" path=""C:\links\roads.rvt"" pathType=""Absolute"" status=""Loaded"" />
+</Model>"));
+            var instruction = new Clarity.FileAccessor.LinkRemapInstruction { ProjectName = "*", LinkType = "RevitLink", PathType = "Relative", SearchFor = @"\links\", ReplaceWith = @"\sitelinks\" };
+
+            Assert.Equal(1, new RevitFileDependencies().RemapLinks(model, new List<Clarity.FileAccessor.LinkRemapInstruction> { instruction }));
+            Assert.Equal(new[] { @"..\sitelinks\site.rvt", @"C:\links\roads.rvt" },
+                System.Xml.Linq.XElement.Load(model).Elements("Link").Select(l => (string)l.Attribute("path")));
+        }
+
         // A task that none of the plug-ins can process is left to other task servers: it is not claimed.
         [Fact]
         public void ATaskNoPluginCanProcessIsNotClaimed()

@@ -131,8 +131,8 @@ namespace DalviVia
                     if (matchesEnum(extRef.ExternalFileReferenceType, instruction.LinkType))
                     {
                         if (matchesEnum(extRef.PathType, instruction.PathType) ||
-                            extRef.PathType != PathType.Relative ||
-                            Path.IsPathRooted(ModelPathUtils.ConvertModelPathToUserVisiblePath(extRef.GetPath())))
+                            (extRef.PathType == PathType.Relative &&
+                            Path.IsPathRooted(ModelPathUtils.ConvertModelPathToUserVisiblePath(extRef.GetPath()))))
                         {
                             string path = ModelPathUtils.ConvertModelPathToUserVisiblePath(extRef.GetPath());
                             var regex = new Regex(Regex.Escape(instruction.SearchFor), RegexOptions.IgnoreCase);
@@ -246,8 +246,8 @@ namespace DalviVia
                     if (matchesEnum(extRef.ExternalFileReferenceType, instruction.LinkType))
                     {
                         if (matchesEnum(extRef.PathType, instruction.PathType) ||
-                            extRef.PathType != PathType.Relative ||
-                            Path.IsPathRooted(ModelPathUtils.ConvertModelPathToUserVisiblePath(extRef.GetPath())))
+                            (extRef.PathType == PathType.Relative &&
+                            Path.IsPathRooted(ModelPathUtils.ConvertModelPathToUserVisiblePath(extRef.GetPath()))))
                         {
 
                             string path = ModelPathUtils.ConvertModelPathToUserVisiblePath(extRef.GetPath());
