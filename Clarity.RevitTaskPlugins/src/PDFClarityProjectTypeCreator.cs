@@ -471,11 +471,14 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
         _ = _printManager.ViewSheetSetting;
         _printManager.PrintRange = PrintRange.Current;
         bool returnResult = true;
-        if (_viewTable == null)
+        if (_viewTable == null && !string.IsNullOrEmpty(_sheetOrderParameter))
         {
             _viewTable = _viewSetFinder.GetSortedViewTable(viewsToPrint, _sheetOrderParameter);
         }
-        _viewSetFinder.PopulateViewTable(_viewTable, viewsToPrint);
+        if (_viewTable != null)
+        {
+            _viewSetFinder.PopulateViewTable(_viewTable, viewsToPrint);
+        }
 
         int viewNumber = 0;
         foreach (View view in viewsToPrint)
@@ -500,12 +503,9 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
             {
                 returnResult = false;
             }
-            if (viewResult)
-            {
-                outFiles.Add(new PDFFileOutputResults(printFile,
-                    _originalTitle, view, _doc,
-                    viewResult ? PDFFileOutputResults.EPrintResultType.Success : PDFFileOutputResults.EPrintResultType.RevitPrintFailure));
-            }
+            outFiles.Add(new PDFFileOutputResults(printFile,
+                _originalTitle, view, _doc,
+                viewResult ? PDFFileOutputResults.EPrintResultType.Success : PDFFileOutputResults.EPrintResultType.RevitPrintFailure));
 
             _PrintCounter++;
         }
@@ -554,14 +554,14 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
             {
                 success = printManagerSubmit(finalPrintFile, wrapme, null);
                 PostSubmit(finalPrintFile, wrapme);
+                outFiles.Add(new PDFFileOutputResults(finalPrintFile,
+                    wrapme.Document.Title, wrapme, wrapme.Document,
+                    success ? PDFFileOutputResults.EPrintResultType.Success : 
+                        PDFFileOutputResults.EPrintResultType.RevitPrintFailure));
                 if (success)
                 {
                     outputForEachFile.Add(finalPrintFile);
                     _PrintCounter++;
-                    outFiles.Add(new PDFFileOutputResults(finalPrintFile,
-                        wrapme.Document.Title, wrapme, wrapme.Document,
-                        success ? PDFFileOutputResults.EPrintResultType.Success : 
-                            PDFFileOutputResults.EPrintResultType.RevitPrintFailure));
                     if (_makeXMLs)
                     {
                         t.AddToLog("Making XML metadata file for view/sheet");
@@ -580,6 +580,8 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
                     ex.Message);
                 // just pop it out
                 success = false;
+                outFiles.Add(new PDFFileOutputResults(finalPrintFile, wrapme.Document.Title, wrapme, wrapme.Document,
+                    PDFFileOutputResults.EPrintResultType.RevitPrintFailure));
             }
         }
 
