@@ -628,7 +628,10 @@ internal class PDFClarityProjectTypeCreator : PDFClarityCreatorBase
             }
             log("=> " + string.Join(",", inputs), false);
             var ans = pdfs.FirstOrDefault(p => (long)dr["ElementId"] == p.Id);
-            result.Add(ans);
+            if (ans != null)
+            {
+                result.Add(ans);
+            }
         }
 
         return result;
