@@ -336,6 +336,7 @@ namespace Telsavia.RevitTaskPlugins
             }
 
             ScheduleDefinition definition = schedule.Definition;
+            List<ScheduleField> shownFields = definition.GetFieldOrder().Select(id => definition.GetField(id)).Where(f => !f.IsHidden).ToList();
             int rows = sectionData.NumberOfRows;
             int columns = sectionData.NumberOfColumns;
 
@@ -344,9 +345,9 @@ namespace Telsavia.RevitTaskPlugins
                 for (int c = 0; c < columns; c++)
                 {
                     ScheduleField se = null;
-                    if (definition.IsValidFieldIndex(c))
+                    if (c < shownFields.Count)
                     {
-                        se = definition.GetField(c);
+                        se = shownFields[c];
                     }
 
                     FormatOptions formatOptions = se?.GetFormatOptions();

@@ -116,6 +116,9 @@ namespace Autodesk.Revit.DB
     {
         // The stand-in's fields show values as the project's units do.
         public FormatOptions GetFormatOptions() => new FormatOptions(UnitTypeId.Feet) { UseDefault = true };
+
+        // The stand-in's fields are all shown, a column each.
+        public bool IsHidden => false;
     }
 
     public partial class FormatOptions
