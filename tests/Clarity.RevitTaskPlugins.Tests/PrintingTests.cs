@@ -102,8 +102,9 @@ namespace Clarity.RevitTaskPlugins.Tests
             Assert.Equal(new[] { "Roof" }, RevitUtils.FilterByNameWithWildcard(sheets, new[] { "R*" }).Select(e => e.Name));
         }
 
-        // A project's PDF (to a file, one PDF) or print (to the printer, a job per view) on an on-premise host: a sheet that
-        // fails to print (here it has no title block to take the model's paper size from) fails the task.
+        // A project's PDF through the PDF printer (one PDF; a task of the Windows task server, not the modeller's own export) or
+        // print (a job per view) on an on-premise host: a sheet that fails to print (here it has no title block to take the
+        // model's paper size from) fails the task.
         [Theory]
         [InlineData(typeof(PDFPrint), "PDF")]
         [InlineData(typeof(PrintToPrinter), "PrintToPrinter")]
