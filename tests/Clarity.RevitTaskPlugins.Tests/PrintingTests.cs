@@ -102,29 +102,29 @@ namespace Clarity.RevitTaskPlugins.Tests
             Assert.Equal(new[] { "Roof" }, RevitUtils.FilterByNameWithWildcard(sheets, new[] { "R*" }).Select(e => e.Name));
         }
 
-        // A project's PDF through the PDF printer (one PDF; a task of the Windows task server, not the modeller's own export) or
-        // print (a job per view) on an on-premise host: a sheet that fails to print (here it has no title block to take the
-        // model's paper size from) fails the task.
+        // A project's PDF through the PDF printer (a task of the Windows task server, not the modeller's own export), as one PDF
+        // or a PDF per view, on an on-premise host: a sheet that fails to print (here it has no title block to take the model's
+        // paper size from) fails the task.
         [Theory]
-        [InlineData(typeof(PDFPrint), "PDF")]
-        [InlineData(typeof(PrintToPrinter), "PrintToPrinter")]
-        public void ASheetThatFailsToPrintFailsTheProjectsPrint(Type plugin, string type)
+        [InlineData("Yes")]
+        [InlineData("No")]
+        public void ASheetThatFailsToPrintFailsTheProjectsPdf(string singlePdf)
         {
             var project = "p" + Guid.NewGuid().ToString("N");
             var annex = Path.Combine(_folder, "Annex.rvt");
             File.WriteAllText(annex, "<Model version=\"2026\" workshared=\"false\" central=\"\" saves=\"1\"><Element id=\"101\" class=\"ViewSheet\" " +
                 "name=\"Ground Floor\" category=\"Sheets\" printable=\"true\"><Parameter name=\"Sheet Number\" value=\"A101\" /></Element></Model>");
             OnPremServers.Write(OnPremServers.Central, "projects/" + project + "/models.json", new JArray(new JObject { ["Name"] = annex.Replace('/', '\\') }).ToString());
-            var processor = (ITaskProcessor)Activator.CreateInstance(plugin);
-            ((Telsavia.RevitPluginAPI.IRevitPlugin)processor).Initialize(_doc, Path.Combine(_folder, "artifacts"), null);
-            var task = new Telsavia.PluginAPI.Task(TaskSerializer.DeSerialize($@"{{ ""Id"": 41, ""TypeName"": ""{type}"", ""Target"": ""Tower.rvt"", ""TargetType"": ""FILE"",
+            var plugin = new PDFPrint();
+            plugin.Initialize(_doc, Path.Combine(_folder, "artifacts"), null);
+            var task = new Telsavia.PluginAPI.Task(TaskSerializer.DeSerialize($@"{{ ""Id"": 41, ""TypeName"": ""PDF"", ""Target"": ""Tower.rvt"", ""TargetType"": ""FILE"",
                 ""Scope"": ""Project"", ""Server"": ""{OnPremServers.Central.Host}"", ""Project"": ""Tower"", ""OutputFiles"": [], ""TaskParameters"": [
-                {{ ""Name"": ""Clarity.ProjectExternalId"", ""Value"": ""{project}"" }}, {{ ""Name"": ""Printer"", ""Value"": ""ClarityPDF"" }},
+                {{ ""Name"": ""Clarity.ProjectExternalId"", ""Value"": ""{project}"" }}, {{ ""Name"": ""Single PDF"", ""Value"": ""{singlePdf}"" }},
                 {{ ""Name"": ""Paper Size"", ""Value"": ""Use Default Paper Size In Model"" }} ] }}"),
                 new Logger(), Telsavia.PluginAPI.Task.EnvironmentType.WindowsTaskServer) { OriginalPath = _doc.PathName };
             task.SetProjectArtifactPath(Path.Combine(_folder, "project"));
 
-            processor.Execute(task);
+            plugin.Execute(task);
 
             Assert.Contains("failed to print 1 file(s)", task.ErrorMessage ?? "");
             Assert.Contains("Ground Floor", task.ErrorMessage);
